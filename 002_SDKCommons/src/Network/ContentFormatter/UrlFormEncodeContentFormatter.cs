@@ -1,0 +1,9 @@
+namespace SDKCommons.Network.ContentFormatter
+{
+    /// <summary>
+    /// Empty type with no members.
+    /// </summary>
+    class UrlFormEncodeContentFormatter
+    {
+    }
+}

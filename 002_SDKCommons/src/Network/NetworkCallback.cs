@@ -1,0 +1,9 @@
+using SDKCommons.Exceptions;
+
+namespace SDKCommons.Network
+{
+    public class NetworkCallback
+    {
+        public delegate void OnNetworkResponseReceived(object responseobject, NetworkException networkException);
+    }
+}

@@ -1,0 +1,45 @@
+using OfflineObjects.Constants;
+
+namespace OfflineObjects.MetadataParser.Constants
+{
+    enum KSAction
+    {
+        Create,
+        Delete,
+        Update,
+        None
+    }
+
+    /// <summary>
+    /// The string values are the operation names used in metadata; keep them in lowercase form.
+    /// </summary>
+    enum KSObjectOperationType
+    {
+        [KSStringValue("get")]
+        Get,
+
+        [KSStringValue("create")]
+        Create,
+
+        [KSStringValue("update")]
+        Update,
+
+        [KSStringValue("partialupdate")]
+        PartialUpdate,
+
+        [KSStringValue("delete")]
+        Delete
+    }
+
+    /// <summary>
+    /// Distinguishes the first full download from later delta downloads and from upload traffic.
+    /// </summary>
+    enum KSOperationType
+    {
+        Default,
+        InitialGet,
+        IncrementalGet,
+        Upload,
+        UploadResponse
+    }
+}

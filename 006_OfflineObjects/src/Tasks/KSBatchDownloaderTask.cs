@@ -1,0 +1,89 @@
+using SDKCommons.CommonUtility;
+using OfflineObjects.Constants;
+using OfflineObjects.Exceptions;
+using OfflineObjects.Logger;
+using System;
+using System.Collections.Generic;
+using TaskFramework.Constants;
+using TaskFramework.Core;
+
+namespace OfflineObjects.Tasks
+{
+    /// <summary>
+    /// Runs download batches in a loop while the server reports hasMoreRecords, and gathers each
+    /// batch's errors into one list.
+    /// </summary>
+    class KSBatchDownloaderTask : AbstractLoopingTask
+    {
+        private List<Dictionary<string, object>> downloadSyncErrors = new List<Dictionary<string, object>> ();
+
+        public KSBatchDownloaderTask(KSTask syncDownloadTask) : base(syncDownloadTask)
+        { }
+
+        protected override bool ShouldIterate(TaskState state)
+        {
+            var shouldIterate = false;
+            if (base.ShouldIterate(state))
+            {
+                // Errors are collected before the stop check, so the failing batch's errors are
+                // kept too.
+                AccumulateDownloadBatchSyncErrors();
+                if (state == TaskState.ERROR)
+                {
+                    KSSyncLogger.Instance.LogDebug("Previous batch errored, terminating the current download batch");
+                    shouldIterate = false;
+                }
+                else if ((outputContext as Dictionary<string, Object>).ContainsKey("hasMoreRecords")) {
+                    shouldIterate = (bool)(outputContext as Dictionary<string, object>)["hasMoreRecords"];
+                }
+                // On the final pass the combined errors are published. Add throws if
+                // "downloadErrors" is already present in the output.
+                if(!shouldIterate)
+                {
+                    ((Dictionary<string, object>)outputContext).Add("downloadErrors", downloadSyncErrors);
+                }
+            }
+
+            return shouldIterate;
+        }
+
+        /// <summary>
+        /// The next request uses the previous batch number plus one, and the delta context "bc"
+        /// from the last response. Without "bc" the loop cannot continue and raises 2404.
+        /// </summary>
+        protected override void TransformInputContextForNextIteration()
+        {
+            if ((outputContext as Dictionary<String, Object>).ContainsKey("downloadBatchNumber"))
+            {
+                DictionaryUtility.AddOrUpdateDictionary<string, object>(InputContext as Dictionary<String, Object>
+                    , "downloadBatchNumber"
+                    , (int)((outputContext as Dictionary<String, Object>)["downloadBatchNumber"]) + 1);
+            }
+            if ((outputContext as Dictionary<String, Object>).ContainsKey("bc"))
+            {
+                DictionaryUtility.AddOrUpdateDictionary<string, object>(InputContext as Dictionary<String, Object>,
+                    "bc", (outputContext as Dictionary<String, Object>)["bc"]);
+
+                KSSyncLogger.Instance.LogDebug((string)(InputContext as Dictionary<String, Object>)["bc"]);
+            }
+            else
+            {
+                RaiseError(new KSOfflineObjectsException(2404, "OfflineObjectsError", "No delta context found while creating download request for the given object service"));
+            }
+        }
+
+        protected override bool TreatErrorAsSuccess()
+        {
+            return false;
+        }
+
+        private void AccumulateDownloadBatchSyncErrors()
+        {
+            if (loopingContainerTask.OutputContext.ContainsKey("downloadBatchErrors") &&
+                    loopingContainerTask.OutputContext["downloadBatchErrors"] is List<Dictionary<String, Object>>)
+            {
+                downloadSyncErrors.AddRange(loopingContainerTask.OutputContext["downloadBatchErrors"] as List<Dictionary<String, Object>>);
+            }
+        }
+    }
+}
