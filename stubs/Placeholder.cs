@@ -1,0 +1,1 @@
+namespace Sdk { static class Placeholder { static void Main() { } } }
