@@ -40,10 +40,7 @@ namespace BinaryDataManager.BinaryTask
 
         public override void Execute()
         {
-            // Starts the writer loop before fileHandler is assigned, so a chunk taken very early
-            // could meet a null fileHandler.
             unpackInputContext();
-            fileHandler = new FileHandler(filePath);
         }
 
         private void unpackInputContext()
@@ -54,6 +51,7 @@ namespace BinaryDataManager.BinaryTask
             Dictionary<string, object> context = new Dictionary<string, object>(InputContext);
             blobId = (string)context[BinaryConstants.BLOB_ID];
             filePath = (string)context[BinaryConstants.FILE_PATH];
+            fileHandler = new FileHandler(filePath);
             DataPersister();
         }
 
@@ -108,7 +106,7 @@ namespace BinaryDataManager.BinaryTask
                 endTask();
                 // Checked after endTask, which leaves the state alone when CANCELED, so the
                 // partial file is deleted only on cancellation.
-                if (State == TaskState.CANCELED)
+                if (State == TaskState.Cancelled)
                 {
                     clearFileContents();
                 }
@@ -159,9 +157,9 @@ namespace BinaryDataManager.BinaryTask
                 if (isContextChangedEvent(taskEvent))
                 {
                     Chunk dataChunk;
-                    if (eventSourceTask.OutputContext.ContainsKey("DataChunk"))
+                    if (taskEvent.OutputContext.ContainsKey("DataChunk"))
                     {
-                        dataChunk = (Chunk)eventSourceTask.OutputContext["DataChunk"];
+                        dataChunk = (Chunk)taskEvent.OutputContext["DataChunk"];
                     }
                     else
                     {
@@ -177,20 +175,20 @@ namespace BinaryDataManager.BinaryTask
                     /**
                      * If the total number of downloaded bytes equals the file size add an empty chunk to the queue for closing the output stream .
                      */
-                    if (eventSourceTask.OutputContext.ContainsKey(BinaryConstants.TOTAL_FILE_SIZE))
+                    if (taskEvent.OutputContext.ContainsKey(BinaryConstants.TOTAL_FILE_SIZE))
                     {
                         // Read again on each event. A missing key resets it to 0, which then
                         // matches a chunk whose end byte is 0.
-                        totalFileSize = (int)eventSourceTask.OutputContext[BinaryConstants.TOTAL_FILE_SIZE];
+                        totalFileSize = (int)taskEvent.OutputContext[BinaryConstants.TOTAL_FILE_SIZE];
                     }
                     else
                     {
                         totalFileSize = 0;
                     }
                     bool context;
-                    if (eventSourceTask.OutputContext.ContainsKey("IsDownloadComplete"))
+                    if (taskEvent.OutputContext.ContainsKey("IsDownloadComplete"))
                     {
-                        context = (bool)eventSourceTask.OutputContext["IsDownloadComplete"];
+                        context = (bool)taskEvent.OutputContext["IsDownloadComplete"];
                     }
                     else
                     {
@@ -214,20 +212,18 @@ namespace BinaryDataManager.BinaryTask
                     BinaryLogger.getSharedInstance.LogDebug("[DataPersistentTask - taskEventReceived] state received from network task " + taskEvent.CurrentTaskState);
                     switch (eventSourceTask.State)
                     {
-                        case TaskState.PAUSED:
+                        case TaskState.Paused:
                             queue.Add(getEmptyChunk());
                             break;
-                        case TaskState.ENDED:
+                        case TaskState.Ended:
                             queue.Add(getEmptyChunk());
                             break;
-                        case TaskState.CANCELED:
-                            // Disposing the queue makes a blocked or later Take() throw
-                            // ObjectDisposedException. That is not an AggregateException, so the
-                            // writer's catch does not handle it.
-                            queue.Dispose();
-                            State = TaskState.CANCELED;
+                        case TaskState.Cancelled:
+                            // The end marker stops the writer, which then deletes the partial file.
+                            State = TaskState.Cancelled;
+                            queue.Add(getEmptyChunk());
                             break;
-                        case TaskState.ERRORED:
+                        case TaskState.Errored:
                             queue.Add(getEmptyChunk());
                             // The NetworkTask's error context is copied into this task so it is
                             // kept when the writer stops on the marker queued above.
@@ -243,7 +239,7 @@ namespace BinaryDataManager.BinaryTask
 
         private bool isContextChangedEvent(TaskEvent taskEvent)
         {
-            return (taskEvent.PreviousTaskState == TaskState.RUNNING) && (taskEvent.CurrentTaskState == TaskState.RUNNING);
+            return (taskEvent.PreviousTaskState == TaskState.Started) && (taskEvent.CurrentTaskState == TaskState.Started);
         }
 
         /**
@@ -268,17 +264,17 @@ namespace BinaryDataManager.BinaryTask
             BinaryLogger.getSharedInstance.LogTrace("[DataPersistentTask - endTask] Input is no longer available.. Ending dataPersistentTask for blobId " + blobId);
             // ERRORED or CANCELED leaves the state and metrics untouched. The cancel path reports
             // completion through clearFileContents instead.
-            if (State != TaskState.ERRORED && State != TaskState.CANCELED)
+            if (State != TaskState.Errored && State != TaskState.Cancelled)
             {
                 /**
                      *Preserve the output context for metrics
                      *   filePath, totalBytesDownloaded, totalFileSize, blobId
                      */
-                outputContext.AddOrUpdateDictionary<string, object>(BinaryConstants.FILE_PATH, filePath);
-                outputContext.AddOrUpdateDictionary<string, object>(BinaryConstants.BLOB_ID, blobId);
-                outputContext.AddOrUpdateDictionary<string, object>(BinaryConstants.TOTAL_BYTES_DOWNLOADED, totalBytesDownloaded);
-                outputContext.AddOrUpdateDictionary<string, object>(BinaryConstants.TOTAL_FILE_SIZE, totalFileSize);
-                State = TaskState.ENDED;
+                DictionaryUtil.AddOrUpdateDictionary<string, object>(outputContext, BinaryConstants.FILE_PATH, filePath);
+                DictionaryUtil.AddOrUpdateDictionary<string, object>(outputContext, BinaryConstants.BLOB_ID, blobId);
+                DictionaryUtil.AddOrUpdateDictionary<string, object>(outputContext, BinaryConstants.TOTAL_BYTES_DOWNLOADED, totalBytesDownloaded);
+                DictionaryUtil.AddOrUpdateDictionary<string, object>(outputContext, BinaryConstants.TOTAL_FILE_SIZE, totalFileSize);
+                State = TaskState.Ended;
             }
             else
             {
@@ -295,10 +291,10 @@ namespace BinaryDataManager.BinaryTask
                  *Preserve the output context for metrics
                  *  blobId
                  */
-                outputContext.AddOrUpdateDictionary<string, object>(BinaryConstants.BLOB_ID, blobId);
+                DictionaryUtil.AddOrUpdateDictionary<string, object>(outputContext, BinaryConstants.BLOB_ID, blobId);
                 // Cancellation that succeeds in deleting the file is reported as ENDED with only
                 // BLOB_ID in the output.
-                State = TaskState.ENDED;
+                State = TaskState.Ended;
             }
             catch (System.Exception exception)
             {

@@ -119,7 +119,7 @@ namespace BinaryDataManager.BinaryTask
                 // here.
                 if (eventSourceTask.Name.Equals(dpTaskName, StringComparison.CurrentCultureIgnoreCase))
                 {
-                    if (taskEvent.CurrentTaskState == TaskState.ERRORED)
+                    if (taskEvent.CurrentTaskState == TaskState.Errored)
                     {
                         BinaryLogger.getSharedInstance.LogWarning("[DownloadTask taskEventReceived] DataPersistentTask got errored " + eventSourceTask);
                         // Logs this task's own error context, not the context carried by the
@@ -127,7 +127,7 @@ namespace BinaryDataManager.BinaryTask
                         BinaryLogger.getSharedInstance.LogDebug("[DownloadTask taskEventReceived] Error context is " + errorContext);
                         HandleTaskError(eventSourceTask);
                     }
-                    else if (taskEvent.CurrentTaskState == TaskState.ENDED)
+                    else if (taskEvent.CurrentTaskState == TaskState.Ended)
                     {
                         // The output context is taken before the state decision, so the metrics
                         // are available whichever state follows.
@@ -137,6 +137,12 @@ namespace BinaryDataManager.BinaryTask
                         handleDownloadTaskEndedEvent(taskEvent);
                     }
 
+                }
+                // The network task may end just after the persister did; its end then completes
+                // the download.
+                else if (eventSourceTask == networkTask && taskEvent.CurrentTaskState == TaskState.Ended && dpTask.State == TaskState.Ended)
+                {
+                    handleDownloadTaskEndedEvent(taskEvent);
                 }
 
             }
@@ -150,22 +156,27 @@ namespace BinaryDataManager.BinaryTask
             KSTask eventSourceTask = taskEvent.EventSourceTask;
             // The persister ending does not say why. The network task's state decides whether the
             // download ended, paused, was cancelled or failed. Any other state, such as RUNNING,
-            // leaves this task's state unchanged.
+            // leaves this task's state unchanged until the network task's own end arrives; once
+            // this task has left RUNNING, nothing changes.
+            if (State != TaskState.Started)
+            {
+                return;
+            }
             switch (networkTask.State)
             {
-                case TaskState.CANCELED:
-                    State = TaskState.CANCELED;
+                case TaskState.Cancelled:
+                    State = TaskState.Cancelled;
                     break;
-                case TaskState.PAUSED:
-                    State = TaskState.PAUSED;
+                case TaskState.Paused:
+                    State = TaskState.Paused;
                     break;
-                case TaskState.ERRORED:
+                case TaskState.Errored:
                     BinaryLogger.getSharedInstance.LogWarning("[DownloadTask taskEventReceived] Error context is " + taskEvent.ErrorContext);
                     HandleTaskError(eventSourceTask);
                     break;
-                case TaskState.ENDED:
+                case TaskState.Ended:
                     BinaryLogger.getSharedInstance.LogInfo("[DownloadTask taskEventRecevied] Download Task completed.." + taskEvent.OutputContext);
-                    State = TaskState.ENDED;
+                    State = TaskState.Ended;
                     break;
                 default:
                     break;
@@ -175,7 +186,7 @@ namespace BinaryDataManager.BinaryTask
         public void scheduleTaskToStart()
         {
             // Only marks the task SCHEDULED. It does not run Execute.
-            State = TaskState.SCHEDULED;
+            State = TaskState.NotStarted;
         }
         
     }

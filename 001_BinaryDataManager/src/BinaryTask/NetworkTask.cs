@@ -56,7 +56,7 @@ namespace BinaryDataManager.BinaryTask
 
         public override void Stop()
         {
-            base.State = TaskState.EXECUTE_STOPPED;
+            base.State = TaskState.Cancelled;
         }
 
         private void unpackInputContext()
@@ -67,9 +67,7 @@ namespace BinaryDataManager.BinaryTask
 
             if (inputContext.ContainsKey(BinaryConstants.CHUNK_SIZE))
             {
-                // The value is unboxed as double before narrowing, so an int boxed under this key
-                // would throw InvalidCastException here.
-                this.chunkSize = (int) (double) inputContext[BinaryConstants.CHUNK_SIZE];
+                this.chunkSize = Convert.ToInt32(inputContext[BinaryConstants.CHUNK_SIZE]);
             }
 
             if (inputContext.ContainsKey(BinaryConstants.TOTAL_BYTES_DOWNLOADED))
@@ -88,7 +86,7 @@ namespace BinaryDataManager.BinaryTask
             
             if (inputContext.ContainsKey(BinaryConstants.DOWNLOAD_URL))
             {
-                this.url = (string) inputContext[BinaryConstants.DOWNLOAD_URL];
+                this.url = inputContext[BinaryConstants.DOWNLOAD_URL].ToString();
             }
             else
             {
@@ -102,7 +100,7 @@ namespace BinaryDataManager.BinaryTask
 
             if (inputContext.ContainsKey(BinaryConstants.HEADERS))
             {
-                this.headers = (Dictionary<string, string>) inputContext[BinaryConstants.HEADERS];
+                this.headers = toStringDictionary(inputContext[BinaryConstants.HEADERS]);
             }
             
             // Later steps add Range and auth entries to this map, so it must never be null.
@@ -113,7 +111,7 @@ namespace BinaryDataManager.BinaryTask
 
             if (inputContext.ContainsKey(BinaryConstants.BLOB_ID))
             {
-                this.blobId = (string) inputContext[BinaryConstants.BLOB_ID];
+                this.blobId = inputContext[BinaryConstants.BLOB_ID].ToString();
             }
             // The client is created only after blobId is read, so it receives the unpacked value
             // or null.
@@ -126,27 +124,51 @@ namespace BinaryDataManager.BinaryTask
 
             if (inputContext.ContainsKey(BinaryConstants.TABLE_NAME))
             {
-                this.tableName = (string) inputContext[BinaryConstants.TABLE_NAME];
+                this.tableName = inputContext[BinaryConstants.TABLE_NAME].ToString();
             }
             
             if (inputContext.ContainsKey(BinaryConstants.SCOPE_NAME))
             {
-                this.scopeName = (string) inputContext[BinaryConstants.SCOPE_NAME];
+                this.scopeName = inputContext[BinaryConstants.SCOPE_NAME].ToString();
             }
 
             if (inputContext.ContainsKey(BinaryConstants.SESSION_ID))
             {
-                this.sessionID = (string) inputContext[BinaryConstants.SESSION_ID];
+                this.sessionID = inputContext[BinaryConstants.SESSION_ID].ToString();
             }
 
             if (inputContext.ContainsKey(BinaryConstants.CLIENT_ID))
             {
-                this.clientID = (string) inputContext[BinaryConstants.CLIENT_ID];
+                this.clientID = inputContext[BinaryConstants.CLIENT_ID].ToString();
             }
 
             // This must run last because the URL uses the scope, table, key, client and session
             // values read above.
             this.createDownloadBinaryURL();
+        }
+
+        /// <summary>
+        /// The script's header table (or a dictionary) as a new name-to-text dictionary.
+        /// </summary>
+        private static Dictionary<string, string> toStringDictionary(object value)
+        {
+            Dictionary<string, string> result = new Dictionary<string, string>();
+            if (value is Dictionary<string, string>)
+            {
+                foreach (KeyValuePair<string, string> entry in (Dictionary<string, string>)value)
+                {
+                    result[entry.Key] = entry.Value;
+                }
+            }
+            else if (value is Framework.LuaTable)
+            {
+                System.Collections.IDictionaryEnumerator entries = ((Framework.LuaTable)value).getHashEnumerator();
+                while (entries.MoveNext())
+                {
+                    result[entries.Key.ToString()] = entries.Value.ToString();
+                }
+            }
+            return result;
         }
 
         private void downloadChunk()
@@ -180,7 +202,7 @@ namespace BinaryDataManager.BinaryTask
         
         private bool isTaskInterrupted()
         {
-            return base.State.Equals(TaskState.K_WAITING) || base.State.Equals(TaskState.EXECUTE_STOPPED) || base.State.Equals(TaskState.EXECUTE_INTERRUPTED);
+            return base.State.Equals(TaskState.Paused) || base.State.Equals(TaskState.Cancelled) || base.State.Equals(TaskState.Errored);
         }
         
         
@@ -250,6 +272,13 @@ namespace BinaryDataManager.BinaryTask
             BinaryLogger.getSharedInstance.LogTrace("unpack Input Context..");
             this.unpackInputContext();
             this.downloadChunk();
+            // A paused download gives its queue slot back, so that starting it again schedules it
+            // anew.
+            if (State == TaskState.Paused)
+            {
+                TaskFramework.Core.TaskQueueManager.Instance.RemoveTaskFromQueueManager(this);
+                TaskFramework.Core.TaskQueueManager.Instance.MoveNextTaskFromScheduledToInProgressQueue();
+            }
         }
 
         private BinaryDataException isErrorResponse(string s)
@@ -337,7 +366,7 @@ namespace BinaryDataManager.BinaryTask
                 case 200:
                     // Accept Success.
                     var contentType = httpClient.getResponseHeader("content-type");
-                    if (contentType != null && contentType.Equals("application/json", StringComparison.CurrentCultureIgnoreCase))
+                    if (contentType != null && contentType.StartsWith("application/json", StringComparison.CurrentCultureIgnoreCase))
                     {
 
                         BinaryDataException binaryDataException = isErrorResponse(Encoding.UTF8.GetString(responseBody));
@@ -362,6 +391,9 @@ namespace BinaryDataManager.BinaryTask
                         }
 
                         Chunk dataChunk = new Chunk(responseBody, 0,  responseBody.Length);
+                        // Each published chunk goes out in a context of its own, so a listener
+                        // that reads it late still gets this chunk.
+                        outputContext = new Dictionary<string, object>(outputContext);
                         BinaryLogger.getSharedInstance.LogDebug("[NetworkTask - onHttpResponse] Size of total file downloaded.. "+this.httpClient.GetResponse().Length);
 
                         DictionaryUtil.AddOrUpdateDictionary<string, object>(outputContext, "DataChunk", dataChunk);
@@ -371,7 +403,7 @@ namespace BinaryDataManager.BinaryTask
                         TaskContextUpdated();
 
                         BinaryLogger.getSharedInstance.LogDebug("[NetworkTask - onHttpResponse] - File Download Complete with status code 200!!");
-                        this.State = TaskState.EXECUTE_COMPLETE;
+                        this.State = TaskState.Ended;
                     }
 
                     httpClient.Dispose();
@@ -387,6 +419,7 @@ namespace BinaryDataManager.BinaryTask
                     // The chunk spans absolute offsets, so a 1,000,000-byte body at offset
                     // 2,000,000 covers 2,000,000 up to 3,000,000.
                     Chunk downloadedChunk = new Chunk(responseBody,totalBytesDownloaded,totalBytesDownloaded+responseBody.Length);
+                    outputContext = new Dictionary<string, object>(outputContext);
                     
                     DictionaryUtil.AddOrUpdateDictionary<string, object>(outputContext, "DataChunk", downloadedChunk);
                     DictionaryUtil.AddOrUpdateDictionary<string, object>(outputContext, "TotalFileSize", totalFileSize);
@@ -418,7 +451,7 @@ namespace BinaryDataManager.BinaryTask
                     else
                     {
                         BinaryLogger.getSharedInstance.LogInfo("[NetworkTask - onHttpResponse] File Download Complete..");
-                        this.State = TaskState.EXECUTE_COMPLETE;
+                        this.State = TaskState.Ended;
                     }
                     break;
 

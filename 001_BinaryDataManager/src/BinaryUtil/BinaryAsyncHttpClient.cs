@@ -9,15 +9,14 @@ using Windows.Web.Http.Headers;
 using Framework;
 using BinaryDataManager.Misc;
 using Windows.Data.Json;
-using Windows.Storage.Streams;
-using Logger;
+using BinaryDataManager.BinaryUtil;
 
 #if ENFORCE_WINDOWS_WP8_1_RESTRICTION
 using System.Windows.Threading;
 #endif
-namespace BinaryDataManager.BinaryUtil
+namespace BinaryDataManager.Util
 {
-    class BinaryAsyncHttpClient
+    partial class BinaryAsyncHttpClient
     {
         private static BinaryAsyncHttpClient binaryAsyncHttpClient;
         private HttpClient Client;
@@ -25,7 +24,7 @@ namespace BinaryDataManager.BinaryUtil
         protected CancellationTokenSource Cancellationtokensource;
         private HttpRequestMessage RequestMessage;
         public HttpResponseMessage ResponseMessage;
-        private BinaryAsyncHttpClient()
+        public BinaryAsyncHttpClient()
         {
             this.Filter = new HttpBaseProtocolFilter();
             this.Filter.AllowUI = false;
@@ -39,7 +38,7 @@ namespace BinaryDataManager.BinaryUtil
             return binaryAsyncHttpClient;
         }
 
-        protected void BuildErrors(Exception ex)
+        protected void BuildErrors(System.Exception ex)
         {
 
             if (ex is TaskCanceledException)
@@ -65,13 +64,16 @@ namespace BinaryDataManager.BinaryUtil
 
 
 
-                Cancellationtokensource = new CancellationTokenSource(seconds);
+                timeout = seconds;
             }
 
         }
 
         public void CreateRequest(String url, String requestMethod, Dictionary<string, object> UserData = null)
         {
+            RequestMessage = new HttpRequestMessage(new HttpMethod(requestMethod.ToUpper()), new Uri(url));
+            Client = new HttpClient(Filter);
+            responseBody = null;
 
             switch (requestMethod.ToLower())
             {
@@ -93,7 +95,13 @@ namespace BinaryDataManager.BinaryUtil
 
                 SetHeaders(job.getHeaders());
             }
-            SetFormData(ExtractData(job.getPayload(), job));
+            Dictionary<string, string> formData = ExtractData(job.getPayload(), job);
+            // No params means the job was reported to the error callback instead.
+            if (formData == null)
+            {
+                return;
+            }
+            SetFormData(formData);
             SendRequest();
         }
         public Dictionary<string, string> ExtractData(Dictionary<string, object> payload, global::BinaryUtil.Job job)
@@ -188,7 +196,7 @@ namespace BinaryDataManager.BinaryUtil
                             {
                                 BinaryLogger.getSharedInstance.LogTrace("BINARY ##### inside delete flow ########################### ");
                                 innerFile.setTable(job.getImageColumnName(), "");
-                                syncObjects.addAt(0, innerFile);
+                                syncObjects.setTable(0, innerFile);
                                 outer.setTable("syncobjects", syncObjects);
                                 jsonObject.setTable("d", outer);
 
@@ -205,7 +213,7 @@ namespace BinaryDataManager.BinaryUtil
                         prepareParams.Add(key.Key.ToString(), key.Value.ToString());
                     }
                 }
-                catch (Exception ex)
+                catch (System.Exception ex)
                 {
                     BinaryLogger.getSharedInstance.LogError("BINARY [lordevel.sync.pollingThread.post] Exception occured while preparing params for blob id:" + job.getBlobid() + " with exception :" + ex.ToString());
                 }
@@ -251,7 +259,7 @@ namespace BinaryDataManager.BinaryUtil
         /// <param name="timeout">timeout in milliseconds</param>
         public void SetNetworkTimeout(int timeout)
         {
-            Cancellationtokensource = new CancellationTokenSource(timeout);
+            SetTimeout(timeout);
         }
 
 
@@ -261,11 +269,14 @@ namespace BinaryDataManager.BinaryUtil
             try
             {
 
+                Cancellationtokensource = new CancellationTokenSource(timeout);
                 ResponseMessage = Client.SendRequestAsync(RequestMessage).AsTask(Cancellationtokensource.Token).Result;
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 BuildErrors(ex);
+                ResponseMessage = new HttpResponseMessage(HttpStatusCode.None);
+                ResponseMessage.ReasonPhrase = ex.GetBaseException().Message;
             }
         }
 

@@ -14,23 +14,23 @@ namespace BinaryDataManager.BinaryUtil
     public class BlobStoreUtil
     {
         /// <summary>
-        /// Constructing an instance repoints the shared static folder to the binary subfolder, so
-        /// every static method depends on this or CreateBlobsDir having run.
+        /// Constructing an instance repoints the shared static folder to the binary subfolder, the
+        /// folder it starts at.
         /// </summary>
         public BlobStoreUtil()
         {
-            storagefolder = storagefolder.GetFolderAsync(Constants.BinaryConstants.PARENT_DIRECTORY_NAME).AsTask().Result;           
+            storagefolder = ApplicationData.Current.LocalFolder.GetFolderAsync(Constants.BinaryConstants.PARENT_DIRECTORY_NAME).AsTask().Result;           
         }
 
-        private static StorageFolder storagefolder = ApplicationData.Current.LocalFolder;
+        private static StorageFolder storagefolder = ApplicationData.Current.LocalFolder.CreateFolderAsync(Constants.BinaryConstants.PARENT_DIRECTORY_NAME, CreationCollisionOption.OpenIfExists).AsTask().Result;
 
         public static async Task<bool> RenameFile(string OldFilePath, string NewFilePath)
         {
             try
             {
-                // Strips the folder path plus two characters to get a name relative to the folder;
+                // Strips the folder path and its separator to get a name relative to the folder;
                 // NewFilePath must start with that folder path.
-                await StorageFile.GetFileFromPathAsync(OldFilePath).AsTask().Result.RenameAsync(NewFilePath.Substring(storagefolder.Path.Length + 2));
+                await StorageFile.GetFileFromPathAsync(OldFilePath).AsTask().Result.RenameAsync(NewFilePath.Substring(storagefolder.Path.Length).TrimStart('\\', '/'));
                 return true;
             }
             catch (Exception.BinaryDataException e)
@@ -152,8 +152,8 @@ namespace BinaryDataManager.BinaryUtil
                 // Output name is the source path plus "_binary"; GenerateUniqueName adds a suffix
                 // on collision, and that new name is not the one returned.
                 path = base64FilePath + "_binary"; 
-                String base64 = GetBase64FromFile(base64FilePath);
-                path = path.Substring(storagefolder.Path.Length + 2);
+                String base64 = File.ReadAllText(base64FilePath);
+                path = path.Substring(storagefolder.Path.Length).TrimStart('\\', '/');
                 StorageFile decodeFile = storagefolder.CreateFileAsync(path, CreationCollisionOption.GenerateUniqueName).AsTask().Result;
                 var bytes = Convert.FromBase64String(base64);
                 using (var stream = decodeFile.OpenStreamForWriteAsync().Result)
@@ -166,7 +166,7 @@ namespace BinaryDataManager.BinaryUtil
                 BinaryLogger.getSharedInstance.LogError("Decode base 64 failed"+ e.Message);
             }
             // Returns the relative name, not an absolute path; if the input is shorter than the
-            // folder path plus two, Substring throws and path keeps the full "_binary" value.
+            // folder path, Substring throws and path keeps the full "_binary" value.
             return path.Replace("\\\\","\\\\\\");
         }
 
@@ -174,9 +174,8 @@ namespace BinaryDataManager.BinaryUtil
         {
             try
             {
-                // ReplaceExisting deletes any existing blobs folder and its contents before
-                // recreating it.
-                storagefolder = ApplicationData.Current.LocalFolder.CreateFolderAsync(Constants.BinaryConstants.PARENT_DIRECTORY_NAME, CreationCollisionOption.ReplaceExisting).AsTask().Result;
+                // An existing blobs folder is kept with the files in it.
+                storagefolder = ApplicationData.Current.LocalFolder.CreateFolderAsync(Constants.BinaryConstants.PARENT_DIRECTORY_NAME, CreationCollisionOption.OpenIfExists).AsTask().Result;
             }
             catch(Exception.BinaryDataException e)
             {

@@ -1,9 +1,6 @@
 using System.Net.NetworkInformation;
-using Logger;
-using Foundation;
 using Framework;
-using Windows.Storage;
-using Windows.Storage.Streams;
+using BinaryDataManager.Misc;
 using System.Threading.Tasks;
 
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Logger;
 using Framework;
 using BinaryDataManager.Misc;
 
@@ -182,7 +181,7 @@ namespace BinaryDataManager.BinaryUtil
                 }
 
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 BinaryLogger.getSharedInstance.LogError("BINARY[lordevel.sync.pollingThread.listner] System.Exception occured while parsing the job request with System.Exception is :" + ex.ToString());
 

@@ -1,6 +1,5 @@
-using Logger;
 using BinaryDataManager.Misc;
-using Windows.UI.Popups;
+using BinaryDataManager.Util;
 namespace BinaryDataManager.BinaryUtil
 {
     class JobManager

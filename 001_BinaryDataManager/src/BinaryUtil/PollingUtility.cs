@@ -95,9 +95,7 @@ namespace BinaryDataManager.BinaryUtil
             object value = noJobs;
             lock (value)
             {
-                // Sets the get-jobs flag rather than wasNotifiedForNoJobs, so a notify here before
-                // waitOnNoJobs is not remembered and does not skip that wait.
-                wasNotifiedForGetJobs = true;
+                wasNotifiedForNoJobs = true;
                 System.Threading.Monitor.Pulse(noJobs);
             }
         }

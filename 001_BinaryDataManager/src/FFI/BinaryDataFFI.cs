@@ -67,7 +67,7 @@ namespace BinaryDataManager.FFI
                                          successCallback.doExecuteClosure(resultObject, false);
                                      }
                                  }
-                                 catch (Exception e)
+                                 catch (System.Exception e)
                                  {
                                      BinaryLogger.getSharedInstance.LogError("[BinaryFFI - getBinaryDataFilePath] Error in invoking successCallback " + e.ToString());
                                  }
@@ -89,7 +89,7 @@ namespace BinaryDataManager.FFI
                                          errorCallback.doExecuteClosure(resultObject, false);
                                      }
                                  }
-                                 catch (Exception e)
+                                 catch (System.Exception e)
                                  {
                                      BinaryLogger.getSharedInstance.LogError("[BinaryFFI - getBinaryDataFilePath] Error in invoking errorCallback " + e.ToString());
                                  }
@@ -131,7 +131,7 @@ namespace BinaryDataManager.FFI
                             successCallback.doExecuteClosure(resultObject1, false);
                         }
                     }
-                    catch (Exception e)
+                    catch (System.Exception e)
                     {
                         BinaryLogger.getSharedInstance.LogError("[BinaryFFI - CreateTask] Error in invoking successCallback " + e.ToString());
                     }
@@ -151,7 +151,7 @@ namespace BinaryDataManager.FFI
                             errorCallback.doExecuteClosure(resultObject1, false);
                         }
                     }
-                    catch (Exception e)
+                    catch (System.Exception e)
                     {
                         BinaryLogger.getSharedInstance.LogError("[BinaryFFI - CreateTask] Error in invoking errorCallback " + e.ToString());
                     }
@@ -194,7 +194,7 @@ namespace BinaryDataManager.FFI
                             successCallback.doExecuteClosure(resultObject, false);
                         }
                     }
-                    catch (Exception e)
+                    catch (System.Exception e)
                     {
                         BinaryLogger.getSharedInstance.LogError("[BinaryFFI - StartDownload] Error in invoking successCallback " + e.ToString());
                     }
@@ -215,7 +215,7 @@ namespace BinaryDataManager.FFI
                             errorCallback.doExecuteClosure(resultObject, false);
                         }
                     }
-                    catch (Exception e)
+                    catch (System.Exception e)
                     {
                         BinaryLogger.getSharedInstance.LogError("[BinaryFFI - StartDownload] Error in invoking errorCallback " + e.ToString());
                     }
@@ -254,7 +254,7 @@ namespace BinaryDataManager.FFI
                              successCallback.doExecuteClosure(resultObject, false);
                          }
                      }
-                     catch (Exception e)
+                     catch (System.Exception e)
                      {
                          BinaryLogger.getSharedInstance.LogError("[BinaryFFI - PauseDownload] Error in invoking successCallback " + e.ToString());
                      }
@@ -275,7 +275,7 @@ namespace BinaryDataManager.FFI
                              errorCallback.doExecuteClosure(resultObject, false);
                          }
                      }
-                     catch (Exception e)
+                     catch (System.Exception e)
                      {
                          BinaryLogger.getSharedInstance.LogError("[BinaryFFI - PauseDownload] Error in invoking errorCallback " + e.ToString());
                      }
@@ -316,7 +316,7 @@ namespace BinaryDataManager.FFI
                             successCallback.doExecuteClosure(resultObject, false);
                         }
                     }
-                    catch (Exception e)
+                    catch (System.Exception e)
                     {
                         BinaryLogger.getSharedInstance.LogError("[BinaryFFI - resumeDownload] Error in invoking successCallback " + e.ToString());
                     }
@@ -336,7 +336,7 @@ namespace BinaryDataManager.FFI
                             errorCallback.doExecuteClosure(resultObject, false);
                         }
                     }
-                    catch (Exception e)
+                    catch (System.Exception e)
                     {
                         BinaryLogger.getSharedInstance.LogError("[BinaryFFI - resumeDownload] Error in invoking errorCallback " + e.ToString());
                     }
@@ -375,7 +375,7 @@ namespace BinaryDataManager.FFI
                             successCallback.doExecuteClosure(resultObject, false);
                         }
                     }
-                    catch (Exception e)
+                    catch (System.Exception e)
                     {
                         BinaryLogger.getSharedInstance.LogError("[BinaryFFI - stopDownload] Error in invoking successCallback " + e.ToString());
                     }
@@ -397,7 +397,7 @@ namespace BinaryDataManager.FFI
                             errorCallback.doExecuteClosure(resultObject, false);
                         }
                     }
-                    catch (Exception e)
+                    catch (System.Exception e)
                     {
                         BinaryLogger.getSharedInstance.LogError("[BinaryFFI - stopDownload] Error in invoking errorCallback " + e.ToString());
                     }
@@ -450,7 +450,7 @@ namespace BinaryDataManager.FFI
                                          successCallback.doExecuteClosure(resultObject, false);
                                      }
                                  }
-                                 catch (Exception e)
+                                 catch (System.Exception e)
                                  {
                                      BinaryLogger.getSharedInstance.LogError("[BinaryFFI - DeleteBinaryObject] Error in invoking successCallback " + e.ToString());
                                  }
@@ -472,7 +472,7 @@ namespace BinaryDataManager.FFI
                                          errorCallback.doExecuteClosure(resultObject, false);
                                      }
                                  }
-                                 catch (Exception e)
+                                 catch (System.Exception e)
                                  {
                                      BinaryLogger.getSharedInstance.LogError("[BinaryFFI - DeleteBinaryObject] Error in invoking errorCallback " + e.ToString());
                                  }

@@ -181,7 +181,7 @@ namespace BinaryDataManager.Manager
                 {
                     BinaryLogger.getSharedInstance.LogDebug("Task for blobId " + blobId + " already exists..", "D:\\jenkinsSDK\\workspace\\mBaaS-Windows-Native-Binary\\mbaas_sdk_windows\\BinaryDataManager\\BinaryDataManager\\Manager\\BinaryDataManager.cs", nameof(runcreateTask), 141);
                     tasks.TryGetValue(blobId, out task);
-                    if (task.State == TaskState.IN_PROGRESS)
+                    if (task.State == TaskState.Started)
                     {
 
                         BinaryLogger.getSharedInstance.LogError("[BinaryDataManager createTask] Task State is " + task.State + " Returning!! for blobId " + blobId, "D:\\jenkinsSDK\\workspace\\mBaaS-Windows-Native-Binary\\mbaas_sdk_windows\\BinaryDataManager\\BinaryDataManager\\Manager\\BinaryDataManager.cs", nameof(runcreateTask), 145);
@@ -444,8 +444,8 @@ namespace BinaryDataManager.Manager
         /// </summary>
         private bool canTaskBeStarted(DownloadTask task)
         {
-            return (task.State == TaskState.NOT_STARTED || task.State == TaskState.PAUSED
-                || task.State == TaskState.FAILED);
+            return (task.State == TaskState.NotStarted || task.State == TaskState.Paused
+                || task.State == TaskState.Errored);
         }
 
 
@@ -476,7 +476,7 @@ namespace BinaryDataManager.Manager
                     throw new BinaryDataException(BinaryErrorConstants.CODE_DOWNLOAD_TASK_NOT_CREATED, BinaryErrorConstants.MSG_DOWNLOAD_TASK_NOT_CREATED + " for id " + blobId, blobId);
                 }
                 BinaryLogger.getSharedInstance.LogInfo("[BinaryDataManager pauseDownload] taskState is " + task.State + " blobId " + blobId, "D:\\jenkinsSDK\\workspace\\mBaaS-Windows-Native-Binary\\mbaas_sdk_windows\\BinaryDataManager\\BinaryDataManager\\Manager\\BinaryDataManager.cs", nameof(pauseDownload), 488);
-                if (task.State == TaskState.IN_PROGRESS)
+                if (task.State == TaskState.Started)
                 {
                     DictionaryUtil.AddOrUpdateDictionary(downloadPauseHandlers, blobId, pauseDownloadHandler);
                     task.Pause();
@@ -517,14 +517,14 @@ namespace BinaryDataManager.Manager
                     throw new BinaryDataException(BinaryErrorConstants.CODE_DOWNLOAD_TASK_NOT_CREATED, BinaryErrorConstants.MSG_DOWNLOAD_TASK_NOT_CREATED + " for id " + blobId, blobId);
                 }
                 DictionaryUtil.AddOrUpdateDictionary(downloadCancelHandlers, blobId, donwloadCancelHandler);
-                if (task.State == TaskState.NOT_STARTED)
+                if (task.State == TaskState.NotStarted)
                 {
                     // A NOT_STARTED task is only taken out of the queue and unsubscribed; no
                     // CANCELLED event reaches this manager for it.
                     scheduledQueue.Remove(task);
                     task.UnsubscribeForTaskUpdates(this);
                 }
-                else if (task.State == TaskState.IN_PROGRESS)
+                else if (task.State == TaskState.Started)
                 {
                     task.Stop();
                     inProgressQueue.Remove(task);
@@ -564,7 +564,7 @@ namespace BinaryDataManager.Manager
             if (inProgressQueue.Count < BinaryConstants.MAX_PARALLEL_DOWNLOADS)
             {
                 // Paused or cancelled tasks are left where they are and take no slot.
-                if (task.State == TaskState.PAUSED || task.State == TaskState.CANCELLED)
+                if (task.State == TaskState.Paused || task.State == TaskState.Cancelled)
                 {
                     BinaryLogger.getSharedInstance.LogDebug("Task is paused. Move aside..", "D:\\jenkinsSDK\\workspace\\mBaaS-Windows-Native-Binary\\mbaas_sdk_windows\\BinaryDataManager\\BinaryDataManager\\Manager\\BinaryDataManager.cs", nameof(checkAndStartExecution), 591);
                 }
@@ -596,15 +596,15 @@ namespace BinaryDataManager.Manager
                 moveTaskToFinishedQueue(task);
                 // Only COMPLETED counts as success; FAILED produces DOWNLOAD_FAILED metadata and a
                 // failure callback.
-                bool isTaskSuccessful = (Event.CurrentTaskState == TaskState.COMPLETED ? true : false);
+                bool isTaskSuccessful = (Event.CurrentTaskState == TaskState.Ended ? true : false);
                 postProcess(task, isTaskSuccessful);
                 startNextDownloadTask();
             }
-            else if (Event.CurrentTaskState == TaskState.PAUSED)
+            else if (Event.CurrentTaskState == TaskState.Paused)
             {
                 handlePauseEvent(task);
             }
-            else if (Event.CurrentTaskState == TaskState.CANCELLED)
+            else if (Event.CurrentTaskState == TaskState.Cancelled)
             {
                 handleStopEvent(task);
             }
@@ -612,7 +612,7 @@ namespace BinaryDataManager.Manager
 
         private bool isTaskCompleted(TaskEvent Event)
         {
-            return Event.CurrentTaskState == TaskState.COMPLETED || Event.CurrentTaskState == TaskState.FAILED;
+            return Event.CurrentTaskState == TaskState.Ended || Event.CurrentTaskState == TaskState.Errored;
         }
 
         /// <summary>

@@ -89,8 +89,8 @@ namespace BinaryDataManager.Manager
         }
         
         /// <summary>
-        /// Clears the blobref_&lt;column&gt; link in tableName for rows pointing at blobId. Returns
-        /// the delete count when exactly one row was updated, otherwise 0.
+        /// Clears the blobref_&lt;column&gt; link in tableName for rows pointing at blobId and, when
+        /// exactly one row was updated, deletes the blob row. Returns the delete count, otherwise 0.
         /// </summary>
         public static int clearBinaryMetadata(string dbname, string tableName, string binaryColumnName, string blobId)
         {
@@ -114,9 +114,7 @@ namespace BinaryDataManager.Manager
                 {
                     Dictionary<string, string> whereClause1 = new Dictionary<string, string>();
                     whereClause1.Add("id", blobId); 
-                    // This deletes from tableName by id equal to blobId, not from
-                    // konysyncBLOBSTOREMANAGER.
-                    return SQLiteUtil.ExecuteDelete(con, tableName, whereClause1);
+                    return SQLiteUtil.ExecuteDelete(con, "konysyncBLOBSTOREMANAGER", whereClause1);
                 }
                 else return 0;
                 

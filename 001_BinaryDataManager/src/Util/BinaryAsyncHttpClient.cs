@@ -1,10 +1,6 @@
-using System.Net.Http;
-using System.Net.Http.Headers;
-using BinaryDataManager.BinaryTask;
-using BinaryDataManager.Constants;
-using BinaryDataManager.Misc;
-using TaskFramework.Constants;
-using TaskFramework.Core;
+using System;
+using System.Runtime.InteropServices.WindowsRuntime;
+using Windows.Web.Http;
 
 namespace BinaryDataManager.Util
 {
@@ -26,5 +22,63 @@ namespace BinaryDataManager.Util
         Json = 2,
         Document = 3,
         RawData = 4
+    }
+
+    /// <summary>
+    /// The members a download task reads the response of its request with; SendRequest leaves
+    /// status 0 and the failure as reason when no response came.
+    /// </summary>
+    partial class BinaryAsyncHttpClient
+    {
+        private string blobId;
+        private int timeout;
+        private byte[] responseBody;
+
+        public BinaryAsyncHttpClient(string blobId) : this()
+        {
+            this.blobId = blobId;
+        }
+
+        public byte[] GetResponse()
+        {
+            if (responseBody == null)
+            {
+                responseBody = (ResponseMessage == null || ResponseMessage.Content == null) ? new byte[0]
+                    : ResponseMessage.Content.ReadAsBufferAsync().AsTask().Result.ToArray();
+            }
+            return responseBody;
+        }
+
+        public int GetStatusCode()
+        {
+            return ResponseMessage == null ? 0 : (int)ResponseMessage.StatusCode;
+        }
+
+        /// <summary>
+        /// The value of a response or content header, name compared without case; null when absent.
+        /// </summary>
+        public string getResponseHeader(string name)
+        {
+            string value = null;
+            if (ResponseMessage == null)
+            {
+                return null;
+            }
+            if (ResponseMessage.Headers.TryGetValue(name, out value))
+            {
+                return value;
+            }
+            if (ResponseMessage.Content != null && ResponseMessage.Content.Headers.TryGetValue(name, out value))
+            {
+                return value;
+            }
+            return null;
+        }
+
+        public void Dispose()
+        {
+            RequestMessage?.Dispose();
+            ResponseMessage?.Dispose();
+        }
     }
 }

@@ -25,5 +25,17 @@ namespace SDKCommons.CommonUtility
         public const string DeviceDbEncryptionKey = "deviceDbEncryptionKey";
 
         public const string SpaceString = " ";
+
+        /// <summary>
+        /// SQL pieces the condition and bulk insert builders paste into statements.
+        /// </summary>
+        public const string AND = "AND";
+        public const string LIKE = "LIKE";
+        public const string COMMA = ",";
+        public const string QUESTION_MARK = "?";
+        public const string OPENING_BRACKET = "[";
+        public const string CLOSING_BRACKET = "]";
+        public const string OPENING_CIRCULAR_PARANTHESIS = "(";
+        public const string CLOSING_CIRCULAR_PARANTHESIS = ")";
     }
 }

@@ -50,27 +50,27 @@ namespace SDKCommons.CommonUtility
             SQLDataType type;
             switch (objectAttributeDataType)
             {
-                // Several attribute types share one SQL type: Real/Numeric to Float,
-                // Integer/Number/Boolean to Int, Text/String/Date to Text.
+                // Several attribute types share one SQL type: Real/Numeric to SQLREAL,
+                // Integer/Number/Boolean to SQLINT, Text/String/Date to SQLTEXT.
                 case ObjectAttributeDataType.Real:
                 case ObjectAttributeDataType.Numeric:
-                    type = SQLDataType.Float;
+                    type = SQLDataType.SQLREAL;
                     break;
                 case ObjectAttributeDataType.Integer:
                 case ObjectAttributeDataType.Number:
                 case ObjectAttributeDataType.Boolean:
-                    type = SQLDataType.Int;
+                    type = SQLDataType.SQLINT;
                     break;
                 case ObjectAttributeDataType.Text:
                 case ObjectAttributeDataType.String:
                 case ObjectAttributeDataType.Date:
-                    type = SQLDataType.Text;
+                    type = SQLDataType.SQLTEXT;
                     break;
                 case ObjectAttributeDataType.Blob:
-                    type = SQLDataType.Blob;
+                    type = SQLDataType.SQLBLOB;
                     break;
                 default:
-                    type = SQLDataType.TypeNull;
+                    type = SQLDataType.SQLDEFAULT;
                     break;
             }
             return type;

@@ -68,7 +68,7 @@ namespace SDKCommons.Network
         /// Checks if the integrity check is required for the URl specified in message integrity properties
         /// </summary>
         /// <returns><c>true</c>, if integrity check is required for URL, <c>false</c> otherwise.</returns>
-        /// <param name="url">URL to check for</param>
+        /// <param name="url">Host name of the URL to check for</param>
         /// <param name="propertiesForIntegrityCheck">Properties for integrity check.</param>
         public static bool IsIntegrityCheckRequiredForURL(string url, Dictionary<string, object> propertiesForIntegrityCheck)
         {
@@ -80,7 +80,7 @@ namespace SDKCommons.Network
             }
             else
             {
-                List<String> list = DictionaryUtility.GetValueForKey(propertiesForIntegrityCheck, NetworkConstants.HostNamesList) as List<String>;
+                IList list = DictionaryUtility.GetValueForKey(propertiesForIntegrityCheck, NetworkConstants.HostNamesList) as IList;
 
                 if (list == null || list.Count == 0)
                 {
@@ -90,11 +90,11 @@ namespace SDKCommons.Network
                 {
                     foreach (String item in list)
                     {
-                        if (item.StartsWith(" *."))
+                        if (item.StartsWith("*."))
                         {
                             url = url.ToLower();
 
-                            if (url.EndsWith(item))
+                            if (url.EndsWith(item.Substring(1)))
                             {
                                 result = true;
                             }
@@ -117,7 +117,7 @@ namespace SDKCommons.Network
         {
             int random = new Random().Next(9);
             char[] ch = new char[8 + random];
-            String str = Guid.NewGuid().ToString();
+            String str = Guid.NewGuid().ToString().ToUpper();
             int size = str.Length;
 
             for (int i = 0, j = 0; j < 8 + random && i < size; i++)
@@ -241,7 +241,7 @@ namespace SDKCommons.Network
                     NetworkLogger.Instance.LogError(errorMsg);
                     return false;
                 }
-                else if ((hostNamesList as List<String>).Any(x => string.IsNullOrWhiteSpace(x)))
+                else if ((hostNamesList as IList).Cast<object>().Any(x => !(x is String) || string.IsNullOrWhiteSpace((String)x)))
                 {
                     String errorMsg = NetworkErrorMessages.InvalidMessageIntergrityProperties +
                         "Host names sent in host name list of the message integrity properties should be of type String.";

@@ -84,7 +84,7 @@ namespace SDKCommons.Network
         /// <param name="options">Options.</param>
         private static bool IsHTTPMessageIntegrityEnabledForRequest(HttpRequest request, Dictionary<string, Object> options)
         {
-            if (!SkipMessageIntegrity(options) && isHTTPMessageIntegrityEnabled && MessageIntegrityHelper.IsIntegrityCheckRequiredForURL(request.request.RequestUri.AbsoluteUri, PropertiesForIntegrityCheck))
+            if (!SkipMessageIntegrity(options) && isHTTPMessageIntegrityEnabled && MessageIntegrityHelper.IsIntegrityCheckRequiredForURL(request.request.RequestUri.Host, PropertiesForIntegrityCheck))
             {
                 return true;
             }
@@ -120,7 +120,7 @@ namespace SDKCommons.Network
                 return false;
             }
 
-            if (isHTTPMessageIntegrityEnabled && MessageIntegrityHelper.IsIntegrityCheckRequiredForURL(request.request.RequestUri.AbsoluteUri, PropertiesForIntegrityCheck))
+            if (isHTTPMessageIntegrityEnabled && MessageIntegrityHelper.IsIntegrityCheckRequiredForURL(request.request.RequestUri.Host, PropertiesForIntegrityCheck))
             {
                 bool validateResponse = false;
                 if (DictionaryUtility.TryGetValue(PropertiesForIntegrityCheck, NetworkConstants.ValidateResponse, out validateResponse))

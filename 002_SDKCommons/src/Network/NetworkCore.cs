@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading.Tasks;
 using SDKCommons.CommonUtility;
 using SDKCommons.Exceptions;
+using IxsaRix.NetworkPersistor;
 
 namespace SDKCommons.Network
 {
@@ -111,7 +112,7 @@ namespace SDKCommons.Network
 
             Dictionary<String, String> mergedDict = new Dictionary<string, string>();
             urlBuilder.Append(url);
-            Dictionary<string, string> globalQueryParams = GlobalNetworkParams.Instance.GetQueryParams();
+            Dictionary<string, string> globalQueryParams = NetworkGlobalParams.Instance.GetQueryParams();
 
             if (DictionaryUtility.IsNonEmptyDictionary(globalQueryParams))
             {
@@ -148,7 +149,7 @@ namespace SDKCommons.Network
             {
                 headers = new Dictionary<string, string>();
             }
-            DictionaryUtility.MergeDictionary(headers, GlobalNetworkParams.Instance.GetHeaders());
+            DictionaryUtility.MergeDictionary(headers, NetworkGlobalParams.Instance.GetHeaders());
             httpRequest.SetRequestHeaders(headers);
         }
 

@@ -684,7 +684,7 @@ namespace TaskFramework.Core
             // Clear also removed the error list, so a fresh one is put back to keep the
             // ErrorContext invariant.
             DictionaryUtil.AddOrUpdateDictionary(errorContext, "ErrorContext", new List<Exception>());
-            TaskUtils.ResetAllBits(taskBitMap);
+            taskBitMap = TaskUtils.ResetAllBits(taskBitMap);
         }
 
         public void Start()
@@ -927,7 +927,7 @@ namespace TaskFramework.Core
         {
             foreach (int index in initialTaskIndices)
             {
-                StartOffTask(index, InputContext);
+                StartOffTask(index, subTasks[index].InputContext);
             }
         }
 

@@ -357,16 +357,16 @@ namespace IxsaRix.Core
         {
             Dictionary<object, object> statementDict = new Dictionary<object, object>();
             DictionaryUtils.AddOrUpdateDictionary(statementDict, "message", statement);
-            // Frame 4 of the trace text is treated as the application caller: the frames above it
-            // are taken to be StackTrace itself, this method, the Log method and the facade core.
-            // Adding or removing a layer between the caller and here shifts that index.
+            // Frame 3 of the trace text is treated as the application caller: the frames above it
+            // are StackTrace itself, this method and the Log method. Adding or removing a layer
+            // between the caller and here shifts that index.
             string[] splitTrace = Environment.StackTrace.Split(Environment.NewLine.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-            if (splitTrace.Length > 4)
+            if (splitTrace.Length > 3)
             {
                 // A frame such as "at App.Page.Load() in C:\x\Page.cs:line 12" splits to
                 // ["App.Page.Load()", "C:\x\Page.cs", " 12"]. The index-1 check below therefore
                 // reads the file part here.
-                string[] fourthTrace = splitTrace[4].Split(new string[] { "at ", " in ", ":line" },
+                string[] fourthTrace = splitTrace[3].Split(new string[] { "at ", " in ", ":line" },
                     StringSplitOptions.RemoveEmptyEntries);
                 if (fourthTrace.Length > 1)
                 {

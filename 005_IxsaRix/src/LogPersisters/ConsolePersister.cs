@@ -90,5 +90,13 @@ namespace IxsaRix.LogPersisters
             context["logStatements"] = logStatements;
             this.queue.Enqueue(context);
         }
+
+        /// <summary>
+        /// Statements are printed one by one as they arrive (RecievedStatement), so the
+        /// accumulated batch is not printed a second time.
+        /// </summary>
+        public override void FlushEventReceived(Dictionary<object, object> context)
+        {
+        }
     }
 }

@@ -46,8 +46,11 @@ namespace IxsaRix.LogUtils
             this.maxFileSize = (uint)maxLogFileSize;
             List<StorageFile> files = new List<StorageFile>();
 
-            // If the folder does not exist, localFolder stays null and GetNewLogFile returns null,
-            // leaving no current file.
+            // The dump folder is created here as well as on activation, because a file persister
+            // config can be set before the file persister is activated. If the folder still does
+            // not exist, localFolder stays null and GetNewLogFile returns null, leaving no current
+            // file.
+            LoggerUtils.CreateLogsDumpLocation(logsDumpLocation);
             if (System.IO.Directory.Exists(localDirectory))
             {
                 localFolder = StorageFolder.GetFolderFromPathAsync(localDirectory).AsTask().Result;
@@ -72,7 +75,7 @@ namespace IxsaRix.LogUtils
                 filesarray = files.ToArray();
                 // Sorting by name puts files in creation order because each name is the prefix
                 // followed by a timestamp; the oldest file comes first.
-                Array.Sort(filesarray, (arg0, arg1) => arg0.DisplayName.CompareTo(arg1.DisplayName.ToLower()));
+                Array.Sort(filesarray, (arg0, arg1) => arg0.DisplayName.ToLower().CompareTo(arg1.DisplayName.ToLower()));
                 foreach (StorageFile file in filesarray)
                 {
                     this.logfilesGeneratedTillNow.AddLast(file);
@@ -99,8 +102,9 @@ namespace IxsaRix.LogUtils
         }
 
         /// <summary>
-        /// The name is built from the current time, so two files created with the same timestamp
-        /// text collide, and ReplaceExisting overwrites the earlier one.
+        /// The name is built from the current time; a second file created with the same timestamp
+        /// text gets a numbered name, so it neither overwrites the earlier file nor stands twice
+        /// in the list.
         /// </summary>
         private StorageFile GetNewLogFile()
         {
@@ -113,7 +117,7 @@ namespace IxsaRix.LogUtils
             {
                 // The new file is added at the tail, keeping the list ordered from oldest to
                 // newest.
-                file = localFolder.CreateFileAsync(filename, CreationCollisionOption.ReplaceExisting).AsTask().Result;
+                file = localFolder.CreateFileAsync(filename, CreationCollisionOption.GenerateUniqueName).AsTask().Result;
                 this.logfilesGeneratedTillNow.AddLast(file);
             }
 

@@ -41,6 +41,7 @@ namespace IxsaRix.LogUtils
             {
                 tag = "Logger";
             }
+            System.Console.WriteLine(tag + "/" + logLevel + ": " + message);
         }
 
         /// <summary>
@@ -88,9 +89,9 @@ namespace IxsaRix.LogUtils
         internal static string GetLogDumpLocation(string folderName)
         {
             string folderPath = string.Empty;
-            // The path is built under the app's local folder with a backslash separator. The
-            // folder is not checked for existence.
-            folderPath = ApplicationData.Current.LocalFolder.Path + "\\" + folderName;
+            // The path is built under the app's local folder. The folder is not checked for
+            // existence.
+            folderPath = System.IO.Path.Combine(ApplicationData.Current.LocalFolder.Path, folderName);
             return folderPath;
         }
     }

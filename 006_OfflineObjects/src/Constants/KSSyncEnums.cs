@@ -38,4 +38,12 @@ namespace OfflineObjects.Constants
         Errored,
         InProgress
     }
+
+    /// <summary>
+    /// Status given with a sync that could not start.
+    /// </summary>
+    enum KSHTTPStatus
+    {
+        ServerNotReachable
+    }
 }

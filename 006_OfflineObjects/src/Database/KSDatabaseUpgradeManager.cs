@@ -5,6 +5,8 @@ using OfflineObjects.MetadataParser;
 using OfflineObjects.Utils;
 using SDKCommons.Database;
 using SDKCommons.Exceptions;
+using OfflineObjects.Constants;
+using OfflineObjects.MetadataParser.Constants;
 
 
 namespace OfflineObjects.Database
@@ -49,8 +51,8 @@ namespace OfflineObjects.Database
             catch (KSOfflineObjectsException offlineObjectsException)
             {
                 KSSyncLogger.Instance.LogError("exception occured while upgarding the db " + offlineObjectsException.Message);
-                throw new KSOfflineObjectsException(2009, KSLocalizedString.ErrorKeys.OfflineObjectError,
-                        String.Format("{0}: {1}", KSLocalizedString.ErrorMessages.DBUpgradeFailed, offlineObjectsException.Message), offlineObjectsException);
+                throw new KSOfflineObjectsException(2009, KSSyncErrorDomains.OfflineObjects,
+                        String.Format("{0}: {1}", KSSyncErrorMessages.DBSchemaUpgradeFailed, offlineObjectsException.Message), offlineObjectsException);
             }
             finally
             {
@@ -71,16 +73,16 @@ namespace OfflineObjects.Database
             
             KSSyncLogger.Instance.LogDebug("checking for existence of konysyncPROPERTIES table");
             KSDatabaseSchemaVersion dbVersion;
-            if (KSSyncDatabaseHelper.CheckIfTableExists(KSMetadataParserConstants.MobileDatabaseProperties))
+            if (KSSyncDatabaseHelper.CheckIfTableExists(KSDatabaseConstants.PropertiesTableName))
             {   
-                KSSyncLogger.Instance.LogDebug(KSMetadataParserConstants.MobileDatabaseProperties+ " table already exists");
-                string selectPreparedStatement = "SELECT * FROM " + KSMetadataParserConstants.MobileDatabaseProperties + " where key = ? ;";
-                String[] preparedStatementValues = new string[] { KSMetadataParserConstants.DatabaseSchemaVersion };
+                KSSyncLogger.Instance.LogDebug(KSDatabaseConstants.PropertiesTableName+ " table already exists");
+                string selectPreparedStatement = "SELECT * FROM " + KSDatabaseConstants.PropertiesTableName + " where key = ? ;";
+                String[] preparedStatementValues = new string[] { KSDatabaseConstants.DBSchemaVersion };
                 var result = KSSyncDatabaseHelper.ExecuteSelectPreparedStatement(new SelectPreparedStatement(selectPreparedStatement,  preparedStatementValues));
 
                 if(result.Count == 0)
                 {
-                    KSSyncLogger.Instance.LogInfo("no records to fetch from " + KSMetadataParserConstants.MobileDatabaseProperties);
+                    KSSyncLogger.Instance.LogInfo("no records to fetch from " + KSDatabaseConstants.PropertiesTableName);
                     return KSDatabaseSchemaVersion.Version4;
                 }
                 else
@@ -91,20 +93,20 @@ namespace OfflineObjects.Database
                     }
                     catch (Exception ex)
                     {
-                        KSSyncLogger.Instance.LogError(LogConstants.tagDatabaseUpgrade, "database schema upgrade failed");
-                        throw new KSOfflineObjectsException(2010, KSLocalizedString.ErrorKeys.OfflineObjectError,
-                                                           String.Format("{0}: {1}", KSLocalizedString.ErrorMessages.InvalidDatabaseSchemaVersion, ex.Message), ex);
+                        KSSyncLogger.Instance.LogError("database schema upgrade failed");
+                        throw new KSOfflineObjectsException(2010, KSSyncErrorDomains.OfflineObjects,
+                                                           String.Format("{0}: {1}", KSSyncErrorMessages.DBInvalidSchemaVersion, ex.Message), ex);
 
                     }
                 }
             }
             else
             {
-                KSSyncLogger.Instance.LogInfo(KSMetadataParserConstants.MobileDatabaseProperties+ " table doesn't exist, so creating");
+                KSSyncLogger.Instance.LogInfo(KSDatabaseConstants.PropertiesTableName+ " table doesn't exist, so creating");
                 dbVersion = EnumUtils.GetDefaultValue<KSDatabaseSchemaVersion>();
-                KSSyncDatabaseHelper.ExecuteQuery("CREATE TABLE IF NOT EXISTS " + KSMetadataParserConstants.MobileDatabaseProperties + " ( " + KSBaseFieldNames.Key + " "
+                KSSyncDatabaseHelper.ExecuteQuery("CREATE TABLE IF NOT EXISTS " + KSDatabaseConstants.PropertiesTableName + " ( " + KSDatabaseConstants.PropertiesTableKeyColumn + " "
                         + KSMetadataParserConstants.DataTypeText + " " + KSMetadataParserConstants.PrimaryKey + ", "
-                        + KSBaseFieldNames.Value + " " + KSMetadataParserConstants.DataTypeText + "  ) ");
+                        + KSDatabaseConstants.PropertiesTableValueColumn + " " + KSMetadataParserConstants.DataTypeText + "  ) ");
             }
 
             KSSyncLogger.Instance.LogInfo("returning dbschemaversion value as " + dbVersion);

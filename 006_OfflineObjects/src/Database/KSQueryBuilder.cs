@@ -5,6 +5,8 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
+using OfflineObjects.Constants;
+using OfflineObjects.MetadataParser.Constants;
 
 namespace OfflineObjects.Database
 {
@@ -62,8 +64,8 @@ namespace OfflineObjects.Database
             else
             {
                 KSSyncLogger.Instance.LogError("QueryType or object name cannot be null or empty");
-                throw new DatabaseException(2300, KSLocalizedString.ErrorKeys.OfflineObjectError,
-                    String.Format("{0}: {1}", KSLocalizedString.ErrorMessages.ORMOperError, "QueryType or object name cannot be null or empty"));
+                throw new DatabaseException(2300, KSSyncErrorDomains.OfflineObjects,
+                    String.Format("{0}: {1}", KSSyncErrorMessages.CRUDGenericError, "QueryType or object name cannot be null or empty"));
             }
         }
 
@@ -149,14 +151,14 @@ namespace OfflineObjects.Database
                     if (string.IsNullOrWhiteSpace(hashMap.Key))
                     {
                         KSSyncLogger.Instance.LogError("Primary key can not be null");
-                        throw new DatabaseException(2305, KSLocalizedString.ErrorKeys.OfflineObjectError, "Primary key values cannot be null or empty");
+                        throw new DatabaseException(2305, KSSyncErrorDomains.OfflineObjects, "Primary key values cannot be null or empty");
                     }
 
                     if (hashMap.Value == null || string.IsNullOrWhiteSpace(hashMap.Value.ToString()))
                     {
                         KSSyncLogger.Instance.LogError("value of Primary key " + hashMap.Value + " cannot be null or empty");
-                        throw new DatabaseException(2305, KSLocalizedString.ErrorKeys.OfflineObjectError,
-                       String.Format("{0}: {1}", KSLocalizedString.ErrorMessages.PKValuesCannotBeNull, hashMap));
+                        throw new DatabaseException(2305, KSSyncErrorDomains.OfflineObjects,
+                       String.Format("{0}: {1}", KSSyncErrorMessages.CRUDNullOrEmptyPrimaryKeyValue, hashMap));
                     }
 
                     if (isFirstIteration)
@@ -192,8 +194,8 @@ namespace OfflineObjects.Database
                     if (string.IsNullOrWhiteSpace(columnName))
                     {
                         KSSyncLogger.Instance.LogError("Column names cannot be null or empty in orderByMap");
-                        throw new DatabaseException(2306, KSLocalizedString.ErrorKeys.OfflineObjectError,
-                               KSLocalizedString.ErrorMessages.ColumnNamesCannotBeNull);
+                        throw new DatabaseException(2306, KSSyncErrorDomains.OfflineObjects,
+                               KSSyncErrorMessages.CRUDNullOrEmptyColumnNameInOrderByMap);
                     } 
                     else
                     {

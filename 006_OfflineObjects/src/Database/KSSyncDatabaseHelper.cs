@@ -171,7 +171,7 @@ namespace OfflineObjects.Database
                 object action = null;
                 // sdkObjectRecord is still null here when every column of the row was null, and
                 // reading Data then throws.
-                if (DictionaryUtility.TryGetValue(sdkObjectRecord.Data, Constants.Constants.Key_Sync_ChangeType, out action))
+                if (DictionaryUtility.TryGetValue(sdkObjectRecord.Data, KSDatabaseConstants.LordevelSyncChangeType, out action))
                 {
                     if (Enum.TryParse(action.ToString(), true, out KSSDKObjectRecordAction actionType))
                     {
@@ -182,7 +182,7 @@ namespace OfflineObjects.Database
                         {
                             //convert dontTrackIntermediateUpdates to 0 - create, as the intermediate update on 
                             // a pending create for a server side object should be sent to server as create with the latest record data
-                            DictionaryUtility.AddOrUpdateDictionary(sdkObjectRecord.Data, Constants.Constants.Key_Sync_ChangeType, 0L);
+                            DictionaryUtility.AddOrUpdateDictionary(sdkObjectRecord.Data, KSDatabaseConstants.LordevelSyncChangeType, 0L);
                         }
                     }
                 }
@@ -201,7 +201,7 @@ namespace OfflineObjects.Database
 
         private static KSSDKObjectRecord ConfigureActionAndCheckSumForDatabaseRecord(KSSDKObjectRecord record)
         {
-            var actionNum = record[Constants.Constants.Key_Sync_ChangeType];
+            var actionNum = record[KSDatabaseConstants.LordevelSyncChangeType];
             if (actionNum != null)
             {
                 // The stored change type is parsed from text and cast, so a numeric value outside
@@ -210,12 +210,12 @@ namespace OfflineObjects.Database
                 record.Action = action;
             }
 
-            var checkSum = record[Constants.Constants.Key_Sync_HashSum] != null ? record[Constants.Constants.Key_Sync_HashSum].ToString() : string.Empty;
+            var checkSum = record[KSDatabaseConstants.LordevelSyncHashSum] != null ? record[KSDatabaseConstants.LordevelSyncHashSum].ToString() : string.Empty;
             record.RecordMetadata.Checksum = checkSum;
 
             // Rows without a replay sequence number get int.MaxValue as RowId, so they sort after
             // every numbered row.
-            var replaySeqNo = record[Constants.Constants.Key_Sync_ReplaySequenceNumber] != null ? int.Parse(record[Constants.Constants.Key_Sync_ReplaySequenceNumber].ToString()) : int.MaxValue;
+            var replaySeqNo = record[KSDatabaseConstants.ReplaySequenceNumber] != null ? int.Parse(record[KSDatabaseConstants.ReplaySequenceNumber].ToString()) : int.MaxValue;
             record.RecordMetadata.RowId = replaySeqNo;
             return record;
         }
@@ -323,7 +323,7 @@ namespace OfflineObjects.Database
             {
                 string originalTableName = CommonUtils.GetSQLTableName(metadata.FullyQualifiedName, tableType);
 
-                PreparedStatement preparedStatement = PreparedStatementBuilderFactory.GetPreparedStatementForTableName(originalTableName, PreparedStatementBuilderType.Select)
+                PreparedStatement preparedStatement = PreparedStatementBuilderFactory.GetPreparedStatementForTableName(originalTableName, PreparedStatementBuilderType.Read)
                     .AddWhereConditionMap(CommonUtils.ConvertToOrderedKeyValuePairs(whereConditionMap, metadata))
                     .Build();
 
@@ -437,11 +437,11 @@ namespace OfflineObjects.Database
                 // run below.
                 if (DictionaryUtility.IsNonEmptyDictionary(primaryKeyValueDictionary))
                 {
-                    if (primaryKeyValueDictionary.ValidatePrimaryKeys(metadata))
+                    if (KSCommonUtils.ValidatePrimaryKeys(primaryKeyValueDictionary, metadata))
                     {
                         KSSyncLogger.Instance.LogInfo("Primarykeys validation successful");
                         var mapWithSelectedCriteria = CommonUtils.ConvertToOrderedKeyValuePairs(primaryKeyValueDictionary, metadata);
-                        preparedStatementForFetchingRecordsInTable = PreparedStatementBuilderFactory.GetPreparedStatementForTableName(tableName, PreparedStatementBuilderType.Select)
+                        preparedStatementForFetchingRecordsInTable = PreparedStatementBuilderFactory.GetPreparedStatementForTableName(tableName, PreparedStatementBuilderType.Read)
                         .AddWhereConditionMap(mapWithSelectedCriteria)
                         .Build();
                     }
@@ -498,7 +498,7 @@ namespace OfflineObjects.Database
             KSSyncLogger.Instance.LogDebug("Building prepared statement for fetching all records in the table " + tableName);
             try
             {
-                return PreparedStatementBuilderFactory.GetPreparedStatementForTableName(tableName, PreparedStatementBuilderType.Select)
+                return PreparedStatementBuilderFactory.GetPreparedStatementForTableName(tableName, PreparedStatementBuilderType.Read)
                 .Build();
             }
             catch (DatabaseException databaseEx)
@@ -521,14 +521,14 @@ namespace OfflineObjects.Database
             preparedStatements.Add(BuildPreparedStatementForDeletingGivenRecordInTable(historyTableName, recordInOriginalTable, objectMetadata));
 
             object action;
-            DictionaryUtility.TryGetValue(recordInOriginalTable, Constants.Constants.Key_Sync_ChangeType, out action);
+            DictionaryUtility.TryGetValue(recordInOriginalTable, KSDatabaseConstants.LordevelSyncChangeType, out action);
             // An unparsable or missing change type leaves actionType at the enum default; a
             // missing one makes action null, and ToString then throws.
             Enum.TryParse(action.ToString(), out KSSDKObjectRecordAction actionType);
             // Sync-only columns are removed before the row is written back to the base table,
             // which has no such columns.
-            recordInOriginalTable.Remove(Constants.Constants.Key_SyncUploadSession);
-            recordInOriginalTable.Remove(Constants.Constants.Key_Sync_ChangeType);
+            recordInOriginalTable.Remove(KSDatabaseConstants.UploadSessionNumber);
+            recordInOriginalTable.Remove(KSDatabaseConstants.LordevelSyncChangeType);
 
             // tableName here is the object's own name, so the restore statement targets the main
             // table and not Original or History.
@@ -585,7 +585,7 @@ namespace OfflineObjects.Database
                 string sqlTableName = KSQueryGenerator.GetTableNameforSql(sdkObject.Metadata, KSTableType.History);
                 try
                 {
-                    BasePreparedStatementBuilder builder = PreparedStatementBuilderFactory.GetPreparedStatementForTableName(sqlTableName, PreparedStatementBuilderType.Select);
+                    BasePreparedStatementBuilder builder = PreparedStatementBuilderFactory.GetPreparedStatementForTableName(sqlTableName, PreparedStatementBuilderType.Read);
 
                     string lowerLimitRSN = uploadBatchParams.LastRSNOfPreviousBatch.ToString();
                     string upperLimitRSN = uploadBatchParams.LastRSNOfUploadPayload.ToString();
@@ -594,7 +594,7 @@ namespace OfflineObjects.Database
                     // The window (previous batch's last RSN, this payload's last RSN] picks only
                     // history rows that belong to this batch; the deferred action codes are left
                     // out of the upload.
-                    string whereCondition = Constants.Constants.Key_Sync_ReplaySequenceNumber + " > " + lowerLimitRSN + " and " + Constants.Constants.Key_Sync_ReplaySequenceNumber + " <= " + upperLimitRSN + " and " + Constants.Constants.Key_Sync_ChangeType + " NOT IN ('" + KSMarkForUploadUtils.GetDefferedActionCodesAsString() + "') "
+                    string whereCondition = KSDatabaseConstants.ReplaySequenceNumber + " > " + lowerLimitRSN + " and " + KSDatabaseConstants.ReplaySequenceNumber + " <= " + upperLimitRSN + " and " + KSDatabaseConstants.LordevelSyncChangeType + " NOT IN ('" + KSMarkForUploadUtils.GetDefferedActionCodesAsString() + "') "
                          + " limit " + batchSize;
                     var deltaRecords = ExecuteSelectPreparedStatement(builder.AddWhereConditionAsString(whereCondition).Build());
 
@@ -652,7 +652,7 @@ namespace OfflineObjects.Database
                     var mapWithSelectedValuesForRecord = CommonUtils.ConvertToOrderedKeyValuePairs(record, objectMetadata);
                     try
                     {
-                        preparedStatement = PreparedStatementBuilderFactory.GetPreparedStatementForTableName(tableName, PreparedStatementBuilderType.Insert1)
+                        preparedStatement = PreparedStatementBuilderFactory.GetPreparedStatementForTableName(tableName, PreparedStatementBuilderType.Create)
                                                     .AddInsertValuesMap(mapWithSelectedValuesForRecord)
                                                     .Build();
                     }
@@ -728,7 +728,7 @@ namespace OfflineObjects.Database
                 foreach (KSSDKObjectRecord sdkObjectRecord in sdkObjectRecords)
                 {
                     var primaryKeyValueDictionary = sdkObjectRecord.GetPrimaryKeyValueDictionaryOfRecord(sdkObjectRecord.ParentObject.Metadata.PrimaryKey.KeyNames);
-                    var builder = PreparedStatementBuilderFactory.GetPreparedStatementForTableName(CommonUtils.GetSQLTableName(sdkObjectRecord.ParentObject.Metadata.FullyQualifiedName, KSTableType.History), PreparedStatementBuilderType.Select);
+                    var builder = PreparedStatementBuilderFactory.GetPreparedStatementForTableName(CommonUtils.GetSQLTableName(sdkObjectRecord.ParentObject.Metadata.FullyQualifiedName, KSTableType.History), PreparedStatementBuilderType.Read);
                     var pkMap = CommonUtils.ConvertToOrderedKeyValuePairs(primaryKeyValueDictionary, sdkObjectRecord.ParentObject.Metadata);
                     builder.SetSkipValidation();
                     var results = DatabaseAPI.ExecuteSelectPreparedStatement(builder
@@ -739,7 +739,7 @@ namespace OfflineObjects.Database
                     //If there is no PK found in history table then it must be persisted to the original table so find and see if there is a record in original table
                     if (results.Count == 0)
                     {
-                        builder = PreparedStatementBuilderFactory.GetPreparedStatementForTableName(CommonUtils.GetSQLTableName(sdkObjectRecord.ParentObject.Metadata.FullyQualifiedName, KSTableType.Original), PreparedStatementBuilderType.Select);
+                        builder = PreparedStatementBuilderFactory.GetPreparedStatementForTableName(CommonUtils.GetSQLTableName(sdkObjectRecord.ParentObject.Metadata.FullyQualifiedName, KSTableType.Original), PreparedStatementBuilderType.Read);
                         results = DatabaseAPI.ExecuteSelectPreparedStatement(builder.AddWhereConditionMap(pkMap).Build());
                     }
 
@@ -779,7 +779,7 @@ namespace OfflineObjects.Database
                 var metadata = sdkObjectRecord.ParentObject.Metadata;
                 var updateDictionaryMap = CommonUtils.ConvertToOrderedKeyValuePairs(new Dictionary<string, object>()
                                                                                                 {
-                                                                                                   { Constants.Constants.Key_Sync_HashSum ,sdkObjectRecord.Checksum}
+                                                                                                   { KSDatabaseConstants.LordevelSyncHashSum ,sdkObjectRecord.Checksum}
                                                                                                 }, metadata);
 
                 var whereConditionMap = CommonUtils.ConvertToOrderedKeyValuePairs(sdkObjectRecord.GetPrimaryKeyValueDictionaryOfRecord(sdkObjectRecord.ParentObject.Metadata.PrimaryKey.KeyNames), metadata);
@@ -905,7 +905,7 @@ namespace OfflineObjects.Database
                             {
                                 KSSyncLogger.Instance.LogDebug("there are pending edits or failed records in history table for the record with primary-key value pair " + filter.PrimaryKeyValuePair);
                                 //5. insert record-image from History table to Original table
-                                statements.Add(GetInsertPreparedStatementForOriginal(filter.LatestSuccessRecord, pendingHistoryRecords[0][Constants.Constants.Key_Sync_ChangeType]));
+                                statements.Add(GetInsertPreparedStatementForOriginal(filter.LatestSuccessRecord, pendingHistoryRecords[0][KSDatabaseConstants.LordevelSyncChangeType]));
 
                                 //6. update the checksum in the record in history & main table
                                 var sqlMainUpdateMap = CommonUtils.ConvertToOrderedKeyValuePairs(GetListOfPKValuePairAndChecksumToUpdateInMainAndHistory(pkValuePair, filter.LatestSuccessRecord.Checksum), responseObject.Metadata);
@@ -972,7 +972,7 @@ namespace OfflineObjects.Database
         {
             try
             {
-                var builder = PreparedStatementBuilderFactory.GetPreparedStatementForTableName(tableName, PreparedStatementBuilderType.Select);
+                var builder = PreparedStatementBuilderFactory.GetPreparedStatementForTableName(tableName, PreparedStatementBuilderType.Read);
                 var sortMapForRSN = new Dictionary<string, object>(32);
                 sortMapForRSN.Add("replaysequencenumber", "ASC");
                 builder.SetSkipValidation();
@@ -1051,13 +1051,13 @@ namespace OfflineObjects.Database
             var recordData = sdkObjectRecord.Data;
             // This writes to the record's own Data dictionary, so the caller's record also gets
             // the new change type and checksum.
-            DictionaryUtility.AddOrUpdateDictionary(recordData, Constants.Constants.Key_Sync_ChangeType, actionType);
-            DictionaryUtility.AddOrUpdateDictionary(recordData, Constants.Constants.Key_Sync_HashSum, sdkObjectRecord.RecordMetadata.Checksum);
+            DictionaryUtility.AddOrUpdateDictionary(recordData, KSDatabaseConstants.LordevelSyncChangeType, actionType);
+            DictionaryUtility.AddOrUpdateDictionary(recordData, KSDatabaseConstants.LordevelSyncHashSum, sdkObjectRecord.RecordMetadata.Checksum);
             var insertValuesMap = CommonUtils.ConvertToOrderedKeyValuePairs(recordData, sdkObjectRecord.ParentObject.Metadata);
 
             try
             {
-                return PreparedStatementBuilderFactory.GetPreparedStatementForTableName(CommonUtils.GetSQLTableName(sdkObjectRecord.ParentObject.Metadata.FullyQualifiedName, KSTableType.Original), PreparedStatementBuilderType.Insert1)
+                return PreparedStatementBuilderFactory.GetPreparedStatementForTableName(CommonUtils.GetSQLTableName(sdkObjectRecord.ParentObject.Metadata.FullyQualifiedName, KSTableType.Original), PreparedStatementBuilderType.Create)
                         .AddInsertValuesMap(insertValuesMap)
                         .Build();
             }
@@ -1169,7 +1169,7 @@ namespace OfflineObjects.Database
             // The map holds the primary key plus the checksum, so the update also rewrites the key
             // columns in Main and History.
             var sqlMainUpdateMap = new Dictionary<string, object>(primaryKeyValuePair);
-            sqlMainUpdateMap.Add(Constants.Constants.Key_Sync_HashSum, checkSum);
+            sqlMainUpdateMap.Add(KSDatabaseConstants.LordevelSyncHashSum, checkSum);
             return sqlMainUpdateMap;
         }
 

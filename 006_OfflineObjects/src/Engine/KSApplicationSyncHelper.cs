@@ -235,14 +235,14 @@ namespace OfflineObjects.Engine
                 KSSyncLogger.Instance.LogDebug("Sync successful for object service : " + objectServiceName);
                 // Results are keyed by service name, so a repeated report for the same service
                 // replaces its entry instead of adding to the count.
-                _ = DictionaryUtility.AddOrUpdateDictionary<string, object>(syncSuccessResponse, objectServiceName as string, syncResponse);
+                DictionaryUtility.AddOrUpdateDictionary<string, object>(syncSuccessResponse, objectServiceName as string, syncResponse);
                 ValidateSuccessAndFailureCountToInvokeCallback();
             };
 
             sequenceSyncCallback.Failure += (object errorResponse) => {  // Failure
                 _ = ((errorResponse as KSOfflineObjectsException).UserInfo as Dictionary<string, object>).TryGetValue("objectServiceName", out object objectServiceName);
                 KSSyncLogger.Instance.LogDebug("Sync failed for object service " + objectServiceName);
-                _ = DictionaryUtility.AddOrUpdateDictionary<string, object>(syncErrorResponse, objectServiceName as string, errorResponse);
+                DictionaryUtility.AddOrUpdateDictionary<string, object>(syncErrorResponse, objectServiceName as string, errorResponse);
                 ValidateSuccessAndFailureCountToInvokeCallback();
 
             };
@@ -273,7 +273,7 @@ namespace OfflineObjects.Engine
                 string objSvcName = objectServiceName as string;
                 KSSyncLogger.Instance.LogDebug("Sync successful for object service : " + objSvcName);
 
-                _ = DictionaryUtility.AddOrUpdateDictionary<string, object>(syncSuccessResponse, objSvcName, syncResponse);
+                DictionaryUtility.AddOrUpdateDictionary<string, object>(syncSuccessResponse, objSvcName, syncResponse);
                 // A failed service does not stop the chain. The next one still starts, and the
                 // same holds in the failure handler.
                 hasNext = objectServiceInstanceMapIterator.MoveNext();
@@ -298,7 +298,7 @@ namespace OfflineObjects.Engine
                 objSvcName = objectServiceName as string;
                 KSSyncLogger.Instance.LogDebug("Sync failed for object service " + objSvcName);
 
-                _ = DictionaryUtility.AddOrUpdateDictionary<string, object>(syncErrorResponse, objSvcName, errorResponse);
+                DictionaryUtility.AddOrUpdateDictionary<string, object>(syncErrorResponse, objSvcName, errorResponse);
                 hasNext = objectServiceInstanceMapIterator.MoveNext();
                 if (hasNext)
                 {
@@ -387,13 +387,13 @@ namespace OfflineObjects.Engine
                 Dictionary<string, object> successResponses = new Dictionary<string, object>(syncSuccessResponse);
                 // The "successResponse" and "failureResponse" keys are added only when they have
                 // entries. An all-success result has no "failureResponse" key.
-                _ = DictionaryUtility.AddOrUpdateDictionary<string, object>(objSvcResponse, "successResponse", successResponses);
+                DictionaryUtility.AddOrUpdateDictionary<string, object>(objSvcResponse, "successResponse", successResponses);
             }
 
             if (syncErrorResponse.Count > 0)
             {
                 Dictionary<string, object> failureResponse = new Dictionary<string, object>(syncErrorResponse);
-                _ = DictionaryUtility.AddOrUpdateDictionary<string, object>(objSvcResponse, "failureResponse", failureResponse);
+                DictionaryUtility.AddOrUpdateDictionary<string, object>(objSvcResponse, "failureResponse", failureResponse);
             }
         }       
     }

@@ -9,7 +9,6 @@ using OfflineObjects.Database;
 using OfflineObjects.Exceptions;
 using OfflineObjects.GenericObject;
 using OfflineObjects.Setup;
-using OfflineObjects.Interfaces.Engine;
 using OfflineObjects.Interfaces.Objects;
 using OfflineObjects.Interfaces.Handlers;
 using OfflineObjects.Listener;
@@ -17,7 +16,6 @@ using OfflineObjects.Logger;
 using OfflineObjects.Setup.Utils;
 using OfflineObjects.Stats;
 using OfflineObjects.SyncMFInterface;
-using OfflineObjects.Runnable;
 using OfflineObjects.Tasks;
 using OfflineObjects.Interfaces.Metadata;
 using OfflineObjects.RequestResponseMetadata;
@@ -251,7 +249,7 @@ namespace OfflineObjects.Engine
                 }
                 else
                 {
-                    if (syncableObject.SyncLevel == KSSyncLevel.ObjectInstance)
+                    if (syncableObject.SyncLevel == KSSyncLevel.Object)
                     {
                         key = syncableObject.ObjectServiceName;
                         if (DictionaryUtility.GetValueForKey(this.runningSyncTasks, key) != null)
@@ -286,13 +284,13 @@ namespace OfflineObjects.Engine
         {
             lock (this.syncEngineLock)
             {
-                if (taskEvent.CurrentTaskState == TaskState.TASK_ERROR)
+                if (taskEvent.CurrentTaskState == TaskState.Errored)
                 {
                     // The cast to Dictionary only affects string concatenation, so the log shows
                     // the dictionary's type name rather than its contents.
                     KSSyncLogger.Instance.LogError("Task error in " + taskEvent.EventSourceTask + " : " + (Dictionary<string, object>)taskEvent.ErrorContext);
                 }
-                if (taskEvent.CurrentTaskState == TaskState.TASK_SUCCESS || taskEvent.CurrentTaskState == TaskState.TASK_ERROR || taskEvent.CurrentTaskState == TaskState.TASK_CANCELLED)
+                if (taskEvent.CurrentTaskState == TaskState.Ended || taskEvent.CurrentTaskState == TaskState.Errored || taskEvent.CurrentTaskState == TaskState.Cancelled)
                 {
                     taskEvent.EventSourceTask.UnsubscribeForTaskUpdates(this);
                 }
@@ -334,7 +332,7 @@ namespace OfflineObjects.Engine
         {
             if (taskEvent.EventSourceTask is KSSyncingTask)
             {
-                if (taskEvent.CurrentTaskState == TaskState.TASK_SUCCESS || taskEvent.CurrentTaskState == TaskState.TASK_ERROR || taskEvent.CurrentTaskState == TaskState.TASK_CANCELLED)
+                if (taskEvent.CurrentTaskState == TaskState.Ended || taskEvent.CurrentTaskState == TaskState.Errored || taskEvent.CurrentTaskState == TaskState.Cancelled)
                 {
                     ISyncableObject syncableObject = null;
                     // The "SyncObject" input must be present for the entry to be freed. Without it
@@ -351,15 +349,15 @@ namespace OfflineObjects.Engine
                         }
                     }
                 }
-                if (taskEvent.CurrentTaskState == TaskState.TASK_CANCELLED)
+                if (taskEvent.CurrentTaskState == TaskState.Cancelled)
                 {
                     this.HandleCancellationForTask(taskEvent.EventSourceTask);
                 }
-                else if (taskEvent.CurrentTaskState == TaskState.TASK_ERROR)
+                else if (taskEvent.CurrentTaskState == TaskState.Errored)
                 {
                     this.HandleErrorForTask(taskEvent.EventSourceTask);
                 }
-                if (taskEvent.CurrentTaskState == TaskState.TASK_SUCCESS)
+                if (taskEvent.CurrentTaskState == TaskState.Ended)
                 {
                     this.HandleSuccessForTask(taskEvent.EventSourceTask);
                 }

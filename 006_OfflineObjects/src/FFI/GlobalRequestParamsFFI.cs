@@ -1,5 +1,6 @@
 using Framework;
 using SDKCommons.Network;
+using IxsaRix.Core;
 
 namespace OfflineObjects.FFI
 {
@@ -11,17 +12,17 @@ namespace OfflineObjects.FFI
         /// </summary>
         public static void SetGlobalRequestParam(string paramName, string paramValue, string paramType)
         {
-            GlobalRequestParams.SetGlobalRequestParam(paramName, paramValue, paramType);
+            LordevelNativeFacade.SetGlobalRequestParam(paramName, paramValue, paramType);
         }
 
         public static void RemoveGlobalRequestParam(string paramName, string paramType)
         {
-            GlobalRequestParams.RemoveGlobalRequestParam(paramName, paramType);
+            LordevelNativeFacade.RemoveGlobalRequestParam(paramName, paramType);
         }
 
         public static void ResetGlobalRequestParams()
         {
-            GlobalRequestParams.ResetGlobalRequestParams();
+            LordevelNativeFacade.ResetGlobalRequestParams();
         }
     }
 }

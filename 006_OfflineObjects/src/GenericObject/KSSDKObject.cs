@@ -622,7 +622,7 @@ namespace OfflineObjects.GenericObject
             try
             {
                 statement = PreparedStatementBuilderFactory.
-                    GetPreparedStatementForTableName(historyTableName, PreparedStatementBuilderType.KSSelectPreparedStatementBuilder)
+                    GetPreparedStatementForTableName(historyTableName, PreparedStatementBuilderType.Read)
                    .AddProjectionColumns(primaryKeys.KeyNames)
                    .Build();
             }
@@ -1144,7 +1144,7 @@ namespace OfflineObjects.GenericObject
             var booleanColumns = new List<KSObjectAttribute>();
             // Metadata must be set here, so this conversion fails for an object built with
             // shouldHaveMetadata false.
-            foreach (var attribute in this.Metadata.Attributes.Values)
+            foreach (KSObjectAttribute attribute in this.Metadata.Attributes.Values)
             {
                 if (attribute.DataType.Equals(KSObjectAttributeDataType.Boolean))
                 {

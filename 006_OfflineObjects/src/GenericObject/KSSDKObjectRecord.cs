@@ -161,7 +161,7 @@ namespace OfflineObjects.GenericObject
                 object pkValue;
                 if (Data.TryGetValue(pk,out pkValue))
                 {
-                    primaryKeyValueDictionary.AddOrUpdateDictionary(pk, pkValue);
+                    DictionaryUtility.AddOrUpdateDictionary(primaryKeyValueDictionary, pk, pkValue);
                 }
                 else
                 {

@@ -8,10 +8,8 @@ using OfflineObjects.Database;
 using OfflineObjects.Exceptions;
 using OfflineObjects.Interfaces.Handlers;
 using OfflineObjects.Logger;
-using OfflineObjects.MetadataParser.CMD;
 
 using OfflineObjects.MetadataParser.Constants;
-using OfflineObjects.MetadataParser.Customproperties;
 
 using OfflineObjects.ObjectModel;
 using OfflineObjects.Setup;
@@ -19,7 +17,6 @@ using OfflineObjects.Setup.Utils;
 using OfflineObjects.Stats;
 using OfflineObjects.RequestResponseMetadata;
 using OfflineObjects.Utils;
-using OfflineObjects.Utils.Database;
 using OfflineObjects.Interfaces.Capabilities;
 
 using OfflineObjects.Interfaces.PayloadBuilders;
@@ -54,7 +51,7 @@ namespace OfflineObjects.GenericObject
 
         string ICommonCapabilities.EndPointURLString
         {
-            get { return KSSetupManager.Instance.ObjectServiceListContext[Name][KSSdkCloudDataOptionsStrings.URL]; }
+            get { return KSSetupManager.Instance.ObjectServiceListContext[Name][KSConstants.Url]; }
         }
 
         string ICommonCapabilities.FullyQualifiedName
@@ -76,14 +73,14 @@ namespace OfflineObjects.GenericObject
                 Dictionary<string, Dictionary<string, string>> objectServices = KSSetupManager.Instance.ObjectServiceListContext;
                 if (objectServices != null && objectServices.ContainsKey(Name))
                 {
-                    return (objectServices[Name])[KSBackendMetadataStrings.Version];
+                    return (objectServices[Name])[KSConstants.Version];
                 }
 
                 throw new KSOfflineObjectsException(
-                    (int) KSSynchronizationModuleError.ERROR_VERSION_NOT_CONFIGURED,
-                    KSSynchronizationModuleErrorCodeConstants.ErrorNameOfflineObjectsError,
+                    (int) KSSyncErrorCodes.SyncObjectEndPointVersionIsNull,
+                    KSSyncErrorDomains.OfflineObjects,
                     string.Format("{0}: {1}",
-                                  KSSynchronizationModuleErrorCodeConstants.VersionNotConfigured, Name));
+                                  KSSyncErrorMessages.SyncObjectEndpointVersionIsNull, Name));
             }
         }
 
@@ -95,7 +92,7 @@ namespace OfflineObjects.GenericObject
             {
                 // A context without sync options leaves the previous filter untouched; it is not
                 // reset here.
-                if (!value.ContainsKey(RequestParams.SyncOptions))
+                if (!value.ContainsKey(KSConstants.SyncOptions))
                 {
                     return;
                 }
@@ -103,8 +100,8 @@ namespace OfflineObjects.GenericObject
                 // The filter is replaced only when both sync options and a nested filter entry
                 // exist; a filter value that is not a string-to-object dictionary is stored as
                 // null.
-                if (DictionaryUtility.TryGetValue(value,RequestParams.SyncOptions, out object syncOptions) &&
-                   DictionaryUtility.TryGetValue(syncOptions as Dictionary<string, object>, RequestParams.Filter, out object filter1))
+                if (DictionaryUtility.TryGetValue(value,KSConstants.SyncOptions, out object syncOptions) &&
+                   DictionaryUtility.TryGetValue(syncOptions as Dictionary<string, object>, KSConstants.Filter, out object filter1))
                 {
                     Dictionary<string, object> filter = filter1 as Dictionary<string, object>;
                     KSSyncLogger.Instance.LogDebug(KSSdkLogMessages.SettingFilterMessage + filter);
@@ -121,9 +118,9 @@ namespace OfflineObjects.GenericObject
             {
                 KSSyncLogger.Instance.LogError("ObjectService name is null or empty");
                 throw new KSOfflineObjectsException(
-                    (int)KSOfflineObjectsErrorCode.ErrorInitializingObjectService,
-                    KSSynchronizationModuleErrorCodeConstants.ErrorNameOfflineObjectsError,                    
-                    KSSdkErrorMessages.CannotCreateObjectServicesWithNameNullOrEmpty);
+                    (int)KSSyncErrorCodes.MetadataSdkObjectServiceSyncNameNilOrEmpty,
+                    KSSyncErrorDomains.OfflineObjects,                    
+                    KSSyncErrorMessages.MetadataSdkObjectServiceSyncNameNilOrEmpty);
             }
             Name = objectServiceName;
             Mode = KSSDKObjectMode.Offline;
@@ -189,32 +186,32 @@ namespace OfflineObjects.GenericObject
             {
                 // Callers tell this short-circuit apart from a real request by this flag; no URL,
                 // header or body is present in this case.
-                uploadRequestDictionary.Add(RequestParams.RequestAreThereChangesToUpload, false);
+                uploadRequestDictionary.Add(KSConstants.AreThereChangesToUpload, false);
                 KSSyncLogger.Instance.LogInfo("No pending changes found to upload in object service: " + Name);
                 return uploadRequestDictionary;
             }
 
-            uploadRequestDictionary.Add(RequestParams.URL, ((ICommonCapabilities)this).EndPointURLString);
+            uploadRequestDictionary.Add(KSConstants.Url, ((ICommonCapabilities)this).EndPointURLString);
 
             //requestheader creation
             Dictionary<string, string> headerValueDictionary = new Dictionary<string, string>();
-            headerValueDictionary.Add(RequestParams.OverrideHTTPMethodKey, RequestParams.UploadAction);
+            headerValueDictionary.Add(KSRequestHeaderFields.XHttpMethodOverride, KSRequestHeaderFields.HttpOverrideUpload);
 
             // Version throws when the service is not configured, so the null check below is not
             // the path for a missing version.
             string objectServiceVersion = ((ICommonCapabilities)this).Version;
             if(objectServiceVersion !=null)
             {
-                headerValueDictionary.Add(RequestParams.XMivetiaAPIVersionKey, objectServiceVersion);
+                headerValueDictionary.Add(KSRequestHeaderFields.XLordevelAPIVersion, objectServiceVersion);
             }
-            uploadRequestDictionary.Add(RequestParams.RequestHeader, headerValueDictionary);
+            uploadRequestDictionary.Add(KSConstants.RequestHeaders, headerValueDictionary);
 
             //requestbody creation
-            uploadRequestDictionary.Add(RequestParams.RequestBody, uploadRequestBuilder.GetUploadRequestJson());
+            uploadRequestDictionary.Add(KSConstants.RequestBody, uploadRequestBuilder.GetUploadRequestJson());
 
             //queryparam creation
-            uploadRequestDictionary.Add(RequestParams.QueryParams, BuildUploadRequestQueryParams(context));
-            uploadRequestDictionary.Add(RequestParams.RequestAreThereChangesToUpload, true);
+            uploadRequestDictionary.Add(KSConstants.RequestQueryParams, BuildUploadRequestQueryParams(context));
+            uploadRequestDictionary.Add(KSConstants.AreThereChangesToUpload, true);
 
             return uploadRequestDictionary;
         }
@@ -222,9 +219,9 @@ namespace OfflineObjects.GenericObject
         private Dictionary<string, string> BuildUploadRequestQueryParams(Dictionary<string,object> context)
         {
             Dictionary<string, string> uploadRequestQueryParams = new Dictionary<string, string>();
-            if(DictionaryUtility.TryGetValue(context,KSSyncConfigPolicyKeys.SyncOptions,out Dictionary<string,object> syncOptions))
+            if(DictionaryUtility.TryGetValue(context,KSConstants.SyncOptions,out Dictionary<string,object> syncOptions))
             {
-                if(DictionaryUtility.TryGetValue(syncOptions,KSSyncConfigPolicyKeys.UploadRequestQueryParamsKey, out Dictionary<string,object> queryParamKeyValues)){
+                if(DictionaryUtility.TryGetValue(syncOptions,KSPublicConstants.SyncUploadQueryParams, out Dictionary<string,object> queryParamKeyValues)){
                     foreach(KeyValuePair<string,object> paramKeyValue in queryParamKeyValues)
                     {
                         // Values are converted with ToString; a null value stays a null entry
@@ -354,7 +351,7 @@ namespace OfflineObjects.GenericObject
                 KSSyncLogger.Instance.LogError("Sync failed with error: " + ex.ToString());
                 KSSyncLogger.Instance.LogError("Stack trace: " + ex.StackTrace);
                 Dictionary<string, object> responseObjDct = new Dictionary<string, object>();
-                responseObjDct.Add(RequestParams.UploadRequestStatus, KSHTTPStatus.ServerNotReachable);
+                responseObjDct.Add(KSPublicConstants.Status, KSHTTPStatus.ServerNotReachable);
                 completionCallback.OnCompletion(responseObjDct, ex);
             }
         }
@@ -364,9 +361,9 @@ namespace OfflineObjects.GenericObject
             if (mode != KSSDKObjectMode.Offline)
             {
                 throw new KSOfflineObjectsException(
-                                                (int)KSSynchronizationModuleError.ERROR_SYNC_MFOBJECTMODE,
-                                                KSSynchronizationModuleErrorCodeConstants.ErrorNameOfflineObjectsError,                                                
-                                                KSSynchronizationModuleErrorCodeConstants.ErrorSyncMFObjectMode);
+                                                (int)KSSyncErrorCodes.InternalInvalidSyncMode,
+                                                KSSyncErrorDomains.OfflineObjects,                                                
+                                                KSSyncErrorMessages.InternalInvalidSyncMode);
             }
         }
 
@@ -385,11 +382,11 @@ namespace OfflineObjects.GenericObject
             catch (Exception msgEx)
             {
                 KSSyncLogger.Instance.LogError("Invalid options. Error: " + msgEx.ToString());
-                throw new KSOfflineObjectsException((int)KSOfflineObjectsErrorCode.OfflineObjectsUnkownError,
-                                                    KSSynchronizationModuleErrorCodeConstants.ErrorNameOfflineObjectsError,
+                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.InternalGenericError,
+                                                    KSSyncErrorDomains.OfflineObjects,
                                                     string.Format("{0}: {1}",
-                                                                  KSSynchronizationModuleErrorCodeConstants.
-                                                                      ErrorCorruptProperty,
+                                                                  KSSyncErrorMessages.
+                                                                      InternalGenericError,
                                                                   msgEx.ToString()
                                                                  ), msgEx);
             }
@@ -399,15 +396,15 @@ namespace OfflineObjects.GenericObject
         {
             KSSyncLogger.Instance.LogTrace("validateFilters Started.");
             // Missing or null options, or options without a filters key, count as valid.
-            if (options != null && options.ContainsKey(KSGlobalLevelOptionParams.Filters))
+            if (options != null && options.ContainsKey(KSConstants.Filter))
             {
-                object filter = options[KSGlobalLevelOptionParams.Filters];
+                object filter = options[KSConstants.Filter];
                 if (!DictionaryUtility.IsNonEmptyDictionary(filter))
                 {
                     KSSyncLogger.Instance.LogError("validateFilters Filters sent are either null/empty or of a unexpected datatype.");
-                    throw new KSOfflineObjectsException((int)KSSyncSessionErrors.ERROR_SYNC_INVALIDFILTERS,
-                                                        KSSynchronizationModuleErrorCodeConstants.ErrorNameOfflineObjectsError,
-                                                        KSSynchronizationModuleErrorCodeConstants.SyncErrorInvalidFilters);
+                    throw new KSOfflineObjectsException((int)KSSyncErrorCodes.SyncInvalidFilters,
+                                                        KSSyncErrorDomains.OfflineObjects,
+                                                        KSSyncErrorMessages.SyncInvalidFilters);
                 }
 
                 var filters = filter as Dictionary<string, object>;
@@ -425,9 +422,9 @@ namespace OfflineObjects.GenericObject
                         {
                             string filterValueError = "Filter sent for object " + kvp.Key+ " is either null/empty string or not a String.";
                             KSSyncLogger.Instance.LogError(filterValueError);
-                            throw new KSOfflineObjectsException((int)KSSyncSessionErrors.ERROR_SYNC_INVALIDFILTERS,
-                                                  KSSynchronizationModuleErrorCodeConstants.ErrorNameOfflineObjectsError,
-                                                  string.Format("{0}: {1}", KSSynchronizationModuleErrorCodeConstants.SyncErrorInvalidFilters,
+                            throw new KSOfflineObjectsException((int)KSSyncErrorCodes.SyncInvalidFilters,
+                                                  KSSyncErrorDomains.OfflineObjects,
+                                                  string.Format("{0}: {1}", KSSyncErrorMessages.SyncInvalidFilters,
                                                   filterValueError));
                         }
                     }
@@ -435,9 +432,9 @@ namespace OfflineObjects.GenericObject
                     {
                         string filterError = kvp.Key + " sent in filter options doesn't belong to ObjectService " + Name;
                         KSSyncLogger.Instance.LogError(filterError);
-                        throw new KSOfflineObjectsException((int)KSSyncSessionErrors.ERROR_SYNC_INVALIDFILTERS,
-                                                      KSSynchronizationModuleErrorCodeConstants.ErrorNameOfflineObjectsError,
-                                                      string.Format("{0}: {1}", KSSynchronizationModuleErrorCodeConstants.SyncErrorInvalidFilters,
+                        throw new KSOfflineObjectsException((int)KSSyncErrorCodes.SyncInvalidFilters,
+                                                      KSSyncErrorDomains.OfflineObjects,
+                                                      string.Format("{0}: {1}", KSSyncErrorMessages.SyncInvalidFilters,
                                                       filterError));
 
                     }
@@ -462,7 +459,7 @@ namespace OfflineObjects.GenericObject
                 string requestBody = string.Empty;
                 // When no batch number is present in the context, the body is sent as an empty
                 // string.
-                if (DictionaryUtility.TryGetValue(context, KSGlobalLevelOptionKeyConstants.DownloadBatchNumber, out int downloadBatchNumber))
+                if (DictionaryUtility.TryGetValue(context, KSConstants.DownloadBatchNumber, out int downloadBatchNumber))
                 {
                     // Batches after the first reuse the delta context saved for the previous batch
                     // in the context; only the first batch reads the stored delta context from the
@@ -470,13 +467,13 @@ namespace OfflineObjects.GenericObject
                     if (downloadBatchNumber > 1)
                     {
                         //fetch the last successful deltacontext
-                        if (!DictionaryUtility.TryGetValue(context, KSUploadCacheTableAttributes.SdkBatchContextColumnName, out requestBody))
+                        if (!DictionaryUtility.TryGetValue(context, KSMetadataConstants.BatchContext, out requestBody))
                         {
                             // This exception is caught below and rethrown wrapped as a
                             // property-corrupt error with the original as inner exception.
                             throw new KSOfflineObjectsException(
-                                (int)KSOfflineObjectsErrorCode.SyncErrorNoDeltaContext,
-                                KSSynchronizationModuleErrorCodeConstants.ErrorNameOfflineObjectsError,                                
+                                (int)KSSyncErrorCodes.MetadataDownloadContextEmptyForObject,
+                                KSSyncErrorDomains.OfflineObjects,                                
                                 string.Format("{0}: {1}",
                                     "No delta context found while creating download request for the given object service",
                                     ((ICommonCapabilities)this).FullyQualifiedName));
@@ -493,22 +490,22 @@ namespace OfflineObjects.GenericObject
                 if (objectServiceVersion != null)
                 {
                     Dictionary<string, string> requestHeader = new Dictionary<string, string>();
-                    requestHeader.Add(RequestParams.XMivetiaAPIVersionKey, objectServiceVersion);
-                    downloadRequestDictionary.Add(RequestParams.RequestHeader, requestHeader);
+                    requestHeader.Add(KSRequestHeaderFields.XLordevelAPIVersion, objectServiceVersion);
+                    downloadRequestDictionary.Add(KSConstants.RequestHeaders, requestHeader);
                 }
 
-                downloadRequestDictionary.Add(RequestParams.URL, ((ICommonCapabilities)this).EndPointURLString);
-                downloadRequestDictionary.Add(RequestParams.RequestBody, requestBody);
-                downloadRequestDictionary.Add(RequestParams.QueryParams, queryParams);
+                downloadRequestDictionary.Add(KSConstants.Url, ((ICommonCapabilities)this).EndPointURLString);
+                downloadRequestDictionary.Add(KSConstants.RequestBody, requestBody);
+                downloadRequestDictionary.Add(KSConstants.RequestQueryParams, queryParams);
             }
             catch(Exception ex)
             {
                 KSSyncLogger.Instance.LogError("Error in building download request " +  ex.ToString());
                 throw new KSOfflineObjectsException(
-                    (int)KSSynchronizationModuleError.ERROR_PROPERTY_CORRUPT,
-                    KSSynchronizationModuleErrorCodeConstants.ErrorNameOfflineObjectsError,                    
+                    (int)KSSyncErrorCodes.SyncGenericError,
+                    KSSyncErrorDomains.OfflineObjects,                    
                     string.Format("{0}: {1}",
-                        KSSdkErrorMessages.GenericSyncError,
+                        KSSyncErrorMessages.SyncGenericError,
                         KSSdkLogMessages.ErrorInBuildingDownloadRequest + ex.Message), ex);
                 
             }
@@ -525,14 +522,14 @@ namespace OfflineObjects.GenericObject
 
                 for (int i = 0; i < deltaContextList.Count; i++)
                 {
-                    if (DictionaryUtility.TryGetValue(deltaContextList[i], KSSdkCloudDataOptionsStrings.ObjectName, out string onObjectName))
+                    if (DictionaryUtility.TryGetValue(deltaContextList[i], KSConstants.ObjectName, out string onObjectName))
                     {
                         //do not send the namespace in request
                         string objectNameWithoutNamespace = KSMetadataUtils.ObjectNameFromFullyQualifiedName(onObjectName);
 
                         // For each object name,we have one delta context with filter information.
                         Dictionary<string, string> objectContext = new Dictionary<string, string>();
-                        if (DictionaryUtility.TryGetValue(deltaContextList[i], KSSdkCloudDataOptionsStrings.DeltaContext, out string deltaConetxt))
+                        if (DictionaryUtility.TryGetValue(deltaContextList[i], KSConstants.DeltaContext, out string deltaConetxt))
                         {
                             objectContext.Add("delta", deltaConetxt);
                         }
@@ -580,7 +577,7 @@ namespace OfflineObjects.GenericObject
                     if (DictionaryUtility.TryGetValue(objs, objectNameWithoutNamespace, out object objectInfo))
                     {
                         //If the deltacontext for the object has already been computed then add the filter param info
-                        ((Dictionary<string, string>)objectInfo).Add(KSRequestBodyParams.OdataString, stringBuilder.ToString());
+                        ((Dictionary<string, string>)objectInfo).Add(KSConstants.ODataString, stringBuilder.ToString());
 
                     }
                     else
@@ -589,7 +586,7 @@ namespace OfflineObjects.GenericObject
                         // is obvious for a object service level sync. But we might have a valid filter information. In this case create a
                         // dictionary with odata string.
                         Dictionary<string, string> objectInfoNew = new Dictionary<string, string>();
-                        objectInfoNew.Add(KSRequestBodyParams.OdataString, stringBuilder.ToString());
+                        objectInfoNew.Add(KSConstants.ODataString, stringBuilder.ToString());
                         objs.Add(objectNameWithoutNamespace, objectInfoNew);
                     }
 
@@ -628,9 +625,9 @@ namespace OfflineObjects.GenericObject
                 {
                     // Entries missing either the object name or the delta context are skipped with
                     // a warning rather than failing the persist.
-                    if (DictionaryUtility.TryGetValue(deltaContexts[i], KSSdkCloudDataOptionsStrings.ObjectName, out string objName))
+                    if (DictionaryUtility.TryGetValue(deltaContexts[i], KSConstants.ObjectName, out string objName))
                     {
-                        if(DictionaryUtility.TryGetValue(deltaContexts[i], KSSdkCloudDataOptionsStrings.DeltaContext, out string deltacontext))
+                        if(DictionaryUtility.TryGetValue(deltaContexts[i], KSConstants.DeltaContext, out string deltacontext))
                         {
                             prepStmtsList.Add(PrepareDeltaContextSetForObject(objName, deltacontext));
                         }
@@ -659,11 +656,11 @@ namespace OfflineObjects.GenericObject
             {
                 RequestResponseMetadata.KSObjectServiceDownloadResponse objectServiceDownloadResponse = JsonConvert.DeserializeObject<RequestResponseMetadata.KSObjectServiceDownloadResponse>(response, JsonFormatting.FormatSettings);
                 dictionayObjects = KSRequestResponseUtils.GetDownloadResponseDictionaryFromOSDownloadResponse(objectServiceDownloadResponse, Name, downloadStats);
-                if (dictionayObjects != null && dictionayObjects.ContainsKey(KSRequestResponseConstants.DownloadResponseDataObjectKey))
+                if (dictionayObjects != null && dictionayObjects.ContainsKey(KSConstants.DataObjects))
                 {
                     // A data entry that is not a List<KSSDKObject> leaves the stored objects null;
                     // a null response leaves them unchanged.
-                    sdkObjectsForUploadAndDownload = dictionayObjects[KSRequestResponseConstants.DownloadResponseDataObjectKey] as List<KSSDKObject>;
+                    sdkObjectsForUploadAndDownload = dictionayObjects[KSConstants.DataObjects] as List<KSSDKObject>;
                 }
             }
             return dictionayObjects;
@@ -690,10 +687,10 @@ namespace OfflineObjects.GenericObject
                     throw ex;
                 }
                 throw new KSOfflineObjectsException(
-                    (int)KSSynchronizationModuleError.ERROR_SYNC_ROLLBACK_FAILED,
-                    KSSynchronizationModuleErrorCodeConstants.ErrorNameOfflineObjectsError,
+                    (int)KSSyncErrorCodes.SyncGenericRollbackError,
+                    KSSyncErrorDomains.OfflineObjects,
                     string.Format("{0}: {1}",
-                        KSSdkErrorMessages.ErrorTryingToPerformRollback, Name), ex);
+                        KSSyncErrorMessages.SyncGenericRollbackError, Name), ex);
             }
             KSSyncLogger.Instance.LogInfo("Rollback on ObjectService : " + Name + " is successful.");
             return true;
@@ -779,10 +776,10 @@ namespace OfflineObjects.GenericObject
                 KSSyncLogger.Instance.LogError(KSSdkLogMessages.BuildRollBackPsFailed
                                 + ((ICommonCapabilities)this).FullyQualifiedName + KSSdkLogMessages.FailedWithError
                                 + ex.ToString());
-                throw new KSOfflineObjectsException((int)KSOfflineObjectsErrorCode.Setup_Failed,
-                                                    KSSynchronizationModuleErrorCodeConstants.ErrorNameOfflineObjectsError,
+                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.SetupGenericError,
+                                                    KSSyncErrorDomains.OfflineObjects,
                                                     string.Format("{0}: {1}",
-                                                                   KSSdkErrorMessages.SetupFailedErrorMessage,
+                                                                   KSSyncErrorMessages.SetupGenericError,
                                                                    "Error in BuildPreparedStatementsForRollbackForObjectService"), ex);
             }//do not need to handle any other objects as the delta context can just be truncated
             KSSyncLogger.Instance.LogDebug("Building prepared statements for rollback on object service : " + ((ICommonCapabilities)this).FullyQualifiedName + " is successful ");
@@ -798,7 +795,7 @@ namespace OfflineObjects.GenericObject
             {
                 // Objects for upload and rollback carry an empty object service name, unlike
                 // GetObjectByName which passes Name.
-                objects.Add(new KSSDKObject(objName,true, KSDatabaseOperationsStrings.Lordevel_Unnamed_StringValue, ""));
+                objects.Add(new KSSDKObject(objName,true, KSMetadataConstants.UnnamedNamespace, ""));
             }
             
             return objects;
@@ -825,10 +822,10 @@ namespace OfflineObjects.GenericObject
             {
                 KSSyncLogger.Instance.LogError("Metadata not found for object service " + ((ICommonCapabilities)this).FullyQualifiedName);
                 throw new KSOfflineObjectsException(
-                    (int)KSOfflineObjectsErrorCode.ErrorNoObjectServiceFound,
-                    KSSynchronizationModuleErrorCodeConstants.ErrorNameOfflineObjectsError,
+                    (int)KSSyncErrorCodes.MetadataInvalidObjectServiceName,
+                    KSSyncErrorDomains.OfflineObjects,
                     string.Format("{0}: {1}",
-                        KSSynchronizationModuleErrorCodeConstants.InvalidObjectServiceNameError,
+                        KSSyncErrorMessages.MetadataSetupInvalidObjectServiceName,
                         "Metadata not found for object service: " + ((ICommonCapabilities)this).FullyQualifiedName));
             }
 
@@ -887,16 +884,16 @@ namespace OfflineObjects.GenericObject
             queryParams.Add("offline", "true");
 
             //query param batch size
-            if (DictionaryUtility.TryGetValue(context, KSGlobalLevelOptionParams.SyncOptions, out Dictionary<string, object> downloadQueryParams))
+            if (DictionaryUtility.TryGetValue(context, KSConstants.SyncOptions, out Dictionary<string, object> downloadQueryParams))
             {
-                if (DictionaryUtility.TryGetValue(downloadQueryParams, RequestParams.DownloadBatchSize, out object batchSize))
+                if (DictionaryUtility.TryGetValue(downloadQueryParams, KSPublicConstants.DownloadBatchSize, out object batchSize))
                 {
                     KSSyncLogger.Instance.LogInfo(KSSdkLogMessages.SettingBatchSize + batchSize);
-                    queryParams.Add(RequestParams.BatchConstraint, batchSize.ToString());
+                    queryParams.Add(KSMetadataConstants.BatchSizeFilter, batchSize.ToString());
                 }
 
                 //setting other request query params
-                if (DictionaryUtility.TryGetValue(downloadQueryParams, RequestParams.DownloadReqParams, out Dictionary<string, object> downloadRequestQueryParams))
+                if (DictionaryUtility.TryGetValue(downloadQueryParams, KSPublicConstants.SyncDownloadQueryParams, out Dictionary<string, object> downloadRequestQueryParams))
                 {
                     Dictionary<string, string> downloadReqQueryParams = new Dictionary<string, string>();
                     foreach (KeyValuePair<string, object> qp in downloadRequestQueryParams)
@@ -929,10 +926,10 @@ namespace OfflineObjects.GenericObject
             {
                 KSSyncLogger.Instance.LogError("Error in fetching delta context " + ex.ToString());
                 throw new KSOfflineObjectsException(
-                    (int)KSSynchronizationModuleError.ERROR_PROPERTY_CORRUPT, 
-                    KSSynchronizationModuleErrorCodeConstants.ErrorNameOfflineObjectsError,                    
+                    (int)KSSyncErrorCodes.SyncGenericError, 
+                    KSSyncErrorDomains.OfflineObjects,                    
                     string.Format("{0}: {1}",
-                        KSSdkErrorMessages.GenericSyncError,
+                        KSSyncErrorMessages.SyncGenericError,
                         KSSdkLogMessages.ErrorInFetchingDeltacontext + ex.Message), ex);
             }
             return deltaContextList;
@@ -948,13 +945,13 @@ namespace OfflineObjects.GenericObject
                 Dictionary<string, string> info = new Dictionary<string, string>();
                 if (DictionaryUtility.TryGetValue(Filter, KSMetadataUtils.ObjectNameFromFullyQualifiedName(objName), out string filterValue))
                 {
-                    info.Add(KSRequestBodyParams.Filter, filterValue);
+                    info.Add(KSConstants.Filter, filterValue);
                 }
                 else
                 {
-                    info.Add(KSRequestBodyParams.Filter, string.Empty);
+                    info.Add(KSConstants.Filter, string.Empty);
                 }
-                info.Add(KSRequestBodyParams.ObjectName, objName);
+                info.Add(KSConstants.ObjectName, objName);
                 objectAndFilter.Add(info);
             }
             return objectAndFilter;
@@ -1004,20 +1001,20 @@ namespace OfflineObjects.GenericObject
             Dictionary<string, object> deltaContextForObject = new Dictionary<string, object>();
 
             // object name
-            deltaContextForObject.Add(KSSdkCloudDataOptionsStrings.ObjectName, objectName);
+            deltaContextForObject.Add(KSConstants.ObjectName, objectName);
 
             //deltacontext
-            deltaContextForObject.Add(KSSdkCloudDataOptionsStrings.DeltaContext, deltaContext);
+            deltaContextForObject.Add(KSConstants.DeltaContext, deltaContext);
 
             // filter
             string objectFilter = string.Empty;
             if (DictionaryUtility.TryGetValue(Filter, KSMetadataUtils.ObjectNameFromFullyQualifiedName(objectName), out objectFilter))
             {
-                deltaContextForObject.Add(KSSdkCloudDataOptionsStrings.UserFilterOptions, objectFilter);
+                deltaContextForObject.Add(KSConstants.Filter, objectFilter);
             }
             else
             {
-                deltaContextForObject.Add(KSSdkCloudDataOptionsStrings.UserFilterOptions, string.Empty);
+                deltaContextForObject.Add(KSConstants.Filter, string.Empty);
             }
             return deltaContextForObject;
         }
@@ -1031,7 +1028,7 @@ namespace OfflineObjects.GenericObject
             try
             {
                 //Executing vacuum to free up the free pages in DB
-                KSSyncDatabaseHelper.ExecuteQuery(KSDatabaseOperationsStrings.Vaccum);
+                KSSyncDatabaseHelper.ExecuteQuery(KSDatabaseConstants.SqlVacuumCommand);
                 KSSyncLogger.Instance.LogInfo("ClearData successfully executed vacuum command in DB.");
             }
             catch (KSOfflineObjectsException ex)

@@ -14,7 +14,7 @@ using OfflineObjects.Utils;
 using SDKCommons.Database;
 using SDKCommons.Database.QueryBuilder;
 using SDKCommons.Exceptions;
-using static SDKCommons.CommonUtility;
+using SDKCommons.CommonUtility;
 
 namespace OfflineObjects.MetadataParser
 {
@@ -37,13 +37,13 @@ namespace OfflineObjects.MetadataParser
             switch (tableType)
             {
                 case KSTableType.Main:
-                    attributeFragment = $", {KSDeviceMetadataConstants.SyncChangeTypeAttributeName} INTEGER, {KSDeviceMetadataConstants.UploadSessionAttributeName} INTEGER, {KSDeviceMetadataConstants.SyncHashSumAttributeName} TEXT";
+                    attributeFragment = $", {KSDatabaseConstants.LordevelSyncChangeType} INTEGER, {KSDatabaseConstants.UploadSessionNumber} INTEGER, {KSDatabaseConstants.LordevelSyncHashSum} TEXT";
                     break;
                 case KSTableType.Original:
-                    attributeFragment = $", {KSDeviceMetadataConstants.SyncChangeTypeAttributeName} INTEGER, {KSDeviceMetadataConstants.UploadSessionAttributeName} INTEGER, {KSDeviceMetadataConstants.SyncHashSumAttributeName} TEXT";
+                    attributeFragment = $", {KSDatabaseConstants.LordevelSyncChangeType} INTEGER, {KSDatabaseConstants.UploadSessionNumber} INTEGER, {KSDatabaseConstants.LordevelSyncHashSum} TEXT";
                     break;
                 case KSTableType.History:
-                    attributeFragment = $", {KSDeviceMetadataConstants.UploadSessionAttributeName} INTEGER, {KSDeviceMetadataConstants.SyncChangeTypeAttributeName} INTEGER, {KSDeviceMetadataConstants.ReplaySequenceAttributeName} INTEGER, {KSDeviceMetadataConstants.SyncChangeTimeAttributeName} NUMERIC, {KSDeviceMetadataConstants.SyncHashSumAttributeName} TEXT";
+                    attributeFragment = $", {KSDatabaseConstants.UploadSessionNumber} INTEGER, {KSDatabaseConstants.LordevelSyncChangeType} INTEGER, {KSDatabaseConstants.ReplaySequenceNumber} INTEGER, {KSDatabaseConstants.LordevelSyncChangeTime} NUMERIC, {KSDatabaseConstants.LordevelSyncHashSum} TEXT";
                     break;
                 default:
                     throw new NotSupportedException("Invalid table type : " + tableType);
@@ -96,7 +96,7 @@ namespace OfflineObjects.MetadataParser
             int batchSize = uploadBatchParams.NumberOfFreeSlotsInCurrentBatch;
             int lastRSNPrevBatch = uploadBatchParams.LastRSNOfPreviousBatch;
             string tableName = GetTableNameforSql(sdkObject.Metadata, KSTableType.History);
-            StringBuilder actionWhereCondition = new StringBuilder($"{ KSDeviceMetadataConstants.SyncChangeTypeAttributeName } IN (");
+            StringBuilder actionWhereCondition = new StringBuilder($"{ KSDatabaseConstants.LordevelSyncChangeType } IN (");
             for (var i = 0; i < actions.Count; i++)
             {
                 actionWhereCondition.Append((int)actions[i]);
@@ -109,11 +109,11 @@ namespace OfflineObjects.MetadataParser
 
             var queryBuilder = new StringBuilder();
             queryBuilder.Append(actionWhereCondition).Append(" and ")
-                .Append(KSDeviceMetadataConstants.ReplaySequenceAttributeName).Append(" > ").Append(lastRSNPrevBatch)
-                .Append(" and ").Append(KSDeviceMetadataConstants.ReplaySequenceAttributeName).Append(" <= ").Append(lastRSNPayload);
+                .Append(KSDatabaseConstants.ReplaySequenceNumber).Append(" > ").Append(lastRSNPrevBatch)
+                .Append(" and ").Append(KSDatabaseConstants.ReplaySequenceNumber).Append(" <= ").Append(lastRSNPayload);
 
             var readRecordsQuery = $"SELECT * from {tableName} where {queryBuilder}" +
-                $" ORDER BY {KSDeviceMetadataConstants.ReplaySequenceAttributeName} ASC LIMIT {batchSize};";
+                $" ORDER BY {KSDatabaseConstants.ReplaySequenceNumber} ASC LIMIT {batchSize};";
 
             return readRecordsQuery;
         }
@@ -135,7 +135,7 @@ namespace OfflineObjects.MetadataParser
 
         internal static string GetDatabaseSchemaVersionUpdateQuery(int version)
         {
-            var queryString = $"INSERT OR REPLACE INTO {KSDeviceMetadataConstants.LordevelOfflineObjectPropertiesTableName} ('key', 'value') " +
+            var queryString = $"INSERT OR REPLACE INTO {KSDatabaseConstants.PropertiesTableName} ('key', 'value') " +
                 $" VALUES " +
                 $" ('dbschemaversion', '{version}' );";
             return queryString;
@@ -158,7 +158,7 @@ namespace OfflineObjects.MetadataParser
             }
 
             var whereCondition = BuildWhereConditionForColumnsWithDataAndJoinType(maps, "AND");
-            whereCondition += $" AND ({KSDeviceMetadataConstants.SyncChangeTypeAttributeName} = '{(int)KSSDKObjectRecordAction.intermediateupdate}' OR {KSDeviceMetadataConstants.SyncChangeTypeAttributeName} = '{(int)KSSDKObjectRecordAction.intermediatepartialupdate}')";
+            whereCondition += $" AND ({KSDatabaseConstants.LordevelSyncChangeType} = '{(int)KSSDKObjectRecordAction.dontTrackIntermediateUpdates}' OR {KSDatabaseConstants.LordevelSyncChangeType} = '{(int)KSSDKObjectRecordAction.deferedAndDontTrackIntermediateUpdates}')";
 
             return whereCondition;
         }
@@ -214,8 +214,8 @@ namespace OfflineObjects.MetadataParser
                 // Excludes deferred actions and then compares the replay sequence with rowId using
                 // the given operator. This applies only when primary keys are present; otherwise
                 // the result is empty.
-                whereCondition += $" AND{string.Format($" {KSDeviceMetadataConstants.SyncChangeTypeAttributeName} {KSQueryBuilderConstants.NotInKeyWord} ({"'" + KSMarkForUploadUtils.GetDefferedActionCodesAsString() + "'"}) {KSQueryBuilderConstants.AndKeyWord} ")}";
-                whereCondition += KSDeviceMetadataConstants.ReplaySequenceAttributeName + operation + rowId;
+                whereCondition += $" AND{string.Format($" {KSDatabaseConstants.LordevelSyncChangeType} {KSQueryBuilderConstants.NotInKeyWord} ({"'" + KSMarkForUploadUtils.GetDefferedActionCodesAsString() + "'"}) {KSQueryBuilderConstants.AndKeyWord} ")}";
+                whereCondition += KSDatabaseConstants.ReplaySequenceNumber + operation + rowId;
             }
 
             return whereCondition;
@@ -242,7 +242,7 @@ namespace OfflineObjects.MetadataParser
                     statement = GetPreparedStatementForUpdate(record, primaryKeyValuePair);
                     break;
                 default:
-                    throw new KSOfflineObjectsException(KSErrorCode.OfflineObjectError, "OfflineObjectsError", $"{KSMessages.OfflineObjectsError}: {"Invalid action type for a record, cannot be handled"}");
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncInvalidObjectRecordAction, "OfflineObjectsError", $"{KSSyncErrorMessages.SyncInvalidObjectRecordAction}: {"Invalid action type for a record, cannot be handled"}");
             }
 
             return statement;
@@ -252,7 +252,7 @@ namespace OfflineObjects.MetadataParser
         {
             try
             {
-                var builder = PreparedStatementBuilderFactory.GetPreparedStatementForTableName(record.ParentObject.Metadata.FullyQualifiedName, PreparedStatementBuilderType.Insert);
+                var builder = PreparedStatementBuilderFactory.GetPreparedStatementForTableName(record.ParentObject.Metadata.FullyQualifiedName, PreparedStatementBuilderType.Create);
                 var orderedListOfColumnNameValueMap = KSCommonUtils.ConvertToOrderedKeyValuePairs(AddCheckSumForRecordData(record), record.ParentObject.Metadata);
                 var statement = builder.AddInsertValuesMap(orderedListOfColumnNameValueMap).Build();
                 return statement;
@@ -269,7 +269,7 @@ namespace OfflineObjects.MetadataParser
         /// </summary>
         private static Dictionary<string, object> AddCheckSumForRecordData(KSSDKObjectRecord record)
         {
-            return new Dictionary<string, object>(record.Data) { { KSDeviceMetadataConstants.SyncHashSumAttributeName, record.RecordMetadata.Checksum } };
+            return new Dictionary<string, object>(record.Data) { { KSDatabaseConstants.LordevelSyncHashSum, record.RecordMetadata.Checksum } };
         }
 
         private static PreparedStatement GetPreparedStatementForDelete(KSSDKObjectRecord record)
@@ -346,7 +346,7 @@ namespace OfflineObjects.MetadataParser
                 // In normal mode every parent condition is joined with "and", so a row must come
                 // before every earlier parent change. In pending mode they are joined with "or",
                 // so one blocking parent is enough to select the row.
-                appendSubQuery.Append($" {orOrAndKeyWordString} a.{KSDeviceMetadataConstants.ReplaySequenceAttributeName}{comparatorKey} ifnull(({subQuery}), {long.MaxValue})");
+                appendSubQuery.Append($" {orOrAndKeyWordString} a.{KSDatabaseConstants.ReplaySequenceNumber}{comparatorKey} ifnull(({subQuery}), {long.MaxValue})");
             }
 
             // When no blocking change exists the subquery is NULL and ifnull turns it into
@@ -442,12 +442,12 @@ namespace OfflineObjects.MetadataParser
                 // own blocking parent.
                 if (sdkObject.Name.Equals(relationship.SourceObject.Name, StringComparison.OrdinalIgnoreCase))
                 {
-                    appendString = " and a." + KSDeviceMetadataConstants.ReplaySequenceAttributeName + " != " + tablename_A + "." + KSDeviceMetadataConstants.ReplaySequenceAttributeName + " and " + tablename_A + "." + KSDeviceMetadataConstants.ReplaySequenceAttributeName + " <= " + lastRSNUploadPayload;
+                    appendString = " and a." + KSDatabaseConstants.ReplaySequenceNumber + " != " + tablename_A + "." + KSDatabaseConstants.ReplaySequenceNumber + " and " + tablename_A + "." + KSDatabaseConstants.ReplaySequenceNumber + " <= " + lastRSNUploadPayload;
                 }
 
                 // The history table is aliased to its own name, so the column references built
                 // above resolve to it.
-                string subQuery = $@"SELECT MIN({tablename_A}.{KSDeviceMetadataConstants.ReplaySequenceAttributeName}) from {tablename_A} {tablename_A} WHERE {joinConditionSubQuery} and {tablename_A}.replaysequencenumber <= {lastRSNUploadPayload} and {tablename_A}.replaysequencenumber NOT IN ({CommaSeparatedReplaySequenceNumber(replaySequenceLookUp)})" + appendString + $" GROUP BY {groupByColumns}";
+                string subQuery = $@"SELECT MIN({tablename_A}.{KSDatabaseConstants.ReplaySequenceNumber}) from {tablename_A} {tablename_A} WHERE {joinConditionSubQuery} and {tablename_A}.replaysequencenumber <= {lastRSNUploadPayload} and {tablename_A}.replaysequencenumber NOT IN ({CommaSeparatedReplaySequenceNumber(replaySequenceLookUp)})" + appendString + $" GROUP BY {groupByColumns}";
 
                 subQueries[index++] = subQuery;
             }
@@ -489,16 +489,16 @@ namespace OfflineObjects.MetadataParser
             StringBuilder build = new StringBuilder();
             build.Append("(");
 
-            build = build.Append(prefix + "." + KSDeviceMetadataConstants.SyncChangeTypeAttributeName);
+            build = build.Append(prefix + "." + KSDatabaseConstants.LordevelSyncChangeType);
             build.Append(comparator);
             build.Append((int)action);
 
             if (action == KSSDKObjectRecordAction.create)
             {
                 build = build.Append(operatorString);
-                build = build.Append(prefix + "." + KSDeviceMetadataConstants.SyncChangeTypeAttributeName);
+                build = build.Append(prefix + "." + KSDatabaseConstants.LordevelSyncChangeType);
                 build.Append(comparator);
-                build.Append((int)KSSDKObjectRecordAction.intermediatepartialupdate);
+                build.Append((int)KSSDKObjectRecordAction.deferedAndDontTrackIntermediateUpdates);
             }
             build.Append(")");
 
@@ -564,7 +564,7 @@ namespace OfflineObjects.MetadataParser
                     StringBuilder appendSubQuery = new StringBuilder();
                     foreach (var subQuery in subQueriesForGettingMinReplaySequenceNumberForAllParentAttribute)
                     {
-                        appendSubQuery.Append($" {orOrAndKeyWordString} a.{KSDeviceMetadataConstants.ReplaySequenceAttributeName}{comparatorKey} ifnull(({subQuery}), {long.MaxValue})");
+                        appendSubQuery.Append($" {orOrAndKeyWordString} a.{KSDatabaseConstants.ReplaySequenceNumber}{comparatorKey} ifnull(({subQuery}), {long.MaxValue})");
                     }
 
                     var queryString = $@"SELECT * from {tablename} a where {whereConditionToIncludeIntermediateUpdateChangeType} and {whereConditionForChildRecords} and a.replaysequencenumber <= {lastRSNUploadPayload} and a.replaysequencenumber NOT IN ({CommaSeparatedReplaySequenceNumber(replaySequenceLookUp)}) and a.replaysequencenumber{comparatorKey} ifnull(({subQueryForGettingMinReplaySequenceNumber}), {long.MaxValue})" + appendSubQuery + $" ORDER BY a.replaysequencenumber ASC;";
@@ -573,12 +573,12 @@ namespace OfflineObjects.MetadataParser
                 }
                 else
                 {
-                    throw new KSOfflineObjectsException(KSErrorCode.ObjectMetadataError, "OfflineObjectsError", $"The number of source attributes and target attributes are not same in the given relationship");
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncSourceAndTargetCountForRelatedObjectsNotSame, "OfflineObjectsError", $"The number of source attributes and target attributes are not same in the given relationship");
                 }
             }
             else
             {
-                throw new KSOfflineObjectsException(KSErrorCode.NoRelationshipBetweenOfflineObjects, "OfflineObjectsError", $"{KSMessages.NoRelationshipBetweenOfflineObjects}: {parentRecord.ParentObject.Name + "' and '" + sdkObject.Name}");
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncNoRelationshipFoundBetweenObjects, "OfflineObjectsError", $"{KSSyncErrorMessages.SyncNoRelationshipFoundBetweenObjects}: {parentRecord.ParentObject.Name + "' and '" + sdkObject.Name}");
             }
         }
 
@@ -617,12 +617,12 @@ namespace OfflineObjects.MetadataParser
                 }
                 else
                 {
-                    throw new KSOfflineObjectsException(KSErrorCode.ObjectMetadataError, "OfflineObjectsError", $"The number of source attributes and target attributes are not same in the given relationship");
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncSourceAndTargetCountForRelatedObjectsNotSame, "OfflineObjectsError", $"The number of source attributes and target attributes are not same in the given relationship");
                 }
             }
             else
             {
-                throw new KSOfflineObjectsException(KSErrorCode.NoRelationshipBetweenOfflineObjects, "OfflineObjectsError", $"{KSMessages.NoRelationshipBetweenOfflineObjects}: {parentObject.Name + "' and '" + childObject.Name}");
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncNoRelationshipFoundBetweenObjects, "OfflineObjectsError", $"{KSSyncErrorMessages.SyncNoRelationshipFoundBetweenObjects}: {parentObject.Name + "' and '" + childObject.Name}");
             }
         }
 

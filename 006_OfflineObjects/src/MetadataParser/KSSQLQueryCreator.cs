@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.Collections.Specialized;
 using OfflineObjects.Constants;
-using OfflineObjects.Utils.Database;
 using OfflineObjects.MetadataParser.Keys;
 using OfflineObjects.MetadataParser.Constants;
 using OfflineObjects.Exceptions;
@@ -13,15 +12,12 @@ using OfflineObjects.Setup.Utils;
 using OfflineObjects.ObjectModel;
 using OfflineObjects.Utils;
 using OfflineObjects.Logger;
-using SDKCommons.Constants;
 using SDKCommons.CommonUtility;
 using System.Collections;
 using SDKCommons.Database.QueryBuilder;
-using SDKCommons.Database.QueryBuilder.Base;
 using System.Runtime.InteropServices;
 using SDKCommons.Database;
 using SDKCommons.Exceptions;
-using SDKCommons.Interfaces.EntityObject;
 using OfflineObjects.Interfaces.Capabilities;
 
 namespace OfflineObjects.MetadataParser
@@ -44,7 +40,7 @@ namespace OfflineObjects.MetadataParser
             BasePreparedStatementBuilder preparedStatementBuilder;
             try
             {
-                preparedStatementBuilder = PreparedStatementBuilderFactory.GetPreparedStatementForTableName("konysyncOBJECTDELTACONTEXT");
+                preparedStatementBuilder = PreparedStatementBuilderFactory.GetPreparedStatementForTableName("konysyncOBJECTDELTACONTEXT", PreparedStatementBuilderType.Read);
             }
             catch (DatabaseException exception)
             {
@@ -216,7 +212,7 @@ namespace OfflineObjects.MetadataParser
                     BasePreparedStatementBuilder preparedStatementBuilder;
                     try
                     {
-                        preparedStatementBuilder = PreparedStatementBuilderFactory.GetPreparedStatementForTableName("konysyncOBJECTDELTACONTEXT", PreparedStatementBuilderType.ReplaceOrInsert);
+                        preparedStatementBuilder = PreparedStatementBuilderFactory.GetPreparedStatementForTableName("konysyncOBJECTDELTACONTEXT", PreparedStatementBuilderType.InsertOrReplace);
                     }
                     catch (DatabaseException exception)
                     {
@@ -272,7 +268,7 @@ namespace OfflineObjects.MetadataParser
 
         internal static String GetAttributeFragmentForDDL(KSObjectAttribute attribute, List<string> primaryKeyNames)
         {
-            string attrString = KSCommonUtils.EscapeSQLiteKeywordsFromString(attribute.Name) + " " + attribute.DataType.GetStringValue();
+            string attrString = KSCommonUtils.EscapeSQLiteKeywordsFromString(attribute.Name) + " " + KSStringEnum.GetStringValue(attribute.DataType);
             if (attribute.Length > 0)
             {
                 // The length is written as, for example, "TEXT(20) ".
@@ -344,7 +340,7 @@ namespace OfflineObjects.MetadataParser
         /// </summary>
         private static String GetLordevelBlobRefIdAttributeFragmentForDDL(KSObjectAttribute binaryAttribute)
         {
-            return KSCommonUtils.EscapeSQLiteKeywordsFromString(GetLordevelBlobIdRefAttributeNameForBinaryAttribute(binaryAttribute.Name)) + " " + KSObjectAttributeDataType.Integer.GetStringValue() + " REFERENCES [konysyncBLOBMANAGER](id)";
+            return KSCommonUtils.EscapeSQLiteKeywordsFromString(GetLordevelBlobIdRefAttributeNameForBinaryAttribute(binaryAttribute.Name)) + " " + KSStringEnum.GetStringValue(KSObjectAttributeDataType.Integer) + " REFERENCES [konysyncBLOBMANAGER](id)";
         }
 
         private static String GetLordevelBlobIdRefAttributeNameForBinaryAttribute(String attributeName)
@@ -1177,10 +1173,10 @@ namespace OfflineObjects.MetadataParser
                 // The builder receives the fully qualified name, while the text queries use
                 // GetTableNameForTableType, so tableType only selects the meta columns here.
                 string tableName = ((ICommonCapabilities) records[0].ParentObject).FullyQualifiedName;
-                PreparedStatementBuilderType preparedStatementBuilderType = PreparedStatementBuilderType.BulkInsert;
+                PreparedStatementBuilderType preparedStatementBuilderType = PreparedStatementBuilderType.Create;
                 if (!isBulkInsert)
                 {
-                    preparedStatementBuilderType = PreparedStatementBuilderType.ReplaceOrInsert;
+                    preparedStatementBuilderType = PreparedStatementBuilderType.InsertOrReplace;
                 }
 
                 BasePreparedStatementBuilder preparedStatementBuilder = PreparedStatementBuilderFactory.GetPreparedStatementForTableName(tableName, preparedStatementBuilderType);
@@ -1236,7 +1232,7 @@ namespace OfflineObjects.MetadataParser
 
             // records[0] is read with no check for an empty list, so callers must pass at least
             // one record.
-            return PreparedStatementBuilderFactory.GetPreparedStatementForTableName(((ICommonCapabilities) records[0].ParentObject).FullyQualifiedName, PreparedStatementBuilderType.BulkDelete).AddWhereConditionBuilder(whereConditionBuilder)
+            return PreparedStatementBuilderFactory.GetPreparedStatementForTableName(((ICommonCapabilities) records[0].ParentObject).FullyQualifiedName, PreparedStatementBuilderType.Delete).AddWhereConditionBuilder(whereConditionBuilder)
                 .Build();
         }
 
@@ -1259,7 +1255,7 @@ namespace OfflineObjects.MetadataParser
         private static PreparedStatement GetPartialUpdatePreparedStatementForRecord(KSSDKObjectRecord record, KSTableType tableType)
         {
             // Partial updates use the column-update builder, and this builder ignores tableType.
-            BasePreparedStatementBuilder preparedStatementBuilder = PreparedStatementBuilderFactory.GetPreparedStatementForTableName(((ICommonCapabilities) record.ParentObject).FullyQualifiedName, PreparedStatementBuilderType.ColumnUpdate);
+            BasePreparedStatementBuilder preparedStatementBuilder = PreparedStatementBuilderFactory.GetPreparedStatementForTableName(((ICommonCapabilities) record.ParentObject).FullyQualifiedName, PreparedStatementBuilderType.PartialUpdate);
             KSObjectMetadata metadata = record.ParentObject.Metadata;
 
             List<OrderedDictionary> updateColumnValueWithDataTypesMap = new List<OrderedDictionary>();

@@ -6,7 +6,6 @@ using OfflineObjects.Constants;
 using OfflineObjects.Database;
 using OfflineObjects.Database.QueryBuilder;
 using OfflineObjects.Exceptions;
-using SDKCommons.Utils;
 using OfflineObjects.GenericObject;
 using OfflineObjects.Interfaces.Capabilities;
 using OfflineObjects.Logger;
@@ -65,7 +64,7 @@ namespace OfflineObjects.ORMManager
             try
             {
                 var preparedStatement = PreparedStatementBuilderFactory
-                    .GetPreparedStatementForTableName(tableName, PreparedStatementBuilderType.QUERY_STATEMENT)
+                    .GetPreparedStatementForTableName(tableName, PreparedStatementBuilderType.Read)
                     .AddWhereConditionMap(convertedList).Build();
                 List<Dictionary<string, object>> resultList =
                     KSSyncDatabaseHelper.ExecuteSelectPreparedStatement(preparedStatement);
@@ -450,7 +449,7 @@ namespace OfflineObjects.ORMManager
             try
             {
                 var preparedStatement = PreparedStatementBuilderFactory
-                    .GetPreparedStatementForTableName(tableName, PreparedStatementBuilderType.QUERY_STATEMENT);
+                    .GetPreparedStatementForTableName(tableName, PreparedStatementBuilderType.Read);
                 PreparedStatement statement = null;
                 List<OrderedDictionary> convertedList;
                 var criteria = KSCRUDCriteria.None;
@@ -617,7 +616,7 @@ namespace OfflineObjects.ORMManager
                 KSObjectMetadata objectMetadata = sdkRecord.ParentObject.Metadata;
 
                 var preparedStatementAtcStatementBuilder = PreparedStatementBuilderFactory
-                    .GetPreparedStatementForTableName(tableName, PreparedStatementBuilderType.INSERT_STATEMENT);
+                    .GetPreparedStatementForTableName(tableName, PreparedStatementBuilderType.Create);
                 List<OrderedDictionary> convertedList =
                     KSCommonUtils.ConvertToOrderedKeyValuePairs(sdkRecord.Data, objectMetadata);
 

@@ -11,7 +11,6 @@ namespace OfflineObjects.ORMManager
     using OfflineObjects.Utils;
     using OfflineObjects.Logger;
     using OfflineObjects.Database;
-    using OfflineObjects.TransactionHandler;
 
     /// <summary>
     /// KSCreateORMManager handles all the CREATE operations

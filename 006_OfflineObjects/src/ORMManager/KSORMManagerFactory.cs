@@ -1,7 +1,6 @@
 using OfflineObjects.Constants;
 using OfflineObjects.Exceptions;
 using OfflineObjects.Logger;
-using OfflineObjects.Query;
 using OfflineObjects.Utils;
 
 namespace OfflineObjects.ORMManager

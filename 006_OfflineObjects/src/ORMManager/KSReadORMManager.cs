@@ -411,8 +411,8 @@ namespace OfflineObjects.ORMManager
             try
             {
                 return KSSyncDatabaseHelper.ExecuteSelectPreparedStatement(
-                (distinct ? PreparedStatementBuilderFactory.GetPreparedStatementForTableName(tableName, PreparedStatementBuilderType.DISTINCT)
-                : PreparedStatementBuilderFactory.GetPreparedStatementForTableName(tableName, PreparedStatementBuilderType.SELECT))
+                (distinct ? PreparedStatementBuilderFactory.GetPreparedStatementForTableName(tableName, PreparedStatementBuilderType.ReadDistinct)
+                : PreparedStatementBuilderFactory.GetPreparedStatementForTableName(tableName, PreparedStatementBuilderType.Read))
                         .AddProjectionColumns(projectionColumns)
                         .AddWhereConditionMap((primaryKeys ?? whereCondition))
                         .AddLikeConditionMap(likeCondition)

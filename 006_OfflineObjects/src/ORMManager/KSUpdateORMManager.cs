@@ -136,8 +136,8 @@ namespace OfflineObjects.ORMManager
                 string errorMessage = "SDK object record is null or empty";
                 KSSyncLogger.Instance.LogError("isSDKRecordValid" + errorMessage);
                 throw new KSOfflineObjectsException(
-                    (int)DBErrors.OFFLINE_OBJECTS_DB_ERR_ORM_RECORD_INVALID_DATA,
-                    KSConstants.OFFLINE_OBJECTS_ERROR,
+                    (int)KSSyncErrorCodes.CRUDNullSdkRecord,
+                    KSSyncErrorDomains.OfflineObjects,
                     "Cannot perform ORM operations on null or empty record");
             }
 
@@ -156,7 +156,7 @@ namespace OfflineObjects.ORMManager
                 if (!isUpdateByPK)
                 {
                     Dictionary<string, object> PK = GetPrimaryKeyValuesFromDBRecord(objectMetadata, existingRecord);
-                    DictionaryUtility.AddOrUpdateDictionary(options, KSDBConstants.KS_KEY_SYNC_PRIMARY_KEYS, PK);
+                    DictionaryUtility.AddOrUpdateDictionary(options, KSPublicConstants.PrimaryKeys, PK);
                 }
                 
                 KSSDKObjectRecord sdkrecord = AddPrimaryKeysToSDKRecord(sdkRecord, options);
@@ -242,8 +242,8 @@ namespace OfflineObjects.ORMManager
                             "Related child object:" + (otherMetadata != null ? otherMetadata.FullyQualifiedName : "");
                         KSSyncLogger.Instance.LogError("doExistingParentRecordHaveAssociatedChildRecords" + errorMessage);
                         throw new KSOfflineObjectsException(
-                            (int)ORMErrors.OFFLINE_OBJECTS_ORM_ERR_FOREIGN_KEY_CONSTRAINT_VIOLATION,
-                            KSConstants.OFFLINE_OBJECTS_ERROR,
+                            (int)KSSyncErrorCodes.CRUDReferentialIntegrityViolation,
+                            KSSyncErrorDomains.OfflineObjects,
                             string.Format("{0}: {1}", "Foreign key constraint violation error", errorMessage));
                     }
                 }
@@ -273,8 +273,8 @@ namespace OfflineObjects.ORMManager
                         string errorMessage = "Primary Key " + pk + "=" + objectRecord[pk] + " is sent for update. Updating primary keys is not allowed";
                         KSSyncLogger.Instance.LogError(errorMessage);
                         throw new KSOfflineObjectsException(
-                            (int)ORMErrors.OFFLINE_OBJECTS_ORM_ERR_UPDATE_PRIMARY_KEY,
-                            KSConstants.OFFLINE_OBJECTS_ERROR,
+                            (int)KSSyncErrorCodes.CRUDPrimaryKeysUpdateNotAllowed,
+                            KSSyncErrorDomains.OfflineObjects,
                             string.Format("{0}: {1}", "Updating values for primary key(s) of a record is not allowed", errorMessage));
                     }
                 }
@@ -298,8 +298,8 @@ namespace OfflineObjects.ORMManager
                             String errorMessage = "Primary Key " + existingPK + " is sent for update. Updating primary keys is not allowed";
                             KSSyncLogger.Instance.LogError(errorMessage);
                             throw new KSOfflineObjectsException(
-                                (int)ORMErrors.OFFLINE_OBJECTS_ORM_ERR_UPDATE_PRIMARY_KEY,
-                                KSConstants.OFFLINE_OBJECTS_ERROR,
+                                (int)KSSyncErrorCodes.CRUDPrimaryKeysUpdateNotAllowed,
+                                KSSyncErrorDomains.OfflineObjects,
                                 string.Format("{0}: {1}", "Updating values for primary key(s) of a record is not allowed", errorMessage));
                         }
                     }
@@ -330,7 +330,7 @@ namespace OfflineObjects.ORMManager
             {
                 KSSyncLogger.Instance.LogError("performDBOperation: Error in fetching record from main table!");
                 throw new KSOfflineObjectsException(
-                    (int) ORMErrors.OFFLINE_OBJECTS_ORM_ERR_NO_CORRESPONDING_RECORD_TO_UPDATE, KSConstants.OFFLINE_OBJECTS_ERROR, 
+                    (int) KSSyncErrorCodes.CRUDRecordNotInMainTable, KSSyncErrorDomains.OfflineObjects, 
                     "No record found in the database for given columns values or where condition");
             }
 
@@ -377,26 +377,26 @@ namespace OfflineObjects.ORMManager
                 // When no criteria is supplied, the None branch builds an UPDATE with no WHERE
                 // clause, which applies to every row of the table.
                 KSCRUDCriteria criteria = KSCRUDCriteria.None;
-                DictionaryUtility.TryGetValue(options, KSConstants.CRITERIA, out criteria);
+                DictionaryUtility.TryGetValue(options, KSCRUDConstants.OptionCriteria, out criteria);
 
                 switch (criteria)
                 {
                     case KSCRUDCriteria.PrimaryKeys:
-                        whereColumns = KSCommonUtils.ConvertToOrderedKeyValuePairs(DictionaryUtility.GetValueForKey(options, KSDBConstants.KS_KEY_SYNC_PRIMARY_KEYS) as Dictionary<string, Object>, objectMetadata);
+                        whereColumns = KSCommonUtils.ConvertToOrderedKeyValuePairs(DictionaryUtility.GetValueForKey(options, KSPublicConstants.PrimaryKeys) as Dictionary<string, Object>, objectMetadata);
                         pstmt = builder.AddUpdateColumnsMap(columnsData)
                                 .AddWhereConditionMap(whereColumns)
                                 .Build();
                         break;
 
                     case KSCRUDCriteria.WhereConditionAsAMap:
-                        whereColumns = KSCommonUtils.ConvertToOrderedKeyValuePairs(DictionaryUtility.GetValueForKey(options, KSConstants.WHERECONDN) as Dictionary<string, Object>, objectMetadata);
+                        whereColumns = KSCommonUtils.ConvertToOrderedKeyValuePairs(DictionaryUtility.GetValueForKey(options, KSPublicConstants.CrudOptionWhereCondition) as Dictionary<string, Object>, objectMetadata);
                         pstmt = builder.AddUpdateColumnsMap(columnsData)
                                 .AddWhereConditionMap(whereColumns)
                                 .Build();
                         break;
 
                     case KSCRUDCriteria.WhereConditionAsAString:
-                        object value = DictionaryUtility.GetValueForKey(options, KSConstants.WHERE_CONDITION_AS_STRING);
+                        object value = DictionaryUtility.GetValueForKey(options, KSPublicConstants.CrudOptionWhereConditionAsAString);
                         string whereConditionAsAString = value == null ? null : value.ToString();
                         pstmt = builder.AddUpdateColumnsMap(columnsData)
                                 .AddWhereConditionAsString(whereConditionAsAString)
@@ -435,12 +435,12 @@ namespace OfflineObjects.ORMManager
             {
                 // The blob id key is built as the blob prefix, then the separator, then the
                 // attribute name. Removing it keeps blob references out of the history row.
-                sdkRecord.Data.Remove(KSDBConstants.KS_KEY_SYNC_BLOB_ID + KSDBConstants.KS_KEY_SEPERATOR + blobKey);
+                sdkRecord.Data.Remove(KSDatabaseConstants.LordevelBlobRefIdColumnPrefix + blobKey);
             }
 
             // When intermediate updates are not tracked, the change type is replaced so that later
             // updates can find and overwrite this single history row instead of adding new ones.
-            if (!DictionaryUtility.GetOptionValueOrDefaultForGivenKey(options, KSConstants.TRACK_INTERMEDIATE_UPDATES, defaultValue: true))
+            if (!DictionaryUtility.GetOptionValueOrDefaultForGivenKey(options, KSPublicConstants.TrackIntermediateUpdates, defaultValue: true))
             {
                 // A record already marked for deferred update keeps that information by moving to
                 // the combined deferred state.
@@ -454,7 +454,7 @@ namespace OfflineObjects.ORMManager
                 }
 
                 Dictionary<string, Object> commonMeta = new Dictionary<string, object>();
-                commonMeta.Add(KSDBConstants.KS_KEY_SYNC_CHANGE_TYPE, sdkRecord.Action);
+                commonMeta.Add(KSDatabaseConstants.LordevelSyncChangeType, sdkRecord.Action);
                 List<Dictionary<string, Object>> dataDictionaries = new List<Dictionary<string, object>>();
                 dataDictionaries.Add(sdkRecord.Data);
                 dataDictionaries.Add(commonMeta);
@@ -475,8 +475,8 @@ namespace OfflineObjects.ORMManager
                 // The update is aimed through a literal WHERE string built from the same options
                 // as the count query, so it targets exactly the row that was counted.
                 Dictionary<string, Object> pstmtOptions = new Dictionary<string, object>();
-                pstmtOptions.Add(KSConstants.CRITERIA,KSCRUDCriteria.WhereConditionAsAString);
-                pstmtOptions.Add(KSConstants.WHERE_CONDITION_AS_STRING, KSQueryGenerator.WhereConditionToGetRecordWithTrackIntermediateUpdateSetToOff(options));
+                pstmtOptions.Add(KSCRUDConstants.OptionCriteria,KSCRUDCriteria.WhereConditionAsAString);
+                pstmtOptions.Add(KSPublicConstants.CrudOptionWhereConditionAsAString, KSQueryGenerator.WhereConditionToGetRecordWithTrackIntermediateUpdateSetToOff(options));
 
                 pstmt = GetUpdatePreparedStatement(sdkrecord, pstmtOptions, tableName);
             }
@@ -486,8 +486,8 @@ namespace OfflineObjects.ORMManager
 
                 KSSyncLogger.Instance.LogTrace("buildPreparedStatementForHistoryTable" + errorMessage);
                 throw new KSOfflineObjectsException(
-                    (int)ORMErrors.OFFLINE_OBJECTS_ORM_ERR_GENERIC_ORM_OPERATION, 
-                    KSConstants.OFFLINE_OBJECTS_ERROR, 
+                    (int)KSSyncErrorCodes.CRUDGenericError, 
+                    KSSyncErrorDomains.OfflineObjects, 
                     string.Format("{0}: {1}", "An error occurred in the ORM operation", errorMessage));
             }
 
@@ -502,7 +502,7 @@ namespace OfflineObjects.ORMManager
         {
             KSSyncLogger.Instance.LogTrace("Start");
             KSObjectMetadata objectMetadata = sdkRecord.ParentObject.Metadata;
-            bool isUpdateByPK = DictionaryUtility.GetOptionValueOrDefaultForGivenKey(options, KSConstants.IS_UPDATE_BY_PK, false);
+            bool isUpdateByPK = DictionaryUtility.GetOptionValueOrDefaultForGivenKey(options, KSCRUDConstants.OptionIsUpdateByPK, false);
 
             foreach (Dictionary<string, Object> mObjectExistingRecord in recordsInMainTable)
             {
@@ -512,7 +512,7 @@ namespace OfflineObjects.ORMManager
                 if (!isUpdateByPK)
                 {
                     Dictionary<string, object> PK = GetPrimaryKeyValuesFromDBRecord(objectMetadata, mObjectExistingRecord);
-                    DictionaryUtility.AddOrUpdateDictionary(options, KSDBConstants.KS_KEY_SYNC_PRIMARY_KEYS, PK);
+                    DictionaryUtility.AddOrUpdateDictionary(options, KSPublicConstants.PrimaryKeys, PK);
                 }
                     /* Build SDKRecord to be inserted into OriginalTable
                      * contains Existing record + Operation on record
@@ -520,7 +520,7 @@ namespace OfflineObjects.ORMManager
                 Dictionary<string, object> commonMeta = new Dictionary<string, object>();
                 // The original-table row stores the base ORM action derived from the record's
                 // action code, not the record's own action.
-                commonMeta.Add(KSDBConstants.KS_KEY_SYNC_CHANGE_TYPE, KSCommonUtils.GetBaseORMActionFromRecordActionCode((int)sdkRecord.Action));
+                commonMeta.Add(KSDatabaseConstants.LordevelSyncChangeType, KSCommonUtils.GetBaseORMActionFromRecordActionCode((int)sdkRecord.Action));
                 List<Dictionary<string, object>> dataDictionaries = new List<Dictionary<string, object>>();
                 dataDictionaries.Add(mObjectExistingRecord);
                 dataDictionaries.Add(commonMeta);
@@ -532,7 +532,7 @@ namespace OfflineObjects.ORMManager
                 PreparedStatement pstmtForOriginalTable = BuildPreparedStatementForOriginalTable(sdkRecordToBeInserted, options);
                 statements.Add(pstmtForOriginalTable);
 
-                if (DictionaryUtility.GetOptionValueOrDefaultForGivenKey(options, KSConstants.TRACK_CHANGES, defaultValue: true))
+                if (DictionaryUtility.GetOptionValueOrDefaultForGivenKey(options, KSPublicConstants.TrackChanges, defaultValue: true))
                 {
                     /* Build SDKRecord to be inserted into History table
                     * contains: Existing record + To be Updated values + common meta info

@@ -64,7 +64,7 @@ namespace OfflineObjects.ObjectModel
 
         private void SetOperationObjectByType(KSObjectOperationType ksObjectOperationType, KSOperationObject operationObject)
         {
-            operationsDictionary.AddOrUpdateDictionary(ksObjectOperationType,operationObject);
+            DictionaryUtility.AddOrUpdateDictionary(operationsDictionary, ksObjectOperationType, operationObject);
         }
 
         /// <summary>

@@ -128,7 +128,7 @@ namespace OfflineObjects.ObjectModel
             {
                 dictValue.Add(value);
             }
-            dependencyDictionary.AddOrUpdateDictionary(key, dictValue);
+            DictionaryUtility.AddOrUpdateDictionary(dependencyDictionary, key, dictValue);
         }
 
     }

@@ -40,10 +40,10 @@ namespace OfflineObjects.RequestBuilders
             {
                 var operationTypes = operations.GetAllowedOperations();
                 List<KSSDKObjectRecordAction> recordActions = new List<KSSDKObjectRecordAction>();
-                // Every allowed operation except None maps by name, ignoring case, to a record
+                // Every allowed operation except Get maps by name, ignoring case, to a record
                 // action; a name with no matching action makes Enum.Parse throw.
                 foreach (KSObjectOperationType opType in operationTypes)
-                    if (opType != KSObjectOperationType.None)
+                    if (opType != KSObjectOperationType.Get)
                         recordActions.Add((KSSDKObjectRecordAction)Enum.Parse(typeof(KSSDKObjectRecordAction), opType.ToString(), true));
                 // Records marked as not tracking intermediate updates are always read as well,
                 // whatever operations are allowed.

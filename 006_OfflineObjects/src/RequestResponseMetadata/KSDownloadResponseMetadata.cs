@@ -82,12 +82,12 @@ namespace OfflineObjects.RequestResponseMetadata
 
         public void SetDownloadResponseMetadata(KSObjectDownloadResponseMetadata objectDownloadResponseMetadata, string objectName)
         {
-            ObjectLevelDownloadResponseMetadata.AddOrUpdateDictionary(objectName, objectDownloadResponseMetadata);
+            DictionaryUtility.AddOrUpdateDictionary(ObjectLevelDownloadResponseMetadata, objectName, objectDownloadResponseMetadata);
         }
 
         public KSObjectDownloadResponseMetadata DownloadResponseMetadataFor(string objectName)
         {
-            return ObjectLevelDownloadResponseMetadata.GetValueForKey(objectName);
+            return DictionaryUtility.GetValueForKey(ObjectLevelDownloadResponseMetadata, objectName);
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System;
 using OfflineObjects.Exceptions;
 using OfflineObjects.Constants;
 using OfflineObjects.GenericObject;
+using OfflineObjects.Interfaces.Capabilities;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using OfflineObjects.Utils;
@@ -100,7 +101,7 @@ namespace OfflineObjects.ResponseParsers
                     if (errorMessage != null)
                     {
                         KSSyncLogger.Instance.LogError("Upload record failed for OBJECT " + objectName + " with ERROR MESSAGE " + errorMessage);
-                        syncErrors.AddRange(KSSyncErrorsUtils.FormatSyncErrors(sdkObject.ObjectServiceName, new List<string> { errorMessage }, primaryKeyMap, sdkObjectRecord.OpStatus, objectName));
+                        syncErrors.AddRange(KSSyncErrorsUtils.FormatSyncErrors(((ICommonCapabilities)sdkObject).ObjectServiceName, new List<string> { errorMessage }, primaryKeyMap, sdkObjectRecord.OpStatus, objectName));
                         continue;
                     }
                     else
@@ -123,7 +124,7 @@ namespace OfflineObjects.ResponseParsers
                         // uploaded and is added below.
                         if (intermediateErrors != null && intermediateErrors.Count > 0)
                         {
-                            syncErrors.AddRange(KSSyncErrorsUtils.FormatSyncErrors(sdkObject.ObjectServiceName, intermediateErrors, primaryKeyMap, sdkObjectRecord.OpStatus, objectName));
+                            syncErrors.AddRange(KSSyncErrorsUtils.FormatSyncErrors(((ICommonCapabilities)sdkObject).ObjectServiceName, intermediateErrors, primaryKeyMap, sdkObjectRecord.OpStatus, objectName));
                         }
                     }
                     sdkObjectRecord.ParentObject = sdkObject;
@@ -137,7 +138,7 @@ namespace OfflineObjects.ResponseParsers
 
 					sdkObject.SetOfPrimaryKeyValuePairs.Add(objPrimaryKeyMap);
 
-					List<string> childObjects = KSMetadataUtils.GetRelatedObjectNameList(sdkObject);
+					string[] childObjects = KSMetadataUtils.GetRelatedObjectNameList(sdkObject);
 					foreach (string childObjectName in childObjects)
 					{
 						// The indexer result is cast directly, so a child value that is not a JSON
@@ -189,7 +190,7 @@ namespace OfflineObjects.ResponseParsers
 
 		private KSSDKObject GetSDKObjectByObjectName(string objectName)
 		{
-			KSSDKObject sdkObject = successObjectsMap.GetValueForKey(objectName);
+			KSSDKObject sdkObject = DictionaryUtility.GetValueForKey(successObjectsMap, objectName);
 			if (sdkObject == null) {
 				sdkObject = new KSSDKObject(objectName);
 				successObjectsMap.Add(objectName, sdkObject);

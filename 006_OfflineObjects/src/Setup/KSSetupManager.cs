@@ -123,7 +123,7 @@ namespace OfflineObjects.Setup
             lock (this)
             {
                 TaskState taskState = taskEvent.CurrentTaskState;
-                if (taskState == TaskState.COMPLETED || taskState == TaskState.FAILED)
+                if (taskState == TaskState.Ended || taskState == TaskState.Errored)
                 {
                     DictionaryUtility.TryGetValue(taskEvent.InputContext, "objectServiceMetadataContext", out KSObjectServiceMetadataContext objectServiceMetadataContext);
                     string objectServiceName = objectServiceMetadataContext?.Name;
@@ -135,7 +135,7 @@ namespace OfflineObjects.Setup
                     {
                         Interlocked.Increment(ref refreshCounter);
 
-                        if (taskState == TaskState.COMPLETED)
+                        if (taskState == TaskState.Ended)
                         {
                             KSSyncLogger.Instance.LogDebug("Finished refreshing metadata for Object service, " + objectServiceName);
                             // Throws if a completed task's output has no "rootMetadataObject" key.
@@ -176,14 +176,14 @@ namespace OfflineObjects.Setup
         {
             if(SetupStatus.FailedObjectServices.Count > 0)
             {
-                KSOfflineObjectsException offlineObjectsException = new KSOfflineObjectsException((int)KSOfflineObjectsErrorCode.KS_AGG_ERROR_METADATA_ERROR,
+                KSOfflineObjectsException offlineObjectsException = new KSOfflineObjectsException((int)KSSyncErrorCodes.SetupMetadataRefreshError,
                                                                                                   "OfflineObjectsError",
 																								  string.Format("{0}: {1}", "Metadata refresh failed with an error", "setupStatus: " + SetupStatus.ToString()));
                 SetupCompletionHandler.OnCompletion(null, offlineObjectsException);
                 return;
             }
             Dictionary<string,object> result = new Dictionary<string, object>();
-            result.Add("status", (int)KSOfflineObjectsErrorCode.KS_AGG_SUCCESS);
+            result.Add("status", (int)KSSyncErrorCodes.StatusSuccess);
             SetupCompletionHandler.OnCompletion(result, null);
         }
 
@@ -199,7 +199,7 @@ namespace OfflineObjects.Setup
                 return offlineObjectException;
             }
             // Throws if the context has no "ErrorContext" key.
-            return new KSOfflineObjectsException((int)KSOfflineObjectsErrorCode.KS_AGG_ERROR_METADATA_ERROR,
+            return new KSOfflineObjectsException((int)KSSyncErrorCodes.SetupMetadataRefreshError,
                                                   "OfflineObjectsError",
                                                   string.Format("{0}: {1}", "Metadata refresh failed with an error", "Unknown error in metadata manager "),
                                                   context["ErrorContext"] as List<Exception>);
@@ -280,7 +280,7 @@ namespace OfflineObjects.Setup
             // null.
             if (objectMetaData == null)
             {
-                throw new KSOfflineObjectsException((int)KSOfflineObjectsErrorCode.KS_AGG_ERROR_OBJECT_METADATA_NOT_FOUND,
+                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.SetupObjectMetadataNotFound,
                                                     "OfflineObjectsError",
                                                     string.Format("{0}: {1}", "Object metadata not found for the given offline object", name));
             }
@@ -296,7 +296,7 @@ namespace OfflineObjects.Setup
                             + name
                             + " in " + namespaceName + " namespace and " + objectServiceName + " object service.";
 
-                throw new KSOfflineObjectsException((int)KSOfflineObjectsErrorCode.KS_AGG_ERROR_OBJECT_METADATA_NOT_FOUND,
+                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.SetupObjectMetadataNotFound,
                                                     "OfflineObjectsError",
                                                     string.Format("{0}: {1}", "Object metadata not found for the given offline object", errorCondition + " " + name));
             }
@@ -343,7 +343,7 @@ namespace OfflineObjects.Setup
                                                        + name
                                                        + " in " + namespaceName + " namespace and " + objectServiceName + " object service");
 
-                        throw new KSOfflineObjectsException((int)KSOfflineObjectsErrorCode.KS_AGG_ERROR_NAMESPACE_METADATA_NOT_FOUND,
+                        throw new KSOfflineObjectsException((int)KSSyncErrorCodes.SetupNamespaceMetadataNotFound,
                                                                 "OfflineObjectsError",
                                                                 string.Format("{0}: {1}", "Namespace metadata not found for the given offline object", name));
                     }
@@ -354,7 +354,7 @@ namespace OfflineObjects.Setup
                                                        + name
                                                        + " in " + namespaceName + " namespace and " + objectServiceName + " object service");
 
-                    throw new KSOfflineObjectsException((int)KSOfflineObjectsErrorCode.KS_AGG_ERROR_NAMESPACE_METADATA_NOT_FOUND,
+                    throw new KSOfflineObjectsException((int)KSSyncErrorCodes.SetupNamespaceMetadataNotFound,
                                                             "OfflineObjectsError",
                                                             string.Format("{0}: {1}", "Namespace metadata not found for the given offline object", name));
                 }
@@ -366,7 +366,7 @@ namespace OfflineObjects.Setup
                                                + name
                                                + " in " + namespaceName + " namespace and " + objectServiceName + " object service");
 
-                throw new KSOfflineObjectsException((int)KSOfflineObjectsErrorCode.KS_AGG_ERROR_ROOT_METADATA_NOT_FOUND,
+                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.SetupRootMetadataNotFound,
                                                         "OfflineObjectsError",
                                                         string.Format("{0}: {1}", "Root metadata not found for the given offline object", name));
             }

@@ -110,7 +110,7 @@ namespace OfflineObjects.Subtasks
                 KSSyncLogger.Instance.LogInfo("retrieved metadata JSON response for Object service, " + InputContext["objectServiceName"]);
                 // Add throws if "metadataJSONString" is already present in outputContext.
                 outputContext.Add("metadataJSONString", response);
-                State = TaskState.Complete;
+                State = TaskState.Ended;
             }
         }
 

@@ -98,7 +98,7 @@ namespace OfflineObjects.Subtasks
                 }
                 // Reached only if no KSOfflineObjectsException was thrown; other exception types
                 // escape without setting any state.
-                State = TaskState.Complete;
+                State = TaskState.Ended;
             }
             catch (KSOfflineObjectsException e)
             {                

@@ -5,7 +5,6 @@ using OfflineObjects.Interfaces.Handlers;
 using OfflineObjects.GenericObject;
 using OfflineObjects.Constants;
 using OfflineObjects.Utils;
-using OfflineObjects.Movers;
 using OfflineObjects.Logger;
 using SDKCommons.CommonUtility;
 using OfflineObjects.Stats;
@@ -34,7 +33,7 @@ namespace OfflineObjects.SyncMFInterface
             if (string.IsNullOrWhiteSpace(name))
             {
                 KSSyncLogger.Instance.LogError("Cannot create Offline Object with name as null or empty string");
-                throw new KSOfflineObjectsException(2400, KSErrorMessages.OFFLINE_OBJECTS_ERR_TITLE, "Cannot create Offline Object with name as null or empty string");
+                throw new KSOfflineObjectsException(2400, KSSyncErrorDomains.OfflineObjects, "Cannot create Offline Object with name as null or empty string");
             }
             try
             {
@@ -67,7 +66,7 @@ namespace OfflineObjects.SyncMFInterface
             if(string.IsNullOrWhiteSpace(name))
             {
                 KSSyncLogger.Instance.LogError("Cannot create Offline Object with name as null or empty string");
-                throw new KSOfflineObjectsException(2400, KSErrorMessages.OFFLINE_OBJECTS_ERR_TITLE, "Cannot create Offline Object with name as null or empty string");
+                throw new KSOfflineObjectsException(2400, KSSyncErrorDomains.OfflineObjects, "Cannot create Offline Object with name as null or empty string");
             }
             try
             {
@@ -174,8 +173,8 @@ namespace OfflineObjects.SyncMFInterface
                     // Exceptions that are not KSOfflineObjectsException are wrapped with the ORM
                     // error code, so callbacks only ever receive KSOfflineObjectsException, with
                     // the cause kept as the inner exception.
-                    KSOfflineObjectsException owe = new KSOfflineObjectsException(KSErrorMessages.ORM_OPERATION_ERR_CODE, KSErrorMessages.OFFLINE_OBJECTS_ERR_TITLE,
-                        string.Format("{0}: {1}", KSErrorMessages.ORM_OPERATION_ERR, e.Message), e);
+                    KSOfflineObjectsException owe = new KSOfflineObjectsException(KSSyncErrorCodes.CRUDGenericError, KSSyncErrorDomains.OfflineObjects,
+                        string.Format("{0}: {1}", KSSyncErrorMessages.CRUDGenericError, e.Message), e);
 
                     owe.UserInfo = KSCommonUtils.GetUserInfo(this.syncObject,owe);
                     syncCallback.OnFailure(owe);
@@ -242,8 +241,8 @@ namespace OfflineObjects.SyncMFInterface
                 success = false;
                 if (syncCallback != null)
                 {
-                    KSOfflineObjectsException koe = new KSOfflineObjectsException(KSErrorMessages.ORM_OPERATION_ERR_CODE, KSErrorMessages.OFFLINE_OBJECTS_ERR_TITLE,
-                        string.Format("{0}: {1}", KSErrorMessages.ORM_OPERATION_ERR, e.Message), e);
+                    KSOfflineObjectsException koe = new KSOfflineObjectsException(KSSyncErrorCodes.CRUDGenericError, KSSyncErrorDomains.OfflineObjects,
+                        string.Format("{0}: {1}", KSSyncErrorMessages.CRUDGenericError, e.Message), e);
                     koe.UserInfo = KSCommonUtils.GetUserInfo(this.syncObject, koe);
                     syncCallback.OnFailure(koe);
                 }
@@ -279,7 +278,7 @@ namespace OfflineObjects.SyncMFInterface
                 Dictionary<string, object> mergedOptions = new Dictionary<string, object>();
                 if (options != null)
                 {
-                    mergedOptions.MergeDictionary(options);
+                    DictionaryUtility.MergeDictionary(mergedOptions, options);
                 }
                 // Add, not AddOrUpdate, is used, so a caller options map that already holds
                 // isUpdateByPK makes this throw, and that is reported as an ORM operation failure.
@@ -309,8 +308,8 @@ namespace OfflineObjects.SyncMFInterface
                 success = false;
                 if (syncCallback != null)
                 {
-                    KSOfflineObjectsException koe = new KSOfflineObjectsException(KSErrorMessages.ORM_OPERATION_ERR_CODE, KSErrorMessages.OFFLINE_OBJECTS_ERR_TITLE,
-                        string.Format("{0}: {1}", KSErrorMessages.ORM_OPERATION_ERR, e.Message), e);
+                    KSOfflineObjectsException koe = new KSOfflineObjectsException(KSSyncErrorCodes.CRUDGenericError, KSSyncErrorDomains.OfflineObjects,
+                        string.Format("{0}: {1}", KSSyncErrorMessages.CRUDGenericError, e.Message), e);
                     koe.UserInfo = KSCommonUtils.GetUserInfo(this.syncObject, koe);
                     syncCallback.OnFailure(koe);
                 }
@@ -354,9 +353,9 @@ namespace OfflineObjects.SyncMFInterface
                 // predicate.
                 if (DictionaryUtility.IsNonEmptyDictionary(options))
                 {
-                    mergedOptions.MergeDictionary(options);
+                    DictionaryUtility.MergeDictionary(mergedOptions, options);
                 }
-                mergedOptions.AddOrUpdateDictionary("isUpdateByPK", false);
+                DictionaryUtility.AddOrUpdateDictionary(mergedOptions, "isUpdateByPK", false);
                 updatedCount = this.syncObject.UpdateRecordsInDatabase(objectRecord, mergedOptions);
                 KSSyncLogger.Instance.LogDebug("Completed update record operation");
             }
@@ -372,8 +371,8 @@ namespace OfflineObjects.SyncMFInterface
             {
                 // This wrapper drops the inner exception, unlike the other methods, so the
                 // original stack trace is only in the log.
-                KSOfflineObjectsException koe = new KSOfflineObjectsException(KSErrorMessages.ORM_OPERATION_ERR_CODE, KSErrorMessages.OFFLINE_OBJECTS_ERR_TITLE,
-                    string.Format("{0}: {1}", KSErrorMessages.ORM_OPERATION_ERR, e.Message));
+                KSOfflineObjectsException koe = new KSOfflineObjectsException(KSSyncErrorCodes.CRUDGenericError, KSSyncErrorDomains.OfflineObjects,
+                    string.Format("{0}: {1}", KSSyncErrorMessages.CRUDGenericError, e.Message));
 
                 koe.UserInfo = KSCommonUtils.GetUserInfo(this.syncObject, koe);
                 string loggerMessage = "Record Updation failed with error " + e.Message;
@@ -408,7 +407,7 @@ namespace OfflineObjects.SyncMFInterface
                 Dictionary<string, object> mergedOptions = new Dictionary<string, object>();
                 if (options != null)
                 {
-                    mergedOptions.MergeDictionary(options);
+                    DictionaryUtility.MergeDictionary(mergedOptions, options);
                 }
                 // Add throws if the caller already set isDeleteByPK, and that surfaces through the
                 // generic catch as an ORM operation failure.
@@ -438,8 +437,8 @@ namespace OfflineObjects.SyncMFInterface
                 success = false;
                 if (syncCallback != null)
                 {
-                    KSOfflineObjectsException koe = new KSOfflineObjectsException(KSErrorMessages.ORM_OPERATION_ERR_CODE, KSErrorMessages.OFFLINE_OBJECTS_ERR_TITLE,
-                        string.Format("{0}: {1}", KSErrorMessages.ORM_OPERATION_ERR, e.Message), e);
+                    KSOfflineObjectsException koe = new KSOfflineObjectsException(KSSyncErrorCodes.CRUDGenericError, KSSyncErrorDomains.OfflineObjects,
+                        string.Format("{0}: {1}", KSSyncErrorMessages.CRUDGenericError, e.Message), e);
                     koe.UserInfo = KSCommonUtils.GetUserInfo(this.syncObject, koe);
                     syncCallback.OnFailure(koe);
                 }
@@ -474,7 +473,7 @@ namespace OfflineObjects.SyncMFInterface
                 Dictionary<string, object> mergedOptions = new Dictionary<string, object>();
                 if (options != null)
                 {
-                    mergedOptions.MergeDictionary(options);
+                    DictionaryUtility.MergeDictionary(mergedOptions, options);
                 }
                 // Same rule as DeleteByPK: a caller key isDeleteByPK makes Add throw instead of
                 // being overridden.
@@ -492,8 +491,8 @@ namespace OfflineObjects.SyncMFInterface
             }
             catch (Exception e)
             {
-                KSOfflineObjectsException koe = new KSOfflineObjectsException(KSErrorMessages.ORM_OPERATION_ERR_CODE, KSErrorMessages.OFFLINE_OBJECTS_ERR_TITLE,
-                    string.Format("{0}: {1}", KSErrorMessages.ORM_OPERATION_ERR, e.Message), e);
+                KSOfflineObjectsException koe = new KSOfflineObjectsException(KSSyncErrorCodes.CRUDGenericError, KSSyncErrorDomains.OfflineObjects,
+                    string.Format("{0}: {1}", KSSyncErrorMessages.CRUDGenericError, e.Message), e);
 
                 koe.UserInfo = KSCommonUtils.GetUserInfo(this.syncObject, koe);
 
@@ -555,8 +554,8 @@ namespace OfflineObjects.SyncMFInterface
                 {
                     // Wrapped like the CRUD methods so the failure callback always receives
                     // KSOfflineObjectsException; UserInfo is not attached on this path.
-                    syncCallback.OnFailure(new KSOfflineObjectsException(KSErrorMessages.ORM_OPERATION_ERR_CODE, KSErrorMessages.OFFLINE_OBJECTS_ERR_TITLE,
-                        string.Format("{0}: {1}", KSErrorMessages.ORM_OPERATION_ERR, e.Message), e));
+                    syncCallback.OnFailure(new KSOfflineObjectsException(KSSyncErrorCodes.CRUDGenericError, KSSyncErrorDomains.OfflineObjects,
+                        string.Format("{0}: {1}", KSSyncErrorMessages.CRUDGenericError, e.Message), e));
                 }
                 else
                 {
@@ -632,13 +631,13 @@ namespace OfflineObjects.SyncMFInterface
                             // updatedOptions, so the getSyncStats lookup below reads the same map
                             // the caller passed; when the caller passed null, this extension is
                             // reached with null.
-                            if (options.ShouldSendSyncStatsInResponse())
+                            if (KSOptionsHelper.ShouldSendSyncStatsInResponse(options))
                             {
                                 // getSyncStats is read through ToString, so a string or a boolean
                                 // value both work; sendLastSyncOnly is true only when that text
                                 // maps to KSStatsOptions.True, and other accepted values ask for
                                 // the fuller stats.
-                                bool sendLastSyncOnly = (options["getSyncStats"].ToString().SendSyncStatsInResponse() == KSStatsOptions.True);
+                                bool sendLastSyncOnly = (KSOptionsHelper.SendSyncStatsInResponse(options["getSyncStats"].ToString()) == KSStatsOptions.True);
 
                                 Dictionary<string, object> syncStatsDic = syncStats.ToDictionary(sendLastSyncOnly);
 
@@ -653,8 +652,8 @@ namespace OfflineObjects.SyncMFInterface
                         string errorMessage = "Resultant object of object sync is not a instance of Dictionary.";
                         KSSyncLogger.Instance.LogError("startSync" + errorMessage);
                         Dictionary<string, object> resultDic = new Dictionary<string, object>(2);
-                        KSOfflineObjectsException koe = new KSOfflineObjectsException(KSErrorMessages.SYNC_OPERATION_ERR_CODE, KSErrorMessages.OFFLINE_OBJECTS_ERR_TITLE,
-                            string.Format("{0}: {1}", KSErrorMessages.SYNC_OPERATION_ERR, errorMessage));
+                        KSOfflineObjectsException koe = new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericError, KSSyncErrorDomains.OfflineObjects,
+                            string.Format("{0}: {1}", KSSyncErrorMessages.SyncGenericError, errorMessage));
                         koe.UserInfo = KSCommonUtils.GetUserInfo(this.syncObject, koe);
                         resultDic.Add("errors", koe);
 
@@ -771,8 +770,8 @@ namespace OfflineObjects.SyncMFInterface
             {
                 string loggerMessage = "Record mark for upload failed with error " + e.Message;
                 KSSyncLogger.Instance.LogError(loggerMessage);
-                KSSyncMFUtils.InvokeFailureCallback(syncCallback, new KSOfflineObjectsException(KSErrorMessages.ORM_OPERATION_ERR_CODE, KSErrorMessages.OFFLINE_OBJECTS_ERR_TITLE,
-                        string.Format("{0}: {1}", KSErrorMessages.ORM_OPERATION_ERR, e.Message), e), typeof(KSSDKObjectSync).Name, "Callbacks are not provided. " + loggerMessage);
+                KSSyncMFUtils.InvokeFailureCallback(syncCallback, new KSOfflineObjectsException(KSSyncErrorCodes.CRUDGenericError, KSSyncErrorDomains.OfflineObjects,
+                        string.Format("{0}: {1}", KSSyncErrorMessages.CRUDGenericError, e.Message), e), typeof(KSSDKObjectSync).Name, "Callbacks are not provided. " + loggerMessage);
                 return;
                 
             }
@@ -802,8 +801,8 @@ namespace OfflineObjects.SyncMFInterface
             {
                 string loggerMessage = "fetching deferred primary keys failed with error " + e.Message;
                 KSSyncLogger.Instance.LogError(loggerMessage);
-                KSSyncMFUtils.InvokeFailureCallback(syncCallback, new KSOfflineObjectsException(KSErrorMessages.ORM_OPERATION_ERR_CODE, KSErrorMessages.OFFLINE_OBJECTS_ERR_TITLE,
-                        string.Format("{0}: {1}", KSErrorMessages.ORM_OPERATION_ERR, e.Message), e), typeof(KSSDKObjectSync).Name, "Callbacks are not provided. " + loggerMessage);
+                KSSyncMFUtils.InvokeFailureCallback(syncCallback, new KSOfflineObjectsException(KSSyncErrorCodes.CRUDGenericError, KSSyncErrorDomains.OfflineObjects,
+                        string.Format("{0}: {1}", KSSyncErrorMessages.CRUDGenericError, e.Message), e), typeof(KSSDKObjectSync).Name, "Callbacks are not provided. " + loggerMessage);
                 return;
                 
             }
@@ -839,8 +838,8 @@ namespace OfflineObjects.SyncMFInterface
                 string loggerMessage = "clearData is failed with error: " + e.Message;
                 // Unknown errors here use the clear-data error code instead of the ORM code used
                 // by the other methods, so callers can tell this failure apart.
-                KSSyncMFUtils.InvokeFailureCallback(callback, new KSOfflineObjectsException(KSErrorMessages.OFFLINE_OBJ_CLEAR_DATA_UNKNOWN_ERROR_CODE, KSErrorMessages.OFFLINE_OBJECTS_ERR_TITLE,
-                        string.Format("{0}: {1}", KSErrorMessages.OFFLINE_OBJ_CLEAR_DATA_UNKNOWN_ERROR_MSG, e.Message), e), typeof(KSSDKObjectSync).Name, "Callbacks are not provided. " + loggerMessage);
+                KSSyncMFUtils.InvokeFailureCallback(callback, new KSOfflineObjectsException(KSSyncErrorCodes.SyncObjectClearData, KSSyncErrorDomains.OfflineObjects,
+                        string.Format("{0}: {1}", KSSyncErrorMessages.SyncObjectClearData, e.Message), e), typeof(KSSDKObjectSync).Name, "Callbacks are not provided. " + loggerMessage);
             }
         }
     }

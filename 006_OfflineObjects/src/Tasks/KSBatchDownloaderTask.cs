@@ -28,7 +28,7 @@ namespace OfflineObjects.Tasks
                 // Errors are collected before the stop check, so the failing batch's errors are
                 // kept too.
                 AccumulateDownloadBatchSyncErrors();
-                if (state == TaskState.ERROR)
+                if (state == TaskState.Errored)
                 {
                     KSSyncLogger.Instance.LogDebug("Previous batch errored, terminating the current download batch");
                     shouldIterate = false;

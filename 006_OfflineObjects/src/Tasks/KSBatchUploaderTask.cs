@@ -46,9 +46,9 @@ namespace OfflineObjects.Tasks
                 }
                 // One completed batch is enough to mark the whole upload as not a complete
                 // failure, unless a later batch fails fatally.
-                if (state == TaskFramework.Constants.TaskState.Completed)
+                if (state == TaskFramework.Constants.TaskState.Ended)
                     isCompleteFailure = false;
-                else if (state == TaskFramework.Constants.TaskState.Failed && IsBatchFailedWithFatalError())
+                else if (state == TaskFramework.Constants.TaskState.Errored && IsBatchFailedWithFatalError())
                 {
                     // A fatal failure overrides "hasMoreRecords" so no further batches are sent.
                     shouldIterate = false;

@@ -178,7 +178,7 @@ namespace OfflineObjects.Tasks
                 {
                     SDKCommons.CommonUtility.DictionaryUtility.AddOrUpdateDictionary(outputContext, kvp.Key, kvp.Value);
                 }
-                State = TaskFramework.Constants.TaskState.Completed;
+                State = TaskFramework.Constants.TaskState.Ended;
             }
         }
         #endregion

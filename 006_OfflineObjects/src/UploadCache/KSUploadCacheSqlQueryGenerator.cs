@@ -23,7 +23,7 @@ namespace OfflineObjects.UploadCache
             try
             {
                 BasePreparedStatementBuilder preparedStatementBuilder = PreparedStatementBuilderFactory
-                                .GetPreparedStatementForTableName("konysyncUPLOADCACHE", PreparedStatementBuilderType.INSERT);
+                                .GetPreparedStatementForTableName("konysyncUPLOADCACHE", PreparedStatementBuilderType.Create);
 
                 List<OrderedDictionary> valuesMap = new List<OrderedDictionary>();
                 valuesMap.Add(new OrderedDictionary() { { "object_name"
@@ -62,7 +62,7 @@ namespace OfflineObjects.UploadCache
             try
             {
                 BasePreparedStatementBuilder preparedStatementBuilder = PreparedStatementBuilderFactory
-                               .GetPreparedStatementForTableName("konysyncUPLOADCACHE", PreparedStatementBuilderType.SELECT);
+                               .GetPreparedStatementForTableName("konysyncUPLOADCACHE", PreparedStatementBuilderType.Read);
 
                 List<OrderedDictionary> whereMap = new List<OrderedDictionary>();
 
@@ -82,7 +82,7 @@ namespace OfflineObjects.UploadCache
             try
             {
                 BasePreparedStatementBuilder preparedStatementBuilder = PreparedStatementBuilderFactory
-                                    .GetPreparedStatementForTableName("konysyncUPLOADCACHE", PreparedStatementBuilderType.DELETE);
+                                    .GetPreparedStatementForTableName("konysyncUPLOADCACHE", PreparedStatementBuilderType.Delete);
 
                 if (objectName != null)
                 {
@@ -134,7 +134,7 @@ namespace OfflineObjects.UploadCache
             try
             {
                 BasePreparedStatementBuilder preparedStatementBuilder = PreparedStatementBuilderFactory
-                                .GetPreparedStatementForTableName("konysyncUPLOADCACHE", PreparedStatementBuilderType.SELECT);
+                                .GetPreparedStatementForTableName("konysyncUPLOADCACHE", PreparedStatementBuilderType.Read);
 
                 preparedStatementBuilder.AddProjectionColumns(new List<string>()
                 {

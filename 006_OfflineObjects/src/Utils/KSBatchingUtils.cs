@@ -9,11 +9,9 @@ using OfflineObjects;
 using OfflineObjects.Logger;
 using SDKCommons;
 using SDKCommons.CommonUtility;
-using Foundation.Logger;
 using OfflineObjects.ObjectModel;
 using OfflineObjects.MetadataParser.Constants;
 using System.Linq;
-using OfflineObjects.MetadataLoader;
 using OfflineObjects.GenericObject;
 
 namespace OfflineObjects.Utils

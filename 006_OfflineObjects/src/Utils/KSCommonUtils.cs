@@ -6,7 +6,6 @@ using OfflineObjects;
 using SDKCommons;
 using SDKCommons.CommonUtility;
 using System.Collections.Specialized;
-using Foundation.Logger;
 using OfflineObjects.ObjectModel;
 using OfflineObjects.MetadataParser.Constants;
 using System.Linq;
@@ -205,7 +204,7 @@ namespace OfflineObjects.Utils
             // Only the no-internet error code counts as an invalid response. A null exception or
             // any other error is treated as a valid response.
             return (networkException == null ||
-                    networkException.ErrorCode != (int)LordevelOfflineObjectsError.OOS_NO_INTERNET_CONNECTION);
+                    networkException.ErrorCode != (int)KSNetworkErrorCodes.NetworkCannotConnectToHost);
         }
 
         /**
@@ -262,7 +261,7 @@ namespace OfflineObjects.Utils
                 {
                     string msg = "primary key value is null or not present for key " + pkName + " in options";
                     KSSyncLogger.Instance.LogError("ArePrimaryKeyAttributeValuesPresent : " + msg);
-                    throw new KSOfflineObjectsException((int)OfflineObjectsException.PRIMARY_KEY_NOT_SPECIFIED, "OfflineObjectsError", string.Format("{0}: {1}", "Primary key values cannot be null or empty", msg));
+                    throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDNullOrEmptyPrimaryKeyValue, "OfflineObjectsError", string.Format("{0}: {1}", "Primary key values cannot be null or empty", msg));
                 }
             }
         	return ArePrimaryKeyValuesPresent;
@@ -282,11 +281,11 @@ namespace OfflineObjects.Utils
             {
                 case KSSDKObjectRecordAction.deferredupdate:
                 case KSSDKObjectRecordAction.dontTrackIntermediateUpdates:
-                    return (int)KSORMObjectRecordAction.update;
+                    return (int)KSSDKObjectRecordAction.update;
                 case KSSDKObjectRecordAction.deferredcreate:
-                    return (int)KSORMObjectRecordAction.create;
+                    return (int)KSSDKObjectRecordAction.create;
                 case KSSDKObjectRecordAction.deferreddelete:
-                    return (int)KSORMObjectRecordAction.delete;
+                    return (int)KSSDKObjectRecordAction.delete;
                 default:
                     return (int)action;
 
@@ -319,7 +318,7 @@ namespace OfflineObjects.Utils
                     KSSyncLogger.Instance.LogError("Exception occured while validating primary keys " + e.Message);
                     // Any other failure, such as metadata without a primary key, is reported as a
                     // setup error with the original exception kept as its inner exception.
-                    throw new KSOfflineObjectsException((int)OfflineObjectsException.SETUP_ERROR, "OfflineObjectsError", string.Format("{0}: {1}", "Setup failed with an error", e.Message), e);
+                    throw new KSOfflineObjectsException((int)KSSyncErrorCodes.SetupGenericError, "OfflineObjectsError", string.Format("{0}: {1}", "Setup failed with an error", e.Message), e);
 
                 }
                 List<String> primaryKeyColumnNames = objectMetadata.PrimaryKey.KeyNames;
@@ -333,7 +332,7 @@ namespace OfflineObjects.Utils
                                 + suppliedPrimaryKeyName
                                 + " is not a valid primary key";
                         KSSyncLogger.Instance.LogError(msg);
-                        throw new KSOfflineObjectsException((int)OfflineObjectsException.INVALID_DATA, "OfflineObjectsError", string.Format("{0}: {1}", "Supplied options are invalid, common causes are incorrect property name or value or data types", msg));
+                        throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDInvalidOptions, "OfflineObjectsError", string.Format("{0}: {1}", "Supplied options are invalid, common causes are incorrect property name or value or data types", msg));
                     }
                 }
             }
@@ -355,7 +354,7 @@ namespace OfflineObjects.Utils
             {
                 // A null exception counts as valid. Only the no-internet code makes the response
                 // invalid.
-                isValidResponse = baseException.ErrorCode != (int)LordevelOfflineObjectsError.OOS_NO_INTERNET_CONNECTION;
+                isValidResponse = baseException.ErrorCode != (int)KSNetworkErrorCodes.NetworkCannotConnectToHost;
             }
             return isValidResponse;
         }
@@ -482,11 +481,11 @@ namespace OfflineObjects.Utils
             {
                 case KSSDKObjectRecordAction.deferredupdate:
                 case KSSDKObjectRecordAction.dontTrackIntermediateUpdates:
-                    return (int)KSORMObjectRecordAction.update;
+                    return (int)KSSDKObjectRecordAction.update;
                 case KSSDKObjectRecordAction.deferredcreate:
-                    return (int)KSORMObjectRecordAction.create;
+                    return (int)KSSDKObjectRecordAction.create;
                 case KSSDKObjectRecordAction.deferreddelete:
-                    return (int)KSORMObjectRecordAction.delete;
+                    return (int)KSSDKObjectRecordAction.delete;
                 default:
                     // Codes that are not deferred come back unchanged.
                     return recordActionType;
@@ -515,12 +514,12 @@ namespace OfflineObjects.Utils
             catch (Exception e)
             {
                 KSSyncLogger.Instance.LogError("Invalid action found: " + actionCode);
-                throw new KSOfflineObjectsException((int)OfflineObjectsException.PROGRAMMING_ERROR,"OfflineObjectsError", String.Format("{0}: {1}", "Invalid record action", actionCode), e );
+                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.SyncInvalidObjectRecordAction,"OfflineObjectsError", String.Format("{0}: {1}", "Invalid record action", actionCode), e );
             }
 
             if (!action.HasValue)
             {
-                throw new KSOfflineObjectsException((int)OfflineObjectsException.PROGRAMMING_ERROR, "OfflineObjectsError", String.Format("{0}: {1}", "Invalid record action", actionCode));
+                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.SyncInvalidObjectRecordAction, "OfflineObjectsError", String.Format("{0}: {1}", "Invalid record action", actionCode));
             }
             else
             {
@@ -535,7 +534,7 @@ namespace OfflineObjects.Utils
                 string msg = "sqlQueryString is null,empty string.";
 
 
-                throw new KSOfflineObjectsException((int)OfflineObjectsException.INVALID_SQL_QUERY, "OfflineObjectsError", string.Format("{0}: {1}", "Supplied sql query is invalid or contains operations that are not meant for retrieving results. For ex. operations that modify the state of the database are not allowed through this method - INSERT, UPDATE, DROP etc", msg));
+                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDInvalidGetSQLQuery, "OfflineObjectsError", string.Format("{0}: {1}", "Supplied sql query is invalid or contains operations that are not meant for retrieving results. For ex. operations that modify the state of the database are not allowed through this method - INSERT, UPDATE, DROP etc", msg));
             }
 
             //Remove escaped sql keywords(table name, column name etc) in brackets or double quotes,
@@ -553,7 +552,7 @@ namespace OfflineObjects.Utils
             {
                 string msg = "sqlQueryString contains keywords that alters the state of the database.";
                 
-                throw new KSOfflineObjectsException((int)OfflineObjectsException.INVALID_SQL_QUERY, "OfflineObjectsError", string.Format("{0}: {1}", "Supplied sql query is invalid or contains operations that are not meant for retrieving results. For ex. operations that modify the state of the database are not allowed through this method - INSERT, UPDATE, DROP etc", msg));
+                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDInvalidGetSQLQuery, "OfflineObjectsError", string.Format("{0}: {1}", "Supplied sql query is invalid or contains operations that are not meant for retrieving results. For ex. operations that modify the state of the database are not allowed through this method - INSERT, UPDATE, DROP etc", msg));
             }
             return true;
         }
@@ -572,7 +571,7 @@ namespace OfflineObjects.Utils
             else
             {
                 KSSyncLogger.Instance.LogError("Setup is not performed. There are no object services to sync.");
-                throw new KSOfflineObjectsException((int)OfflineObjectsException.SETUP_NOT_COMPLETED, "OfflineObjectsError", "Setup is not performed. There are no object services to sync.");
+                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.ApplicationSyncNoObjectServicesFound, "OfflineObjectsError", "Setup is not performed. There are no object services to sync.");
             }
             return setupSuccess;
         }

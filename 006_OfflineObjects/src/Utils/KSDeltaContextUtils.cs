@@ -58,9 +58,9 @@ namespace OfflineObjects.Utils
             catch (Exception ex)
             {
                 KSSyncLogger.Instance.LogError("Error in fetching deltaContext.");
-                throw new KSOfflineObjectsException(KSErrorCodes.ERRCODE_SYNC_SERVICE_LAYER_ERROR,
-                                                     KSOfflineObjectsErrors.DOMAIN_OFFLINE_OBJECTS_ERRORS,
-                                                     string.Format("{0}: {1}", KSOfflineObjectsErrors.SYNC_SERVICE_LAYER_ERROR,
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericError,
+                                                     KSSyncErrorDomains.OfflineObjects,
+                                                     string.Format("{0}: {1}", KSSyncErrorMessages.SyncGenericError,
                                                         "Error in fetching deltaContext." + ex.ToString()), ex);
             }
         }
@@ -77,7 +77,7 @@ namespace OfflineObjects.Utils
             {
                 foreach (Dictionary<string, string> aObjectNameAndFilter in names)
                 {
-                    st.Append(DictionaryUtility.GetValueForKey(aObjectNameAndFilter, KSOfflineObjectsConstants.ATTR_NAME_OBJECT_NAME));
+                    st.Append(DictionaryUtility.GetValueForKey(aObjectNameAndFilter, KSConstants.ObjectName));
                     st.Append(" ");
                 }
             }
@@ -102,18 +102,18 @@ namespace OfflineObjects.Utils
                 {
                     var aDictionary = new Dictionary<string, string>(2)
                     {
-                        { KSOfflineObjectsConstants.DELTA_CONTEXT_DELTA, DictionaryUtility.GetValueForKey(deltaContexts[i], KSOfflineObjectsConstants.ATTR_NAME_DELTA_CONTEXT) as string }
+                        { KSConstants.Delta, DictionaryUtility.GetValueForKey(deltaContexts[i], KSConstants.DeltaContext) as string }
                     };
-                    string objectName = DictionaryUtility.GetValueForKey(deltaContexts[i], KSOfflineObjectsConstants.ATTR_NAME_OBJECT_NAME) as string;
+                    string objectName = DictionaryUtility.GetValueForKey(deltaContexts[i], KSConstants.ObjectName) as string;
                     // Add throws on a duplicate object name, so each row must carry a distinct
                     // object name; a null name also throws.
                     objectsJSON.Add(objectName, aDictionary);
                 }
                 var objects = new Dictionary<string, Dictionary<string, Dictionary<string, string>>>(2);
-                objects.Add(KSOfflineObjectsConstants.DELTA_CONTEXT_OBJS, objectsJSON);
+                objects.Add(KSConstants.Objs, objectsJSON);
                 var objsDict = new Dictionary<string, Dictionary<string, Dictionary<string, Dictionary<string, string>>>>()
                 {
-                    { KSOfflineObjectsConstants.DELTA_CONTEXT_DELTA_CONTEXT, objects }
+                    { KSMetadataConstants.DeltaContent, objects }
                 };
 
 
@@ -144,9 +144,9 @@ namespace OfflineObjects.Utils
             {
                 // Unlike the read path, this log line also includes the exception text.
                 KSSyncLogger.Instance.LogError("Error in updating delta context." + e.ToString());
-                throw new KSOfflineObjectsException(KSErrorCodes.ERRCODE_SYNC_SERVICE_LAYER_ERROR,
-                                                     KSOfflineObjectsErrors.DOMAIN_OFFLINE_OBJECTS_ERRORS,
-                                                     string.Format("{0}: {1}", KSOfflineObjectsErrors.SYNC_SERVICE_LAYER_ERROR, e.ToString()), e);
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericError,
+                                                     KSSyncErrorDomains.OfflineObjects,
+                                                     string.Format("{0}: {1}", KSSyncErrorMessages.SyncGenericError, e.ToString()), e);
             }
             // Reached only when the transaction completes, because both catch blocks rethrow.
             KSSyncLogger.Instance.LogDebug("Delta context updated successfully");
@@ -193,8 +193,8 @@ namespace OfflineObjects.Utils
                         {
                             var aMap = new Dictionary<string, object>(2)
                             {
-                                { KSOfflineObjectsConstants.ATTR_NAME_OBJECT_NAME, objectsPair.Key },
-                                { KSOfflineObjectsConstants.ATTR_NAME_DELTA_CONTEXT, objectsPair.Value.Delta }
+                                { KSConstants.ObjectName, objectsPair.Key },
+                                { KSConstants.DeltaContext, objectsPair.Value.Delta }
                             };
                             deltaContextList.Add(aMap);
                         }
@@ -231,18 +231,18 @@ namespace OfflineObjects.Utils
                     // The error message refers to creating an Offline Object Service, even though
                     // this is a delete on the delta context table.
                     throw new KSOfflineObjectsException(2401,
-                                                    KSOfflineObjectsErrors.DOMAIN_OFFLINE_OBJECTS_ERRORS,
+                                                    KSSyncErrorDomains.OfflineObjects,
                                                     "Cannot create Offline Object Service with name as null or empty string");
                 }
 
 
-                BasePreparedStatementBuilder deleteStatementBuilder = PreparedStatementBuilderFactory.GetPreparedStatementForTableName("konysyncOBJECTDELTACONTEXT", PreparedStatementBuilderType.DELETE);
+                BasePreparedStatementBuilder deleteStatementBuilder = PreparedStatementBuilderFactory.GetPreparedStatementForTableName("konysyncOBJECTDELTACONTEXT", PreparedStatementBuilderType.Delete);
                 // Each where condition is a column-to-value entry followed by a data type entry;
                 // the builder relies on this pair order, so OrderedDictionary is used.
                 OrderedDictionary objNameCondition = new OrderedDictionary
                 {
-                    { KSOfflineObjectsConstants.DELTA_CONTEXT_OBJECT_NAME, objectName },
-                    { KSOfflineObjectsConstants.DB_ATTRIBUTE_DATA_TYPE, KSObjectAttributeDataType.Text }
+                    { KSConstants.ObjectName, objectName },
+                    { KSConstants.Datatype, KSObjectAttributeDataType.Text }
                 };
 
                 List<OrderedDictionary> whereConditionList = new List<OrderedDictionary>(1)
@@ -256,7 +256,7 @@ namespace OfflineObjects.Utils
             {
                 // A builder failure is rethrown as KSOfflineObjectsException with the same error
                 // code, so callers see a single exception type.
-                throw new KSOfflineObjectsException(db.ErrorCode, KSOfflineObjectsErrors.DOMAIN_OFFLINE_OBJECTS_ERRORS, db.ToString(), db);
+                throw new KSOfflineObjectsException(db.ErrorCode, KSSyncErrorDomains.OfflineObjects, db.ToString(), db);
             }
             return deleteStatement;
         }

@@ -52,18 +52,18 @@ namespace OfflineObjects.Utils
             // If the metadata key is missing, objectMetadata stays null and the GetSQLTableName
             // call below throws a NullReferenceException, which the DatabaseException catch does
             // not handle.
-            DictionaryUtility.TryGetValue(options, KSOfflineObjectsConstants.QUERY_PARAM_NAME_METADATA, out KSObjectMetadata objectMetadata);
+            DictionaryUtility.TryGetValue(options, KSConstants.Metadata, out KSObjectMetadata objectMetadata);
             Dictionary<string, object> whereConditions;
             List<OrderedDictionary> queryPrimaryKeyColumns = new List<OrderedDictionary>();
-            if (options.ContainsKey(KSOfflineObjectsConstants.QUERY_PARAM_NAME_PRIMARY_KEYS))
+            if (options.ContainsKey(KSPublicConstants.CrudOptionPrimaryKeys))
             {
-                queryPrimaryKeyColumns = KSCommonUtils.ConvertToOrderedKeyValuePairs(options[KSOfflineObjectsConstants.QUERY_PARAM_NAME_PRIMARY_KEYS] as Dictionary<string, object>, objectMetadata);
+                queryPrimaryKeyColumns = KSCommonUtils.ConvertToOrderedKeyValuePairs(options[KSPublicConstants.CrudOptionPrimaryKeys] as Dictionary<string, object>, objectMetadata);
             }
             // Where conditions are appended after the primary key conditions, so both sets go into
             // the same where clause list.
-            if (options.ContainsKey(KSOfflineObjectsConstants.QUERY_PARAM_NAME_WHERE_CONDITION))
+            if (options.ContainsKey(KSPublicConstants.CrudOptionWhereCondition))
             {
-                whereConditions = options[KSOfflineObjectsConstants.QUERY_PARAM_NAME_WHERE_CONDITION] as Dictionary<string, object>;
+                whereConditions = options[KSPublicConstants.CrudOptionWhereCondition] as Dictionary<string, object>;
                 queryPrimaryKeyColumns.AddRange(KSCommonUtils.ConvertToOrderedKeyValuePairs(whereConditions, objectMetadata));
             }
 
@@ -90,12 +90,12 @@ namespace OfflineObjects.Utils
 
 
                     BasePreparedStatementBuilder baseStatementBuilder = PreparedStatementBuilderFactory.GetPreparedStatementForTableName(
-                                fullQualifiedTableName, PreparedStatementBuilderType.UPDATE);
+                                fullQualifiedTableName, PreparedStatementBuilderType.Update);
 
 					OrderedDictionary updateColumnMap = new OrderedDictionary
 					{
-						{ KSOfflineObjectsConstants.DB_HISTORY_TABLE_COLUMN_ACTIONTYPE, baseORMAction },
-						{ KSOfflineObjectsConstants.DB_ATTRIBUTE_DATA_TYPE, KSObjectAttributeDataType.Integer }
+						{ KSDatabaseConstants.LordevelSyncChangeType, baseORMAction },
+						{ KSConstants.Datatype, KSObjectAttributeDataType.Integer }
 					};
 
 					List<OrderedDictionary> updateColumnsMaps = new List<OrderedDictionary>
@@ -105,8 +105,8 @@ namespace OfflineObjects.Utils
 
 					OrderedDictionary whereConditionMap = new OrderedDictionary
 					{
-						{ KSOfflineObjectsConstants.DB_HISTORY_TABLE_COLUMN_ACTIONTYPE, action },
-						{ KSOfflineObjectsConstants.DB_ATTRIBUTE_DATA_TYPE, KSObjectAttributeDataType.Integer }
+						{ KSDatabaseConstants.LordevelSyncChangeType, action },
+						{ KSConstants.Datatype, KSObjectAttributeDataType.Integer }
 					};
 					// The change-type condition is added to the shared list only for this
 					// statement's build.
@@ -114,9 +114,9 @@ namespace OfflineObjects.Utils
 
 					baseStatementBuilder.AddUpdateColumnsMap(updateColumnsMaps).AddWhereConditionMap(queryPrimaryKeyColumns);
                     // add condition from load criteria
-                    if (options.ContainsKey(KSOfflineObjectsConstants.QUERY_PARAM_NAME_WHERE_CONDITION_AS_STRING))
+                    if (options.ContainsKey(KSPublicConstants.CrudOptionWhereConditionAsAString))
                     {
-                        baseStatementBuilder.AddWhereConditionAsString(options[KSOfflineObjectsConstants.QUERY_PARAM_NAME_WHERE_CONDITION_AS_STRING] as string);
+                        baseStatementBuilder.AddWhereConditionAsString(options[KSPublicConstants.CrudOptionWhereConditionAsAString] as string);
                     }
 
 
@@ -138,7 +138,7 @@ namespace OfflineObjects.Utils
         {
             // The metadata key is required here: the indexer throws if it is missing, and a wrong
             // type becomes null.
-            var objectMetadata = options[KSOfflineObjectsConstants.QUERY_PARAM_NAME_METADATA] as KSObjectMetadata;
+            var objectMetadata = options[KSConstants.Metadata] as KSObjectMetadata;
 
 
             try
@@ -146,12 +146,12 @@ namespace OfflineObjects.Utils
                 string fullQualifiedTableName = KSCommonUtils.GetSQLTableName(objectMetadata.FullyQualifiedName, KSTableType.History);
 
                 BasePreparedStatementBuilder baseStatementBuilder = PreparedStatementBuilderFactory.GetPreparedStatementForTableName(
-                       fullQualifiedTableName, PreparedStatementBuilderType.SELECT);
+                       fullQualifiedTableName, PreparedStatementBuilderType.Read);
 
                 // For example, with a change type column, the IN keyword and keys ["id"], this
                 // gives something like "col IN ('90','91','93','70') <group by> [id]". The codes
                 // are quoted, so the column is compared with text values.
-                string whereCondition = string.Concat(KSOfflineObjectsConstants.DB_CHANGETYPE_COLUMN_NAME, " ", KSOfflineObjectsConstants.UPLOAD_SQL_KEYWORD_IN + " " +
+                string whereCondition = string.Concat(KSDatabaseConstants.LordevelSyncChangeType, " ", KSDatabaseConstants.SqlIn + " " +
                                      "('" +
                                      KSMarkForUploadUtils.GetDefferedActionCodesAsString() + "') " + BuildGroupByStatementForPrimaryKeys(primaryKeyList));
 
@@ -174,7 +174,7 @@ namespace OfflineObjects.Utils
             // A null or empty key list gives an empty string, so no GROUP BY is added.
             if (primaryKeyList != null && primaryKeyList.Count > 0)
             {
-                query.Append(KSOfflineObjectsConstants.PRIMARY_KEY_GROUP_BY_SQL);
+                query.Append(KSConstants.GroupBy);
                 for (int i = 0; i < primaryKeyList.Count; i++)
                 {
                     if (i > 0)

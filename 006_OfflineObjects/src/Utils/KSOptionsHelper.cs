@@ -54,8 +54,8 @@ namespace OfflineObjects.Utils
                     {
                         var details = "Expected dataType for attribute " + objectAttribute.Name + " is " + objectAttribute.DataType + " but actual dataType sent is " + value.GetType();
                         KSSyncLogger.Instance.LogError(details);
-                        throw new KSOfflineObjectsException((long)KSOfflineObjectsErrorCode.IN_RECORD_INSERT_INVALID_INTEGER_DATATYPE_OR_LENGTH, KSOfflineObjectsMessages.OFFLINE_OBJECTS_ERROR,
-                       string.Format("{0}: {1}", KSOfflineObjectsMessages.IN_RECORD_INSERT_INVALID_INTEGER_DATATYPE_OR_LENGTH, details));
+                        throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDDatatypeOrLengthMismatch, KSSyncErrorDomains.OfflineObjects,
+                       string.Format("{0}: {1}", KSSyncErrorMessages.CRUDDatatypeOrLengthMismatch, details));
                     }
                     break;
 
@@ -64,8 +64,8 @@ namespace OfflineObjects.Utils
                     {
                         var details = "Expected dataType for attribute " + objectAttribute.Name + " is " + objectAttribute.DataType + " but actual dataType sent is " + value.GetType();
                         KSSyncLogger.Instance.LogError(details);
-                        throw new KSOfflineObjectsException((long)KSOfflineObjectsErrorCode.IN_RECORD_INSERT_INVALID_INTEGER_DATATYPE_OR_LENGTH, KSOfflineObjectsMessages.OFFLINE_OBJECTS_ERROR,
-                       string.Format("{0}: {1}", KSOfflineObjectsMessages.IN_RECORD_INSERT_INVALID_INTEGER_DATATYPE_OR_LENGTH, details));
+                        throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDDatatypeOrLengthMismatch, KSSyncErrorDomains.OfflineObjects,
+                       string.Format("{0}: {1}", KSSyncErrorMessages.CRUDDatatypeOrLengthMismatch, details));
                     }
                     break;
                 case KSObjectAttributeDataType.Text:
@@ -74,8 +74,8 @@ namespace OfflineObjects.Utils
                     {
                         var details = "Expected dataType for attribute " + objectAttribute.Name + " is " + objectAttribute.DataType + " but actual dataType sent is " + value.GetType();
                         KSSyncLogger.Instance.LogError(details);
-                        throw new KSOfflineObjectsException((long)KSOfflineObjectsErrorCode.IN_RECORD_INSERT_INVALID_INTEGER_DATATYPE_OR_LENGTH, KSOfflineObjectsMessages.OFFLINE_OBJECTS_ERROR,
-                    string.Format("{0}: {1}", KSOfflineObjectsMessages.IN_RECORD_INSERT_INVALID_INTEGER_DATATYPE_OR_LENGTH, details));
+                        throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDDatatypeOrLengthMismatch, KSSyncErrorDomains.OfflineObjects,
+                    string.Format("{0}: {1}", KSSyncErrorMessages.CRUDDatatypeOrLengthMismatch, details));
                     }
                     else
                     {
@@ -89,8 +89,8 @@ namespace OfflineObjects.Utils
                             {
                                 var details = "Expected length for attribute " + objectAttribute.Name + " is " + expectedStrLength + " but actual length is " + actualStrLength;
                                 KSSyncLogger.Instance.LogError(details);
-                                throw new KSOfflineObjectsException((long)KSOfflineObjectsErrorCode.IN_RECORD_INSERT_INVALID_INTEGER_DATATYPE_OR_LENGTH, KSOfflineObjectsMessages.OFFLINE_OBJECTS_ERROR,
-                              string.Format("{0}: {1}", KSOfflineObjectsMessages.IN_RECORD_INSERT_INVALID_INTEGER_DATATYPE_OR_LENGTH, details));
+                                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDDatatypeOrLengthMismatch, KSSyncErrorDomains.OfflineObjects,
+                              string.Format("{0}: {1}", KSSyncErrorMessages.CRUDDatatypeOrLengthMismatch, details));
                             }
                         }
                     }
@@ -114,14 +114,14 @@ namespace OfflineObjects.Utils
         internal static bool ArePrimaryKeysValid(Dictionary<string, object> options)
         {
             KSSyncLogger.Instance.LogTrace("arePrimaryKeysValid: Start");
-            if (options.ContainsKey(KSObjectOptionConstants.PRIMARY_KEYS))
+            if (options.ContainsKey(KSPublicConstants.PrimaryKeys))
             {
-                object primaryKeys = options[KSObjectOptionConstants.PRIMARY_KEYS];
-                if (options.ContainsKey(KSObjectOptionConstants.METADATA))
+                object primaryKeys = options[KSPublicConstants.PrimaryKeys];
+                if (options.ContainsKey(KSConstants.Metadata))
                 {
                     // The metadata option must hold a KSObjectMetadata or the cast throws. This
                     // happens before the null check on the keys.
-                    KSObjectMetadata objectMetadata = (KSObjectMetadata)options[KSObjectOptionConstants.METADATA];
+                    KSObjectMetadata objectMetadata = (KSObjectMetadata)options[KSConstants.Metadata];
 
                     // A primaryKeys entry that is present but set to null is rejected, unlike an
                     // absent entry.
@@ -129,8 +129,8 @@ namespace OfflineObjects.Utils
                     {
                         var details = "primaryKeys is passed as null";
                         KSSyncLogger.Instance.LogError("arePrimaryKeysValid" + details);
-                        throw new KSOfflineObjectsException((long)KSOfflineObjectsErrorCode.IN_KEYVALUE_INVALID_NULLS, KSOfflineObjectsMessages.OFFLINE_OBJECTS_ERROR,
-                       string.Format("{0}: {1}", KSOfflineObjectsMessages.IN_KEYVALUE_INVALID_NULLS, details));
+                        throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDNullOrEmptyPrimaryKeyValue, KSSyncErrorDomains.OfflineObjects,
+                       string.Format("{0}: {1}", KSSyncErrorMessages.CRUDNullOrEmptyPrimaryKeyValue, details));
                     }
 
                     if (primaryKeys is Dictionary<string, object>)
@@ -155,8 +155,8 @@ namespace OfflineObjects.Utils
                                     {
                                         var details = "primary key with name " + pkEntry.Key + " is not a valid primary key";
                                         KSSyncLogger.Instance.LogError("arePrimaryKeysValid" + details);
-                                        throw new KSOfflineObjectsException((long)KSOfflineObjectsErrorCode.IN_OPTIONS_INVALID, KSOfflineObjectsMessages.OFFLINE_OBJECTS_ERROR,
-                                       string.Format("{0}: {1}", KSOfflineObjectsMessages.IN_OPTIONS_INVALID, details));
+                                        throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDInvalidOptions, KSSyncErrorDomains.OfflineObjects,
+                                       string.Format("{0}: {1}", KSSyncErrorMessages.CRUDInvalidOptions, details));
                                     }
 
                                     // Looks up the attribute definition for this key so that its
@@ -172,8 +172,8 @@ namespace OfflineObjects.Utils
                             {
                                 KSSyncLogger.Instance.LogError("arePrimaryKeysValid: metadata is null");
                                 var details = "metadata is null";
-                                throw new KSOfflineObjectsException((long)KSOfflineObjectsErrorCode.IN_OPTIONS_INVALID, KSOfflineObjectsMessages.OFFLINE_OBJECTS_ERROR,
-                                string.Format("{0}: {1}", KSOfflineObjectsMessages.IN_OPTIONS_INVALID, details));
+                                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDInvalidOptions, KSSyncErrorDomains.OfflineObjects,
+                                string.Format("{0}: {1}", KSSyncErrorMessages.CRUDInvalidOptions, details));
                             }
                         }
                     }
@@ -181,8 +181,8 @@ namespace OfflineObjects.Utils
                     {
                         var details = "primaryKeys should be of type Dictionary";
                         KSSyncLogger.Instance.LogError("arePrimaryKeysValid" + details);
-                        throw new KSOfflineObjectsException((long)KSOfflineObjectsErrorCode.IN_OPTIONS_INVALID, KSOfflineObjectsMessages.OFFLINE_OBJECTS_ERROR,
-                       string.Format("{0}: {1}", KSOfflineObjectsMessages.IN_OPTIONS_INVALID, details));
+                        throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDInvalidOptions, KSSyncErrorDomains.OfflineObjects,
+                       string.Format("{0}: {1}", KSSyncErrorMessages.CRUDInvalidOptions, details));
                     }
                 }
                 else
@@ -212,7 +212,7 @@ namespace OfflineObjects.Utils
 
             // Only a real bool counts. A string such as "true" is ignored and leaves
             // skipValidation false, as does a null or empty options dictionary.
-            if (options.IsNonEmptyDictionary() && DictionaryUtility.TryGetValue<string, object>(options, "skipValidation", out optionSkipValidation) && optionSkipValidation is bool)
+            if (DictionaryUtility.IsNonEmptyDictionary(options) && DictionaryUtility.TryGetValue<string, object>(options, "skipValidation", out optionSkipValidation) && optionSkipValidation is bool)
             {
                 skipValidation = (bool)optionSkipValidation;
             }
@@ -249,9 +249,9 @@ namespace OfflineObjects.Utils
                 }
                 else
                 {
-                    KSSyncLogger.Instance.LogError(string.Format("{0}: {1}", KSOfflineObjectsMessages.IN_OPTIONS_INVALID, key, value));
-                    throw new KSOfflineObjectsException((long)KSOfflineObjectsErrorCode.IN_OPTIONS_INVALID, KSOfflineObjectsMessages.OFFLINE_OBJECTS_ERROR,
-                    string.Format("{0}: {1}", KSOfflineObjectsMessages.IN_OPTIONS_INVALID, key, value));
+                    KSSyncLogger.Instance.LogError(string.Format("{0}: {1}", KSSyncErrorMessages.CRUDInvalidOptions, key, value));
+                    throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDInvalidOptions, KSSyncErrorDomains.OfflineObjects,
+                    string.Format("{0}: {1}", KSSyncErrorMessages.CRUDInvalidOptions, key, value));
                 }
             }
             return isValid;
@@ -267,20 +267,20 @@ namespace OfflineObjects.Utils
             // A missing option yields true. A present bool yields its own value, and any other
             // type throws.
             var isValid = true;
-            if (options != null && options.ContainsKey(KSObjectOptionConstants.TREAT_BOOLEAN_FIELD_VALUES_AS_NUMERIC))
+            if (options != null && options.ContainsKey(KSPublicConstants.TreatBooleanAsNumeric))
             {
-                object treatBooleanFieldValuesAsNumeric = options[KSObjectOptionConstants.TREAT_BOOLEAN_FIELD_VALUES_AS_NUMERIC];
+                object treatBooleanFieldValuesAsNumeric = options[KSPublicConstants.TreatBooleanAsNumeric];
 
                 if (treatBooleanFieldValuesAsNumeric is bool)
                 {
                     isValid = (bool)treatBooleanFieldValuesAsNumeric;
-                    KSSyncLogger.Instance.LogDebug(string.Format("The option {0} is set to {1}", KSObjectOptionConstants.TREAT_BOOLEAN_FIELD_VALUES_AS_NUMERIC, treatBooleanFieldValuesAsNumeric));
+                    KSSyncLogger.Instance.LogDebug(string.Format("The option {0} is set to {1}", KSPublicConstants.TreatBooleanAsNumeric, treatBooleanFieldValuesAsNumeric));
                 }
                 else
                 {
-                    KSSyncLogger.Instance.LogError(string.Format("{0}: {1}", KSOfflineObjectsMessages.IN_OPTIONS_INVALID, KSObjectOptionConstants.TREAT_BOOLEAN_FIELD_VALUES_AS_NUMERIC, treatBooleanFieldValuesAsNumeric));
-                    throw new KSOfflineObjectsException((long)KSOfflineObjectsErrorCode.IN_OPTIONS_INVALID, KSOfflineObjectsMessages.OFFLINE_OBJECTS_ERROR,
-                     string.Format("{0}: {1}: {2}", KSOfflineObjectsMessages.IN_OPTIONS_INVALID, "Invalid options value passed for key", KSObjectOptionConstants.TREAT_BOOLEAN_FIELD_VALUES_AS_NUMERIC, treatBooleanFieldValuesAsNumeric));
+                    KSSyncLogger.Instance.LogError(string.Format("{0}: {1}", KSSyncErrorMessages.CRUDInvalidOptions, KSPublicConstants.TreatBooleanAsNumeric, treatBooleanFieldValuesAsNumeric));
+                    throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDInvalidOptions, KSSyncErrorDomains.OfflineObjects,
+                     string.Format("{0}: {1}: {2}", KSSyncErrorMessages.CRUDInvalidOptions, "Invalid options value passed for key", KSPublicConstants.TreatBooleanAsNumeric, treatBooleanFieldValuesAsNumeric));
                 }
             }
             return isValid;
@@ -304,7 +304,7 @@ namespace OfflineObjects.Utils
             if (value == null)
             {
                 KSSyncLogger.Instance.LogError("Invalid value found for syncType option. It's either empty or null");
-                throw new KSOfflineObjectsException((long)KSOfflineObjectsErrorCode.INVALID_SYNC_TYPE_OPTION, KSOfflineObjectsMessages.OFFLINE_OBJECTS_ERROR,
+                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.SyncInvalidSyncType, KSSyncErrorDomains.OfflineObjects,
                         "Invalid value found for syncType option. It's either empty or null");
             }
 
@@ -341,7 +341,7 @@ namespace OfflineObjects.Utils
                 KSSyncLogger.Instance.LogError("syncType provided in the options is Invalid.");
                 // Only the three names above are accepted. Any other string ends up here, and the
                 // message echoes the raw value.
-                throw new KSOfflineObjectsException((long)KSOfflineObjectsErrorCode.INVALID_SYNC_TYPE_OPTION, KSOfflineObjectsMessages.OFFLINE_OBJECTS_ERROR,
+                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.SyncInvalidSyncType, KSSyncErrorDomains.OfflineObjects,
                         "SyncType provided is "+options["syncType"] +" which is invalid");
             }
         }
@@ -427,9 +427,9 @@ namespace OfflineObjects.Utils
             {
                 // Every path below ends with an int stored under the download batch size key, so
                 // later readers can rely on its type.
-                if (options.ContainsKey(KSObjectOptionConstants.DOWNLOAD_BATCH_SIZE))
+                if (options.ContainsKey(KSPublicConstants.DownloadBatchSize))
                 {
-                    var batchSize = options[KSObjectOptionConstants.DOWNLOAD_BATCH_SIZE];
+                    var batchSize = options[KSPublicConstants.DownloadBatchSize];
                     // A null or whitespace value uses the default rather than failing.
                     if (batchSize == null || string.IsNullOrWhiteSpace(batchSize.ToString()))
                     {
@@ -451,7 +451,7 @@ namespace OfflineObjects.Utils
                         return;
                     }
                     // Writes the converted int back, so a string "200" is replaced by the int 200.
-                    options.AddOrUpdateDictionary(KSObjectOptionConstants.DOWNLOAD_BATCH_SIZE, batchValue);
+                    DictionaryUtility.AddOrUpdateDictionary(options, KSPublicConstants.DownloadBatchSize, batchValue);
                     KSSyncLogger.Instance.LogInfo("Batch size is set to :" + batchValue.ToString());
                 }
                 else
@@ -476,7 +476,7 @@ namespace OfflineObjects.Utils
         {
             // The default download batch size is 500, stored boxed as an int like the validated
             // values.
-            options.AddOrUpdateDictionary(KSObjectOptionConstants.DOWNLOAD_BATCH_SIZE, (object)500);
+            DictionaryUtility.AddOrUpdateDictionary(options, KSPublicConstants.DownloadBatchSize, (object)500);
             KSSyncLogger.Instance.LogInfo("Resetting batch size to " + 500);
         }
 
@@ -509,9 +509,9 @@ namespace OfflineObjects.Utils
             {
                 // Mirrors the download path, with key UPLOAD_BATCH_SIZE and a default of 50. The
                 // same conversion rules apply: "20" becomes 20 and a negative value becomes 50.
-                if (options.ContainsKey(KSObjectOptionConstants.UPLOAD_BATCH_SIZE))
+                if (options.ContainsKey(KSPublicConstants.UploadBatchSize))
                 {
-                    var batchSize = options[KSObjectOptionConstants.UPLOAD_BATCH_SIZE];
+                    var batchSize = options[KSPublicConstants.UploadBatchSize];
                     if (batchSize == null || string.IsNullOrWhiteSpace(batchSize.ToString()))
                     {
                         ResetToDefaultUploadBatchSize(options);
@@ -527,7 +527,7 @@ namespace OfflineObjects.Utils
                         KSSyncLogger.Instance.LogInfo("Upload Batch size is set to default: 50");
                         return;
                     }
-                    options.AddOrUpdateDictionary(KSObjectOptionConstants.UPLOAD_BATCH_SIZE, batchValue);
+                    DictionaryUtility.AddOrUpdateDictionary(options, KSPublicConstants.UploadBatchSize, batchValue);
                     KSSyncLogger.Instance.LogInfo("Upload Batch size is set to :" + batchValue.ToString());
                 }
                 else
@@ -553,7 +553,7 @@ namespace OfflineObjects.Utils
         {
            
             // The default upload batch size is 50.
-            options.AddOrUpdateDictionary(KSObjectOptionConstants.UPLOAD_BATCH_SIZE, (object)50);
+            DictionaryUtility.AddOrUpdateDictionary(options, KSPublicConstants.UploadBatchSize, (object)50);
             KSSyncLogger.Instance.LogInfo("Resetting Upload batch size to " + 50);
         }
 
@@ -569,11 +569,11 @@ namespace OfflineObjects.Utils
             object primaryKeys;
             // The primaryKeys key must exist. Its absence throws IN_KEYVALUE_INVALID_NULLS, unlike
             // ArePrimaryKeysValid, which tolerates it.
-            if (!DictionaryUtility.TryGetValue<string, object>(options, KSObjectOptionConstants.PRIMARY_KEYS, out primaryKeys))
+            if (!DictionaryUtility.TryGetValue<string, object>(options, KSPublicConstants.PrimaryKeys, out primaryKeys))
             {
                 KSSyncLogger.Instance.LogError("Primary keys supplied through options are null.");
-                throw new KSOfflineObjectsException((long)KSOfflineObjectsErrorCode.IN_KEYVALUE_INVALID_NULLS, KSOfflineObjectsMessages.OFFLINE_OBJECTS_ERROR,
-                       KSOfflineObjectsMessages.IN_KEYVALUE_INVALID_NULLS);
+                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDNullOrEmptyPrimaryKeyValue, KSSyncErrorDomains.OfflineObjects,
+                       KSSyncErrorMessages.CRUDNullOrEmptyPrimaryKeyValue);
             }
 
             // Any IDictionary passes here, but the per-key checks in ArePrimaryKeysValid accept
@@ -582,8 +582,8 @@ namespace OfflineObjects.Utils
             {
                 var details = "primaryKeys should be of type dictionary";
                 KSSyncLogger.Instance.LogError(details);
-                throw new KSOfflineObjectsException((long)KSOfflineObjectsErrorCode.IN_OPTIONS_INVALID, KSOfflineObjectsMessages.OFFLINE_OBJECTS_ERROR,
-                string.Format("{0}: {1}", KSOfflineObjectsMessages.IN_OPTIONS_INVALID, details));
+                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDInvalidOptions, KSSyncErrorDomains.OfflineObjects,
+                string.Format("{0}: {1}", KSSyncErrorMessages.CRUDInvalidOptions, details));
             }
 
 
@@ -592,8 +592,8 @@ namespace OfflineObjects.Utils
             if (((System.Collections.IDictionary)primaryKeys).Count < 1)
             {
                 KSSyncLogger.Instance.LogError("Primary keys supplied through options are empty.");
-                throw new KSOfflineObjectsException((long)KSOfflineObjectsErrorCode.IN_KEYVALUE_INVALID_NULLS, KSOfflineObjectsMessages.OFFLINE_OBJECTS_ERROR,
-                       KSOfflineObjectsMessages.IN_KEYVALUE_INVALID_NULLS);
+                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDNullOrEmptyPrimaryKeyValue, KSSyncErrorDomains.OfflineObjects,
+                       KSSyncErrorMessages.CRUDNullOrEmptyPrimaryKeyValue);
             }
 
             // Per-key name and value checks happen only when metadata is also in the options.
@@ -621,7 +621,7 @@ namespace OfflineObjects.Utils
         internal static void CheckAndSetApplicationSyncOptionsModeValid(Dictionary<string, object> options)
         {
             var isApplicationSyncModeDefined = false;
-            const string syncModeOption = KSObjectOptionConstants.SYNC_MODE;
+            const string syncModeOption = KSPublicConstants.ApplicationSyncMode;
             if (options.ContainsKey(syncModeOption))
             {
                 object syncModeValue = options[syncModeOption];
@@ -630,8 +630,8 @@ namespace OfflineObjects.Utils
                     // The comparison is case-insensitive through ToLower, but a valid value is
                     // left in options with its original casing.
                     string syncMode = syncModeValue.ToString().ToLower();
-                    if (syncMode.Equals(KSObjectOptionConstants.ApplicationSyncMode.PARALLEL)
-                        || syncMode.Equals(KSObjectOptionConstants.ApplicationSyncMode.SEQUENTIAL))
+                    if (syncMode.Equals(KSPublicConstants.ApplicationSyncParallel)
+                        || syncMode.Equals(KSPublicConstants.ApplicationSyncSequential))
                     {
                         isApplicationSyncModeDefined = true;
                         KSSyncLogger.Instance.LogWarning("Valid value sent for " + syncModeOption + " option with value : " + syncMode);
@@ -642,9 +642,9 @@ namespace OfflineObjects.Utils
             // throwing.
             if (!isApplicationSyncModeDefined)
             {
-                options.AddOrUpdateDictionary(syncModeOption, KSObjectOptionConstants.ApplicationSyncMode.PARALLEL);
+                DictionaryUtility.AddOrUpdateDictionary(options, syncModeOption, KSPublicConstants.ApplicationSyncParallel);
                 KSSyncLogger.Instance.LogWarning("Empty or invalid value sent for " + syncModeOption + " option." +
-                    "Falling back to default value as " + KSObjectOptionConstants.ApplicationSyncMode.PARALLEL);
+                    "Falling back to default value as " + KSPublicConstants.ApplicationSyncParallel);
             }
         }
 
@@ -652,7 +652,7 @@ namespace OfflineObjects.Utils
         {
             bool isSuccessfullyValidated = true;
             var errorMsg = "";
-            const string objectServiceOptionsKey = KSObjectOptionConstants.OBJECT_SERVICES_OPTIONS;
+            const string objectServiceOptionsKey = KSPublicConstants.ApplicationSyncObjectServiceOptions;
             object objectServicesOptions = null;
             // A missing object service options entry is allowed and leaves validation successful.
             DictionaryUtility.TryGetValue<string, object>(options, objectServiceOptionsKey, out objectServicesOptions);
@@ -692,7 +692,7 @@ namespace OfflineObjects.Utils
             if (!isSuccessfullyValidated)
             {
                 KSSyncLogger.Instance.LogError("Application sync options provided are invalid." + errorMsg);
-                throw new KSOfflineObjectsException((long)KSOfflineObjectsErrorCode.OPTIONS_INVALID_FOR_APPLICATION_SYNC, KSOfflineObjectsMessages.OFFLINE_OBJECTS_ERROR,
+                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.ApplicationSyncInvalidOptions, KSSyncErrorDomains.OfflineObjects,
                         "Application sync options provided are invalid." + errorMsg);
             }
         }

@@ -38,7 +38,7 @@ namespace OfflineObjects.Utils
             // Throws if headers is null.
             foreach (var header in headers)
             {
-                overridenheaders.AddOrUpdateDictionary(header.Key, header.Value);
+                DictionaryUtility.AddOrUpdateDictionary(overridenheaders, header.Key, header.Value);
             }
             return overridenheaders;
         }
@@ -48,7 +48,7 @@ namespace OfflineObjects.Utils
         {
             var consolidatedHeaders = GetConsolidatedHeaders(headers);
             var networkCallback = new KSNetworkResponseHandler(networkSyncCallback);
-            NetworkUtility.POST(endPoint, queryParams, consolidatedHeaders, RequestContentType.JSON, bodyString, networkCallback.OnNetworkResponseReceived, options);
+            NetworkUtility.POST(endPoint, queryParams, consolidatedHeaders, RequestContentType.Json, bodyString, ((INetworkCallback)networkCallback).OnNetworkResponseReceived, options);
         }
 
         internal static void Get(string endPoint, Dictionary<string, string> headers, Dictionary<string, string> queryParams,
@@ -56,7 +56,7 @@ namespace OfflineObjects.Utils
         {
             var consolidatedHeaders = GetConsolidatedHeaders(headers);
             var networkCallback = new KSNetworkResponseHandler(networkSyncCallback);
-            NetworkUtility.GET(endPoint, queryParams, consolidatedHeaders, networkCallback.OnNetworkResponseReceived, options);
+            NetworkUtility.GET(endPoint, queryParams, consolidatedHeaders, ((INetworkCallback)networkCallback).OnNetworkResponseReceived, options);
         }
 
         //throw an exception if the error code or message is not expected.

@@ -282,14 +282,14 @@ namespace OfflineObjects.Utils
             {
                 if (syncProgressEventListener != null)
                 {
-                    context.AddOrUpdateDictionary("phase", syncPhase.ToString());
-                    context.AddOrUpdateDictionary("state", state.ToString());
+                    DictionaryUtility.AddOrUpdateDictionary(context, "phase", syncPhase.ToString());
+                    DictionaryUtility.AddOrUpdateDictionary(context, "state", state.ToString());
                     var objectName = syncObject.FullyQualifiedName;
                     if (objectName != null)
                     {
                         objectName = KSMetadataUtils.ObjectNameFromFullyQualifiedName(objectName);
                     }
-                    context.AddOrUpdateDictionary("name", objectName);
+                    DictionaryUtility.AddOrUpdateDictionary(context, "name", objectName);
                     var queueExecutorProgressUpdate = new KSDelegateQueueExecutor.ExecutorMethod(() =>
                     {
                         syncProgressEventListener.SyncProgressEventNotification(syncPhase, state, context);

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using WindowsDBHelper.Exceptions;
 using WindowsDBHelper.SQLite;
+using SQLiteConnectionWithLock = WindowsDBHelper.SQLite.SQLiteConnectionWithLock;
 
 namespace WindowsDBHelper.Database
 {
@@ -294,7 +295,7 @@ namespace WindowsDBHelper.Database
                 {
                     using (sqliteDatabase.Lock())
                     {
-                        IntPtr stmt = SQLite3.Prepare2(sqliteDatabase.Handle, sql);
+                        var stmt = SQLite3.Prepare2(sqliteDatabase.Handle, sql);
                         try
                         {
                             BindParameters(stmt, selectionArgs);
@@ -357,7 +358,7 @@ namespace WindowsDBHelper.Database
         /// SQLite parameter indexes start at 1, so parameters[0] binds to index 1. Only the array's
         /// element type reaches this method, so in practice only the string and null branches run.
         /// </summary>
-        private static void BindParameters(IntPtr stmt, string[] parameters)
+        private static void BindParameters(SQLitePCL.sqlite3_stmt stmt, string[] parameters)
         {
             if (parameters == null) return;
             for (var i = 1; i <= parameters.Length; i++)

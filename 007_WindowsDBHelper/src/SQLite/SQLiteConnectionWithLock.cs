@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using System.Text;
 using System.Threading;
 using SQLite;
 
@@ -14,10 +16,28 @@ namespace WindowsDBHelper.SQLite
     {
         readonly object _lockPoint = new object();
 
+        static SQLiteConnectionWithLock()
+        {
+            // sqlite-net's own static initialisation installs the e_sqlite3 provider, which has no
+            // cipher; run it first, then switch to SQLite3 Multiple Ciphers so Key() encrypts.
+            RuntimeHelpers.RunClassConstructor(typeof(SQLiteConnection).TypeHandle);
+            SQLitePCL.raw.SetProvider(new SQLitePCL.SQLite3Provider_sqlite3mc());
+        }
+
         public SQLiteConnectionWithLock(SQLiteConnectionString connectionString, SQLiteOpenFlags openFlags)
             : base(connectionString.DatabasePath, openFlags, connectionString.StoreDateTimeAsTicks)
         {
 
+        }
+
+        /// <summary>
+        /// Applies the encryption key; it must run before any other statement on the connection.
+        /// </summary>
+        public void Key(string password)
+        {
+            var result = (SQLite3.Result)SQLitePCL.raw.sqlite3_key(Handle, Encoding.UTF8.GetBytes(password));
+            if (result != SQLite3.Result.OK)
+                throw SQLiteException.New(result, SQLite3.GetErrmsg(Handle));
         }
 
         public IDisposable Lock()

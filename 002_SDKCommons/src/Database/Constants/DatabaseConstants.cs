@@ -4,7 +4,7 @@ namespace SDKCommons.Database.Constants
 {
     /// <summary>
     /// Attribute types as supplied by callers; the numeric values matter because callers cast from
-    /// object, and Binary, Null and any unlisted value map to SQLDataType.TypeNull.
+    /// object, and Binary, Null and any unlisted value map to SQLDataType.SQLDEFAULT.
     /// </summary>
     internal enum ObjectAttributeDataType
     {

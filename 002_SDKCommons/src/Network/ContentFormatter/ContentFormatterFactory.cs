@@ -5,7 +5,7 @@ namespace SDKCommons.Network.ContentFormatter
     class ContentFormatterFactory
     {
         /// <summary>
-        /// None, Json and UrlFormEncoded all share the base formatter; only Multipart gets its own.
+        /// None, Json and FormURLEncoded all share the base formatter; only Multipart gets its own.
         /// </summary>
         internal static BaseContentFormatter GetContentFormatter(RequestContentType requestContentType)
         {
@@ -14,7 +14,7 @@ namespace SDKCommons.Network.ContentFormatter
             {
                 case RequestContentType.None:
                 case RequestContentType.Json:
-                case RequestContentType.UrlFormEncoded:
+                case RequestContentType.FormURLEncoded:
                     baseContentFormatter = BaseContentFormatter.Instance;
                     break;
                 case RequestContentType.Multipart:

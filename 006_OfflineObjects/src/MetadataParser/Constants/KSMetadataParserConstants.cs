@@ -42,4 +42,17 @@ namespace OfflineObjects.MetadataParser.Constants
         Upload,
         UploadResponse
     }
+
+    /// <summary>
+    /// SQL words the query builder and the database upgrade put into their statements; the
+    /// WHERE and AND forms carry their own spaces.
+    /// </summary>
+    static class KSMetadataParserConstants
+    {
+        internal const string Select = "SELECT";
+        internal const string Where = " WHERE ";
+        internal const string And = " AND ";
+        internal const string DataTypeText = "TEXT";
+        internal const string PrimaryKey = "PRIMARY KEY";
+    }
 }

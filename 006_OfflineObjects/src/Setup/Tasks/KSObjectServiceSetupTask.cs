@@ -139,14 +139,14 @@ namespace OfflineObjects.Setup.Tasks
                     if (metadataJSON != null)
                     {
                         string stringMetadataJSON = metadataJSON.ToString();
-                        ProcessJSONAndRootMetadataObject(stringMetadataJSON);
-                        // Reset after parsing so the version check in
-                        // ProcessJSONAndRootMetadataObject applies only to the cached fallback
-                        // path.
-                        IsOffline = false;
-                        FullMetadataJSON = stringMetadataJSON;
                         try
                         {
+                            ProcessJSONAndRootMetadataObject(stringMetadataJSON);
+                            // Reset after parsing so the version check in
+                            // ProcessJSONAndRootMetadataObject applies only to the cached fallback
+                            // path.
+                            IsOffline = false;
+                            FullMetadataJSON = stringMetadataJSON;
                             ObjectServiceMetadataContext.MetadataJSONString = stringMetadataJSON;
                             CreateTables();
                             PopulateOutputContextAndSetStateToEnded();
@@ -163,7 +163,7 @@ namespace OfflineObjects.Setup.Tasks
                     return;
                 }
             }
-            else if (currentState == TaskState.EndedWithError)
+            else if (currentState == TaskState.Errored)
             {
                 // Set before parsing so ProcessJSONAndRootMetadataObject checks that the cached
                 // metadata version matches the requested one.
@@ -175,9 +175,9 @@ namespace OfflineObjects.Setup.Tasks
                 if (payLoad != null)
                 {
                     string stringMetadataJSON = payLoad;
-                    ProcessJSONAndRootMetadataObject(stringMetadataJSON);
                     try
                     {
+                        ProcessJSONAndRootMetadataObject(stringMetadataJSON);
                         ObjectServiceMetadataContext.MetadataJSONString = stringMetadataJSON;
                         CreateTables();
                         PopulateOutputContextAndSetStateToEnded();
@@ -189,7 +189,7 @@ namespace OfflineObjects.Setup.Tasks
                 }
                 else
                 {
-                    string errorDetail = $"Failed to retrieve network response for Object Service:  {(MetadataDownloader.InputContext as Dictionary<string, object>).GetValueForKey("objectServiceName")} {Version}";
+                    string errorDetail = $"Failed to retrieve network response for Object Service:  {DictionaryUtility.GetValueForKey((MetadataDownloader.InputContext as Dictionary<string, object>), "objectServiceName")} {Version}";
                     KSSyncLogger.Instance.LogError(errorDetail);
                     Dictionary<string, object> errorContext = new Dictionary<string, object>();
                     foreach (var errorInfo in metadataDownloader.ErrorContext)

@@ -80,7 +80,7 @@ namespace OfflineObjects.Setup.Utils
         static string GetSQLInsertQueryForMetadataTable(string metadataJSON, string deltaContext, string objectServiceName, string version)
         {
             return string.Format("INSERT INTO [konysyncMETADATA]( objectServiceName, metadataJSON, deltaContext ,version) values ({0}, {1}, {2}, {3});",
-                    objectServiceName?.Replace("'", "''").StringWithSingleQuotes(), metadataJSON.EscapedValueFor().StringWithSingleQuotes(), deltaContext?.Replace("'", "''").StringWithSingleQuotes(), version?.Replace("'", "''").StringWithSingleQuotes());
+                    KSCommonUtils.StringWithSingleQuotes(objectServiceName?.Replace("'", "''")), KSCommonUtils.StringWithSingleQuotes(KSCommonUtils.EscapedValueFor(metadataJSON)), KSCommonUtils.StringWithSingleQuotes(deltaContext?.Replace("'", "''")), KSCommonUtils.StringWithSingleQuotes(version?.Replace("'", "''")));
         }
 
         internal static void SetupMetaTables()
@@ -221,8 +221,8 @@ namespace OfflineObjects.Setup.Utils
 
             switch (tableType)
             {
-                case KSTableType.Active:
-                case KSTableType.PartialCopy:
+                case KSTableType.Main:
+                case KSTableType.Original:
                     metaAttributes.Add("konysyncchangetype", konysynchangetype);
                     metaAttributes.Add("uploadsessionno", uploadsessionno);
                     metaAttributes.Add("konysynchashsum", konysynchashsum);

@@ -45,7 +45,7 @@ namespace OfflineObjects.Subtasks.SyncDownloadSubTask
                 throw new KSOfflineObjectsException(2906,
                     "OfflineObjectsError",
                     string.Format("{0}: {1}", "Invalid value for parameters while setting up tasks", "Sync Task Domain"),
-                    new InvalidTaskInputException(Name, ID));
+                    new InvalidTaskInputException(Name, ID, null));
             }
         }
 
@@ -164,7 +164,7 @@ namespace OfflineObjects.Subtasks.SyncDownloadSubTask
 
             if (null == networkException && null == offlineObjectsException)
             {
-                State = TaskState.Completed;
+                State = TaskState.Ended;
                 return;
             }
 

@@ -69,7 +69,7 @@ namespace OfflineObjects.Subtasks.SyncDownloadSubTask
                 DictionaryUtility.AddOrUpdateDictionary(outputContext, "hasMoreRecords",
                     downloadResponseMetadata.HasMoreRecords);
                 syncObject.PersistDownloadChangesWithDeltaContext(kSyncContext);
-                State = TaskState.Completed;
+                State = TaskState.Ended;
             }
             catch (KSOfflineObjectsException ex)
             {

@@ -74,7 +74,7 @@ namespace OfflineObjects.Subtasks.SyncUploadSubtasks
                 // When the option is missing, the batch size stays 0. A size of 0 cannot equal a
                 // non-empty payload count, so each non-hierarchical pass is treated as the last.
                 int uploadBatchSize = 0;
-                if (DictionaryUtility.TryGetValue(syncOptions, KSSyncOption.UploadBatchSize, out object uploadBatchSizeValue))
+                if (DictionaryUtility.TryGetValue(syncOptions, KSPublicConstants.UploadBatchSize, out object uploadBatchSizeValue))
                     uploadBatchSize = int.Parse(uploadBatchSizeValue.ToString());
 
                 uploadBatchParams.UploadBatchSize = uploadBatchSize;
@@ -92,7 +92,7 @@ namespace OfflineObjects.Subtasks.SyncUploadSubtasks
                 bool areThereChangesToUpload = false;
 
                 // were there any upload changes?
-                if (DictionaryUtility.TryGetValue(uploadRequestParams, KSSyncTaskKeys.AreThereChangesToUpload, out object areThereChangesToUploadValue))
+                if (DictionaryUtility.TryGetValue(uploadRequestParams, KSConstants.AreThereChangesToUpload, out object areThereChangesToUploadValue))
                 {
                     bool.TryParse(areThereChangesToUploadValue.ToString(), out areThereChangesToUpload);
                 }
@@ -108,12 +108,12 @@ namespace OfflineObjects.Subtasks.SyncUploadSubtasks
                 else
                 {
                     JObject requestBodyJSON = null;
-                    if (DictionaryUtility.TryGetValue(uploadRequestParams, KSSyncTaskKeys.RequestBody, out JToken requestBodyValue))
+                    if (DictionaryUtility.TryGetValue(uploadRequestParams, KSConstants.RequestBody, out JToken requestBodyValue))
                         requestBodyJSON = requestBodyValue as JObject;
 
                     JArray changedRecords = null;
 
-                    if (DictionaryUtility.TryGetValue(requestBodyJSON, KSSyncTaskKeys.Records, out JToken recordsValue))
+                    if (DictionaryUtility.TryGetValue(requestBodyJSON, KSConstants.Records, out JToken recordsValue))
                         changedRecords = recordsValue as JArray;
 
                     // batch up if there is more than one contained object
@@ -123,7 +123,7 @@ namespace OfflineObjects.Subtasks.SyncUploadSubtasks
                         if ((changedRecords.Count == 0) && (uploadBatchParams.HierarchyContext.PassCount == 0))
                         {
                             DictionaryUtility.AddOrUpdateDictionary(outputContext, "hasMoreRecords", false);
-                            DictionaryUtility.AddOrUpdateDictionary(uploadRequestParams, KSSyncTaskKeys.AreThereChangesToUpload, false);
+                            DictionaryUtility.AddOrUpdateDictionary(uploadRequestParams, KSConstants.AreThereChangesToUpload, false);
                         }
                         // do we need to keep the task handler open for a multi-pass hierarchy pass?
                         else if ((changedRecords.Count < uploadBatchParams.UploadBatchSize) &&
@@ -141,12 +141,12 @@ namespace OfflineObjects.Subtasks.SyncUploadSubtasks
                     else
                     {
                         JArray uploadPayload = KSBatchingUtils.ChunkUploadPayloadToBatchSize(changedRecords, uploadBatchSize);
-                        requestBodyJSON[KSSyncTaskKeys.Records] = uploadPayload;
+                        requestBodyJSON[KSConstants.Records] = uploadPayload;
 
                         // grab the last item in the payload as we want to capture if we read something with a higher rid
                         if (DictionaryUtility.TryGetValue(uploadPayload[uploadPayload.Count - 1] as JObject,
                             "_metadata", out JToken metadataValue) &&
-                            DictionaryUtility.TryGetValue(metadataValue as JObject, KSSyncTaskKeys.RowId, out JToken rowIdValue))
+                            DictionaryUtility.TryGetValue(metadataValue as JObject, KSConstants.RowId, out JToken rowIdValue))
                         {
                             uploadBatchParams.LastRSNOfPreviousBatch = rowIdValue.Value<int>();
                         }
@@ -168,10 +168,10 @@ namespace OfflineObjects.Subtasks.SyncUploadSubtasks
                         }
                     }
 
-                    DictionaryUtility.AddOrUpdateDictionary(outputContext, KSSyncTaskKeys.UploadBatchParams, uploadBatchParams);
+                    DictionaryUtility.AddOrUpdateDictionary(outputContext, KSConstants.UploadBatchParams, uploadBatchParams);
                     uint numOfObjectsToBeProcessed = 0;
 
-                    if (DictionaryUtility.TryGetValue(requestBodyJSON, KSSyncTaskKeys.Records, out JToken recordsArrayValue))
+                    if (DictionaryUtility.TryGetValue(requestBodyJSON, KSConstants.Records, out JToken recordsArrayValue))
                     {
                         if (recordsArrayValue is JArray recordsArray)
                         {
@@ -181,7 +181,7 @@ namespace OfflineObjects.Subtasks.SyncUploadSubtasks
 
                     PerformanceUtils.GetElapsedTimeSince(1);
                     KSStatsUtils.SetNumberOfRecordsForGivenStats(uploadStats, numOfObjectsToBeProcessed);
-                    uploadRequestParams[KSSyncTaskKeys.RequestBody] = requestBodyJSON;
+                    uploadRequestParams[KSConstants.RequestBody] = requestBodyJSON;
                 }
                 ulong creationTime = (PerformanceUtils.GetElapsedTime((ulong)startNanoSeconds));
                 KSSyncLogger.Instance.LogTrace(creationTime + " ms");
@@ -193,21 +193,21 @@ namespace OfflineObjects.Subtasks.SyncUploadSubtasks
 
                 // This key is read again after the branches above, because the hierarchy branch
                 // may have set it to false. If the key is missing, nothing is sent.
-                if (DictionaryUtility.TryGetValue(uploadRequestParams, KSSyncTaskKeys.AreThereChangesToUpload, out bool areThereChangesToUpload2))
+                if (DictionaryUtility.TryGetValue(uploadRequestParams, KSConstants.AreThereChangesToUpload, out bool areThereChangesToUpload2))
                     KSSyncLogger.Instance.LogInfo("areThereChangesToUpload " + areThereChangesToUpload2);
 
                 // Missing headers, body, query params or url are only logged, not treated as
                 // errors. The request is still posted with whatever values were found.
                 if (areThereChangesToUpload2)
                 {
-                    if (!DictionaryUtility.TryGetValue(uploadRequestParams, KSSyncTaskKeys.RequestHeader, out Dictionary<string, string> requestHeaders))
+                    if (!DictionaryUtility.TryGetValue(uploadRequestParams, KSConstants.RequestHeaders, out Dictionary<string, string> requestHeaders))
                     {
                         KSSyncLogger.Instance.LogWarning("headers missing in upload request params for task " + ID);
                     }
 
                     object requestBodyParams = null;
                     string requestBody = string.Empty;
-                    if (!DictionaryUtility.TryGetValue(uploadRequestParams, KSSyncTaskKeys.RequestBody, out requestBodyParams))
+                    if (!DictionaryUtility.TryGetValue(uploadRequestParams, KSConstants.RequestBody, out requestBodyParams))
                     {
                         KSSyncLogger.Instance.LogWarning("request body missing in upload request params for task " + ID);
                     }
@@ -219,14 +219,14 @@ namespace OfflineObjects.Subtasks.SyncUploadSubtasks
                         }
                     }
 
-                    if (!DictionaryUtility.TryGetValue(uploadRequestParams, KSSyncTaskKeys.QueryParams,
+                    if (!DictionaryUtility.TryGetValue(uploadRequestParams, KSConstants.RequestQueryParams,
                         out Dictionary<string, string> queryParams))
                     {
                         KSSyncLogger.Instance.LogWarning("request query params missing in upload request params for task " + ID);
                     }
 
                     string url = string.Empty;
-                    if (!DictionaryUtility.TryGetValue(uploadRequestParams, KSSyncTaskKeys.Url, out url))
+                    if (!DictionaryUtility.TryGetValue(uploadRequestParams, KSConstants.Url, out url))
                     {
                         KSSyncLogger.Instance.LogWarning("url missing in upload request params for task " + ID);
                     }
@@ -238,26 +238,26 @@ namespace OfflineObjects.Subtasks.SyncUploadSubtasks
                     // as after a real upload response.
                     DictionaryUtility.AddOrUpdateDictionary(outputContext, "DelegateTaskCommand",
                         KSDelegateTaskCommand.DataUpload);
-                    DictionaryUtility.AddOrUpdateDictionary(outputContext, KSSyncTaskKeys.DataObjects,
+                    DictionaryUtility.AddOrUpdateDictionary(outputContext, KSConstants.DataObjects,
                         new List<KSSDKObject>());
                     DictionaryUtility.AddOrUpdateDictionary(outputContext,
-                        KSSyncTaskKeys.UploadBatchErrors, new List<Dictionary<string, object>>());
+                        KSConstants.UploadBatchErrors, new List<Dictionary<string, object>>());
                     DictionaryUtility.AddOrUpdateDictionary(outputContext,
-                        KSSyncTaskKeys.UploadResponseMetadata, new KSUploadResponseMetadata());
+                        KSMetadataConstants.UploadResponseMetadata, new KSUploadResponseMetadata());
                     DictionaryUtility.AddOrUpdateDictionary(outputContext,
-                        KSSyncTaskKeys.UploadFailedObjects, new List<KSSDKObject>());
-                    DictionaryUtility.AddOrUpdateDictionary(outputContext, KSSyncTaskKeys.UploadStats,
+                        KSMetadataConstants.UploadFailedObjects, new List<KSSDKObject>());
+                    DictionaryUtility.AddOrUpdateDictionary(outputContext, KSPublicConstants.UploadStats,
                         uploadStats);
                     // if the first time, we don't have to increment for failure
                     if (uploadStats.BatchNumber == 1)
                     {
-                        State = TaskState.Completed;
+                        State = TaskState.Ended;
                     }
                     else
                     {
                         // set the entire batch for failure.
                         PopulateOutputContextWithStatsForFailedBatch();
-                        State = TaskState.Failed;
+                        State = TaskState.Errored;
                     }
                 }
                 // The progress event fires before the network response arrives, since Post calls
@@ -288,9 +288,9 @@ namespace OfflineObjects.Subtasks.SyncUploadSubtasks
             // The context from the input is passed along with the post and is not part of the
             // request body.
             Dictionary<string, object> cacheObject = new Dictionary<string, object>();
-            if (DictionaryUtility.TryGetValue(InputContext, KSSyncTaskKeys.Context, out object context))
+            if (DictionaryUtility.TryGetValue(InputContext, KSConstants.Context, out object context))
             {
-                cacheObject.Add(KSSyncTaskKeys.Context, context);
+                cacheObject.Add(KSConstants.Context, context);
             }
 
             // check if upload cache is enabled
@@ -303,8 +303,8 @@ namespace OfflineObjects.Subtasks.SyncUploadSubtasks
                 // we need to save the request params as well to post it later if the request timesout
                 Dictionary<string, object> persistedHeader = new Dictionary<string, object>();
 
-                DictionaryUtility.AddOrUpdateDictionary(persistedHeader, KSSyncTaskKeys.QueryParams, queryParams);
-                DictionaryUtility.AddOrUpdateDictionary(persistedHeader, KSSyncTaskKeys.RequestHeader, headers);
+                DictionaryUtility.AddOrUpdateDictionary(persistedHeader, KSConstants.RequestQueryParams, queryParams);
+                DictionaryUtility.AddOrUpdateDictionary(persistedHeader, KSConstants.RequestHeaders, headers);
                 // Headers and query params are stored as serialized JSON next to the body, so a
                 // request that times out can be posted again later.
                 string persistedHeaderValue = JsonConvert.SerializeObject(persistedHeader, JsonFormatting.FormatSettings);
@@ -324,7 +324,7 @@ namespace OfflineObjects.Subtasks.SyncUploadSubtasks
         {
             // stats
             KSStatsUtils.SetBatchNumberForGivenBatch(uploadStats, (uint)uploadBatchParams.UploadBatchNumber);
-            if (DictionaryUtility.TryGetValue(InputContext, KSSyncTaskKeys.SyncStats, out object syncStats))
+            if (DictionaryUtility.TryGetValue(InputContext, KSPublicConstants.StatsKey, out object syncStats))
             {
                 if (syncStats is KSStats kSStats)
                 {
@@ -348,13 +348,13 @@ namespace OfflineObjects.Subtasks.SyncUploadSubtasks
             {
                 if (responseDictionary != null)
                 {
-                    if (DictionaryUtility.TryGetValue(responseDictionary, KSSyncTaskKeys.DataObjects, out object dataObjects))
+                    if (DictionaryUtility.TryGetValue(responseDictionary, KSConstants.DataObjects, out object dataObjects))
                         responseDataObjects = dataObjects as List<KSSDKObject>;
 
-                    if (DictionaryUtility.TryGetValue(responseDictionary, KSSyncTaskKeys.UploadBatchErrors, out object uploadbatchErrors))
+                    if (DictionaryUtility.TryGetValue(responseDictionary, KSConstants.UploadBatchErrors, out object uploadbatchErrors))
                         uploadBatchErrors = uploadbatchErrors as List<Dictionary<string, object>>;
 
-                    if (DictionaryUtility.TryGetValue(responseDictionary, KSSyncTaskKeys.MetadataObject, out object metadataObject))
+                    if (DictionaryUtility.TryGetValue(responseDictionary, KSMetadataConstants.MetadataObject, out object metadataObject))
                         uploadResponseMetadata = metadataObject as KSUploadResponseMetadata;
                 }
             }
@@ -374,24 +374,24 @@ namespace OfflineObjects.Subtasks.SyncUploadSubtasks
                 KSStatsUtils.SetResponseParsingTimeForGivenBatch(uploadStats, elapsedTime);
             }
 
-            DictionaryUtility.AddOrUpdateDictionary(outputContext, KSSyncTaskKeys.UploadResponseMetadata,
+            DictionaryUtility.AddOrUpdateDictionary(outputContext, KSMetadataConstants.UploadResponseMetadata,
             uploadResponseMetadata);
 
-            DictionaryUtility.AddOrUpdateDictionary(outputContext, KSSyncTaskKeys.DataObjects,
+            DictionaryUtility.AddOrUpdateDictionary(outputContext, KSConstants.DataObjects,
                                responseDataObjects);
-            DictionaryUtility.AddOrUpdateDictionary(outputContext, KSSyncTaskKeys.UploadBatchErrors,
+            DictionaryUtility.AddOrUpdateDictionary(outputContext, KSConstants.UploadBatchErrors,
                 uploadBatchErrors);
             DictionaryUtility.AddOrUpdateDictionary(outputContext, "DelegateTaskCommand",
                 KSDelegateTaskCommand.DataUpload);
-            DictionaryUtility.AddOrUpdateDictionary(outputContext, KSSyncTaskKeys.AreThereChangesToUpload,
+            DictionaryUtility.AddOrUpdateDictionary(outputContext, KSConstants.AreThereChangesToUpload,
                 true);
-            DictionaryUtility.AddOrUpdateDictionary(outputContext, KSSyncTaskKeys.UploadStats,
+            DictionaryUtility.AddOrUpdateDictionary(outputContext, KSPublicConstants.UploadStats,
                 uploadStats);
         }
 
         private void SetOutputContextForUploadStats()
         {
-            DictionaryUtility.AddOrUpdateDictionary(outputContext, KSSyncTaskKeys.UploadStats,
+            DictionaryUtility.AddOrUpdateDictionary(outputContext, KSPublicConstants.UploadStats,
                 uploadStats);
         }
 
@@ -435,7 +435,7 @@ namespace OfflineObjects.Subtasks.SyncUploadSubtasks
             // no error. success!
             if (networkException == null && ksSyncException == null)
             {
-                State = TaskState.Completed;
+                State = TaskState.Ended;
             }
             else
             {
@@ -446,7 +446,7 @@ namespace OfflineObjects.Subtasks.SyncUploadSubtasks
                 PopulateOutputContextWithStatsForFailedBatch();
 
                 object batchErrors = null;
-                if (responseDictionary != null && !DictionaryUtility.TryGetValue(responseDictionary, KSSyncTaskKeys.UploadBatchErrors, out batchErrors))
+                if (responseDictionary != null && !DictionaryUtility.TryGetValue(responseDictionary, KSConstants.UploadBatchErrors, out batchErrors))
                 {
                     KSSyncLogger.Instance.LogInfo("responseDictionary doesn't contain uploadBatchErrors");
                 }

@@ -52,7 +52,7 @@ namespace OfflineObjects.Subtasks.SyncUploadSubtasks
 
             if (syncObject == null)
             {
-                throw new KSOfflineObjectsException(2906, "OfflineObjectsError", "Invalid value for parameters while setting up tasks", new InvalidTaskInputException(Name, ID));
+                throw new KSOfflineObjectsException(2906, "OfflineObjectsError", "Invalid value for parameters while setting up tasks", new InvalidTaskInputException(Name, ID, null));
             }
         }
 
@@ -92,7 +92,7 @@ namespace OfflineObjects.Subtasks.SyncUploadSubtasks
             }
             // State is set to Completed before the ended event is posted, so listeners see the
             // task as finished.
-            State = TaskState.Completed;
+            State = TaskState.Ended;
             KSSyncUtils.PostUploadEndEventNotification(syncObject, KSSyncSessionPhase.Upload, KSSyncSessionState.Ended, stats);
         }
     }

@@ -1,1 +1,0 @@
-namespace Sdk { static class Placeholder { static void Main() { } } }

@@ -1,0 +1,332 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BinaryDataManager.Constants;
+using Xunit;
+
+namespace Sdk.Tests
+{
+    /// <summary>
+    /// Binary downloads and on-demand binary jobs, run from scripts through the start against the
+    /// stub server. Each test has its own app database (the blob-store table and a Book table with
+    /// blobref_cover) whose blob ids start at a fresh number, so downloaded files never collide.
+    /// </summary>
+    public class BinaryDataTests : IDisposable
+    {
+        const string Fail = "function fail(e) { Debug.writeln('failed ' + JSON.stringify(e)); }\n";
+
+        readonly string folder;
+        readonly string db;
+        readonly long firstBlobId;
+
+        public BinaryDataTests()
+        {
+            folder = Path.Combine(Path.GetTempPath(), "binarydata-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            db = Path.Combine(folder, "app.db");
+            firstBlobId = 1000000 + new Random().Next(1, 1000000) * 10L;
+            Execute("CREATE TABLE konysyncBLOBSTOREMANAGER (id INTEGER PRIMARY KEY AUTOINCREMENT, tableName TEXT, columnName TEXT, state INTEGER, size INTEGER, localPath TEXT)");
+            Execute("CREATE TABLE Book (id INTEGER PRIMARY KEY, title TEXT, blobref_cover TEXT)");
+            Execute("INSERT INTO sqlite_sequence (name, seq) VALUES ('konysyncBLOBSTOREMANAGER', " + (firstBlobId - 1) + ")");
+            Execute("INSERT INTO Book (id, title) VALUES (1, 'One'), (2, 'Two'), (3, 'Three')");
+        }
+
+        public void Dispose()
+        {
+            for (long id = firstBlobId; id < firstBlobId + 10; id++)
+            {
+                File.Delete(FileOf(id));
+            }
+            Directory.Delete(folder, true);
+        }
+
+        string FileOf(long blobId)
+        {
+            return Path.Combine(BinaryConstants.PARENT_DIRECTORY_PATH, blobId.ToString());
+        }
+
+        void Execute(string sql)
+        {
+            using (var connection = new SQLitePCL.SQLiteConnection(db))
+            using (var statement = connection.Prepare(sql))
+            {
+                statement.Step();
+            }
+        }
+
+        List<object[]> Rows(string sql)
+        {
+            var rows = new List<object[]>();
+            using (var connection = new SQLitePCL.SQLiteConnection(db))
+            using (var statement = connection.Prepare(sql))
+            {
+                while (statement.Step() == SQLitePCL.SQLiteResult.ROW)
+                {
+                    rows.Add(Enumerable.Range(0, statement.ColumnCount).Select(i => statement[i]).ToArray());
+                }
+            }
+            return rows;
+        }
+
+        static byte[] ServerFile(StubServer server, int id)
+        {
+            return File.ReadAllBytes(Directory.GetFiles(Path.Combine(server.DataFolder, "binary", "Library", "Book")).First(f => Path.GetFileNameWithoutExtension(f) == id.ToString()));
+        }
+
+        static void WriteServerFile(string dataFolder, int id, int size)
+        {
+            byte[] bytes = new byte[size];
+            new Random(id).NextBytes(bytes);
+            File.WriteAllBytes(Path.Combine(dataFolder, "binary", "Library", "Book", id.ToString()), bytes);
+        }
+
+        string Script(StubServer server, string body, int chunkSize = 30)
+        {
+            return "var db = " + Quote(db) + ";\n" +
+                "var cfg = { DownloadURL: " + Quote(server.BinaryUrl) + ", ScopeName: 'Library', ChunkSize: " + chunkSize +
+                ", ClientID: 'c1', SessionID: 's1', 'X-Mivetia-Authorization': 'token1', Headers: { 'X-Test': 'yes' } };\n" +
+                "BinaryDataFFI.ClearBinaryDataManagerState();\n" + Fail +
+                // Waits (holding the script) until the download has written its first bytes.
+                "function waitForBytes(blobId) { while (true) { try { if (BlobStoreUtil.GetBase64FromFile(" + Quote(BinaryConstants.PARENT_DIRECTORY_PATH + "/") + " + blobId).length > 0) return; } catch (e) { } } }\n" +
+                body;
+        }
+
+        static string Quote(string text)
+        {
+            return "'" + text.Replace("\\", "\\\\").Replace("'", "\\'") + "'";
+        }
+
+        static List<string> Ranges(StubServer server)
+        {
+            return server.Requests().Where(r => r.Method == "GET" && r.Path.EndsWith("/binary")).Select(r => r.Headers["Range"]).ToList();
+        }
+
+        [Fact]
+        public void StartDownloadFetchesTheFileInRangeChunksAndGetBinaryDataFilePathReturnsIt()
+        {
+            using (var server = new StubServer())
+            {
+                string output = ScriptRunner.Run(Script(server,
+                    "BinaryDataFFI.CreateTask(db, 'Book', 'cover', { id: 1 }, cfg, function (r) {\n" +
+                    "  Debug.writeln('created ' + r.BlobID);\n" +
+                    "  BinaryDataFFI.StartDownload(r.BlobID, function (d) {\n" +
+                    "    Debug.writeln('downloaded ' + d.FilePath);\n" +
+                    "    BinaryDataFFI.getBinaryDataFilePath(db, 'Book', 'cover', { id: 1 }, function (p) { Debug.writeln('path ' + p.FilePath); }, fail);\n" +
+                    "  }, fail);\n" +
+                    "}, fail);\n"), until: "path ");
+
+                string path = FileOf(firstBlobId);
+                Assert.Contains("created " + firstBlobId, output);
+                Assert.Contains("path " + path, output);
+                Assert.Equal(ServerFile(server, 1), File.ReadAllBytes(path));
+                Assert.Equal(new[] { "bytes=0-29", "bytes=30-59", "bytes=60-89", "bytes=90-91" }, Ranges(server));
+                StubRequest first = server.Requests().First(r => r.Method == "GET");
+                Assert.Equal("token1", first.Headers["X-Mivetia-Authorization"]);
+                Assert.Equal("yes", first.Headers["X-Test"]);
+                Assert.Equal("c1", first.QueryParams["clientid"]);
+                object[] row = Rows("SELECT state, size, localPath FROM konysyncBLOBSTOREMANAGER").Single();
+                Assert.Equal(new object[] { (long)BinaryConstants.FILE_AVAILABLE, 92L, path }, row);
+            }
+        }
+
+        [Fact]
+        public void ResumeDownloadGoesOnFromTheBytesOnDiskAfterPauseDownload()
+        {
+            using (var server = new StubServer(data => WriteServerFile(data, 2, 40000)))
+            {
+                string output = ScriptRunner.Run(Script(server,
+                    "BinaryDataFFI.CreateTask(db, 'Book', 'cover', { id: 2 }, cfg, function (r) {\n" +
+                    "  BinaryDataFFI.StartDownload(r.BlobID, function (d) { Debug.writeln('completed before resume'); }, fail);\n" +
+                    "  waitForBytes(r.BlobID);\n" +
+                    "  BinaryDataFFI.PauseDownload(r.BlobID, function (p) {\n" +
+                    "    Debug.writeln('paused ' + p.BlobID);\n" +
+                    "    BinaryDataFFI.ResumeDownload(r.BlobID, function (d) { Debug.writeln('resumed ' + d.FilePath); }, fail);\n" +
+                    "  }, fail);\n" +
+                    "}, fail);\n", 100), until: "resumed ", timeoutMs: 30000);
+
+                Assert.Contains("paused " + firstBlobId, output);
+                Assert.Contains("resumed " + FileOf(firstBlobId), output);
+                Assert.DoesNotContain("completed before resume", output);
+                Assert.Equal(ServerFile(server, 2), File.ReadAllBytes(FileOf(firstBlobId)));
+                // Only the first request starts at 0; the resumed run asks from the bytes on disk.
+                List<string> ranges = Ranges(server);
+                Assert.Single(ranges, r => r.StartsWith("bytes=0-"));
+                Assert.True(ranges.Count < 400 + 5, string.Join(",", ranges));
+            }
+        }
+
+        [Fact]
+        public void CancelDownloadDeletesThePartialFileAndTheBlobRowButKeepsTheRecord()
+        {
+            using (var server = new StubServer(data => WriteServerFile(data, 2, 40000)))
+            {
+                string output = ScriptRunner.Run(Script(server,
+                    "BinaryDataFFI.CreateTask(db, 'Book', 'cover', { id: 2 }, cfg, function (r) {\n" +
+                    "  BinaryDataFFI.StartDownload(r.BlobID, function (d) { Debug.writeln('completed'); }, fail);\n" +
+                    "  waitForBytes(r.BlobID);\n" +
+                    "  BinaryDataFFI.CancelDownload(r.BlobID, function (c) { Debug.writeln('cancelled ' + JSON.stringify(c)); }, fail);\n" +
+                    "}, fail);\n", 100), until: "cancelled ", timeoutMs: 30000);
+
+                Assert.Contains("cancelled {}", output);
+                Assert.DoesNotContain("completed", output);
+                Assert.False(File.Exists(FileOf(firstBlobId)));
+                Assert.Empty(Rows("SELECT * FROM konysyncBLOBSTOREMANAGER"));
+                Assert.Equal("NULL", Rows("SELECT blobref_cover FROM Book WHERE id = 2").Single()[0]);
+            }
+        }
+
+        [Fact]
+        public void DeleteBinaryObjectMarksTheBlobDeletedAndDeletesItsFile()
+        {
+            string file = Path.Combine(folder, "cover.png");
+            File.WriteAllBytes(file, new byte[] { 1, 2, 3 });
+            Execute("INSERT INTO konysyncBLOBSTOREMANAGER (tableName, columnName, state, size, localPath) VALUES ('Book', 'cover', " + BinaryConstants.FILE_AVAILABLE + ", 3, '" + file + "')");
+            Execute("UPDATE Book SET blobref_cover = '" + firstBlobId + "' WHERE id = 1");
+            using (var server = new StubServer())
+            {
+                string output = ScriptRunner.Run(Script(server,
+                    "BinaryDataFFI.DeleteBinaryObject(db, 'Book', 'cover', { id: 1 }, { shouldDeleteBeforeSyncSession: true }, function (r) { Debug.writeln('deleted ' + JSON.stringify(r)); }, fail);\n" +
+                    // Without a binary yet, the delete is recorded in a new blob row.
+                    "BinaryDataFFI.DeleteBinaryObject(db, 'Book', 'cover', { id: 3 }, {}, function (r) { Debug.writeln('deleted ' + JSON.stringify(r)); }, fail);\n"), until: "deleted");
+
+                Assert.Contains("deleted {\"BlobID\":\"" + firstBlobId + "\",\"IsFileDeleted\":\"True\",\"IsBinaryRecordMarkedForDelete\":\"True\"}", output);
+                Assert.Contains("deleted {\"BlobID\":\"" + (firstBlobId + 1) + "\",\"IsFileDeleted\":\"False\",\"IsBinaryRecordMarkedForDelete\":\"True\"}", output);
+                Assert.False(File.Exists(file));
+                Assert.Equal(new[] { (long)BinaryConstants.DELETE_ACCEPTED, (long)BinaryConstants.DELETE_ACCEPTED },
+                    Rows("SELECT state FROM konysyncBLOBSTOREMANAGER ORDER BY id").Select(r => (long)r[0]));
+                Assert.Equal((firstBlobId + 1).ToString(), Rows("SELECT blobref_cover FROM Book WHERE id = 3").Single()[0]);
+            }
+        }
+
+        [Fact]
+        public void ClearBinaryDataManagerStateForgetsTasksAndStopsRunningDownloads()
+        {
+            using (var server = new StubServer(data => WriteServerFile(data, 2, 40000)))
+            {
+                string output = ScriptRunner.Run(Script(server,
+                    "BinaryDataFFI.CreateTask(db, 'Book', 'cover', { id: 2 }, cfg, function (r) {\n" +
+                    "  BinaryDataFFI.StartDownload(r.BlobID, function (d) { Debug.writeln('completed'); }, fail);\n" +
+                    "  waitForBytes(r.BlobID);\n" +
+                    "  BinaryDataFFI.ClearBinaryDataManagerState();\n" +
+                    "  BinaryDataFFI.StartDownload(r.BlobID, function (d) { Debug.writeln('restarted'); }, fail);\n" +
+                    "}, fail);\n", 100), until: "failed ", timeoutMs: 30000);
+
+                Assert.Contains("failed {\"errorCode\":" + BinaryErrorConstants.CODE_DOWNLOAD_TASK_NOT_CREATED, output);
+                int requests = Ranges(server).Count;
+                System.Threading.Thread.Sleep(300);
+                Assert.Equal(requests, Ranges(server).Count);
+                Assert.True(requests < 400, requests.ToString());
+                Assert.DoesNotContain("completed", output);
+            }
+        }
+
+        [Fact]
+        public void ErrorsOfDownloadsReachTheErrorCallback()
+        {
+            using (var server = new StubServer())
+            {
+                // Record 3 has no content on the server; record 9 does not exist; nothing listens
+                // on port 1.
+                string output = ScriptRunner.Run(Script(server,
+                    "function report(label) { return function (e) { Debug.writeln(label + ' ' + e.errorCode); }; }\n" +
+                    "BinaryDataFFI.StartDownload('123', fail, report('unknown task'));\n" +
+                    "BinaryDataFFI.PauseDownload('123', fail, report('pause unknown'));\n" +
+                    "BinaryDataFFI.CreateTask(db, 'Book', 'cover', { id: 9 }, cfg, fail, report('no record'));\n" +
+                    "BinaryDataFFI.getBinaryDataFilePath(db, 'Book', 'cover', { id: 1 }, fail, report('not downloaded'));\n" +
+                    "var offline = { DownloadURL: 'http://127.0.0.1:1/', ScopeName: 'Library' };\n" +
+                    "BinaryDataFFI.CreateTask(db, 'Book', 'cover', { id: 3 }, cfg, function (r) {\n" +
+                    "  BinaryDataFFI.StartDownload(r.BlobID, fail, function (e) {\n" +
+                    "    report('server error')(e);\n" +
+                    "    BinaryDataFFI.CreateTask(db, 'Book', 'cover', { id: 2 }, offline, function (r2) {\n" +
+                    "      BinaryDataFFI.StartDownload(r2.BlobID, fail, report('no server'));\n" +
+                    "    }, fail);\n" +
+                    "  });\n" +
+                    "}, fail);\n"), until: "no server", timeoutMs: 20000);
+
+                Assert.Contains("unknown task " + BinaryErrorConstants.CODE_DOWNLOAD_TASK_NOT_CREATED, output);
+                Assert.Contains("pause unknown " + BinaryErrorConstants.CODE_BINARY_RECORD_DOES_NOT_EXIST, output);
+                Assert.Contains("no record " + BinaryErrorConstants.CODE_BINARY_RECORD_DOES_NOT_EXIST, output);
+                Assert.Contains("not downloaded " + BinaryErrorConstants.CODE_INVALID_STATE_FOR_BINARY_OPERATION, output);
+                Assert.Contains("server error " + BinaryErrorConstants.CODE_BINARY_DOWNLOAD_FAILED, output);
+                Assert.Contains("no server " + BinaryErrorConstants.CODE_FAILED_TO_CONNECT_TO_SERVER, output);
+                Assert.DoesNotContain("failed ", output);
+                Assert.Equal(new long[] { BinaryConstants.DOWNLOAD_FAILED, BinaryConstants.DOWNLOAD_FAILED },
+                    Rows("SELECT state FROM konysyncBLOBSTOREMANAGER ORDER BY id").Select(r => (long)r[0]));
+            }
+        }
+
+        [Fact]
+        public void OnDemandJobsArePreparedFetchedAndPostedWithTheFileContent()
+        {
+            string upload = "upload-" + Guid.NewGuid().ToString("N") + ".bin";
+            using (var server = new StubServer())
+            {
+                try
+                {
+                    string jobUrl = Quote(server.BinaryJobUrl("Book"));
+                    string output = ScriptRunner.Run(
+                        "var up = BlobStoreUtil.SaveBase64File('" + upload + "', 'aGVsbG8gdXBsb2Fk');\n" +
+                        "var jobs = [], prepared = 0;\n" +
+                        // The second prepare asks for jobs again; an empty batch asks to prepare again.
+                        "function prepare() { prepared++; Debug.writeln('prepare ' + prepared); if (prepared == 2) PollingUtility.notifyToProcessJobs(); }\n" +
+                        "function getJobs() { var j = jobs; jobs = []; Debug.writeln('jobs ' + j.length); if (j.length == 0) PollingUtility.notifyToPrepareJobs(); return j; }\n" +
+                        "DownloadUtil.BinaryThreadInit(prepare, getJobs, function (r) { Debug.writeln('ok'); }, function (r) { Debug.writeln('job error ' + r.blobid + ' ' + r.errorResponse); });\n" +
+                        "jobs.push({ requestState: '74', requestType: false, url: " + jobUrl + ", blobid: '11', blobname: 'cover', networktimeout: 5000,\n" +
+                        "  httpheaders: { 'X-Job': 'yes' }, params: { uploadrequest: { d: { syncobjects: [ { id: '2', filePath: up } ] } } } });\n" +
+                        "jobs.push({ requestState: '74', requestType: false, url: " + jobUrl + ", blobid: '12', blobname: 'cover',\n" +
+                        "  params: { uploadrequest: { d: { syncobjects: [ { id: '3' } ] } } } });\n" +
+                        "jobs.push({ requestState: '202', requestType: false, url: " + jobUrl + ", blobid: '13', blobname: 'cover',\n" +
+                        "  params: { uploadrequest: { d: { syncobjects: [ { id: '1' } ] } } } });\n" +
+                        "PollingUtility.notifyToProcessJobs();\n",
+                        until: "prepare 3", timeoutMs: 20000);
+
+                    Assert.Contains("prepare 1", output);
+                    Assert.Contains("jobs 3", output);
+                    Assert.Contains("jobs 0", output);
+                    Assert.Contains("prepare 3", output);
+                    Assert.Contains("job error 12 {\"errorMessage\":\"filePath param Not send in the upload request\"}", output);
+                    string books = Path.Combine(server.DataFolder, "binary", "Library", "Book");
+                    Assert.Equal("hello upload", File.ReadAllText(Path.Combine(books, "2")));
+                    Assert.False(File.Exists(Path.Combine(books, "1.png")));
+                    StubRequest post = server.Requests().First(r => r.Method == "POST");
+                    Assert.Equal("yes", post.Headers["X-Job"]);
+                }
+                finally
+                {
+                    File.Delete(Path.Combine(BinaryConstants.PARENT_DIRECTORY_PATH, upload));
+                }
+            }
+        }
+
+        [Fact]
+        public void BlobStoreUtilSavesDecodesAndDeletesBlobFiles()
+        {
+            string name = "blob-" + Guid.NewGuid().ToString("N");
+            string text = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes("AAECAwQ="));
+            try
+            {
+                string output = ScriptRunner.Run(
+                    "var saved = BlobStoreUtil.SaveBase64File('" + name + "', 'AAECAwQ=');\n" +
+                    "Debug.writeln('read ' + BlobStoreUtil.GetBase64FromFile(saved));\n" +
+                    "var holdsText = BlobStoreUtil.SaveBase64File('" + name + ".b64', '" + text + "');\n" +
+                    "Debug.writeln('decoded ' + BlobStoreUtil.DecodeBase64File(holdsText));\n" +
+                    "Debug.writeln('deleted ' + BlobStoreUtil.DeleteBlobFile(saved));\n");
+
+                string saved = Path.Combine(BinaryConstants.PARENT_DIRECTORY_PATH, name);
+                Assert.Contains("read AAECAwQ=", output);
+                Assert.Contains("decoded " + name + ".b64_binary", output);
+                Assert.Equal(new byte[] { 0, 1, 2, 3, 4 }, File.ReadAllBytes(saved + ".b64_binary"));
+                Assert.Contains("deleted true", output);
+                Assert.False(File.Exists(saved));
+            }
+            finally
+            {
+                foreach (string file in Directory.GetFiles(BinaryConstants.PARENT_DIRECTORY_PATH, name + "*"))
+                {
+                    File.Delete(file);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,61 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace Sdk.Tests
+{
+    public class LoggingFromScriptTests
+    {
+        [Fact]
+        public void ScriptLogsReachFileConsoleAndLogServer()
+        {
+            using (StubServer server = new StubServer())
+            {
+                string message = "script log " + Guid.NewGuid().ToString("N");
+                string output = ScriptRunner.Run(@"
+LordevelJSFacade.SetConfig({
+    accumulatorConfig: { bytesLimit: 1, statementsLimit: 1 },
+    persistors: [
+        { type: 1, properties: { maxFileSize: 100000, maxNumberOfLogFiles: 5 } },
+        { type: 4, properties: { URL: '" + server.LogUrl + @"' } }
+    ]
+});
+LordevelJSFacade.SetLogLevel(1);
+LordevelJSFacade.ActivatePersistors(7);
+var log = new LordevelJSFacade('app');
+log.LogInfo({ message: '" + message + @"' });
+LordevelJSFacade.Flush();
+", until: message);
+
+                Assert.Contains(message, output);
+                string logs = Path.Combine(server.DataFolder, "logs.txt");
+                string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "IxsaRix");
+                Stopwatch watch = Stopwatch.StartNew();
+                while (watch.ElapsedMilliseconds < 10000 && !(Contains(logs, message) && Directory.GetFiles(folder).Any(f => Contains(f, message))))
+                {
+                    Thread.Sleep(50);
+                }
+                Assert.True(Contains(logs, message), "the log server got no statement");
+                Assert.Contains(Directory.GetFiles(folder), f => Contains(f, message));
+            }
+        }
+
+        private static bool Contains(string file, string text)
+        {
+            try
+            {
+                using (FileStream stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                {
+                    return new StreamReader(stream).ReadToEnd().Contains(text);
+                }
+            }
+            catch (IOException)
+            {
+                return false;
+            }
+        }
+    }
+}

@@ -1,0 +1,117 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using System.Threading;
+using ScriptEngineComponent;
+
+namespace Sdk.Tests
+{
+    /// <summary>
+    /// Runs a script through the start (ConsoleHost.Run, as Main does) and returns what it printed:
+    /// the script file's result or error, one result per input line, Debug.writeln lines and errors
+    /// of queued callbacks. Input ends after the lines, once the output contains `until` (or after
+    /// timeoutMs), so callbacks from background work can arrive first.
+    /// </summary>
+    public static class ScriptRunner
+    {
+        public static string Run(string script, string[] lines = null, string until = null, int timeoutMs = 10000)
+        {
+            return Run(script, lines, until, timeoutMs, ConsoleHost.PublishedClasses);
+        }
+
+        /// <summary>
+        /// As Run, publishing the given classes instead of the start's list (for test classes).
+        /// </summary>
+        public static string RunWith(IEnumerable<Type> classes, string script, string[] lines = null, string until = null, int timeoutMs = 10000)
+        {
+            return Run(script, lines, until, timeoutMs, classes);
+        }
+
+        private static string Run(string script, string[] lines, string until, int timeoutMs, IEnumerable<Type> classes)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "scriptrunner-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string file = Path.Combine(folder, "app.js");
+            File.WriteAllText(file, script);
+            CapturingWriter output = new CapturingWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                ConsoleHost.Run(new[] { file }, new WaitingReader(lines ?? new string[0], output, until, timeoutMs), output, classes);
+            }
+            finally
+            {
+                Console.SetOut(console);
+                Directory.Delete(folder, true);
+            }
+            return output.ToString();
+        }
+
+        private class CapturingWriter : TextWriter
+        {
+            private readonly StringBuilder text = new StringBuilder();
+
+            public override Encoding Encoding
+            {
+                get { return Encoding.UTF8; }
+            }
+
+            public override void Write(char value)
+            {
+                lock (text)
+                {
+                    text.Append(value);
+                }
+            }
+
+            public override void Write(string value)
+            {
+                lock (text)
+                {
+                    text.Append(value);
+                }
+            }
+
+            public override string ToString()
+            {
+                lock (text)
+                {
+                    return text.ToString();
+                }
+            }
+        }
+
+        private class WaitingReader : TextReader
+        {
+            private readonly Queue<string> lines;
+            private readonly CapturingWriter output;
+            private readonly string until;
+            private readonly int timeoutMs;
+
+            internal WaitingReader(string[] lines, CapturingWriter output, string until, int timeoutMs)
+            {
+                this.lines = new Queue<string>(lines);
+                this.output = output;
+                this.until = until;
+                this.timeoutMs = timeoutMs;
+            }
+
+            public override string ReadLine()
+            {
+                if (lines.Count > 0)
+                {
+                    return lines.Dequeue();
+                }
+                Stopwatch watch = Stopwatch.StartNew();
+                while (until != null && !output.ToString().Contains(until) && watch.ElapsedMilliseconds < timeoutMs)
+                {
+                    Thread.Sleep(20);
+                }
+                return null;
+            }
+        }
+    }
+}
