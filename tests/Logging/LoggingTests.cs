@@ -172,8 +172,9 @@ namespace Sdk.Tests.Logging
                 logger.LogInfo("below-" + run);
                 LordevelNativeFacade.DeactivatePersistors(2);
                 logger.LogError("inactive-" + run);
-                // 8 names no persister: refused, console stays off.
-                LordevelNativeFacade.ActivatePersistors(8);
+                // 10 sets bit 8, which names no persister: the whole code is refused, so the
+                // console (bit 2) stays off.
+                LordevelNativeFacade.ActivatePersistors(10);
                 logger.LogError("refused-" + run);
                 LordevelNativeFacade.ActivatePersistors(2);
                 logger.LogFatal("marker-" + run);

@@ -159,7 +159,7 @@ function seq(steps) {
                 byte[] head = new byte[16];
                 using (var file = new FileStream(Path.Combine(db, "sync.db"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
-                    file.Read(head, 0, 16);
+                    file.ReadExactly(head, 0, 16);
                 }
                 Assert.NotEqual("SQLite format 3\0", Encoding.ASCII.GetString(head));
             }
