@@ -244,6 +244,7 @@ namespace Sdk.Tests
                     "  });\n" +
                     "}, fail);\n"), until: "no server", timeoutMs: 20000);
 
+                Console.Error.WriteLine("OUTPUT<<" + output + ">>");
                 Assert.Contains("unknown task " + BinaryErrorConstants.CODE_DOWNLOAD_TASK_NOT_CREATED, output);
                 Assert.Contains("pause unknown " + BinaryErrorConstants.CODE_BINARY_RECORD_DOES_NOT_EXIST, output);
                 Assert.Contains("no record " + BinaryErrorConstants.CODE_BINARY_RECORD_DOES_NOT_EXIST, output);

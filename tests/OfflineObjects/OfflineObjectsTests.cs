@@ -218,12 +218,19 @@ function seq(steps) {
                     S("unknown", "o.CreateSDKObjectRecord('Author', { name: 'Ann', shoe: 42 }, {}, OK, ERR)"),
                     S("noparent", "o.CreateSDKObjectRecord('Book', { id: 1, authorId: -99, title: 'T' }, {}, OK, ERR)"),
                     S("nomatch", "o.UpdateSDKObjectRecord('Author', { name: 'X' }, { primaryKeys: { id: -99 } }, OK, ERR)"),
-                    S("nodelete", "o.DeleteSDKObjectRecord('Author', { primaryKeys: { id: -99 } }, OK, ERR)"));
+                    S("nodelete", "o.DeleteSDKObjectRecord('Author', { primaryKeys: { id: -99 } }, OK, ERR)"),
+                    S("author", "o.CreateSDKObjectRecord('Author', { name: 'Ann' }, {}, OK, ERR)"),
+                    S("pkchange", "o.UpdateSDKObjectRecord('Author', { id: 5 }, { primaryKeys: { id: R.author.id } }, OK, ERR)"),
+                    S("nomarkkey", "o.MarkForUploadSDKObject('Author', {}, OK, ERR)"),
+                    S("noclearkey", "o.ClearOfflineDataOfSDKObject('Author', { primaryKeys: { id: -99 } }, OK, ERR)"));
                 Assert.Equal(2308, ErrCode(output, "nonull"));
                 Assert.Equal(2310, ErrCode(output, "unknown"));
                 Assert.Equal(2302, ErrCode(output, "noparent"));
                 Assert.Equal(2301, ErrCode(output, "nomatch"));
                 Assert.Equal(2301, ErrCode(output, "nodelete"));
+                Assert.Equal(2303, ErrCode(output, "pkchange"));
+                Assert.Equal(2305, ErrCode(output, "nomarkkey"));
+                Assert.Equal(2316, ErrCode(output, "noclearkey"));
             }
         }
 

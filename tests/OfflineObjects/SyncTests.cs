@@ -91,7 +91,7 @@ function seq(steps) {
         {
             string file = Path.Combine(data, "metadata", "Library.json");
             JsonNode metadata = JsonNode.Parse(File.ReadAllText(file));
-            JsonNode actions = JsonNode.Parse("[{\"type\":[\"create\",\"update\",\"delete\"],\"supportedObjects\":[{\"name\":\"Book\"}]}]");
+            JsonNode actions = JsonNode.Parse("[{\"type\":[\"create\",\"update\",\"delete\"],\"supportedObjects\":[{\"name\":\"Book\",\"actions\":[]}]}]");
             metadata["namespaces"][0]["objects"][0]["operations"] = new JsonObject
             {
                 ["create"] = new JsonObject { ["name"] = "Author", ["actions"] = actions.DeepClone() },
@@ -100,21 +100,31 @@ function seq(steps) {
             File.WriteAllText(file, metadata.ToJsonString());
         }
 
+        /// <summary>Metadata change: upload requests are cached until their answer is in.</summary>
+        static void UploadCache(string data)
+        {
+            string file = Path.Combine(data, "metadata", "Library.json");
+            JsonNode metadata = JsonNode.Parse(File.ReadAllText(file));
+            metadata["uploadCache"] = "true";
+            File.WriteAllText(file, metadata.ToJsonString());
+        }
+
         [Fact]
         public void Explore()
         {
-            using (var server = new StubServer(Hierarchical))
+            using (var server = new StubServer())
             {
                 string output = Run(server, NewDb(),
                     Setup,
-                    S("a", "o.CreateSDKObjectRecord('Author', { name: 'Ann' }, {}, OK, ERR)"),
-                    S("b", "o.CreateSDKObjectRecord('Book', { id: 10, authorId: R.a.id, title: 'T' }, {}, OK, ERR)"),
-                    S("b2", "o.CreateSDKObjectRecord('Book', { id: 11, authorId: R.a.id, title: 'U' }, {}, OK, ERR)"),
-                    S("u1", "o.UpdateSDKObjectRecord('Book', { title: 'New' }, { primaryKeys: { id: 1 } }, OK, ERR)"),
-                    S("sync", "s.SyncSDKObjectService('Library', { syncType: 'uploadOnly' }, OK, ERR, progress)"),
+                    S("sync", "s.SyncSDKObjectService('Library', { downloadBatchSize: 1 }, OK, ERR, progress)"),
                     S("ra", "o.ReadSDKObjectRecord('Author', {}, OK, ERR)"),
-                    S("rb", "o.ReadSDKObjectRecord('Book', {}, OK, ERR)"));
-                foreach (var r in server.Requests()) Console.Error.WriteLine(r + " " + r.Body);
+                    S("rb", "o.ReadSDKObjectRecord('Book', {}, OK, ERR)"),
+                    S("badf", "s.SyncSDKObjectService('Library', { filter: { Nope: 'price gt 10' } }, OK, ERR, progress)"),
+                    S("badf2", "o.SyncSDKObject('Book', { filter: '' }, OK, ERR, progress)"),
+                    S("badtype", "o.SyncSDKObject('Book', { syncType: 'sideways' }, OK, ERR, progress)"),
+                    S("twice", "o.SyncSDKObject('Book', {}, OK, ERR, progress); o.SyncSDKObject('Book', {}, function (r) { Debug.writeln('t2 ok ' + show(r)); }, function (e) { Debug.writeln('t2 err ' + show(e)); }, progress)"),
+                    S("p", "OK(P.map(function (x) { return x.phase + '/' + x.state + '/' + x.name; }).join(' '))"));
+                foreach (var r in server.Requests()) Console.Error.WriteLine(r + " " + (r.Headers.TryGetValue("X-Mivetia-RequestCacheId", out string cid) ? cid : "") + " " + r.Body.Replace("\n", ""));
             }
         }
     }

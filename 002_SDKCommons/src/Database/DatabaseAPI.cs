@@ -48,7 +48,7 @@ namespace SDKCommons.Database
                 }
                 else
                 {
-                    LoggerUtility.Instance.LogWarning("Database API pool doesn't contain database api instance with databasename " + databaseName);
+                    LoggerUtility.Instance.LogWarning("Database API pool already contains database api instance with databasename " + databaseName);
                 }
             }
 
