@@ -50,8 +50,14 @@ function seq(steps) {
 
         static string Run(StubServer server, string db, params string[] steps)
         {
+            return RunWith(server, db, "", steps);
+        }
+
+        /// <summary>Runs the steps after the script code in prefix.</summary>
+        static string RunWith(StubServer server, string db, string prefix, params string[] steps)
+        {
             string script = Prelude.Replace("%URL%", server.ServiceUrl()).Replace("%MURL%", server.MetadataUrl()).Replace("%DB%", db.Replace("\\", "/"))
-                + "\nseq([\n" + string.Join(",\n", steps) + "\n]);\n'started'";
+                + prefix + "\nseq([\n" + string.Join(",\n", steps) + "\n]);\n'started'";
             string output = ScriptRunner.Run(script, null, "ALLDONE", 30000);
             Console.Error.WriteLine(output);
             Assert.Contains("ALLDONE", output);
@@ -96,6 +102,7 @@ function seq(steps) {
             {
                 ["create"] = new JsonObject { ["name"] = "Author", ["actions"] = actions.DeepClone() },
                 ["update"] = new JsonObject { ["name"] = "Author", ["actions"] = actions.DeepClone() },
+                ["delete"] = new JsonObject { ["name"] = "Author", ["actions"] = actions.DeepClone() },
             };
             File.WriteAllText(file, metadata.ToJsonString());
         }
@@ -109,22 +116,345 @@ function seq(steps) {
             File.WriteAllText(file, metadata.ToJsonString());
         }
 
+        /// <summary>Metadata change: a second object service "Store" with one object, Shop.</summary>
+        static void SecondService(string data)
+        {
+            File.WriteAllText(Path.Combine(data, "metadata", "Store.json"),
+                "{\"opstatus\":0,\"timestamp\":\"1\",\"namespaces\":[{\"name\":\"\",\"objects\":[{\"name\":\"Shop\",\"key\":[\"id\"],\"relationships\":[],\"fields\":["
+                + "{\"name\":\"id\",\"length\":0,\"datatype\":\"integer\",\"source_datatype\":\"integer\",\"auto_generated\":false,\"nullable\":false,\"creatable\":true,\"updatable\":false,\"action\":\"create\"},"
+                + "{\"name\":\"name\",\"length\":50,\"datatype\":\"string\",\"source_datatype\":\"string\",\"auto_generated\":false,\"nullable\":true,\"creatable\":true,\"updatable\":true,\"action\":\"create\"}]}]}]}");
+            Directory.CreateDirectory(Path.Combine(data, "objects", "Store"));
+            File.WriteAllText(Path.Combine(data, "objects", "Store", "Shop.json"), "[{\"id\":1,\"name\":\"Corner\"}]");
+        }
+
+        static bool IsUpload(StubRequest r)
+        {
+            return r.Headers.TryGetValue("X-Http-Method-Override", out string m) && m == "UPLOAD";
+        }
+
+        static bool IsDownload(StubRequest r)
+        {
+            return r.Method == "POST" && r.Headers.TryGetValue("X-Http-Method-Override", out string m) && m == "GET";
+        }
+
+        /// <summary>The records of each upload request the server received, in order.</summary>
+        static List<JsonElement> UploadedRecords(StubServer server)
+        {
+            return server.Requests().Where(IsUpload).Select(r => JsonDocument.Parse(r.Body).RootElement.GetProperty("records")).ToList();
+        }
+
         [Fact]
-        public void Explore()
+        public void ObjectFullSyncUploadsLocalChangesTakesTheServerKeyAndReportsProgressAndStats()
         {
             using (var server = new StubServer())
             {
                 string output = Run(server, NewDb(),
                     Setup,
+                    S("first", "o.SyncSDKObject('Author', {}, OK, ERR, progress)"),
+                    S("a", "o.CreateSDKObjectRecord('Author', { name: 'Ann' }, {}, OK, ERR)"),
+                    S("upd", "o.UpdateSDKObjectRecord('Author', { country: 'FR' }, { primaryKeys: { id: 1 } }, OK, ERR)"),
+                    S("del", "o.DeleteSDKObjectRecord('Author', { primaryKeys: { id: 2 } }, OK, ERR)"),
+                    S("sync", "o.SyncSDKObject('Author', { syncType: 'fullSync', getSyncStats: true }, OK, ERR, progress)"),
+                    S("read", "o.ReadSDKObjectRecord('Author', { orderByMap: [{ id: 'ASC' }] }, OK, ERR)"),
+                    S("p", "OK(P.map(function (x) { return x.phase + '/' + x.state + '/' + x.name; }))"));
+                Assert.Equal(0, Ok(output, "first").GetProperty("status").GetInt32());
+                int temporary = Ok(output, "a").GetProperty("id").GetInt32();
+                Assert.True(temporary < 0);
+                JsonElement records = Assert.Single(UploadedRecords(server));
+                Assert.Equal(new[] { "create " + temporary, "update 1", "delete 2" },
+                    records.EnumerateArray().Select(r => r.GetProperty("_metadata").GetProperty("action").GetString() + " " + r.GetProperty("id")).ToArray());
+                JsonElement sync = Ok(output, "sync");
+                Assert.Equal(3, sync.GetProperty("syncStats").GetProperty("totalUploadedRecords").GetInt32());
+                JsonElement read = Ok(output, "read");
+                Assert.Equal(new[] { "1", "3" }, Column(read, "id"));
+                Assert.Equal(new[] { "FR", "" }, Column(read, "country"));
+                Assert.Equal(new[] { "Ada Lovelace", "Ann" }, Column(read, "name"));
+                Assert.True(IsDownload(server.Requests().Last()));
+                string[] progress = Ok(output, "p").EnumerateArray().Select(x => x.GetString()).ToArray();
+                foreach (string step in new[] { "Sync/Started/Author", "Upload/Started/Author", "Upload/Ended/Author", "Download/Started/Author", "Download/Ended/Author" })
+                {
+                    Assert.Contains(step, progress);
+                }
+            }
+        }
+
+        [Fact]
+        public void DownloadOnlyAndUploadOnlySyncGoOneWay()
+        {
+            using (var server = new StubServer())
+            {
+                string output = Run(server, NewDb(),
+                    Setup,
+                    S("a", "o.CreateSDKObjectRecord('Author', { name: 'Ann' }, {}, OK, ERR)"),
+                    S("down", "o.SyncSDKObject('Author', { syncType: 'downloadOnly' }, OK, ERR, progress)"),
+                    S("afterdown", "o.ReadSDKObjectRecord('Author', { orderByMap: [{ id: 'ASC' }] }, OK, ERR)"),
+                    S("up", "o.SyncSDKObject('Author', { syncType: 'uploadOnly' }, OK, ERR, progress)"),
+                    S("afterup", "o.ReadSDKObjectRecord('Author', { orderByMap: [{ id: 'ASC' }] }, OK, ERR)"));
+                string temporary = Ok(output, "a").GetProperty("id").ToString();
+                Assert.Equal(new[] { temporary, "1", "2" }, Column(Ok(output, "afterdown"), "id"));
+                Assert.Equal(new[] { "1", "2", "3" }, Column(Ok(output, "afterup"), "id"));
+                Assert.Equal(new[] { "GET", "UPLOAD" }, server.Requests().Where(r => r.Method == "POST").Select(r => r.Headers["X-Http-Method-Override"]).ToArray());
+            }
+        }
+
+        [Fact]
+        public void ChangesAnotherClientMadeOnTheServerReachTheLocalTables()
+        {
+            using (var server = new StubServer())
+            {
+                string mine = NewDb();
+                Run(server, mine, Setup, S("sync", "s.SyncSDKObjectService('Library', {}, OK, ERR, progress)"));
+                Run(server, NewDb(),
+                    Setup,
+                    S("sync", "s.SyncSDKObjectService('Library', {}, OK, ERR, progress)"),
+                    S("upd", "o.UpdateSDKObjectRecord('Book', { title: 'Changed' }, { primaryKeys: { id: 1 } }, OK, ERR)"),
+                    S("del", "o.DeleteSDKObjectRecord('Book', { primaryKeys: { id: 3 } }, OK, ERR)"),
+                    S("a", "o.CreateSDKObjectRecord('Author', { name: 'Cy' }, {}, OK, ERR)"),
+                    S("up", "s.SyncSDKObjectService('Library', { syncType: 'uploadOnly' }, OK, ERR, progress)"));
+                int before = server.Requests().Count;
+                string output = Run(server, mine,
+                    Setup,
+                    S("sync", "s.SyncSDKObjectService('Library', {}, OK, ERR, progress)"),
+                    S("authors", "o.ReadSDKObjectRecord('Author', { orderByMap: [{ id: 'ASC' }] }, OK, ERR)"),
+                    S("books", "o.ReadSDKObjectRecord('Book', { orderByMap: [{ id: 'ASC' }] }, OK, ERR)"));
+                Assert.Equal(new[] { "Ada Lovelace", "Alan Turing", "Cy" }, Column(Ok(output, "authors"), "name"));
+                JsonElement books = Ok(output, "books");
+                Assert.Equal(new[] { "1", "2" }, Column(books, "id"));
+                Assert.Equal("Changed", books[0].GetProperty("title").GetString());
+                StubRequest download = Assert.Single(server.Requests().Skip(before).Where(IsDownload));
+                Assert.Contains("delta_context", download.Body);
+            }
+        }
+
+        [Fact]
+        public void UploadAndDownloadGoInBatchesOfTheGivenSizes()
+        {
+            using (var server = new StubServer())
+            {
+                string output = Run(server, NewDb(),
+                    Setup,
+                    S("a1", "o.CreateSDKObjectRecord('Author', { name: 'Ann' }, {}, OK, ERR)"),
+                    S("a2", "o.CreateSDKObjectRecord('Author', { name: 'Bo' }, {}, OK, ERR)"),
+                    S("a3", "o.CreateSDKObjectRecord('Author', { name: 'Cy' }, {}, OK, ERR)"),
+                    S("sync", "o.SyncSDKObject('Author', { uploadBatchSize: 2, downloadBatchSize: 2 }, OK, ERR, progress)"),
+                    S("read", "o.ReadSDKObjectRecord('Author', { orderByMap: [{ id: 'ASC' }] }, OK, ERR)"));
+                Assert.Equal(new[] { 2, 1 }, UploadedRecords(server).Select(r => r.GetArrayLength()).ToArray());
+                List<StubRequest> downloads = server.Requests().Where(IsDownload).ToList();
+                Assert.Equal(3, downloads.Count);
+                Assert.All(downloads, r => Assert.Equal("2", r.QueryParams["$batchsize"]));
+                Assert.Equal(new[] { "1", "2", "3", "4", "5" }, Column(Ok(output, "read"), "id"));
+            }
+        }
+
+        [Fact]
+        public void ObjectAndServiceFiltersDownloadOnlyTheMatchingRecords()
+        {
+            using (var server = new StubServer())
+            {
+                string output = Run(server, NewDb(),
+                    Setup,
+                    S("object", "o.SyncSDKObject('Book', { syncType: 'downloadOnly', filter: 'price gt 10' }, OK, ERR, progress)"),
+                    S("afterobject", "o.ReadSDKObjectRecord('Book', { orderByMap: [{ id: 'ASC' }] }, OK, ERR)"),
+                    S("service", "s.SyncSDKObjectService('Library', { syncType: 'downloadOnly', filter: { Author: \"name eq 'Alan Turing'\", Book: 'price lt 10' } }, OK, ERR, progress)"),
+                    S("authors", "o.ReadSDKObjectRecord('Author', {}, OK, ERR)"),
+                    S("books", "o.ReadSDKObjectRecord('Book', { orderByMap: [{ id: 'ASC' }] }, OK, ERR)"));
+                Assert.Equal(new[] { "1", "2" }, Column(Ok(output, "afterobject"), "id"));
+                Assert.Equal(new[] { "Alan Turing" }, Column(Ok(output, "authors"), "name"));
+                Assert.Equal(new[] { "1", "2", "3" }, Column(Ok(output, "books"), "id"));
+                List<StubRequest> downloads = server.Requests().Where(IsDownload).ToList();
+                Assert.Equal("price gt 10", downloads[0].QueryParams["$filter"]);
+                Assert.Contains("$filter=price lt 10", downloads[1].Body);
+            }
+        }
+
+        [Fact]
+        public void ServiceSyncUploadsFlatAndDownloadsInBatches()
+        {
+            using (var server = new StubServer())
+            {
+                string output = Run(server, NewDb(),
+                    Setup,
+                    S("a", "o.CreateSDKObjectRecord('Author', { name: 'Ann' }, {}, OK, ERR)"),
+                    S("b", "o.CreateSDKObjectRecord('Book', { id: 10, authorId: R.a.id, title: 'T' }, {}, OK, ERR)"),
                     S("sync", "s.SyncSDKObjectService('Library', { downloadBatchSize: 1 }, OK, ERR, progress)"),
+                    S("authors", "o.ReadSDKObjectRecord('Author', { orderByMap: [{ id: 'ASC' }] }, OK, ERR)"),
+                    S("books", "o.ReadSDKObjectRecord('Book', { orderByMap: [{ id: 'ASC' }] }, OK, ERR)"));
+                Assert.Equal("Library", Ok(output, "sync").GetProperty("objectServiceName").GetString());
+                StubRequest upload = Assert.Single(server.Requests().Where(IsUpload));
+                Assert.Equal("/services/Library", upload.Path);
+                JsonElement records = JsonDocument.Parse(upload.Body).RootElement.GetProperty("records");
+                Assert.Equal(new[] { "Author", "Book" }, records.EnumerateArray().Select(r => r.GetProperty("_metadata").GetProperty("object").GetString()).ToArray());
+                List<StubRequest> downloads = server.Requests().Where(IsDownload).ToList();
+                Assert.True(downloads.Count > 2);
+                Assert.All(downloads, r => Assert.Equal("/services/Library", r.Path));
+                Assert.All(downloads, r => Assert.Equal("1", r.QueryParams["$batchsize"]));
+                Assert.Equal(new[] { "1", "2", "3" }, Column(Ok(output, "authors"), "id"));
+                JsonElement books = Ok(output, "books");
+                Assert.Equal(new[] { "1", "2", "3", "10" }, Column(books, "id"));
+                Assert.Equal("3", books[3].GetProperty("authorId").ToString());
+            }
+        }
+
+        [Fact]
+        public void ServiceSyncUploadsRelatedRecordsHierarchically()
+        {
+            using (var server = new StubServer(Hierarchical))
+            {
+                string output = Run(server, NewDb(),
+                    Setup,
+                    S("a", "o.CreateSDKObjectRecord('Author', { name: 'Ann' }, {}, OK, ERR)"),
+                    S("b1", "o.CreateSDKObjectRecord('Book', { id: 10, authorId: R.a.id, title: 'T' }, {}, OK, ERR)"),
+                    S("b2", "o.CreateSDKObjectRecord('Book', { id: 11, authorId: R.a.id, title: 'U' }, {}, OK, ERR)"),
+                    S("sync", "s.SyncSDKObjectService('Library', { syncType: 'uploadOnly' }, OK, ERR, progress)"),
+                    S("authors", "o.ReadSDKObjectRecord('Author', {}, OK, ERR)"),
+                    S("books", "o.ReadSDKObjectRecord('Book', { orderByMap: [{ id: 'ASC' }] }, OK, ERR)"));
+                JsonElement author = Assert.Single(Assert.Single(UploadedRecords(server)).EnumerateArray());
+                Assert.Equal("Author", author.GetProperty("_metadata").GetProperty("object").GetString());
+                Assert.Equal(new[] { "10", "11" }, Column(author.GetProperty("Book"), "id"));
+                Assert.Equal(new[] { "3" }, Column(Ok(output, "authors"), "id"));
+                Assert.Equal(new[] { "3", "3" }, Column(Ok(output, "books"), "authorId"));
+            }
+        }
+
+        [Fact]
+        public void ApplicationSyncRunsEveryServiceInParallelOrInSequenceWithItsOptions()
+        {
+            using (var server = new StubServer(SecondService))
+            {
+                string both = "services.Store = { url: '" + server.ServiceUrl("Store") + "', version: '1.0', metadata_url: '" + server.MetadataUrl("Store") + "' };\n";
+                string output = RunWith(server, NewDb(), both,
+                    Setup,
+                    S("parallel", "OfflineObjectsFFI.StartSync({ syncMode: 'parallel', objectServicesOptions: { Library: { downloadBatchSize: 1 } } }, OK, ERR, progress)"),
+                    S("shops", "o.ReadSDKObjectRecord('Shop', {}, OK, ERR)"),
+                    S("books", "o.ReadSDKObjectRecord('Book', {}, OK, ERR)"));
+                JsonElement parallel = Ok(output, "parallel").GetProperty("successResponse");
+                Assert.Equal(new[] { "Library", "Store" }, parallel.EnumerateObject().Select(p => p.Name).OrderBy(n => n).ToArray());
+                Assert.Equal(new[] { "Corner" }, Column(Ok(output, "shops"), "name"));
+                Assert.Equal(3, Ok(output, "books").GetArrayLength());
+                List<StubRequest> downloads = server.Requests().Where(IsDownload).ToList();
+                Assert.All(downloads.Where(r => r.Path == "/services/Library"), r => Assert.Equal("1", r.QueryParams["$batchsize"]));
+                Assert.Contains(downloads, r => r.Path == "/services/Store" && r.QueryParams["$batchsize"] == "500");
+
+                int before = server.Requests().Count;
+                output = RunWith(server, NewDb(), both,
+                    Setup,
+                    S("sequential", "OfflineObjectsFFI.StartSync({ syncMode: 'sequential' }, OK, ERR, progress)"));
+                Assert.Equal(2, Ok(output, "sequential").GetProperty("successResponse").EnumerateObject().Count());
+                string[] order = server.Requests().Skip(before).Where(IsDownload).Select(r => r.Path).ToArray();
+                Assert.Equal(new[] { "/services/Library", "/services/Store" }, order);
+            }
+        }
+
+        [Fact]
+        public void ErrorsTheServerReportsComeBackUnderSyncErrorsOrAsTheSyncError()
+        {
+            using (var server = new StubServer())
+            {
+                string output = Run(server, NewDb(),
+                    Setup,
+                    S("down", "o.SyncSDKObject('Author', { syncType: 'downloadOnly' }, OK, ERR, progress)"),
+                    S("dup", "o.CreateSDKObjectRecord('Book', { id: 1, authorId: 1, title: 'Dup' }, {}, OK, ERR)"),
+                    S("sync", "o.SyncSDKObject('Book', { syncType: 'uploadOnly' }, OK, ERR, progress)"),
+                    S("service", "s.SyncSDKObjectService('Library', { syncType: 'downloadOnly', filter: { Book: 'price between 1' } }, OK, ERR, progress)"),
+                    S("object", "o.SyncSDKObject('Book', { syncType: 'downloadOnly', filter: 'price between 1' }, OK, ERR, progress)"));
+                JsonElement error = Assert.Single(Ok(output, "sync").GetProperty("syncErrors").GetProperty("upload").EnumerateArray());
+                Assert.Equal("Book", error.GetProperty("object").GetString());
+                Assert.Equal(1, error.GetProperty("primaryKeys").GetProperty("id").GetInt32());
+                Assert.Equal("A record with this key already exists", error.GetProperty("errmsg").GetString());
+                error = Assert.Single(Ok(output, "service").GetProperty("syncErrors").GetProperty("download").EnumerateArray());
+                Assert.Equal("Book", error.GetProperty("object").GetString());
+                Assert.Equal(400, error.GetProperty("opstatus").GetInt32());
+                Assert.Equal(2038, Err(output, "object").GetProperty("code").GetInt32());
+            }
+        }
+
+        [Fact]
+        public void CancelStopsARunningObjectOrServiceSyncAndFailsWhenNoneRuns()
+        {
+            using (var server = new StubServer())
+            {
+                string output = Run(server, NewDb(),
+                    Setup,
+                    S("noobject", "o.CancelSyncSDKObject('Author', {}, OK, ERR)"),
+                    S("noservice", "s.CancelSyncSDKObjectService('Library', {}, OK, ERR)"),
+                    S("object", "o.SyncSDKObject('Author', {}, OK, ERR, progress); " +
+                        "o.CancelSyncSDKObject('Author', {}, function (r) { Debug.writeln('cancelobject ok ' + show(r)); }, function (e) { Debug.writeln('cancelobject err ' + show(e)); })"),
+                    S("service", "s.SyncSDKObjectService('Library', {}, OK, ERR, progress); " +
+                        "s.CancelSyncSDKObjectService('Library', {}, function (r) { Debug.writeln('cancelservice ok ' + show(r)); }, function (e) { Debug.writeln('cancelservice err ' + show(e)); })"),
+                    S("again", "s.SyncSDKObjectService('Library', {}, OK, ERR, progress)"));
+                Assert.Equal(2900, Err(output, "noobject").GetProperty("code").GetInt32());
+                Assert.Equal(2900, Err(output, "noservice").GetProperty("code").GetInt32());
+                Assert.True(Ok(output, "cancelobject").GetProperty("status").GetBoolean());
+                Assert.Equal(2478, Err(output, "object").GetProperty("code").GetInt32());
+                Assert.True(Ok(output, "cancelservice").GetProperty("status").GetBoolean());
+                Assert.Equal(2478, Err(output, "service").GetProperty("code").GetInt32());
+                Assert.Equal(0, Ok(output, "again").GetProperty("status").GetInt32());
+            }
+        }
+
+        [Fact]
+        public void WithUploadCacheAnUploadWhoseAnswerFailedIsSentAgainOnTheNextSync()
+        {
+            using (var server = new StubServer(UploadCache))
+            {
+                string output = Run(server, NewDb(),
+                    Setup,
+                    S("a", "o.CreateSDKObjectRecord('Author', { name: 'Ann' }, {}, OK, ERR)"),
+                    S("fail", "HttpIntegrityFFI.SetIntegrityCheck({ algo: 'SHA256', salt: 'pepper', headerName: 'X-Check', validateResp: true }); " +
+                        "o.SyncSDKObject('Author', { syncType: 'uploadOnly' }, OK, ERR, progress)"),
+                    S("again", "HttpIntegrityFFI.RemoveIntegrityCheck(); o.SyncSDKObject('Author', { syncType: 'uploadOnly' }, OK, ERR, progress)"),
+                    S("read", "o.ReadSDKObjectRecord('Author', {}, OK, ERR)"));
+                Assert.Equal(2043, Err(output, "fail").GetProperty("code").GetInt32());
+                Assert.Equal(0, Ok(output, "again").GetProperty("status").GetInt32());
+                List<StubRequest> uploads = server.Requests().Where(IsUpload).ToList();
+                Assert.Equal(2, uploads.Count);
+                Assert.Equal(uploads[0].Body, uploads[1].Body);
+                Assert.Equal(uploads[0].Headers["X-Mivetia-RequestCacheId"], uploads[1].Headers["X-Mivetia-RequestCacheId"]);
+                Assert.Equal(new[] { "3" }, Column(Ok(output, "read"), "id"));
+            }
+        }
+
+        [Fact]
+        public void SyncRefusesBadOptionsAndASecondSyncOfTheSameObject()
+        {
+            using (var server = new StubServer())
+            {
+                string output = Run(server, NewDb(),
+                    Setup,
+                    S("type", "o.SyncSDKObject('Book', { syncType: 'sideways' }, OK, ERR, progress)"),
+                    S("filter", "o.SyncSDKObject('Book', { filter: ' ' }, OK, ERR, progress)"),
+                    S("servicefilter", "s.SyncSDKObjectService('Library', { filter: { Shelf: 'price gt 1' } }, OK, ERR, progress)"),
+                    S("appoptions", "OfflineObjectsFFI.StartSync({ objectServicesOptions: { Shelf: {} } }, OK, ERR, progress)"),
+                    S("first", "o.SyncSDKObject('Book', {}, OK, ERR, progress); " +
+                        "o.SyncSDKObject('Book', {}, function (r) { Debug.writeln('second ok ' + show(r)); }, function (e) { Debug.writeln('second err ' + show(e)); }, progress)"));
+                Assert.Equal(2477, Err(output, "type").GetProperty("code").GetInt32());
+                Assert.Equal(2472, Err(output, "filter").GetProperty("code").GetInt32());
+                Assert.Equal(2472, Err(output, "servicefilter").GetProperty("code").GetInt32());
+                Assert.Equal(2482, Err(output, "appoptions").GetProperty("code").GetInt32());
+                Assert.Equal(2461, Err(output, "second").GetProperty("code").GetInt32());
+                Assert.Equal(0, Ok(output, "first").GetProperty("status").GetInt32());
+            }
+        }
+        [Fact]
+        public void Explore()
+        {
+            using (var server = new StubServer(Hierarchical))
+            {
+                string output = Run(server, NewDb(),
+                    Setup,
+                    S("down", "s.SyncSDKObjectService('Library', {}, OK, ERR, progress)"),
+                    S("a1", "o.CreateSDKObjectRecord('Author', { name: 'Ann' }, {}, OK, ERR)"),
+                    S("a2", "o.CreateSDKObjectRecord('Author', { name: 'Bo' }, {}, OK, ERR)"),
+                    S("b1", "o.CreateSDKObjectRecord('Book', { id: 10, authorId: R.a1.id, title: 'T' }, {}, OK, ERR)"),
+                    S("b2", "o.CreateSDKObjectRecord('Book', { id: 11, authorId: R.a2.id, title: 'U' }, {}, OK, ERR)"),
+                    S("u1", "o.UpdateSDKObjectRecord('Book', { title: 'New' }, { primaryKeys: { id: 1 } }, OK, ERR)"),
+                    S("u2", "o.UpdateSDKObjectRecord('Author', { country: 'XX' }, { primaryKeys: { id: 2 } }, OK, ERR)"),
+                    S("d3", "o.DeleteSDKObjectRecord('Book', { primaryKeys: { id: 3 } }, OK, ERR)"),
+                    S("sync", "s.SyncSDKObjectService('Library', { getSyncStats: true }, OK, ERR, progress)"),
                     S("ra", "o.ReadSDKObjectRecord('Author', {}, OK, ERR)"),
                     S("rb", "o.ReadSDKObjectRecord('Book', {}, OK, ERR)"),
-                    S("badf", "s.SyncSDKObjectService('Library', { filter: { Nope: 'price gt 10' } }, OK, ERR, progress)"),
-                    S("badf2", "o.SyncSDKObject('Book', { filter: '' }, OK, ERR, progress)"),
-                    S("badtype", "o.SyncSDKObject('Book', { syncType: 'sideways' }, OK, ERR, progress)"),
-                    S("twice", "o.SyncSDKObject('Book', {}, OK, ERR, progress); o.SyncSDKObject('Book', {}, function (r) { Debug.writeln('t2 ok ' + show(r)); }, function (e) { Debug.writeln('t2 err ' + show(e)); }, progress)"),
-                    S("p", "OK(P.map(function (x) { return x.phase + '/' + x.state + '/' + x.name; }).join(' '))"));
-                foreach (var r in server.Requests()) Console.Error.WriteLine(r + " " + (r.Headers.TryGetValue("X-Mivetia-RequestCacheId", out string cid) ? cid : "") + " " + r.Body.Replace("\n", ""));
+                    S("hist", "OfflineObjectsFFI.ExecuteSelectQuery('select (select count(*) from Book_HISTORY) + (select count(*) from Author_HISTORY) as n', OK, ERR)"));
+                foreach (var r in server.Requests()) Console.Error.WriteLine(r + " " + r.Body.Replace("\n", "").Replace("  ", ""));
             }
         }
     }

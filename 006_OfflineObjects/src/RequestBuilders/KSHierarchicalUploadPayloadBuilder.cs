@@ -382,8 +382,8 @@ namespace OfflineObjects.RequestBuilders
             List<KSOperationObject> updateOperationObjects = supportedObjects.GetSupportedObjectsByType(KSObjectOperationType.Update);
             if (updateOperationObjects != null)
             {
-                // These reverse-mapped and delete records are written into the local array, which
-                // is not attached to the parent record JSON and not returned.
+                // These reverse-mapped records are written into the local array, which is not
+                // attached to the parent record JSON and not returned.
                 foreach (KSOperationObject currChildOperationUpdateObject in updateOperationObjects)
                 {
                     // In reverse mapping of supported objects, we directly pass the array instead of the supported object.
@@ -396,7 +396,16 @@ namespace OfflineObjects.RequestBuilders
             {
                 foreach (KSOperationObject supportedObject in deleteOperationObjects)
                 {
-                    PopulateJsonWithSupportedObjectRecords(childRecords, parentObject, supportedObject, KSObjectOperationType.Delete, parentRecord);
+                    // The deletes of this parent's children are nested in the parent record, merged
+                    // by replay sequence number with its other children.
+                    JArray deletedChildRecords = new JArray();
+                    PopulateJsonWithSupportedObjectRecords(deletedChildRecords, parentObject, supportedObject, KSObjectOperationType.Delete, parentRecord);
+                    if (deletedChildRecords.Count > 0)
+                    {
+                        doesAnyChildWithCurrParentRecordForUploadExist = true;
+                        JArray existingChildRecords = parentRecordJson[supportedObject.Name] as JArray;
+                        parentRecordJson[supportedObject.Name] = existingChildRecords == null ? deletedChildRecords : KSRequestResponseUtils.MergeArraysAndSortRecordsByReplaySequenceNumber(existingChildRecords, deletedChildRecords);
+                    }
                 }
             }
 
