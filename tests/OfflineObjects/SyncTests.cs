@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Xunit;
@@ -92,7 +94,7 @@ function seq(steps) {
             return rows.EnumerateArray().Select(r => r.GetProperty(column).ToString()).ToArray();
         }
 
-        /// <summary>Metadata change: Author's create and update operations carry its Books (hierarchical upload).</summary>
+        /// <summary>Metadata change: Author's create, update and delete operations carry its Books (hierarchical upload); Book, the leaf, has no actions of its own.</summary>
         static void Hierarchical(string data)
         {
             string file = Path.Combine(data, "metadata", "Library.json");
@@ -125,6 +127,16 @@ function seq(steps) {
                 + "{\"name\":\"name\",\"length\":50,\"datatype\":\"string\",\"source_datatype\":\"string\",\"auto_generated\":false,\"nullable\":true,\"creatable\":true,\"updatable\":true,\"action\":\"create\"}]}]}]}");
             Directory.CreateDirectory(Path.Combine(data, "objects", "Store"));
             File.WriteAllText(Path.Combine(data, "objects", "Store", "Shop.json"), "[{\"id\":1,\"name\":\"Corner\"}]");
+        }
+
+        /// <summary>A 127.0.0.1 port nothing listens on.</summary>
+        static int ClosedPort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         static bool IsUpload(StubRequest r)
@@ -302,17 +314,25 @@ function seq(steps) {
             {
                 string output = Run(server, NewDb(),
                     Setup,
+                    S("down", "s.SyncSDKObjectService('Library', { syncType: 'downloadOnly' }, OK, ERR, progress)"),
                     S("a", "o.CreateSDKObjectRecord('Author', { name: 'Ann' }, {}, OK, ERR)"),
                     S("b1", "o.CreateSDKObjectRecord('Book', { id: 10, authorId: R.a.id, title: 'T' }, {}, OK, ERR)"),
                     S("b2", "o.CreateSDKObjectRecord('Book', { id: 11, authorId: R.a.id, title: 'U' }, {}, OK, ERR)"),
+                    S("upd", "o.UpdateSDKObjectRecord('Author', { country: 'XX' }, { primaryKeys: { id: 2 } }, OK, ERR)"),
+                    S("del", "o.DeleteSDKObjectRecord('Book', { primaryKeys: { id: 3 } }, OK, ERR)"),
                     S("sync", "s.SyncSDKObjectService('Library', { syncType: 'uploadOnly' }, OK, ERR, progress)"),
-                    S("authors", "o.ReadSDKObjectRecord('Author', {}, OK, ERR)"),
-                    S("books", "o.ReadSDKObjectRecord('Book', { orderByMap: [{ id: 'ASC' }] }, OK, ERR)"));
-                JsonElement author = Assert.Single(Assert.Single(UploadedRecords(server)).EnumerateArray());
-                Assert.Equal("Author", author.GetProperty("_metadata").GetProperty("object").GetString());
-                Assert.Equal(new[] { "10", "11" }, Column(author.GetProperty("Book"), "id"));
-                Assert.Equal(new[] { "3" }, Column(Ok(output, "authors"), "id"));
-                Assert.Equal(new[] { "3", "3" }, Column(Ok(output, "books"), "authorId"));
+                    S("books", "o.ReadSDKObjectRecord('Book', { orderByMap: [{ id: 'ASC' }] }, OK, ERR)"),
+                    S("pending", "OfflineObjectsFFI.ExecuteSelectQuery('select (select count(*) from Author_HISTORY) + (select count(*) from Book_HISTORY) as n', OK, ERR)"));
+                JsonElement[] authors = Assert.Single(UploadedRecords(server)).EnumerateArray().ToArray();
+                Assert.Equal(new[] { "create " + Ok(output, "a").GetProperty("id"), "update 2" },
+                    authors.Select(r => r.GetProperty("_metadata").GetProperty("action").GetString() + " " + r.GetProperty("id")).ToArray());
+                Assert.Equal(new[] { "10", "11" }, Column(authors[0].GetProperty("Book"), "id"));
+                JsonElement deleted = Assert.Single(authors[1].GetProperty("Book").EnumerateArray());
+                Assert.Equal("delete 3", deleted.GetProperty("_metadata").GetProperty("action").GetString() + " " + deleted.GetProperty("id"));
+                JsonElement books = Ok(output, "books");
+                Assert.Equal(new[] { "1", "2", "10", "11" }, Column(books, "id"));
+                Assert.Equal(new[] { "1", "2", "3", "3" }, Column(books, "authorId"));
+                Assert.Equal("0", Ok(output, "pending")[0].GetProperty("n").ToString());
             }
         }
 
@@ -436,25 +456,21 @@ function seq(steps) {
             }
         }
         [Fact]
-        public void Explore()
+        public void AnUnreachableServerFailsObjectAndApplicationSyncAndTheLocalChangesStayPending()
         {
-            using (var server = new StubServer(Hierarchical))
+            using (var server = new StubServer())
             {
                 string output = Run(server, NewDb(),
                     Setup,
-                    S("down", "s.SyncSDKObjectService('Library', {}, OK, ERR, progress)"),
-                    S("a1", "o.CreateSDKObjectRecord('Author', { name: 'Ann' }, {}, OK, ERR)"),
-                    S("a2", "o.CreateSDKObjectRecord('Author', { name: 'Bo' }, {}, OK, ERR)"),
-                    S("b1", "o.CreateSDKObjectRecord('Book', { id: 10, authorId: R.a1.id, title: 'T' }, {}, OK, ERR)"),
-                    S("b2", "o.CreateSDKObjectRecord('Book', { id: 11, authorId: R.a2.id, title: 'U' }, {}, OK, ERR)"),
-                    S("u1", "o.UpdateSDKObjectRecord('Book', { title: 'New' }, { primaryKeys: { id: 1 } }, OK, ERR)"),
-                    S("u2", "o.UpdateSDKObjectRecord('Author', { country: 'XX' }, { primaryKeys: { id: 2 } }, OK, ERR)"),
-                    S("d3", "o.DeleteSDKObjectRecord('Book', { primaryKeys: { id: 3 } }, OK, ERR)"),
-                    S("sync", "s.SyncSDKObjectService('Library', { getSyncStats: true }, OK, ERR, progress)"),
-                    S("ra", "o.ReadSDKObjectRecord('Author', {}, OK, ERR)"),
-                    S("rb", "o.ReadSDKObjectRecord('Book', {}, OK, ERR)"),
-                    S("hist", "OfflineObjectsFFI.ExecuteSelectQuery('select (select count(*) from Book_HISTORY) + (select count(*) from Author_HISTORY) as n', OK, ERR)"));
-                foreach (var r in server.Requests()) Console.Error.WriteLine(r + " " + r.Body.Replace("\n", "").Replace("  ", ""));
+                    S("a", "o.CreateSDKObjectRecord('Author', { name: 'Ann' }, {}, OK, ERR)"),
+                    S("moved", "services.Library.url = 'http://127.0.0.1:" + ClosedPort() + "/services/Library'; OfflineObjectsFFI.SyncSetup(services, opts, OK, ERR)"),
+                    S("object", "o.SyncSDKObject('Author', {}, OK, ERR, progress)"),
+                    S("app", "OfflineObjectsFFI.StartSync({}, OK, ERR, progress)"),
+                    S("pending", "o.GetPendingRecordsForUpload('Author', {}, OK, ERR)"));
+                Assert.Equal(2034, Err(output, "object").GetProperty("code").GetInt32());
+                Assert.Equal(2460, Err(output, "app").GetProperty("code").GetInt32());
+                Assert.Equal(new[] { Ok(output, "a").GetProperty("id").ToString() }, Column(Ok(output, "pending").GetProperty("pendingSyncRecords"), "id"));
+                Assert.DoesNotContain(server.Requests(), r => r.Method == "POST");
             }
         }
     }

@@ -216,7 +216,8 @@ namespace BinaryDataManager.BinaryTask
                             queue.Add(getEmptyChunk());
                             break;
                         case TaskState.Ended:
-                            queue.Add(getEmptyChunk());
+                            // The event of the last chunk queues the end marker; this event may
+                            // arrive before it, so it queues none.
                             break;
                         case TaskState.Cancelled:
                             // The end marker stops the writer, which then deletes the partial file.
@@ -224,11 +225,11 @@ namespace BinaryDataManager.BinaryTask
                             queue.Add(getEmptyChunk());
                             break;
                         case TaskState.Errored:
-                            queue.Add(getEmptyChunk());
-                            // The NetworkTask's error context is copied into this task so it is
-                            // kept when the writer stops on the marker queued above.
+                            // The NetworkTask's error context is copied into this task before the
+                            // marker is queued, so it is there when the writer stops on it.
                             Dictionary<string, object> context = new Dictionary<string, object>(taskEvent.ErrorContext);
                             errorContext = context;
+                            queue.Add(getEmptyChunk());
                             break;
                         default:
                             break;
