@@ -67,12 +67,9 @@ namespace ScriptEngineComponent
             engine.ApiNotification += OnApi;
             engine.WidgetCreationApiNotification += OnCreate;
             engine.InvokeMethodNotification += OnInvoke;
-            lock (engine)
+            foreach (Type type in classes)
             {
-                foreach (Type type in classes)
-                {
-                    Publish(type);
-                }
+                Publish(type);
             }
             callbackThread = new Thread(RunQueuedCallbacks) { IsBackground = true, Name = "script callbacks" };
             callbackThread.Start();
@@ -83,18 +80,13 @@ namespace ScriptEngineComponent
         /// </summary>
         public static int Main(string[] args)
         {
-            return Run(args, Console.In, Console.Out);
+            return Run(args, Console.In, Console.Out, PublishedClasses);
         }
 
         /// <summary>
         /// Runs the script files, then evaluates each input line, writing every result or error to
         /// the output. Returns 1 when a script file failed, else 0.
         /// </summary>
-        public static int Run(IEnumerable<string> scriptFiles, TextReader input, TextWriter output)
-        {
-            return Run(scriptFiles, input, output, PublishedClasses);
-        }
-
         internal static int Run(IEnumerable<string> scriptFiles, TextReader input, TextWriter output, IEnumerable<Type> classes)
         {
             output = TextWriter.Synchronized(output);
@@ -207,8 +199,7 @@ namespace ScriptEngineComponent
 
         /// <summary>
         /// Calls the overload whose parameter count is nearest the argument count, with the
-        /// arguments adapted to its parameter types; missing arguments are null. A void method gives
-        /// undefined to the script.
+        /// arguments adapted to its parameter types; missing arguments are null.
         /// </summary>
         private object Call(MethodBase[] overloads, object target, object[] args)
         {
@@ -225,8 +216,7 @@ namespace ScriptEngineComponent
                 {
                     return constructor.Invoke(adapted);
                 }
-                object result = method.Invoke(target, adapted);
-                return ((MethodInfo)method).ReturnType == typeof(void) ? JavaScriptValue.Undefined : result;
+                return method.Invoke(target, adapted);
             }
             catch (TargetInvocationException e)
             {
@@ -245,12 +235,7 @@ namespace ScriptEngineComponent
             {
                 return type.IsValueType ? Activator.CreateInstance(type) : null;
             }
-            if (value is JsFunction function)
-            {
-                function.Host = this;
-                return function;
-            }
-            if (type == typeof(object) || type == typeof(LuaTable))
+            if (value is JsFunction || type == typeof(object) || type == typeof(LuaTable))
             {
                 return ToLua(value);
             }

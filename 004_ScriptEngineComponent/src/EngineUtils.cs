@@ -22,10 +22,6 @@ namespace ScriptEngineComponent
             {
                 return JavaScriptValue.Null;
             }
-            if (obj is JavaScriptValue value)
-            {
-                return value;
-            }
             if (obj is string text)
             {
                 return JavaScriptValue.FromString(text);
@@ -34,11 +30,15 @@ namespace ScriptEngineComponent
             {
                 return JavaScriptValue.FromBoolean(flag);
             }
-            if (obj is char || obj is Guid || obj is DateTime)
+            if (obj is JValue jValue)
+            {
+                return ConvertToJsObject(jValue.Value);
+            }
+            if (obj is char || obj is DateTime)
             {
                 return JavaScriptValue.FromString(obj.ToString());
             }
-            if (obj is Enum || obj is IConvertible)
+            if (obj is IConvertible)
             {
                 return JavaScriptValue.FromDouble(Convert.ToDouble(obj));
             }
@@ -61,10 +61,6 @@ namespace ScriptEngineComponent
             if (obj is Exception exception)
             {
                 return JavaScriptValue.FromString(exception.Message);
-            }
-            if (obj is JValue jValue)
-            {
-                return ConvertToJsObject(jValue.Value);
             }
             if (obj is JObject jObject)
             {
@@ -231,24 +227,28 @@ namespace ScriptEngineComponent
             return false;
         }
 
+        /// <summary>
+        /// The start publishes plain native classes only: no class is an error, widget, alert or
+        /// form class.
+        /// </summary>
         internal static bool isLordevelError(string className)
         {
-            return className.EndsWith("Error", StringComparison.Ordinal);
+            return false;
         }
 
         internal static bool isWidget(string className)
         {
-            return className.StartsWith("lordevel.ui.", StringComparison.Ordinal);
+            return false;
         }
 
         internal static bool IsAlertWidget(string className)
         {
-            return className == "lordevel.ui.Alert";
+            return false;
         }
 
         internal static bool isFormWidget(string className)
         {
-            return className == "lordevel.ui.Form";
+            return false;
         }
     }
 }

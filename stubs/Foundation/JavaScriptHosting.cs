@@ -228,12 +228,10 @@ namespace Foundation
     internal sealed class ExternalObject : ObjectInstance
     {
         internal readonly IntPtr Data;
-        internal readonly JavaScriptObjectFinalizeCallback FinalizeCallback;
 
-        internal ExternalObject(Engine engine, IntPtr data, JavaScriptObjectFinalizeCallback finalize) : base(engine)
+        internal ExternalObject(Engine engine, IntPtr data) : base(engine)
         {
             Data = data;
-            FinalizeCallback = finalize;
             Prototype = engine.Intrinsics.Object.PrototypeObject;
         }
     }
@@ -250,11 +248,6 @@ namespace Foundation
         public static JavaScriptValue Invalid
         {
             get { return new JavaScriptValue(null); }
-        }
-
-        public static JavaScriptValue Undefined
-        {
-            get { return new JavaScriptValue(JsValue.Undefined); }
         }
 
         public static JavaScriptValue Null
@@ -340,9 +333,10 @@ namespace Foundation
             return new JavaScriptValue(engine.Construct(engine.Intrinsics.Error, new[] { message.Value }));
         }
 
+        /// <summary>Jint tells of no collected objects, so finalizeCallback is never called.</summary>
         public static JavaScriptValue CreateExternalObject(IntPtr data, JavaScriptObjectFinalizeCallback finalizeCallback)
         {
-            return new JavaScriptValue(new ExternalObject(JavaScriptContext.Current.Engine, data, finalizeCallback));
+            return new JavaScriptValue(new ExternalObject(JavaScriptContext.Current.Engine, data));
         }
 
         /// <summary>
@@ -355,9 +349,8 @@ namespace Foundation
             JsValue[] callee = new JsValue[1];
             ClrFunction native = new ClrFunction(context.Engine, string.Empty, (thisObj, args) =>
             {
-                bool isConstructCall = args.Length > 0 && TypeConverter.ToBoolean(args[0]);
-                JavaScriptValue[] arguments = new JavaScriptValue[Math.Max(args.Length - 1, 1)];
-                arguments[0] = Undefined;
+                bool isConstructCall = TypeConverter.ToBoolean(args[0]);
+                JavaScriptValue[] arguments = new JavaScriptValue[args.Length - 1];
                 for (int i = 1; i < args.Length; i++)
                 {
                     arguments[i - 1] = new JavaScriptValue(args[i]);
@@ -392,11 +385,7 @@ namespace Foundation
 
         public void SetProperty(JavaScriptPropertyId id, JavaScriptValue value, bool useStrictRules)
         {
-            bool done = ((ObjectInstance)Value).Set(id.Name, value.Value, Value);
-            if (!done && useStrictRules)
-            {
-                throw new InvalidOperationException("Cannot set property " + id.Name);
-            }
+            ((ObjectInstance)Value).Set(id.Name, value.Value, Value);
         }
 
         public bool HasProperty(JavaScriptPropertyId id)
@@ -406,12 +395,7 @@ namespace Foundation
 
         public JavaScriptValue DeleteProperty(JavaScriptPropertyId id, bool useStrictRules)
         {
-            bool done = ((ObjectInstance)Value).Delete(id.Name);
-            if (!done && useStrictRules)
-            {
-                throw new InvalidOperationException("Cannot delete property " + id.Name);
-            }
-            return FromBoolean(done);
+            return FromBoolean(((ObjectInstance)Value).Delete(id.Name));
         }
 
         public bool DefineProperty(JavaScriptPropertyId id, JavaScriptValue propertyDescriptor)

@@ -19,15 +19,12 @@ namespace Windows.Security.ExchangeActiveSyncProvisioning
                 machineId = Environment.MachineName;
             }
             Id = new Guid(MD5.HashData(Encoding.UTF8.GetBytes(machineId)));
-            FriendlyName = Environment.MachineName;
             SystemManufacturer = ReadFirstLine("/sys/class/dmi/id/sys_vendor");
             SystemProductName = ReadFirstLine("/sys/class/dmi/id/product_name");
             OperatingSystem = RuntimeInformation.OSDescription;
         }
 
         public Guid Id { get; private set; }
-
-        public string FriendlyName { get; private set; }
 
         public string SystemManufacturer { get; private set; }
 

@@ -65,8 +65,7 @@ namespace StubServer
         }
 
         // The job's form body holds a param whose value is JSON {"d":{"syncobjects":[{<key fields>,
-        // <binary field>: <base64 or "">}]}} (the client labels the form as JSON, so a JSON body is
-        // read as well).
+        // <binary field>: <base64 or "">}]}}. The client ignores the answer.
         public static Reply Job(string dataFolder, ServiceStore service, string table, string body)
         {
             ObjectData od = service?.Find(table);
@@ -74,14 +73,8 @@ namespace StubServer
             {
                 return Failure("404", "Unknown object " + table);
             }
-            var candidates = new List<string>();
-            if (body.TrimStart().StartsWith("{"))
-            {
-                candidates.Add(body);
-            }
-            candidates.AddRange(Program.ParseParams(body, true).Values);
             JsonArray syncObjects = null;
-            foreach (string candidate in candidates)
+            foreach (string candidate in Program.ParseParams(body, true).Values)
             {
                 try
                 {
@@ -99,7 +92,6 @@ namespace StubServer
             {
                 return Failure("400", "No d.syncobjects in the job request");
             }
-            var results = new JsonArray();
             foreach (JsonObject syncObject in syncObjects.OfType<JsonObject>())
             {
                 string column = od.Def.Binary.FirstOrDefault(syncObject.ContainsKey);
@@ -108,11 +100,6 @@ namespace StubServer
                     return Failure("400", "A job record needs the key fields and a binary field of " + table);
                 }
                 string content = ServiceStore.ValueText(syncObject[column]);
-                var result = new JsonObject();
-                foreach (string field in od.Def.Key)
-                {
-                    result[field] = syncObject[field]?.DeepClone();
-                }
                 lock (fileLock)
                 {
                     foreach (string file in Existing(dataFolder, service, od, syncObject))
@@ -133,16 +120,10 @@ namespace StubServer
                         string folder = Folder(dataFolder, service, od);
                         Directory.CreateDirectory(folder);
                         File.WriteAllBytes(Path.Combine(folder, Program.SafeName(ServiceStore.KeyText(od.Def, syncObject))), bytes);
-                        result["size"] = bytes.Length;
-                    }
-                    else
-                    {
-                        result["deleted"] = true;
                     }
                 }
-                results.Add(result);
             }
-            return Reply.Json(new JsonObject { ["opstatus"] = 0, ["httpStatusCode"] = 200, ["d"] = new JsonObject { ["error"] = false, ["results"] = results } });
+            return Reply.Json(new JsonObject { ["opstatus"] = 0, ["httpStatusCode"] = 200 });
         }
 
         static string Folder(string dataFolder, ServiceStore service, ObjectData od)

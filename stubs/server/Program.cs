@@ -16,7 +16,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -101,7 +100,6 @@ namespace StubServer
                 Dictionary<string, string> query = ParseParams(rawQuery, false);
                 RecordRequest(request, path, rawQuery, query, body);
                 reply = Route(request, path, query, body);
-                SignIfAsked(request, reply);
             }
             catch (Exception e)
             {
@@ -279,43 +277,6 @@ namespace StubServer
             {
                 File.AppendAllText(Path.Combine(dataFolder, "requests.jsonl"), line.ToJsonString(Reply.Plain) + "\n");
             }
-        }
-
-        // With integrity.json in the data folder ({"headerName","algo","salt"}), a request carrying
-        // that header gets the response checksum the client checks when it validates responses:
-        // HASH("Response:" + salt + ":" + <random part of the request header> + ":" + HASH(body)).
-        static void SignIfAsked(HttpListenerRequest request, Reply reply)
-        {
-            string file = Path.Combine(dataFolder, "integrity.json");
-            if (!File.Exists(file))
-            {
-                return;
-            }
-            JsonObject settings = JsonNode.Parse(File.ReadAllText(file)).AsObject();
-            string headerName = (string)settings["headerName"];
-            string requestHeader = request.Headers[headerName];
-            if (requestHeader == null)
-            {
-                return;
-            }
-            string algo = (string)settings["algo"];
-            string random = requestHeader.Split(';')[0];
-            string text = "Response:" + (string)settings["salt"] + ":" + random + ":" + Hash(reply.Body, algo);
-            reply.Headers[headerName] = Hash(Encoding.UTF8.GetBytes(text), algo);
-        }
-
-        static string Hash(byte[] data, string algo)
-        {
-            byte[] hash;
-            switch (algo.ToUpperInvariant())
-            {
-                case "MD5": hash = MD5.HashData(data); break;
-                case "SHA1": hash = SHA1.HashData(data); break;
-                case "SHA384": hash = SHA384.HashData(data); break;
-                case "SHA512": hash = SHA512.HashData(data); break;
-                default: hash = SHA256.HashData(data); break;
-            }
-            return Convert.ToHexString(hash);
         }
     }
 }

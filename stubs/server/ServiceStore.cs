@@ -35,7 +35,7 @@ namespace StubServer
     {
         public ObjectDef Def;
         public Dictionary<string, StoredRecord> Records = new Dictionary<string, StoredRecord>();
-        // A client's temporary key value -> the key the server generated for it.
+        // A client's temporary key value in the current upload -> the key the server generated for it.
         public Dictionary<string, JsonNode> GeneratedKeys = new Dictionary<string, JsonNode>();
     }
 
@@ -49,8 +49,6 @@ namespace StubServer
         public ServiceStore(string name, JsonObject metadata, string seedFolder)
         {
             this.name = name;
-            // ManyToOne links are declared on the child; they are added to the parent once all are read.
-            var pendingManyToOne = new List<Tuple<string, string, string[], string[]>>();
             foreach (JsonNode ns in metadata["namespaces"]?.AsArray() ?? new JsonArray())
             {
                 foreach (JsonNode obj in ns["objects"]?.AsArray() ?? new JsonArray())
@@ -81,17 +79,9 @@ namespace StubServer
                         {
                             def.Children.Add(Tuple.Create(ShortName((string)relation["target_object"]), source, target));
                         }
-                        else if (type == "manytoone")
-                        {
-                            pendingManyToOne.Add(Tuple.Create(ShortName((string)relation["target_object"]), def.Name, target, source));
-                        }
                     }
                     objects.Add(new ObjectData { Def = def });
                 }
-            }
-            foreach (Tuple<string, string, string[], string[]> link in pendingManyToOne)
-            {
-                Find(link.Item1)?.Def.Children.Add(Tuple.Create(link.Item2, link.Item3, link.Item4));
             }
             foreach (ObjectData od in objects)
             {
@@ -261,9 +251,10 @@ namespace StubServer
 
         #region Upload
 
-        // Body {"records":[{...fields, "<Child>":[...], "_metadata":{"object","action","rowId",
-        // "ignore_duplicate"}}]}. Each record is applied and echoed under "objects" with its rowId;
-        // a generated key is echoed under the key, the client's value under "_" + key.
+        // Body {"records":[{...fields, "<Child>":[...], "_metadata":{"object","action","rowId"}}]}.
+        // Each record is applied and echoed under "objects" with its rowId; a generated key is
+        // echoed under the key, the client's value under "_" + key. A request sent again under
+        // the same X-Mivetia-RequestCacheId (upload cache) gets its first answer again.
         public JsonObject Upload(string objectName, string body, string cacheId)
         {
             lock (this)
@@ -272,6 +263,8 @@ namespace StubServer
                 {
                     return earlier.DeepClone().AsObject();
                 }
+                // A temporary key stands for a record only within one upload; then the client holds the server's.
+                objects.ForEach(o => o.GeneratedKeys.Clear());
                 JsonArray records = (string.IsNullOrWhiteSpace(body) ? null : JsonNode.Parse(body)?["records"] as JsonArray) ?? new JsonArray();
                 var groups = new List<Tuple<string, JsonArray>>();
                 var counts = new int[2];
@@ -320,7 +313,6 @@ namespace StubServer
             JsonObject metadata = record["_metadata"] as JsonObject;
             string action = (string)metadata?["action"] ?? "create";
             JsonNode rowId = metadata?["rowId"]?.DeepClone() ?? -1;
-            bool ignoreDuplicate = string.Equals(metadata?["ignore_duplicate"]?.ToString(), "true", StringComparison.OrdinalIgnoreCase);
 
             var data = new JsonObject();
             var nested = new List<KeyValuePair<string, JsonArray>>();
@@ -364,13 +356,9 @@ namespace StubServer
             switch (action)
             {
                 case "create":
-                    if (exists && !ignoreDuplicate)
+                    if (exists)
                     {
                         error = "A record with this key already exists";
-                    }
-                    else if (exists)
-                    {
-                        Merge(stored.Data, data);
                     }
                     else
                     {

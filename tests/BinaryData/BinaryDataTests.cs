@@ -14,7 +14,7 @@ namespace Sdk.Tests
     /// </summary>
     public class BinaryDataTests : IDisposable
     {
-        const string Fail = "function fail(e) { Debug.writeln('failed ' + JSON.stringify(e)); }\n";
+        const string Fail = "function fail(e) { Debug.writeln('fail callback ' + JSON.stringify(e)); }\n";
 
         readonly string folder;
         readonly string db;
@@ -34,7 +34,7 @@ namespace Sdk.Tests
 
         public void Dispose()
         {
-            for (long id = firstBlobId; id < firstBlobId + 10; id++)
+            for (long id = firstBlobId - 5; id < firstBlobId + 10; id++)
             {
                 File.Delete(FileOf(id));
             }
@@ -109,16 +109,16 @@ namespace Sdk.Tests
             {
                 string output = ScriptRunner.Run(Script(server,
                     "BinaryDataFFI.CreateTask(db, 'Book', 'cover', { id: 1 }, cfg, function (r) {\n" +
-                    "  Debug.writeln('created ' + r.BlobID);\n" +
+                    "  Debug.writeln('created-blob ' + r.BlobID);\n" +
                     "  BinaryDataFFI.StartDownload(r.BlobID, function (d) {\n" +
-                    "    Debug.writeln('downloaded ' + d.FilePath);\n" +
-                    "    BinaryDataFFI.getBinaryDataFilePath(db, 'Book', 'cover', { id: 1 }, function (p) { Debug.writeln('path ' + p.FilePath); }, fail);\n" +
+                    "    Debug.writeln('downloaded-file ' + d.FilePath);\n" +
+                    "    BinaryDataFFI.getBinaryDataFilePath(db, 'Book', 'cover', { id: 1 }, function (p) { Debug.writeln('path-result ' + p.FilePath); }, fail);\n" +
                     "  }, fail);\n" +
-                    "}, fail);\n"), until: "path ");
+                    "}, fail);\n"), until: "path-result ");
 
                 string path = FileOf(firstBlobId);
-                Assert.Contains("created " + firstBlobId, output);
-                Assert.Contains("path " + path, output);
+                Assert.Contains("created-blob " + firstBlobId, output);
+                Assert.Contains("path-result " + path, output);
                 Assert.Equal(ServerFile(server, 1), File.ReadAllBytes(path));
                 Assert.Equal(new[] { "bytes=0-29", "bytes=30-59", "bytes=60-89", "bytes=90-91" }, Ranges(server));
                 StubRequest first = server.Requests().First(r => r.Method == "GET");
@@ -137,17 +137,17 @@ namespace Sdk.Tests
             {
                 string output = ScriptRunner.Run(Script(server,
                     "BinaryDataFFI.CreateTask(db, 'Book', 'cover', { id: 2 }, cfg, function (r) {\n" +
-                    "  BinaryDataFFI.StartDownload(r.BlobID, function (d) { Debug.writeln('completed before resume'); }, fail);\n" +
+                    "  BinaryDataFFI.StartDownload(r.BlobID, function (d) { Debug.writeln('complete-before-resume'); }, fail);\n" +
                     "  waitForBytes(r.BlobID);\n" +
                     "  BinaryDataFFI.PauseDownload(r.BlobID, function (p) {\n" +
-                    "    Debug.writeln('paused ' + p.BlobID);\n" +
-                    "    BinaryDataFFI.ResumeDownload(r.BlobID, function (d) { Debug.writeln('resumed ' + d.FilePath); }, fail);\n" +
+                    "    Debug.writeln('paused-blob ' + p.BlobID);\n" +
+                    "    BinaryDataFFI.ResumeDownload(r.BlobID, function (d) { Debug.writeln('resumed-file ' + d.FilePath); }, fail);\n" +
                     "  }, fail);\n" +
-                    "}, fail);\n", 100), until: "resumed ", timeoutMs: 30000);
+                    "}, fail);\n", 100), until: "resumed-file ", timeoutMs: 30000);
 
-                Assert.Contains("paused " + firstBlobId, output);
-                Assert.Contains("resumed " + FileOf(firstBlobId), output);
-                Assert.DoesNotContain("completed before resume", output);
+                Assert.Contains("paused-blob " + firstBlobId, output);
+                Assert.Contains("resumed-file " + FileOf(firstBlobId), output);
+                Assert.DoesNotContain("complete-before-resume", output);
                 Assert.Equal(ServerFile(server, 2), File.ReadAllBytes(FileOf(firstBlobId)));
                 // Only the first request starts at 0; the resumed run asks from the bytes on disk.
                 List<string> ranges = Ranges(server);
@@ -163,13 +163,13 @@ namespace Sdk.Tests
             {
                 string output = ScriptRunner.Run(Script(server,
                     "BinaryDataFFI.CreateTask(db, 'Book', 'cover', { id: 2 }, cfg, function (r) {\n" +
-                    "  BinaryDataFFI.StartDownload(r.BlobID, function (d) { Debug.writeln('completed'); }, fail);\n" +
+                    "  BinaryDataFFI.StartDownload(r.BlobID, function (d) { Debug.writeln('download-complete'); }, fail);\n" +
                     "  waitForBytes(r.BlobID);\n" +
-                    "  BinaryDataFFI.CancelDownload(r.BlobID, function (c) { Debug.writeln('cancelled ' + JSON.stringify(c)); }, fail);\n" +
-                    "}, fail);\n", 100), until: "cancelled ", timeoutMs: 30000);
+                    "  BinaryDataFFI.CancelDownload(r.BlobID, function (c) { Debug.writeln('cancel-result ' + JSON.stringify(c)); }, fail);\n" +
+                    "}, fail);\n", 100), until: "cancel-result ", timeoutMs: 30000);
 
-                Assert.Contains("cancelled {}", output);
-                Assert.DoesNotContain("completed", output);
+                Assert.Contains("cancel-result {}", output);
+                Assert.DoesNotContain("download-complete", output);
                 Assert.False(File.Exists(FileOf(firstBlobId)));
                 Assert.Empty(Rows("SELECT * FROM konysyncBLOBSTOREMANAGER"));
                 Assert.Equal("NULL", Rows("SELECT blobref_cover FROM Book WHERE id = 2").Single()[0]);
@@ -186,12 +186,12 @@ namespace Sdk.Tests
             using (var server = new StubServer())
             {
                 string output = ScriptRunner.Run(Script(server,
-                    "BinaryDataFFI.DeleteBinaryObject(db, 'Book', 'cover', { id: 1 }, { shouldDeleteBeforeSyncSession: true }, function (r) { Debug.writeln('deleted ' + JSON.stringify(r)); }, fail);\n" +
+                    "BinaryDataFFI.DeleteBinaryObject(db, 'Book', 'cover', { id: 1 }, { shouldDeleteBeforeSyncSession: true }, function (r) { Debug.writeln('delete-result ' + JSON.stringify(r)); }, fail);\n" +
                     // Without a binary yet, the delete is recorded in a new blob row.
-                    "BinaryDataFFI.DeleteBinaryObject(db, 'Book', 'cover', { id: 3 }, {}, function (r) { Debug.writeln('deleted ' + JSON.stringify(r)); }, fail);\n"), until: "deleted");
+                    "BinaryDataFFI.DeleteBinaryObject(db, 'Book', 'cover', { id: 3 }, {}, function (r) { Debug.writeln('delete-result ' + JSON.stringify(r)); }, fail);\n"), until: "delete-result {\"BlobID\":\"" + (firstBlobId + 1));
 
-                Assert.Contains("deleted {\"BlobID\":\"" + firstBlobId + "\",\"IsFileDeleted\":\"True\",\"IsBinaryRecordMarkedForDelete\":\"True\"}", output);
-                Assert.Contains("deleted {\"BlobID\":\"" + (firstBlobId + 1) + "\",\"IsFileDeleted\":\"False\",\"IsBinaryRecordMarkedForDelete\":\"True\"}", output);
+                Assert.Contains("delete-result {\"BlobID\":\"" + firstBlobId + "\",\"IsFileDeleted\":\"True\",\"IsBinaryRecordMarkedForDelete\":\"True\"}", output);
+                Assert.Contains("delete-result {\"BlobID\":\"" + (firstBlobId + 1) + "\",\"IsFileDeleted\":\"False\",\"IsBinaryRecordMarkedForDelete\":\"True\"}", output);
                 Assert.False(File.Exists(file));
                 Assert.Equal(new[] { (long)BinaryConstants.DELETE_ACCEPTED, (long)BinaryConstants.DELETE_ACCEPTED },
                     Rows("SELECT state FROM konysyncBLOBSTOREMANAGER ORDER BY id").Select(r => (long)r[0]));
@@ -206,18 +206,18 @@ namespace Sdk.Tests
             {
                 string output = ScriptRunner.Run(Script(server,
                     "BinaryDataFFI.CreateTask(db, 'Book', 'cover', { id: 2 }, cfg, function (r) {\n" +
-                    "  BinaryDataFFI.StartDownload(r.BlobID, function (d) { Debug.writeln('completed'); }, fail);\n" +
+                    "  BinaryDataFFI.StartDownload(r.BlobID, function (d) { Debug.writeln('download-complete'); }, fail);\n" +
                     "  waitForBytes(r.BlobID);\n" +
                     "  BinaryDataFFI.ClearBinaryDataManagerState();\n" +
                     "  BinaryDataFFI.StartDownload(r.BlobID, function (d) { Debug.writeln('restarted'); }, fail);\n" +
-                    "}, fail);\n", 100), until: "failed ", timeoutMs: 30000);
+                    "}, fail);\n", 100), until: "fail callback ", timeoutMs: 30000);
 
-                Assert.Contains("failed {\"errorCode\":" + BinaryErrorConstants.CODE_DOWNLOAD_TASK_NOT_CREATED, output);
+                Assert.Contains("fail callback {\"errorCode\":" + BinaryErrorConstants.CODE_DOWNLOAD_TASK_NOT_CREATED, output);
                 int requests = Ranges(server).Count;
                 System.Threading.Thread.Sleep(300);
                 Assert.Equal(requests, Ranges(server).Count);
                 Assert.True(requests < 400, requests.ToString());
-                Assert.DoesNotContain("completed", output);
+                Assert.DoesNotContain("download-complete", output);
             }
         }
 
@@ -227,32 +227,42 @@ namespace Sdk.Tests
             using (var server = new StubServer())
             {
                 // Record 3 has no content on the server; record 9 does not exist; nothing listens
-                // on port 1.
+                // on port 1; record 1 was paused with the whole file on disk, so its range starts
+                // past the end.
+                File.WriteAllBytes(FileOf(firstBlobId - 5), new byte[92]);
+                Execute("INSERT INTO konysyncBLOBSTOREMANAGER (id, tableName, columnName, state, size, localPath) VALUES (" + (firstBlobId - 5) + ", 'Book', 'cover', " + BinaryConstants.DOWNLOAD_PAUSED + ", 92, '" + FileOf(firstBlobId - 5) + "')");
+                Execute("UPDATE Book SET blobref_cover = '" + (firstBlobId - 5) + "' WHERE id = 1");
                 string output = ScriptRunner.Run(Script(server,
-                    "function report(label) { return function (e) { Debug.writeln(label + ' ' + e.errorCode); }; }\n" +
+                    "function report(label) { return function (e) { Debug.writeln('error-of ' + label + ' ' + e.errorCode); }; }\n" +
                     "BinaryDataFFI.StartDownload('123', fail, report('unknown task'));\n" +
                     "BinaryDataFFI.PauseDownload('123', fail, report('pause unknown'));\n" +
                     "BinaryDataFFI.CreateTask(db, 'Book', 'cover', { id: 9 }, cfg, fail, report('no record'));\n" +
-                    "BinaryDataFFI.getBinaryDataFilePath(db, 'Book', 'cover', { id: 1 }, fail, report('not downloaded'));\n" +
+                    "BinaryDataFFI.getBinaryDataFilePath(db, 'Book', 'cover', { id: 2 }, fail, report('not downloaded'));\n" +
                     "var offline = { DownloadURL: 'http://127.0.0.1:1/', ScopeName: 'Library' };\n" +
                     "BinaryDataFFI.CreateTask(db, 'Book', 'cover', { id: 3 }, cfg, function (r) {\n" +
                     "  BinaryDataFFI.StartDownload(r.BlobID, fail, function (e) {\n" +
                     "    report('server error')(e);\n" +
                     "    BinaryDataFFI.CreateTask(db, 'Book', 'cover', { id: 2 }, offline, function (r2) {\n" +
-                    "      BinaryDataFFI.StartDownload(r2.BlobID, fail, report('no server'));\n" +
+                    "      BinaryDataFFI.StartDownload(r2.BlobID, fail, function (e2) {\n" +
+                    "        report('no server')(e2);\n" +
+                    "        BinaryDataFFI.CreateTask(db, 'Book', 'cover', { id: 1 }, cfg, function (r3) {\n" +
+                    "          BinaryDataFFI.StartDownload(r3.BlobID, fail, report('range past the end'));\n" +
+                    "        }, fail);\n" +
+                    "      });\n" +
                     "    }, fail);\n" +
                     "  });\n" +
-                    "}, fail);\n"), until: "no server", timeoutMs: 20000);
+                    "}, fail);\n"), until: "error-of range past the end", timeoutMs: 20000);
 
-                Console.Error.WriteLine("OUTPUT<<" + output + ">>");
-                Assert.Contains("unknown task " + BinaryErrorConstants.CODE_DOWNLOAD_TASK_NOT_CREATED, output);
-                Assert.Contains("pause unknown " + BinaryErrorConstants.CODE_BINARY_RECORD_DOES_NOT_EXIST, output);
-                Assert.Contains("no record " + BinaryErrorConstants.CODE_BINARY_RECORD_DOES_NOT_EXIST, output);
-                Assert.Contains("not downloaded " + BinaryErrorConstants.CODE_INVALID_STATE_FOR_BINARY_OPERATION, output);
-                Assert.Contains("server error " + BinaryErrorConstants.CODE_BINARY_DOWNLOAD_FAILED, output);
-                Assert.Contains("no server " + BinaryErrorConstants.CODE_FAILED_TO_CONNECT_TO_SERVER, output);
-                Assert.DoesNotContain("failed ", output);
-                Assert.Equal(new long[] { BinaryConstants.DOWNLOAD_FAILED, BinaryConstants.DOWNLOAD_FAILED },
+                Assert.Contains("error-of unknown task " + BinaryErrorConstants.CODE_DOWNLOAD_TASK_NOT_CREATED, output);
+                Assert.Contains("error-of pause unknown " + BinaryErrorConstants.CODE_BINARY_RECORD_DOES_NOT_EXIST, output);
+                Assert.Contains("error-of no record " + BinaryErrorConstants.CODE_BINARY_RECORD_DOES_NOT_EXIST, output);
+                Assert.Contains("error-of not downloaded " + BinaryErrorConstants.CODE_INVALID_STATE_FOR_BINARY_OPERATION, output);
+                Assert.Contains("error-of server error " + BinaryErrorConstants.CODE_BINARY_DOWNLOAD_FAILED, output);
+                Assert.Contains("error-of no server " + BinaryErrorConstants.CODE_FAILED_TO_CONNECT_TO_SERVER, output);
+                Assert.Contains("error-of range past the end " + BinaryErrorConstants.CODE_HTTP_REQUEST_FAILED, output);
+                Assert.Equal("bytes=92-91", Ranges(server).Last());
+                Assert.DoesNotContain("fail callback ", output);
+                Assert.Equal(new long[] { BinaryConstants.DOWNLOAD_FAILED, BinaryConstants.DOWNLOAD_FAILED, BinaryConstants.DOWNLOAD_FAILED },
                     Rows("SELECT state FROM konysyncBLOBSTOREMANAGER ORDER BY id").Select(r => (long)r[0]));
             }
         }
@@ -270,8 +280,8 @@ namespace Sdk.Tests
                         "var up = BlobStoreUtil.SaveBase64File('" + upload + "', 'aGVsbG8gdXBsb2Fk');\n" +
                         "var jobs = [], prepared = 0;\n" +
                         // The second prepare asks for jobs again; an empty batch asks to prepare again.
-                        "function prepare() { prepared++; Debug.writeln('prepare ' + prepared); if (prepared == 2) PollingUtility.notifyToProcessJobs(); }\n" +
-                        "function getJobs() { var j = jobs; jobs = []; Debug.writeln('jobs ' + j.length); if (j.length == 0) PollingUtility.notifyToPrepareJobs(); return j; }\n" +
+                        "function prepare() { prepared++; Debug.writeln('prepare-call ' + prepared); if (prepared == 2) PollingUtility.notifyToProcessJobs(); }\n" +
+                        "function getJobs() { var j = jobs; jobs = []; Debug.writeln('jobs-batch ' + j.length); if (j.length == 0) PollingUtility.notifyToPrepareJobs(); return j; }\n" +
                         "DownloadUtil.BinaryThreadInit(prepare, getJobs, function (r) { Debug.writeln('ok'); }, function (r) { Debug.writeln('job error ' + r.blobid + ' ' + r.errorResponse); });\n" +
                         "jobs.push({ requestState: '74', requestType: false, url: " + jobUrl + ", blobid: '11', blobname: 'cover', networktimeout: 5000,\n" +
                         "  httpheaders: { 'X-Job': 'yes' }, params: { uploadrequest: { d: { syncobjects: [ { id: '2', filePath: up } ] } } } });\n" +
@@ -280,12 +290,12 @@ namespace Sdk.Tests
                         "jobs.push({ requestState: '202', requestType: false, url: " + jobUrl + ", blobid: '13', blobname: 'cover',\n" +
                         "  params: { uploadrequest: { d: { syncobjects: [ { id: '1' } ] } } } });\n" +
                         "PollingUtility.notifyToProcessJobs();\n",
-                        until: "prepare 3", timeoutMs: 20000);
+                        until: "prepare-call 3", timeoutMs: 20000);
 
-                    Assert.Contains("prepare 1", output);
-                    Assert.Contains("jobs 3", output);
-                    Assert.Contains("jobs 0", output);
-                    Assert.Contains("prepare 3", output);
+                    Assert.Contains("prepare-call 1", output);
+                    Assert.Contains("jobs-batch 3", output);
+                    Assert.Contains("jobs-batch 0", output);
+                    Assert.Contains("prepare-call 3", output);
                     Assert.Contains("job error 12 {\"errorMessage\":\"filePath param Not send in the upload request\"}", output);
                     string books = Path.Combine(server.DataFolder, "binary", "Library", "Book");
                     Assert.Equal("hello upload", File.ReadAllText(Path.Combine(books, "2")));
@@ -309,16 +319,16 @@ namespace Sdk.Tests
             {
                 string output = ScriptRunner.Run(
                     "var saved = BlobStoreUtil.SaveBase64File('" + name + "', 'AAECAwQ=');\n" +
-                    "Debug.writeln('read ' + BlobStoreUtil.GetBase64FromFile(saved));\n" +
+                    "Debug.writeln('read-base64 ' + BlobStoreUtil.GetBase64FromFile(saved));\n" +
                     "var holdsText = BlobStoreUtil.SaveBase64File('" + name + ".b64', '" + text + "');\n" +
-                    "Debug.writeln('decoded ' + BlobStoreUtil.DecodeBase64File(holdsText));\n" +
-                    "Debug.writeln('deleted ' + BlobStoreUtil.DeleteBlobFile(saved));\n");
+                    "Debug.writeln('decoded-name ' + BlobStoreUtil.DecodeBase64File(holdsText));\n" +
+                    "Debug.writeln('blob-deleted ' + BlobStoreUtil.DeleteBlobFile(saved));\n");
 
                 string saved = Path.Combine(BinaryConstants.PARENT_DIRECTORY_PATH, name);
-                Assert.Contains("read AAECAwQ=", output);
-                Assert.Contains("decoded " + name + ".b64_binary", output);
+                Assert.Contains("read-base64 AAECAwQ=", output);
+                Assert.Contains("decoded-name " + name + ".b64_binary", output);
                 Assert.Equal(new byte[] { 0, 1, 2, 3, 4 }, File.ReadAllBytes(saved + ".b64_binary"));
-                Assert.Contains("deleted true", output);
+                Assert.Contains("blob-deleted true", output);
                 Assert.False(File.Exists(saved));
             }
             finally

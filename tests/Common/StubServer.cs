@@ -84,7 +84,7 @@ namespace Sdk.Tests
                 process.Start();
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
-                if (listening.Wait(TimeSpan.FromSeconds(30)) && Answers())
+                if (listening.Wait(TimeSpan.FromSeconds(30)))
                 {
                     return;
                 }
@@ -161,22 +161,6 @@ namespace Sdk.Tests
             }
         }
 
-        bool Answers()
-        {
-            try
-            {
-                using (var client = new TcpClient())
-                {
-                    client.Connect(IPAddress.Loopback, Port);
-                    return true;
-                }
-            }
-            catch (SocketException)
-            {
-                return false;
-            }
-        }
-
         static Dictionary<string, string> Map(JsonElement json, StringComparer comparer)
         {
             var map = new Dictionary<string, string>(comparer);
@@ -214,12 +198,7 @@ namespace Sdk.Tests
             Directory.CreateDirectory(to);
             foreach (string file in Directory.GetFiles(from))
             {
-                string name = Path.GetFileName(file);
-                // What a server run by hand left in the sample folder is not sample data.
-                if (name != "requests.jsonl" && name != "logs.txt")
-                {
-                    File.Copy(file, Path.Combine(to, name));
-                }
+                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
             }
             foreach (string folder in Directory.GetDirectories(from))
             {

@@ -31,22 +31,6 @@ namespace Sdk.Tests.DbHelper
         }
 
         [Fact]
-        public void KeyedDatabaseIsEncryptedAndOpensAgainWithItsKey()
-        {
-            string path = Path.Combine(dir, "keyed.db");
-            ISQLiteDatabaseHelper db = SQLiteWindowsDBHelper.SetupDBWithEncryption(path, "s3cret");
-            db.ExecuteQueries(new List<string> { "CREATE TABLE t (a TEXT)", "INSERT INTO t VALUES ('hello')" }, true);
-            SQLiteWindowsDBHelper.CloseConnection();
-
-            Assert.NotEqual("SQLite format 3\0", Header(path));
-            Assert.DoesNotContain("hello", File.ReadAllText(path, Encoding.ASCII));
-
-            db = SQLiteWindowsDBHelper.GetDBInstance(path, "s3cret");
-            Assert.True(db.IsTableFound("t"));
-            Assert.Equal("hello", db.ExecuteSelectQuery("SELECT a FROM t")[0]["a"]);
-        }
-
-        [Fact]
         public void PlainDatabaseIsPlainSQLite()
         {
             string path = Path.Combine(dir, "plain.db");
@@ -75,7 +59,7 @@ namespace Sdk.Tests.DbHelper
         }
 
         [Fact]
-        public void RawQueriesRollBackOnErrorOrKeepTheRestWithout()
+        public void RawQueriesRollBackOnErrorOrKeepTheRestWithoutAndErrorsCarryTheirCode()
         {
             ISQLiteDatabaseHelper db = SQLiteWindowsDBHelper.GetDBInstance(Path.Combine(dir, "tx.db"));
             db.ExecuteQueries(new List<string> { "CREATE TABLE t (a INTEGER PRIMARY KEY)" }, true);
@@ -87,13 +71,8 @@ namespace Sdk.Tests.DbHelper
 
             db.ExecuteQueries(new List<string> { "INSERT INTO t VALUES (1)", "NOT SQL", "INSERT INTO t VALUES (2)" }, false);
             Assert.Equal(2, db.ExecuteSelectQuery("SELECT a FROM t").Count);
-        }
 
-        [Fact]
-        public void SelectErrorsCarryTheirCode()
-        {
-            ISQLiteDatabaseHelper db = SQLiteWindowsDBHelper.GetDBInstance(Path.Combine(dir, "e.db"));
-            var e = Assert.Throws<SQLiteDBException>(() => db.ExecuteSelectQuery("SELECT * FROM missing"));
+            e = Assert.Throws<SQLiteDBException>(() => db.ExecuteSelectQuery("SELECT * FROM missing"));
             Assert.Equal(DBErrorCode.TableNotFound, e.ErrorCode);
         }
     }

@@ -233,7 +233,7 @@ namespace Sdk.Tests.Logging
                 LordevelNativeFacade.Flush();
                 Assert.True(WaitUntil(() => server.Requests().Any(r => r.Path == "/nowhere" && r.Body.Contains("lost-" + run))), "the first post never arrived");
                 // The failed payload is archived when its answer comes back.
-                Assert.True(WaitUntil(() => IxsaRix.NetworkPersistor.Archiver.queue.Count > 0), "the failed payload was not archived");
+                Assert.True(WaitUntil(() => IxsaRix.NetworkPersistor.Archiver.queue.ToArray().Any(p => p.Contains("lost-" + run))), "the failed payload was not archived");
                 Assert.DoesNotContain("lost-" + run, server.LogText());
 
                 LordevelNativeFacade.SetPersisterConfig(new NetworkPersistorConfig { Url = server.LogUrl });

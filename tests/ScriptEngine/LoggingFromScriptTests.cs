@@ -33,13 +33,18 @@ LordevelJSFacade.Flush();
                 Assert.Contains(message, output);
                 string logs = Path.Combine(server.DataFolder, "logs.txt");
                 string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "IxsaRix");
+                // Each is noted when first seen: other loggers on this machine share the folder and
+                // may rotate the file away later.
+                bool toServer = false, toFile = false;
                 Stopwatch watch = Stopwatch.StartNew();
-                while (watch.ElapsedMilliseconds < 10000 && !(Contains(logs, message) && Directory.GetFiles(folder).Any(f => Contains(f, message))))
+                while (watch.ElapsedMilliseconds < 10000 && !(toServer && toFile))
                 {
-                    Thread.Sleep(50);
+                    toServer = toServer || Contains(logs, message);
+                    toFile = toFile || Directory.GetFiles(folder).Any(f => Contains(f, message));
+                    Thread.Sleep(20);
                 }
-                Assert.True(Contains(logs, message), "the log server got no statement");
-                Assert.Contains(Directory.GetFiles(folder), f => Contains(f, message));
+                Assert.True(toServer, "the log server got no statement");
+                Assert.True(toFile, "no log file got the statement");
             }
         }
 

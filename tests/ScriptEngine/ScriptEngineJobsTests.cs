@@ -22,18 +22,26 @@ namespace Sdk.Tests
             returned.Reset();
             new Thread(() =>
             {
-                LuaTable result = (LuaTable)compute.doExecuteClosure(new object[] { x }, false)[0];
-                string error;
                 try
                 {
-                    compute.doExecuteClosure(new object[] { -1 }, false);
-                    error = "none";
+                    LuaTable result = (LuaTable)compute.doExecuteClosure(new object[] { x }, false)[0];
+                    string error;
+                    try
+                    {
+                        compute.doExecuteClosure(new object[] { -1 }, false);
+                        error = "none";
+                    }
+                    catch (Exception e)
+                    {
+                        error = e.Message;
+                    }
+                    report.doExecuteClosure(new object[] { result["doubled"], ((LuaTable)result["list"]).getLength(), error }, true);
                 }
                 catch (Exception e)
                 {
-                    error = e.Message;
+                    // A broken call fails the test instead of ending the test run.
+                    report.doExecuteClosure(new object[] { e.Message, 0, "" }, true);
                 }
-                report.doExecuteClosure(new object[] { result["doubled"], ((LuaTable)result["list"]).getLength(), error }, true);
                 returned.Set();
             }).Start();
         }

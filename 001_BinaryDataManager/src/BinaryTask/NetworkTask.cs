@@ -45,6 +45,8 @@ namespace BinaryDataManager.BinaryTask
 
         private bool isAsteriskReceived = false;
 
+        private volatile bool pauseRequested = false;
+
         public NetworkTask(string name) : base(name)
         {
             // Default chunk of 1,000,000 bytes; an input CHUNK_SIZE replaces it, and zero or less
@@ -57,6 +59,15 @@ namespace BinaryDataManager.BinaryTask
         public override void Stop()
         {
             base.State = TaskState.Cancelled;
+        }
+
+        /// <summary>
+        /// The chunk loop takes the pause once the request in flight is answered, so a resumed
+        /// run never overlaps this one.
+        /// </summary>
+        public override void Pause()
+        {
+            pauseRequested = true;
         }
 
         private void unpackInputContext()
@@ -202,7 +213,7 @@ namespace BinaryDataManager.BinaryTask
         
         private bool isTaskInterrupted()
         {
-            return base.State.Equals(TaskState.Paused) || base.State.Equals(TaskState.Cancelled) || base.State.Equals(TaskState.Errored);
+            return pauseRequested || base.State.Equals(TaskState.Paused) || base.State.Equals(TaskState.Cancelled) || base.State.Equals(TaskState.Errored);
         }
         
         
@@ -272,12 +283,14 @@ namespace BinaryDataManager.BinaryTask
             BinaryLogger.getSharedInstance.LogTrace("unpack Input Context..");
             this.unpackInputContext();
             this.downloadChunk();
-            // A paused download gives its queue slot back, so that starting it again schedules it
-            // anew.
-            if (State == TaskState.Paused)
+            // A paused download gives its queue slot back before it reports the pause, so that
+            // starting it again schedules it anew.
+            if (pauseRequested && State == TaskState.Started)
             {
+                pauseRequested = false;
                 TaskFramework.Core.TaskQueueManager.Instance.RemoveTaskFromQueueManager(this);
                 TaskFramework.Core.TaskQueueManager.Instance.MoveNextTaskFromScheduledToInProgressQueue();
+                base.Pause();
             }
         }
 

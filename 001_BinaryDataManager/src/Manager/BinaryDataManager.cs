@@ -17,8 +17,8 @@ namespace BinaryDataManager.Manager
     /// <summary>
     /// Single shared manager for all binary downloads. A task moves from scheduledQueue (waiting
     /// for a slot) to inProgressQueue (running) to finishedQueue (done). It receives each
-    /// subscribed task's state changes through TaskEventReceived. None of the maps or queues are
-    /// locked, so calls and task events touch them without synchronisation.
+    /// subscribed task's state changes through TaskEventReceived. Calls and task events (on pool
+    /// threads) change the queues under _syncObj; the maps are not locked.
     /// </summary>
     public class BinaryDataManager : ITaskListener
     {
@@ -97,10 +97,13 @@ namespace BinaryDataManager.Manager
         /// </summary>
         public void clearBinaryDataManagerState()
         {
-            clearTasksMap();
-            clearScheduledQueue();
-            clearInProgressQueue();
-            clearFinishedQueue();
+            lock (_syncObj)
+            {
+                clearTasksMap();
+                clearScheduledQueue();
+                clearInProgressQueue();
+                clearFinishedQueue();
+            }
         }
 
         private void clearTasksMap()
@@ -421,12 +424,15 @@ namespace BinaryDataManager.Manager
                 BinaryLogger.getSharedInstance.LogTrace("[BinaryDataManager executeDownloadTask] good state to start task " + task.State + " for blobId " + blobId, "D:\\jenkinsSDK\\workspace\\mBaaS-Windows-Native-Binary\\mbaas_sdk_windows\\BinaryDataManager\\BinaryDataManager\\Manager\\BinaryDataManager.cs", nameof(executeDownloadTask), 431);
                 // A task that is already queued is not added twice and is not subscribed a second
                 // time, which would deliver every event to this manager twice.
-                if (!scheduledQueue.Contains(task))
+                lock (_syncObj)
                 {
-                    scheduledQueue.AddFirst(task);
-                    task.SubscribeForTaskUpdates(this);
+                    if (!scheduledQueue.Contains(task))
+                    {
+                        scheduledQueue.AddFirst(task);
+                        task.SubscribeForTaskUpdates(this);
+                    }
+                    checkAndStartExecution(task);
                 }
-                checkAndStartExecution(task);
             }
             else
             {
@@ -481,8 +487,12 @@ namespace BinaryDataManager.Manager
                     DictionaryUtil.AddOrUpdateDictionary(downloadPauseHandlers, blobId, pauseDownloadHandler);
                     task.Pause();
                     // Removing the task frees its parallel slot right away, before the PAUSED
-                    // event is handled.
-                    inProgressQueue.Remove(task);
+                    // event is handled, and the next scheduled download takes it.
+                    lock (_syncObj)
+                    {
+                        inProgressQueue.Remove(task);
+                        startNextDownloadTask();
+                    }
                 }
                 else
                 {
@@ -521,13 +531,20 @@ namespace BinaryDataManager.Manager
                 {
                     // A NOT_STARTED task is only taken out of the queue and unsubscribed; no
                     // CANCELLED event reaches this manager for it.
-                    scheduledQueue.Remove(task);
+                    lock (_syncObj)
+                    {
+                        scheduledQueue.Remove(task);
+                    }
                     task.UnsubscribeForTaskUpdates(this);
                 }
                 else if (task.State == TaskState.Started)
                 {
                     task.Stop();
-                    inProgressQueue.Remove(task);
+                    lock (_syncObj)
+                    {
+                        inProgressQueue.Remove(task);
+                        startNextDownloadTask();
+                    }
                 }
             }
             catch (BinaryDataException bde)
@@ -557,7 +574,8 @@ namespace BinaryDataManager.Manager
 
         /// <summary>
         /// Starts a task only when fewer than MAX_PARALLEL_DOWNLOADS are running. Otherwise it
-        /// stays in scheduledQueue until startNextDownloadTask runs after another task ends.
+        /// stays in scheduledQueue until startNextDownloadTask runs after another task ends, pauses
+        /// or stops.
         /// </summary>
         private void checkAndStartExecution(DownloadTask task)
         {
@@ -571,9 +589,7 @@ namespace BinaryDataManager.Manager
                 else
                 {
                     BinaryLogger.getSharedInstance.LogInfo("InProgress queue has empty slots.. triggering download..", "D:\\jenkinsSDK\\workspace\\mBaaS-Windows-Native-Binary\\mbaas_sdk_windows\\BinaryDataManager\\BinaryDataManager\\Manager\\BinaryDataManager.cs", nameof(checkAndStartExecution), 594);
-                    // The back node of scheduledQueue is removed, and the task that was passed in
-                    // is the one moved and started.
-                    scheduledQueue.RemoveLast();
+                    scheduledQueue.Remove(task);
                     inProgressQueue.AddFirst(task);
                     task.Start();
                 }
@@ -598,7 +614,10 @@ namespace BinaryDataManager.Manager
                 // failure callback.
                 bool isTaskSuccessful = (Event.CurrentTaskState == TaskState.Ended ? true : false);
                 postProcess(task, isTaskSuccessful);
-                startNextDownloadTask();
+                lock (_syncObj)
+                {
+                    startNextDownloadTask();
+                }
             }
             else if (Event.CurrentTaskState == TaskState.Paused)
             {
@@ -616,7 +635,7 @@ namespace BinaryDataManager.Manager
         }
 
         /// <summary>
-        /// Called after each end event, so each finished download lets at most one waiting task
+        /// Called after each end event, pause and stop, so each freed slot lets at most one waiting task
         /// start.
         /// </summary>
         private void startNextDownloadTask()
@@ -633,8 +652,11 @@ namespace BinaryDataManager.Manager
         private void moveTaskToFinishedQueue(DownloadTask task)
         {
             BinaryLogger.getSharedInstance.LogTrace("[BinaryDataManager taskEventReceived] Task " + task + " moved to finishedQueue ", "D:\\jenkinsSDK\\workspace\\mBaaS-Windows-Native-Binary\\mbaas_sdk_windows\\BinaryDataManager\\BinaryDataManager\\Manager\\BinaryDataManager.cs", nameof(moveTaskToFinishedQueue), 664);
-            inProgressQueue.Remove(task);
-            finishedQueue.AddFirst(task);
+            lock (_syncObj)
+            {
+                inProgressQueue.Remove(task);
+                finishedQueue.AddFirst(task);
+            }
         }
 
         /// <summary>
@@ -768,7 +790,10 @@ namespace BinaryDataManager.Manager
             BinaryDataHandler.onDownloadComplete downloadCompleteHandler = null;
             downloadCompleteHandlers.TryGetValue(blobId, out downloadCompleteHandler);
             downloadCompleteHandlers.Remove(blobId);
-            finishedQueue.Remove(task);
+            lock (_syncObj)
+            {
+                finishedQueue.Remove(task);
+            }
             try
             {
                 updateBinaryMetadata(task, blobState);

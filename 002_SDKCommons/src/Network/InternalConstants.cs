@@ -1,11 +1,13 @@
+using SDKCommons.CommonUtility;
+
 namespace SDKCommons.Network
 {
     internal class InternalConstants
     {
         /// <summary>
-        /// "{message}: {details}", the same format as CommonConstants.ErrMessageWithDetailsFormat.
+        /// "{message}: {details}".
         /// </summary>
-        public const string ErrorMsgFormat = "{0}: {1}";
+        public const string ErrorMsgFormat = CommonConstants.ErrMessageWithDetailsFormat;
 
         /// <summary>
         /// Stands for the body in the integrity checksum when a request or response has none.

@@ -72,10 +72,6 @@ namespace Framework
                 object value;
                 return key != null && hashPart.TryGetValue(key, out value) ? value : null;
             }
-            set
-            {
-                setTable(key, value);
-            }
         }
 
         public ICollection<object> hashKeys

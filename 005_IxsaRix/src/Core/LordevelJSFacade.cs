@@ -71,11 +71,13 @@ namespace IxsaRix.Core
         {
             try
             {
-                if (persisterConfig != null)
+                // Console (type 2) has no settings and converts to null, as does a missing config:
+                // there is nothing to set then.
+                UserHelperClasses.IPersistor persistor = JSFacadeToCustomClassConverters.GetPersistorConfig(persisterConfig);
+                if (persistor != null)
                 {
 
-                    IxsaRixCore.SetPersisterConfig(JSFacadeToCustomClassConverters.GetPersistorConfig(
-                        persisterConfig));
+                    IxsaRixCore.SetPersisterConfig(persistor);
 
                     LoggerUtils.Log("Persister Config Setting Done");
                 }

@@ -21,13 +21,4 @@ namespace OfflineObjects.Constants
         internal const string SDKObjectNamesPopulated = "Object names populated: ";
         internal const string ClearDataOSPreparedStatement = "Building clear data prepared statements for object service ";
     }
-
-    /// <summary>
-    /// SQL keywords put into generated WHERE clauses.
-    /// </summary>
-    static class KSQueryBuilderConstants
-    {
-        internal const string NotInKeyWord = "NOT IN";
-        internal const string AndKeyWord = "AND";
-    }
 }

@@ -6,7 +6,6 @@ using OfflineObjects.Utils;
 using SDKCommons.Database;
 using SDKCommons.Exceptions;
 using OfflineObjects.Constants;
-using OfflineObjects.MetadataParser.Constants;
 
 
 namespace OfflineObjects.Database
@@ -104,9 +103,7 @@ namespace OfflineObjects.Database
             {
                 KSSyncLogger.Instance.LogInfo(KSDatabaseConstants.PropertiesTableName+ " table doesn't exist, so creating");
                 dbVersion = EnumUtils.GetDefaultValue<KSDatabaseSchemaVersion>();
-                KSSyncDatabaseHelper.ExecuteQuery("CREATE TABLE IF NOT EXISTS " + KSDatabaseConstants.PropertiesTableName + " ( " + KSDatabaseConstants.PropertiesTableKeyColumn + " "
-                        + KSMetadataParserConstants.DataTypeText + " " + KSMetadataParserConstants.PrimaryKey + ", "
-                        + KSDatabaseConstants.PropertiesTableValueColumn + " " + KSMetadataParserConstants.DataTypeText + "  ) ");
+                KSSyncDatabaseHelper.ExecuteQuery(KSDatabaseConstants.PropertiesTableCreateQuery);
             }
 
             KSSyncLogger.Instance.LogInfo("returning dbschemaversion value as " + dbVersion);

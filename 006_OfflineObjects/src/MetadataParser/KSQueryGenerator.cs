@@ -214,7 +214,7 @@ namespace OfflineObjects.MetadataParser
                 // Excludes deferred actions and then compares the replay sequence with rowId using
                 // the given operator. This applies only when primary keys are present; otherwise
                 // the result is empty.
-                whereCondition += $" AND{string.Format($" {KSDatabaseConstants.LordevelSyncChangeType} {KSQueryBuilderConstants.NotInKeyWord} ({"'" + KSMarkForUploadUtils.GetDefferedActionCodesAsString() + "'"}) {KSQueryBuilderConstants.AndKeyWord} ")}";
+                whereCondition += $" AND{string.Format($" {KSDatabaseConstants.LordevelSyncChangeType} {SDKCommons.Database.Constants.StringEnum.GetStringValue(ConditionalOperators.NotIn)} ({"'" + KSMarkForUploadUtils.GetDefferedActionCodesAsString() + "'"}) {CommonConstants.AND} ")}";
                 whereCondition += KSDatabaseConstants.ReplaySequenceNumber + operation + rowId;
             }
 

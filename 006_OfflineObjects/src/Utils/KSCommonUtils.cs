@@ -22,7 +22,7 @@ using OfflineObjects.Logger;
 
 namespace OfflineObjects.Utils
 {
-    class KSCommonUtils
+    static class KSCommonUtils
     {
         private static String TAG = typeof(KSCommonUtils).Name;
 
@@ -53,7 +53,7 @@ namespace OfflineObjects.Utils
          * @param value
          * @return
          */
-        internal static String EscapedValueFor(String value)
+        internal static String EscapedValueFor(this String value)
         {
             // Doubling each single quote keeps the value a single SQL string literal, so O'Brien
             // becomes O''Brien. The caller still adds the surrounding quotes, for example through
@@ -106,7 +106,7 @@ namespace OfflineObjects.Utils
          * @param value
          * @return "'"+value+"'"
          */
-        internal static String StringWithSingleQuotes(String value)
+        internal static String StringWithSingleQuotes(this String value)
         {
             return "'" + value + "'";
         }

@@ -38,22 +38,6 @@ namespace TaskFramework.Utils.JAMA
 			}
 		}
 
-		public virtual int RowDimension
-		{
-			get
-			{
-				return m;
-			}
-		}
-
-		public virtual int ColumnDimension
-		{
-			get
-			{
-				return n;
-			}
-		}
-
 		/// Sets the cell at row i, column j.
 		public virtual void SetElement(int i, int j, double s)
 		{

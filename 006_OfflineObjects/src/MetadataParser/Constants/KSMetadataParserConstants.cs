@@ -44,15 +44,13 @@ namespace OfflineObjects.MetadataParser.Constants
     }
 
     /// <summary>
-    /// SQL words the query builder and the database upgrade put into their statements; the
-    /// WHERE and AND forms carry their own spaces.
+    /// SQL words the query builder puts into its statements; the WHERE and AND forms carry
+    /// their own spaces.
     /// </summary>
     static class KSMetadataParserConstants
     {
         internal const string Select = "SELECT";
         internal const string Where = " WHERE ";
         internal const string And = " AND ";
-        internal const string DataTypeText = "TEXT";
-        internal const string PrimaryKey = "PRIMARY KEY";
     }
 }

@@ -80,7 +80,7 @@ namespace OfflineObjects.Setup.Utils
         static string GetSQLInsertQueryForMetadataTable(string metadataJSON, string deltaContext, string objectServiceName, string version)
         {
             return string.Format("INSERT INTO [konysyncMETADATA]( objectServiceName, metadataJSON, deltaContext ,version) values ({0}, {1}, {2}, {3});",
-                    KSCommonUtils.StringWithSingleQuotes(objectServiceName?.Replace("'", "''")), KSCommonUtils.StringWithSingleQuotes(KSCommonUtils.EscapedValueFor(metadataJSON)), KSCommonUtils.StringWithSingleQuotes(deltaContext?.Replace("'", "''")), KSCommonUtils.StringWithSingleQuotes(version?.Replace("'", "''")));
+                    objectServiceName?.Replace("'", "''").StringWithSingleQuotes(), metadataJSON.EscapedValueFor().StringWithSingleQuotes(), deltaContext?.Replace("'", "''").StringWithSingleQuotes(), version?.Replace("'", "''").StringWithSingleQuotes());
         }
 
         internal static void SetupMetaTables()

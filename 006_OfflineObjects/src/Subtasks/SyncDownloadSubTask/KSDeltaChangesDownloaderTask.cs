@@ -142,9 +142,7 @@ namespace OfflineObjects.Subtasks.SyncDownloadSubTask
                 // By using long polling, we have handled response waiting time.
                 if (null != networkException && networkException.ErrorCode == 2043)
                 {
-                    // For error code 2043, offlineObjectsException is still null at this point, so
-                    // RaiseError receives null.
-                    RaiseError(offlineObjectsException);
+                    RaiseError(networkException);
                     return;
                 }
 
