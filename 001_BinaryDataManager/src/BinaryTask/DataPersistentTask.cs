@@ -210,7 +210,7 @@ namespace BinaryDataManager.BinaryTask
                 else
                 {
                     BinaryLogger.getSharedInstance.LogDebug("[DataPersistentTask - taskEventReceived] state received from network task " + taskEvent.CurrentTaskState);
-                    switch (eventSourceTask.State)
+                    switch (taskEvent.CurrentTaskState)
                     {
                         case TaskState.Paused:
                             queue.Add(getEmptyChunk());
