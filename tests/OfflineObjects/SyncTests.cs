@@ -259,6 +259,30 @@ function seq(steps) {
         }
 
         [Fact]
+        public void ServerKeysReplaceTemporaryOnesBetweenUploadBatches()
+        {
+            using (var server = new StubServer())
+            {
+                string output = Run(server, NewDb(),
+                    Setup,
+                    S("a", "o.CreateSDKObjectRecord('Author', { name: 'Ann' }, {}, OK, ERR)"),
+                    S("upd", "o.UpdateSDKObjectRecord('Author', { country: 'FR' }, { primaryKeys: { id: R.a.id } }, OK, ERR)"),
+                    S("b", "o.CreateSDKObjectRecord('Book', { id: 10, authorId: R.a.id, title: 'T' }, {}, OK, ERR)"),
+                    S("object", "o.SyncSDKObject('Author', { syncType: 'uploadOnly', uploadBatchSize: 1 }, OK, ERR, progress)"),
+                    S("service", "s.SyncSDKObjectService('Library', { syncType: 'uploadOnly', uploadBatchSize: 1 }, OK, ERR, progress)"),
+                    S("authors", "o.ReadSDKObjectRecord('Author', {}, OK, ERR)"),
+                    S("pending", "OfflineObjectsFFI.ExecuteSelectQuery('select (select count(*) from Author_HISTORY) + (select count(*) from Author_ORIGINAL) + (select count(*) from Book_HISTORY) as n', OK, ERR)"));
+                List<JsonElement> sent = UploadedRecords(server).Select(r => Assert.Single(r.EnumerateArray().ToArray())).ToList();
+                Assert.Equal(new[] { "create " + Ok(output, "a").GetProperty("id"), "update 3", "create 10" },
+                    sent.Select(r => r.GetProperty("_metadata").GetProperty("action").GetString() + " " + r.GetProperty("id")).ToArray());
+                Assert.Equal("3", sent[2].GetProperty("authorId").ToString());
+                Assert.False(Ok(output, "service").TryGetProperty("syncErrors", out _));
+                Assert.Equal("3 FR", Ok(output, "authors")[0].GetProperty("id") + " " + Ok(output, "authors")[0].GetProperty("country"));
+                Assert.Equal("0", Ok(output, "pending")[0].GetProperty("n").ToString());
+            }
+        }
+
+        [Fact]
         public void ObjectAndServiceFiltersDownloadOnlyTheMatchingRecords()
         {
             using (var server = new StubServer())

@@ -73,16 +73,22 @@ namespace BinaryDataManager.BinaryTask
             BinaryLogger.getSharedInstance.LogTrace(" write into file as long as NetworkTask gives input chunks.");
             try
             {
+                bool endOfInput = false;
                 while (true)
                 {
+                    if (endOfInput && queue.Count == 0)
+                    {
+                        break;
+                    }
                     Chunk dataChunk = queue.Take();
                     if (!isInputAvailable(dataChunk))
                     {
                         // An empty chunk only ends the loop when nothing is queued behind it. For
                         // example, a pause marker followed by data that was already queued lets
-                        // that data still be written.
+                        // that data still be written, and the loop ends once it is.
                         if (queue.Count != 0)
                         {
+                            endOfInput = true;
                             continue;
                         }
                         break;

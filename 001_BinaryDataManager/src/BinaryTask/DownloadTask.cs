@@ -142,6 +142,7 @@ namespace BinaryDataManager.BinaryTask
                 // the download.
                 else if (eventSourceTask == networkTask && taskEvent.CurrentTaskState == TaskState.Ended && dpTask.State == TaskState.Ended)
                 {
+                    outputContext = dpTask.OutputContext.GetShallowCopy();
                     handleDownloadTaskEndedEvent(taskEvent);
                 }
 

@@ -647,12 +647,11 @@ namespace OfflineObjects.Database
                 case KSSDKObjectRecordAction.deferreddelete:
 
                     // Updates and deletes are undone by inserting the Original image back into the
-                    // main table; Insert1 is expected to replace any existing row with the same
-                    // key.
+                    // main table; InsertOrReplace replaces any existing row with the same key.
                     var mapWithSelectedValuesForRecord = CommonUtils.ConvertToOrderedKeyValuePairs(record, objectMetadata);
                     try
                     {
-                        preparedStatement = PreparedStatementBuilderFactory.GetPreparedStatementForTableName(tableName, PreparedStatementBuilderType.Create)
+                        preparedStatement = PreparedStatementBuilderFactory.GetPreparedStatementForTableName(tableName, PreparedStatementBuilderType.InsertOrReplace)
                                                     .AddInsertValuesMap(mapWithSelectedValuesForRecord)
                                                     .Build();
                     }
@@ -1057,7 +1056,7 @@ namespace OfflineObjects.Database
 
             try
             {
-                return PreparedStatementBuilderFactory.GetPreparedStatementForTableName(CommonUtils.GetSQLTableName(sdkObjectRecord.ParentObject.Metadata.FullyQualifiedName, KSTableType.Original), PreparedStatementBuilderType.Create)
+                return PreparedStatementBuilderFactory.GetPreparedStatementForTableName(CommonUtils.GetSQLTableName(sdkObjectRecord.ParentObject.Metadata.FullyQualifiedName, KSTableType.Original), PreparedStatementBuilderType.InsertOrReplace)
                         .AddInsertValuesMap(insertValuesMap)
                         .Build();
             }

@@ -143,8 +143,12 @@ namespace OfflineObjects.Subtasks.SyncUploadSubtasks
                         JArray uploadPayload = KSBatchingUtils.ChunkUploadPayloadToBatchSize(changedRecords, uploadBatchSize);
                         requestBodyJSON[KSConstants.Records] = uploadPayload;
 
-                        // grab the last item in the payload as we want to capture if we read something with a higher rid
-                        if (DictionaryUtility.TryGetValue(uploadPayload[uploadPayload.Count - 1] as JObject,
+                        // grab the last item in the payload as we want to capture if we read something with a higher rid;
+                        // a later batch may find none (the rows up to the last replay sequence number
+                        // belong to other objects or are deferred), and then nothing is sent
+                        if (uploadPayload.Count == 0)
+                            DictionaryUtility.AddOrUpdateDictionary(uploadRequestParams, KSConstants.AreThereChangesToUpload, false);
+                        else if (DictionaryUtility.TryGetValue(uploadPayload[uploadPayload.Count - 1] as JObject,
                             "_metadata", out JToken metadataValue) &&
                             DictionaryUtility.TryGetValue(metadataValue as JObject, KSConstants.RowId, out JToken rowIdValue))
                         {
