@@ -248,6 +248,9 @@ function seq(steps) {
                     S("a3", "o.CreateSDKObjectRecord('Author', { name: 'Cy' }, {}, OK, ERR)"),
                     S("objback", "o.RollbackSDKObject('Author', { id: R.a2.id }, OK, ERR)"),
                     S("afterobj", "o.ReadSDKObjectRecord('Author', {}, OK, ERR)"),
+                    S("down", "o.SyncSDKObject('Author', { syncType: 'downloadOnly' }, OK, ERR)"),
+                    S("upd", "o.UpdateSDKObjectRecord('Author', { name: 'Zed' }, { primaryKeys: { id: 1 } }, OK, ERR)"),
+                    S("del", "o.DeleteSDKObjectRecord('Author', { primaryKeys: { id: 2 } }, OK, ERR)"),
                     S("svcback", "s.RollbackSDKObjectService('Library', OK, ERR)"),
                     S("aftersvc", "o.ReadSDKObjectRecord('Author', {}, OK, ERR)"),
                     S("nothing", "o.RollbackSDKObject('Author', { id: R.a2.id }, OK, ERR)"));
@@ -256,7 +259,7 @@ function seq(steps) {
                 Assert.True(Ok(output, "objback").GetBoolean());
                 Assert.Equal(new[] { "Cy" }, Names(Ok(output, "afterobj"), "name"));
                 Assert.True(Ok(output, "svcback").GetBoolean());
-                Assert.Equal(0, Ok(output, "aftersvc").GetArrayLength());
+                Assert.Equal(new[] { "Ada Lovelace", "Alan Turing" }, Names(Ok(output, "aftersvc"), "name").OrderBy(x => x).ToArray());
                 Assert.Equal(2471, ErrCode(output, "nothing"));
             }
         }
