@@ -283,13 +283,10 @@ namespace BinaryDataManager.BinaryTask
             BinaryLogger.getSharedInstance.LogTrace("unpack Input Context..");
             this.unpackInputContext();
             this.downloadChunk();
-            // A paused download gives its queue slot back before it reports the pause, so that
-            // starting it again schedules it anew.
+            // A pause asked for while a chunk was in flight is reported once that chunk is done.
             if (pauseRequested && State == TaskState.Started)
             {
                 pauseRequested = false;
-                TaskFramework.Core.TaskQueueManager.Instance.RemoveTaskFromQueueManager(this);
-                TaskFramework.Core.TaskQueueManager.Instance.MoveNextTaskFromScheduledToInProgressQueue();
                 base.Pause();
             }
         }

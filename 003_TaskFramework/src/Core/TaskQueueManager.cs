@@ -35,7 +35,9 @@ namespace TaskFramework.Core
         {
             lock (lockObject)
             {
-                if (!scheduledQueue.Contains(task) && !inProgressQueue.Contains(task))
+                // A task started again after a pause gives back its slot and waits for a new one.
+                inProgressQueue.Remove(task);
+                if (!scheduledQueue.Contains(task))
                 {
                     scheduledQueue.Add(task);
                     task.OwningQueueType = OwningQueueType.Scheduled;
