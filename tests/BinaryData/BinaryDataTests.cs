@@ -284,7 +284,7 @@ namespace Sdk.Tests
                         "function getJobs() { var j = jobs; jobs = []; Debug.writeln('jobs-batch ' + j.length); if (j.length == 0) PollingUtility.notifyToPrepareJobs(); return j; }\n" +
                         "DownloadUtil.BinaryThreadInit(prepare, getJobs, function (r) { Debug.writeln('ok'); }, function (r) { Debug.writeln('job error ' + r.blobid + ' ' + r.errorResponse); });\n" +
                         "jobs.push({ requestState: '74', requestType: false, url: " + jobUrl + ", blobid: '11', blobname: 'cover', networktimeout: 5000,\n" +
-                        "  httpheaders: { 'X-Job': 'yes' }, params: { uploadrequest: { d: { syncobjects: [ { id: '2', filePath: up } ] } } } });\n" +
+                        "  httpheaders: { 'X-Job': 'yes' }, params: { uploadrequest: { d: { syncobjects: [ { id: 2, filePath: up } ] } } } });\n" +
                         "jobs.push({ requestState: '74', requestType: false, url: " + jobUrl + ", blobid: '12', blobname: 'cover',\n" +
                         "  params: { uploadrequest: { d: { syncobjects: [ { id: '3' } ] } } } });\n" +
                         "jobs.push({ requestState: '202', requestType: false, url: " + jobUrl + ", blobid: '13', blobname: 'cover',\n" +

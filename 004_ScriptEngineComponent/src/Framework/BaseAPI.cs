@@ -47,6 +47,11 @@ namespace Framework
             {
                 return token;
             }
+            // Script numbers arrive as doubles; whole ones are written as JSON.stringify writes them.
+            if (value is double number && number == System.Math.Floor(number) && System.Math.Abs(number) < 1e15)
+            {
+                return new JValue((long)number);
+            }
             return JToken.FromObject(value);
         }
     }
