@@ -34,7 +34,7 @@ namespace Sdk.Tests
 
         public void Dispose()
         {
-            for (long id = firstBlobId - 5; id < firstBlobId + 10; id++)
+            for (long id = firstBlobId - 5; id < firstBlobId + 10 && Directory.Exists(BinaryConstants.PARENT_DIRECTORY_PATH); id++)
             {
                 File.Delete(FileOf(id));
             }
