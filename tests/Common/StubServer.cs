@@ -184,7 +184,8 @@ namespace Sdk.Tests
             }
         }
 
-        static int FreePort()
+        /// <summary>A 127.0.0.1 port nothing listens on.</summary>
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

@@ -30,19 +30,10 @@ namespace Sdk.Tests.Commons
         public LoopbackServer(Func<Received, HttpListenerResponse, byte[]> handler)
         {
             this.handler = handler;
-            Url = "http://127.0.0.1:" + FreePort() + "/";
+            Url = "http://127.0.0.1:" + StubServer.FreePort() + "/";
             listener.Prefixes.Add(Url);
             listener.Start();
             Task.Run(Serve);
-        }
-
-        internal static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
 
         private async Task Serve()

@@ -92,7 +92,7 @@ namespace Sdk.Tests.Commons
             Assert.Equal(NetworkErrorCodes.GenericNetworkError, error.ErrorCode);
             Assert.Equal(404, ((HttpResponse)map[NetworkConstants.HttpResponseObject]).StatusCode);
 
-            (map, error) = Call(cb => NetworkUtility.GET("http://127.0.0.1:" + LoopbackServer.FreePort() + "/", null, null, cb, null));
+            (map, error) = Call(cb => NetworkUtility.GET("http://127.0.0.1:" + StubServer.FreePort() + "/", null, null, cb, null));
             Assert.Null(map);
             Assert.Equal(NetworkErrorCodes.CannotConnectHostError, error.ErrorCode);
 

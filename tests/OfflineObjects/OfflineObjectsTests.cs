@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using Xunit;
+using static Sdk.Tests.OfflineScript;
 
 namespace Sdk.Tests
 {
@@ -17,76 +18,6 @@ namespace Sdk.Tests
     /// </summary>
     public class OfflineObjectsTests
     {
-        const string Prelude = @"
-var services = { Library: { url: '%URL%', version: '1.0', metadata_url: '%MURL%' } };
-var opts = { deviceDbPath: '%DB%' };
-var R = {};
-var o = new ObjectSyncFFI();
-var s = new ObjectServiceSyncFFI();
-function show(x) { return JSON.stringify(x); }
-function seq(steps) {
-  var i = 0;
-  function next() {
-    if (i >= steps.length) { Debug.writeln('ALLDONE'); return; }
-    var step = steps[i++];
-    try {
-      step(function (tag) { return function (r) { R[tag] = r; Debug.writeln(tag + ' ok ' + show(r)); next(); }; },
-           function (tag) { return function (e) { Debug.writeln(tag + ' err ' + show(e)); next(); }; });
-    } catch (x) { Debug.writeln('threw ' + x); next(); }
-  }
-  next();
-}
-";
-
-        /// <summary>A step: call is script code in which OK and ERR stand for the step's callbacks.</summary>
-        static string S(string tag, string call)
-        {
-            return "function (ok, err) { " + call.Replace("OK", "ok('" + tag + "')").Replace("ERR", "err('" + tag + "')") + "; }";
-        }
-
-        static string Setup(string tag = "setup")
-        {
-            return S(tag, "OfflineObjectsFFI.SyncSetup(services, opts, OK, ERR)");
-        }
-
-        static string Run(StubServer server, string db, string prefix, params string[] steps)
-        {
-            string script = Prelude.Replace("%URL%", server.ServiceUrl()).Replace("%MURL%", server.MetadataUrl()).Replace("%DB%", db.Replace("\\", "/"))
-                + prefix + "\nseq([\n" + string.Join(",\n", steps) + "\n]);\n'started'";
-            string output = ScriptRunner.Run(script, null, "ALLDONE", 30000);
-            Console.Error.WriteLine(output);
-            Assert.Contains("ALLDONE", output);
-            return output;
-        }
-
-        static string NewDb()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "h5db-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
-
-        /// <summary>The JSON a step printed on success.</summary>
-        static JsonElement Ok(string output, string tag)
-        {
-            string line = output.Split('\n').Select(l => l.TrimEnd('\r')).FirstOrDefault(l => l.StartsWith(tag + " ok "));
-            Assert.True(line != null, tag + " did not succeed");
-            return JsonDocument.Parse(line.Substring(tag.Length + 4)).RootElement;
-        }
-
-        /// <summary>The error code a step printed on failure.</summary>
-        static int ErrCode(string output, string tag)
-        {
-            string line = output.Split('\n').Select(l => l.TrimEnd('\r')).FirstOrDefault(l => l.StartsWith(tag + " err "));
-            Assert.True(line != null, tag + " did not fail");
-            return JsonDocument.Parse(line.Substring(tag.Length + 5)).RootElement.GetProperty("code").GetInt32();
-        }
-
-        static string[] Names(JsonElement rows, string column)
-        {
-            return rows.EnumerateArray().Select(r => r.GetProperty(column).ToString()).ToArray();
-        }
-
         [Fact]
         public void SetupCreatesTablesFromServerMetadataAndALaterSetupUsesTheStoredMetadata()
         {

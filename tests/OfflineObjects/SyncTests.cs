@@ -2,11 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Xunit;
+using static Sdk.Tests.OfflineScript;
 
 namespace Sdk.Tests
 {
@@ -19,81 +18,6 @@ namespace Sdk.Tests
     /// </summary>
     public class SyncTests
     {
-        const string Prelude = @"
-var services = { Library: { url: '%URL%', version: '1.0', metadata_url: '%MURL%' } };
-var opts = { deviceDbPath: '%DB%' };
-var R = {};
-var P = [];
-var o = new ObjectSyncFFI();
-var s = new ObjectServiceSyncFFI();
-function show(x) { return JSON.stringify(x); }
-function progress(p) { P.push(p); }
-function seq(steps) {
-  var i = 0;
-  function next() {
-    if (i >= steps.length) { Debug.writeln('ALLDONE'); return; }
-    var step = steps[i++];
-    try {
-      step(function (tag) { return function (r) { R[tag] = r; Debug.writeln(tag + ' ok ' + show(r)); next(); }; },
-           function (tag) { return function (e) { Debug.writeln(tag + ' err ' + show(e)); next(); }; });
-    } catch (x) { Debug.writeln('threw ' + x); next(); }
-  }
-  next();
-}
-";
-
-        /// <summary>A step: call is script code in which OK and ERR stand for the step's callbacks.</summary>
-        static string S(string tag, string call)
-        {
-            return "function (ok, err) { " + call.Replace("OK", "ok('" + tag + "')").Replace("ERR", "err('" + tag + "')") + "; }";
-        }
-
-        static readonly string Setup = S("setup", "OfflineObjectsFFI.SyncSetup(services, opts, OK, ERR)");
-
-        static string Run(StubServer server, string db, params string[] steps)
-        {
-            return RunWith(server, db, "", steps);
-        }
-
-        /// <summary>Runs the steps after the script code in prefix.</summary>
-        static string RunWith(StubServer server, string db, string prefix, params string[] steps)
-        {
-            string script = Prelude.Replace("%URL%", server.ServiceUrl()).Replace("%MURL%", server.MetadataUrl()).Replace("%DB%", db.Replace("\\", "/"))
-                + prefix + "\nseq([\n" + string.Join(",\n", steps) + "\n]);\n'started'";
-            string output = ScriptRunner.Run(script, null, "ALLDONE", 30000);
-            Console.Error.WriteLine(output);
-            Assert.Contains("ALLDONE", output);
-            return output;
-        }
-
-        static string NewDb()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "h7db-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
-
-        /// <summary>The JSON a step printed on success.</summary>
-        static JsonElement Ok(string output, string tag)
-        {
-            string line = output.Split('\n').Select(l => l.TrimEnd('\r')).FirstOrDefault(l => l.StartsWith(tag + " ok "));
-            Assert.True(line != null, tag + " did not succeed");
-            return JsonDocument.Parse(line.Substring(tag.Length + 4)).RootElement;
-        }
-
-        /// <summary>The error a step printed on failure.</summary>
-        static JsonElement Err(string output, string tag)
-        {
-            string line = output.Split('\n').Select(l => l.TrimEnd('\r')).FirstOrDefault(l => l.StartsWith(tag + " err "));
-            Assert.True(line != null, tag + " did not fail");
-            return JsonDocument.Parse(line.Substring(tag.Length + 5)).RootElement;
-        }
-
-        static string[] Column(JsonElement rows, string column)
-        {
-            return rows.EnumerateArray().Select(r => r.GetProperty(column).ToString()).ToArray();
-        }
-
         /// <summary>Metadata change: Author's create, update and delete operations carry its Books (hierarchical upload); Book, the leaf, has no actions of its own.</summary>
         static void Hierarchical(string data)
         {
@@ -129,16 +53,6 @@ function seq(steps) {
             File.WriteAllText(Path.Combine(data, "objects", "Store", "Shop.json"), "[{\"id\":1,\"name\":\"Corner\"}]");
         }
 
-        /// <summary>A 127.0.0.1 port nothing listens on.</summary>
-        static int ClosedPort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         static bool IsUpload(StubRequest r)
         {
             return r.Headers.TryGetValue("X-Http-Method-Override", out string m) && m == "UPLOAD";
@@ -160,8 +74,8 @@ function seq(steps) {
         {
             using (var server = new StubServer())
             {
-                string output = Run(server, NewDb(),
-                    Setup,
+                string output = Run(server, NewDb(), "",
+                    Setup(),
                     S("first", "o.SyncSDKObject('Author', {}, OK, ERR, progress)"),
                     S("a", "o.CreateSDKObjectRecord('Author', { name: 'Ann' }, {}, OK, ERR)"),
                     S("upd", "o.UpdateSDKObjectRecord('Author', { country: 'FR' }, { primaryKeys: { id: 1 } }, OK, ERR)"),
@@ -178,9 +92,9 @@ function seq(steps) {
                 JsonElement sync = Ok(output, "sync");
                 Assert.Equal(3, sync.GetProperty("syncStats").GetProperty("totalUploadedRecords").GetInt32());
                 JsonElement read = Ok(output, "read");
-                Assert.Equal(new[] { "1", "3" }, Column(read, "id"));
-                Assert.Equal(new[] { "FR", "" }, Column(read, "country"));
-                Assert.Equal(new[] { "Ada Lovelace", "Ann" }, Column(read, "name"));
+                Assert.Equal(new[] { "1", "3" }, Names(read, "id"));
+                Assert.Equal(new[] { "FR", "" }, Names(read, "country"));
+                Assert.Equal(new[] { "Ada Lovelace", "Ann" }, Names(read, "name"));
                 Assert.True(IsDownload(server.Requests().Last()));
                 string[] progress = Ok(output, "p").EnumerateArray().Select(x => x.GetString()).ToArray();
                 foreach (string step in new[] { "Sync/Started/Author", "Upload/Started/Author", "Upload/Ended/Author", "Download/Started/Author", "Download/Ended/Author" })
@@ -195,16 +109,16 @@ function seq(steps) {
         {
             using (var server = new StubServer())
             {
-                string output = Run(server, NewDb(),
-                    Setup,
+                string output = Run(server, NewDb(), "",
+                    Setup(),
                     S("a", "o.CreateSDKObjectRecord('Author', { name: 'Ann' }, {}, OK, ERR)"),
                     S("down", "o.SyncSDKObject('Author', { syncType: 'downloadOnly' }, OK, ERR, progress)"),
                     S("afterdown", "o.ReadSDKObjectRecord('Author', { orderByMap: [{ id: 'ASC' }] }, OK, ERR)"),
                     S("up", "o.SyncSDKObject('Author', { syncType: 'uploadOnly' }, OK, ERR, progress)"),
                     S("afterup", "o.ReadSDKObjectRecord('Author', { orderByMap: [{ id: 'ASC' }] }, OK, ERR)"));
                 string temporary = Ok(output, "a").GetProperty("id").ToString();
-                Assert.Equal(new[] { temporary, "1", "2" }, Column(Ok(output, "afterdown"), "id"));
-                Assert.Equal(new[] { "1", "2", "3" }, Column(Ok(output, "afterup"), "id"));
+                Assert.Equal(new[] { temporary, "1", "2" }, Names(Ok(output, "afterdown"), "id"));
+                Assert.Equal(new[] { "1", "2", "3" }, Names(Ok(output, "afterup"), "id"));
                 Assert.Equal(new[] { "GET", "UPLOAD" }, server.Requests().Where(r => r.Method == "POST").Select(r => r.Headers["X-Http-Method-Override"]).ToArray());
             }
         }
@@ -215,23 +129,23 @@ function seq(steps) {
             using (var server = new StubServer())
             {
                 string mine = NewDb();
-                Run(server, mine, Setup, S("sync", "s.SyncSDKObjectService('Library', {}, OK, ERR, progress)"));
-                Run(server, NewDb(),
-                    Setup,
+                Run(server, mine, "", Setup(), S("sync", "s.SyncSDKObjectService('Library', {}, OK, ERR, progress)"));
+                Run(server, NewDb(), "",
+                    Setup(),
                     S("sync", "s.SyncSDKObjectService('Library', {}, OK, ERR, progress)"),
                     S("upd", "o.UpdateSDKObjectRecord('Book', { title: 'Changed' }, { primaryKeys: { id: 1 } }, OK, ERR)"),
                     S("del", "o.DeleteSDKObjectRecord('Book', { primaryKeys: { id: 3 } }, OK, ERR)"),
                     S("a", "o.CreateSDKObjectRecord('Author', { name: 'Cy' }, {}, OK, ERR)"),
                     S("up", "s.SyncSDKObjectService('Library', { syncType: 'uploadOnly' }, OK, ERR, progress)"));
                 int before = server.Requests().Count;
-                string output = Run(server, mine,
-                    Setup,
+                string output = Run(server, mine, "",
+                    Setup(),
                     S("sync", "s.SyncSDKObjectService('Library', {}, OK, ERR, progress)"),
                     S("authors", "o.ReadSDKObjectRecord('Author', { orderByMap: [{ id: 'ASC' }] }, OK, ERR)"),
                     S("books", "o.ReadSDKObjectRecord('Book', { orderByMap: [{ id: 'ASC' }] }, OK, ERR)"));
-                Assert.Equal(new[] { "Ada Lovelace", "Alan Turing", "Cy" }, Column(Ok(output, "authors"), "name"));
+                Assert.Equal(new[] { "Ada Lovelace", "Alan Turing", "Cy" }, Names(Ok(output, "authors"), "name"));
                 JsonElement books = Ok(output, "books");
-                Assert.Equal(new[] { "1", "2" }, Column(books, "id"));
+                Assert.Equal(new[] { "1", "2" }, Names(books, "id"));
                 Assert.Equal("Changed", books[0].GetProperty("title").GetString());
                 StubRequest download = Assert.Single(server.Requests().Skip(before).Where(IsDownload));
                 Assert.Contains("delta_context", download.Body);
@@ -243,8 +157,8 @@ function seq(steps) {
         {
             using (var server = new StubServer())
             {
-                string output = Run(server, NewDb(),
-                    Setup,
+                string output = Run(server, NewDb(), "",
+                    Setup(),
                     S("a1", "o.CreateSDKObjectRecord('Author', { name: 'Ann' }, {}, OK, ERR)"),
                     S("a2", "o.CreateSDKObjectRecord('Author', { name: 'Bo' }, {}, OK, ERR)"),
                     S("a3", "o.CreateSDKObjectRecord('Author', { name: 'Cy' }, {}, OK, ERR)"),
@@ -254,7 +168,7 @@ function seq(steps) {
                 List<StubRequest> downloads = server.Requests().Where(IsDownload).ToList();
                 Assert.Equal(3, downloads.Count);
                 Assert.All(downloads, r => Assert.Equal("2", r.QueryParams["$batchsize"]));
-                Assert.Equal(new[] { "1", "2", "3", "4", "5" }, Column(Ok(output, "read"), "id"));
+                Assert.Equal(new[] { "1", "2", "3", "4", "5" }, Names(Ok(output, "read"), "id"));
             }
         }
 
@@ -263,8 +177,8 @@ function seq(steps) {
         {
             using (var server = new StubServer())
             {
-                string output = Run(server, NewDb(),
-                    Setup,
+                string output = Run(server, NewDb(), "",
+                    Setup(),
                     S("a", "o.CreateSDKObjectRecord('Author', { name: 'Ann' }, {}, OK, ERR)"),
                     S("upd", "o.UpdateSDKObjectRecord('Author', { country: 'FR' }, { primaryKeys: { id: R.a.id } }, OK, ERR)"),
                     S("b", "o.CreateSDKObjectRecord('Book', { id: 10, authorId: R.a.id, title: 'T' }, {}, OK, ERR)"),
@@ -287,16 +201,16 @@ function seq(steps) {
         {
             using (var server = new StubServer())
             {
-                string output = Run(server, NewDb(),
-                    Setup,
+                string output = Run(server, NewDb(), "",
+                    Setup(),
                     S("object", "o.SyncSDKObject('Book', { syncType: 'downloadOnly', filter: 'price gt 10' }, OK, ERR, progress)"),
                     S("afterobject", "o.ReadSDKObjectRecord('Book', { orderByMap: [{ id: 'ASC' }] }, OK, ERR)"),
                     S("service", "s.SyncSDKObjectService('Library', { syncType: 'downloadOnly', filter: { Author: \"name eq 'Alan Turing'\", Book: 'price lt 10' } }, OK, ERR, progress)"),
                     S("authors", "o.ReadSDKObjectRecord('Author', {}, OK, ERR)"),
                     S("books", "o.ReadSDKObjectRecord('Book', { orderByMap: [{ id: 'ASC' }] }, OK, ERR)"));
-                Assert.Equal(new[] { "1", "2" }, Column(Ok(output, "afterobject"), "id"));
-                Assert.Equal(new[] { "Alan Turing" }, Column(Ok(output, "authors"), "name"));
-                Assert.Equal(new[] { "1", "2", "3" }, Column(Ok(output, "books"), "id"));
+                Assert.Equal(new[] { "1", "2" }, Names(Ok(output, "afterobject"), "id"));
+                Assert.Equal(new[] { "Alan Turing" }, Names(Ok(output, "authors"), "name"));
+                Assert.Equal(new[] { "1", "2", "3" }, Names(Ok(output, "books"), "id"));
                 List<StubRequest> downloads = server.Requests().Where(IsDownload).ToList();
                 Assert.Equal("price gt 10", downloads[0].QueryParams["$filter"]);
                 Assert.Contains("$filter=price lt 10", downloads[1].Body);
@@ -308,8 +222,8 @@ function seq(steps) {
         {
             using (var server = new StubServer())
             {
-                string output = Run(server, NewDb(),
-                    Setup,
+                string output = Run(server, NewDb(), "",
+                    Setup(),
                     S("a", "o.CreateSDKObjectRecord('Author', { name: 'Ann' }, {}, OK, ERR)"),
                     S("b", "o.CreateSDKObjectRecord('Book', { id: 10, authorId: R.a.id, title: 'T' }, {}, OK, ERR)"),
                     S("sync", "s.SyncSDKObjectService('Library', { downloadBatchSize: 1 }, OK, ERR, progress)"),
@@ -324,9 +238,9 @@ function seq(steps) {
                 Assert.True(downloads.Count > 2);
                 Assert.All(downloads, r => Assert.Equal("/services/Library", r.Path));
                 Assert.All(downloads, r => Assert.Equal("1", r.QueryParams["$batchsize"]));
-                Assert.Equal(new[] { "1", "2", "3" }, Column(Ok(output, "authors"), "id"));
+                Assert.Equal(new[] { "1", "2", "3" }, Names(Ok(output, "authors"), "id"));
                 JsonElement books = Ok(output, "books");
-                Assert.Equal(new[] { "1", "2", "3", "10" }, Column(books, "id"));
+                Assert.Equal(new[] { "1", "2", "3", "10" }, Names(books, "id"));
                 Assert.Equal("3", books[3].GetProperty("authorId").ToString());
             }
         }
@@ -336,8 +250,8 @@ function seq(steps) {
         {
             using (var server = new StubServer(Hierarchical))
             {
-                string output = Run(server, NewDb(),
-                    Setup,
+                string output = Run(server, NewDb(), "",
+                    Setup(),
                     S("down", "s.SyncSDKObjectService('Library', { syncType: 'downloadOnly' }, OK, ERR, progress)"),
                     S("a", "o.CreateSDKObjectRecord('Author', { name: 'Ann' }, {}, OK, ERR)"),
                     S("b1", "o.CreateSDKObjectRecord('Book', { id: 10, authorId: R.a.id, title: 'T' }, {}, OK, ERR)"),
@@ -350,12 +264,12 @@ function seq(steps) {
                 JsonElement[] authors = Assert.Single(UploadedRecords(server)).EnumerateArray().ToArray();
                 Assert.Equal(new[] { "create " + Ok(output, "a").GetProperty("id"), "update 2" },
                     authors.Select(r => r.GetProperty("_metadata").GetProperty("action").GetString() + " " + r.GetProperty("id")).ToArray());
-                Assert.Equal(new[] { "10", "11" }, Column(authors[0].GetProperty("Book"), "id"));
+                Assert.Equal(new[] { "10", "11" }, Names(authors[0].GetProperty("Book"), "id"));
                 JsonElement deleted = Assert.Single(authors[1].GetProperty("Book").EnumerateArray());
                 Assert.Equal("delete 3", deleted.GetProperty("_metadata").GetProperty("action").GetString() + " " + deleted.GetProperty("id"));
                 JsonElement books = Ok(output, "books");
-                Assert.Equal(new[] { "1", "2", "10", "11" }, Column(books, "id"));
-                Assert.Equal(new[] { "1", "2", "3", "3" }, Column(books, "authorId"));
+                Assert.Equal(new[] { "1", "2", "10", "11" }, Names(books, "id"));
+                Assert.Equal(new[] { "1", "2", "3", "3" }, Names(books, "authorId"));
                 Assert.Equal("0", Ok(output, "pending")[0].GetProperty("n").ToString());
             }
         }
@@ -366,22 +280,22 @@ function seq(steps) {
             using (var server = new StubServer(SecondService))
             {
                 string both = "services.Store = { url: '" + server.ServiceUrl("Store") + "', version: '1.0', metadata_url: '" + server.MetadataUrl("Store") + "' };\n";
-                string output = RunWith(server, NewDb(), both,
-                    Setup,
+                string output = Run(server, NewDb(), both,
+                    Setup(),
                     S("parallel", "OfflineObjectsFFI.StartSync({ syncMode: 'parallel', objectServicesOptions: { Library: { downloadBatchSize: 1 } } }, OK, ERR, progress)"),
                     S("shops", "o.ReadSDKObjectRecord('Shop', {}, OK, ERR)"),
                     S("books", "o.ReadSDKObjectRecord('Book', {}, OK, ERR)"));
                 JsonElement parallel = Ok(output, "parallel").GetProperty("successResponse");
                 Assert.Equal(new[] { "Library", "Store" }, parallel.EnumerateObject().Select(p => p.Name).OrderBy(n => n).ToArray());
-                Assert.Equal(new[] { "Corner" }, Column(Ok(output, "shops"), "name"));
+                Assert.Equal(new[] { "Corner" }, Names(Ok(output, "shops"), "name"));
                 Assert.Equal(3, Ok(output, "books").GetArrayLength());
                 List<StubRequest> downloads = server.Requests().Where(IsDownload).ToList();
                 Assert.All(downloads.Where(r => r.Path == "/services/Library"), r => Assert.Equal("1", r.QueryParams["$batchsize"]));
                 Assert.Contains(downloads, r => r.Path == "/services/Store" && r.QueryParams["$batchsize"] == "500");
 
                 int before = server.Requests().Count;
-                output = RunWith(server, NewDb(), both,
-                    Setup,
+                output = Run(server, NewDb(), both,
+                    Setup(),
                     S("sequential", "OfflineObjectsFFI.StartSync({ syncMode: 'sequential' }, OK, ERR, progress)"));
                 Assert.Equal(2, Ok(output, "sequential").GetProperty("successResponse").EnumerateObject().Count());
                 string[] order = server.Requests().Skip(before).Where(IsDownload).Select(r => r.Path).ToArray();
@@ -394,8 +308,8 @@ function seq(steps) {
         {
             using (var server = new StubServer())
             {
-                string output = Run(server, NewDb(),
-                    Setup,
+                string output = Run(server, NewDb(), "",
+                    Setup(),
                     S("down", "o.SyncSDKObject('Author', { syncType: 'downloadOnly' }, OK, ERR, progress)"),
                     S("dup", "o.CreateSDKObjectRecord('Book', { id: 1, authorId: 1, title: 'Dup' }, {}, OK, ERR)"),
                     S("sync", "o.SyncSDKObject('Book', { syncType: 'uploadOnly' }, OK, ERR, progress)"),
@@ -417,8 +331,8 @@ function seq(steps) {
         {
             using (var server = new StubServer())
             {
-                string output = Run(server, NewDb(),
-                    Setup,
+                string output = Run(server, NewDb(), "",
+                    Setup(),
                     S("noobject", "o.CancelSyncSDKObject('Author', {}, OK, ERR)"),
                     S("noservice", "s.CancelSyncSDKObjectService('Library', {}, OK, ERR)"),
                     S("object", "o.SyncSDKObject('Author', {}, OK, ERR, progress); " +
@@ -441,8 +355,8 @@ function seq(steps) {
         {
             using (var server = new StubServer(UploadCache))
             {
-                string output = Run(server, NewDb(),
-                    Setup,
+                string output = Run(server, NewDb(), "",
+                    Setup(),
                     S("a", "o.CreateSDKObjectRecord('Author', { name: 'Ann' }, {}, OK, ERR)"),
                     S("fail", "HttpIntegrityFFI.SetIntegrityCheck({ algo: 'SHA256', salt: 'pepper', headerName: 'X-Check', validateResp: true }); " +
                         "o.SyncSDKObject('Author', { syncType: 'uploadOnly' }, OK, ERR, progress)"),
@@ -454,7 +368,7 @@ function seq(steps) {
                 Assert.Equal(2, uploads.Count);
                 Assert.Equal(uploads[0].Body, uploads[1].Body);
                 Assert.Equal(uploads[0].Headers["X-Mivetia-RequestCacheId"], uploads[1].Headers["X-Mivetia-RequestCacheId"]);
-                Assert.Equal(new[] { "3" }, Column(Ok(output, "read"), "id"));
+                Assert.Equal(new[] { "3" }, Names(Ok(output, "read"), "id"));
             }
         }
 
@@ -463,8 +377,8 @@ function seq(steps) {
         {
             using (var server = new StubServer())
             {
-                string output = Run(server, NewDb(),
-                    Setup,
+                string output = Run(server, NewDb(), "",
+                    Setup(),
                     S("type", "o.SyncSDKObject('Book', { syncType: 'sideways' }, OK, ERR, progress)"),
                     S("filter", "o.SyncSDKObject('Book', { filter: ' ' }, OK, ERR, progress)"),
                     S("servicefilter", "s.SyncSDKObjectService('Library', { filter: { Shelf: 'price gt 1' } }, OK, ERR, progress)"),
@@ -484,16 +398,16 @@ function seq(steps) {
         {
             using (var server = new StubServer())
             {
-                string output = Run(server, NewDb(),
-                    Setup,
+                string output = Run(server, NewDb(), "",
+                    Setup(),
                     S("a", "o.CreateSDKObjectRecord('Author', { name: 'Ann' }, {}, OK, ERR)"),
-                    S("moved", "services.Library.url = 'http://127.0.0.1:" + ClosedPort() + "/services/Library'; OfflineObjectsFFI.SyncSetup(services, opts, OK, ERR)"),
+                    S("moved", "services.Library.url = 'http://127.0.0.1:" + StubServer.FreePort() + "/services/Library'; OfflineObjectsFFI.SyncSetup(services, opts, OK, ERR)"),
                     S("object", "o.SyncSDKObject('Author', {}, OK, ERR, progress)"),
                     S("app", "OfflineObjectsFFI.StartSync({}, OK, ERR, progress)"),
                     S("pending", "o.GetPendingRecordsForUpload('Author', {}, OK, ERR)"));
                 Assert.Equal(2034, Err(output, "object").GetProperty("code").GetInt32());
                 Assert.Equal(2460, Err(output, "app").GetProperty("code").GetInt32());
-                Assert.Equal(new[] { Ok(output, "a").GetProperty("id").ToString() }, Column(Ok(output, "pending").GetProperty("pendingSyncRecords"), "id"));
+                Assert.Equal(new[] { Ok(output, "a").GetProperty("id").ToString() }, Names(Ok(output, "pending").GetProperty("pendingSyncRecords"), "id"));
                 Assert.DoesNotContain(server.Requests(), r => r.Method == "POST");
             }
         }
