@@ -8,9 +8,6 @@ namespace SQLitePCL
 {
     public enum SQLiteResult
     {
-        OK = 0,
-        ERROR = 1,
-        BUSY = 5,
         ROW = 100,
         DONE = 101
     }
@@ -91,20 +88,10 @@ namespace SQLitePCL
             this.statement = statement;
         }
 
-        /// <summary>Binds a value to the 1-based parameter index; null binds NULL.</summary>
-        public void Bind(int index, object value)
+        /// <summary>Binds a text to the 1-based parameter index; null binds NULL.</summary>
+        public void Bind(int index, string value)
         {
-            int rc;
-            if (value == null)
-                rc = raw.sqlite3_bind_null(statement, index);
-            else if (value is long || value is int || value is short || value is bool)
-                rc = raw.sqlite3_bind_int64(statement, index, Convert.ToInt64(value));
-            else if (value is double || value is float)
-                rc = raw.sqlite3_bind_double(statement, index, Convert.ToDouble(value));
-            else if (value is byte[])
-                rc = raw.sqlite3_bind_blob(statement, index, (byte[])value);
-            else
-                rc = raw.sqlite3_bind_text(statement, index, value.ToString());
+            int rc = value == null ? raw.sqlite3_bind_null(statement, index) : raw.sqlite3_bind_text(statement, index, value);
             if (rc != raw.SQLITE_OK)
             {
                 throw new SQLiteException(rc, raw.sqlite3_errmsg(connection.Handle).utf8_to_string());
@@ -171,12 +158,6 @@ namespace SQLitePCL
                 }
                 throw new KeyNotFoundException("No column " + columnName + " in the result");
             }
-        }
-
-        public void Reset()
-        {
-            raw.sqlite3_reset(statement);
-            hasRow = false;
         }
 
         public void Dispose()

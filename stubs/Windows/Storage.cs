@@ -109,7 +109,7 @@ namespace Windows.Storage
         {
             return CompletedOperation<StorageFolder>.Run(() =>
             {
-                string path = UniqueTarget(desiredName, options, Directory.Exists, Directory.Delete);
+                string path = UniqueTarget(desiredName, options, Directory.Exists, folder => Directory.Delete(folder, true));
                 Directory.CreateDirectory(path);
                 return new StorageFolder(path);
             });

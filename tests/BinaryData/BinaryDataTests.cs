@@ -87,8 +87,8 @@ namespace Sdk.Tests
                 "var cfg = { DownloadURL: " + Quote(server.BinaryUrl) + ", ScopeName: 'Library', ChunkSize: " + chunkSize +
                 ", ClientID: 'c1', SessionID: 's1', 'X-Mivetia-Authorization': 'token1', Headers: { 'X-Test': 'yes' } };\n" +
                 "BinaryDataFFI.ClearBinaryDataManagerState();\n" + Fail +
-                // Waits (holding the script) until the download has written its first bytes.
-                "function waitForBytes(blobId) { while (true) { try { if (BlobStoreUtil.GetBase64FromFile(" + Quote(BinaryConstants.PARENT_DIRECTORY_PATH + "/") + " + blobId).length > 0) return; } catch (e) { } } }\n" +
+                // Waits (holding the script, at most 10 s) until the download has written its first bytes.
+                "function waitForBytes(blobId) { var end = Date.now() + 10000; while (Date.now() < end) { try { if (BlobStoreUtil.GetBase64FromFile(" + Quote(BinaryConstants.PARENT_DIRECTORY_PATH + "/") + " + blobId).length > 0) return; } catch (e) { } } }\n" +
                 body;
         }
 
@@ -229,6 +229,7 @@ namespace Sdk.Tests
                 // Record 3 has no content on the server; record 9 does not exist; nothing listens
                 // on port 1; record 1 was paused with the whole file on disk, so its range starts
                 // past the end.
+                Directory.CreateDirectory(BinaryConstants.PARENT_DIRECTORY_PATH);
                 File.WriteAllBytes(FileOf(firstBlobId - 5), new byte[92]);
                 Execute("INSERT INTO konysyncBLOBSTOREMANAGER (id, tableName, columnName, state, size, localPath) VALUES (" + (firstBlobId - 5) + ", 'Book', 'cover', " + BinaryConstants.DOWNLOAD_PAUSED + ", 92, '" + FileOf(firstBlobId - 5) + "')");
                 Execute("UPDATE Book SET blobref_cover = '" + (firstBlobId - 5) + "' WHERE id = 1");
@@ -314,20 +315,20 @@ namespace Sdk.Tests
         public void BlobStoreUtilSavesDecodesAndDeletesBlobFiles()
         {
             string name = "blob-" + Guid.NewGuid().ToString("N");
-            string text = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes("AAECAwQ="));
             try
             {
+                // A saved blob holds the decoded bytes; DecodeBase64File writes them again as
+                // <name>_binary and returns that name within the blob folder.
                 string output = ScriptRunner.Run(
                     "var saved = BlobStoreUtil.SaveBase64File('" + name + "', 'AAECAwQ=');\n" +
                     "Debug.writeln('read-base64 ' + BlobStoreUtil.GetBase64FromFile(saved));\n" +
-                    "var holdsText = BlobStoreUtil.SaveBase64File('" + name + ".b64', '" + text + "');\n" +
-                    "Debug.writeln('decoded-name ' + BlobStoreUtil.DecodeBase64File(holdsText));\n" +
+                    "Debug.writeln('decoded-name ' + BlobStoreUtil.DecodeBase64File(saved));\n" +
                     "Debug.writeln('blob-deleted ' + BlobStoreUtil.DeleteBlobFile(saved));\n");
 
                 string saved = Path.Combine(BinaryConstants.PARENT_DIRECTORY_PATH, name);
                 Assert.Contains("read-base64 AAECAwQ=", output);
-                Assert.Contains("decoded-name " + name + ".b64_binary", output);
-                Assert.Equal(new byte[] { 0, 1, 2, 3, 4 }, File.ReadAllBytes(saved + ".b64_binary"));
+                Assert.Contains("decoded-name " + name + "_binary", output);
+                Assert.Equal(new byte[] { 0, 1, 2, 3, 4 }, File.ReadAllBytes(saved + "_binary"));
                 Assert.Contains("blob-deleted true", output);
                 Assert.False(File.Exists(saved));
             }

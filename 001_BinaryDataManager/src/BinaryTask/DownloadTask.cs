@@ -186,7 +186,7 @@ namespace BinaryDataManager.BinaryTask
 
         public void scheduleTaskToStart()
         {
-            // Only marks the task SCHEDULED. It does not run Execute.
+            // Only marks the task scheduled (NotStarted). It does not run Execute.
             State = TaskState.NotStarted;
         }
         

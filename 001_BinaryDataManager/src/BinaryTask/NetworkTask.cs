@@ -97,7 +97,7 @@ namespace BinaryDataManager.BinaryTask
             
             if (inputContext.ContainsKey(BinaryConstants.DOWNLOAD_URL))
             {
-                this.url = inputContext[BinaryConstants.DOWNLOAD_URL].ToString();
+                this.url = (string) inputContext[BinaryConstants.DOWNLOAD_URL];
             }
             else
             {
@@ -111,7 +111,7 @@ namespace BinaryDataManager.BinaryTask
 
             if (inputContext.ContainsKey(BinaryConstants.HEADERS))
             {
-                this.headers = toStringDictionary(inputContext[BinaryConstants.HEADERS]);
+                this.headers = BinaryDataManager.FFI.BinaryDataFFI.ConvertLuatableToDictionary(inputContext[BinaryConstants.HEADERS] as Framework.LuaTable);
             }
             
             // Later steps add Range and auth entries to this map, so it must never be null.
@@ -122,7 +122,7 @@ namespace BinaryDataManager.BinaryTask
 
             if (inputContext.ContainsKey(BinaryConstants.BLOB_ID))
             {
-                this.blobId = inputContext[BinaryConstants.BLOB_ID].ToString();
+                this.blobId = (string) inputContext[BinaryConstants.BLOB_ID];
             }
             // The client is created only after blobId is read, so it receives the unpacked value
             // or null.
@@ -135,12 +135,12 @@ namespace BinaryDataManager.BinaryTask
 
             if (inputContext.ContainsKey(BinaryConstants.TABLE_NAME))
             {
-                this.tableName = inputContext[BinaryConstants.TABLE_NAME].ToString();
+                this.tableName = (string) inputContext[BinaryConstants.TABLE_NAME];
             }
             
             if (inputContext.ContainsKey(BinaryConstants.SCOPE_NAME))
             {
-                this.scopeName = inputContext[BinaryConstants.SCOPE_NAME].ToString();
+                this.scopeName = (string) inputContext[BinaryConstants.SCOPE_NAME];
             }
 
             if (inputContext.ContainsKey(BinaryConstants.SESSION_ID))
@@ -156,30 +156,6 @@ namespace BinaryDataManager.BinaryTask
             // This must run last because the URL uses the scope, table, key, client and session
             // values read above.
             this.createDownloadBinaryURL();
-        }
-
-        /// <summary>
-        /// The script's header table (or a dictionary) as a new name-to-text dictionary.
-        /// </summary>
-        private static Dictionary<string, string> toStringDictionary(object value)
-        {
-            Dictionary<string, string> result = new Dictionary<string, string>();
-            if (value is Dictionary<string, string>)
-            {
-                foreach (KeyValuePair<string, string> entry in (Dictionary<string, string>)value)
-                {
-                    result[entry.Key] = entry.Value;
-                }
-            }
-            else if (value is Framework.LuaTable)
-            {
-                System.Collections.IDictionaryEnumerator entries = ((Framework.LuaTable)value).getHashEnumerator();
-                while (entries.MoveNext())
-                {
-                    result[entries.Key.ToString()] = entries.Value.ToString();
-                }
-            }
-            return result;
         }
 
         private void downloadChunk()

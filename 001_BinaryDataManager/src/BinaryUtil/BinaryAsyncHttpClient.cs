@@ -73,7 +73,6 @@ namespace BinaryDataManager.Util
         {
             RequestMessage = new HttpRequestMessage(new HttpMethod(requestMethod.ToUpper()), new Uri(url));
             Client = new HttpClient(Filter);
-            responseBody = null;
 
             switch (requestMethod.ToLower())
             {

@@ -152,7 +152,7 @@ namespace BinaryDataManager.BinaryUtil
                 // Output name is the source path plus "_binary"; GenerateUniqueName adds a suffix
                 // on collision, and that new name is not the one returned.
                 path = base64FilePath + "_binary"; 
-                String base64 = File.ReadAllText(base64FilePath);
+                String base64 = GetBase64FromFile(base64FilePath);
                 path = path.Substring(storagefolder.Path.Length).TrimStart('\\', '/');
                 StorageFile decodeFile = storagefolder.CreateFileAsync(path, CreationCollisionOption.GenerateUniqueName).AsTask().Result;
                 var bytes = Convert.FromBase64String(base64);
@@ -174,8 +174,9 @@ namespace BinaryDataManager.BinaryUtil
         {
             try
             {
-                // An existing blobs folder is kept with the files in it.
-                storagefolder = ApplicationData.Current.LocalFolder.CreateFolderAsync(Constants.BinaryConstants.PARENT_DIRECTORY_NAME, CreationCollisionOption.OpenIfExists).AsTask().Result;
+                // ReplaceExisting deletes any existing blobs folder and its contents before
+                // recreating it.
+                storagefolder = ApplicationData.Current.LocalFolder.CreateFolderAsync(Constants.BinaryConstants.PARENT_DIRECTORY_NAME, CreationCollisionOption.ReplaceExisting).AsTask().Result;
             }
             catch(Exception.BinaryDataException e)
             {

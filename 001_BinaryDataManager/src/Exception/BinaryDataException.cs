@@ -5,24 +5,20 @@ namespace BinaryDataManager.Exception
 {
     /// <summary>
     /// Error of a binary operation: ErrorCode and ErrorDomain (the message) as in the task
-    /// framework, and the blob it concerns.
+    /// framework; callers also name the blob it concerns.
     /// </summary>
     public class BinaryDataException : BaseException
     {
-        public string BlobId { get; private set; }
-
         public BinaryDataException(int errorCode, string errorMessage) : base(errorCode, errorMessage)
         {
         }
 
         public BinaryDataException(int errorCode, string errorMessage, string blobId) : base(errorCode, errorMessage)
         {
-            BlobId = blobId;
         }
 
         public BinaryDataException(int errorCode, string errorMessage, System.Exception cause, string blobId) : base(errorCode, errorMessage, cause)
         {
-            BlobId = blobId;
         }
     }
 }

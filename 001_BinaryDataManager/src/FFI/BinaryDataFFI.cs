@@ -520,7 +520,7 @@ namespace BinaryDataManager.FFI
         /// manager as its string form. A null or non-table argument gives null, not an empty
         /// dictionary.
         /// </summary>
-        private static Dictionary<string, string> ConvertLuatableToDictionary(LuaTable luatable)
+        internal static Dictionary<string, string> ConvertLuatableToDictionary(LuaTable luatable)
         {
             if (luatable == null)
             {

@@ -35,8 +35,7 @@ namespace BinaryDataManager.Misc
         }
 
         /// <summary>
-        /// Writes the chunk set last at its offset, creating the folder and the file as needed;
-        /// without append the file is truncated first.
+        /// Writes the chunk set last at its offset, creating the folder and the file as needed.
         /// </summary>
         public async Task WriteToTheFile(bool append)
         {
@@ -46,7 +45,7 @@ namespace BinaryDataManager.Misc
             {
                 Directory.CreateDirectory(directory);
             }
-            using (FileStream stream = new FileStream(filePath, append ? FileMode.OpenOrCreate : FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete))
+            using (FileStream stream = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete))
             {
                 stream.Seek(chunk.getOffset(), SeekOrigin.Begin);
                 await stream.WriteAsync(chunk.getChunkBuffer(), 0, chunk.getChunkBuffer().Length);

@@ -30,28 +30,20 @@ namespace BinaryDataManager.Util
     /// </summary>
     partial class BinaryAsyncHttpClient
     {
-        private string blobId;
         private int timeout;
-        private byte[] responseBody;
 
         public BinaryAsyncHttpClient(string blobId) : this()
         {
-            this.blobId = blobId;
         }
 
         public byte[] GetResponse()
         {
-            if (responseBody == null)
-            {
-                responseBody = (ResponseMessage == null || ResponseMessage.Content == null) ? new byte[0]
-                    : ResponseMessage.Content.ReadAsBufferAsync().AsTask().Result.ToArray();
-            }
-            return responseBody;
+            return ResponseMessage.Content == null ? new byte[0] : ResponseMessage.Content.ReadAsBufferAsync().AsTask().Result.ToArray();
         }
 
         public int GetStatusCode()
         {
-            return ResponseMessage == null ? 0 : (int)ResponseMessage.StatusCode;
+            return (int)ResponseMessage.StatusCode;
         }
 
         /// <summary>
@@ -60,10 +52,6 @@ namespace BinaryDataManager.Util
         public string getResponseHeader(string name)
         {
             string value = null;
-            if (ResponseMessage == null)
-            {
-                return null;
-            }
             if (ResponseMessage.Headers.TryGetValue(name, out value))
             {
                 return value;

@@ -56,15 +56,5 @@ namespace Windows.Data.Json
             }
             return token;
         }
-
-        public string Stringify()
-        {
-            return value.ToString(Newtonsoft.Json.Formatting.None);
-        }
-
-        public override string ToString()
-        {
-            return Stringify();
-        }
     }
 }

@@ -45,8 +45,6 @@ namespace Windows.Storage.Streams
     /// <summary>Bytes held in memory.</summary>
     public interface IBuffer
     {
-        uint Capacity { get; }
-        uint Length { get; set; }
     }
 
     internal sealed class ByteBuffer : IBuffer
@@ -57,9 +55,6 @@ namespace Windows.Storage.Streams
         {
             Bytes = bytes;
         }
-
-        public uint Capacity { get { return (uint)Bytes.Length; } }
-        public uint Length { get { return (uint)Bytes.Length; } set { } }
     }
 }
 
@@ -79,21 +74,9 @@ namespace Windows.Web
     public enum WebErrorStatus
     {
         Unknown = 0,
-        CertificateCommonNameIsIncorrect = 1,
-        CertificateExpired = 2,
-        CertificateContainsErrors = 3,
-        CertificateRevoked = 4,
-        CertificateIsInvalid = 5,
-        ServerUnreachable = 6,
         Timeout = 7,
-        ErrorHttpInvalidServerResponse = 8,
         ConnectionAborted = 9,
-        ConnectionReset = 10,
-        Disconnected = 11,
-        HttpToHttpsOnRedirection = 12,
-        HttpsToHttpOnRedirection = 13,
         CannotConnect = 14,
-        HostNameNotResolved = 15,
         OperationCanceled = 16
     }
 
@@ -151,19 +134,6 @@ namespace Windows.Web.Http.Headers
             return headers.TryGetValue(name, out value);
         }
 
-        public bool ContainsKey(string name)
-        {
-            return headers.ContainsKey(name);
-        }
-
-        public string this[string name]
-        {
-            get { return headers[name]; }
-            set { headers[name] = value; }
-        }
-
-        public int Count { get { return headers.Count; } }
-
         public IEnumerator<KeyValuePair<string, string>> GetEnumerator() { return headers.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return headers.GetEnumerator(); }
     }
@@ -179,13 +149,7 @@ namespace Windows.Web.Http
 {
     public enum HttpStatusCode
     {
-        None = 0,
-        Ok = 200,
-        PartialContent = 206,
-        BadRequest = 400,
-        NotFound = 404,
-        RequestedRangeNotSatisfiable = 416,
-        InternalServerError = 500
+        None = 0
     }
 
     public sealed class HttpProgress { }
@@ -199,12 +163,7 @@ namespace Windows.Web.Http
 
         public string Method { get; private set; }
 
-        public static HttpMethod Get { get; } = new HttpMethod("GET");
         public static HttpMethod Post { get; } = new HttpMethod("POST");
-        public static HttpMethod Put { get; } = new HttpMethod("PUT");
-        public static HttpMethod Delete { get; } = new HttpMethod("DELETE");
-
-        public override string ToString() { return Method; }
     }
 
     public interface IHttpContent : IDisposable
@@ -270,7 +229,6 @@ namespace Windows.Web.Http
         public string ReasonPhrase { get; set; }
         public IHttpContent Content { get; set; }
         public HttpResponseHeaderCollection Headers { get; } = new HttpResponseHeaderCollection();
-        public bool IsSuccessStatusCode { get { return (int)StatusCode >= 200 && (int)StatusCode <= 299; } }
 
         public void Dispose() { Content?.Dispose(); }
     }
@@ -285,8 +243,6 @@ namespace Windows.Web.Http
         private static readonly System.Net.Http.HttpClient notRedirecting = NewClient(false);
 
         private readonly System.Net.Http.HttpClient client;
-
-        public HttpClient() : this(new HttpBaseProtocolFilter()) { }
 
         public HttpClient(HttpBaseProtocolFilter filter)
         {
