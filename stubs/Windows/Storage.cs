@@ -86,8 +86,6 @@ namespace Windows.Storage
 
         public string Path { get; private set; }
 
-        public string Name { get { return System.IO.Path.GetFileName(Path); } }
-
         public static IAsyncOperation<StorageFolder> GetFolderFromPathAsync(string path)
         {
             return CompletedOperation<StorageFolder>.Run(() =>
@@ -183,8 +181,6 @@ namespace Windows.Storage
         }
 
         public string Path { get; private set; }
-
-        public string Name { get { return System.IO.Path.GetFileName(Path); } }
 
         /// <summary>The name without its extension.</summary>
         public string DisplayName { get { return System.IO.Path.GetFileNameWithoutExtension(Path); } }

@@ -46,11 +46,15 @@ namespace Sdk.Tests
             return Path.Combine(BinaryConstants.PARENT_DIRECTORY_PATH, blobId.ToString());
         }
 
-        void Execute(string sql)
+        void Execute(string sql, params string[] values)
         {
             using (var connection = new SQLitePCL.SQLiteConnection(db))
             using (var statement = connection.Prepare(sql))
             {
+                for (int i = 0; i < values.Length; i++)
+                {
+                    statement.Bind(i + 1, values[i]);
+                }
                 statement.Step();
             }
         }
@@ -181,8 +185,8 @@ namespace Sdk.Tests
         {
             string file = Path.Combine(folder, "cover.png");
             File.WriteAllBytes(file, new byte[] { 1, 2, 3 });
-            Execute("INSERT INTO konysyncBLOBSTOREMANAGER (tableName, columnName, state, size, localPath) VALUES ('Book', 'cover', " + BinaryConstants.FILE_AVAILABLE + ", 3, '" + file + "')");
-            Execute("UPDATE Book SET blobref_cover = '" + firstBlobId + "' WHERE id = 1");
+            Execute("INSERT INTO konysyncBLOBSTOREMANAGER (tableName, columnName, state, size, localPath) VALUES ('Book', 'cover', " + BinaryConstants.FILE_AVAILABLE + ", 3, ?)", file);
+            Execute("UPDATE Book SET blobref_cover = ? WHERE id = 1", firstBlobId.ToString());
             using (var server = new StubServer())
             {
                 string output = ScriptRunner.Run(Script(server,
@@ -231,8 +235,8 @@ namespace Sdk.Tests
                 // past the end.
                 Directory.CreateDirectory(BinaryConstants.PARENT_DIRECTORY_PATH);
                 File.WriteAllBytes(FileOf(firstBlobId - 5), new byte[92]);
-                Execute("INSERT INTO konysyncBLOBSTOREMANAGER (id, tableName, columnName, state, size, localPath) VALUES (" + (firstBlobId - 5) + ", 'Book', 'cover', " + BinaryConstants.DOWNLOAD_PAUSED + ", 92, '" + FileOf(firstBlobId - 5) + "')");
-                Execute("UPDATE Book SET blobref_cover = '" + (firstBlobId - 5) + "' WHERE id = 1");
+                Execute("INSERT INTO konysyncBLOBSTOREMANAGER (id, tableName, columnName, state, size, localPath) VALUES (" + (firstBlobId - 5) + ", 'Book', 'cover', " + BinaryConstants.DOWNLOAD_PAUSED + ", 92, ?)", FileOf(firstBlobId - 5));
+                Execute("UPDATE Book SET blobref_cover = ? WHERE id = 1", (firstBlobId - 5).ToString());
                 string output = ScriptRunner.Run(Script(server,
                     "function report(label) { return function (e) { Debug.writeln('error-of ' + label + ' ' + e.errorCode); }; }\n" +
                     "BinaryDataFFI.StartDownload('123', fail, report('unknown task'));\n" +

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using IxsaRix.Constants;
@@ -12,22 +11,6 @@ using Xunit;
 
 namespace Sdk.Tests.Logging
 {
-    /// <summary>A console writer that can be read while persister threads write to it.</summary>
-    internal sealed class CapturingWriter : TextWriter
-    {
-        private readonly StringBuilder text = new StringBuilder();
-
-        public override Encoding Encoding { get { return Encoding.UTF8; } }
-
-        public override void Write(char value) { lock (text) text.Append(value); }
-
-        public override void Write(string value) { lock (text) text.Append(value); }
-
-        public override void WriteLine(string value) { lock (text) text.Append(value).Append('\n'); }
-
-        internal string Text { get { lock (text) return text.ToString(); } }
-    }
-
     public class LoggingTests : IDisposable
     {
         private static readonly string LogFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "IxsaRix");

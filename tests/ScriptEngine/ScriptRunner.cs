@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Text;
 using System.Threading;
 using ScriptEngineComponent;
 
@@ -47,41 +46,7 @@ namespace Sdk.Tests
                 Console.SetOut(console);
                 Directory.Delete(folder, true);
             }
-            return output.ToString();
-        }
-
-        private class CapturingWriter : TextWriter
-        {
-            private readonly StringBuilder text = new StringBuilder();
-
-            public override Encoding Encoding
-            {
-                get { return Encoding.UTF8; }
-            }
-
-            public override void Write(char value)
-            {
-                lock (text)
-                {
-                    text.Append(value);
-                }
-            }
-
-            public override void Write(string value)
-            {
-                lock (text)
-                {
-                    text.Append(value);
-                }
-            }
-
-            public override string ToString()
-            {
-                lock (text)
-                {
-                    return text.ToString();
-                }
-            }
+            return output.Text;
         }
 
         private class WaitingReader : TextReader
@@ -106,7 +71,7 @@ namespace Sdk.Tests
                     return lines.Dequeue();
                 }
                 Stopwatch watch = Stopwatch.StartNew();
-                while (until != null && !output.ToString().Contains(until) && watch.ElapsedMilliseconds < timeoutMs)
+                while (until != null && !output.Text.Contains(until) && watch.ElapsedMilliseconds < timeoutMs)
                 {
                     Thread.Sleep(20);
                 }

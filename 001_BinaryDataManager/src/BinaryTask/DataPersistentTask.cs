@@ -277,10 +277,10 @@ namespace BinaryDataManager.BinaryTask
                      *Preserve the output context for metrics
                      *   filePath, totalBytesDownloaded, totalFileSize, blobId
                      */
-                DictionaryUtil.AddOrUpdateDictionary<string, object>(outputContext, BinaryConstants.FILE_PATH, filePath);
-                DictionaryUtil.AddOrUpdateDictionary<string, object>(outputContext, BinaryConstants.BLOB_ID, blobId);
-                DictionaryUtil.AddOrUpdateDictionary<string, object>(outputContext, BinaryConstants.TOTAL_BYTES_DOWNLOADED, totalBytesDownloaded);
-                DictionaryUtil.AddOrUpdateDictionary<string, object>(outputContext, BinaryConstants.TOTAL_FILE_SIZE, totalFileSize);
+                outputContext.AddOrUpdateDictionary<string, object>(BinaryConstants.FILE_PATH, filePath);
+                outputContext.AddOrUpdateDictionary<string, object>(BinaryConstants.BLOB_ID, blobId);
+                outputContext.AddOrUpdateDictionary<string, object>(BinaryConstants.TOTAL_BYTES_DOWNLOADED, totalBytesDownloaded);
+                outputContext.AddOrUpdateDictionary<string, object>(BinaryConstants.TOTAL_FILE_SIZE, totalFileSize);
                 State = TaskState.Ended;
             }
             else
@@ -298,7 +298,7 @@ namespace BinaryDataManager.BinaryTask
                  *Preserve the output context for metrics
                  *  blobId
                  */
-                DictionaryUtil.AddOrUpdateDictionary<string, object>(outputContext, BinaryConstants.BLOB_ID, blobId);
+                outputContext.AddOrUpdateDictionary<string, object>(BinaryConstants.BLOB_ID, blobId);
                 // Cancellation that succeeds in deleting the file is reported as ENDED with only
                 // BLOB_ID in the output.
                 State = TaskState.Ended;

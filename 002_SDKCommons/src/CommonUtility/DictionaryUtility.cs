@@ -23,7 +23,7 @@ namespace SDKCommons.CommonUtility
         /// <param name="dictionary">Dictionary</param>
         /// <param name="key">Key</param>
         /// <param name="value">Value</param>
-        public static void AddOrUpdateDictionary<T1, T2>(IDictionary<T1, T2> dictionary, T1 key, T2 value)
+        public static void AddOrUpdateDictionary<T1, T2>(this IDictionary<T1, T2> dictionary, T1 key, T2 value)
         {
             lock (Lock)
             {
@@ -45,7 +45,7 @@ namespace SDKCommons.CommonUtility
         /// <typeparam name="T2">TValue</typeparam>
         /// <param name="targetDictionary">Dictionary to be merged into</param>
         /// <param name="otherDictionary">Other Dictionary that has to be merged</param>
-        public static void MergeDictionary<T1, T2>(IDictionary<T1, T2> targetDictionary, IDictionary<T1, T2> otherDictionary)
+        public static void MergeDictionary<T1, T2>(this IDictionary<T1, T2> targetDictionary, IDictionary<T1, T2> otherDictionary)
         {
             lock(Lock)
             {
@@ -66,7 +66,7 @@ namespace SDKCommons.CommonUtility
             }
         }
 
-        public static bool IsNonEmptyDictionary(Object dictionary)
+        public static bool IsNonEmptyDictionary(this Object dictionary)
         {
             // Accepts any non-generic IDictionary; a generic dictionary not implementing
             // IDictionary counts as empty.
@@ -80,7 +80,7 @@ namespace SDKCommons.CommonUtility
         /// <typeparam name="U">Type of the value</typeparam>
         /// <param name="dictionary">Dictionary containing key-value pair</param>
         /// <param name="key">Key for the value to be found in dictionary</param>
-        public static U GetValueForKey<T, U>(IDictionary<T, U> dictionary, T key)
+        public static U GetValueForKey<T, U>(this IDictionary<T, U> dictionary, T key)
         {
             try
             {

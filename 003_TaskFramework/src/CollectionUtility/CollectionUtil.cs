@@ -17,7 +17,7 @@ namespace CollectionUtility
         /// Inserts the key if absent, otherwise overwrites its value; a null key throws from the
         /// dictionary.
         /// </summary>
-        public static void AddOrUpdateDictionary<T1, T2>(Dictionary<T1, T2> dictionary, T1 key, T2 value)
+        public static void AddOrUpdateDictionary<T1, T2>(this Dictionary<T1, T2> dictionary, T1 key, T2 value)
         {
             lock (Lock)
             {

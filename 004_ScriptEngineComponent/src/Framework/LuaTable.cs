@@ -48,11 +48,6 @@ namespace Framework
             arrayPart.Add(value);
         }
 
-        public void addAt(int index, object value)
-        {
-            arrayPart.Insert(index, value);
-        }
-
         public void Remove(string key)
         {
             hashPart.Remove(key);

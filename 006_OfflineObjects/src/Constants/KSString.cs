@@ -2,14 +2,14 @@ using System;
 
 namespace OfflineObjects.Constants
 {
-    internal class KSStringEnum
+    internal static class KSStringEnum
     {
         /// <summary>
         /// Returns the KSStringValue text of an enum member, or its ToString() when the member has
         /// no such attribute. For example, Boolean gives "NUMERIC", while a plain enum member gives
         /// its own name.
         /// </summary>
-        public static String GetStringValue(Enum value)
+        public static String GetStringValue(this Enum value)
         {
             String output = null;
             Type type = value.GetType();

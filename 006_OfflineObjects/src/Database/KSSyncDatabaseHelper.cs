@@ -437,7 +437,7 @@ namespace OfflineObjects.Database
                 // run below.
                 if (DictionaryUtility.IsNonEmptyDictionary(primaryKeyValueDictionary))
                 {
-                    if (KSCommonUtils.ValidatePrimaryKeys(primaryKeyValueDictionary, metadata))
+                    if (primaryKeyValueDictionary.ValidatePrimaryKeys(metadata))
                     {
                         KSSyncLogger.Instance.LogInfo("Primarykeys validation successful");
                         var mapWithSelectedCriteria = CommonUtils.ConvertToOrderedKeyValuePairs(primaryKeyValueDictionary, metadata);

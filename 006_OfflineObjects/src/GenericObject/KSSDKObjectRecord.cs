@@ -161,7 +161,7 @@ namespace OfflineObjects.GenericObject
                 object pkValue;
                 if (Data.TryGetValue(pk,out pkValue))
                 {
-                    DictionaryUtility.AddOrUpdateDictionary(primaryKeyValueDictionary, pk, pkValue);
+                    primaryKeyValueDictionary.AddOrUpdateDictionary(pk, pkValue);
                 }
                 else
                 {

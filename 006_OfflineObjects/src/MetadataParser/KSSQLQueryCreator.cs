@@ -268,7 +268,7 @@ namespace OfflineObjects.MetadataParser
 
         internal static String GetAttributeFragmentForDDL(KSObjectAttribute attribute, List<string> primaryKeyNames)
         {
-            string attrString = KSCommonUtils.EscapeSQLiteKeywordsFromString(attribute.Name) + " " + KSStringEnum.GetStringValue(attribute.DataType);
+            string attrString = KSCommonUtils.EscapeSQLiteKeywordsFromString(attribute.Name) + " " + attribute.DataType.GetStringValue();
             if (attribute.Length > 0)
             {
                 // The length is written as, for example, "TEXT(20) ".
@@ -340,7 +340,7 @@ namespace OfflineObjects.MetadataParser
         /// </summary>
         private static String GetLordevelBlobRefIdAttributeFragmentForDDL(KSObjectAttribute binaryAttribute)
         {
-            return KSCommonUtils.EscapeSQLiteKeywordsFromString(GetLordevelBlobIdRefAttributeNameForBinaryAttribute(binaryAttribute.Name)) + " " + KSStringEnum.GetStringValue(KSObjectAttributeDataType.Integer) + " REFERENCES [konysyncBLOBMANAGER](id)";
+            return KSCommonUtils.EscapeSQLiteKeywordsFromString(GetLordevelBlobIdRefAttributeNameForBinaryAttribute(binaryAttribute.Name)) + " " + KSObjectAttributeDataType.Integer.GetStringValue() + " REFERENCES [konysyncBLOBMANAGER](id)";
         }
 
         private static String GetLordevelBlobIdRefAttributeNameForBinaryAttribute(String attributeName)

@@ -72,7 +72,7 @@ namespace OfflineObjects.ORMManager
                 // Validation writes primary keys into its options, so it gets a copy and the
                 // caller's options still hold the original criteria for the delete.
                 var newOptions = new Dictionary<string, object>();
-                DictionaryUtility.MergeDictionary(newOptions, options);
+                newOptions.MergeDictionary(options);
                 if (IsSDKRecordValid(sdkRecord, newOptions, isSDKRecordToBeDeferred, isDeleteByPK))
                 {
                     KSSyncLogger.Instance.LogInfo("Record validation is successful");
@@ -101,7 +101,7 @@ namespace OfflineObjects.ORMManager
                     // options so the deferred-upload check below looks up that exact record.
                     Dictionary<string, object> primaryKeyValues2;
                     primaryKeyValues2 = this.GetPrimaryKeyValuesFromDBRecord(metadata, record);
-                    DictionaryUtility.AddOrUpdateDictionary(options, "primaryKeys", primaryKeyValues2);
+                    options.AddOrUpdateDictionary("primaryKeys", primaryKeyValues2);
                 }
                 // The options copy passed in is updated on every pass, so each iteration checks
                 // the keys of the current row.
@@ -220,7 +220,7 @@ namespace OfflineObjects.ORMManager
             DictionaryUtility.TryGetValue(options, "isDeleteByPK", out isDeleteByPK);
             var statements = new List<PreparedStatement>();
             var newOptions = new Dictionary<string, object>();
-            DictionaryUtility.MergeDictionary(newOptions, options);
+            newOptions.MergeDictionary(options);
             //Add delete statement for main table.
             statements.Add(this.BuildPreparedStatementForMainTable(sdkRecord, newOptions));
 
@@ -233,7 +233,7 @@ namespace OfflineObjects.ORMManager
                 if (!isDeleteByPK)
                 {
                     Dictionary<string, object> primaryKeyValues2 = this.GetPrimaryKeyValuesFromDBRecord(metadata, record);
-                    DictionaryUtility.AddOrUpdateDictionary(options, "primaryKeys", primaryKeyValues2);
+                    options.AddOrUpdateDictionary("primaryKeys", primaryKeyValues2);
                 }
                 //add statement for  for each relation with cascade type. do below mentioned steps recursively, until there is not cascade relations
                 //add delete statements for child tables
@@ -271,19 +271,19 @@ namespace OfflineObjects.ORMManager
                 switch (criteria)
                 {
                     case KSCRUDCriteria.PrimaryKeys:
-                        whereConditionColumnValuePairs = KSCommonUtils.ConvertToOrderedKeyValuePairs(DictionaryUtility.GetValueForKey(options, "primaryKeys") as Dictionary<string, object>, metadata);
+                        whereConditionColumnValuePairs = KSCommonUtils.ConvertToOrderedKeyValuePairs(options.GetValueForKey("primaryKeys") as Dictionary<string, object>, metadata);
                         preparedStatement = ormBuilder.AddWhereConditionMap(whereConditionColumnValuePairs)
                                                       .Build();
                         break;
 
                     case KSCRUDCriteria.WhereConditionAsAMap:
-                        whereConditionColumnValuePairs = KSCommonUtils.ConvertToOrderedKeyValuePairs(DictionaryUtility.GetValueForKey(options, "whereCondition") as Dictionary<string, object>, metadata);
+                        whereConditionColumnValuePairs = KSCommonUtils.ConvertToOrderedKeyValuePairs(options.GetValueForKey("whereCondition") as Dictionary<string, object>, metadata);
                         preparedStatement = ormBuilder.AddWhereConditionMap(whereConditionColumnValuePairs)
                                                       .Build();
                         break;
 
                     case KSCRUDCriteria.WhereConditionAsAString:
-                        string whereClause = DictionaryUtility.GetValueForKey(options, "whereConditionAsAString")?.ToString();
+                        string whereClause = options.GetValueForKey("whereConditionAsAString")?.ToString();
                         preparedStatement = ormBuilder.AddWhereConditionAsString(whereClause)
                                                       .Build();
                         break;

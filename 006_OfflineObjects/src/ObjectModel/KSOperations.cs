@@ -64,7 +64,7 @@ namespace OfflineObjects.ObjectModel
 
         private void SetOperationObjectByType(KSObjectOperationType ksObjectOperationType, KSOperationObject operationObject)
         {
-            DictionaryUtility.AddOrUpdateDictionary(operationsDictionary, ksObjectOperationType, operationObject);
+            operationsDictionary.AddOrUpdateDictionary(ksObjectOperationType,operationObject);
         }
 
         /// <summary>

@@ -55,8 +55,8 @@ namespace OfflineObjects.ObjectModel
 
         internal KSObjectMetadata ObjectMetadata(string fullyQualifiedName)
         {
-            string objectName = KSMetadataUtils.ObjectNameFromFullyQualifiedName(fullyQualifiedName);
-            string namespaceName = KSMetadataUtils.NamespaceNameFromFullyQualifiedName(fullyQualifiedName);
+            string objectName = fullyQualifiedName.ObjectNameFromFullyQualifiedName();
+            string namespaceName = fullyQualifiedName.NamespaceNameFromFullyQualifiedName();
 
             return ObjectMetadata(namespaceName, objectName);
         }
@@ -128,7 +128,7 @@ namespace OfflineObjects.ObjectModel
         {
             // The name is normalized before lookup, so callers may pass either form. A blank name
             // returns null without logging.
-            namespaceName = KSCommonUtils.NormalizeNamespaceName(namespaceName);
+            namespaceName = namespaceName.NormalizeNamespaceName();
             KSObjectMetadata objectMetadata = null;
             if (!(string.IsNullOrWhiteSpace(namespaceName)))
             {

@@ -128,7 +128,7 @@ namespace OfflineObjects.ObjectModel
             {
                 dictValue.Add(value);
             }
-            DictionaryUtility.AddOrUpdateDictionary(dependencyDictionary, key, dictValue);
+            dependencyDictionary.AddOrUpdateDictionary(key, dictValue);
         }
 
     }

@@ -195,10 +195,10 @@ namespace OfflineObjects.RequestBuilders
             KSSDKObject childObject = new KSSDKObject(operationObject.Name, true, parentObject.Namespace, ((ICommonCapabilities)parentObject).ObjectServiceName);
 
             // Get records of this supported object & operation type.
-            List<KSSDKObjectRecord> recordsToParse = GetRelatedChildRecordsGivenParentRecordFromHistoryTableByActionTypeAndOrderedByRsn(childObject, KSCommonUtils.GetSDKObjectRecordActionFromKSOperationType(operationType), parentRecord);
+            List<KSSDKObjectRecord> recordsToParse = GetRelatedChildRecordsGivenParentRecordFromHistoryTableByActionTypeAndOrderedByRsn(childObject, operationType.GetSDKObjectRecordActionFromKSOperationType(), parentRecord);
             
             // Get records of this supported object & operation type from pending_routine.
-            List<KSSDKObjectRecord> recordsToParseAvailableInPendingRoutine = GetRelatedChildRecordsGivenParentRecordFromHistoryTableByActionTypeAndOrderedByRsn(childObject, KSCommonUtils.GetSDKObjectRecordActionFromKSOperationType(operationType), parentRecord, true);
+            List<KSSDKObjectRecord> recordsToParseAvailableInPendingRoutine = GetRelatedChildRecordsGivenParentRecordFromHistoryTableByActionTypeAndOrderedByRsn(childObject, operationType.GetSDKObjectRecordActionFromKSOperationType(), parentRecord, true);
 
             // Records in the pending routine are stored by replay sequence number so they can be
             // tracked even though the history read excludes them.
@@ -441,10 +441,10 @@ namespace OfflineObjects.RequestBuilders
                                 KSSDKObject currParentObject = new KSSDKObject(currSupportedOperationObject.Name, true, childObject.Namespace, ((ICommonCapabilities)childObject).ObjectServiceName);
 
                                 // Find parent object records related to this supported object for this operation type. Directly get all of the child records available in all the tables not just in history table as this mapping is being done after forward mapping(which has stage table records in its hierarchy) and cross mapping(which has records in its hierarchy that were moved from stage to main table)
-                                List<KSSDKObjectRecord> reverseParentRecordFromHistoryTable = GetRelatedChildRecordsGivenParentRecordFromHistoryTableByActionTypeAndOrderedByRsn(currParentObject, KSCommonUtils.GetSDKObjectRecordActionFromKSOperationType(objectOperationType), null);
+                                List<KSSDKObjectRecord> reverseParentRecordFromHistoryTable = GetRelatedChildRecordsGivenParentRecordFromHistoryTableByActionTypeAndOrderedByRsn(currParentObject, objectOperationType.GetSDKObjectRecordActionFromKSOperationType(), null);
 
                                 // Get records of this supported object & operation type from pending_routine.
-                                List<KSSDKObjectRecord> recordsToParseAvailableInPendingRoutine = GetRelatedChildRecordsGivenParentRecordFromHistoryTableByActionTypeAndOrderedByRsn(currParentObject, KSCommonUtils.GetSDKObjectRecordActionFromKSOperationType(objectOperationType), null, true);
+                                List<KSSDKObjectRecord> recordsToParseAvailableInPendingRoutine = GetRelatedChildRecordsGivenParentRecordFromHistoryTableByActionTypeAndOrderedByRsn(currParentObject, objectOperationType.GetSDKObjectRecordActionFromKSOperationType(), null, true);
 
                                 PopulatePendingRecordsList(recordsToParseAvailableInPendingRoutine);
 

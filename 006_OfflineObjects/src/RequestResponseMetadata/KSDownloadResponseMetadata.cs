@@ -82,12 +82,12 @@ namespace OfflineObjects.RequestResponseMetadata
 
         public void SetDownloadResponseMetadata(KSObjectDownloadResponseMetadata objectDownloadResponseMetadata, string objectName)
         {
-            DictionaryUtility.AddOrUpdateDictionary(ObjectLevelDownloadResponseMetadata, objectName, objectDownloadResponseMetadata);
+            ObjectLevelDownloadResponseMetadata.AddOrUpdateDictionary(objectName, objectDownloadResponseMetadata);
         }
 
         public KSObjectDownloadResponseMetadata DownloadResponseMetadataFor(string objectName)
         {
-            return DictionaryUtility.GetValueForKey(ObjectLevelDownloadResponseMetadata, objectName);
+            return ObjectLevelDownloadResponseMetadata.GetValueForKey(objectName);
         }
 
         /// <summary>

@@ -58,7 +58,7 @@ namespace OfflineObjects.RequestResponseParsers
 			}
 			// Returns every object gathered so far by this instance, not only the ones from this
 			// response.
-			if (!DictionaryUtility.IsNonEmptyDictionary(SdkObjectDictionaryFromDownloadResponse)){
+			if (!SdkObjectDictionaryFromDownloadResponse.IsNonEmptyDictionary()){
 				return new List<KSSDKObject>();
 			}
 			return SdkObjectDictionaryFromDownloadResponse.Values.ToList();
@@ -84,7 +84,7 @@ namespace OfflineObjects.RequestResponseParsers
 					{
 						// The child value must still be a JArray after deserialization; any other
 						// shape is silently skipped.
-						JArray childRecords = DictionaryUtility.GetValueForKey(recordDataMap, childObjectName) as JArray;
+						JArray childRecords = recordDataMap.GetValueForKey(childObjectName) as JArray;
 						if (childRecords != null)
 						{
 							List<JObject> childRecordsDataMap = childRecords.ToObject<List<JObject>>();
@@ -137,11 +137,11 @@ namespace OfflineObjects.RequestResponseParsers
 			// record are stored with a null value.
 			foreach (string column in columnNames)
 			{
-				object value = DictionaryUtility.GetValueForKey(recordDataMap, column);
+				object value = recordDataMap.GetValueForKey(column);
 				// List values are skipped so that nested child arrays are not stored as columns.
 				if (!(value is IList))
 				{
-					DictionaryUtility.AddOrUpdateDictionary(sdkObjectRecord.Data, column, value);
+					sdkObjectRecord.Data.AddOrUpdateDictionary(column, value);
 				}
 			}
 
@@ -171,11 +171,11 @@ namespace OfflineObjects.RequestResponseParsers
 
 		private KSSDKObject GetSDKObjectByObjectName(string objectName)
 		{
-			KSSDKObject sdkObject = DictionaryUtility.GetValueForKey(SdkObjectDictionaryFromDownloadResponse, objectName);
+			KSSDKObject sdkObject = SdkObjectDictionaryFromDownloadResponse.GetValueForKey(objectName);
 			if (sdkObject == null)
 			{
 				sdkObject = new KSSDKObject(objectName);
-				DictionaryUtility.AddOrUpdateDictionary(SdkObjectDictionaryFromDownloadResponse, objectName, sdkObject);
+				SdkObjectDictionaryFromDownloadResponse.AddOrUpdateDictionary(objectName, sdkObject);
 			}
 			return sdkObject;
 		}
@@ -204,7 +204,7 @@ namespace OfflineObjects.RequestResponseParsers
 				KSSyncLogger.Instance.LogWarning("Error downloading object: " + objectName + " during object service download, error: " + objectDownloadResponse.ErrorMessage);
                 ErrorMessages.AddRange(KSSyncErrorsUtils.FormatSyncErrors(objectServiceName, new List<string>() { objectDownloadResponse.ErrorMessage }, null, errorCode, objectName));
 			}
-			if (!DictionaryUtility.IsNonEmptyDictionary(SdkObjectDictionaryFromDownloadResponse))
+			if (!SdkObjectDictionaryFromDownloadResponse.IsNonEmptyDictionary())
 			{
 				return new List<KSSDKObject>();
 			}

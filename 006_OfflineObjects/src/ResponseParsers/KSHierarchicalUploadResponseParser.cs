@@ -190,7 +190,7 @@ namespace OfflineObjects.ResponseParsers
 
 		private KSSDKObject GetSDKObjectByObjectName(string objectName)
 		{
-			KSSDKObject sdkObject = DictionaryUtility.GetValueForKey(successObjectsMap, objectName);
+			KSSDKObject sdkObject = successObjectsMap.GetValueForKey(objectName);
 			if (sdkObject == null) {
 				sdkObject = new KSSDKObject(objectName);
 				successObjectsMap.Add(objectName, sdkObject);

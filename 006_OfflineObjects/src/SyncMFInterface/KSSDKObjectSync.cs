@@ -278,7 +278,7 @@ namespace OfflineObjects.SyncMFInterface
                 Dictionary<string, object> mergedOptions = new Dictionary<string, object>();
                 if (options != null)
                 {
-                    DictionaryUtility.MergeDictionary(mergedOptions, options);
+                    mergedOptions.MergeDictionary(options);
                 }
                 // Add, not AddOrUpdate, is used, so a caller options map that already holds
                 // isUpdateByPK makes this throw, and that is reported as an ORM operation failure.
@@ -353,9 +353,9 @@ namespace OfflineObjects.SyncMFInterface
                 // predicate.
                 if (DictionaryUtility.IsNonEmptyDictionary(options))
                 {
-                    DictionaryUtility.MergeDictionary(mergedOptions, options);
+                    mergedOptions.MergeDictionary(options);
                 }
-                DictionaryUtility.AddOrUpdateDictionary(mergedOptions, "isUpdateByPK", false);
+                mergedOptions.AddOrUpdateDictionary("isUpdateByPK", false);
                 updatedCount = this.syncObject.UpdateRecordsInDatabase(objectRecord, mergedOptions);
                 KSSyncLogger.Instance.LogDebug("Completed update record operation");
             }
@@ -407,7 +407,7 @@ namespace OfflineObjects.SyncMFInterface
                 Dictionary<string, object> mergedOptions = new Dictionary<string, object>();
                 if (options != null)
                 {
-                    DictionaryUtility.MergeDictionary(mergedOptions, options);
+                    mergedOptions.MergeDictionary(options);
                 }
                 // Add throws if the caller already set isDeleteByPK, and that surfaces through the
                 // generic catch as an ORM operation failure.
@@ -473,7 +473,7 @@ namespace OfflineObjects.SyncMFInterface
                 Dictionary<string, object> mergedOptions = new Dictionary<string, object>();
                 if (options != null)
                 {
-                    DictionaryUtility.MergeDictionary(mergedOptions, options);
+                    mergedOptions.MergeDictionary(options);
                 }
                 // Same rule as DeleteByPK: a caller key isDeleteByPK makes Add throw instead of
                 // being overridden.
@@ -631,13 +631,13 @@ namespace OfflineObjects.SyncMFInterface
                             // updatedOptions, so the getSyncStats lookup below reads the same map
                             // the caller passed; when the caller passed null, this extension is
                             // reached with null.
-                            if (KSOptionsHelper.ShouldSendSyncStatsInResponse(options))
+                            if (options.ShouldSendSyncStatsInResponse())
                             {
                                 // getSyncStats is read through ToString, so a string or a boolean
                                 // value both work; sendLastSyncOnly is true only when that text
                                 // maps to KSStatsOptions.True, and other accepted values ask for
                                 // the fuller stats.
-                                bool sendLastSyncOnly = (KSOptionsHelper.SendSyncStatsInResponse(options["getSyncStats"].ToString()) == KSStatsOptions.True);
+                                bool sendLastSyncOnly = (options["getSyncStats"].ToString().SendSyncStatsInResponse() == KSStatsOptions.True);
 
                                 Dictionary<string, object> syncStatsDic = syncStats.ToDictionary(sendLastSyncOnly);
 

@@ -296,7 +296,7 @@ namespace OfflineObjects.Utils
         /// An empty dictionary skips all checks and returns true. Otherwise every metadata key must
         /// be supplied with a non-null value, and every supplied name must be a real primary key.
         /// </summary>
-        internal static bool ValidatePrimaryKeys(Dictionary<String, Object> primaryKeyValueDictionary, KSObjectMetadata objectMetadata)
+        internal static bool ValidatePrimaryKeys(this Dictionary<String, Object> primaryKeyValueDictionary, KSObjectMetadata objectMetadata)
         {
             KSSyncLogger.Instance.LogInfo("Validating primary keys " + primaryKeyValueDictionary);
 
@@ -384,7 +384,7 @@ namespace OfflineObjects.Utils
          * @param namespaceName
          * @return namespace after iteration
          */
-        internal static string NormalizeNamespaceName(string namespaceName)
+        internal static string NormalizeNamespaceName(this string namespaceName)
         {
             // Whitespace-only names are treated the same as empty ones.
             return string.IsNullOrWhiteSpace(namespaceName) ? "lordevel_unnamed" : namespaceName;
@@ -413,7 +413,7 @@ namespace OfflineObjects.Utils
             return string.Empty;
         }
 
-        internal static KSSDKObjectRecordAction GetSDKObjectRecordActionFromKSOperationType(KSObjectOperationType objectOperationType)
+        internal static KSSDKObjectRecordAction GetSDKObjectRecordActionFromKSOperationType(this KSObjectOperationType objectOperationType)
         {
             KSSDKObjectRecordAction action;
             // Parsing goes by the enum member name and ignores case. When it fails, action is left

@@ -212,7 +212,7 @@ namespace OfflineObjects.Utils
 
             // Only a real bool counts. A string such as "true" is ignored and leaves
             // skipValidation false, as does a null or empty options dictionary.
-            if (DictionaryUtility.IsNonEmptyDictionary(options) && DictionaryUtility.TryGetValue<string, object>(options, "skipValidation", out optionSkipValidation) && optionSkipValidation is bool)
+            if (options.IsNonEmptyDictionary() && DictionaryUtility.TryGetValue<string, object>(options, "skipValidation", out optionSkipValidation) && optionSkipValidation is bool)
             {
                 skipValidation = (bool)optionSkipValidation;
             }
@@ -352,7 +352,7 @@ namespace OfflineObjects.Utils
         /// <param name="statsOptions">value used to get the {KSStatsOptions}</param>
         /// <returns>Returns {KSStatsOptions.All} if the value is All , {KSStatsOptions.True} if the value is true,
         /// returns {KSStatsOptions.False} if the value is false or any other value </returns>
-        internal static KSStatsOptions SendSyncStatsInResponse(string statsOptions)
+        internal static KSStatsOptions SendSyncStatsInResponse(this string statsOptions)
         {
             // Null, empty or whitespace input means no statistics.
             if (string.IsNullOrWhiteSpace(statsOptions))
@@ -384,7 +384,7 @@ namespace OfflineObjects.Utils
         /// </summary>
         /// <param name="options"></param>
         /// <returns></returns>
-        internal static bool ShouldSendSyncStatsInResponse(Dictionary<string, object> options)
+        internal static bool ShouldSendSyncStatsInResponse(this Dictionary<string, object> options)
         {
             var isSyncStatsInResponse = false;
             object optionSyncMode;
@@ -451,7 +451,7 @@ namespace OfflineObjects.Utils
                         return;
                     }
                     // Writes the converted int back, so a string "200" is replaced by the int 200.
-                    DictionaryUtility.AddOrUpdateDictionary(options, KSPublicConstants.DownloadBatchSize, batchValue);
+                    options.AddOrUpdateDictionary(KSPublicConstants.DownloadBatchSize, batchValue);
                     KSSyncLogger.Instance.LogInfo("Batch size is set to :" + batchValue.ToString());
                 }
                 else
@@ -476,7 +476,7 @@ namespace OfflineObjects.Utils
         {
             // The default download batch size is 500, stored boxed as an int like the validated
             // values.
-            DictionaryUtility.AddOrUpdateDictionary(options, KSPublicConstants.DownloadBatchSize, (object)500);
+            options.AddOrUpdateDictionary(KSPublicConstants.DownloadBatchSize, (object)500);
             KSSyncLogger.Instance.LogInfo("Resetting batch size to " + 500);
         }
 
@@ -527,7 +527,7 @@ namespace OfflineObjects.Utils
                         KSSyncLogger.Instance.LogInfo("Upload Batch size is set to default: 50");
                         return;
                     }
-                    DictionaryUtility.AddOrUpdateDictionary(options, KSPublicConstants.UploadBatchSize, batchValue);
+                    options.AddOrUpdateDictionary(KSPublicConstants.UploadBatchSize, batchValue);
                     KSSyncLogger.Instance.LogInfo("Upload Batch size is set to :" + batchValue.ToString());
                 }
                 else
@@ -553,7 +553,7 @@ namespace OfflineObjects.Utils
         {
            
             // The default upload batch size is 50.
-            DictionaryUtility.AddOrUpdateDictionary(options, KSPublicConstants.UploadBatchSize, (object)50);
+            options.AddOrUpdateDictionary(KSPublicConstants.UploadBatchSize, (object)50);
             KSSyncLogger.Instance.LogInfo("Resetting Upload batch size to " + 50);
         }
 
@@ -642,7 +642,7 @@ namespace OfflineObjects.Utils
             // throwing.
             if (!isApplicationSyncModeDefined)
             {
-                DictionaryUtility.AddOrUpdateDictionary(options, syncModeOption, KSPublicConstants.ApplicationSyncParallel);
+                options.AddOrUpdateDictionary(syncModeOption, KSPublicConstants.ApplicationSyncParallel);
                 KSSyncLogger.Instance.LogWarning("Empty or invalid value sent for " + syncModeOption + " option." +
                     "Falling back to default value as " + KSPublicConstants.ApplicationSyncParallel);
             }

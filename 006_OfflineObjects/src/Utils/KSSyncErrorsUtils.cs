@@ -35,7 +35,7 @@ namespace OfflineObjects.Utils
                     // overwrite the others; the primaryKeys map itself is still the same instance
                     // in all entries.
                     Dictionary<string, object> errorEntry = new Dictionary<string, object>(dictionary);
-                    DictionaryUtility.AddOrUpdateDictionary(errorEntry, "errmsg", errorMessages[i]);
+                    errorEntry.AddOrUpdateDictionary("errmsg", errorMessages[i]);
                     list.Add(errorEntry);
                 }
             }

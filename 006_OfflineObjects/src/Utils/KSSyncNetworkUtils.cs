@@ -38,7 +38,7 @@ namespace OfflineObjects.Utils
             // Throws if headers is null.
             foreach (var header in headers)
             {
-                DictionaryUtility.AddOrUpdateDictionary(overridenheaders, header.Key, header.Value);
+                overridenheaders.AddOrUpdateDictionary(header.Key, header.Value);
             }
             return overridenheaders;
         }

@@ -282,14 +282,14 @@ namespace OfflineObjects.Utils
             {
                 if (syncProgressEventListener != null)
                 {
-                    DictionaryUtility.AddOrUpdateDictionary(context, "phase", syncPhase.ToString());
-                    DictionaryUtility.AddOrUpdateDictionary(context, "state", state.ToString());
+                    context.AddOrUpdateDictionary("phase", syncPhase.ToString());
+                    context.AddOrUpdateDictionary("state", state.ToString());
                     var objectName = syncObject.FullyQualifiedName;
                     if (objectName != null)
                     {
                         objectName = KSMetadataUtils.ObjectNameFromFullyQualifiedName(objectName);
                     }
-                    DictionaryUtility.AddOrUpdateDictionary(context, "name", objectName);
+                    context.AddOrUpdateDictionary("name", objectName);
                     var queueExecutorProgressUpdate = new KSDelegateQueueExecutor.ExecutorMethod(() =>
                     {
                         syncProgressEventListener.SyncProgressEventNotification(syncPhase, state, context);

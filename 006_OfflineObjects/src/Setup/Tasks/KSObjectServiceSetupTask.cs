@@ -189,7 +189,7 @@ namespace OfflineObjects.Setup.Tasks
                 }
                 else
                 {
-                    string errorDetail = $"Failed to retrieve network response for Object Service:  {DictionaryUtility.GetValueForKey((MetadataDownloader.InputContext as Dictionary<string, object>), "objectServiceName")} {Version}";
+                    string errorDetail = $"Failed to retrieve network response for Object Service:  {(MetadataDownloader.InputContext as Dictionary<string, object>).GetValueForKey("objectServiceName")} {Version}";
                     KSSyncLogger.Instance.LogError(errorDetail);
                     Dictionary<string, object> errorContext = new Dictionary<string, object>();
                     foreach (var errorInfo in metadataDownloader.ErrorContext)

@@ -20,7 +20,7 @@ namespace OfflineObjects.Setup.Utils
     /// Static helpers used during object service setup: metadata parsing, creation of the meta and
     /// object tables, name splitting and sync meta attributes.
     /// </summary>
-    internal class KSMetadataUtils
+    internal static class KSMetadataUtils
     {
         #region Parsing Methods
         /// <summary>
@@ -108,7 +108,7 @@ namespace OfflineObjects.Setup.Utils
         #endregion
 
         #region Namespace and Fully Qualified Name
-        internal static string ObjectNameFromFullyQualifiedName(string fullyQualifiedName)
+        internal static string ObjectNameFromFullyQualifiedName(this string fullyQualifiedName)
         {
             return ComponentAtIndex(1, fullyQualifiedName);
         }
@@ -274,7 +274,7 @@ namespace OfflineObjects.Setup.Utils
             return foreignKeyMap;
         }
 
-        internal static string NamespaceNameFromFullyQualifiedName(string fullyQualifiedName)
+        internal static string NamespaceNameFromFullyQualifiedName(this string fullyQualifiedName)
         {
             return ComponentAtIndex(0, fullyQualifiedName);
         }
