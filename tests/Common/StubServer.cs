@@ -213,7 +213,7 @@ namespace Sdk.Tests
             return !string.IsNullOrEmpty(host) && File.Exists(host) ? host : "dotnet";
         }
 
-        static string RepositoryRoot([CallerFilePath] string sourceFile = "")
+        internal static string RepositoryRoot([CallerFilePath] string sourceFile = "")
         {
             foreach (string start in new[] { Path.GetDirectoryName(sourceFile), Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
             {
