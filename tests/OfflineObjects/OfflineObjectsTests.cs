@@ -26,7 +26,7 @@ namespace Sdk.Tests
                 string output = Run(server, NewDb(), "",
                     Setup(),
                     S("tables", "OfflineObjectsFFI.ExecuteSelectQuery(\"select name from sqlite_master where type = 'table' order by name\", OK, ERR)"),
-                    Setup("again"));
+                    S("again", "OfflineObjectsFFI.SyncSetup(services, opts, function () { OfflineObjectsFFI.SyncSetup(services, opts, OK, ERR); }, ERR)"));
                 Assert.Equal(0, Ok(output, "setup").GetProperty("status").GetInt32());
                 string[] tables = Names(Ok(output, "tables"), "name");
                 foreach (string table in new[] { "Author", "Author_HISTORY", "Author_ORIGINAL", "Book", "Book_HISTORY", "Book_ORIGINAL", "konysyncMETADATA", "konysyncMETAINFO" })
@@ -87,6 +87,15 @@ namespace Sdk.Tests
                     S("create", "o.CreateSDKObjectRecord('Author', { name: 'Ann' }, {}, OK, ERR)"),
                     S("read", "o.ReadSDKObjectRecord('Author', {}, OK, ERR)"));
                 Assert.Equal("Ann", Ok(output, "read")[0].GetProperty("name").GetString());
+                // On a copy of the encrypted file, a setup without the key fails and leaves no
+                // setup marked as running.
+                string copy = NewDb();
+                File.Copy(Path.Combine(db, "sync.db"), Path.Combine(copy, "sync.db"));
+                string later = Run(server, copy, "var fresh = { deviceDbPath: '" + NewDb().Replace("\\", "/") + "' };\n",
+                    Setup("nokey"),
+                    S("again", "OfflineObjectsFFI.SyncSetup(services, fresh, OK, ERR)"));
+                Assert.Equal(2003, ErrCode(later, "nokey"));
+                Assert.Equal(0, Ok(later, "again").GetProperty("status").GetInt32());
                 byte[] head = new byte[16];
                 using (var file = new FileStream(Path.Combine(db, "sync.db"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {

@@ -69,6 +69,7 @@ namespace OfflineObjects.Engine
             //Restricting multiple setup invocation until one setup is active
             lock (this.syncEngineLock)
             {
+                bool setupStarted = false;
                 try
                 {
                     // The option and the database initialization run before the in-progress check,
@@ -85,9 +86,10 @@ namespace OfflineObjects.Engine
                     {
                         KSSyncLogger.Instance.LogInfo("Setup is started");
                         // The marker must be added before PerformUpgrade and KSSetupManager.Setup
-                        // run. It is removed only through SetupTaskCompleted, not here, so setup
-                        // keeps blocking application sync until that call arrives.
+                        // run. It is removed through SetupTaskCompleted, when the setup ends or
+                        // fails below, so setup keeps blocking application sync until then.
                         this.runningSyncTasks.Add(RunningTaskKeyForSetup, "Setup in progress");
+                        setupStarted = true;
 
                         KSDatabaseUpgradeManager.Instance.PerformUpgrade();
                         KSSetupManager.Instance.Setup(options, objectServicesList, completionCallback);
@@ -106,6 +108,10 @@ namespace OfflineObjects.Engine
                     // Only KSOfflineObjectsException is caught. Any other exception reaches the
                     // caller instead of the callback.
                     KSSyncLogger.Instance.LogError("Setup failed with error: " + exception.Message + " Stack trace: " + exception.StackTrace);
+                    if (setupStarted)
+                    {
+                        this.SetupTaskCompleted();
+                    }
 
                     //preparing completion handler
                     completionCallback.OnCompletion(null, exception);

@@ -161,8 +161,8 @@ namespace OfflineObjects.Setup
                     if (refreshCounter > 0 && refreshCounter == ObjectServiceSetupTaskMap.Count)
                     {
                         ResetMetadataRefresherTaskProperties();
-                        InvokeSetupCompletionHandler();
                         KSSyncEngine.Instance.SetupTaskCompleted();
+                        InvokeSetupCompletionHandler();
                     }
                 }
             }
