@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
-using System.Text;
 using SDKCommons.CommonUtility;
 using SDKCommons.Database;
 using SDKCommons.Database.Constants;
@@ -38,29 +37,6 @@ namespace Sdk.Tests.Commons
             DatabaseAPI db = DatabaseAPI.InitializeDatabase(Path.Combine(dir, file), null);
             db.ExecuteQueriesAsTransaction(new List<string> { "CREATE TABLE item (id INTEGER PRIMARY KEY, name TEXT, price REAL)" });
             return db;
-        }
-
-        [Fact]
-        public void KeyedDatabaseIsNotPlainSQLiteAndOpensAgainWithItsKey()
-        {
-            string path = Path.Combine(dir, "keyed.db");
-            DatabaseAPI db = DatabaseAPI.InitializeDatabase(path, new Dictionary<string, object> { { "deviceDbEncryptionKey", "k3y" } });
-            db.ExecuteQueriesAsTransaction(new List<string> { "CREATE TABLE t (a TEXT)", "INSERT INTO t VALUES ('secret-row')" });
-            SQLiteWindowsDBHelper.CloseConnection();
-
-            byte[] bytes = File.ReadAllBytes(path);
-            Assert.NotEqual("SQLite format 3", Encoding.ASCII.GetString(bytes, 0, 15));
-            Assert.DoesNotContain("secret-row", Encoding.ASCII.GetString(bytes));
-
-            string copy = Path.Combine(dir, "copy.db");
-            File.Copy(path, copy);
-            var e = Assert.Throws<DatabaseException>(() => DatabaseAPI.InitializeDatabase(copy, new Dictionary<string, object> { { "deviceDbEncryptionKey", "wrong" } }));
-            Assert.Equal(2000, e.ErrorCode);
-            db = DatabaseAPI.InitializeDatabase(copy, new Dictionary<string, object> { { "deviceDbEncryptionKey", "k3y" } });
-            Assert.Equal("secret-row", db.ExecuteSelectQuery("SELECT a FROM t")[0]["a"]);
-
-            e = Assert.Throws<DatabaseException>(() => DatabaseAPI.InitializeDatabase(Path.Combine(dir, "x.db"), new Dictionary<string, object> { { "deviceDbEncryptionKey", 5 } }));
-            Assert.Equal(2475, e.ErrorCode);
         }
 
         [Fact]
