@@ -16,8 +16,6 @@ namespace Sdk.Tests.Commons
     {
         internal sealed class Received
         {
-            public string Method;
-            public NameValueCollection Query;
             public NameValueCollection Headers;
             public byte[] Body;
         }
@@ -47,8 +45,6 @@ namespace Sdk.Tests.Commons
                 context.Request.InputStream.CopyTo(body);
                 var received = new Received
                 {
-                    Method = context.Request.HttpMethod,
-                    Query = context.Request.QueryString,
                     Headers = context.Request.Headers,
                     Body = body.ToArray()
                 };

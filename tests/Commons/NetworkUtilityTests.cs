@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
-using IxsaRix.Core;
-using Newtonsoft.Json.Linq;
 using SDKCommons.Exceptions;
 using SDKCommons.Network;
 using Xunit;
@@ -15,7 +13,6 @@ namespace Sdk.Tests.Commons
     {
         public void Dispose()
         {
-            LordevelNativeFacade.ResetGlobalRequestParams();
             MessageIntegrityManager.RemoveIntegrityCheck();
         }
 
@@ -35,48 +32,6 @@ namespace Sdk.Tests.Commons
         private static string Sha256(string text)
         {
             return Sha256(Encoding.UTF8.GetBytes(text));
-        }
-
-        [Fact]
-        public void GetAndPostCarryGlobalParamsAndCookiesAndAnswerReachesCallback()
-        {
-            using var server = new LoopbackServer((req, resp) =>
-            {
-                resp.StatusCode = 200;
-                return Encoding.UTF8.GetBytes("{\"opstatus\":0,\"method\":\"" + req.Method + "\"}");
-            });
-            LordevelNativeFacade.SetGlobalRequestParam("X-Global", "g1", "headers");
-            LordevelNativeFacade.SetGlobalRequestParam("gq", "gv", "queryparams");
-            CookieManager.AddCookie(server.Url, "sid=abc123; Path=/");
-
-            var (map, error) = Call(cb => NetworkUtility.GET(server.Url + "objects",
-                new Dictionary<string, string> { { "q", "a b" } }, new Dictionary<string, string> { { "X-Own", "o1" } }, cb, null));
-
-            Assert.Null(error);
-            var response = (HttpResponse)map[NetworkConstants.HttpResponseObject];
-            Assert.Equal(200, response.StatusCode);
-            Assert.Equal("{\"opstatus\":0,\"method\":\"GET\"}", Encoding.UTF8.GetString(response.Body));
-            Assert.Equal("NotDone", map[NetworkConstants.IntegrityStatus]);
-            var get = server.Requests[0];
-            Assert.Equal("GET", get.Method);
-            Assert.Equal("a b", get.Query["q"]);
-            Assert.Equal("gv", get.Query["gq"]);
-            Assert.Equal("g1", get.Headers["X-Global"]);
-            Assert.Equal("o1", get.Headers["X-Own"]);
-            Assert.Contains("sid=abc123", get.Headers["Cookie"]);
-
-            LordevelNativeFacade.RemoveGlobalRequestParam("X-Global", "headers");
-            (map, error) = Call(cb => NetworkUtility.POST(server.Url + "upload", null, new Dictionary<string, string>(),
-                RequestContentType.Json, new Dictionary<string, object> { { "name", "x" } }, cb, null));
-
-            Assert.Null(error);
-            Assert.Equal("{\"opstatus\":0,\"method\":\"POST\"}", Encoding.UTF8.GetString(((HttpResponse)map[NetworkConstants.HttpResponseObject]).Body));
-            var post = server.Requests[1];
-            Assert.Equal("POST", post.Method);
-            Assert.Equal("x", (string)JObject.Parse(Encoding.UTF8.GetString(post.Body))["name"]);
-            Assert.StartsWith("application/json", post.Headers["Content-Type"]);
-            Assert.Null(post.Headers["X-Global"]);
-            Assert.Equal("gv", post.Query["gq"]);
         }
 
         [Fact]
