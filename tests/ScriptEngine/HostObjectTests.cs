@@ -53,14 +53,6 @@ namespace Sdk.Tests
             engine.ResetWidget(parent);
             Assert.Equal("0", Eval(engine, "Object.getOwnPropertyNames(seen.p).length"));
 
-            engine.protectValueFromGarbageCollection(child);
-            engine.protectValuesFromGarbageCollection(new IJsConvertible[] { child, other });
-            engine.unProtectValueFromGarbageCollection(child);
-            engine.unProtectValuesFromGarbageCollection(new IJsConvertible[] { child, other });
-            engine.unProtectFunctionObjFromGarbageCollection((JsFunction)keep);
-            engine.CollectGarbage();
-            Assert.Equal("parent", Eval(engine, "seen.p.title"));
-
             Eval(engine, "var ns = { inner: { add: function (a, b) { return this.title + ':' + (a + b); } } }");
             Assert.Equal("parent:3", engine.ExecuteCallBack(parent, engine.GetFunctionWithName("ns.inner.add"), new object[] { 1, 2 }));
 

@@ -17,19 +17,6 @@ namespace Sdk.Tests
     {
         public static string Run(string script, string[] lines = null, string until = null, int timeoutMs = 10000)
         {
-            return Run(script, lines, until, timeoutMs, ConsoleHost.PublishedClasses);
-        }
-
-        /// <summary>
-        /// As Run, publishing the given classes instead of the start's list (for test classes).
-        /// </summary>
-        public static string RunWith(IEnumerable<Type> classes, string script, string[] lines = null, string until = null, int timeoutMs = 10000)
-        {
-            return Run(script, lines, until, timeoutMs, classes);
-        }
-
-        private static string Run(string script, string[] lines, string until, int timeoutMs, IEnumerable<Type> classes)
-        {
             string folder = Path.Combine(Path.GetTempPath(), "scriptrunner-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             string file = Path.Combine(folder, "app.js");
@@ -39,7 +26,7 @@ namespace Sdk.Tests
             Console.SetOut(output);
             try
             {
-                ConsoleHost.Run(new[] { file }, new WaitingReader(lines ?? new string[0], output, until, timeoutMs), output, classes);
+                ConsoleHost.Run(new[] { file }, new WaitingReader(lines ?? new string[0], output, until, timeoutMs), output, ConsoleHost.PublishedClasses);
             }
             finally
             {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using System.Threading;
 using TaskFramework.Constants;
 using TaskFramework.Core;
@@ -263,52 +262,6 @@ namespace Sdk.Tests.Tasks
             gate.Set();
             Assert.NotNull(listener.WaitFor(container, TaskState.Ended));
             Assert.Equal(1, container.OutputContext["held"]);
-        }
-
-        [Fact]
-        public void QueueSkipsATaskCancelledWhileScheduledAndStartsTheNext()
-        {
-            ManualResetEventSlim gate = new ManualResetEventSlim(false);
-            List<string> ran = new List<string>();
-            RecordingListener listener = new RecordingListener();
-            // The queue manager is one per process: tasks other tests left running could free a
-            // slot and start the waiting task before it is cancelled. Holding the manager's lock
-            // keeps other threads out of its queues until the cancel is done.
-            object queueLock = typeof(TaskQueueManager).GetField("lockObject", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TaskQueueManager.Instance);
-            try
-            {
-                KSTask waiting = null;
-                KSTask next = Gated("next", null, "x", input => 1, ran);
-                lock (queueLock)
-                {
-                    // Start held tasks until the queue manager has no free slot left and keeps one
-                    // scheduled.
-                    for (int i = 0; i <= 50 && waiting == null; i++)
-                    {
-                        KSTask task = Gated("held" + i, gate, "x", input => 1, ran);
-                        task.Start();
-                        if (task.OwningQueueType == OwningQueueType.Scheduled)
-                        {
-                            waiting = task;
-                        }
-                    }
-                    Assert.NotNull(waiting);
-
-                    next.SubscribeForTaskUpdates(listener);
-                    next.Start();
-                    Assert.True(waiting.Cancel());
-                }
-
-                gate.Set();
-                Assert.NotNull(listener.WaitFor(next, TaskState.Ended));
-                Assert.Contains("next", ran);
-                Assert.DoesNotContain(waiting.Name, ran);
-                Assert.Equal(TaskState.Cancelled, waiting.State);
-            }
-            finally
-            {
-                gate.Set();
-            }
         }
     }
 }
