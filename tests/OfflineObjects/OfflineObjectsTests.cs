@@ -55,7 +55,9 @@ namespace Sdk.Tests
                 Assert.Equal(0, Ok(output, "reset").GetProperty("status").GetInt32());
                 Assert.Equal(0, Ok(output, "afterreset").GetArrayLength());
                 Assert.Equal(2, server.Requests().Count(r => r.Path == "/metadata/Library"));
-                Assert.True(Ok(output, "afterdrop").GetArrayLength() <= 1);
+                // The reset's setup made the tables anew, so generated ids start again at -1.
+                Assert.Equal(-1, Ok(output, "create2").GetProperty("id").GetInt32());
+                Assert.Equal(0, Ok(output, "afterdrop").GetArrayLength());
             }
         }
 

@@ -54,7 +54,6 @@ function seq(steps) {
             string script = Prelude.Replace("%URL%", server.ServiceUrl()).Replace("%MURL%", server.MetadataUrl()).Replace("%DB%", db.Replace("\\", "/"))
                 + prefix + "\nseq([\n" + string.Join(",\n", steps) + "\n]);\n'started'";
             string output = ScriptRunner.Run(script, null, "ALLDONE", 30000);
-            Console.Error.WriteLine(output);
             Assert.Contains("ALLDONE", output);
             return output;
         }
