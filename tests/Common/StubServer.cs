@@ -171,16 +171,20 @@ namespace Sdk.Tests
             return map;
         }
 
-        static string ReadShared(string file)
+        /// <summary>A file's text while others may write or delete it; "" when it cannot be read.</summary>
+        internal static string ReadShared(string file)
         {
-            if (!File.Exists(file))
+            try
+            {
+                using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                using (var reader = new StreamReader(stream, Encoding.UTF8))
+                {
+                    return reader.ReadToEnd();
+                }
+            }
+            catch (IOException)
             {
                 return "";
-            }
-            using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-            using (var reader = new StreamReader(stream, Encoding.UTF8))
-            {
-                return reader.ReadToEnd();
             }
         }
 

@@ -54,25 +54,9 @@ namespace Sdk.Tests.Logging
             return Directory.Exists(LogFolder) ? Directory.GetFiles(LogFolder, "IxsaRix*.log") : new string[0];
         }
 
-        private static string ReadShared(string file)
-        {
-            try
-            {
-                using (FileStream stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                using (StreamReader reader = new StreamReader(stream))
-                {
-                    return reader.ReadToEnd();
-                }
-            }
-            catch (IOException)
-            {
-                return "";
-            }
-        }
-
         private static string AllLogText()
         {
-            return string.Join("\n", LogFiles().Select(ReadShared));
+            return string.Join("\n", LogFiles().Select(StubServer.ReadShared));
         }
 
         private static CapturingWriter CaptureConsole(out TextWriter original)

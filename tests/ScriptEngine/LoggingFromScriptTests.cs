@@ -31,7 +31,6 @@ LordevelJSFacade.Flush();
 ", until: message);
 
                 Assert.Contains(message, output);
-                string logs = Path.Combine(server.DataFolder, "logs.txt");
                 string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "IxsaRix");
                 // Each is noted when first seen: other loggers on this machine share the folder and
                 // may rotate the file away later.
@@ -39,27 +38,12 @@ LordevelJSFacade.Flush();
                 Stopwatch watch = Stopwatch.StartNew();
                 while (watch.ElapsedMilliseconds < 10000 && !(toServer && toFile))
                 {
-                    toServer = toServer || Contains(logs, message);
-                    toFile = toFile || Directory.GetFiles(folder).Any(f => Contains(f, message));
+                    toServer = toServer || server.LogText().Contains(message);
+                    toFile = toFile || Directory.GetFiles(folder).Any(f => StubServer.ReadShared(f).Contains(message));
                     Thread.Sleep(20);
                 }
                 Assert.True(toServer, "the log server got no statement");
                 Assert.True(toFile, "no log file got the statement");
-            }
-        }
-
-        private static bool Contains(string file, string text)
-        {
-            try
-            {
-                using (FileStream stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                {
-                    return new StreamReader(stream).ReadToEnd().Contains(text);
-                }
-            }
-            catch (IOException)
-            {
-                return false;
             }
         }
     }
