@@ -8,6 +8,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
+using System.Threading.Tasks;
 using Foundation;
 using Framework;
 
@@ -199,7 +200,8 @@ namespace ScriptEngineComponent
 
         /// <summary>
         /// Calls the overload whose parameter count is nearest the argument count, with the
-        /// arguments adapted to its parameter types; missing arguments are null.
+        /// arguments adapted to its parameter types; missing arguments are null. A task's result
+        /// is returned in place of the task.
         /// </summary>
         private object Call(MethodBase[] overloads, object target, object[] args)
         {
@@ -216,7 +218,14 @@ namespace ScriptEngineComponent
                 {
                     return constructor.Invoke(adapted);
                 }
-                return method.Invoke(target, adapted);
+                object result = method.Invoke(target, adapted);
+                if (result is Task task)
+                {
+                    // A published async method gives the script its task's result.
+                    task.GetAwaiter().GetResult();
+                    return ((MethodInfo)method).ReturnType.GetProperty("Result")?.GetValue(task);
+                }
+                return result;
             }
             catch (TargetInvocationException e)
             {
@@ -276,7 +285,7 @@ namespace ScriptEngineComponent
 
         /// <summary>
         /// Nested objects become the same dictionary type, arrays of objects lists of it, other
-        /// arrays List&lt;object&gt;; whole numbers become int.
+        /// arrays List&lt;object&gt;; whole numbers become int (long beyond its range).
         /// </summary>
         private object ToDictionary(Dictionary<string, object> source, Type type)
         {
@@ -310,9 +319,9 @@ namespace ScriptEngineComponent
                 }
                 return list;
             }
-            if (value is double number && valueType == typeof(object) && number == Math.Floor(number) && number >= int.MinValue && number <= int.MaxValue)
+            if (value is double number && valueType == typeof(object))
             {
-                return (int)number;
+                return EngineUtils.WholeNumber(number);
             }
             return Adapt(value, valueType);
         }

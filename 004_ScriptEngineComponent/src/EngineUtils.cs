@@ -73,20 +73,7 @@ namespace ScriptEngineComponent
             }
             if (obj is LuaTable table)
             {
-                if (table.GetIsArray())
-                {
-                    return ToJsArray(table.ArrayPart);
-                }
-                JavaScriptValue result = JavaScriptValue.CreateObject();
-                foreach (KeyValuePair<object, object> entry in table.HashPart)
-                {
-                    result.SetProperty(JavaScriptPropertyId.FromString(entry.Key.ToString()), ConvertToJsObject(entry.Value), false);
-                }
-                for (int i = 0; i < table.ArrayPart.Count; i++)
-                {
-                    result.SetProperty(JavaScriptPropertyId.FromString(i.ToString()), ConvertToJsObject(table.ArrayPart[i]), false);
-                }
-                return result;
+                return ConvertToJsObject(BaseAPI.ToToken(table));
             }
             if (obj is IDictionary dictionary)
             {
@@ -107,6 +94,23 @@ namespace ScriptEngineComponent
                 return ToJsArray(items);
             }
             return JavaScriptValue.FromString(obj.ToString());
+        }
+
+        /// <summary>
+        /// Script numbers arrive as doubles; a whole one becomes an int, or a long beyond int's
+        /// range, as JSON.stringify writes it.
+        /// </summary>
+        internal static object WholeNumber(double number)
+        {
+            if (number != Math.Floor(number) || Math.Abs(number) >= 1e15)
+            {
+                return number;
+            }
+            if (number >= int.MinValue && number <= int.MaxValue)
+            {
+                return (int)number;
+            }
+            return (long)number;
         }
 
         private static JavaScriptValue ToJsArray(IList<object> items)

@@ -327,12 +327,14 @@ namespace Sdk.Tests
                     "var saved = BlobStoreUtil.SaveBase64File('" + name + "', 'AAECAwQ=');\n" +
                     "Debug.writeln('read-base64 ' + BlobStoreUtil.GetBase64FromFile(saved));\n" +
                     "Debug.writeln('decoded-name ' + BlobStoreUtil.DecodeBase64File(saved));\n" +
+                    "Debug.writeln('renamed ' + BlobStoreUtil.RenameFile(saved + '_binary', saved + '_renamed'));\n" +
                     "Debug.writeln('blob-deleted ' + BlobStoreUtil.DeleteBlobFile(saved));\n");
 
                 string saved = Path.Combine(BinaryConstants.PARENT_DIRECTORY_PATH, name);
                 Assert.Contains("read-base64 AAECAwQ=", output);
                 Assert.Contains("decoded-name " + name + "_binary", output);
-                Assert.Equal(new byte[] { 0, 1, 2, 3, 4 }, File.ReadAllBytes(saved + "_binary"));
+                Assert.Contains("renamed true", output);
+                Assert.Equal(new byte[] { 0, 1, 2, 3, 4 }, File.ReadAllBytes(saved + "_renamed"));
                 Assert.Contains("blob-deleted true", output);
                 Assert.False(File.Exists(saved));
             }

@@ -14,7 +14,7 @@ namespace Framework
             return ToToken(table).ToString(Formatting.None);
         }
 
-        private static JToken ToToken(object value)
+        internal static JToken ToToken(object value)
         {
             LuaTable table = value as LuaTable;
             if (table != null)
@@ -47,10 +47,9 @@ namespace Framework
             {
                 return token;
             }
-            // Script numbers arrive as doubles; whole ones are written as JSON.stringify writes them.
-            if (value is double number && number == System.Math.Floor(number) && System.Math.Abs(number) < 1e15)
+            if (value is double number)
             {
-                return new JValue((long)number);
+                return new JValue(ScriptEngineComponent.EngineUtils.WholeNumber(number));
             }
             return JToken.FromObject(value);
         }
