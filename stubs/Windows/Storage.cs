@@ -16,7 +16,6 @@ namespace Windows.Foundation
     public interface IAsyncOperation<TResult>
     {
         Task<TResult> AsTask();
-        TaskAwaiter<TResult> GetAwaiter();
     }
 
     /// <summary>An operation without a result; the work is done when the call returns.</summary>
@@ -49,7 +48,6 @@ namespace Windows.Foundation
         }
 
         public Task<TResult> AsTask() { return task; }
-        public TaskAwaiter<TResult> GetAwaiter() { return task.GetAwaiter(); }
         Task IAsyncAction.AsTask() { return task; }
         TaskAwaiter IAsyncAction.GetAwaiter() { return ((Task)task).GetAwaiter(); }
     }
@@ -61,7 +59,6 @@ namespace Windows.Storage
     {
         GenerateUniqueName = 0,
         ReplaceExisting = 1,
-        FailIfExists = 2,
         OpenIfExists = 3
     }
 
@@ -140,8 +137,8 @@ namespace Windows.Storage
         }
 
         // The path the item gets under the collision option: an existing item is kept
-        // (OpenIfExists), removed (ReplaceExisting), refused (FailIfExists) or left alone for a
-        // numbered name (GenerateUniqueName).
+        // (OpenIfExists), removed (ReplaceExisting) or left alone for a numbered name
+        // (GenerateUniqueName).
         private string UniqueTarget(string desiredName, CreationCollisionOption options, Func<string, bool> exists, Action<string> delete)
         {
             string path = System.IO.Path.Combine(Path, desiredName);
@@ -154,8 +151,6 @@ namespace Windows.Storage
                 case CreationCollisionOption.ReplaceExisting:
                     delete(path);
                     return path;
-                case CreationCollisionOption.FailIfExists:
-                    throw new IOException("Cannot create a file when that file already exists: " + path);
                 case CreationCollisionOption.GenerateUniqueName:
                     string stem = System.IO.Path.GetFileNameWithoutExtension(desiredName);
                     string extension = System.IO.Path.GetExtension(desiredName);

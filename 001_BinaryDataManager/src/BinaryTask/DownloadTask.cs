@@ -114,9 +114,9 @@ namespace BinaryDataManager.BinaryTask
                     return;
                 }
                 KSTask eventSourceTask = taskEvent.EventSourceTask;
-                // Only persistence-task events drive this task's state, because that task carries
-                // the download metrics in its output context. Network-task events are ignored
-                // here.
+                // Persistence-task events drive this task's state, because that task carries the
+                // download metrics in its output context; a network-task event counts only when it
+                // ends after the persister (below).
                 if (eventSourceTask.Name.Equals(dpTaskName, StringComparison.CurrentCultureIgnoreCase))
                 {
                     if (taskEvent.CurrentTaskState == TaskState.Errored)

@@ -237,7 +237,7 @@ namespace Windows.Web.Http
     /// Sends requests through System.Net.Http; the filter decides whether redirects are
     /// followed. A failure to connect faults the task.
     /// </summary>
-    public sealed class HttpClient : IDisposable
+    public sealed class HttpClient
     {
         private static readonly System.Net.Http.HttpClient redirecting = NewClient(true);
         private static readonly System.Net.Http.HttpClient notRedirecting = NewClient(false);
@@ -297,7 +297,5 @@ namespace Windows.Web.Http
                 }
             }
         }
-
-        public void Dispose() { }
     }
 }
