@@ -1,17 +1,11 @@
-// Stands in for the old portable SQLite wrapper API (SQLitePCL.SQLiteConnection, SQLiteStatement,
-// SQLiteResult) that 001's DownloadTaskUtil and its SQLite helpers call, handing on to SQLitePCLRaw.
+// Stands in for the old portable SQLite wrapper API (SQLitePCL.SQLiteConnection, SQLiteStatement)
+// that 001's DownloadTaskUtil and its SQLite helpers call, handing on to SQLitePCLRaw.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 
 namespace SQLitePCL
 {
-    public enum SQLiteResult
-    {
-        ROW = 100,
-        DONE = 101
-    }
-
     /// <summary>
     /// A connection to one database file, opened (and created) by the constructor.
     /// </summary>
@@ -34,7 +28,7 @@ namespace SQLitePCL
             {
                 string message = handle == null ? "cannot open " + fileName : raw.sqlite3_errmsg(handle).utf8_to_string();
                 handle?.Dispose();
-                throw new SQLiteException(rc, message);
+                throw new SQLiteException(message);
             }
             raw.sqlite3_busy_timeout(handle, 10000);
         }
@@ -48,7 +42,7 @@ namespace SQLitePCL
             if (rc != raw.SQLITE_OK)
             {
                 statement?.Dispose();
-                throw new SQLiteException(rc, raw.sqlite3_errmsg(handle).utf8_to_string());
+                throw new SQLiteException(raw.sqlite3_errmsg(handle).utf8_to_string());
             }
             return new SQLiteStatement(this, statement);
         }
@@ -74,7 +68,7 @@ namespace SQLitePCL
     }
 
     /// <summary>
-    /// A prepared statement: bind, step, then read the current row by column name or index.
+    /// A prepared statement: bind, step, then read the current row by column name.
     /// </summary>
     public class SQLiteStatement : IDisposable
     {
@@ -94,19 +88,18 @@ namespace SQLitePCL
             int rc = value == null ? raw.sqlite3_bind_null(statement, index) : raw.sqlite3_bind_text(statement, index, value);
             if (rc != raw.SQLITE_OK)
             {
-                throw new SQLiteException(rc, raw.sqlite3_errmsg(connection.Handle).utf8_to_string());
+                throw new SQLiteException(raw.sqlite3_errmsg(connection.Handle).utf8_to_string());
             }
         }
 
-        public SQLiteResult Step()
+        public void Step()
         {
             int rc = raw.sqlite3_step(statement);
             hasRow = rc == raw.SQLITE_ROW;
             if (rc != raw.SQLITE_ROW && rc != raw.SQLITE_DONE)
             {
-                throw new SQLiteException(rc, raw.sqlite3_errmsg(connection.Handle).utf8_to_string());
+                throw new SQLiteException(raw.sqlite3_errmsg(connection.Handle).utf8_to_string());
             }
-            return (SQLiteResult)rc;
         }
 
         /// <summary>Number of columns in the current row; 0 when there is no row.</summary>
@@ -115,45 +108,32 @@ namespace SQLitePCL
             get { return hasRow ? raw.sqlite3_data_count(statement) : 0; }
         }
 
-        public int ColumnCount
-        {
-            get { return raw.sqlite3_column_count(statement); }
-        }
-
         public string ColumnName(int index)
         {
             return raw.sqlite3_column_name(statement, index).utf8_to_string();
-        }
-
-        public object this[int index]
-        {
-            get
-            {
-                switch (raw.sqlite3_column_type(statement, index))
-                {
-                    case raw.SQLITE_INTEGER:
-                        return raw.sqlite3_column_int64(statement, index);
-                    case raw.SQLITE_FLOAT:
-                        return raw.sqlite3_column_double(statement, index);
-                    case raw.SQLITE_TEXT:
-                        return raw.sqlite3_column_text(statement, index).utf8_to_string();
-                    case raw.SQLITE_BLOB:
-                        return raw.sqlite3_column_blob(statement, index).ToArray();
-                    default:
-                        return null;
-                }
-            }
         }
 
         public object this[string columnName]
         {
             get
             {
-                for (int i = 0; i < ColumnCount; i++)
+                for (int i = 0; i < raw.sqlite3_column_count(statement); i++)
                 {
                     if (string.Equals(ColumnName(i), columnName, StringComparison.OrdinalIgnoreCase))
                     {
-                        return this[i];
+                        switch (raw.sqlite3_column_type(statement, i))
+                        {
+                            case raw.SQLITE_INTEGER:
+                                return raw.sqlite3_column_int64(statement, i);
+                            case raw.SQLITE_FLOAT:
+                                return raw.sqlite3_column_double(statement, i);
+                            case raw.SQLITE_TEXT:
+                                return raw.sqlite3_column_text(statement, i).utf8_to_string();
+                            case raw.SQLITE_BLOB:
+                                return raw.sqlite3_column_blob(statement, i).ToArray();
+                            default:
+                                return null;
+                        }
                     }
                 }
                 throw new KeyNotFoundException("No column " + columnName + " in the result");
@@ -172,11 +152,8 @@ namespace SQLitePCL
 
     public class SQLiteException : Exception
     {
-        public int Result { get; private set; }
-
-        public SQLiteException(int result, string message) : base(message)
+        public SQLiteException(string message) : base(message)
         {
-            Result = result;
         }
     }
 }

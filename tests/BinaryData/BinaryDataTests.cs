@@ -28,7 +28,7 @@ namespace Sdk.Tests
             firstBlobId = 1000000 + new Random().Next(1, 1000000) * 10L;
             Execute(File.ReadAllText(Path.Combine(StubServer.RepositoryRoot(), "001_BinaryDataManager", "konysyncBLOBSTOREMANAGER.sql")));
             Execute("CREATE TABLE Book (id INTEGER PRIMARY KEY, title TEXT, blobref_cover TEXT)");
-            Execute("INSERT INTO sqlite_sequence (name, seq) VALUES ('konysyncBLOBSTOREMANAGER', " + (firstBlobId - 1) + ")");
+            Execute("INSERT INTO sqlite_sequence (name, seq) VALUES ('konysyncBLOBSTOREMANAGER', ?)", (firstBlobId - 1).ToString());
             Execute("INSERT INTO Book (id, title) VALUES (1, 'One'), (2, 'Two'), (3, 'Three')");
         }
 
@@ -59,15 +59,16 @@ namespace Sdk.Tests
             }
         }
 
-        List<object[]> Rows(string sql)
+        /// <summary>The values of the named columns, row by row.</summary>
+        List<object[]> Rows(string sql, params string[] columns)
         {
             var rows = new List<object[]>();
             using (var connection = new SQLitePCL.SQLiteConnection(db))
             using (var statement = connection.Prepare(sql))
             {
-                while (statement.Step() == SQLitePCL.SQLiteResult.ROW)
+                for (statement.Step(); statement.DataCount > 0; statement.Step())
                 {
-                    rows.Add(Enumerable.Range(0, statement.ColumnCount).Select(i => statement[i]).ToArray());
+                    rows.Add(columns.Select(c => statement[c]).ToArray());
                 }
             }
             return rows;
@@ -129,7 +130,7 @@ namespace Sdk.Tests
                 Assert.Equal("token1", first.Headers["X-Mivetia-Authorization"]);
                 Assert.Equal("yes", first.Headers["X-Test"]);
                 Assert.Equal("c1", first.QueryParams["clientid"]);
-                object[] row = Rows("SELECT state, size, localPath FROM konysyncBLOBSTOREMANAGER").Single();
+                object[] row = Rows("SELECT state, size, localPath FROM konysyncBLOBSTOREMANAGER", "state", "size", "localPath").Single();
                 Assert.Equal(new object[] { (long)BinaryConstants.FILE_AVAILABLE, 92L, path }, row);
             }
         }
@@ -176,7 +177,7 @@ namespace Sdk.Tests
                 Assert.DoesNotContain("download-complete", output);
                 Assert.False(File.Exists(FileOf(firstBlobId)));
                 Assert.Empty(Rows("SELECT * FROM konysyncBLOBSTOREMANAGER"));
-                Assert.Equal("NULL", Rows("SELECT blobref_cover FROM Book WHERE id = 2").Single()[0]);
+                Assert.Equal("NULL", Rows("SELECT blobref_cover FROM Book WHERE id = 2", "blobref_cover").Single()[0]);
             }
         }
 
@@ -185,7 +186,7 @@ namespace Sdk.Tests
         {
             string file = Path.Combine(folder, "cover.png");
             File.WriteAllBytes(file, new byte[] { 1, 2, 3 });
-            Execute("INSERT INTO konysyncBLOBSTOREMANAGER (tableName, columnName, state, size, localPath) VALUES ('Book', 'cover', " + BinaryConstants.FILE_AVAILABLE + ", 3, ?)", file);
+            Execute("INSERT INTO konysyncBLOBSTOREMANAGER (tableName, columnName, state, size, localPath) VALUES ('Book', 'cover', ?, 3, ?)", BinaryConstants.FILE_AVAILABLE.ToString(), file);
             Execute("UPDATE Book SET blobref_cover = ? WHERE id = 1", firstBlobId.ToString());
             using (var server = new StubServer())
             {
@@ -198,8 +199,8 @@ namespace Sdk.Tests
                 Assert.Contains("delete-result {\"BlobID\":\"" + (firstBlobId + 1) + "\",\"IsFileDeleted\":\"False\",\"IsBinaryRecordMarkedForDelete\":\"True\"}", output);
                 Assert.False(File.Exists(file));
                 Assert.Equal(new[] { (long)BinaryConstants.DELETE_ACCEPTED, (long)BinaryConstants.DELETE_ACCEPTED },
-                    Rows("SELECT state FROM konysyncBLOBSTOREMANAGER ORDER BY id").Select(r => (long)r[0]));
-                Assert.Equal((firstBlobId + 1).ToString(), Rows("SELECT blobref_cover FROM Book WHERE id = 3").Single()[0]);
+                    Rows("SELECT state FROM konysyncBLOBSTOREMANAGER ORDER BY id", "state").Select(r => (long)r[0]));
+                Assert.Equal((firstBlobId + 1).ToString(), Rows("SELECT blobref_cover FROM Book WHERE id = 3", "blobref_cover").Single()[0]);
             }
         }
 
@@ -235,7 +236,7 @@ namespace Sdk.Tests
                 // past the end.
                 Directory.CreateDirectory(BinaryConstants.PARENT_DIRECTORY_PATH);
                 File.WriteAllBytes(FileOf(firstBlobId - 5), new byte[92]);
-                Execute("INSERT INTO konysyncBLOBSTOREMANAGER (id, tableName, columnName, state, size, localPath) VALUES (" + (firstBlobId - 5) + ", 'Book', 'cover', " + BinaryConstants.DOWNLOAD_PAUSED + ", 92, ?)", FileOf(firstBlobId - 5));
+                Execute("INSERT INTO konysyncBLOBSTOREMANAGER (id, tableName, columnName, state, size, localPath) VALUES (?, 'Book', 'cover', ?, 92, ?)", (firstBlobId - 5).ToString(), BinaryConstants.DOWNLOAD_PAUSED.ToString(), FileOf(firstBlobId - 5));
                 Execute("UPDATE Book SET blobref_cover = ? WHERE id = 1", (firstBlobId - 5).ToString());
                 string output = ScriptRunner.Run(Script(server,
                     "function report(label) { return function (e) { Debug.writeln('error-of ' + label + ' ' + e.errorCode); }; }\n" +
@@ -268,7 +269,7 @@ namespace Sdk.Tests
                 Assert.Equal("bytes=92-91", Ranges(server).Last());
                 Assert.DoesNotContain("fail callback ", output);
                 Assert.Equal(new long[] { BinaryConstants.DOWNLOAD_FAILED, BinaryConstants.DOWNLOAD_FAILED, BinaryConstants.DOWNLOAD_FAILED },
-                    Rows("SELECT state FROM konysyncBLOBSTOREMANAGER ORDER BY id").Select(r => (long)r[0]));
+                    Rows("SELECT state FROM konysyncBLOBSTOREMANAGER ORDER BY id", "state").Select(r => (long)r[0]));
             }
         }
 
