@@ -65,7 +65,7 @@ namespace StubServer
         }
 
         // The job's form body holds a param whose value is JSON {"d":{"syncobjects":[{<key fields>,
-        // <binary field>: <base64 or "">}]}}. The client ignores the answer.
+        // <binary field>: <base64 or "">}]}}. A refusal is {"d":{"error":true,...}}, as for downloads.
         public static Reply Job(string dataFolder, ServiceStore service, string table, string body)
         {
             ObjectData od = service?.Find(table);

@@ -164,20 +164,29 @@ namespace Sdk.Tests
         [Fact]
         public void CancelDownloadDeletesThePartialFileAndTheBlobRowButKeepsTheRecord()
         {
-            using (var server = new StubServer(data => WriteServerFile(data, 2, 40000)))
+            // Book 1 is cancelled when created, book 2 while running, book 3 when paused.
+            using (var server = new StubServer(data => { WriteServerFile(data, 2, 40000); WriteServerFile(data, 3, 40000); }))
             {
                 string output = ScriptRunner.Run(Script(server,
-                    "BinaryDataFFI.CreateTask(db, 'Book', 'cover', { id: 2 }, cfg, function (r) {\n" +
+                    "function cancel(blobId, label, next) { BinaryDataFFI.CancelDownload(blobId, function (c) { Debug.writeln(label + ' ' + JSON.stringify(c)); next(); }, fail); }\n" +
+                    "function download(id, next) { BinaryDataFFI.CreateTask(db, 'Book', 'cover', { id: id }, cfg, function (r) {\n" +
                     "  BinaryDataFFI.StartDownload(r.BlobID, function (d) { Debug.writeln('download-complete'); }, fail);\n" +
                     "  waitForBytes(r.BlobID);\n" +
-                    "  BinaryDataFFI.CancelDownload(r.BlobID, function (c) { Debug.writeln('cancel-result ' + JSON.stringify(c)); }, fail);\n" +
-                    "}, fail);\n", 100), until: "cancel-result ", timeoutMs: 30000);
+                    "  next(r.BlobID);\n" +
+                    "}, fail); }\n" +
+                    "BinaryDataFFI.CreateTask(db, 'Book', 'cover', { id: 1 }, cfg, function (r) { cancel(r.BlobID, 'cancel-created', function () {\n" +
+                    "  download(2, function (b) { cancel(b, 'cancel-running', function () {\n" +
+                    "    download(3, function (b) { BinaryDataFFI.PauseDownload(b, function (p) { cancel(b, 'cancel-paused', function () { }); }, fail); });\n" +
+                    "  }); });\n" +
+                    "}); }, fail);\n", 100), until: "cancel-paused ", timeoutMs: 30000);
 
-                Assert.Contains("cancel-result {}", output);
+                Assert.Contains("cancel-created {}", output);
+                Assert.Contains("cancel-running {}", output);
+                Assert.Contains("cancel-paused {}", output);
                 Assert.DoesNotContain("download-complete", output);
-                Assert.False(File.Exists(FileOf(firstBlobId)));
+                Assert.All(new[] { 0, 1, 2 }, i => Assert.False(File.Exists(FileOf(firstBlobId + i))));
                 Assert.Empty(Rows("SELECT * FROM konysyncBLOBSTOREMANAGER"));
-                Assert.Equal("NULL", Rows("SELECT blobref_cover FROM Book WHERE id = 2", "blobref_cover").Single()[0]);
+                Assert.Equal(new[] { "NULL", "NULL", "NULL" }, Rows("SELECT blobref_cover FROM Book", "blobref_cover").Select(r => r[0]));
             }
         }
 
@@ -233,11 +242,12 @@ namespace Sdk.Tests
             {
                 // Record 3 has no content on the server; record 9 does not exist; nothing listens
                 // on port 1; record 1 was paused with the whole file on disk, so its range starts
-                // past the end.
+                // past the end; record 4's config has no DownloadURL.
                 Directory.CreateDirectory(BinaryConstants.PARENT_DIRECTORY_PATH);
                 File.WriteAllBytes(FileOf(firstBlobId - 5), new byte[92]);
                 Execute("INSERT INTO konysyncBLOBSTOREMANAGER (id, tableName, columnName, state, size, localPath) VALUES (?, 'Book', 'cover', ?, 92, ?)", (firstBlobId - 5).ToString(), BinaryConstants.DOWNLOAD_PAUSED.ToString(), FileOf(firstBlobId - 5));
                 Execute("UPDATE Book SET blobref_cover = ? WHERE id = 1", (firstBlobId - 5).ToString());
+                Execute("INSERT INTO Book (id, title) VALUES (4, 'Four')");
                 string output = ScriptRunner.Run(Script(server,
                     "function report(label) { return function (e) { Debug.writeln('error-of ' + label + ' ' + e.errorCode); }; }\n" +
                     "BinaryDataFFI.StartDownload('123', fail, report('unknown task'));\n" +
@@ -252,12 +262,15 @@ namespace Sdk.Tests
                     "      BinaryDataFFI.StartDownload(r2.BlobID, fail, function (e2) {\n" +
                     "        report('no server')(e2);\n" +
                     "        BinaryDataFFI.CreateTask(db, 'Book', 'cover', { id: 1 }, cfg, function (r3) {\n" +
-                    "          BinaryDataFFI.StartDownload(r3.BlobID, fail, report('range past the end'));\n" +
+                    "          BinaryDataFFI.StartDownload(r3.BlobID, fail, function (e3) {\n" +
+                    "            report('range past the end')(e3);\n" +
+                    "            BinaryDataFFI.CreateTask(db, 'Book', 'cover', { id: 4 }, { ScopeName: 'Library' }, function (r4) { BinaryDataFFI.StartDownload(r4.BlobID, fail, report('no url')); }, fail);\n" +
+                    "          });\n" +
                     "        }, fail);\n" +
                     "      });\n" +
                     "    }, fail);\n" +
                     "  });\n" +
-                    "}, fail);\n"), until: "error-of range past the end", timeoutMs: 20000);
+                    "}, fail);\n"), until: "error-of no url", timeoutMs: 20000);
 
                 Assert.Contains("error-of unknown task " + BinaryErrorConstants.CODE_DOWNLOAD_TASK_NOT_CREATED, output);
                 Assert.Contains("error-of pause unknown " + BinaryErrorConstants.CODE_BINARY_RECORD_DOES_NOT_EXIST, output);
@@ -266,9 +279,10 @@ namespace Sdk.Tests
                 Assert.Contains("error-of server error " + BinaryErrorConstants.CODE_BINARY_DOWNLOAD_FAILED, output);
                 Assert.Contains("error-of no server " + BinaryErrorConstants.CODE_FAILED_TO_CONNECT_TO_SERVER, output);
                 Assert.Contains("error-of range past the end " + BinaryErrorConstants.CODE_HTTP_REQUEST_FAILED, output);
+                Assert.Contains("error-of no url " + BinaryErrorConstants.CODE_BINARY_DOWNLOAD_FAILED, output);
                 Assert.Equal("bytes=92-91", Ranges(server).Last());
                 Assert.DoesNotContain("fail callback ", output);
-                Assert.Equal(new long[] { BinaryConstants.DOWNLOAD_FAILED, BinaryConstants.DOWNLOAD_FAILED, BinaryConstants.DOWNLOAD_FAILED },
+                Assert.Equal(new long[] { BinaryConstants.DOWNLOAD_FAILED, BinaryConstants.DOWNLOAD_FAILED, BinaryConstants.DOWNLOAD_FAILED, BinaryConstants.DOWNLOAD_FAILED },
                     Rows("SELECT state FROM konysyncBLOBSTOREMANAGER ORDER BY id", "state").Select(r => (long)r[0]));
             }
         }
@@ -288,21 +302,27 @@ namespace Sdk.Tests
                         // The second prepare asks for jobs again; an empty batch asks to prepare again.
                         "function prepare() { prepared++; Debug.writeln('prepare-call ' + prepared); if (prepared == 2) PollingUtility.notifyToProcessJobs(); }\n" +
                         "function getJobs() { var j = jobs; jobs = []; Debug.writeln('jobs-batch ' + j.length); if (j.length == 0) PollingUtility.notifyToPrepareJobs(); return j; }\n" +
-                        "DownloadUtil.BinaryThreadInit(prepare, getJobs, function (r) { Debug.writeln('ok'); }, function (r) { Debug.writeln('job error ' + r.blobid + ' ' + r.errorResponse); });\n" +
+                        "DownloadUtil.BinaryThreadInit(prepare, getJobs, function (r) { Debug.writeln('job ok ' + r.blobid + ' ' + r.statusCode); }, function (r) { Debug.writeln('job error ' + r.blobid + ' ' + r.errorResponse); });\n" +
                         "jobs.push({ requestState: '74', requestType: false, url: " + jobUrl + ", blobid: '11', blobname: 'cover', networktimeout: 5000,\n" +
                         "  httpheaders: { 'X-Job': 'yes' }, params: { uploadrequest: { d: { syncobjects: [ { id: 2, filePath: up } ] } } } });\n" +
                         "jobs.push({ requestState: '74', requestType: false, url: " + jobUrl + ", blobid: '12', blobname: 'cover',\n" +
                         "  params: { uploadrequest: { d: { syncobjects: [ { id: '3' } ] } } } });\n" +
                         "jobs.push({ requestState: '202', requestType: false, url: " + jobUrl + ", blobid: '13', blobname: 'cover',\n" +
                         "  params: { uploadrequest: { d: { syncobjects: [ { id: '1' } ] } } } });\n" +
+                        // The server refuses a job for an object it does not know.
+                        "jobs.push({ requestState: '202', requestType: false, url: " + Quote(server.BinaryJobUrl("Shelf")) + ", blobid: '14', blobname: 'cover',\n" +
+                        "  params: { uploadrequest: { d: { syncobjects: [ { id: '1' } ] } } } });\n" +
                         "PollingUtility.notifyToProcessJobs();\n",
                         until: "prepare-call 3", timeoutMs: 20000);
 
                     Assert.Contains("prepare-call 1", output);
-                    Assert.Contains("jobs-batch 3", output);
+                    Assert.Contains("jobs-batch 4", output);
                     Assert.Contains("jobs-batch 0", output);
                     Assert.Contains("prepare-call 3", output);
                     Assert.Contains("job error 12 {\"errorMessage\":\"filePath param Not send in the upload request\"}", output);
+                    Assert.Contains("job ok 11 200", output);
+                    Assert.Contains("job ok 13 200", output);
+                    Assert.Contains("job error 14 {\"d\":{\"error\":true,\"mfcode\":\"404\",\"msg\":\"Unknown object Shelf\"}}", output);
                     string books = Path.Combine(server.DataFolder, "binary", "Library", "Book");
                     Assert.Equal("hello upload", File.ReadAllText(Path.Combine(books, "2")));
                     Assert.False(File.Exists(Path.Combine(books, "1.png")));

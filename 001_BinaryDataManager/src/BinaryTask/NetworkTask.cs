@@ -102,6 +102,8 @@ namespace BinaryDataManager.BinaryTask
             else
             {
                 BinaryLogger.getSharedInstance.LogWarning("Empty URL");
+                // The task fails here, so downloadChunk sends no request.
+                RaiseError(new BinaryDataException(BinaryErrorConstants.CODE_BINARY_DOWNLOAD_FAILED, BinaryErrorConstants.MSG_BINARY_DOWNLOAD_FAILED + " due to Empty URL"));
             }
             
             if (inputContext.ContainsKey(BinaryConstants.LORDEVEL_AUTH_HEADER))

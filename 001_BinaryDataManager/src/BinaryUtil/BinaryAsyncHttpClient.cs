@@ -102,6 +102,30 @@ namespace BinaryDataManager.Util
             }
             SetFormData(formData);
             SendRequest();
+            // A job is refused by a status other than 2xx or by an answer {"d":{"error":true,...}}.
+            string answer = System.Text.Encoding.UTF8.GetString(GetResponse());
+            bool refused = GetStatusCode() / 100 != 2;
+            try
+            {
+                refused = refused || JsonObject.Parse(answer).GetNamedObject("d").GetNamedBoolean("error");
+            }
+            catch (System.Exception)
+            {
+                // An answer without d.error refuses nothing.
+            }
+            Dictionary<string, string> raw_json = new Dictionary<string, string>();
+            raw_json.Add("blobid", job.getBlobid());
+            raw_json.Add("requestState", job.getReqState());
+            raw_json.Add("statusCode", GetStatusCode().ToString());
+            if (refused)
+            {
+                raw_json.Add("errorResponse", answer);
+            }
+            IJSFunction cbkl = refused ? RegisteredCallbackUtility.getUniversalErrorCallbackHandler() : RegisteredCallbackUtility.getUniversalSucessCallbackHandler();
+            if (cbkl != null)
+            {
+                cbkl.doExecuteClosure(new object[] { raw_json }, false);
+            }
         }
         public Dictionary<string, string> ExtractData(Dictionary<string, object> payload, global::BinaryUtil.Job job)
         {

@@ -513,8 +513,8 @@ namespace BinaryDataManager.Manager
 
         /// <summary>
         /// The handler is recorded before stopping, so handleStopEvent can report the outcome once
-        /// the CANCELLED event arrives. For states other than NOT_STARTED and IN_PROGRESS, only the
-        /// handler is recorded.
+        /// the CANCELLED event arrives. For states other than NOT_STARTED, PAUSED and IN_PROGRESS,
+        /// only the handler is recorded.
         /// </summary>
         public void stopDownload(String blobId, BinaryDataHandler.onDownloadCancelled donwloadCancelHandler)
         {
@@ -527,15 +527,18 @@ namespace BinaryDataManager.Manager
                     throw new BinaryDataException(BinaryErrorConstants.CODE_DOWNLOAD_TASK_NOT_CREATED, BinaryErrorConstants.MSG_DOWNLOAD_TASK_NOT_CREATED + " for id " + blobId, blobId);
                 }
                 DictionaryUtil.AddOrUpdateDictionary(downloadCancelHandlers, blobId, donwloadCancelHandler);
-                if (task.State == TaskState.NotStarted)
+                if (task.State == TaskState.NotStarted || task.State == TaskState.Paused)
                 {
-                    // A NOT_STARTED task is only taken out of the queue and unsubscribed; no
-                    // CANCELLED event reaches this manager for it.
+                    // A NOT_STARTED or PAUSED task is taken out of the queue and unsubscribed; no
+                    // CANCELLED event reaches this manager for it, so its partial file and
+                    // metadata are cleared here as that event does for a running download.
                     lock (_syncObj)
                     {
                         scheduledQueue.Remove(task);
                     }
                     task.UnsubscribeForTaskUpdates(this);
+                    new FileHandler(getFilePath(blobId)).DeleteFile();
+                    handleStopEvent(task);
                 }
                 else if (task.State == TaskState.Started)
                 {
