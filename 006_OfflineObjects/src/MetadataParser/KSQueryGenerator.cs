@@ -333,9 +333,9 @@ namespace OfflineObjects.MetadataParser
             string tablename = GetTableNameforSql(sdkObject.Metadata, KSTableType.History);
             // Finds, per primary key, the earliest replay sequence whose change type is not the
             // one requested (and, for create, not deferedAndDontTrackIntermediateUpdates), within
-            // the payload limit and excluding already picked sequences. Rows of the requested type are kept
-            // only if they come before that blocker, or at or after it when pending records are
-            // wanted.
+            // the payload limit and excluding already picked sequences. Rows of the requested type
+            // are kept only if they come before that blocker, or at or after it when pending
+            // records are wanted.
             string subQueryForGettingMinReplaySequenceNumber = $@"SELECT MIN(b.replaysequencenumber) from {tablename} b WHERE {joinCondition} and {whereConditionToExcludeIntermediateUpdateChangeType} and b.replaysequencenumber <= {lastRSNUploadPayload} and b.replaysequencenumber NOT IN ({CommaSeparatedReplaySequenceNumber(replaySequenceLookUp)}) GROUP BY {groupByColumns}";
 
             var subQueriesForGettingMinReplaySequenceNumberForAllParentAttribute = GetSubQueryForGettingMinReplaySequenceNumbersOfParentRecords(sdkObject, uploadBatchParams);
@@ -481,8 +481,8 @@ namespace OfflineObjects.MetadataParser
 
         /// <summary>
         /// The result is "(prefix.changetype comparator code)". For create it adds a second test
-        /// for deferedAndDontTrackIntermediateUpdates, joined by operatorString. For example, a create with "!="
-        /// and " AND " on "b" excludes both codes.
+        /// for deferedAndDontTrackIntermediateUpdates, joined by operatorString. For example, a
+        /// create with "!=" and " AND " on "b" excludes both codes.
         /// </summary>
         private static string BuildWhereConditionForLordevelTrackIntermediateUpdatesChangeType(KSSDKObjectRecordAction action, string operatorString, string comparator, string prefix)
         {
