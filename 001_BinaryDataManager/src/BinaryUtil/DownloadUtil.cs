@@ -10,7 +10,7 @@ namespace BinaryDataManager.BinaryUtil
     {
         /// <summary>
         /// The polling master is fetched again on every init call, but a new task is started only
-        /// when none exists or the previous one was cancelled.
+        /// when none exists or the previous one has finished (completed, faulted or cancelled).
         /// </summary>
         static PollingMaster pMaster;
         static Task currentTask;
@@ -29,11 +29,12 @@ namespace BinaryDataManager.BinaryUtil
             }
             else
             {
-                // Only a cancelled task is replaced; a faulted or completed task falls through to
-                // the notify branch and is not restarted.
-                if (currentTask.Status == TaskStatus.Canceled)
+                // A finished task (completed, faulted or cancelled) is replaced; a live task falls
+                // through to the notify branch.
+                if (currentTask.IsCompleted)
                 {
                     BinaryLogger.getSharedInstance.LogTrace("BINARY");
+                    pMaster.resetThreadState();
                     currentTask = null;
                     currentTask = new Task(() => pMaster.run());
                     currentTask.Start();
@@ -63,9 +64,10 @@ namespace BinaryDataManager.BinaryUtil
             }
             else
             {
-                if (currentTask.Status == TaskStatus.Canceled)
+                if (currentTask.IsCompleted)
                 {
                     BinaryLogger.getSharedInstance.LogTrace("BINARY");
+                    pMaster.resetThreadState();
                     currentTask = null;
                     currentTask = new Task(() => pMaster.run());
                     currentTask.Start();
