@@ -23,8 +23,8 @@ namespace BinaryDataManager.BinaryUtil
                 for (int i = 0; i < jsRareceivedJobsBatch.getLength(); i++)
                 {
                     global::BinaryUtil.Job onDemandJob = createJobFromMap((LuaTable)jsRareceivedJobsBatch[i]);
-                    // A job is skipped only when it is null, and createJobFromMap never returns
-                    // null, so a partly parsed job still gets processed.
+                    // A job is skipped when it is null, which createJobFromMap returns when
+                    // parsing fails.
                     if (onDemandJob == null)
                     {
                         BinaryLogger.getSharedInstance.LogDebug("BINARY [lordevel.sync.pollingThread.listner] Invalid job recieved from JS layer, ignoring the job");
@@ -47,8 +47,8 @@ namespace BinaryDataManager.BinaryUtil
 
 
         /// <summary>
-        /// Builds a Job from one script table. Any exception stops parsing but still returns the
-        /// partly filled job, so fields after the failing one keep their defaults.
+        /// Builds a Job from one script table. Any exception stops parsing and returns null,
+        /// so the job is skipped.
         /// </summary>
         static global::BinaryUtil.Job createJobFromMap(LuaTable luaTablejob)
         {
@@ -59,8 +59,7 @@ namespace BinaryDataManager.BinaryUtil
 
                 LuaTable luatable = luaTablejob;
                 string temp_val;
-                // Both branches read requestState; when the key is absent the else branch indexes
-                // it anyway and usually throws into the catch below.
+                // When a key is absent the else branch logs it and leaves the field at its default.
                 if (luatable.hashKeys.Contains("requestState"))
                 {
                     BinaryLogger.getSharedInstance.LogDebug("BINARY [lordevel.sync.pollingThread.listner] Request state is missing in job request");
@@ -70,8 +69,7 @@ namespace BinaryDataManager.BinaryUtil
                 }
                 else
                 {
-                    temp_val = luatable["requestState"].ToString();
-                    job.setReqState(temp_val);
+                    BinaryLogger.getSharedInstance.LogWarning("BINARY [lordevel.sync.pollingThread.listner] Request state is missing in job request");
                 }
                 int tempval = default(int);
                 if (luatable.hashKeys.Contains("networktimeout"))
@@ -98,8 +96,9 @@ namespace BinaryDataManager.BinaryUtil
                 }
                 else
                 {
-                    temp_val = luatable["url"].ToString();
-                    job.setUrl(temp_val);
+                    BinaryLogger.getSharedInstance.LogWarning("BINARY [lordevel.sync.pollingThread.listner] URL is missing in job request");
+                    // A job without a URL cannot be sent, so it is skipped.
+                    return null;
 
                 }
                 if (luatable.hashKeys.Contains("blobid"))
@@ -111,8 +110,7 @@ namespace BinaryDataManager.BinaryUtil
                 else
                 {
                     tempval = default(int);
-                    temp_val = luatable["blobid"].ToString();
-                    job.setBlobid(temp_val);
+                    BinaryLogger.getSharedInstance.LogWarning("BINARY [lordevel.sync.pollingThread.listner] blobid is missing in job request");
 
                 }
 
@@ -126,8 +124,7 @@ namespace BinaryDataManager.BinaryUtil
                 }
                 else
                 {
-                    temp_val = luatable["blobname"].ToString();
-                    job.setImageColumnName(temp_val);
+                    BinaryLogger.getSharedInstance.LogWarning("BINARY [lordevel.sync.pollingThread.listner] blobname is missing in job request");
 
                 }
 
@@ -184,6 +181,7 @@ namespace BinaryDataManager.BinaryUtil
             catch (System.Exception ex)
             {
                 BinaryLogger.getSharedInstance.LogError("BINARY[lordevel.sync.pollingThread.listner] System.Exception occured while parsing the job request with System.Exception is :" + ex.ToString());
+                job = null;
 
             }
             return job;
