@@ -379,11 +379,15 @@ namespace SDKCommons.Database
                 catch (SQLiteDBException dbException)
                 {
                     LoggerUtility.Instance.LogError("Failed to execute prepared statement queries " + dbException.Message);
-                    // With rollback off, a failing batch is logged and skipped, and the loop goes
-                    // on to the next batch without throwing.
+                    // Rollback on maps to 2003 and rollback off to 2002, the same codes the
+                    // single-call methods use.
                     if (rollbackOnError)
                     {
                         throw new DatabaseException(2003, CommonUtility.ErrorDomains.DatabaseError, "An error occurred while executing a SQL transaction with rollback on error enabled" + ": " + dbException.Message, dbException);
+                    }
+                    else
+                    {
+                        throw new DatabaseException(2002, CommonUtility.ErrorDomains.DatabaseError, "An error occurred while executing a SQL transaction with no rollback on error enabled" + ": " + dbException.Message, dbException);
                     }
                 }
                 catch (Exception ex)
