@@ -64,8 +64,8 @@ namespace SDKCommons.Database.QueryBuilder
             {
                 int i;
                 var enumerator = (IEnumerator)null;
-                // Every map except the last gets the concatenator appended. The last map is
-                // handled after the loop so the text never ends with a dangling AND.
+                // Every written pair after the first is preceded by the concatenator, so the text
+                // never ends with a dangling AND. The last map is handled after the loop.
                 for (i = 0; i < keyValues.Count - 1; i++)
                 {
                     // Only the first key of each map is used as the column name, so the column
@@ -73,13 +73,15 @@ namespace SDKCommons.Database.QueryBuilder
                     enumerator = keyValues[i].Keys.GetEnumerator();
                     if (enumerator.MoveNext())
                     {
+                        if (placeholderString.Length > 0)
+                        {
+                            placeholderString.Append(concatenatorString).Append(" ");
+                        }
                         placeholderString.Append("[" + $"{enumerator.Current}" + "]")
                             .Append(" ")
                             .Append(operatorString)
                             .Append(" ")
                             .Append("?")
-                            .Append(" ")
-                            .Append(concatenatorString)
                             .Append(" ");
                     }
                 }
@@ -88,6 +90,10 @@ namespace SDKCommons.Database.QueryBuilder
                 enumerator = keyValues[i].Keys.GetEnumerator();
                 if (enumerator.MoveNext())
                 {
+                    if (placeholderString.Length > 0)
+                    {
+                        placeholderString.Append(concatenatorString).Append(" ");
+                    }
                     placeholderString.Append("[" + $"{enumerator.Current}" + "]")
                         .Append(" ")
                         .Append(operatorString)
