@@ -23,7 +23,7 @@ namespace SDKCommons.Exceptions
             this.ErrorCode = errorCode;
             this.Domain = domain;
             // Uses the inner exception's stack trace in place of this one; with no inner exception
-            // StackTrace returns null.
+            // StackTrace returns this exception's own stack trace.
             if (exception != null)
                 SetStackStrace(exception.StackTrace);
         }
@@ -37,7 +37,7 @@ namespace SDKCommons.Exceptions
         {
             get
             {
-                return this.stackTrace;
+                return this.stackTrace ?? base.StackTrace;
             }
         }
 
