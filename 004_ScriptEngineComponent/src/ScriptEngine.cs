@@ -13,7 +13,7 @@ namespace ScriptEngineComponent
         private JavaScriptRuntime runtime;
         private JavaScriptContext context;
         private JavaScriptSourceContext currentSourceContext = JavaScriptSourceContext.FromIntPtr(IntPtr.Zero);
-        private JavaScriptValue promiseCallback;
+        private Queue<JavaScriptValue> promiseCallbacks = new Queue<JavaScriptValue>();
         private Dictionary<string, JavaScriptValue> type2function = new Dictionary<string, JavaScriptValue>();
         /// <summary>
         /// The native-function delegates are kept in fields because Chakra holds only raw function
@@ -261,9 +261,9 @@ namespace ScriptEngineComponent
             }
             if (Native.JsSetPromiseContinuationCallback((task, state) =>
             {
-                // Only the most recent continuation is kept. RunScript drains it in a loop after
-                // each script, and any continuation that enqueues another replaces this field.
-                this.promiseCallback = task;
+                // Continuations are queued in order. RunScript drains the queue in a loop after
+                // each script, and any continuation that enqueues another adds to the queue.
+                this.promiseCallbacks.Enqueue(task);
             }, IntPtr.Zero) != JavaScriptErrorCode.NoError)
             {
                 return "failed to setup callback for ES6 Promise";
@@ -308,9 +308,9 @@ namespace ScriptEngineComponent
                 }
                 else
                 {
-                    // The prefix ends at the first occurrence of this segment's text. For "a.b"
+                    // The prefix is built from the segments up to this one. For "a.b.c"
                     // with segment "b" this gives "a.b".
-                    nameSpace = apiStr.Remove(apiStr.IndexOf(split[i]) + split[i].Length);
+                    nameSpace = string.Join(".", split, 0, i + 1);
                 }
 
                 if (!string.IsNullOrEmpty(nameSpace))
@@ -395,13 +395,12 @@ namespace ScriptEngineComponent
                     }
 
                     JavaScriptValue result;
-                    // Runs queued Promise continuations until none remain. The field is cleared
-                    // before each call so that a continuation scheduled by the callback is seen on
-                    // the next pass.
-                    while (promiseCallback.IsValid)
+                    // Runs queued Promise continuations until none remain. Each one is dequeued
+                    // before its call so that a continuation scheduled by the callback is seen on
+                    // a later pass.
+                    while (promiseCallbacks.Count > 0)
                     {
-                        JavaScriptValue callback = promiseCallback;
-                        promiseCallback = JavaScriptValue.Invalid;
+                        JavaScriptValue callback = promiseCallbacks.Dequeue();
                         Native.JsCallFunction(callback, null, 0, out result);
                     }
                     return new ScriptResult(true, value.ConvertToString().ToString(), null);
@@ -852,9 +851,9 @@ namespace ScriptEngineComponent
             {
                 string propertyName = id2PropertyName[callbackData];
                 // If the prototype is not found, FirstOrDefault yields key 0, so class 0's
-                // read-only list is checked instead.
+                // read-only list is checked instead when that class exists.
                 var classID = jsClassPrototypeMap.Where(val => val.Value.Equals(arguments[0].Prototype)).FirstOrDefault().Key;
-                if (jsClassReadOnlyPropertiesMap[classID].Contains(propertyName))
+                if (jsClassReadOnlyPropertiesMap.TryGetValue(classID, out List<string> readOnlyList) && readOnlyList.Contains(propertyName))
                 {
                     JavaScriptContext.SetException(EngineUtils.ConvertToJsObject(new LordevelExceptionInfo(1105, "TypeError", "setting a property that has only a getter")));
                     // Returning after setting the exception means the host setter is never called
