@@ -20,8 +20,8 @@ namespace IxsaRix.LogUtils
         /// <returns>the formatted string</returns>
         public static string FormatString(LogStatement statement, bool ignoreConfig)
         {
-            // TimeFormat is read from LoggerGlobals but then overwritten below, so the configured
-            // format never reaches the output.
+            // TimeFormat is read from LoggerGlobals and replaced below only when config is
+            // ignored or no format is configured.
             TimeZonePreferences timeZone = LoggerGlobals.TimeZone;
             string dateFormat = LoggerGlobals.TimeFormat;
             string TimeZoneString = "";
@@ -34,7 +34,7 @@ namespace IxsaRix.LogUtils
             }
             else
             {
-                dateFormat = "dd-MM-yyyy HH.mm.ss.fff";
+                dateFormat = string.IsNullOrEmpty(dateFormat) ? "dd-MM-yyyy HH.mm.ss.fff" : dateFormat;
             }
             DateTime timeStamp = statement.Date;
             switch (timeZone)
