@@ -18,6 +18,7 @@ namespace IxsaRix.LoggerEngine
         private List<LogStatement> logStatements;
         private Int32 numberOfStatements;
         private Int32 sizeOfAllStatements;
+        private readonly object statementsLock = new object();
         private List<ILogAccumulatorListener> listeners;      
 
         internal LogAccumulator(LoggerConfig config)
@@ -55,7 +56,7 @@ namespace IxsaRix.LoggerEngine
         /// </summary>
         internal void Flush()
         {
-            lock (logStatements)
+            lock (statementsLock)
             {
                 if (logStatements.Count == 0)
                 {
@@ -82,7 +83,7 @@ namespace IxsaRix.LoggerEngine
         /// </summary>
         private void Accumulate(LogStatement statement)
         {
-            lock (logStatements)
+            lock (statementsLock)
             {
                 logStatements.Add(statement);
                 numberOfStatements = numberOfStatements + 1;
@@ -96,8 +97,8 @@ namespace IxsaRix.LoggerEngine
             }
         }       
         /// <summary>
-        /// Replaces the list object that Flush and Accumulate lock on, so a thread already waiting
-        /// on the old list can enter while another thread holds the new one.
+        /// Replaces the list object; Flush and Accumulate lock on a separate object, so the swap
+        /// does not change which lock they take.
         /// </summary>
         private void ResetAccumulatedState()
         {
