@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Threading.Tasks;
 using IxsaRix.LogUtils;
 
 namespace IxsaRix.NetworkPersistor
@@ -29,6 +30,8 @@ namespace IxsaRix.NetworkPersistor
         private static NetworkService instance = new NetworkService();
         // static http client instance
         private static HttpClient httpClient = new HttpClient();
+        // guards the shared default headers while they are rebuilt and taken by a request
+        private static readonly object headersLock = new object();
         // call back definition
         internal delegate void CallBack(bool success, string payload);
 
@@ -65,12 +68,17 @@ namespace IxsaRix.NetworkPersistor
             HttpResponseMessage response = null;
             try
             {
-                // The headers are shared on the static client and rebuilt on each send. Concurrent
-                // sends can interleave Clear and Add, so one request may carry another's headers.
-                httpClient.DefaultRequestHeaders.Clear();
-                AddHeaders();
+                // The headers are shared on the static client and rebuilt on each send. They are
+                // rebuilt under a lock that is held until the request has taken its copy of them.
+                Task<HttpResponseMessage> sendTask;
+                lock (headersLock)
+                {
+                    httpClient.DefaultRequestHeaders.Clear();
+                    AddHeaders();
+                    sendTask = httpClient.PostAsync(UrlEncodeQueryParamsAndAddToUrl(NetworkPersistorUtils.URL), new StringContent(payload));
+                }
 
-                response = await httpClient.PostAsync(UrlEncodeQueryParamsAndAddToUrl(NetworkPersistorUtils.URL), new StringContent(payload));
+                response = await sendTask;
 
                 // Non-2xx status codes throw here, which routes them to the failure callback with
                 // the response still available for its status.
