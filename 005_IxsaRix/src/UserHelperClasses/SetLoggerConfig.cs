@@ -85,9 +85,8 @@ namespace IxsaRix.UserHelperClasses
         {
             foreach (string key in logFilterConfigList)
             {
-                // The indexer throws KeyNotFoundException when "logLevel" is absent from a
-                // non-empty section.
-                object value = config[key];
+                // A missing "logLevel" key is skipped.
+                object value = config.ContainsKey(key) ? config[key] : null;
                 if (value != null && key == "logLevel")
                 {
                     int? logLevelIndex = value.GetInteger();
@@ -114,9 +113,9 @@ namespace IxsaRix.UserHelperClasses
         {
             foreach (string key in appInfoList)
             {
-                // Every key in the list must be present and non-null, or this line throws. Blank
-                // values are skipped.
-                string value = config[key].ToString();
+                // A missing key is skipped; a present key must be non-null, or this line throws.
+                // Blank values are skipped.
+                string value = config.ContainsKey(key) ? config[key].ToString() : null;
                 if (!string.IsNullOrWhiteSpace(value))
                 {
                     switch (key)
@@ -143,9 +142,9 @@ namespace IxsaRix.UserHelperClasses
         {
             foreach (string key in accumulatorConfigList)
             {
-                // The indexer throws if either limit key is missing. Values whose text does not
+                // A missing limit key is skipped. Values whose text does not
                 // parse as an int are ignored.
-                object value = config[key];
+                object value = config.ContainsKey(key) ? config[key] : null;
                 if (value != null)
                 {
                     int? limit = value.GetInteger();
@@ -173,8 +172,8 @@ namespace IxsaRix.UserHelperClasses
         {
             foreach (string key in formatterConfigList)
             {
-                // Both format keys must be present and non-null, or this line throws.
-                string value = config[key].ToString();
+                // A missing format key is skipped; a present key must be non-null, or this line throws.
+                string value = config.ContainsKey(key) ? config[key].ToString() : null;
                 if (!string.IsNullOrWhiteSpace(value))
                 {
                     switch (key)
