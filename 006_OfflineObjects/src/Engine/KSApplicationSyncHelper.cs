@@ -67,10 +67,10 @@ namespace OfflineObjects.Engine
                 // A null options dictionary is treated as "no options": sequential mode and no
                 // per-service options.
                 options = (options == null) ? new Dictionary<string, object>() : options;
-                // The expected service names come from the setup context keys. They are used both
-                // to validate the options and as the total that
-                // ValidateSuccessAndFailureCountToInvokeCallback waits for.
-                List<string> applicationSyncObjectServiceNames = new List<string>(KSSetupManager.Instance.SetupContext.Keys);
+                // The expected service names are those of the last setup, from which the
+                // instances are built too. They are used both to validate the options and as the
+                // total that ValidateSuccessAndFailureCountToInvokeCallback waits for.
+                List<string> applicationSyncObjectServiceNames = new List<string>(KSSetupManager.Instance.ObjectServiceListContext.Keys);
                 KSOptionsHelper.AreApplicationSyncOptionsValid(options, applicationSyncObjectServiceNames);  // Validate Input Options
                 KSSyncLogger.Instance.LogTrace("Application sync options are valid");
                 // The engine is flagged before any service starts. The flag is released in the
@@ -129,6 +129,7 @@ namespace OfflineObjects.Engine
             }
             catch (KSOfflineObjectsException exception) // Suppress exception as it has no much significance, exception is sent as error response to callback
             {
+                syncEngineInstance.ApplicationSyncCompleted();
                 KSSyncLogger.Instance.LogError(exception.Message);
                 KSSyncMFUtils.InvokeFailureCallback(syncCallback, exception, TAG, "Callbacks are not provided.Application sync failed " + exception.Message);
             }
@@ -250,6 +251,10 @@ namespace OfflineObjects.Engine
             // any order, which is why the final check locks.
             foreach (string objectServiceName in objectServiceNamesList)
             {
+                if (!sdkObjectServiceInstancesMap.ContainsKey(objectServiceName))
+                {
+                    continue;
+                }
                 KSSyncLogger.Instance.LogDebug("Starting sync for object service : " + objectServiceName);
                 ObjectServiceStartSync(objectServiceName, sequenceSyncCallback);
             }
