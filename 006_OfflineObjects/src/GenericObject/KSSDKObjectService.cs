@@ -976,7 +976,7 @@ namespace OfflineObjects.GenericObject
                 int ns_index = objName.IndexOf(objn);
                 if (0 < ns_index)
                 {
-                    nsName = objName.Substring(ns_index);
+                    nsName = objName.Substring(0, ns_index - 1);
                 }
                 string odataString = KSCommonUtils.GetDollarExpandValueFromObjectOperations(KSSetupManager.Instance.ObjectMetadataForSDKObjectName(objn, nsName).Operations);
                 if(!string.IsNullOrWhiteSpace(odataString))
