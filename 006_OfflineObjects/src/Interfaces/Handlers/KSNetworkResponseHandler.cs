@@ -122,10 +122,10 @@ namespace OfflineObjects.Interfaces.Handlers
                 if (DictionaryUtility.IsNonEmptyDictionary(obj))
                 {
                     Object networkObject;
-                    if(DictionaryUtility.TryGetValue(obj as Dictionary<String, Object>, NetworkConstants.HttpResponseObject, out networkObject))
+                    if(DictionaryUtility.TryGetValue(obj as Dictionary<String, Object>, NetworkConstants.HttpResponseObject, out networkObject) && networkObject is HttpResponse)
                     {
-                        // The 'as' cast yields null for a non-HttpResponse value, so reading
-                        // StatusCode would then throw.
+                        // Only an HttpResponse value reaches here, so the 'as' cast below
+                        // yields a non-null object.
                         HttpResponse networkResponse = networkObject as HttpResponse;
                         Dictionary<String, Object> httpStatusDictionary = new Dictionary<string, object>();
                         httpStatusDictionary.Add("httpStatus", networkResponse.StatusCode);
