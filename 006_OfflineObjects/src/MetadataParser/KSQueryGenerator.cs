@@ -352,7 +352,7 @@ namespace OfflineObjects.MetadataParser
             // When no blocking change exists the subquery is NULL and ifnull turns it into
             // long.MaxValue, so "<" keeps every matching row and ">=" keeps none for that
             // condition. The LIMIT caps the result at the free slots left in the current batch.
-            var queryString = $@"SELECT * from {tablename} a where {whereConditionToIncludeIntermediateUpdateChangeType} and a.replaysequencenumber <= {lastRSNUploadPayload} and a.replaysequencenumber NOT IN ({CommaSeparatedReplaySequenceNumber(replaySequenceLookUp)}) and a.replaysequencenumber {comparatorKey} ifnull(({subQueryForGettingMinReplaySequenceNumber}), {long.MaxValue})" + appendSubQuery + $" ORDER BY a.replaysequencenumber ASC LIMIT {open_slots_num};";
+            var queryString = $@"SELECT * from {tablename} a where {whereConditionToIncludeIntermediateUpdateChangeType} and a.replaysequencenumber <= {lastRSNUploadPayload} and a.replaysequencenumber NOT IN ({CommaSeparatedReplaySequenceNumber(replaySequenceLookUp)}) and (a.replaysequencenumber {comparatorKey} ifnull(({subQueryForGettingMinReplaySequenceNumber}), {long.MaxValue})" + appendSubQuery + $") ORDER BY a.replaysequencenumber ASC LIMIT {open_slots_num};";
 
             return queryString;
         }
@@ -567,7 +567,7 @@ namespace OfflineObjects.MetadataParser
                         appendSubQuery.Append($" {orOrAndKeyWordString} a.{KSDatabaseConstants.ReplaySequenceNumber}{comparatorKey} ifnull(({subQuery}), {long.MaxValue})");
                     }
 
-                    var queryString = $@"SELECT * from {tablename} a where {whereConditionToIncludeIntermediateUpdateChangeType} and {whereConditionForChildRecords} and a.replaysequencenumber <= {lastRSNUploadPayload} and a.replaysequencenumber NOT IN ({CommaSeparatedReplaySequenceNumber(replaySequenceLookUp)}) and a.replaysequencenumber{comparatorKey} ifnull(({subQueryForGettingMinReplaySequenceNumber}), {long.MaxValue})" + appendSubQuery + $" ORDER BY a.replaysequencenumber ASC;";
+                    var queryString = $@"SELECT * from {tablename} a where {whereConditionToIncludeIntermediateUpdateChangeType} and {whereConditionForChildRecords} and a.replaysequencenumber <= {lastRSNUploadPayload} and a.replaysequencenumber NOT IN ({CommaSeparatedReplaySequenceNumber(replaySequenceLookUp)}) and (a.replaysequencenumber{comparatorKey} ifnull(({subQueryForGettingMinReplaySequenceNumber}), {long.MaxValue})" + appendSubQuery + $") ORDER BY a.replaysequencenumber ASC;";
 
                     return queryString;
                 }
