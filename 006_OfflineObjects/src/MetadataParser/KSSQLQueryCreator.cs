@@ -961,7 +961,7 @@ namespace OfflineObjects.MetadataParser
 
                     if (pkTypeValue == null)
                     {
-                        pkTypeValue = record[pkNames[i]] as string;
+                        pkTypeValue = record[pkNames[i]]?.ToString();
                     }
 
                     // A missing key is only logged. The statement is still built, with an empty or
@@ -1162,7 +1162,7 @@ namespace OfflineObjects.MetadataParser
 
                         else
                         {
-                            value = KSCommonUtils.EscapedValueFor(value.ToString());
+                            value = value.ToString();
                             valueRow.Add(value.ToString());
                         }
                         
@@ -1261,7 +1261,7 @@ namespace OfflineObjects.MetadataParser
             List<OrderedDictionary> updateColumnValueWithDataTypesMap = new List<OrderedDictionary>();
             // Only attributes with a non-null value are updated; a null in a partial update leaves
             // the stored column unchanged.
-            foreach (KSObjectAttribute attribute in metadata.Attributes)
+            foreach (KSObjectAttribute attribute in metadata.Attributes.Values)
             {
                 object valueForCol = null;
                 object value = record[attribute.Name];
@@ -1290,7 +1290,7 @@ namespace OfflineObjects.MetadataParser
 
             // The checksum column is always written, even when no user column changes.
             KSObjectAttribute checksumColumn = KSMetadataUtils.GetMetaObjectAttribute("konysynchashsum", KSObjectAttributeDataType.Text);
-            updateColumnValueWithDataTypesMap.Add(new OrderedDictionary() { { checksumColumn.Name, record.RecordMetadata.Checksum }, { checksumColumn.DataType, checksumColumn.DataType } });
+            updateColumnValueWithDataTypesMap.Add(new OrderedDictionary() { { checksumColumn.Name, record.RecordMetadata.Checksum }, { "dataType", checksumColumn.DataType } });
 
             List<OrderedDictionary> whereColumnValueWithDataTypesMap = new List<OrderedDictionary>();
             // The WHERE clause matches on every primary key attribute and keeps nulls as null
