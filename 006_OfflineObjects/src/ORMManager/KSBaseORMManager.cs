@@ -248,7 +248,7 @@ namespace OfflineObjects.ORMManager
                 {
                     if (!AreForeignKeyValuesUpdated(sdkObjectRecord, targetObjectAttributes))
                     {
-                        return true;
+                        continue;
                     }
                     if (!AreAllForeignKeyValuesSentForUpdate(sdkObjectRecord, targetObjectAttributes))
                     {
@@ -955,7 +955,7 @@ namespace OfflineObjects.ORMManager
                     KSSyncDatabaseHelper.ExecuteSelectQuery(checkAndThrowExceptionQuery);
                 if (dependentRecords?.Count > 0)
                 {
-                    if (!dependentRecords[0].ContainsValue(1))
+                    if (dependentRecords[0] != null)
                         throw new KSOfflineObjectsException(2314, "OfflineObjectsError",
                             "Non deferred operation is not allowed on this record as previous changes are in deferred and sync pending state");
                 }
