@@ -120,14 +120,18 @@ namespace OfflineObjects.ObjectModel
         /// <summary>
         /// Only objects that appear as keys in the forward map are ordered. The comparator returns
         /// 1 when the first object is a child of the second, so children sort after their parents,
-        /// and unrelated pairs compare equal.
+        /// and other pairs are ordered by their depth in the hierarchy.
         /// </summary>
         internal void SortHierarchicalDependencyMapsByParentHierarchyFirst()
         {
             OrderedHierarchicalObjectNameList = new List<string>(ForwardHierarchicalDependencyDictionary.Keys);
-            // List.Sort is not stable and this comparator only looks at direct parent/child pairs.
-            // For A to B to C, A and C compare equal, so the result is only guaranteed to respect
-            // immediate links.
+            // List.Sort is not stable, so pairs without a direct parent/child link are ordered by
+            // depth, which keeps every ancestor ahead of its descendants.
+            Dictionary<string, int> depths = new Dictionary<string, int>();
+            foreach (string objectName in OrderedHierarchicalObjectNameList)
+            {
+                depths[objectName] = HierarchyDepth(objectName, new HashSet<string>());
+            }
             OrderedHierarchicalObjectNameList.Sort((hierarchyOne, hierarchyTwo) =>
             {
                 bool isObjectOneParentOfObjectTwo = IsHierarchyTwoParent(hierarchyOne, hierarchyTwo);
@@ -143,8 +147,26 @@ namespace OfflineObjects.ObjectModel
                         return -1;
                     }
                 }
-                return 0;
+                return depths[hierarchyOne].CompareTo(depths[hierarchyTwo]);
             });
+        }
+
+        private int HierarchyDepth(string name, HashSet<string> visiting)
+        {
+            int depth = 0;
+            if (!visiting.Add(name))
+            {
+                return depth;
+            }
+            foreach (KeyValuePair<string, List<string>> entry in ForwardHierarchicalDependencyDictionary)
+            {
+                if (entry.Value.Contains(name))
+                {
+                    depth = Math.Max(depth, HierarchyDepth(entry.Key, visiting) + 1);
+                }
+            }
+            visiting.Remove(name);
+            return depth;
         }
 
         /// <summary>
