@@ -72,7 +72,7 @@ namespace OfflineObjects.Setup
         /// <summary>
         /// All tasks are registered in the map before any is started. Otherwise an early completion
         /// could match a counter against a map that is not yet full and report the run as finished
-        /// too soon. An empty service list starts no task, so no completion is ever reported.
+        /// too soon. An empty service list starts no task, so completion is reported at once.
         /// </summary>
         internal void Setup(Dictionary<string,object> options,Dictionary<string, Dictionary<string, string>> objectServicesList, KSCompletionCallback completionCallback)
 		{
@@ -98,11 +98,19 @@ namespace OfflineObjects.Setup
             {
                 objectServiceSyncTask.Start();
             }
+            if (objectServicesList.Count == 0)
+            {
+                lock (this)
+                {
+                    KSSyncEngine.Instance.SetupTaskCompleted();
+                    InvokeSetupCompletionHandler();
+                }
+            }
 		}
 
         void IntializeValuesForSetup(Dictionary<string, Dictionary<string, string>> objectServicesList,KSCompletionCallback completionCallback)
         {
-            lock (ObjectServiceSetupTaskMap)
+            lock (this)
             {
                 SetupCompletionHandler = completionCallback;
                 SetupStatus.Clear();
@@ -229,8 +237,13 @@ namespace OfflineObjects.Setup
         internal KSObjectMetadata ObjectMetadataForSDKObjectName(string name,string namespaceName)
         {
             KSObjectMetadata objectMetaData = null;
+            lock (this)
             foreach (KeyValuePair<string, KSRootMetadataObject> entry in SetupContext)
             {
+                if (!ObjectServiceListContext.ContainsKey(entry.Key))
+                {
+                    continue;
+                }
                 if (SetupContext.TryGetValue(entry.Key, out KSRootMetadataObject root))
                 {
                     // The namespace is normalised inside the loop. After the first pass it is
@@ -310,7 +323,7 @@ namespace OfflineObjects.Setup
         private KSObjectMetadata ObjectMetaDataForSDKObjectNameUtil(string objectServiceName,string name,string namespaceName)
         {
             KSObjectMetadata objectMetaData = null;
-            if (SetupContext.TryGetValue(objectServiceName, out KSRootMetadataObject root))
+            if (SetupContext.TryGetValue(objectServiceName, out KSRootMetadataObject root) && ObjectServiceListContext.ContainsKey(objectServiceName))
             {
                 namespaceName = KSCommonUtils.NormalizeNamespaceName(namespaceName);
 
