@@ -10,14 +10,13 @@ namespace OfflineObjects.SyncMFInterface
 
         internal void OnSuccess(object obj)
         {
-            // Raises Success directly; with no subscriber the event is null and this throws
-            // NullReferenceException.
-            this.Success(obj);
+            // Raises Success; with no subscriber the event is null and nothing is raised.
+            this.Success?.Invoke(obj);
         }
 
         internal void OnFailure(object e)
         {
-            this.Failure(e);
+            this.Failure?.Invoke(e);
         }
     }
 }
@@ -31,8 +30,8 @@ namespace OfflineObjects.SyncMFInterface
 
         internal void OnProgress(object obj)
         {
-            // With no SyncProgress subscriber the event is null and this call throws.
-            this.SyncProgress(obj);
+            // With no SyncProgress subscriber the event is null and nothing is raised.
+            this.SyncProgress?.Invoke(obj);
         }
     }
 }
