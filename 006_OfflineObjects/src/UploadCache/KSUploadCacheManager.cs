@@ -272,10 +272,10 @@ namespace OfflineObjects.UploadCache
                 Dictionary<string, string> queryParams = null;
                 if (DictionaryUtility.TryGetValue(contextDictionary, "queryParams", out object cacheReqQueryParams))
                 {
-                    // Json.NET deserialises nested objects as JObject, so this cast gives null
-                    // unless the converter settings yield a Dictionary<string, string>; the
-                    // request is then sent without query parameters.
-                    queryParams = cacheReqQueryParams as Dictionary<string, string>;
+                    // Json.NET deserialises nested objects as JObject, so a JObject is converted
+                    // to a Dictionary<string, string> when the converter settings do not yield one.
+                    queryParams = cacheReqQueryParams as Dictionary<string, string>
+                        ?? (cacheReqQueryParams as Newtonsoft.Json.Linq.JObject)?.ToObject<Dictionary<string, string>>();
                 }
                 KSSyncNetworkUtils.Post(url, headers, queryParams, requestBody, this, requestContextMap);
             }
