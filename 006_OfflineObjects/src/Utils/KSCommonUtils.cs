@@ -543,11 +543,11 @@ namespace OfflineObjects.Utils
             // Removes bracketed identifiers and double-quoted text first, so a name such as
             // [update] does not trip the keyword check. Single-quoted literals are left in place,
             // so 'delete' in a value is still rejected.
-            String fieldToBeReplacedRegex = @"(\[(.*?)\]|""(.*?)"")";
-            queryStringWithoutEscapedKeywordsOrStringConstants = Regex.Replace(queryStringWithoutEscapedKeywordsOrStringConstants, fieldToBeReplacedRegex, "");
+            String fieldToBeReplacedRegex = @"('(?:[^']|'')*'|\[(.*?)\]|""(.*?)"")";
+            queryStringWithoutEscapedKeywordsOrStringConstants = Regex.Replace(queryStringWithoutEscapedKeywordsOrStringConstants, fieldToBeReplacedRegex, m => m.Value.StartsWith("'") ? m.Value : "");
 
             String matchStringFoundInQueryRegex
-                    = @"(?i).*?\b(INSERT|UPDATE|DELETE|ALTER|CREATE|BEGIN|USING|DROP|PRAGMA|VACUUM|ATTACH|DETACH)\b.*?";
+                    = @"(?i).*?\b(INSERT|UPDATE|DELETE|ALTER|CREATE|BEGIN|USING|DROP|PRAGMA|VACUUM|ATTACH|DETACH|REPLACE(?!\s*\()|REINDEX|ANALYZE)\b.*?";
             if (Regex.IsMatch(queryStringWithoutEscapedKeywordsOrStringConstants, matchStringFoundInQueryRegex))
             {
                 string msg = "sqlQueryString contains keywords that alters the state of the database.";
