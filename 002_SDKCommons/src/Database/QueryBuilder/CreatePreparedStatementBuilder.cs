@@ -200,8 +200,7 @@ namespace SDKCommons.Database.QueryBuilder
             foreach (OrderedDictionary insertValue in insertValuesMap)
             {
                 currentInsertValueEnumerator = insertValue.Keys.GetEnumerator();
-                // A map with no keys adds no column, but it is still counted by
-                // BuildValuesSubstring, so the column and placeholder counts would differ.
+                // A map with no keys adds no column, and BuildValuesSubstring skips it too.
                 if (currentInsertValueEnumerator.MoveNext())
                 {
                     var currentKey = currentInsertValueEnumerator.Current;
@@ -219,9 +218,9 @@ namespace SDKCommons.Database.QueryBuilder
 
         private string BuildValuesSubstring()
         {
-            // The placeholder count is the number of maps in insertValuesMap, so it matches the
-            // column count only while every map has at least one key.
-            string placeholders = QueryBuilderUtility.GetPlaceholderStringForCount(insertValuesMap.Count);
+            // The placeholder count is the number of non-empty maps in insertValuesMap, the same
+            // maps that give the column names.
+            string placeholders = QueryBuilderUtility.GetPlaceholderStringForCount(insertValuesMap.FindAll(map => map.Count > 0).Count);
 
             return new StringBuilder("VALUES").Append(Constants.STRING_SPACE).Append("(").
             Append(placeholders).Append(")").Append(Constants.STRING_SPACE).ToString();
