@@ -312,11 +312,17 @@ namespace Sdk.Tests
                         // The server refuses a job for an object it does not know.
                         "jobs.push({ requestState: '202', requestType: false, url: " + Quote(server.BinaryJobUrl("Shelf")) + ", blobid: '14', blobname: 'cover',\n" +
                         "  params: { uploadrequest: { d: { syncobjects: [ { id: '1' } ] } } } });\n" +
+                        // A job without a URL is skipped; one without a request state is still sent.
+                        "jobs.push({ requestState: '202', requestType: false, blobid: '10', blobname: 'cover' });\n" +
+                        "jobs.push({ requestType: false, url: " + jobUrl + ", blobid: '15', blobname: 'cover', params: {} });\n" +
                         "PollingUtility.notifyToProcessJobs();\n",
                         until: "prepare-call 3", timeoutMs: 20000);
 
                     Assert.Contains("prepare-call 1", output);
-                    Assert.Contains("jobs-batch 4", output);
+                    Assert.Contains("jobs-batch 6", output);
+                    Assert.DoesNotContain("job ok 10", output);
+                    Assert.DoesNotContain("job error 10", output);
+                    Assert.Contains("job error 15", output);
                     Assert.Contains("jobs-batch 0", output);
                     Assert.Contains("prepare-call 3", output);
                     Assert.Contains("job error 12 {\"errorMessage\":\"filePath param Not send in the upload request\"}", output);

@@ -46,7 +46,7 @@ namespace Sdk.Tests.Commons
 
             var insert = PreparedStatementBuilderFactory.GetPreparedStatementForTableName("item", PreparedStatementBuilderType.Create)
                 .AddInsertValuesMap(new List<OrderedDictionary> {
-                    Column("id", 1, ObjectAttributeDataType.Integer), Column("name", "apple", ObjectAttributeDataType.Text), Column("price", 1.5, ObjectAttributeDataType.Real) })
+                    Column("id", 1, ObjectAttributeDataType.Integer), Column("name", "apple", ObjectAttributeDataType.Text), Column("price", 1.5, ObjectAttributeDataType.Real), new OrderedDictionary() })
                 .Build();
             var bulk = CommonUtility.GetBulkInsertColumnValuesBuilder(
                 new List<KeyValuePair<string, object>> {
@@ -63,8 +63,8 @@ namespace Sdk.Tests.Commons
                     Column("id", 2, ObjectAttributeDataType.Integer), Column("name", "pear2", ObjectAttributeDataType.Text), Column("price", 2.5, ObjectAttributeDataType.Real) })
                 .Build();
             var update = PreparedStatementBuilderFactory.GetPreparedStatementForTableName("item", PreparedStatementBuilderType.Update)
-                .AddUpdateColumnsMap(new List<OrderedDictionary> { Column("price", 9.0, ObjectAttributeDataType.Real) })
-                .AddWhereConditionMap(new List<OrderedDictionary> { Column("id", 1, ObjectAttributeDataType.Integer) })
+                .AddUpdateColumnsMap(new List<OrderedDictionary> { Column("price", 9.0, ObjectAttributeDataType.Real), new OrderedDictionary() })
+                .AddWhereConditionMap(new List<OrderedDictionary> { Column("id", 1, ObjectAttributeDataType.Integer), new OrderedDictionary() })
                 .Build();
             var delete = PreparedStatementBuilderFactory.GetPreparedStatementForTableName("item", PreparedStatementBuilderType.Delete)
                 .AddWhereConditionBuilder(new WhereConditionBuilder().AppendCondition(CommonUtility.GetConditionBuilderForDelete("id", ObjectAttributeDataType.Integer, 3).Build()))

@@ -106,7 +106,7 @@ namespace Sdk.Tests.Logging
             CapturingWriter console = CaptureConsole(out original);
             try
             {
-                LordevelNativeFacade.SetConfig(new LoggerConfig { OverrideConfig = true, LoggerLevel = LogLevel.INFO, StatementsLimit = 1, ActivatedPersistorList = 2 });
+                LordevelNativeFacade.SetConfig(new LoggerConfig { OverrideConfig = true, LoggerLevel = LogLevel.INFO, StatementsLimit = 1, ActivatedPersistorList = 2, TimeFormat = "yyyy/MM/dd" });
                 LordevelNativeFacade logger = new LordevelNativeFacade("ConsoleTest");
 
                 logger.LogWarning("console-" + run);
@@ -114,10 +114,11 @@ namespace Sdk.Tests.Logging
 
                 Assert.True(WaitUntil(() => console.Text.Contains("marker-" + run)), "nothing reached the console");
                 Assert.Equal(1, Count(console.Text, "console-" + run));
-                Assert.Contains("[ConsoleTest]", console.Text.Split('\n').Single(l => l.Contains("console-" + run)));
+                Assert.Matches(@"\[ConsoleTest\]\[.*\]\[\d{4}/\d\d/\d\d UTC\]", console.Text.Split('\n').Single(l => l.Contains("console-" + run)));
             }
             finally
             {
+                LordevelNativeFacade.SetConfig(new LoggerConfig { OverrideConfig = true, TimeFormat = LoggerConstants.DefaultTimeFormat });
                 Console.SetOut(original);
             }
         }

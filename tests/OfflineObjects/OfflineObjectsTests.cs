@@ -26,6 +26,7 @@ namespace Sdk.Tests
                 string output = Run(server, NewDb(), "",
                     Setup(),
                     S("tables", "OfflineObjectsFFI.ExecuteSelectQuery(\"select name from sqlite_master where type = 'table' order by name\", OK, ERR)"),
+                    S("empty", "OfflineObjectsFFI.SyncSetup({}, opts, OK, ERR)"),
                     S("again", "OfflineObjectsFFI.SyncSetup(services, opts, function () { OfflineObjectsFFI.SyncSetup(services, opts, OK, ERR); }, ERR)"));
                 Assert.Equal(0, Ok(output, "setup").GetProperty("status").GetInt32());
                 string[] tables = Names(Ok(output, "tables"), "name");
@@ -33,6 +34,8 @@ namespace Sdk.Tests
                 {
                     Assert.Contains(table, tables);
                 }
+                // A setup of no services is done at once and leaves no setup marked as running.
+                Assert.Equal(0, Ok(output, "empty").GetProperty("status").GetInt32());
                 Assert.Equal(0, Ok(output, "again").GetProperty("status").GetInt32());
                 Assert.Equal(1, server.Requests().Count(r => r.Path == "/metadata/Library"));
             }
@@ -237,9 +240,13 @@ namespace Sdk.Tests
                     S("create", "o.CreateSDKObjectRecord('Author', { name: 'Ann' }, {}, OK, ERR)"),
                     S("select", "OfflineObjectsFFI.ExecuteSelectQuery('select id, name from Author', OK, ERR)"),
                     S("drop", "OfflineObjectsFFI.ExecuteSelectQuery('drop table Author', OK, ERR)"),
+                    S("replace", "OfflineObjectsFFI.ExecuteSelectQuery(\"replace into Author(id, name) values (99, 'Zed')\", OK, ERR)"),
+                    S("quoted", "OfflineObjectsFFI.ExecuteSelectQuery(\"with x as (select '\\\"') delete from Author where '\\\"' = '\\\"'\", OK, ERR)"),
                     S("after", "OfflineObjectsFFI.ExecuteSelectQuery('select count(*) as n from Author', OK, ERR)"));
                 Assert.Equal(new[] { "Ann" }, Names(Ok(output, "select"), "name"));
                 Assert.Equal(2315, ErrCode(output, "drop"));
+                Assert.Equal(2315, ErrCode(output, "replace"));
+                Assert.Equal(2315, ErrCode(output, "quoted"));
                 Assert.Equal("1", Ok(output, "after")[0].GetProperty("n").ToString());
             }
         }

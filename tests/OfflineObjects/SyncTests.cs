@@ -133,7 +133,7 @@ namespace Sdk.Tests
                 Run(server, NewDb(), "",
                     Setup(),
                     S("sync", "s.SyncSDKObjectService('Library', {}, OK, ERR, progress)"),
-                    S("upd", "o.UpdateSDKObjectRecord('Book', { title: 'Changed' }, { primaryKeys: { id: 1 } }, OK, ERR)"),
+                    S("upd", "o.UpdateSDKObjectRecord('Book', { title: \"It's changed\" }, { primaryKeys: { id: 1 } }, OK, ERR)"),
                     S("del", "o.DeleteSDKObjectRecord('Book', { primaryKeys: { id: 3 } }, OK, ERR)"),
                     S("a", "o.CreateSDKObjectRecord('Author', { name: 'Cy' }, {}, OK, ERR)"),
                     S("up", "s.SyncSDKObjectService('Library', { syncType: 'uploadOnly' }, OK, ERR, progress)"));
@@ -146,7 +146,7 @@ namespace Sdk.Tests
                 Assert.Equal(new[] { "Ada Lovelace", "Alan Turing", "Cy" }, Names(Ok(output, "authors"), "name"));
                 JsonElement books = Ok(output, "books");
                 Assert.Equal(new[] { "1", "2" }, Names(books, "id"));
-                Assert.Equal("Changed", books[0].GetProperty("title").GetString());
+                Assert.Equal("It's changed", books[0].GetProperty("title").GetString());
                 StubRequest download = Assert.Single(server.Requests().Skip(before).Where(IsDownload));
                 Assert.Contains("delta_context", download.Body);
             }
@@ -275,6 +275,17 @@ namespace Sdk.Tests
         }
 
         [Fact]
+        public void HierarchicalUploadOrderPutsEveryParentBeforeItsDescendants()
+        {
+            var ns = new OfflineObjects.ObjectModel.KSNamespaceMetadata("ns");
+            ns.ForwardHierarchicalDependencyDictionary.Add("C", new List<string> { "D" });
+            ns.ForwardHierarchicalDependencyDictionary.Add("A", new List<string> { "B" });
+            ns.ForwardHierarchicalDependencyDictionary.Add("B", new List<string> { "C" });
+            ns.SortHierarchicalDependencyMapsByParentHierarchyFirst();
+            Assert.Equal(new[] { "A", "B", "C" }, ns.OrderedHierarchicalObjectNameList);
+        }
+
+        [Fact]
         public void ApplicationSyncRunsEveryServiceInParallelOrInSequenceWithItsOptions()
         {
             using (var server = new StubServer(SecondService))
@@ -359,7 +370,7 @@ namespace Sdk.Tests
                     Setup(),
                     S("a", "o.CreateSDKObjectRecord('Author', { name: 'Ann' }, {}, OK, ERR)"),
                     S("fail", "HttpIntegrityFFI.SetIntegrityCheck({ algo: 'SHA256', salt: 'pepper', headerName: 'X-Check', validateResp: true }); " +
-                        "o.SyncSDKObject('Author', { syncType: 'uploadOnly' }, OK, ERR, progress)"),
+                        "o.SyncSDKObject('Author', { syncType: 'uploadOnly', uploadRequestQueryParams: { tag: 'x1' } }, OK, ERR, progress)"),
                     S("again", "HttpIntegrityFFI.RemoveIntegrityCheck(); o.SyncSDKObject('Author', { syncType: 'uploadOnly' }, OK, ERR, progress)"),
                     S("read", "o.ReadSDKObjectRecord('Author', {}, OK, ERR)"));
                 Assert.Equal(2043, Err(output, "fail").GetProperty("code").GetInt32());
@@ -368,6 +379,9 @@ namespace Sdk.Tests
                 Assert.Equal(2, uploads.Count);
                 Assert.Equal(uploads[0].Body, uploads[1].Body);
                 Assert.Equal(uploads[0].Headers["X-Mivetia-RequestCacheId"], uploads[1].Headers["X-Mivetia-RequestCacheId"]);
+                // The cached request is sent again with its query params.
+                Assert.Equal("x1", uploads[0].QueryParams["tag"]);
+                Assert.Equal("x1", uploads[1].QueryParams.GetValueOrDefault("tag"));
                 Assert.Equal(new[] { "3" }, Names(Ok(output, "read"), "id"));
             }
         }

@@ -17,6 +17,7 @@ namespace Sdk.Tests
                 string message = "script log " + Guid.NewGuid().ToString("N");
                 string output = ScriptRunner.Run(@"
 LordevelJSFacade.SetConfig({
+    appInfo: { appID: 'scriptapp' },
     accumulatorConfig: { bytesLimit: 1, statementsLimit: 1 },
     persistors: [
         { type: 1, properties: { maxFileSize: 100000, maxNumberOfLogFiles: 5 } },
