@@ -93,14 +93,14 @@ namespace SDKCommons.Database
             catch (SQLiteDBException dbException)
             {
                 LoggerUtility.Instance.LogError("Failed to initialize database " + dbException.Message);
-                throw new DatabaseException(2000, CommonUtility.ErrorDomains.DatabaseError, dbException.Message, dbException);
+                throw new DatabaseException(DatabaseErrorCodes.GenericError, CommonUtility.ErrorDomains.DatabaseError, dbException.Message, dbException);
             }
             catch (Exception exception)
             {
                 LoggerUtility.Instance.LogError("Failed to initialize database " + exception.Message);
                 // Any other failure is reported as 2000 without the inner exception; only its
                 // message reaches the log.
-                throw new DatabaseException(2000, CommonUtility.ErrorDomains.DatabaseError, "An error occurred in the database layer");
+                throw new DatabaseException(DatabaseErrorCodes.GenericError, CommonUtility.ErrorDomains.DatabaseError, "An error occurred in the database layer");
             }
         }
 
@@ -133,7 +133,7 @@ namespace SDKCommons.Database
             if (string.IsNullOrWhiteSpace(rawQuery))
             {
                 LoggerUtility.Instance.LogError("Raw query sent is either null or empty");
-                throw new DatabaseException(2000, CommonUtility.ErrorDomains.DatabaseError, "Raw query sent is either null or empty");
+                throw new DatabaseException(DatabaseErrorCodes.GenericError, CommonUtility.ErrorDomains.DatabaseError, "Raw query sent is either null or empty");
             }
 
             try
@@ -145,7 +145,7 @@ namespace SDKCommons.Database
             catch (SQLiteDBException dbException)
             {
                 LoggerUtility.Instance.LogError("Failed to execute select query " + dbException.Message);
-                throw new DatabaseException(2001, CommonUtility.ErrorDomains.DatabaseError, "An error occurred while executing select query" + ": " + dbException.Message, dbException);
+                throw new DatabaseException(DatabaseErrorCodes.SelectQueryFailed, CommonUtility.ErrorDomains.DatabaseError, "An error occurred while executing select query" + ": " + dbException.Message, dbException);
             }
         }
 
@@ -165,7 +165,7 @@ namespace SDKCommons.Database
             catch (SQLiteDBException dbException)
             {
                 LoggerUtility.Instance.LogError("Failed to execute select prepared statement query " + dbException.Message);
-                throw new DatabaseException(2001, CommonUtility.ErrorDomains.DatabaseError, "An error occurred while executing select query" + ": " + dbException.Message, dbException);
+                throw new DatabaseException(DatabaseErrorCodes.SelectQueryFailed, CommonUtility.ErrorDomains.DatabaseError, "An error occurred while executing select query" + ": " + dbException.Message, dbException);
             }
         }
 
@@ -180,7 +180,7 @@ namespace SDKCommons.Database
             if (string.IsNullOrWhiteSpace(rawQuery))
             {
                 LoggerUtility.Instance.LogError("Raw query sent is either null or empty");
-                throw new DatabaseException(2000, CommonUtility.ErrorDomains.DatabaseError, "Raw query sent is either null or empty");
+                throw new DatabaseException(DatabaseErrorCodes.GenericError, CommonUtility.ErrorDomains.DatabaseError, "Raw query sent is either null or empty");
             }
 
             try
@@ -194,7 +194,7 @@ namespace SDKCommons.Database
             catch (SQLiteDBException dbException)
             {
                 LoggerUtility.Instance.LogError("Failed to execute raw query " + dbException.Message);
-                throw new DatabaseException(2002, CommonUtility.ErrorDomains.DatabaseError, "An error occurred while executing a SQL transaction with no rollback on error enabled" + ": " + dbException.Message, dbException);
+                throw new DatabaseException(DatabaseErrorCodes.TransactionWithNoRollbackOnErrorFailed, CommonUtility.ErrorDomains.DatabaseError, "An error occurred while executing a SQL transaction with no rollback on error enabled" + ": " + dbException.Message, dbException);
             }
         }
 
@@ -228,13 +228,13 @@ namespace SDKCommons.Database
                 catch (SQLiteDBException dbException)
                 {
                     LoggerUtility.Instance.LogError("Failed to execute query " + dbException.Message);
-                    throw new DatabaseException(2003, CommonUtility.ErrorDomains.DatabaseError, "An error occurred while executing a SQL transaction with rollback on error enabled" + ": " + dbException.Message, dbException);
+                    throw new DatabaseException(DatabaseErrorCodes.TransactionWithRollbackOnErrorFailed, CommonUtility.ErrorDomains.DatabaseError, "An error occurred while executing a SQL transaction with rollback on error enabled" + ": " + dbException.Message, dbException);
                 }
             }
             else
             {
                 LoggerUtility.Instance.LogError("Raw query sent is either null or empty");
-                throw new DatabaseException(2000, CommonUtility.ErrorDomains.DatabaseError, "Raw query sent is either null or empty");
+                throw new DatabaseException(DatabaseErrorCodes.GenericError, CommonUtility.ErrorDomains.DatabaseError, "Raw query sent is either null or empty");
             }
         }
 
@@ -276,11 +276,11 @@ namespace SDKCommons.Database
                     // single-call methods use.
                     if (rollbackOnError)
                     {
-                        throw new DatabaseException(2003, CommonUtility.ErrorDomains.DatabaseError, "An error occurred while executing a SQL transaction with rollback on error enabled" + ": " + dbException.Message, dbException);
+                        throw new DatabaseException(DatabaseErrorCodes.TransactionWithRollbackOnErrorFailed, CommonUtility.ErrorDomains.DatabaseError, "An error occurred while executing a SQL transaction with rollback on error enabled" + ": " + dbException.Message, dbException);
                     }
                     else
                     {
-                        throw new DatabaseException(2002, CommonUtility.ErrorDomains.DatabaseError, "An error occurred while executing a SQL transaction with no rollback on error enabled" + ": " + dbException.Message, dbException);
+                        throw new DatabaseException(DatabaseErrorCodes.TransactionWithNoRollbackOnErrorFailed, CommonUtility.ErrorDomains.DatabaseError, "An error occurred while executing a SQL transaction with no rollback on error enabled" + ": " + dbException.Message, dbException);
                     }
                 }
                 catch (Exception ex)
@@ -312,7 +312,7 @@ namespace SDKCommons.Database
             catch (SQLiteDBException dbException)
             {
                 LoggerUtility.Instance.LogError("Failed to execute prepared statement query " + dbException.Message);
-                throw new DatabaseException(2003, CommonUtility.ErrorDomains.DatabaseError, "An error occurred while executing a SQL transaction with rollback on error enabled" + ": " + dbException.Message, dbException);
+                throw new DatabaseException(DatabaseErrorCodes.TransactionWithRollbackOnErrorFailed, CommonUtility.ErrorDomains.DatabaseError, "An error occurred while executing a SQL transaction with rollback on error enabled" + ": " + dbException.Message, dbException);
             }
         }
 
@@ -344,7 +344,7 @@ namespace SDKCommons.Database
             catch (SQLiteDBException dbException)
             {
                 LoggerUtility.Instance.LogError("Failed to execute prepared statement query " + dbException.Message);
-                throw new DatabaseException(2003, CommonUtility.ErrorDomains.DatabaseError, "An error occurred while executing a SQL transaction with rollback on error enabled" + ": " + dbException.Message, dbException);
+                throw new DatabaseException(DatabaseErrorCodes.TransactionWithRollbackOnErrorFailed, CommonUtility.ErrorDomains.DatabaseError, "An error occurred while executing a SQL transaction with rollback on error enabled" + ": " + dbException.Message, dbException);
             }
         }
 
@@ -383,11 +383,11 @@ namespace SDKCommons.Database
                     // single-call methods use.
                     if (rollbackOnError)
                     {
-                        throw new DatabaseException(2003, CommonUtility.ErrorDomains.DatabaseError, "An error occurred while executing a SQL transaction with rollback on error enabled" + ": " + dbException.Message, dbException);
+                        throw new DatabaseException(DatabaseErrorCodes.TransactionWithRollbackOnErrorFailed, CommonUtility.ErrorDomains.DatabaseError, "An error occurred while executing a SQL transaction with rollback on error enabled" + ": " + dbException.Message, dbException);
                     }
                     else
                     {
-                        throw new DatabaseException(2002, CommonUtility.ErrorDomains.DatabaseError, "An error occurred while executing a SQL transaction with no rollback on error enabled" + ": " + dbException.Message, dbException);
+                        throw new DatabaseException(DatabaseErrorCodes.TransactionWithNoRollbackOnErrorFailed, CommonUtility.ErrorDomains.DatabaseError, "An error occurred while executing a SQL transaction with no rollback on error enabled" + ": " + dbException.Message, dbException);
                     }
                 }
                 catch (Exception ex)

@@ -30,7 +30,7 @@ namespace SDKCommons.Database
                 else if (dbEncryptionKey.GetType() != typeof(string))
                 {
                     LoggerUtility.Instance.LogFatal("Encryption key sent is not of type string");
-                    throw new DatabaseException(2475, ErrorDomains.DatabaseError, "Database encryption passphrase must be of type string");
+                    throw new DatabaseException(DatabaseErrorCodes.SyncInvalidEncryptionKey, ErrorDomains.DatabaseError, "Database encryption passphrase must be of type string");
                 }
                 validOptionsFound = true;
             }
