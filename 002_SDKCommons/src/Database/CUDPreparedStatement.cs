@@ -34,7 +34,7 @@ namespace SDKCommons.Database
         {
             var message = "getStringValuesArray shouldn't be called on CUDPreparedStatement instance";
             LoggerUtility.Instance.LogError(message);
-            throw new DatabaseException(2902, CommonUtility.ErrorDomains.DatabaseError, String.Format("{0}: {1}", "An error occurred while building queries", message));
+            throw new DatabaseException(DatabaseErrorCodes.InternalGenericQueryBuilderErrorCode, CommonUtility.ErrorDomains.DatabaseError, String.Format("{0}: {1}", "An error occurred while building queries", message));
         }
 
         public override List<KeyValuePair<SQLDataType, object>> GetValues()
@@ -54,7 +54,7 @@ namespace SDKCommons.Database
         {
             var message = "setStringValuesArray shouldn't be called on CUDPreparedStatement instance";
             LoggerUtility.Instance.LogError(message);
-            throw new DatabaseException(2902, CommonUtility.ErrorDomains.DatabaseError, String.Format("{0}: {1}", "An error occurred while building queries", message));
+            throw new DatabaseException(DatabaseErrorCodes.InternalGenericQueryBuilderErrorCode, CommonUtility.ErrorDomains.DatabaseError, String.Format("{0}: {1}", "An error occurred while building queries", message));
         }
 
         /// <summary>

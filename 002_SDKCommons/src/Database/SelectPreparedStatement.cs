@@ -63,7 +63,7 @@ namespace SDKCommons.Database
             Logger.LoggerUtility.Instance.LogError("getValues shouldn\'t be called on SelectPreparedStatement instance");
             // Select statements keep only string values, so typed access always fails with 2902
             // after logging.
-            throw new DatabaseException(2902, ErrorDomains.DatabaseError, "An error occurred while building queries" + ": getValues shouldn\'t be called on SelectPreparedStatement instance");
+            throw new DatabaseException(DatabaseErrorCodes.InternalGenericQueryBuilderErrorCode, ErrorDomains.DatabaseError, "An error occurred while building queries" + ": getValues shouldn\'t be called on SelectPreparedStatement instance");
         }
 
         /// <summary>
@@ -92,7 +92,7 @@ namespace SDKCommons.Database
             // this method shouldn't be called on this class
             Logger.LoggerUtility.Instance.LogError("setValuesArray shouldn\'t be called on SelectPreparedStatement instance");
             // Always throws 2902 so typed values can never be set on a select statement.
-            throw new DatabaseException(2902, ErrorDomains.DatabaseError, "An error occurred while building queries" + ": setValuesArray shouldn\'t be called on SelectPreparedStatement instance");
+            throw new DatabaseException(DatabaseErrorCodes.InternalGenericQueryBuilderErrorCode, ErrorDomains.DatabaseError, "An error occurred while building queries" + ": setValuesArray shouldn\'t be called on SelectPreparedStatement instance");
         }
     }
 }

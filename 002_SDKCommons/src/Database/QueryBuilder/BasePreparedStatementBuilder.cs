@@ -152,7 +152,7 @@ namespace SDKCommons.Database.QueryBuilder
                     {
                         string errorMsg = "An element in the List is null or not an instance of OrderedDictionary";
                         LoggerUtility.Instance.LogError(errorMsg);
-                        throw new DatabaseException(2900, ErrorDomains.DatabaseError, "Validation failed in prepared statement builder: " + errorMsg);
+                        throw new DatabaseException(DatabaseErrorCodes.InternalInvalidInputErrorCode, ErrorDomains.DatabaseError, "Validation failed in prepared statement builder: " + errorMsg);
                     }
                 }
             }
@@ -166,7 +166,7 @@ namespace SDKCommons.Database.QueryBuilder
             {
                 string errorMsg = "List is null or empty or not an instance of List";
                 LoggerUtility.Instance.LogError(errorMsg);
-                throw new DatabaseException(2900, ErrorDomains.DatabaseError, "Validation failed in prepared statement builder: " + errorMsg);
+                throw new DatabaseException(DatabaseErrorCodes.InternalInvalidInputErrorCode, ErrorDomains.DatabaseError, "Validation failed in prepared statement builder: " + errorMsg);
             }
 
             int i = 0;
@@ -176,7 +176,7 @@ namespace SDKCommons.Database.QueryBuilder
                 {
                     string errorMsg = "An element in the List is null or not an instance of OrderedDictionary";
                     LoggerUtility.Instance.LogError(errorMsg);
-                    throw new DatabaseException(2900, ErrorDomains.DatabaseError, "Validation failed in prepared statement builder: " + errorMsg);
+                    throw new DatabaseException(DatabaseErrorCodes.InternalInvalidInputErrorCode, ErrorDomains.DatabaseError, "Validation failed in prepared statement builder: " + errorMsg);
                 }
 
                 // Empty maps are allowed as long as at least one map has content, because empty
@@ -191,7 +191,7 @@ namespace SDKCommons.Database.QueryBuilder
             {
                 string errorMsg = "All OrderedDictionaries in the list are empty";
                 LoggerUtility.Instance.LogError(errorMsg);
-                throw new DatabaseException(2900, ErrorDomains.DatabaseError, "Validation failed in prepared statement builder: " + errorMsg);
+                throw new DatabaseException(DatabaseErrorCodes.InternalInvalidInputErrorCode, ErrorDomains.DatabaseError, "Validation failed in prepared statement builder: " + errorMsg);
             }
         }
 
@@ -205,7 +205,7 @@ namespace SDKCommons.Database.QueryBuilder
                     {
                         string errorMsg = "An element in projection columns is null or not an instance of string";
                         LoggerUtility.Instance.LogError(errorMsg);
-                        throw new DatabaseException(2900, ErrorDomains.DatabaseError, "Validation failed in prepared statement builder: " + errorMsg);
+                        throw new DatabaseException(DatabaseErrorCodes.InternalInvalidInputErrorCode, ErrorDomains.DatabaseError, "Validation failed in prepared statement builder: " + errorMsg);
                     }
                 }
             }            

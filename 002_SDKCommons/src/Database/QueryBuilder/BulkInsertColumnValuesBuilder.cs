@@ -46,7 +46,7 @@ namespace SDKCommons.Database.QueryBuilder
             {
                 errorMsg = "Columns cannot be null or empty";
                 LoggerUtility.Instance.LogError(errorMsg);
-                throw new DatabaseException(2902, ErrorDomains.DatabaseError, errorMsg);
+                throw new DatabaseException(DatabaseErrorCodes.InternalGenericQueryBuilderErrorCode, ErrorDomains.DatabaseError, errorMsg);
             }
 
             foreach (var column in columns)
@@ -57,7 +57,7 @@ namespace SDKCommons.Database.QueryBuilder
                 {
                     errorMsg = "Column datatype pair or column name or datatype cannot be null or empty";
                     LoggerUtility.Instance.LogError(errorMsg);
-                    throw new DatabaseException(2902, ErrorDomains.DatabaseError, errorMsg);
+                    throw new DatabaseException(DatabaseErrorCodes.InternalGenericQueryBuilderErrorCode, ErrorDomains.DatabaseError, errorMsg);
                 }
             }
         }
@@ -69,7 +69,7 @@ namespace SDKCommons.Database.QueryBuilder
             {
                 errorMsg = "List of values cannot be NULL or empty.";
                 LoggerUtility.Instance.LogError(errorMsg);
-                throw new DatabaseException(2902, ErrorDomains.DatabaseError, errorMsg);
+                throw new DatabaseException(DatabaseErrorCodes.InternalGenericQueryBuilderErrorCode, ErrorDomains.DatabaseError, errorMsg);
             }
 
             foreach(var item in values)
@@ -78,7 +78,7 @@ namespace SDKCommons.Database.QueryBuilder
                 {
                     errorMsg = "List of values cannot be NULL or empty.";
                     LoggerUtility.Instance.LogError(errorMsg);
-                    throw new DatabaseException(2902, ErrorDomains.DatabaseError, errorMsg);
+                    throw new DatabaseException(DatabaseErrorCodes.InternalGenericQueryBuilderErrorCode, ErrorDomains.DatabaseError, errorMsg);
                 }
 
                 // Each row must match the column count. Otherwise the placeholders and the
@@ -87,7 +87,7 @@ namespace SDKCommons.Database.QueryBuilder
                 {
                     errorMsg = "Column names and values should have equal number of elements.";
                     LoggerUtility.Instance.LogError(errorMsg);
-                    throw new DatabaseException(2902, ErrorDomains.DatabaseError, errorMsg);
+                    throw new DatabaseException(DatabaseErrorCodes.InternalGenericQueryBuilderErrorCode, ErrorDomains.DatabaseError, errorMsg);
                 }
             }
         }

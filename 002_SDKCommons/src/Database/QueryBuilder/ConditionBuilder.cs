@@ -79,7 +79,7 @@ namespace SDKCommons.Database.QueryBuilder
             {
                 string errorMsg = "ColumnName or Operator cannot be null for a condition.";
                 LoggerUtility.Instance.LogError(errorMsg);
-                throw new DatabaseException(2902, ErrorDomains.DatabaseError, errorMsg);
+                throw new DatabaseException(DatabaseErrorCodes.InternalGenericQueryBuilderErrorCode, ErrorDomains.DatabaseError, errorMsg);
             }
 
             ValidateValues();
@@ -98,7 +98,7 @@ namespace SDKCommons.Database.QueryBuilder
             {
                 errorMsg = "Provided values for the condition cannot be null/empty.";
                 LoggerUtility.Instance.LogError(errorMsg);
-                throw new DatabaseException(2902, ErrorDomains.DatabaseError, errorMsg);
+                throw new DatabaseException(DatabaseErrorCodes.InternalGenericQueryBuilderErrorCode, ErrorDomains.DatabaseError, errorMsg);
             }
 
             foreach (var value in Values)
@@ -107,7 +107,7 @@ namespace SDKCommons.Database.QueryBuilder
                 {
                     errorMsg = "Pair sent as a value for a condition cannot be null.";
                     LoggerUtility.Instance.LogError(errorMsg);
-                    throw new DatabaseException(2902, ErrorDomains.DatabaseError, errorMsg);
+                    throw new DatabaseException(DatabaseErrorCodes.InternalGenericQueryBuilderErrorCode, ErrorDomains.DatabaseError, errorMsg);
                 }
 
                 // Rejects pair types that are not defined SQLDataType members, such as cast
@@ -116,7 +116,7 @@ namespace SDKCommons.Database.QueryBuilder
                 {
                     errorMsg = "Datatype sent in the pair of provided values cannot be null.";
                     LoggerUtility.Instance.LogError(errorMsg);
-                    throw new DatabaseException(2902, ErrorDomains.DatabaseError, errorMsg);
+                    throw new DatabaseException(DatabaseErrorCodes.InternalGenericQueryBuilderErrorCode, ErrorDomains.DatabaseError, errorMsg);
                 }
             }
         }

@@ -165,7 +165,7 @@ namespace SDKCommons.Database.QueryBuilder
                 LoggerUtility.Instance.LogError(message);
                 // Any other failure is wrapped as database error 2902 and the original exception
                 // is kept as the inner exception.
-                throw new DatabaseException(2902, ErrorDomains.DatabaseError,
+                throw new DatabaseException(DatabaseErrorCodes.InternalGenericQueryBuilderErrorCode, ErrorDomains.DatabaseError,
                         $"An error occurred while building queries: {e.Message}", e);
             }
             return statement;

@@ -119,7 +119,7 @@ namespace SDKCommons.Database.QueryBuilder
                 LoggerUtility.Instance.LogError(message);
                 // Other failures are wrapped as database error 2902 with the original exception
                 // kept as the inner exception.
-                throw new DatabaseException(2902, ErrorDomains.DatabaseError,
+                throw new DatabaseException(DatabaseErrorCodes.InternalGenericQueryBuilderErrorCode, ErrorDomains.DatabaseError,
                         $"An error occurred while building queries: {e.Message}", e);
             }
 

@@ -40,7 +40,7 @@ namespace SDKCommons.Database.QueryBuilder
                 default:
                     string message = "Wrong Action Type is sent to PreparedStatementBuilderFactory";
                     LoggerUtility.Instance.LogError(message);
-                    throw new DatabaseException(2901, ErrorDomains.DatabaseError, message);
+                    throw new DatabaseException(DatabaseErrorCodes.InternalInvalidActionTypeSentToQueryBuilderFactoryErrorCode, ErrorDomains.DatabaseError, message);
             }
         }
     }

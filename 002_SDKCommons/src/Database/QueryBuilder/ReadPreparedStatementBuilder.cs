@@ -165,7 +165,7 @@ namespace SDKCommons.Database.QueryBuilder
             {
                 string message = ("Building of query failed: Error :" + e.ToString());
                 LoggerUtility.Instance.LogError(message);
-                throw new DatabaseException(2902, ErrorDomains.DatabaseError,
+                throw new DatabaseException(DatabaseErrorCodes.InternalGenericQueryBuilderErrorCode, ErrorDomains.DatabaseError,
                         $"An error occurred while building queries: {e.Message}", e);
             }
             return statement;
@@ -182,7 +182,7 @@ namespace SDKCommons.Database.QueryBuilder
                 {
                     string message = "An element in the List is null or not an instance of Dictionary";
                     LoggerUtility.Instance.LogError(message);
-                    throw new DatabaseException(2900, ErrorDomains.DatabaseError,
+                    throw new DatabaseException(DatabaseErrorCodes.InternalInvalidInputErrorCode, ErrorDomains.DatabaseError,
                         $"Validation failed in prepared statement builder: {message}");
                 }
             }
