@@ -30,7 +30,7 @@ namespace IxsaRix.UserHelperClasses
                 }
                 else
                 {
-                    bytesLimit = 5120;
+                    bytesLimit = LoggerConstants.DefaultSizeOfLogsInMemory;
                 }
             }
         }
@@ -49,7 +49,7 @@ namespace IxsaRix.UserHelperClasses
                 }
                 else
                 {
-                    statementsLimit = 20;
+                    statementsLimit = LoggerConstants.DefaultCountOfLogsInMemory;
                 }
             }
         }
@@ -113,11 +113,11 @@ namespace IxsaRix.UserHelperClasses
         /// <summary>
         /// holds the bytes limit to the accumulator
         /// </summary>
-        private int? bytesLimit = 5120;
+        private int? bytesLimit = LoggerConstants.DefaultSizeOfLogsInMemory;
         /// <summary>
         /// holds the statements limit
         /// </summary>
-        private int? statementsLimit = 20;
+        private int? statementsLimit = LoggerConstants.DefaultCountOfLogsInMemory;
 
     }
 
