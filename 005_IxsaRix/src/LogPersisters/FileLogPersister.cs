@@ -198,7 +198,7 @@ namespace IxsaRix.LogPersisters
 
             // Default size when none is configured: 10240, counted in the same units as the
             // characters tallied in FormatAndPersist.
-            return 10240;
+            return LoggerConstants.DefaultMaxLogfileSizeBytes;
         }
     }
 }
