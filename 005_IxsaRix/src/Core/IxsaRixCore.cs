@@ -27,7 +27,7 @@ namespace IxsaRix.Core
         /// level value is at or above this number. With the starting value of 127, only levels
         /// whose enum value is at least 127 pass until something lowers it.
         /// </summary>
-        public static int logLevel = 127;
+        public static int logLevel = LoggerConstants.MaxLogLevelValue;
 
         IxsaRixCore()
         {

@@ -19,7 +19,7 @@ namespace IxsaRix.LoggerEngine
         {            
             // Default level 127, mirrored into the core right away so both hold the same value
             // before any config is read.
-            this.logLevel = 127;
+            this.logLevel = LoggerConstants.MaxLogLevelValue;
             IxsaRixCore.logLevel = this.logLevel;
             filterlisteners = new List<ILogFilterListener>();
         }
