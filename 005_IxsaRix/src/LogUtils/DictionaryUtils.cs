@@ -108,22 +108,22 @@ namespace IxsaRix.LogUtils
 
         public static bool GetOptionValueOrDefaultForGivenKey(IDictionary<string, object> options, string key, bool defaultValue)
         {
-            bool isPreferLocalRackSet = defaultValue;
+            bool actualValue = defaultValue;
 
             if (options != null && options.ContainsKey(key))
             {
                 try
                 {
                     // A value that fails to parse, or is null, falls back to defaultValue.
-                    isPreferLocalRackSet = Boolean.Parse(options[key].ToString());
+                    actualValue = Boolean.Parse(options[key].ToString());
                 }
                 catch
                 {
-                    isPreferLocalRackSet = defaultValue;
+                    actualValue = defaultValue;
                 }
             }
 
-            return isPreferLocalRackSet;
+            return actualValue;
         }
 
         public static bool TryGetValue<T,U>(IDictionary dictionary, T key, out U value)
