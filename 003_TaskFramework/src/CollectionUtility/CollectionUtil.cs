@@ -131,7 +131,7 @@ namespace CollectionUtility
 
         public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator()
         {
-            return (IEnumerator<KeyValuePair<TKey, TValue>>)this.originalDictionary.GetEnumerator();
+            return this.originalDictionary.GetEnumerator();
         }
 
         public bool TryGetValue(TKey key, out TValue value)
@@ -173,7 +173,7 @@ namespace CollectionUtility
             // null value makes Equals throw.
             if (this.originalDictionary.ContainsKey(item.Key))
             {
-                return this.originalDictionary[item.Key].Equals((object)(TValue)item.Value);
+                return this.originalDictionary[item.Key].Equals(item.Value);
             }
             return false;
         }
@@ -190,7 +190,7 @@ namespace CollectionUtility
 
         IEnumerator IEnumerable.GetEnumerator()
         {
-            return (IEnumerator)this.originalDictionary.GetEnumerator();
+            return this.originalDictionary.GetEnumerator();
         }
     }
 
@@ -225,12 +225,12 @@ namespace CollectionUtility
 
         public IEnumerator<T> GetEnumerator()
         {
-            return (IEnumerator<T>)this.originalList.GetEnumerator();
+            return this.originalList.GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
         {
-            return (IEnumerator)this.originalList.GetEnumerator();
+            return this.originalList.GetEnumerator();
         }
 
         /// <summary>
@@ -238,7 +238,7 @@ namespace CollectionUtility
         /// </summary>
         public List<T> GetMutableCopy()
         {
-            return new List<T>((IEnumerable<T>)this.originalList);
+            return new List<T>(this.originalList);
         }
     }
 }
