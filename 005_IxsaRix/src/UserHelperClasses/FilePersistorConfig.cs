@@ -37,7 +37,7 @@ namespace IxsaRix.UserHelperClasses
             }
             set
             {
-                DictionaryUtils.AddOrUpdateDictionary(_properties, "maxNumberOfLogFiles", (object)value);
+                DictionaryUtils.AddOrUpdateDictionary(_properties, "maxNumberOfLogFiles", value);
             }
         }
 
@@ -53,7 +53,7 @@ namespace IxsaRix.UserHelperClasses
             }
             set
             {
-                DictionaryUtils.AddOrUpdateDictionary(_properties, "maxFileSize", (object)value);
+                DictionaryUtils.AddOrUpdateDictionary(_properties, "maxFileSize", value);
             }
         }
     }

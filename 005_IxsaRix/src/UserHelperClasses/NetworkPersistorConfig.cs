@@ -35,7 +35,7 @@ namespace IxsaRix.UserHelperClasses
             }
             set
             {
-                DictionaryUtils.AddOrUpdateDictionary(_properties, "URL", (object)value);
+                DictionaryUtils.AddOrUpdateDictionary(_properties, "URL", value);
             }
         }
 
@@ -51,7 +51,7 @@ namespace IxsaRix.UserHelperClasses
             }
             set
             {
-                DictionaryUtils.AddOrUpdateDictionary(_properties, "maxBufferSize", (object)value);
+                DictionaryUtils.AddOrUpdateDictionary(_properties, "maxBufferSize", value);
             }
         }
 
@@ -69,7 +69,7 @@ namespace IxsaRix.UserHelperClasses
             }
             set
             {
-                DictionaryUtils.AddOrUpdateDictionary(_properties, "mockNetworkCalls", (object)value);
+                DictionaryUtils.AddOrUpdateDictionary(_properties, "mockNetworkCalls", value);
             }
         }
     }
