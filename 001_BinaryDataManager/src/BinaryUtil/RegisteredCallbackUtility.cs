@@ -11,11 +11,11 @@ namespace BinaryDataManager.BinaryUtil
         /// <summary>
         /// Null until the scripting layer registers a handler; getters return null in that case.
         /// </summary>
-        public static volatile IJSFunction prepareJobs_ = (IJSFunction)null;
-        public static volatile IJSFunction getJobs_ = (IJSFunction)null;
-        public static volatile IJSFunction universalSucessCallback_ = (IJSFunction)null;
-        public static volatile IJSFunction universalErrorCallback_ = (IJSFunction)null;
-        public static volatile RegisteredCallbackUtility callBackUtility_ = (RegisteredCallbackUtility)null;
+        public static volatile IJSFunction prepareJobs_ = null;
+        public static volatile IJSFunction getJobs_ = null;
+        public static volatile IJSFunction universalSucessCallback_ = null;
+        public static volatile IJSFunction universalErrorCallback_ = null;
+        public static volatile RegisteredCallbackUtility callBackUtility_ = null;
        
         /// <summary>
         /// Creates one shared instance on first access to the type; all handlers are static, so it
