@@ -817,7 +817,7 @@ namespace BinaryDataManager.Manager
                 // output context, or the indexer throws.
                 if (((List<System.Exception>)task.ErrorContext["ErrorContext"]).Count == 0)
                 {
-                    BinaryLogger.getSharedInstance.LogTrace("[BinaryDataManager postProcess] outputContext for download " + (ReadOnlyDictionary<String, Object>)(task.OutputContext), "D:\\jenkinsSDK\\workspace\\mBaaS-Windows-Native-Binary\\mbaas_sdk_windows\\BinaryDataManager\\BinaryDataManager\\Manager\\BinaryDataManager.cs", nameof(postProcess), 827);
+                    BinaryLogger.getSharedInstance.LogTrace("[BinaryDataManager postProcess] outputContext for download " + task.OutputContext, "D:\\jenkinsSDK\\workspace\\mBaaS-Windows-Native-Binary\\mbaas_sdk_windows\\BinaryDataManager\\BinaryDataManager\\Manager\\BinaryDataManager.cs", nameof(postProcess), 827);
                     String filePath = task.OutputContext[BinaryConstants.FILE_PATH].ToString();
                     downloadCompleteHandler.Invoke(blobId, true, filePath, null);
                 }
