@@ -181,7 +181,7 @@ namespace SDKCommons.Database.QueryBuilder
 
                 // Empty maps are allowed as long as at least one map has content, because empty
                 // maps add no column and no value.
-                if ((map as OrderedDictionary).Count != 0)
+                if (map.Count != 0)
                 {
                     i++;
                 }
