@@ -145,10 +145,10 @@ namespace SDKCommons.Network
 
             if (response.Headers.ContainsKey(headerName))
             {
-                string uniqueRandomString = (DictionaryUtility.GetValueForKey(request.Headers, headerName) as String).Split(';')[0];
+                string uniqueRandomString = DictionaryUtility.GetValueForKey(request.Headers, headerName).Split(';')[0];
                 String integrityStringForResponse = MessageIntegrityHelper.GenerateCheckSumForData(responseData, uniqueRandomString, NetworkExchangeType.Response, MessageIntegrityManager.PropertiesForIntegrityCheck);
 
-                string[] headerKeys = DictionaryUtility.GetValueForKey(response.Headers, headerName) as string[];
+                string[] headerKeys = DictionaryUtility.GetValueForKey(response.Headers, headerName);
                 if (headerKeys != null && headerKeys.Length > 0)
                 {
                     if (headerKeys[0].Equals(integrityStringForResponse))
