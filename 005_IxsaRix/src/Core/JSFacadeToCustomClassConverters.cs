@@ -108,7 +108,7 @@ namespace IxsaRix.Core
                     if (bufferSize != null) {
                         Int32? bufferSizeNullable = CustomClassTypeConvertor.GetInteger(bufferSize);
                         if(bufferSizeNullable != null){
-                            networkPersistorConfig.BufferSize = (Int32?)bufferSizeNullable;
+                            networkPersistorConfig.BufferSize = bufferSizeNullable;
                         }
                     }
                     Object shouldMockObject = null;
