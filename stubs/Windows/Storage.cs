@@ -132,7 +132,7 @@ namespace Windows.Storage
                 {
                     files.Add(new StorageFile(file));
                 }
-                return (IReadOnlyList<StorageFile>)files;
+                return files;
             });
         }
 
