@@ -327,7 +327,7 @@ namespace TaskFramework.Core
 
                     // The event carries the live context dictionaries, not copies, so listeners
                     // see later changes.
-                    TaskEvent Tevent = new TaskEvent(this, previousState, currentState, taskContext);
+                    TaskEvent taskEvent = new TaskEvent(this, previousState, currentState, taskContext);
 
                     foreach (ITaskListener listener in listeners)
                     {
@@ -336,7 +336,7 @@ namespace TaskFramework.Core
                         // own listener.
                         ThreadPool.QueueUserWorkItem((message) =>
                         {
-                            currentListener.TaskEventReceived(Tevent);
+                            currentListener.TaskEventReceived(taskEvent);
                         });
                     }
                 }                    
