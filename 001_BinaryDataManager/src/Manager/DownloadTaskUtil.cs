@@ -112,9 +112,9 @@ namespace BinaryDataManager.Manager
                 // Two or more rows sharing the same blob reference skip the delete and return 0.
                 if (result == 1)
                 {
-                    Dictionary<string, string> whereClause1 = new Dictionary<string, string>();
-                    whereClause1.Add("id", blobId); 
-                    return SQLiteUtil.ExecuteDelete(con, "konysyncBLOBSTOREMANAGER", whereClause1);
+                    Dictionary<string, string> blobStoreWhereClause = new Dictionary<string, string>();
+                    blobStoreWhereClause.Add("id", blobId); 
+                    return SQLiteUtil.ExecuteDelete(con, "konysyncBLOBSTOREMANAGER", blobStoreWhereClause);
                 }
                 else return 0;
                 
