@@ -112,7 +112,7 @@ namespace BinaryDataManager.FFI
             // This table is shared by the closure, so if the manager reports more than once, every
             // later report reuses and reassigns the same table.
             LuaTable result = new LuaTable();
-            Object[] resultObject1;
+            Object[] resultObject;
 
             binaryDataManager.createTask(databaseName, tableName, binaryColumnName, ConvertLuatableToDictionary(pkTableObject as LuaTable), ConvertLuatableToDictionaryObject(downloadConfigObject as LuaTable), (string blobID, bool success, Dictionary<string, object> error) =>
             {
@@ -124,11 +124,11 @@ namespace BinaryDataManager.FFI
                         // resume or cancel this task.
                         result.setTable("BlobID", blobID);
 
-                        resultObject1 = new Object[] { result };
+                        resultObject = new Object[] { result };
                         if (successCallback != null)
                         {
                             BinaryLogger.getSharedInstance.LogTrace("[BinaryFFI - CreateTask]  invoking successCallback ");
-                            successCallback.doExecuteClosure(resultObject1, false);
+                            successCallback.doExecuteClosure(resultObject, false);
                         }
                     }
                     catch (System.Exception e)
@@ -141,14 +141,14 @@ namespace BinaryDataManager.FFI
                     // Replaces the shared table with the converted error; a null error throws
                     // here, outside the try.
                     result = ConvertDictionaryToLuatable(error);
-                    resultObject1 = new Object[] { result };
+                    resultObject = new Object[] { result };
 
                     try
                     {
                         if (errorCallback != null)
                         {
                             BinaryLogger.getSharedInstance.LogTrace("[BinaryFFI - CreateTask]  invoking errorCallback ");
-                            errorCallback.doExecuteClosure(resultObject1, false);
+                            errorCallback.doExecuteClosure(resultObject, false);
                         }
                     }
                     catch (System.Exception e)
