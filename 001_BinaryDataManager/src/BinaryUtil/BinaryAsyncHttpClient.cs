@@ -121,10 +121,10 @@ namespace BinaryDataManager.Util
             {
                 raw_json.Add("errorResponse", answer);
             }
-            IJSFunction cbkl = refused ? RegisteredCallbackUtility.getUniversalErrorCallbackHandler() : RegisteredCallbackUtility.getUniversalSucessCallbackHandler();
-            if (cbkl != null)
+            IJSFunction universalCallback = refused ? RegisteredCallbackUtility.getUniversalErrorCallbackHandler() : RegisteredCallbackUtility.getUniversalSucessCallbackHandler();
+            if (universalCallback != null)
             {
-                cbkl.doExecuteClosure(new object[] { raw_json }, false);
+                universalCallback.doExecuteClosure(new object[] { raw_json }, false);
             }
         }
         public Dictionary<string, string> ExtractData(Dictionary<string, object> payload, global::BinaryUtil.Job job)
@@ -172,15 +172,15 @@ namespace BinaryDataManager.Util
 
                                     multiArgTable[0] = raw_json;
 
-                                    IJSFunction cbklE = RegisteredCallbackUtility.getUniversalErrorCallbackHandler();
-                                    if (cbklE == null)
+                                    IJSFunction universalErrorCallback = RegisteredCallbackUtility.getUniversalErrorCallbackHandler();
+                                    if (universalErrorCallback == null)
                                     {
                                         BinaryLogger.getSharedInstance.LogDebug("BINARY [lordevel.sync.pollingThread.post] Universal error callback is not registered for getNextjob handler");
                                         return null;
                                     }
 
                                     BinaryLogger.getSharedInstance.LogDebug("BINARY [lordevel.sync.pollingThread.post] Universal error callback is invoking with results:" + raw_json.ToString());
-                                    cbklE.doExecuteClosure(multiArgTable, false);
+                                    universalErrorCallback.doExecuteClosure(multiArgTable, false);
 
                                     return null;
                                 }
@@ -196,15 +196,15 @@ namespace BinaryDataManager.Util
                                     fileInfo.setTable("errorMessage", "No content found in the file / file doesnot exists..");
                                     raw_json.Add("errorResponse", fileInfo.ToString());
                                     multiArgTable[0] = raw_json;
-                                    IJSFunction cbklE = RegisteredCallbackUtility.getUniversalErrorCallbackHandler();
-                                    if (cbklE == null)
+                                    IJSFunction universalErrorCallback = RegisteredCallbackUtility.getUniversalErrorCallbackHandler();
+                                    if (universalErrorCallback == null)
                                     {
                                         BinaryLogger.getSharedInstance.LogDebug("BINARY [lordevel.sync.pollingThread.post] Universal error callback is not registered for getNextjob handler");
                                         return null;
                                     }
 
                                     BinaryLogger.getSharedInstance.LogDebug("BINARY [lordevel.sync.pollingThread.post] Universal error callback is invoking with results:");
-                                    cbklE.doExecuteClosure(multiArgTable, false);
+                                    universalErrorCallback.doExecuteClosure(multiArgTable, false);
 
                                     return null;
                                 }
