@@ -77,7 +77,7 @@ namespace OfflineObjects.GenericObject
                 }
 
                 throw new KSOfflineObjectsException(
-                    (int) KSSyncErrorCodes.SyncObjectEndPointVersionIsNull,
+                    KSSyncErrorCodes.SyncObjectEndPointVersionIsNull,
                     KSSyncErrorDomains.OfflineObjects,
                     string.Format("{0}: {1}",
                                   KSSyncErrorMessages.SyncObjectEndpointVersionIsNull, Name));
@@ -118,7 +118,7 @@ namespace OfflineObjects.GenericObject
             {
                 KSSyncLogger.Instance.LogError("ObjectService name is null or empty");
                 throw new KSOfflineObjectsException(
-                    (int)KSSyncErrorCodes.MetadataSdkObjectServiceSyncNameNilOrEmpty,
+                    KSSyncErrorCodes.MetadataSdkObjectServiceSyncNameNilOrEmpty,
                     KSSyncErrorDomains.OfflineObjects,                    
                     KSSyncErrorMessages.MetadataSdkObjectServiceSyncNameNilOrEmpty);
             }
@@ -361,7 +361,7 @@ namespace OfflineObjects.GenericObject
             if (mode != KSSDKObjectMode.Offline)
             {
                 throw new KSOfflineObjectsException(
-                                                (int)KSSyncErrorCodes.InternalInvalidSyncMode,
+                                                KSSyncErrorCodes.InternalInvalidSyncMode,
                                                 KSSyncErrorDomains.OfflineObjects,                                                
                                                 KSSyncErrorMessages.InternalInvalidSyncMode);
             }
@@ -382,7 +382,7 @@ namespace OfflineObjects.GenericObject
             catch (Exception msgEx)
             {
                 KSSyncLogger.Instance.LogError("Invalid options. Error: " + msgEx.ToString());
-                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.InternalGenericError,
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.InternalGenericError,
                                                     KSSyncErrorDomains.OfflineObjects,
                                                     string.Format("{0}: {1}",
                                                                   KSSyncErrorMessages.
@@ -402,7 +402,7 @@ namespace OfflineObjects.GenericObject
                 if (!DictionaryUtility.IsNonEmptyDictionary(filter))
                 {
                     KSSyncLogger.Instance.LogError("validateFilters Filters sent are either null/empty or of a unexpected datatype.");
-                    throw new KSOfflineObjectsException((int)KSSyncErrorCodes.SyncInvalidFilters,
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncInvalidFilters,
                                                         KSSyncErrorDomains.OfflineObjects,
                                                         KSSyncErrorMessages.SyncInvalidFilters);
                 }
@@ -422,7 +422,7 @@ namespace OfflineObjects.GenericObject
                         {
                             string filterValueError = "Filter sent for object " + kvp.Key+ " is either null/empty string or not a String.";
                             KSSyncLogger.Instance.LogError(filterValueError);
-                            throw new KSOfflineObjectsException((int)KSSyncErrorCodes.SyncInvalidFilters,
+                            throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncInvalidFilters,
                                                   KSSyncErrorDomains.OfflineObjects,
                                                   string.Format("{0}: {1}", KSSyncErrorMessages.SyncInvalidFilters,
                                                   filterValueError));
@@ -432,7 +432,7 @@ namespace OfflineObjects.GenericObject
                     {
                         string filterError = kvp.Key + " sent in filter options doesn't belong to ObjectService " + Name;
                         KSSyncLogger.Instance.LogError(filterError);
-                        throw new KSOfflineObjectsException((int)KSSyncErrorCodes.SyncInvalidFilters,
+                        throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncInvalidFilters,
                                                       KSSyncErrorDomains.OfflineObjects,
                                                       string.Format("{0}: {1}", KSSyncErrorMessages.SyncInvalidFilters,
                                                       filterError));
@@ -472,7 +472,7 @@ namespace OfflineObjects.GenericObject
                             // This exception is caught below and rethrown wrapped as a
                             // property-corrupt error with the original as inner exception.
                             throw new KSOfflineObjectsException(
-                                (int)KSSyncErrorCodes.MetadataDownloadContextEmptyForObject,
+                                KSSyncErrorCodes.MetadataDownloadContextEmptyForObject,
                                 KSSyncErrorDomains.OfflineObjects,                                
                                 string.Format("{0}: {1}",
                                     "No delta context found while creating download request for the given object service",
@@ -502,7 +502,7 @@ namespace OfflineObjects.GenericObject
             {
                 KSSyncLogger.Instance.LogError("Error in building download request " +  ex.ToString());
                 throw new KSOfflineObjectsException(
-                    (int)KSSyncErrorCodes.SyncGenericError,
+                    KSSyncErrorCodes.SyncGenericError,
                     KSSyncErrorDomains.OfflineObjects,                    
                     string.Format("{0}: {1}",
                         KSSyncErrorMessages.SyncGenericError,
@@ -687,7 +687,7 @@ namespace OfflineObjects.GenericObject
                     throw ex;
                 }
                 throw new KSOfflineObjectsException(
-                    (int)KSSyncErrorCodes.SyncGenericRollbackError,
+                    KSSyncErrorCodes.SyncGenericRollbackError,
                     KSSyncErrorDomains.OfflineObjects,
                     string.Format("{0}: {1}",
                         KSSyncErrorMessages.SyncGenericRollbackError, Name), ex);
@@ -776,7 +776,7 @@ namespace OfflineObjects.GenericObject
                 KSSyncLogger.Instance.LogError(KSSdkLogMessages.BuildRollBackPsFailed
                                 + ((ICommonCapabilities)this).FullyQualifiedName + KSSdkLogMessages.FailedWithError
                                 + ex.ToString());
-                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.SetupGenericError,
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SetupGenericError,
                                                     KSSyncErrorDomains.OfflineObjects,
                                                     string.Format("{0}: {1}",
                                                                    KSSyncErrorMessages.SetupGenericError,
@@ -822,7 +822,7 @@ namespace OfflineObjects.GenericObject
             {
                 KSSyncLogger.Instance.LogError("Metadata not found for object service " + ((ICommonCapabilities)this).FullyQualifiedName);
                 throw new KSOfflineObjectsException(
-                    (int)KSSyncErrorCodes.MetadataInvalidObjectServiceName,
+                    KSSyncErrorCodes.MetadataInvalidObjectServiceName,
                     KSSyncErrorDomains.OfflineObjects,
                     string.Format("{0}: {1}",
                         KSSyncErrorMessages.MetadataSetupInvalidObjectServiceName,
@@ -926,7 +926,7 @@ namespace OfflineObjects.GenericObject
             {
                 KSSyncLogger.Instance.LogError("Error in fetching delta context " + ex.ToString());
                 throw new KSOfflineObjectsException(
-                    (int)KSSyncErrorCodes.SyncGenericError, 
+                    KSSyncErrorCodes.SyncGenericError, 
                     KSSyncErrorDomains.OfflineObjects,                    
                     string.Format("{0}: {1}",
                         KSSyncErrorMessages.SyncGenericError,
