@@ -195,7 +195,7 @@ namespace OfflineObjects.ORMManager
                     IList list = ((IList)options["projectionColumns"]);
 
                     List<object> UniqueColumns = new List<object>();
-                    foreach (Object col in list as IList)
+                    foreach (Object col in list)
                     {
                         UniqueColumns.Add(col);
                     }

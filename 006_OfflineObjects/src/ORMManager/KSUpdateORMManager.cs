@@ -136,7 +136,7 @@ namespace OfflineObjects.ORMManager
                 string errorMessage = "SDK object record is null or empty";
                 KSSyncLogger.Instance.LogError("isSDKRecordValid" + errorMessage);
                 throw new KSOfflineObjectsException(
-                    (int)KSSyncErrorCodes.CRUDNullSdkRecord,
+                    KSSyncErrorCodes.CRUDNullSdkRecord,
                     KSSyncErrorDomains.OfflineObjects,
                     "Cannot perform ORM operations on null or empty record");
             }
@@ -242,7 +242,7 @@ namespace OfflineObjects.ORMManager
                             "Related child object:" + (otherMetadata != null ? otherMetadata.FullyQualifiedName : "");
                         KSSyncLogger.Instance.LogError("doExistingParentRecordHaveAssociatedChildRecords" + errorMessage);
                         throw new KSOfflineObjectsException(
-                            (int)KSSyncErrorCodes.CRUDReferentialIntegrityViolation,
+                            KSSyncErrorCodes.CRUDReferentialIntegrityViolation,
                             KSSyncErrorDomains.OfflineObjects,
                             string.Format("{0}: {1}", "Foreign key constraint violation error", errorMessage));
                     }
@@ -273,7 +273,7 @@ namespace OfflineObjects.ORMManager
                         string errorMessage = "Primary Key " + pk + "=" + objectRecord[pk] + " is sent for update. Updating primary keys is not allowed";
                         KSSyncLogger.Instance.LogError(errorMessage);
                         throw new KSOfflineObjectsException(
-                            (int)KSSyncErrorCodes.CRUDPrimaryKeysUpdateNotAllowed,
+                            KSSyncErrorCodes.CRUDPrimaryKeysUpdateNotAllowed,
                             KSSyncErrorDomains.OfflineObjects,
                             string.Format("{0}: {1}", "Updating values for primary key(s) of a record is not allowed", errorMessage));
                     }
@@ -298,7 +298,7 @@ namespace OfflineObjects.ORMManager
                             String errorMessage = "Primary Key " + existingPK + " is sent for update. Updating primary keys is not allowed";
                             KSSyncLogger.Instance.LogError(errorMessage);
                             throw new KSOfflineObjectsException(
-                                (int)KSSyncErrorCodes.CRUDPrimaryKeysUpdateNotAllowed,
+                                KSSyncErrorCodes.CRUDPrimaryKeysUpdateNotAllowed,
                                 KSSyncErrorDomains.OfflineObjects,
                                 string.Format("{0}: {1}", "Updating values for primary key(s) of a record is not allowed", errorMessage));
                         }
@@ -330,7 +330,7 @@ namespace OfflineObjects.ORMManager
             {
                 KSSyncLogger.Instance.LogError("performDBOperation: Error in fetching record from main table!");
                 throw new KSOfflineObjectsException(
-                    (int) KSSyncErrorCodes.CRUDRecordNotInMainTable, KSSyncErrorDomains.OfflineObjects, 
+                    KSSyncErrorCodes.CRUDRecordNotInMainTable, KSSyncErrorDomains.OfflineObjects, 
                     "No record found in the database for given columns values or where condition");
             }
 
@@ -486,7 +486,7 @@ namespace OfflineObjects.ORMManager
 
                 KSSyncLogger.Instance.LogTrace("buildPreparedStatementForHistoryTable" + errorMessage);
                 throw new KSOfflineObjectsException(
-                    (int)KSSyncErrorCodes.CRUDGenericError, 
+                    KSSyncErrorCodes.CRUDGenericError, 
                     KSSyncErrorDomains.OfflineObjects, 
                     string.Format("{0}: {1}", "An error occurred in the ORM operation", errorMessage));
             }
