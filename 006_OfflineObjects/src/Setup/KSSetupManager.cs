@@ -184,14 +184,14 @@ namespace OfflineObjects.Setup
         {
             if(SetupStatus.FailedObjectServices.Count > 0)
             {
-                KSOfflineObjectsException offlineObjectsException = new KSOfflineObjectsException((int)KSSyncErrorCodes.SetupMetadataRefreshError,
+                KSOfflineObjectsException offlineObjectsException = new KSOfflineObjectsException(KSSyncErrorCodes.SetupMetadataRefreshError,
                                                                                                   "OfflineObjectsError",
 																								  string.Format("{0}: {1}", "Metadata refresh failed with an error", "setupStatus: " + SetupStatus.ToString()));
                 SetupCompletionHandler.OnCompletion(null, offlineObjectsException);
                 return;
             }
             Dictionary<string,object> result = new Dictionary<string, object>();
-            result.Add("status", (int)KSSyncErrorCodes.StatusSuccess);
+            result.Add("status", KSSyncErrorCodes.StatusSuccess);
             SetupCompletionHandler.OnCompletion(result, null);
         }
 
@@ -207,7 +207,7 @@ namespace OfflineObjects.Setup
                 return offlineObjectException;
             }
             // Throws if the context has no "ErrorContext" key.
-            return new KSOfflineObjectsException((int)KSSyncErrorCodes.SetupMetadataRefreshError,
+            return new KSOfflineObjectsException(KSSyncErrorCodes.SetupMetadataRefreshError,
                                                   "OfflineObjectsError",
                                                   string.Format("{0}: {1}", "Metadata refresh failed with an error", "Unknown error in metadata manager "),
                                                   context["ErrorContext"] as List<Exception>);
@@ -293,7 +293,7 @@ namespace OfflineObjects.Setup
             // null.
             if (objectMetaData == null)
             {
-                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.SetupObjectMetadataNotFound,
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SetupObjectMetadataNotFound,
                                                     "OfflineObjectsError",
                                                     string.Format("{0}: {1}", "Object metadata not found for the given offline object", name));
             }
@@ -309,7 +309,7 @@ namespace OfflineObjects.Setup
                             + name
                             + " in " + namespaceName + " namespace and " + objectServiceName + " object service.";
 
-                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.SetupObjectMetadataNotFound,
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SetupObjectMetadataNotFound,
                                                     "OfflineObjectsError",
                                                     string.Format("{0}: {1}", "Object metadata not found for the given offline object", errorCondition + " " + name));
             }
@@ -356,7 +356,7 @@ namespace OfflineObjects.Setup
                                                        + name
                                                        + " in " + namespaceName + " namespace and " + objectServiceName + " object service");
 
-                        throw new KSOfflineObjectsException((int)KSSyncErrorCodes.SetupNamespaceMetadataNotFound,
+                        throw new KSOfflineObjectsException(KSSyncErrorCodes.SetupNamespaceMetadataNotFound,
                                                                 "OfflineObjectsError",
                                                                 string.Format("{0}: {1}", "Namespace metadata not found for the given offline object", name));
                     }
@@ -367,7 +367,7 @@ namespace OfflineObjects.Setup
                                                        + name
                                                        + " in " + namespaceName + " namespace and " + objectServiceName + " object service");
 
-                    throw new KSOfflineObjectsException((int)KSSyncErrorCodes.SetupNamespaceMetadataNotFound,
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.SetupNamespaceMetadataNotFound,
                                                             "OfflineObjectsError",
                                                             string.Format("{0}: {1}", "Namespace metadata not found for the given offline object", name));
                 }
@@ -379,7 +379,7 @@ namespace OfflineObjects.Setup
                                                + name
                                                + " in " + namespaceName + " namespace and " + objectServiceName + " object service");
 
-                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.SetupRootMetadataNotFound,
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SetupRootMetadataNotFound,
                                                         "OfflineObjectsError",
                                                         string.Format("{0}: {1}", "Root metadata not found for the given offline object", name));
             }

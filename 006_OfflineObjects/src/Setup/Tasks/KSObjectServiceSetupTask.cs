@@ -108,9 +108,9 @@ namespace OfflineObjects.Setup.Tasks
         /// </summary>
         void PrepareInputsForMetadataDownloader()
         {
-            (MetadataDownloader.InputContext as Dictionary<string, object>).Add("metadata_url", ObjectServiceMetadataContext.MetadataURL);
-            (MetadataDownloader.InputContext as Dictionary<string, object>).Add("version", Version);
-            (MetadataDownloader.InputContext as Dictionary<string, object>).Add("objectServiceName", ObjectServiceName);
+            MetadataDownloader.InputContext.Add("metadata_url", ObjectServiceMetadataContext.MetadataURL);
+            MetadataDownloader.InputContext.Add("version", Version);
+            MetadataDownloader.InputContext.Add("objectServiceName", ObjectServiceName);
         }
 
         public override void TaskEventReceived(TaskEvent taskEvent)
@@ -189,7 +189,7 @@ namespace OfflineObjects.Setup.Tasks
                 }
                 else
                 {
-                    string errorDetail = $"Failed to retrieve network response for Object Service:  {(MetadataDownloader.InputContext as Dictionary<string, object>).GetValueForKey("objectServiceName")} {Version}";
+                    string errorDetail = $"Failed to retrieve network response for Object Service:  {MetadataDownloader.InputContext.GetValueForKey("objectServiceName")} {Version}";
                     KSSyncLogger.Instance.LogError(errorDetail);
                     Dictionary<string, object> errorContext = new Dictionary<string, object>();
                     foreach (var errorInfo in metadataDownloader.ErrorContext)
@@ -251,7 +251,7 @@ namespace OfflineObjects.Setup.Tasks
         /// </summary>
         void PopulateOutputContextAndSetStateToEnded()
         {
-            (outputContext as Dictionary<string, object>).Add("rootMetadataObject", RootMetadataObject);
+            outputContext.Add("rootMetadataObject", RootMetadataObject);
             State = TaskState.Ended;
         }
 
