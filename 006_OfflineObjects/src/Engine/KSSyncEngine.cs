@@ -294,7 +294,7 @@ namespace OfflineObjects.Engine
                 {
                     // The cast to Dictionary only affects string concatenation, so the log shows
                     // the dictionary's type name rather than its contents.
-                    KSSyncLogger.Instance.LogError("Task error in " + taskEvent.EventSourceTask + " : " + (Dictionary<string, object>)taskEvent.ErrorContext);
+                    KSSyncLogger.Instance.LogError("Task error in " + taskEvent.EventSourceTask + " : " + taskEvent.ErrorContext);
                 }
                 if (taskEvent.CurrentTaskState == TaskState.Ended || taskEvent.CurrentTaskState == TaskState.Errored || taskEvent.CurrentTaskState == TaskState.Cancelled)
                 {
