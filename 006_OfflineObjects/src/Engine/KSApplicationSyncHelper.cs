@@ -6,6 +6,7 @@ using OfflineObjects.Utils;
 using OfflineObjects.Setup;
 using OfflineObjects.Logger;
 using OfflineObjects.Exceptions;
+using OfflineObjects.Constants;
 using SDKCommons.CommonUtility;
 using OfflineObjects.SyncMFInterface;
 using OfflineObjects.Interfaces.Handlers;
@@ -216,7 +217,7 @@ namespace OfflineObjects.Engine
                 KSSyncLogger.Instance.LogError(msg);
                 // UserInfo carries the per-service construction errors so the caller can see why
                 // each one failed.
-                throw new KSOfflineObjectsException(2460, "OfflineObjectsError", msg) { UserInfo = syncErrorResponse };
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericError, "OfflineObjectsError", msg) { UserInfo = syncErrorResponse };
             }
         }
 
@@ -357,7 +358,7 @@ namespace OfflineObjects.Engine
                         // Error code 2460 with domain "OfflineObjectsError" marks the overall run
                         // as failed. The per-service details are attached later as UserInfo by the
                         // completion handler.
-                        exception = new KSOfflineObjectsException(2460, "OfflineObjectsError", Message); //Prepare error codes
+                        exception = new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericError, "OfflineObjectsError", Message); //Prepare error codes
                     }
                     lordevelSyncCompletionHandler.OnCompletion(objSvcResponseList, exception);
                 }

@@ -99,7 +99,7 @@ namespace OfflineObjects.Engine
                         //else, return error
                         KSSyncLogger.Instance.LogWarning("Setup is invoked while an instance is currently in progress");
 
-                        completionCallback.OnCompletion(null, new KSOfflineObjectsException(2353, "OfflineObjectsError",
+                        completionCallback.OnCompletion(null, new KSOfflineObjectsException(KSSyncErrorCodes.SetupInProgress, "OfflineObjectsError",
                                                                                           string.Format("{0}: {1}", "Setup is currently in progress for the application", "Setup is invoked while an instance is currently in progress")));
                     }
                 }
@@ -164,7 +164,7 @@ namespace OfflineObjects.Engine
             {
                 if (currentTask is KSSyncingTask == false)
                 {
-                    throw new KSOfflineObjectsException(2355, "No Syncing Task for cancellation", "Task to be cancelled is not a SyncingTask");
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.SetupNoSuchSyncingTaskForCancellation, "No Syncing Task for cancellation", "Task to be cancelled is not a SyncingTask");
                 }
 
                 KSSyncingTask syncingTask = (KSSyncingTask)currentTask;
@@ -180,7 +180,7 @@ namespace OfflineObjects.Engine
                 }
                 catch (System.Exception exception)
                 {
-                    throw new KSOfflineObjectsException(2479, "OfflineObjectsError",
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncCancelFailure, "OfflineObjectsError",
                         "Sync cancellation failed", exception);
                 }
             }
@@ -209,7 +209,7 @@ namespace OfflineObjects.Engine
                     result.Add("status", -1);
 
                     KSSyncLogger.Instance.LogInfo("Sync is currently in progress for this object or object service");
-                    completionHandler.OnCompletion(result, new KSOfflineObjectsException(2461, "OfflineObjectsError", 
+                    completionHandler.OnCompletion(result, new KSOfflineObjectsException(KSSyncErrorCodes.SyncInProgress, "OfflineObjectsError", 
                         string.Format("{0}: {1}", "Sync is currently in progress for this object or object service", syncableObject.FullyQualifiedName)));
                 }
                 else
@@ -413,7 +413,7 @@ namespace OfflineObjects.Engine
                     // The cancellation error 2478 wraps the task's own error, or 2912 when the
                     // task gave none. Upload and download errors collected so far still go in
                     // "syncErrors".
-                    KSOfflineObjectsException exception = new KSOfflineObjectsException(2478, "OfflineObjectsError", "Syncing operation has been cancelled", baseException);
+                    KSOfflineObjectsException exception = new KSOfflineObjectsException(KSSyncErrorCodes.SyncCancelled, "OfflineObjectsError", "Syncing operation has been cancelled", baseException);
                     AddListOfErrorMessagesAsSyncErrors(result, task);
 
                     completionCallback.OnCompletion(result, exception);
@@ -433,7 +433,7 @@ namespace OfflineObjects.Engine
                 return exception;
             }
 
-            return new KSOfflineObjectsException(2912, "OfflineObjectsError", "An internal error occurred",
+            return new KSOfflineObjectsException(KSSyncErrorCodes.InternalGenericError, "OfflineObjectsError", "An internal error occurred",
                     errorContext["ErrorContext"] as List<System.Exception>);
         }
 
@@ -564,7 +564,7 @@ namespace OfflineObjects.Engine
                 {
                     string message = "Could not start application sync, as another offline object operation is running";
                     KSSyncLogger.Instance.LogError(message);
-                    throw new KSOfflineObjectsException(2461, "OfflineObjectsError", message);
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncInProgress, "OfflineObjectsError", message);
                 }
             }
 
