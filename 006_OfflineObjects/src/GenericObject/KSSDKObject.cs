@@ -166,7 +166,7 @@ namespace OfflineObjects.GenericObject
                 if (Metadata != null)
                     return Metadata.Version;
 
-                throw new KSOfflineObjectsException(2464, "OfflineObjectsError", string.Format("{0}: {1}", "Object Service version cannot be null/empty", Name));
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncObjectEndPointVersionIsNull, "OfflineObjectsError", string.Format("{0}: {1}", "Object Service version cannot be null/empty", Name));
             } 
         }
 
@@ -284,7 +284,7 @@ namespace OfflineObjects.GenericObject
             catch (Exception e)
             {
                 KSSyncLogger.Instance.LogError("CreateRecordsInDatabase Failed to create records in database with error: " + e);
-                throw new KSOfflineObjectsException(2300, "OfflineObjectsError", string.Format("{0}: {1}", "An error occurred in the ORM operation", "Error while creating records in db"), e);
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDGenericError, "OfflineObjectsError", string.Format("{0}: {1}", "An error occurred in the ORM operation", "Error while creating records in db"), e);
             }
             KSSyncLogger.Instance.LogInfo("[Performance] Create records Succeeded");
             if(!KSSyncEngine.Instance.TreatBooleanFieldValuesAsNumeric){
@@ -322,7 +322,7 @@ namespace OfflineObjects.GenericObject
             catch (Exception e)
             {
                 KSSyncLogger.Instance.LogError("DeleteRecordsInDatabaseFailed to delete records in database with error: " + e);
-                throw new KSOfflineObjectsException(2300, "OfflineObjectsError", string.Format("{0}: {1}", "An error occurred in the ORM operation", "Error while deleting records"), e);
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDGenericError, "OfflineObjectsError", string.Format("{0}: {1}", "An error occurred in the ORM operation", "Error while deleting records"), e);
             }
             KSSyncLogger.Instance.LogInfo("[Performance] Deleting records Succeeded", CommonUtility.PerformanceUtils.GetElapsedTimeSince((ulong)s));
             return ormResponse;
@@ -357,7 +357,7 @@ namespace OfflineObjects.GenericObject
             catch (Exception e)
             {
                 KSSyncLogger.Instance.LogError("readRecordsFromDatabaseWithOptions Failed to read records from database with error: " + e);
-                throw new KSOfflineObjectsException(2300, "OfflineObjectsError", string.Format("{0}: {1}", "An error occurred in the ORM operation", "Error while reading records from DB"), e);
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDGenericError, "OfflineObjectsError", string.Format("{0}: {1}", "An error occurred in the ORM operation", "Error while reading records from DB"), e);
             }
             // A null result is passed back as null rather than an empty list, so callers must
             // check for null.
@@ -394,7 +394,7 @@ namespace OfflineObjects.GenericObject
             catch (Exception e)
             {
                 KSSyncLogger.Instance.LogError("updateRecordsInDatabase Failed to update records in database with error: " + e);
-                throw new KSOfflineObjectsException(2300, "OfflineObjectsError", string.Format("{0}: {1}", "An error occurred in the ORM operation", "Error while updating records"), e);
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDGenericError, "OfflineObjectsError", string.Format("{0}: {1}", "An error occurred in the ORM operation", "Error while updating records"), e);
             }
             KSSyncLogger.Instance.LogInfo("[Performance] Updating records Succeeded", CommonUtility.PerformanceUtils.GetElapsedTimeSince((ulong)s));
             return affectedRows;
@@ -426,7 +426,7 @@ namespace OfflineObjects.GenericObject
                 if (CommonUtility.DictionaryUtility.TryGetValue(context, "downloadBatchNumber", out downloadBatchNumber)) {
                     if (downloadBatchNumber > 1) {
                         if (!CommonUtility.DictionaryUtility.TryGetValue(context, "bc", out bodyParam)) {
-                            throw new KSOfflineObjectsException(2404, "OfflineObjectsError", string.Format("{0}: {1}", "No delta context found while creating download request for the given object service",  (this as ICommonCapabilities).FullyQualifiedName));
+                            throw new KSOfflineObjectsException(KSSyncErrorCodes.MetadataDownloadContextEmptyForObject, "OfflineObjectsError", string.Format("{0}: {1}", "No delta context found while creating download request for the given object service",  (this as ICommonCapabilities).FullyQualifiedName));
                         }
                     }
                     else {
@@ -455,7 +455,7 @@ namespace OfflineObjects.GenericObject
             catch (Exception e)
             {
                 KSSyncLogger.Instance.LogError("Error in building download request " + e);
-                throw new KSOfflineObjectsException(2460, "OfflineObjectsError", string.Format("{0}: {1}", "An error has occurred in the sync layer", "Error in building download request " + e.Message), e);
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericError, "OfflineObjectsError", string.Format("{0}: {1}", "An error has occurred in the sync layer", "Error in building download request " + e.Message), e);
             }
         }
 
@@ -537,7 +537,7 @@ namespace OfflineObjects.GenericObject
             catch (Exception e)
             {
                 KSSyncLogger.Instance.LogError("Error in persisting delta context " + e);
-                throw new KSOfflineObjectsException(2460, "OfflineObjectsError", string.Format("{0}: {1}", "An error has occurred in the sync layer", "Error in persisting delta context " + e.Message), e);
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericError, "OfflineObjectsError", string.Format("{0}: {1}", "An error has occurred in the sync layer", "Error in persisting delta context " + e.Message), e);
             }
         }
 
@@ -630,7 +630,7 @@ namespace OfflineObjects.GenericObject
             {
                 KSSyncLogger.Instance.LogError(typeof(KSSDKObject).Name + " :" + nameof(this.GetPendingRecordsForUpload),
                                       "Pending records for upload error: " + e.Message);
-                throw new KSOfflineObjectsException(2481, "OfflineObjectsError", string.Format("{0}: {1}", "An error occured while trying to fetch upload pending records", e.Message), e);
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncObjectServicePendingRecordsError, "OfflineObjectsError", string.Format("{0}: {1}", "An error occured while trying to fetch upload pending records", e.Message), e);
             }
             
             return KSSyncDatabaseHelper.ExecuteSelectPreparedStatement(statement);
@@ -695,7 +695,7 @@ namespace OfflineObjects.GenericObject
             catch (Exception e)
             {
                 KSSyncLogger.Instance.LogInfo("Rollback on object " + Name + " failed with error " + e);
-                throw new KSOfflineObjectsException(2471, "OfflineObjectsError", string.Format("{0}: {1}", "An error occurred while trying to perform rollback", Name) , e);
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericRollbackError, "OfflineObjectsError", string.Format("{0}: {1}", "An error occurred while trying to perform rollback", Name) , e);
             }
             KSSyncLogger.Instance.LogInfo("Rollback on object " + Name + " is Successful ");
             return true;
@@ -816,7 +816,7 @@ namespace OfflineObjects.GenericObject
         {
             if (KSSDKObjectMode.Offline != mode)
             {
-                throw new KSOfflineObjectsException(2905, "OfflineObjectsError", "Sync Mode error");
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.InternalInvalidSyncMode, "OfflineObjectsError", "Sync Mode error");
             }
         }
 
@@ -836,7 +836,7 @@ namespace OfflineObjects.GenericObject
             catch (Exception e)
             {
                 KSSyncLogger.Instance.LogError("Invalid options. Error: " + e);
-                throw new KSOfflineObjectsException(2304, "OfflineObjectsError", string.Format("{0}: {1}", "Supplied options are invalid, common causes are incorrect property name or value or data types" ,e.InnerException?.ToString()), e);
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDInvalidOptions, "OfflineObjectsError", string.Format("{0}: {1}", "Supplied options are invalid, common causes are incorrect property name or value or data types" ,e.InnerException?.ToString()), e);
             }
         }
         private void ValidateQueryParamsOptions(Dictionary<string,object> options)
@@ -863,13 +863,13 @@ namespace OfflineObjects.GenericObject
                 if (!(objFilter is string))
                 {
                     KSSyncLogger.Instance.LogError("Filters sent are not of type string.");
-                    throw new KSOfflineObjectsException(2472, "OfflineObjectsError", string.Format("{0}: {1}", "Filters applied to the current sync operation are invalid", "Filters sent are not of type string."));
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncInvalidFilters, "OfflineObjectsError", string.Format("{0}: {1}", "Filters applied to the current sync operation are invalid", "Filters sent are not of type string."));
                 }
 
                 if (string.IsNullOrWhiteSpace(objFilter as string))
                 {
                     KSSyncLogger.Instance.LogError("Filters sent are null/empty.");
-                    throw new KSOfflineObjectsException(2472, "OfflineObjectsError", string.Format("{0}: {1}", "Filters applied to the current sync operation are invalid", "Filters sent are null/empty."));
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncInvalidFilters, "OfflineObjectsError", string.Format("{0}: {1}", "Filters applied to the current sync operation are invalid", "Filters sent are null/empty."));
                 }
             }
         }
@@ -951,7 +951,7 @@ namespace OfflineObjects.GenericObject
             catch (Exception e)
             {
                 KSSyncLogger.Instance.LogError("Error in fetching delta context " + e);
-                throw new KSOfflineObjectsException(2460, "OfflineObjectsError", string.Format("{0}: {1}", "An error has occurred in the sync layer", "Error in fetching delta context " + e.Message), e);
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericError, "OfflineObjectsError", string.Format("{0}: {1}", "An error has occurred in the sync layer", "Error in fetching delta context " + e.Message), e);
             }
             return deltaContext;
         }
@@ -1070,7 +1070,7 @@ namespace OfflineObjects.GenericObject
             catch (Exception e)
             {
                 KSSyncLogger.Instance.LogError("Failed to read records from database with error: " + e);
-                throw new KSOfflineObjectsException(2300, "OfflineObjectsError", string.Format("{0}: {1}", "An error occurred in the ORM operation", "Error while reading records from DB"), e);
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDGenericError, "OfflineObjectsError", string.Format("{0}: {1}", "An error occurred in the ORM operation", "Error while reading records from DB"), e);
             }
             KSSyncLogger.Instance.LogPerf("Fetching records Succeeded", CommonUtility.PerformanceUtils.GetElapsedTimeSince((ulong)s));
             return ormResponse;
@@ -1100,7 +1100,7 @@ namespace OfflineObjects.GenericObject
                     if (recordMain == null && KSSyncDatabaseHelper.GetRecordByPK(primaryKeyValueMap, this.Metadata, KSTableType.Original) == null)
                     {
                         KSSyncLogger.Instance.LogWarning("Error in fetching record from main or original table!");
-                        throw new KSOfflineObjectsException(2316, "OfflineObjectsError", "No records found for given primary key values.");
+                        throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDRecordNotFoundInMainOrOriginalTable, "OfflineObjectsError", "No records found for given primary key values.");
                     }
                 }
             }

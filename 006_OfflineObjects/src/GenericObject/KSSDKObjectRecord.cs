@@ -165,7 +165,7 @@ namespace OfflineObjects.GenericObject
                 }
                 else
                 {
-                    throw new KSOfflineObjectsException(2484, "OfflineObjectsError", String.Format("{0}: {1}", String.Format("Primary key {0} not found for record ", pk), " In upload response, primary keys are mandatory."));
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncEmptyPrimaryKeyValue, "OfflineObjectsError", String.Format("{0}: {1}", String.Format("Primary key {0} not found for record ", pk), " In upload response, primary keys are mandatory."));
                 }
             }
 
