@@ -1,4 +1,5 @@
 using OfflineObjects.Exceptions;
+using OfflineObjects.Constants;
 using OfflineObjects.ObjectModel;
 using OfflineObjects.Utils;
 using System;
@@ -12,7 +13,7 @@ namespace OfflineObjects.MetadataParser
             // Null, empty or whitespace-only metadata is rejected with error code 2342 before any
             // JSON parsing is attempted.
             if (String.IsNullOrWhiteSpace(metadataResponse))
-                throw new KSOfflineObjectsException(2342, "OfflineObjectsError", "Empty root metadata");
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SetupInvalidMetadataJSON, "OfflineObjectsError", "Empty root metadata");
             return new KSRootMetadataObject(KSCommonUtils.JsonObjectFromJSONString(metadataResponse));
         }
     }

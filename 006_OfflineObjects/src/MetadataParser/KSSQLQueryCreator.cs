@@ -50,7 +50,7 @@ namespace OfflineObjects.MetadataParser
             catch (Exception exception)
             {
                 KSSyncLogger.Instance.LogError("SQLQueryCreator : getDeltaContextReadQueryForObject", "Error in fetching prepared statement builder.");
-                throw new KSOfflineObjectsException(2460, "OfflineObjectsError", $"An error has occurred in the sync layer: {"Error in fetching prepared statement builder." + exception.Message}", exception);
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericError, "OfflineObjectsError", $"An error has occurred in the sync layer: {"Error in fetching prepared statement builder." + exception.Message}", exception);
             }
             // With no objects the condition stays empty, and it is passed to the builder as is.
             StringBuilder whereConditionBuilder = new StringBuilder("");
@@ -83,7 +83,7 @@ namespace OfflineObjects.MetadataParser
             catch (Exception exception)
             {
                 KSSyncLogger.Instance.LogError("Error in fetching prepared statement for Delta Context.");
-                throw new KSOfflineObjectsException(2460, "OfflineObjectsError", $"An error has occurred in the sync layer: {"Error in fetching prepared statement for Delta Context." + exception.Message}", exception);
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericError, "OfflineObjectsError", $"An error has occurred in the sync layer: {"Error in fetching prepared statement for Delta Context." + exception.Message}", exception);
             }
         }
 
@@ -222,7 +222,7 @@ namespace OfflineObjects.MetadataParser
                     catch (Exception exception)
                     {
                         KSSyncLogger.Instance.LogError("Error in fetching builder for updating delta context.");
-                        throw new KSOfflineObjectsException(2460, "OfflineObjectsError", $"An error has occurred in the sync layer: {"Error in fetching builder for updating delta context." + exception.Message}", exception);
+                        throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericError, "OfflineObjectsError", $"An error has occurred in the sync layer: {"Error in fetching builder for updating delta context." + exception.Message}", exception);
                     }
 
                     // Entries are expected to be string-keyed dictionaries. Any other type yields
