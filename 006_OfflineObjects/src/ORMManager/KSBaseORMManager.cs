@@ -90,7 +90,7 @@ namespace OfflineObjects.ORMManager
                 KSSyncLogger.Instance.LogDebug("getRecordByPK with values: " +
                                                KSCommonUtils.GetKeyNamesFromKeyValueDictionary(
                                                    primaryKeyValueDictionary));
-                throw new KSOfflineObjectsException(2000, e.Domain,
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.DBGenericError, e.Domain,
                     $"{"An error occurred in the database layer"}: {e.Message}", e);
             }
         }
@@ -158,7 +158,7 @@ namespace OfflineObjects.ORMManager
                     {
                         string logMessage = $"There is no attribute with {attributeName}";
                         KSSyncLogger.Instance.LogError(logMessage);
-                        throw new KSOfflineObjectsException(2310, "OfflineObjectsError",
+                        throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDInvalidAttribute, "OfflineObjectsError",
                             $"Invalid field or property found in the ORM input: {attributeName}");
                     }
 
@@ -173,7 +173,7 @@ namespace OfflineObjects.ORMManager
                         {
                             string logMessage = $"mandatory field Value cannot be null for field {attribute.Name}";
                             KSSyncLogger.Instance.LogError(logMessage);
-                            throw new KSOfflineObjectsException(2308, "OfflineObjectsError",
+                            throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDMandatoryColumnsMissing, "OfflineObjectsError",
                                 $"Mandatory field or property missing in the ORM input: {attribute.Name}");
                         }
                     }
@@ -187,7 +187,7 @@ namespace OfflineObjects.ORMManager
                 {
                     string logMessage = $"There is no attribute with {attributeName}";
                     KSSyncLogger.Instance.LogInfo(logMessage);
-                    throw new KSOfflineObjectsException(2310, "OfflineObjectsError",
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDInvalidAttribute, "OfflineObjectsError",
                         $"Invalid field or property found in the ORM input: {attributeName}");
                 }
             }
@@ -268,7 +268,7 @@ namespace OfflineObjects.ORMManager
                         parentObjectMetadata.FullyQualifiedName + " with key value(s) " + keyValueString;
                     KSSyncLogger.Instance.LogError(logMessage);
                     throw
-                        new KSOfflineObjectsException(2302, "OfflineObjectsError",
+                        new KSOfflineObjectsException(KSSyncErrorCodes.CRUDReferentialIntegrityViolation, "OfflineObjectsError",
                             $"Foreign key constraint violation error: {logMessage}");
                 }
             }
@@ -294,7 +294,7 @@ namespace OfflineObjects.ORMManager
                 {
                     string logMessage = "whereCondition is passed as null";
                     KSSyncLogger.Instance.LogError(logMessage);
-                    throw new KSOfflineObjectsException(2304, "OfflineObjectsError",
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDInvalidOptions, "OfflineObjectsError",
                         "Supplied options are invalid, common causes are incorrect property name or value or data types"
                        +": "+ logMessage);
                 }
@@ -319,7 +319,7 @@ namespace OfflineObjects.ORMManager
                                     {
                                         string logMessage = $"{pair.Key} is invalid field";
                                         KSSyncLogger.Instance.LogError(logMessage);
-                                        throw new KSOfflineObjectsException(2310, "OfflineObjectsError",
+                                        throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDInvalidAttribute, "OfflineObjectsError",
                                           "Invalid field or property found in the ORM input"+": "+ pair.Key);
                                     }
 
@@ -331,7 +331,7 @@ namespace OfflineObjects.ORMManager
                                                                 attribute.Name;
                                             KSSyncLogger.Instance.LogError(logMessage);
                                             throw new KSOfflineObjectsException(
-                                                2308, "OfflineObjectsError",
+                                                KSSyncErrorCodes.CRUDMandatoryColumnsMissing, "OfflineObjectsError",
                                                 "Mandatory field or property missing in the ORM input" + ": "+ attribute.Name);
                                         }
                                     }
@@ -347,7 +347,7 @@ namespace OfflineObjects.ORMManager
 
                             KSSyncLogger.Instance.LogError("metadata is null");
                             string logMessage = $"metadata is null";
-                            throw new KSOfflineObjectsException(2304, "OfflineObjectsError",
+                            throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDInvalidOptions, "OfflineObjectsError",
                                 "Supplied options are invalid, common causes are incorrect property name or value or data types" + ": "+logMessage);
                         }
                     }
@@ -357,7 +357,7 @@ namespace OfflineObjects.ORMManager
 
                     string logMessage = $"whereCondition should be of type Dictionary";
                     KSSyncLogger.Instance.LogError(logMessage);
-                    throw new KSOfflineObjectsException(2304, "OfflineObjectsError",
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDInvalidOptions, "OfflineObjectsError",
                         "Supplied options are invalid, common causes are incorrect property name or value or data types" + ": " + logMessage);
                 }
             }
@@ -368,7 +368,7 @@ namespace OfflineObjects.ORMManager
                 {
                     string logMessage = "Value sent for WhereConditionAsAString is not an instance of string.";
                     KSSyncLogger.Instance.LogError(logMessage);
-                    throw new KSOfflineObjectsException(2304, "OfflineObjectsError",
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDInvalidOptions, "OfflineObjectsError",
                         "Supplied options are invalid, common causes are incorrect property name or value or data types" + ": "+ logMessage);
                 }
             }
@@ -426,7 +426,7 @@ namespace OfflineObjects.ORMManager
 
                 if (!isMEValid)
                 {
-                    throw new KSOfflineObjectsException(2313, "OfflineObjectsError",
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDMutuallyExclusiveOptionsUsed, "OfflineObjectsError",
                     "Supplied options cannot be used together, they are mutually exclusive" + ": "+ logMessage);
                 }
             }
@@ -495,7 +495,7 @@ namespace OfflineObjects.ORMManager
             {
                 KSSyncLogger.Instance.LogError(
                     "Error in reading record(s) from table " + tableName + " with the given criteria");
-                throw new KSOfflineObjectsException(2000, e.Domain,
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.DBGenericError, e.Domain,
                     $"{"An error occurred in the database layer"}: {e.Message}", e);
             }
         }
@@ -527,7 +527,7 @@ namespace OfflineObjects.ORMManager
                     else
                     {
                         KSSyncLogger.Instance.LogError("List contains null or datatype other than Dictionary");
-                        throw new KSOfflineObjectsException(2300, "OfflineObjectsError",
+                        throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDGenericError, "OfflineObjectsError",
                             "An error occurred in the ORM operation: " +
                             "List contains datatype null or other than Dictionary");
                     }
@@ -537,7 +537,7 @@ namespace OfflineObjects.ORMManager
             }
 
             KSSyncLogger.Instance.LogError("List sent for building SDKRecord invalid!");
-            throw new KSOfflineObjectsException(2300, "OfflineObjectsError",
+            throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDGenericError, "OfflineObjectsError",
                 "An error occurred in the ORM operation: List sent for building SDKRecord invalid!");
         }
 
@@ -724,7 +724,7 @@ namespace OfflineObjects.ORMManager
             {
                 KSSyncLogger.Instance.LogError("Error in fetching lastGeneratedID. Error : " +
                                                e.Message);
-                throw new KSOfflineObjectsException(2300, "OfflineObjectsError",
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDGenericError, "OfflineObjectsError",
                     $"An error occurred in the ORM operation: {e.Message}", e);
             }
         }
@@ -819,7 +819,7 @@ namespace OfflineObjects.ORMManager
             catch (Exception e)
             {
                 KSSyncLogger.Instance.LogError("getRelatedRecordsForGivenRecord" + e.Message);
-                throw new KSOfflineObjectsException(2300, "OfflineObjectsError",
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDGenericError, "OfflineObjectsError",
                     $"An error occurred in the ORM operation: {e.Message}", e);
             }
         }
@@ -956,7 +956,7 @@ namespace OfflineObjects.ORMManager
                 if (dependentRecords?.Count > 0)
                 {
                     if (dependentRecords[0] != null)
-                        throw new KSOfflineObjectsException(2314, "OfflineObjectsError",
+                        throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDInvalidRecordOperation, "OfflineObjectsError",
                             "Non deferred operation is not allowed on this record as previous changes are in deferred and sync pending state");
                 }
             }
@@ -1042,7 +1042,7 @@ namespace OfflineObjects.ORMManager
                 {
                     KSSyncLogger.Instance.LogError("Primary keys supplied through options are empty.");
                     throw
-                        new KSOfflineObjectsException(2305, "OfflineObjectsError",
+                        new KSOfflineObjectsException(KSSyncErrorCodes.CRUDNullOrEmptyPrimaryKeyValue, "OfflineObjectsError",
                         "Primary key values cannot be null or empty");
                 }
                 // No need to do primary key validation if primary key doesn't exist. Old SDK behavior says there should be
@@ -1089,7 +1089,7 @@ namespace OfflineObjects.ORMManager
             {
                 string logMessage = "There is no record in the database with the given criteria. So the record cannot be updated";
                 KSSyncLogger.Instance.LogError(logMessage);
-                throw new KSOfflineObjectsException(2301, "OfflineObjectsError",
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDRecordNotInMainTable, "OfflineObjectsError",
                     "No record found in the database for given columns values or where condition: So the record cannot be updated");
             }
 

@@ -155,7 +155,7 @@ namespace OfflineObjects.ORMManager
                 {
                     string message = "The given record have associated child records. So the given record cannot be deleted";
                     KSSyncLogger.Instance.LogError("doParentRecordHaveAssociatedChildRecords" + message);
-                    throw new KSOfflineObjectsException(2302,
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDReferentialIntegrityViolation,
                             "OfflineObjectsError", string.Format("{0}: {1}", "Foreign key constraint violation error", message));
                 }
             }
@@ -205,7 +205,7 @@ namespace OfflineObjects.ORMManager
             {
                 KSSyncLogger.Instance.LogError("Error in fetching record from main table!");
                 string message = "Error in fetching record from main table!";
-                throw new KSOfflineObjectsException(2301,
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDRecordNotInMainTable,
                     "OfflineObjectsError",
                     string.Format("{0}: {1}", "No record found in the database for given columns values or where condition", message));
             }
@@ -377,7 +377,7 @@ namespace OfflineObjects.ORMManager
                 }
                 else if (this.FetchChildRecordsForRelationship(relation, sdkRecord).Count > 0)
                 {
-                    throw new KSOfflineObjectsException(2302,
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDReferentialIntegrityViolation,
                                                         "OfflineObjectsError", string.Format("{0}: {1}",
                                                         "Foreign key constraint violation error",
                                                         "Cascade delete is false in the relation hierarchy. Delete operation can't be performed on the object: " + relation.TargetObject.Name));

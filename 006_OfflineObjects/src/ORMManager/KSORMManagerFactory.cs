@@ -33,7 +33,7 @@ namespace OfflineObjects.ORMManager
                 default:
                     var message = "Invalid action type is sent to ORMManagerFactory";
                     KSSyncLogger.Instance.LogError("getORMManager" + message);
-                    throw new KSOfflineObjectsException(2903,
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.InternalInvalidActionTypeSentToORMFactory,
                         "OfflineObjectsError", "Invalid action type is sent to ORMManagerFactory");
             }
 

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using OfflineObjects.Database;
 using OfflineObjects.Exceptions;
+using OfflineObjects.Constants;
 using OfflineObjects.GenericObject;
 using OfflineObjects.Logger;
 using OfflineObjects.ObjectModel;
@@ -95,7 +96,7 @@ namespace OfflineObjects.ORMManager
                     String Reason = "likeCondition is passed as null";
                     KSSyncLogger.Instance.LogError("isLikeConditionValid" + Reason);
                     throw new KSOfflineObjectsException(
-                            2304,
+                            KSSyncErrorCodes.CRUDInvalidOptions,
                             "OfflineObjectsError",
                             string.Format("{0}: {1}", "Supplied options are invalid, common causes are incorrect property name or value or data types",
                                     Reason));
@@ -105,7 +106,7 @@ namespace OfflineObjects.ORMManager
                     string Reason = "likeCondition should be of type map";
                     KSSyncLogger.Instance.LogError("isLikeConditionValid" + Reason);
                     throw new KSOfflineObjectsException(
-                            2304,
+                            KSSyncErrorCodes.CRUDInvalidOptions,
                             "OfflineObjectsError",
                             string.Format("{0}: {1}", "Supplied options are invalid, common causes are incorrect property name or value or data types",
                                     Reason));
@@ -134,7 +135,7 @@ namespace OfflineObjects.ORMManager
                                             string Reason = key + " is invalid field";
                                             KSSyncLogger.Instance.LogError("isLikeConditionValid" + Reason);
                                             throw new KSOfflineObjectsException(
-                                                2310,
+                                                KSSyncErrorCodes.CRUDInvalidAttribute,
                                                 "OfflineObjectsError",
                                                 string.Format("{0}: {1}",
                                                 "Invalid field or property found in the ORM input",
@@ -147,7 +148,7 @@ namespace OfflineObjects.ORMManager
                                     KSSyncLogger.Instance.LogError("isLikeConditionValid: metadata is null");
                                     String Reason = "metadata is null";
                                     throw new KSOfflineObjectsException(
-                                            2304,
+                                            KSSyncErrorCodes.CRUDInvalidOptions,
                                             "OfflineObjectsError",
                                             string.Format("{0}: {1}", "Supplied options are invalid, common causes are incorrect property name or value or data types",
                                                     Reason));
@@ -159,7 +160,7 @@ namespace OfflineObjects.ORMManager
                             KSSyncLogger.Instance.LogError("isLikeConditionValid: metadata is null");
                             String Reason = "metadata is null";
                             throw new KSOfflineObjectsException(
-                                    2304,
+                                    KSSyncErrorCodes.CRUDInvalidOptions,
                                     "OfflineObjectsError",
                                     string.Format("{0}: {1}", "Supplied options are invalid, common causes are incorrect property name or value or data types",
                                             Reason));
@@ -184,7 +185,7 @@ namespace OfflineObjects.ORMManager
                     string Reason = "projectionColumns is passed as null";
                     KSSyncLogger.Instance.LogError("areProjectionColumnsValid" + Reason);
                     throw new KSOfflineObjectsException(
-                            2304,
+                            KSSyncErrorCodes.CRUDInvalidOptions,
                             "OfflineObjectsError",
                             string.Format("{0}: {1}", "Supplied options are invalid, common causes are incorrect property name or value or data types",
                                     Reason));
@@ -213,7 +214,7 @@ namespace OfflineObjects.ORMManager
                                     string Reason = value + " is invalid field";
                                     KSSyncLogger.Instance.LogError("areProjectionColumnsValid" + Reason);
                                     throw new KSOfflineObjectsException(
-                                        2310,
+                                        KSSyncErrorCodes.CRUDInvalidAttribute,
                                         "OfflineObjectsError",
                                         string.Format("{0}: {1}",
                                         "Invalid field or property found in the ORM input",
@@ -226,7 +227,7 @@ namespace OfflineObjects.ORMManager
                             KSSyncLogger.Instance.LogError("metadata is null");
                             String Reason = "metadata is null";
                             throw new KSOfflineObjectsException(
-                            2304,
+                            KSSyncErrorCodes.CRUDInvalidOptions,
                             "OfflineObjectsError",
                             string.Format("{0}: {1}", "Supplied options are invalid, common causes are incorrect property name or value or data types",
                             Reason));
@@ -237,7 +238,7 @@ namespace OfflineObjects.ORMManager
                         KSSyncLogger.Instance.LogError("metadata is null");
                         String Reason = "metadata is null";
                         throw new KSOfflineObjectsException(
-                        2304,
+                        KSSyncErrorCodes.CRUDInvalidOptions,
                         "OfflineObjectsError",
                         string.Format("{0}: {1}", "Supplied options are invalid, common causes are incorrect property name or value or data types",
                         Reason));
@@ -248,7 +249,7 @@ namespace OfflineObjects.ORMManager
                     string Reason = "projectionColumns should be of type List";
                     KSSyncLogger.Instance.LogError("areProjectionColumnsValid" + Reason);
                     throw new KSOfflineObjectsException(
-                            2304,
+                            KSSyncErrorCodes.CRUDInvalidOptions,
                             "OfflineObjectsError",
                             string.Format("{0}: {1}", "Supplied options are invalid, common causes are incorrect property name or value or data types",
                                     Reason));
@@ -267,7 +268,7 @@ namespace OfflineObjects.ORMManager
                     string Reason = "orderByMap is passed as null";
                     KSSyncLogger.Instance.LogError("isOrderByMapValid" + Reason);
                     throw new KSOfflineObjectsException(
-                            2304,
+                            KSSyncErrorCodes.CRUDInvalidOptions,
                             "OfflineObjectsError",
                             string.Format("{0}: {1}", "Supplied options are invalid, common causes are incorrect property name or value or data types",
                                     Reason));
@@ -285,7 +286,7 @@ namespace OfflineObjects.ORMManager
                                     string Reason = "The values passed to orderByMap keys should be of type string";
                                     KSSyncLogger.Instance.LogError("isOrderByMapValid" + Reason);
                                     throw new KSOfflineObjectsException(
-                                            2304,
+                                            KSSyncErrorCodes.CRUDInvalidOptions,
                                             "OfflineObjectsError",
                                             string.Format("{0}: {1}", "Supplied options are invalid, common causes are incorrect property name or value or data types",
                                                     Reason));
@@ -299,7 +300,7 @@ namespace OfflineObjects.ORMManager
                     string Reason = "orderByMap should be of type List";
                     KSSyncLogger.Instance.LogError("isOrderByMapValid" + Reason);
                     throw new KSOfflineObjectsException(
-                            2304,
+                            KSSyncErrorCodes.CRUDInvalidOptions,
                             "OfflineObjectsError",
                             string.Format("{0}: {1}", "Supplied options are invalid, common causes are incorrect property name or value or data types",
                                     Reason));
