@@ -82,7 +82,7 @@ namespace OfflineObjects.ObjectModel
                     return;
                 }
             }
-            throw new KSOfflineObjectsException(2403, "OfflineObjectsError", "Unable to parse namespace metadata");
+            throw new KSOfflineObjectsException(KSSyncErrorCodes.MetadataUnableToParseMetadataJsonNamesapceMetadata, "OfflineObjectsError", "Unable to parse namespace metadata");
         }
 
         void PopulateGenericObjectMetadataListFromMetadataJson(JArray objectDictionaries)

@@ -71,7 +71,7 @@ namespace OfflineObjects.ObjectModel
             catch (Exception exception)
             {
                 KSSyncLogger.Instance.LogError("Couldn't parse object attribute metadata due to " + exception.Message);
-                throw new KSOfflineObjectsException(2470, "OfflineObjectsError", "An error occurred while parsing json", exception);
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericJSONParsingError, "OfflineObjectsError", "An error occurred while parsing json", exception);
             }
         }
         #endregion

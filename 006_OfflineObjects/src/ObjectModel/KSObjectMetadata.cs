@@ -112,7 +112,7 @@ namespace OfflineObjects.ObjectModel
                 string nameString = nameToken.ToString();
                 if (String.IsNullOrWhiteSpace(nameString))
                 {
-                    throw new KSOfflineObjectsException(2400, "OfflineObjectsError", "SDK Object name cannot be nil/empty.");
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.MetadataSdkObjectSyncNameNilOrEmpty, "OfflineObjectsError", "SDK Object name cannot be nil/empty.");
                 }
                 Name = nameString;
 
@@ -174,7 +174,7 @@ namespace OfflineObjects.ObjectModel
                 return;
             }
             KSSyncLogger.Instance.LogInfo("Object metadata dictionary doesn't contain key name");
-            throw new KSOfflineObjectsException(2400, "OfflineObjectsError", "SDK Object name cannot be nil/empty.");
+            throw new KSOfflineObjectsException(KSSyncErrorCodes.MetadataSdkObjectSyncNameNilOrEmpty, "OfflineObjectsError", "SDK Object name cannot be nil/empty.");
         }
         #endregion
 
@@ -224,7 +224,7 @@ namespace OfflineObjects.ObjectModel
             catch (Exception exception)
             {
                 KSSyncLogger.Instance.LogError("Couldn't parse object attributes in object metadata " + FullyQualifiedName + " due to " + exception.Message);
-                throw new KSOfflineObjectsException(2336, "OfflineObjectsError", "Error parsing object attributes in object metadata");
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SetupObjectAttributeMetadataParseError, "OfflineObjectsError", "Error parsing object attributes in object metadata");
             }
         }
 
@@ -306,7 +306,7 @@ namespace OfflineObjects.ObjectModel
                 {
                     KSSyncLogger.Instance.LogError("Couldn't parse object attributes operations in object metadata " + FullyQualifiedName + ". Due to "
                         + exception.ToString());
-                    throw new KSOfflineObjectsException(2336, "OfflineObjectsError", "Error parsing object attributes in object metadata", exception);
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.SetupObjectAttributeMetadataParseError, "OfflineObjectsError", "Error parsing object attributes in object metadata", exception);
                 }
             }
             else

@@ -145,7 +145,7 @@ namespace OfflineObjects.ObjectModel
                     + SourceObject.FullyQualifiedName + " in namespace " + SourceObject.ParentNamespaceMetadata.Name +
                     " in object service " + SourceObject.ObjectServiceName;
 
-                throw new KSOfflineObjectsException(2338, "OfflineObjectsError", "Error parsing relationships. " + message);
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SetupUnableToParseMetadataJSONRelationship, "OfflineObjectsError", "Error parsing relationships. " + message);
             }
         }
 
@@ -202,12 +202,12 @@ namespace OfflineObjects.ObjectModel
                 }
                 else
                 {
-                    throw new KSOfflineObjectsException(2346, "OfflineObjectsError", "Invalid relationship type found. Supported types are 'One To Many', 'Many To One' and 'One To One'");
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.SetupInvalidRelationshipType, "OfflineObjectsError", "Invalid relationship type found. Supported types are 'One To Many', 'Many To One' and 'One To One'");
                 }
             }
             catch (Exception exception)
             {
-                throw new KSOfflineObjectsException(2338, "OfflineObjectsError", "Error parsing relationships: JSON exception caught", exception);
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SetupUnableToParseMetadataJSONRelationship, "OfflineObjectsError", "Error parsing relationships: JSON exception caught", exception);
             }
         }
 
@@ -230,7 +230,7 @@ namespace OfflineObjects.ObjectModel
                             + SourceObject.FullyQualifiedName + " in namespace " + SourceObject.ParentNamespaceMetadata.Name +
                             " in object service " + SourceObject.ObjectServiceName;
 
-                        throw new KSOfflineObjectsException(2338, "OfflineObjectsError", "Error parsing relationships. " + message);
+                        throw new KSOfflineObjectsException(KSSyncErrorCodes.SetupUnableToParseMetadataJSONRelationship, "OfflineObjectsError", "Error parsing relationships. " + message);
                     }
                 }
             }
@@ -254,7 +254,7 @@ namespace OfflineObjects.ObjectModel
                             + SourceObject.FullyQualifiedName + " in namespace " + SourceObject.ParentNamespaceMetadata.Name +
                             " in object service " + SourceObject.ObjectServiceName;
 
-                        throw new KSOfflineObjectsException(2338, "OfflineObjectsError", "Error parsing relationships. " + message);
+                        throw new KSOfflineObjectsException(KSSyncErrorCodes.SetupUnableToParseMetadataJSONRelationship, "OfflineObjectsError", "Error parsing relationships. " + message);
                     }
                 }
             }

@@ -210,7 +210,7 @@ namespace OfflineObjects.ObjectModel
             // the others are still logged.
             if (string.IsNullOrWhiteSpace(Timestamp))
             {
-                throw new KSOfflineObjectsException(2341, "OfflineObjectsError", "Metadata JSON from server does not contain TIMESTAMP key");
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SetupEmptyMetadataDeltaContext, "OfflineObjectsError", "Metadata JSON from server does not contain TIMESTAMP key");
             }
         }
         void PopulateNamespaceMetadataDictionaryFromJSONDictionary(JObject jsonDictionary)
@@ -242,12 +242,12 @@ namespace OfflineObjects.ObjectModel
                 }
                 else
                 {
-                    throw new KSOfflineObjectsException(2344, "OfflineObjectsError", "Namespace cannot be null or empty in the metadata");
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.SetupMetadataNamespacesNil, "OfflineObjectsError", "Namespace cannot be null or empty in the metadata");
                 }
             }
             catch (Exception exception)
             {
-                throw new KSOfflineObjectsException(2344, "OfflineObjectsError", "Namespace cannot be null or empty in the metadata", exception);
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SetupMetadataNamespacesNil, "OfflineObjectsError", "Namespace cannot be null or empty in the metadata", exception);
             }
         }
 
@@ -297,7 +297,7 @@ namespace OfflineObjects.ObjectModel
                         {
                             KSSyncLogger.Instance.LogError("Relationship type should be either one2many/many2one.");
 
-                            throw new KSOfflineObjectsException(2346, "OfflineObjectsError", "Invalid relationship type found. Supported types are 'One To Many', 'Many To One' and 'One To One'");
+                            throw new KSOfflineObjectsException(KSSyncErrorCodes.SetupInvalidRelationshipType, "OfflineObjectsError", "Invalid relationship type found. Supported types are 'One To Many', 'Many To One' and 'One To One'");
                         }
                     }
                     else
@@ -309,7 +309,7 @@ namespace OfflineObjects.ObjectModel
             }
             catch (Exception exception)
             {
-                throw new KSOfflineObjectsException(2338, "OfflineObjectsError", "Error parsing relationships", exception);
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SetupUnableToParseMetadataJSONRelationship, "OfflineObjectsError", "Error parsing relationships", exception);
             }
         }
         private static void AddParentAndChildRelationship(KSRelationship relationship)
