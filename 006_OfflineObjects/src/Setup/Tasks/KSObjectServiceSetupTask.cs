@@ -205,7 +205,7 @@ namespace OfflineObjects.Setup.Tasks
                     }
                     else
                     {
-                        RaiseError(new KSOfflineObjectsException(2332, "OfflineObjectsError", $"Metadata refresh failed with an error: {errorDetail}"));
+                        RaiseError(new KSOfflineObjectsException(KSSyncErrorCodes.SetupMetadataRefreshError, "OfflineObjectsError", $"Metadata refresh failed with an error: {errorDetail}"));
                     }
                 }
             }
@@ -226,7 +226,7 @@ namespace OfflineObjects.Setup.Tasks
                 {
                     var errMessage = $"offline setup failed due to version mismatch. existing version ={offlineVersion} and new version ={Version}";
                     KSSyncLogger.Instance.LogError(errMessage);
-                    RaiseError(new KSOfflineObjectsException(2332, "OfflineObjectsError", $"Metadata refresh failed with an error: {errMessage}"));
+                    RaiseError(new KSOfflineObjectsException(KSSyncErrorCodes.SetupMetadataRefreshError, "OfflineObjectsError", $"Metadata refresh failed with an error: {errMessage}"));
                     return;
                 }
             }

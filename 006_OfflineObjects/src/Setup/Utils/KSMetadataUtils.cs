@@ -43,7 +43,7 @@ namespace OfflineObjects.Setup.Utils
             if (string.IsNullOrWhiteSpace(metadataJSONString))
             {
                 isValid = false;
-                throw new KSOfflineObjectsException(2342, "OfflineObjectsError", "Metadata JSON is invalid.");
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SetupInvalidMetadataJSON, "OfflineObjectsError", "Metadata JSON is invalid.");
             }
             return isValid;
         }
@@ -192,7 +192,7 @@ namespace OfflineObjects.Setup.Utils
             }
             if (exceptionList.Count > 0)
             {
-                throw new KSOfflineObjectsException(2906, "OfflineObjectsError", string.Format("{0}: {1}", "Invalid value for parameters while setting up tasks", "Invalid value of params in error code"), exceptionList.Last());
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.InternalInvalidValueOfParameters, "OfflineObjectsError", string.Format("{0}: {1}", "Invalid value for parameters while setting up tasks", "Invalid value of params in error code"), exceptionList.Last());
             }
         }
 
