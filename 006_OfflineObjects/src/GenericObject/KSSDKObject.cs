@@ -119,17 +119,17 @@ namespace OfflineObjects.GenericObject
         private void InitRecordsArray()
         {
             // 32 is only an initial capacity; the list grows as needed.
-            Records = new List<KSSDKObjectRecord>(32);
+            Records = new List<KSSDKObjectRecord>(KSConstants.CollectionDefaultCapacity);
         }
 
         private void InitClassificationDictionary()
         {
             ClassifiedRecordsWithAction = new Dictionary<KSSDKObjectRecordAction, List<KSSDKObjectRecord>>(10);
-            ClassifiedRecordsWithAction.Add(KSSDKObjectRecordAction.create, new List<KSSDKObjectRecord>(32));
-            ClassifiedRecordsWithAction.Add(KSSDKObjectRecordAction.delete, new List<KSSDKObjectRecord>(32));
-            ClassifiedRecordsWithAction.Add(KSSDKObjectRecordAction.partialupdate, new List<KSSDKObjectRecord>(32));
-            ClassifiedRecordsWithAction.Add(KSSDKObjectRecordAction.update, new List<KSSDKObjectRecord>(32));
-            ClassifiedRecordsWithAction.Add(KSSDKObjectRecordAction.read, new List<KSSDKObjectRecord>(32));
+            ClassifiedRecordsWithAction.Add(KSSDKObjectRecordAction.create, new List<KSSDKObjectRecord>(KSConstants.CollectionDefaultCapacity));
+            ClassifiedRecordsWithAction.Add(KSSDKObjectRecordAction.delete, new List<KSSDKObjectRecord>(KSConstants.CollectionDefaultCapacity));
+            ClassifiedRecordsWithAction.Add(KSSDKObjectRecordAction.partialupdate, new List<KSSDKObjectRecord>(KSConstants.CollectionDefaultCapacity));
+            ClassifiedRecordsWithAction.Add(KSSDKObjectRecordAction.update, new List<KSSDKObjectRecord>(KSConstants.CollectionDefaultCapacity));
+            ClassifiedRecordsWithAction.Add(KSSDKObjectRecordAction.read, new List<KSSDKObjectRecord>(KSConstants.CollectionDefaultCapacity));
         }
 
         private void InitListeners()

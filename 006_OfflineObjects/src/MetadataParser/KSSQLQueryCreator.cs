@@ -204,7 +204,7 @@ namespace OfflineObjects.MetadataParser
         {
             // One replace-or-insert statement per object, so each object and filter pair has at
             // most one checkpoint row.
-            List<PreparedStatement> preparedStatements = new List<PreparedStatement>(32);
+            List<PreparedStatement> preparedStatements = new List<PreparedStatement>(KSConstants.CollectionDefaultCapacity);
             if (objectNameAndDeltaContexts != null)
             {
                 foreach (object objectNameAndDeltaContext in objectNameAndDeltaContexts)

@@ -40,9 +40,9 @@ namespace OfflineObjects.ObjectModel
         internal KSNamespaceMetadata(String name)
         {
             ObjectMetadataDictionary = new OrderedDictionary();
-            ForwardHierarchicalDependencyDictionary = new Dictionary<string, List<string>>(32);
-            ReverseHierarchicalDependencyDictionary = new Dictionary<string, List<string>>(32);
-            OrderedHierarchicalObjectNameList = new List<string>(32);
+            ForwardHierarchicalDependencyDictionary = new Dictionary<string, List<string>>(KSConstants.CollectionDefaultCapacity);
+            ReverseHierarchicalDependencyDictionary = new Dictionary<string, List<string>>(KSConstants.CollectionDefaultCapacity);
+            OrderedHierarchicalObjectNameList = new List<string>(KSConstants.CollectionDefaultCapacity);
             Name = KSCommonUtils.NormalizeNamespaceName(name);
         }
 
@@ -53,9 +53,9 @@ namespace OfflineObjects.ObjectModel
         internal KSNamespaceMetadata(JObject jsonDictionary, KSRootMetadataObject parentRootMetadata)
         {
             ObjectMetadataDictionary = new OrderedDictionary();
-            ForwardHierarchicalDependencyDictionary = new Dictionary<string, List<string>>(32);
-            ReverseHierarchicalDependencyDictionary = new Dictionary<string, List<string>>(32);
-            OrderedHierarchicalObjectNameList = new List<string>(32);
+            ForwardHierarchicalDependencyDictionary = new Dictionary<string, List<string>>(KSConstants.CollectionDefaultCapacity);
+            ReverseHierarchicalDependencyDictionary = new Dictionary<string, List<string>>(KSConstants.CollectionDefaultCapacity);
+            OrderedHierarchicalObjectNameList = new List<string>(KSConstants.CollectionDefaultCapacity);
             ParentRootMetadata = parentRootMetadata;
             JToken nameToken;
             if (SDKCommons.CommonUtility.DictionaryUtility.TryGetValue(jsonDictionary, "name", out nameToken))

@@ -1,4 +1,5 @@
 using Newtonsoft.Json.Linq;
+using OfflineObjects.Constants;
 using OfflineObjects.MetadataParser.Constants;
 using SDKCommons.CommonUtility;
 using System;
@@ -120,7 +121,7 @@ namespace OfflineObjects.ObjectModel
             if (dictValue == null)
             {
                 // Its root/parent, so its not in the dictionary.
-                dictValue = new List<string>(32);
+                dictValue = new List<string>(KSConstants.CollectionDefaultCapacity);
             }
             // Duplicates are skipped, so an object that appears under several actions is linked
             // only once.

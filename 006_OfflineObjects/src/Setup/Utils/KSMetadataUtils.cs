@@ -261,7 +261,7 @@ namespace OfflineObjects.Setup.Utils
         /// </summary>
         internal static Dictionary<string, object> GetForeignKeyValueMap(Dictionary<string, object> sourceObjectPKValuePair, HashSet<KSObjectAttribute> targetObjectAttributes, HashSet<KSObjectAttribute> sourceObjectAttributes)
         {
-            var foreignKeyMap = new Dictionary<string, object>(32);
+            var foreignKeyMap = new Dictionary<string, object>(KSConstants.CollectionDefaultCapacity);
             foreach (var primaryKeyAttribute in sourceObjectAttributes.ToArray())
             {
                 var foreignKeyAttribute = targetObjectAttributes.ToArray()[Array.IndexOf(sourceObjectAttributes.ToArray(), primaryKeyAttribute)];
