@@ -530,7 +530,7 @@ namespace OfflineObjects.MetadataParser
             // SQLite allows at most 999 bound parameters per statement by default, so a chunk
             // holds as many whole rows as fit. Example: 20 user columns plus 5 meta columns gives
             // 25 per row, and 999 / 25 = 39 records per chunk.
-            int chunkSize = 999 / totalColumns;
+            int chunkSize = KSDatabaseConstants.SqliteMaxVariableNumber / totalColumns;
             List<List<KSSDKObjectRecord>> chunks = new List<List<KSSDKObjectRecord>>();
             // Takes full chunks while at least one chunk's worth remains; with 100 records and a
             // chunk size of 39 this yields two chunks of 39 and leaves 22.
