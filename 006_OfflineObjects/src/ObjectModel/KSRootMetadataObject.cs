@@ -202,7 +202,7 @@ namespace OfflineObjects.ObjectModel
             {
                 // A missing httpStatusCode is taken as success with 200, and a missing opstatus as
                 // 0.
-                HttpStatusCode = 200;
+                HttpStatusCode = KSNetworkConstants.HttpOk;
                 KSSyncLogger.Instance.LogInfo("Metadata dictionary doesn't contain key httpStatusCode");
 
             }
