@@ -322,30 +322,30 @@ namespace OfflineObjects.ORMManager
             List<String> projectionColumns = null;
             String whereconditionAsAString = null;
             List<Dictionary<string, object>> orderByMap = null;
-            object obj;
-            if (DictionaryUtility.TryGetValue(options, "primaryKeys", out obj))
+            object primaryKeysValue;
+            if (DictionaryUtility.TryGetValue(options, "primaryKeys", out primaryKeysValue))
             {
-                primaryKeys = KSCommonUtils.ConvertToOrderedKeyValuePairs(obj as Dictionary<string, Object>, metadata);
+                primaryKeys = KSCommonUtils.ConvertToOrderedKeyValuePairs(primaryKeysValue as Dictionary<string, Object>, metadata);
             }
             else
             {
                 KSSyncLogger.Instance.LogInfo("Options doesn't contain key primaryKeys");
             }
 
-            object obj1;
-            if (DictionaryUtility.TryGetValue(options, "whereCondition", out obj1))
+            object whereConditionValue;
+            if (DictionaryUtility.TryGetValue(options, "whereCondition", out whereConditionValue))
             {
-                whereCondition = KSCommonUtils.ConvertToOrderedKeyValuePairs(obj1 as Dictionary<string, Object>, metadata);
+                whereCondition = KSCommonUtils.ConvertToOrderedKeyValuePairs(whereConditionValue as Dictionary<string, Object>, metadata);
             }
             else
             {
                 KSSyncLogger.Instance.LogInfo("Options doesn't contain key whereCondition");
             }
 
-            object obj2;
-            if (DictionaryUtility.TryGetValue(options, "likeCondition", out obj2))
+            object likeConditionValue;
+            if (DictionaryUtility.TryGetValue(options, "likeCondition", out likeConditionValue))
             {
-                likeCondition = KSCommonUtils.ConvertToOrderedKeyValuePairs(obj2 as Dictionary<string, Object>, metadata);
+                likeCondition = KSCommonUtils.ConvertToOrderedKeyValuePairs(likeConditionValue as Dictionary<string, Object>, metadata);
             }
             else
             {
@@ -353,11 +353,11 @@ namespace OfflineObjects.ORMManager
             }
             
 
-            object obj3;
-            if (DictionaryUtility.TryGetValue(options, "projectionColumns", out obj3))
+            object projectionColumnsValue;
+            if (DictionaryUtility.TryGetValue(options, "projectionColumns", out projectionColumnsValue))
             {
                 projectionColumns = new List<String>();
-                foreach (object value in (obj3 as IList))
+                foreach (object value in (projectionColumnsValue as IList))
                 {
                     projectionColumns.Add(value.ToString());
                 }
@@ -383,21 +383,21 @@ namespace OfflineObjects.ORMManager
                 whereconditionAsAString = (options["whereConditionAsAString"] as string);
             }
 
-            Object obj4;
-            if (DictionaryUtility.TryGetValue(options, "orderByMap", out obj4))
+            Object orderByMapValue;
+            if (DictionaryUtility.TryGetValue(options, "orderByMap", out orderByMapValue))
             {
                 orderByMap = new List<Dictionary<string, Object>>();
-                if (obj4 is IList)
+                if (orderByMapValue is IList)
                 {
-                    foreach (object obj5 in (obj4 as IList))
+                    foreach (object orderByEntry in (orderByMapValue as IList))
                     {
-                        if (obj5 is IDictionary)
+                        if (orderByEntry is IDictionary)
                         {
                             Dictionary<string, Object> dic = new Dictionary<string, object>();
-                            IDictionary jsonObj = obj5 as IDictionary;
-                            foreach (Object obj6 in jsonObj.Keys)
+                            IDictionary jsonObj = orderByEntry as IDictionary;
+                            foreach (Object entryKey in jsonObj.Keys)
                             {
-                                dic.Add(obj6.ToString(), jsonObj[obj6]);
+                                dic.Add(entryKey.ToString(), jsonObj[entryKey]);
                             }
                             orderByMap.Add(dic);
                         }
