@@ -101,9 +101,9 @@ namespace OfflineObjects.GenericObject
                 // exist; a filter value that is not a string-to-object dictionary is stored as
                 // null.
                 if (DictionaryUtility.TryGetValue(value,KSConstants.SyncOptions, out object syncOptions) &&
-                   DictionaryUtility.TryGetValue(syncOptions as Dictionary<string, object>, KSConstants.Filter, out object filter1))
+                   DictionaryUtility.TryGetValue(syncOptions as Dictionary<string, object>, KSConstants.Filter, out object filterValue))
                 {
-                    Dictionary<string, object> filter = filter1 as Dictionary<string, object>;
+                    Dictionary<string, object> filter = filterValue as Dictionary<string, object>;
                     KSSyncLogger.Instance.LogDebug(KSSdkLogMessages.SettingFilterMessage + filter);
                     this.filter = filter;
                     
