@@ -99,9 +99,9 @@ namespace OfflineObjects.ORMManager
                 {
                     // With no primary keys given, each matched row's own keys are put into the
                     // options so the deferred-upload check below looks up that exact record.
-                    Dictionary<string, object> primaryKeyValues2;
-                    primaryKeyValues2 = this.GetPrimaryKeyValuesFromDBRecord(metadata, record);
-                    options.AddOrUpdateDictionary("primaryKeys", primaryKeyValues2);
+                    Dictionary<string, object> primaryKeyValues;
+                    primaryKeyValues = this.GetPrimaryKeyValuesFromDBRecord(metadata, record);
+                    options.AddOrUpdateDictionary("primaryKeys", primaryKeyValues);
                 }
                 // The options copy passed in is updated on every pass, so each iteration checks
                 // the keys of the current row.
@@ -232,8 +232,8 @@ namespace OfflineObjects.ORMManager
             {
                 if (!isDeleteByPK)
                 {
-                    Dictionary<string, object> primaryKeyValues2 = this.GetPrimaryKeyValuesFromDBRecord(metadata, record);
-                    options.AddOrUpdateDictionary("primaryKeys", primaryKeyValues2);
+                    Dictionary<string, object> primaryKeyValues = this.GetPrimaryKeyValuesFromDBRecord(metadata, record);
+                    options.AddOrUpdateDictionary("primaryKeys", primaryKeyValues);
                 }
                 //add statement for  for each relation with cascade type. do below mentioned steps recursively, until there is not cascade relations
                 //add delete statements for child tables
