@@ -48,9 +48,9 @@ namespace OfflineObjects.ObjectModel
             NamespaceMetadataDictionary = new OrderedDictionary();
             // The order is required: pass 2 resolves targets across all namespaces from pass 1,
             // and pass 3 sorts hierarchies that pass 2 builds.
-            RunPass1(jsonDictionary);
-            RunPass2();
-            RunPass3();
+            ParseMetadata(jsonDictionary);
+            LinkRelationships();
+            OrderUploadHierarchies();
         }
 
         internal KSObjectMetadata ObjectMetadata(string fullyQualifiedName)
@@ -156,7 +156,7 @@ namespace OfflineObjects.ObjectModel
             return objectMetadata;
         }
 
-        void RunPass1(JObject jsonDictionary)
+        void ParseMetadata(JObject jsonDictionary)
         {
 
             PopulateNetworkMetadataFromJSONDictionary(jsonDictionary);
@@ -256,7 +256,7 @@ namespace OfflineObjects.ObjectModel
             return new KSNamespaceMetadata(namespaceDictionary, this);
         }
 
-        void RunPass2()
+        void LinkRelationships()
         {
             SetupObjectRelationships();
         }
@@ -338,7 +338,7 @@ namespace OfflineObjects.ObjectModel
             child.AddParentRelationship(relationship);
         }
 
-        void RunPass3()
+        void OrderUploadHierarchies()
         {
             SortUploadHierarchies();
         }
