@@ -180,7 +180,7 @@ namespace OfflineObjects.GenericObject
             Dictionary <string, object> uploadRequestDictionary = new Dictionary<string, object>();
             IUploadRequestBuilder uploadRequestBuilder = KSUploadRequestBuilderFactory.GetUploadRequestFactory(this, uploadStats, uploadBatchParams);
 
-            //VMCA-172920 Create update if sync session is called twice without calling presistent api
+            //Create update if sync session is called twice without calling presistent api
             if (uploadBatchParams.UploadBatchNumber == 1  
                 &&!uploadRequestBuilder.AreThereRecordsToUpload())
             {
@@ -414,7 +414,7 @@ namespace OfflineObjects.GenericObject
                     // service; any other key rejects the whole options.
                     if (ObjectNames.Contains(kvp.Key) || FullyQualifiedNamesForObjects.Contains(kvp.Key))
                     {
-                        //VMCA-183489: fix for a crash when filter value is an empty string
+                        //Fix for a crash when filter value is an empty string
                         var filterValue = kvp.Value;
                         // Each filter value must be a non-blank string; an empty or whitespace
                         // string, or a non-string, is rejected.
