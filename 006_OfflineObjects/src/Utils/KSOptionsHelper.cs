@@ -476,8 +476,8 @@ namespace OfflineObjects.Utils
         {
             // The default download batch size is 500, stored boxed as an int like the validated
             // values.
-            options.AddOrUpdateDictionary(KSPublicConstants.DownloadBatchSize, (object)500);
-            KSSyncLogger.Instance.LogInfo("Resetting batch size to " + 500);
+            options.AddOrUpdateDictionary(KSPublicConstants.DownloadBatchSize, (object)KSMetadataConstants.DefaultBatchSize);
+            KSSyncLogger.Instance.LogInfo("Resetting batch size to " + KSMetadataConstants.DefaultBatchSize);
         }
 
         #endregion
@@ -553,8 +553,8 @@ namespace OfflineObjects.Utils
         {
            
             // The default upload batch size is 50.
-            options.AddOrUpdateDictionary(KSPublicConstants.UploadBatchSize, (object)50);
-            KSSyncLogger.Instance.LogInfo("Resetting Upload batch size to " + 50);
+            options.AddOrUpdateDictionary(KSPublicConstants.UploadBatchSize, (object)KSMetadataConstants.DefaultUploadBatchSize);
+            KSSyncLogger.Instance.LogInfo("Resetting Upload batch size to " + KSMetadataConstants.DefaultUploadBatchSize);
         }
 
         /// <summary>
