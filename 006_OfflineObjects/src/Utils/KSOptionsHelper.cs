@@ -54,7 +54,7 @@ namespace OfflineObjects.Utils
                     {
                         var details = "Expected dataType for attribute " + objectAttribute.Name + " is " + objectAttribute.DataType + " but actual dataType sent is " + value.GetType();
                         KSSyncLogger.Instance.LogError(details);
-                        throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDDatatypeOrLengthMismatch, KSSyncErrorDomains.OfflineObjects,
+                        throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDDatatypeOrLengthMismatch, KSSyncErrorDomains.OfflineObjects,
                        string.Format("{0}: {1}", KSSyncErrorMessages.CRUDDatatypeOrLengthMismatch, details));
                     }
                     break;
@@ -64,7 +64,7 @@ namespace OfflineObjects.Utils
                     {
                         var details = "Expected dataType for attribute " + objectAttribute.Name + " is " + objectAttribute.DataType + " but actual dataType sent is " + value.GetType();
                         KSSyncLogger.Instance.LogError(details);
-                        throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDDatatypeOrLengthMismatch, KSSyncErrorDomains.OfflineObjects,
+                        throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDDatatypeOrLengthMismatch, KSSyncErrorDomains.OfflineObjects,
                        string.Format("{0}: {1}", KSSyncErrorMessages.CRUDDatatypeOrLengthMismatch, details));
                     }
                     break;
@@ -74,7 +74,7 @@ namespace OfflineObjects.Utils
                     {
                         var details = "Expected dataType for attribute " + objectAttribute.Name + " is " + objectAttribute.DataType + " but actual dataType sent is " + value.GetType();
                         KSSyncLogger.Instance.LogError(details);
-                        throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDDatatypeOrLengthMismatch, KSSyncErrorDomains.OfflineObjects,
+                        throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDDatatypeOrLengthMismatch, KSSyncErrorDomains.OfflineObjects,
                     string.Format("{0}: {1}", KSSyncErrorMessages.CRUDDatatypeOrLengthMismatch, details));
                     }
                     else
@@ -89,7 +89,7 @@ namespace OfflineObjects.Utils
                             {
                                 var details = "Expected length for attribute " + objectAttribute.Name + " is " + expectedStrLength + " but actual length is " + actualStrLength;
                                 KSSyncLogger.Instance.LogError(details);
-                                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDDatatypeOrLengthMismatch, KSSyncErrorDomains.OfflineObjects,
+                                throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDDatatypeOrLengthMismatch, KSSyncErrorDomains.OfflineObjects,
                               string.Format("{0}: {1}", KSSyncErrorMessages.CRUDDatatypeOrLengthMismatch, details));
                             }
                         }
@@ -129,7 +129,7 @@ namespace OfflineObjects.Utils
                     {
                         var details = "primaryKeys is passed as null";
                         KSSyncLogger.Instance.LogError("arePrimaryKeysValid" + details);
-                        throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDNullOrEmptyPrimaryKeyValue, KSSyncErrorDomains.OfflineObjects,
+                        throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDNullOrEmptyPrimaryKeyValue, KSSyncErrorDomains.OfflineObjects,
                        string.Format("{0}: {1}", KSSyncErrorMessages.CRUDNullOrEmptyPrimaryKeyValue, details));
                     }
 
@@ -155,7 +155,7 @@ namespace OfflineObjects.Utils
                                     {
                                         var details = "primary key with name " + pkEntry.Key + " is not a valid primary key";
                                         KSSyncLogger.Instance.LogError("arePrimaryKeysValid" + details);
-                                        throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDInvalidOptions, KSSyncErrorDomains.OfflineObjects,
+                                        throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDInvalidOptions, KSSyncErrorDomains.OfflineObjects,
                                        string.Format("{0}: {1}", KSSyncErrorMessages.CRUDInvalidOptions, details));
                                     }
 
@@ -172,7 +172,7 @@ namespace OfflineObjects.Utils
                             {
                                 KSSyncLogger.Instance.LogError("arePrimaryKeysValid: metadata is null");
                                 var details = "metadata is null";
-                                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDInvalidOptions, KSSyncErrorDomains.OfflineObjects,
+                                throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDInvalidOptions, KSSyncErrorDomains.OfflineObjects,
                                 string.Format("{0}: {1}", KSSyncErrorMessages.CRUDInvalidOptions, details));
                             }
                         }
@@ -181,7 +181,7 @@ namespace OfflineObjects.Utils
                     {
                         var details = "primaryKeys should be of type Dictionary";
                         KSSyncLogger.Instance.LogError("arePrimaryKeysValid" + details);
-                        throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDInvalidOptions, KSSyncErrorDomains.OfflineObjects,
+                        throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDInvalidOptions, KSSyncErrorDomains.OfflineObjects,
                        string.Format("{0}: {1}", KSSyncErrorMessages.CRUDInvalidOptions, details));
                     }
                 }
@@ -250,7 +250,7 @@ namespace OfflineObjects.Utils
                 else
                 {
                     KSSyncLogger.Instance.LogError(string.Format("{0}: {1}", KSSyncErrorMessages.CRUDInvalidOptions, key, value));
-                    throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDInvalidOptions, KSSyncErrorDomains.OfflineObjects,
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDInvalidOptions, KSSyncErrorDomains.OfflineObjects,
                     string.Format("{0}: {1}", KSSyncErrorMessages.CRUDInvalidOptions, key, value));
                 }
             }
@@ -279,7 +279,7 @@ namespace OfflineObjects.Utils
                 else
                 {
                     KSSyncLogger.Instance.LogError(string.Format("{0}: {1}", KSSyncErrorMessages.CRUDInvalidOptions, KSPublicConstants.TreatBooleanAsNumeric, treatBooleanFieldValuesAsNumeric));
-                    throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDInvalidOptions, KSSyncErrorDomains.OfflineObjects,
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDInvalidOptions, KSSyncErrorDomains.OfflineObjects,
                      string.Format("{0}: {1}: {2}", KSSyncErrorMessages.CRUDInvalidOptions, "Invalid options value passed for key", KSPublicConstants.TreatBooleanAsNumeric, treatBooleanFieldValuesAsNumeric));
                 }
             }
@@ -304,7 +304,7 @@ namespace OfflineObjects.Utils
             if (value == null)
             {
                 KSSyncLogger.Instance.LogError("Invalid value found for syncType option. It's either empty or null");
-                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.SyncInvalidSyncType, KSSyncErrorDomains.OfflineObjects,
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncInvalidSyncType, KSSyncErrorDomains.OfflineObjects,
                         "Invalid value found for syncType option. It's either empty or null");
             }
 
@@ -341,7 +341,7 @@ namespace OfflineObjects.Utils
                 KSSyncLogger.Instance.LogError("syncType provided in the options is Invalid.");
                 // Only the three names above are accepted. Any other string ends up here, and the
                 // message echoes the raw value.
-                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.SyncInvalidSyncType, KSSyncErrorDomains.OfflineObjects,
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncInvalidSyncType, KSSyncErrorDomains.OfflineObjects,
                         "SyncType provided is "+options["syncType"] +" which is invalid");
             }
         }
@@ -476,7 +476,7 @@ namespace OfflineObjects.Utils
         {
             // The default download batch size is 500, stored boxed as an int like the validated
             // values.
-            options.AddOrUpdateDictionary(KSPublicConstants.DownloadBatchSize, (object)KSMetadataConstants.DefaultBatchSize);
+            options.AddOrUpdateDictionary(KSPublicConstants.DownloadBatchSize, KSMetadataConstants.DefaultBatchSize);
             KSSyncLogger.Instance.LogInfo("Resetting batch size to " + KSMetadataConstants.DefaultBatchSize);
         }
 
@@ -553,7 +553,7 @@ namespace OfflineObjects.Utils
         {
            
             // The default upload batch size is 50.
-            options.AddOrUpdateDictionary(KSPublicConstants.UploadBatchSize, (object)KSMetadataConstants.DefaultUploadBatchSize);
+            options.AddOrUpdateDictionary(KSPublicConstants.UploadBatchSize, KSMetadataConstants.DefaultUploadBatchSize);
             KSSyncLogger.Instance.LogInfo("Resetting Upload batch size to " + KSMetadataConstants.DefaultUploadBatchSize);
         }
 
@@ -572,7 +572,7 @@ namespace OfflineObjects.Utils
             if (!DictionaryUtility.TryGetValue<string, object>(options, KSPublicConstants.PrimaryKeys, out primaryKeys))
             {
                 KSSyncLogger.Instance.LogError("Primary keys supplied through options are null.");
-                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDNullOrEmptyPrimaryKeyValue, KSSyncErrorDomains.OfflineObjects,
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDNullOrEmptyPrimaryKeyValue, KSSyncErrorDomains.OfflineObjects,
                        KSSyncErrorMessages.CRUDNullOrEmptyPrimaryKeyValue);
             }
 
@@ -582,7 +582,7 @@ namespace OfflineObjects.Utils
             {
                 var details = "primaryKeys should be of type dictionary";
                 KSSyncLogger.Instance.LogError(details);
-                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDInvalidOptions, KSSyncErrorDomains.OfflineObjects,
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDInvalidOptions, KSSyncErrorDomains.OfflineObjects,
                 string.Format("{0}: {1}", KSSyncErrorMessages.CRUDInvalidOptions, details));
             }
 
@@ -592,7 +592,7 @@ namespace OfflineObjects.Utils
             if (((System.Collections.IDictionary)primaryKeys).Count < 1)
             {
                 KSSyncLogger.Instance.LogError("Primary keys supplied through options are empty.");
-                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDNullOrEmptyPrimaryKeyValue, KSSyncErrorDomains.OfflineObjects,
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDNullOrEmptyPrimaryKeyValue, KSSyncErrorDomains.OfflineObjects,
                        KSSyncErrorMessages.CRUDNullOrEmptyPrimaryKeyValue);
             }
 
@@ -692,7 +692,7 @@ namespace OfflineObjects.Utils
             if (!isSuccessfullyValidated)
             {
                 KSSyncLogger.Instance.LogError("Application sync options provided are invalid." + errorMsg);
-                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.ApplicationSyncInvalidOptions, KSSyncErrorDomains.OfflineObjects,
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.ApplicationSyncInvalidOptions, KSSyncErrorDomains.OfflineObjects,
                         "Application sync options provided are invalid." + errorMsg);
             }
         }
