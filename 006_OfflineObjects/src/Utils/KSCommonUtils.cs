@@ -204,7 +204,7 @@ namespace OfflineObjects.Utils
             // Only the no-internet error code counts as an invalid response. A null exception or
             // any other error is treated as a valid response.
             return (networkException == null ||
-                    networkException.ErrorCode != (int)KSNetworkErrorCodes.NetworkCannotConnectToHost);
+                    networkException.ErrorCode != KSNetworkErrorCodes.NetworkCannotConnectToHost);
         }
 
         /**
@@ -261,7 +261,7 @@ namespace OfflineObjects.Utils
                 {
                     string msg = "primary key value is null or not present for key " + pkName + " in options";
                     KSSyncLogger.Instance.LogError("ArePrimaryKeyAttributeValuesPresent : " + msg);
-                    throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDNullOrEmptyPrimaryKeyValue, "OfflineObjectsError", string.Format("{0}: {1}", "Primary key values cannot be null or empty", msg));
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDNullOrEmptyPrimaryKeyValue, "OfflineObjectsError", string.Format("{0}: {1}", "Primary key values cannot be null or empty", msg));
                 }
             }
         	return ArePrimaryKeyValuesPresent;
@@ -318,7 +318,7 @@ namespace OfflineObjects.Utils
                     KSSyncLogger.Instance.LogError("Exception occured while validating primary keys " + e.Message);
                     // Any other failure, such as metadata without a primary key, is reported as a
                     // setup error with the original exception kept as its inner exception.
-                    throw new KSOfflineObjectsException((int)KSSyncErrorCodes.SetupGenericError, "OfflineObjectsError", string.Format("{0}: {1}", "Setup failed with an error", e.Message), e);
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.SetupGenericError, "OfflineObjectsError", string.Format("{0}: {1}", "Setup failed with an error", e.Message), e);
 
                 }
                 List<String> primaryKeyColumnNames = objectMetadata.PrimaryKey.KeyNames;
@@ -332,7 +332,7 @@ namespace OfflineObjects.Utils
                                 + suppliedPrimaryKeyName
                                 + " is not a valid primary key";
                         KSSyncLogger.Instance.LogError(msg);
-                        throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDInvalidOptions, "OfflineObjectsError", string.Format("{0}: {1}", "Supplied options are invalid, common causes are incorrect property name or value or data types", msg));
+                        throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDInvalidOptions, "OfflineObjectsError", string.Format("{0}: {1}", "Supplied options are invalid, common causes are incorrect property name or value or data types", msg));
                     }
                 }
             }
@@ -354,7 +354,7 @@ namespace OfflineObjects.Utils
             {
                 // A null exception counts as valid. Only the no-internet code makes the response
                 // invalid.
-                isValidResponse = baseException.ErrorCode != (int)KSNetworkErrorCodes.NetworkCannotConnectToHost;
+                isValidResponse = baseException.ErrorCode != KSNetworkErrorCodes.NetworkCannotConnectToHost;
             }
             return isValidResponse;
         }
@@ -514,12 +514,12 @@ namespace OfflineObjects.Utils
             catch (Exception e)
             {
                 KSSyncLogger.Instance.LogError("Invalid action found: " + actionCode);
-                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.SyncInvalidObjectRecordAction,"OfflineObjectsError", String.Format("{0}: {1}", "Invalid record action", actionCode), e );
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncInvalidObjectRecordAction,"OfflineObjectsError", String.Format("{0}: {1}", "Invalid record action", actionCode), e );
             }
 
             if (!action.HasValue)
             {
-                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.SyncInvalidObjectRecordAction, "OfflineObjectsError", String.Format("{0}: {1}", "Invalid record action", actionCode));
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncInvalidObjectRecordAction, "OfflineObjectsError", String.Format("{0}: {1}", "Invalid record action", actionCode));
             }
             else
             {
@@ -534,7 +534,7 @@ namespace OfflineObjects.Utils
                 string msg = "sqlQueryString is null,empty string.";
 
 
-                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDInvalidGetSQLQuery, "OfflineObjectsError", string.Format("{0}: {1}", "Supplied sql query is invalid or contains operations that are not meant for retrieving results. For ex. operations that modify the state of the database are not allowed through this method - INSERT, UPDATE, DROP etc", msg));
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDInvalidGetSQLQuery, "OfflineObjectsError", string.Format("{0}: {1}", "Supplied sql query is invalid or contains operations that are not meant for retrieving results. For ex. operations that modify the state of the database are not allowed through this method - INSERT, UPDATE, DROP etc", msg));
             }
 
             //Remove escaped sql keywords(table name, column name etc) in brackets or double quotes,
@@ -552,7 +552,7 @@ namespace OfflineObjects.Utils
             {
                 string msg = "sqlQueryString contains keywords that alters the state of the database.";
                 
-                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.CRUDInvalidGetSQLQuery, "OfflineObjectsError", string.Format("{0}: {1}", "Supplied sql query is invalid or contains operations that are not meant for retrieving results. For ex. operations that modify the state of the database are not allowed through this method - INSERT, UPDATE, DROP etc", msg));
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.CRUDInvalidGetSQLQuery, "OfflineObjectsError", string.Format("{0}: {1}", "Supplied sql query is invalid or contains operations that are not meant for retrieving results. For ex. operations that modify the state of the database are not allowed through this method - INSERT, UPDATE, DROP etc", msg));
             }
             return true;
         }
@@ -571,7 +571,7 @@ namespace OfflineObjects.Utils
             else
             {
                 KSSyncLogger.Instance.LogError("Setup is not performed. There are no object services to sync.");
-                throw new KSOfflineObjectsException((int)KSSyncErrorCodes.ApplicationSyncNoObjectServicesFound, "OfflineObjectsError", "Setup is not performed. There are no object services to sync.");
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.ApplicationSyncNoObjectServicesFound, "OfflineObjectsError", "Setup is not performed. There are no object services to sync.");
             }
             return setupSuccess;
         }
