@@ -469,8 +469,7 @@ namespace OfflineObjects.Utils
          * This method maps {@link KSSDKObjectRecordAction} to {@link KSORMObjectRecordAction}
          * See mapping in {@link KSORMObjectRecordAction}. Note that this method takes
          * action code as a primitive int, this is useful if we don't use
-         * KSSDKObjectRecordAction, like in syncDirect (Refer defect# 62619 - iOS
-         * Nativeifying)
+         * KSSDKObjectRecordAction, like in syncDirect.
          * @param recordActionType
          * @return
          */
