@@ -80,7 +80,7 @@ namespace OfflineObjects.Interfaces.Handlers
                                     // arrive as NetworkException and are kept as thrown.
                                     if (!ValidateOpStatus(response))
                                     {
-                                        networkException = new NetworkException(2038, "OfflineObjectsError", "Server responded with error opstatus", null);
+                                        networkException = new NetworkException(KSSyncErrorCodes.NWInvalidOpstatusFromServer, "OfflineObjectsError", "Server responded with error opstatus", null);
                                     }
                                 }
                                 catch (NetworkException ex)
@@ -93,26 +93,26 @@ namespace OfflineObjects.Interfaces.Handlers
                                 KSSyncLogger.Instance.LogError("HTTP message integrity check failed.", "KSNetworkResponseHandler.cs", "OnNetworkResponseReceived");
                                 // The body is still forwarded alongside this error because
                                 // response was set before the check.
-                                networkException = new NetworkException(2043, "OfflineObjectsError", "HTTP message integrity check failed.", null);
+                                networkException = new NetworkException(KSSyncErrorCodes.NWMessageIntegrityFailure, "OfflineObjectsError", "HTTP message integrity check failed.", null);
                             }
                         }
                         else
                         {
                             KSSyncLogger.Instance.LogError("No response object sent from server", "KSNetworkResponseHandler.cs", "OnNetworkResponseReceived");
-                            networkException = new NetworkException(2037, "OfflineObjectsError", "Network response is either null or invalid JSON", null);
+                            networkException = new NetworkException(KSSyncErrorCodes.NWInvalidResponseObject, "OfflineObjectsError", "Network response is either null or invalid JSON", null);
                         }
                     }
                     else
                     {
                         KSSyncLogger.Instance.LogError("No response object sent from server", "KSNetworkResponseHandler.cs", "OnNetworkResponseReceived");
-                        networkException = new NetworkException(2037, "OfflineObjectsError", "Network response is either null or invalid JSON", null);
+                        networkException = new NetworkException(KSSyncErrorCodes.NWInvalidResponseObject, "OfflineObjectsError", "Network response is either null or invalid JSON", null);
                     }
                     
                 }
                 else
                 {
                     KSSyncLogger.Instance.LogError("No response object sent from server", "KSNetworkResponseHandler.cs", "OnNetworkResponseReceived");
-                    networkException = new NetworkException(2037, "OfflineObjectsError", "Network response is either null or invalid JSON", null);
+                    networkException = new NetworkException(KSSyncErrorCodes.NWInvalidResponseObject, "OfflineObjectsError", "Network response is either null or invalid JSON", null);
                 }
             }
             else
@@ -182,19 +182,19 @@ namespace OfflineObjects.Interfaces.Handlers
 
                     // Accepted values are 0 and the inclusive range 500100 to 500200; for example
                     // 500150 passes and 500201 fails.
-                    isOpStatusValid = (opStatusValue == 0 || (opStatusValue >= 500100 && opStatusValue <= 500200));
+                    isOpStatusValid = (opStatusValue == KSNetworkConstants.OpstatusSuccess || (opStatusValue >= KSNetworkConstants.PartialSuccessOptstatusMinValue && opStatusValue <= KSNetworkConstants.PartialSuccessOpstatusMaxValue));
 
                     // 500210 gets its own error code (2044) instead of the generic opstatus
                     // failure.
-                    if (!isOpStatusValid && opStatusValue == 500210)
+                    if (!isOpStatusValid && opStatusValue == KSNetworkConstants.OpstatusRequestAlreadyInProgress)
                     {
-                        throw new NetworkException(2044, "OfflineObjectsError", "The upload request is already in progress", null);
+                        throw new NetworkException(KSSyncErrorCodes.NWRequestAlreadyInProgress, "OfflineObjectsError", "The upload request is already in progress", null);
                     }
                 }
                 else
                 {
                     KSSyncLogger.Instance.LogError("Server response doesn't contain the key opstatus.", "KSNetworkResponseHandler.cs", "ValidateOpStatus");
-                    throw new NetworkException(2037, "OfflineObjectsError", string.Format("{0}: {1}", "Network response is either null or invalid JSON", "opstatus key missing in response"), null);
+                    throw new NetworkException(KSSyncErrorCodes.NWInvalidResponseObject, "OfflineObjectsError", string.Format("{0}: {1}", "Network response is either null or invalid JSON", "opstatus key missing in response"), null);
                 }
             }
             catch (NetworkException)
@@ -206,7 +206,7 @@ namespace OfflineObjects.Interfaces.Handlers
                 KSSyncLogger.Instance.LogError("Error in converting response to JObject", "KSNetworkResponseHandler.cs", "ValidateOpStatus");
                 // The original exception is kept as the inner exception and its text is appended
                 // to the message.
-                throw new NetworkException(2037, "OfflineObjectsError", string.Format("{0}: {1}", "Network response is either null or invalid JSON", "Error occurred while retrieving opstatus: " + e.ToString()), e);
+                throw new NetworkException(KSSyncErrorCodes.NWInvalidResponseObject, "OfflineObjectsError", string.Format("{0}: {1}", "Network response is either null or invalid JSON", "Error occurred while retrieving opstatus: " + e.ToString()), e);
             }
 
             return isOpStatusValid;
