@@ -123,10 +123,10 @@ namespace OfflineObjects.UploadCache
                     }
                     // These codes and HTTP 429 keep the entry for another attempt; every other
                     // error removes it so the request is not resent.
-                    if (e.ErrorCode == 2031 ||
-                            e.ErrorCode == 2032 ||
-                             e.ErrorCode == 2044 ||
-                            httpStatusCode == 429)
+                    if (e.ErrorCode == KSNetworkErrorCodes.NetworkConnectionTimeout ||
+                            e.ErrorCode == KSNetworkErrorCodes.NetworkSocketTimeout ||
+                             e.ErrorCode == KSSyncErrorCodes.NWRequestAlreadyInProgress ||
+                            httpStatusCode == KSNetworkConstants.HttpTooManyRequests)
                     {
                         // the cache entry is kept for a later retry
                     }
@@ -171,7 +171,7 @@ namespace OfflineObjects.UploadCache
                 if (result.Count > 1)
                 {
                     KSSyncLogger.Instance.LogError("Duplicate entry for objectName: " + objectName + " in upload cache");
-                    throw new KSOfflineObjectsException(2913, "OfflineObjectsError", "Upload cache has duplicate cache entry for same sync object");
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.InternalUploadCacheDuplicateEntryForSameObject, "OfflineObjectsError", "Upload cache has duplicate cache entry for same sync object");
                 }
             }
             catch (KSOfflineObjectsException e)
@@ -307,7 +307,7 @@ namespace OfflineObjects.UploadCache
             catch (Exception e)
             {
                 KSSyncLogger.Instance.LogError(e.ToString());
-                throw new KSOfflineObjectsException(2473, "OfflineObjectsError",
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncUploadError, "OfflineObjectsError",
                    String.Format("{0}: {1}",
                    "Sync upload failed with an error", "Error while retrieving objects from parsed upload response " + e.Message), e);
             }
@@ -355,7 +355,7 @@ namespace OfflineObjects.UploadCache
                     else
                     {
                         KSSyncLogger.Instance.LogError("Upload cache response validation failed ");
-                        KSOfflineObjectsException e = new KSOfflineObjectsException(2476, "OfflineObjectsError",
+                        KSOfflineObjectsException e = new KSOfflineObjectsException(KSSyncErrorCodes.SyncCacheUploadError, "OfflineObjectsError",
                            "Pending sync requests failed with an error");
                         Completionhandler.Invoke(response, e);
                     }
