@@ -47,7 +47,7 @@ namespace OfflineObjects.Subtasks.SyncUploadSubtasks
             // syncOptions directly by key.
             if (!DictionaryUtility.TryGetValue(InputContext, "SyncObject", out object syncableObject))
             {
-                throw new KSOfflineObjectsException(2906, "OfflineObjectsError",
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.InternalInvalidValueOfParameters, "OfflineObjectsError",
                     "Invalid value for parameters while setting up tasks", new InvalidTaskInputException(Name, ID, null));
             }
         }
@@ -277,7 +277,7 @@ namespace OfflineObjects.Subtasks.SyncUploadSubtasks
             catch (Exception exception)
             {
                 KSSyncLogger.Instance.LogError("Error while modifying request params " + exception.Message);
-                RaiseError(new KSOfflineObjectsException(2473,
+                RaiseError(new KSOfflineObjectsException(KSSyncErrorCodes.SyncUploadError,
                     "OfflineObjectsError", "Sync upload failed with an error: " + exception.Message, exception));
             }
         }
@@ -366,7 +366,7 @@ namespace OfflineObjects.Subtasks.SyncUploadSubtasks
             {
                 KSSyncLogger.Instance.LogError("Exception occured while parsing response dictionary for task " +
                     Name + " " + exception.ToString());
-                throw new KSOfflineObjectsException(2473, "OfflineObjectsError",
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncUploadError, "OfflineObjectsError",
                     string.Format("{0}: {1}", "Sync upload failed with an error",
                     "Error while retreiving objects from parsed upload response " + exception.Message), exception);
             }
@@ -413,7 +413,7 @@ namespace OfflineObjects.Subtasks.SyncUploadSubtasks
                 KSStatsUtils.SetNetworkDurationTime(uploadStats, upladNetworkTime);
                 // Error code 2043 is raised at once, before parsing, stats population or any
                 // upload cache handling, so the cached request is left in place for this code.
-                if (networkException != null && networkException.ErrorCode == 2043)
+                if (networkException != null && networkException.ErrorCode == KSSyncErrorCodes.NWMessageIntegrityFailure)
                 {
                     RaiseError(networkException);
                     return;
@@ -477,8 +477,8 @@ namespace OfflineObjects.Subtasks.SyncUploadSubtasks
                 }
 
                 // in other remote errors, we have to clear the upload cache
-                if (uploadCacheEnabled && networkException.ErrorCode != 2031
-                    && networkException.ErrorCode != 2032)
+                if (uploadCacheEnabled && networkException.ErrorCode != KSNetworkErrorCodes.NetworkConnectionTimeout
+                    && networkException.ErrorCode != KSNetworkErrorCodes.NetworkSocketTimeout)
                 {
                     try
                     {
