@@ -187,7 +187,7 @@ namespace OfflineObjects.Subtasks.SyncUploadSubtasks
                     KSStatsUtils.SetNumberOfRecordsForGivenStats(uploadStats, numOfObjectsToBeProcessed);
                     uploadRequestParams[KSConstants.RequestBody] = requestBodyJSON;
                 }
-                ulong creationTime = (PerformanceUtils.GetElapsedTime((ulong)startNanoSeconds));
+                ulong creationTime = (PerformanceUtils.GetElapsedTime(startNanoSeconds));
                 KSSyncLogger.Instance.LogTrace(creationTime + " ms");
 
                 KSStatsUtils.SetRequestCreationTime(uploadStats, creationTime);
