@@ -197,12 +197,12 @@ namespace OfflineObjects.Subtasks.SyncUploadSubtasks
 
                 // This key is read again after the branches above, because the hierarchy branch
                 // may have set it to false. If the key is missing, nothing is sent.
-                if (DictionaryUtility.TryGetValue(uploadRequestParams, KSConstants.AreThereChangesToUpload, out bool areThereChangesToUpload2))
-                    KSSyncLogger.Instance.LogInfo("areThereChangesToUpload " + areThereChangesToUpload2);
+                if (DictionaryUtility.TryGetValue(uploadRequestParams, KSConstants.AreThereChangesToUpload, out bool areThereChangesToSend))
+                    KSSyncLogger.Instance.LogInfo("areThereChangesToUpload " + areThereChangesToSend);
 
                 // Missing headers, body, query params or url are only logged, not treated as
                 // errors. The request is still posted with whatever values were found.
-                if (areThereChangesToUpload2)
+                if (areThereChangesToSend)
                 {
                     if (!DictionaryUtility.TryGetValue(uploadRequestParams, KSConstants.RequestHeaders, out Dictionary<string, string> requestHeaders))
                     {
