@@ -33,14 +33,14 @@ namespace OfflineObjects.Tasks
                     KSSyncLogger.Instance.LogDebug("Previous batch errored, terminating the current download batch");
                     shouldIterate = false;
                 }
-                else if ((outputContext as Dictionary<string, Object>).ContainsKey("hasMoreRecords")) {
-                    shouldIterate = (bool)(outputContext as Dictionary<string, object>)["hasMoreRecords"];
+                else if (outputContext.ContainsKey("hasMoreRecords")) {
+                    shouldIterate = (bool)outputContext["hasMoreRecords"];
                 }
                 // On the final pass the combined errors are published. Add throws if
                 // "downloadErrors" is already present in the output.
                 if(!shouldIterate)
                 {
-                    ((Dictionary<string, object>)outputContext).Add("downloadErrors", downloadSyncErrors);
+                    outputContext.Add("downloadErrors", downloadSyncErrors);
                 }
             }
 
@@ -53,18 +53,18 @@ namespace OfflineObjects.Tasks
         /// </summary>
         protected override void TransformInputContextForNextIteration()
         {
-            if ((outputContext as Dictionary<String, Object>).ContainsKey("downloadBatchNumber"))
+            if (outputContext.ContainsKey("downloadBatchNumber"))
             {
-                DictionaryUtility.AddOrUpdateDictionary<string, object>(InputContext as Dictionary<String, Object>
+                DictionaryUtility.AddOrUpdateDictionary<string, object>(InputContext
                     , "downloadBatchNumber"
-                    , (int)((outputContext as Dictionary<String, Object>)["downloadBatchNumber"]) + 1);
+                    , (int)(outputContext["downloadBatchNumber"]) + 1);
             }
-            if ((outputContext as Dictionary<String, Object>).ContainsKey("bc"))
+            if (outputContext.ContainsKey("bc"))
             {
-                DictionaryUtility.AddOrUpdateDictionary<string, object>(InputContext as Dictionary<String, Object>,
-                    "bc", (outputContext as Dictionary<String, Object>)["bc"]);
+                DictionaryUtility.AddOrUpdateDictionary<string, object>(InputContext,
+                    "bc", outputContext["bc"]);
 
-                KSSyncLogger.Instance.LogDebug((string)(InputContext as Dictionary<String, Object>)["bc"]);
+                KSSyncLogger.Instance.LogDebug((string)InputContext["bc"]);
             }
             else
             {
