@@ -68,7 +68,7 @@ namespace OfflineObjects.Tasks
             }
             else
             {
-                RaiseError(new KSOfflineObjectsException(2404, "OfflineObjectsError", "No delta context found while creating download request for the given object service"));
+                RaiseError(new KSOfflineObjectsException(KSSyncErrorCodes.MetadataDownloadContextEmptyForObject, "OfflineObjectsError", "No delta context found while creating download request for the given object service"));
             }
         }
 

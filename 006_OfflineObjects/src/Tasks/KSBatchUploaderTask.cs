@@ -138,7 +138,7 @@ namespace OfflineObjects.Tasks
                 {
                     SDKCommons.Exceptions.NetworkException networkException = (SDKCommons.Exceptions.NetworkException)errors[0];
                     //If there are syncErrors in the response and if the error is of type session ID mismatch, we continue the Loop
-                    if (doSyncErrorsExist && networkException.ErrorCode == 2038)
+                    if (doSyncErrorsExist && networkException.ErrorCode == OfflineObjects.Constants.KSSyncErrorCodes.NWInvalidOpstatusFromServer)
                         isFailureBatchErrorFatal = false;
                     else
                         isFailureBatchErrorFatal = true;

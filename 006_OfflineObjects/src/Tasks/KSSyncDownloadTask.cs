@@ -26,7 +26,7 @@ namespace OfflineObjects.Tasks
                 {
                     OfflineObjects.Logger.KSSyncLogger.Instance.LogError("Error Occured in setting SyncDownloadTask Task");
                 }
-                throw new OfflineObjects.Exceptions.KSOfflineObjectsException(2906, "OfflineObjectsError", "Invalid value for parameters while setting up tasks", ex);
+                throw new OfflineObjects.Exceptions.KSOfflineObjectsException(OfflineObjects.Constants.KSSyncErrorCodes.InternalInvalidValueOfParameters, "OfflineObjectsError", "Invalid value for parameters while setting up tasks", ex);
             }
         }
 

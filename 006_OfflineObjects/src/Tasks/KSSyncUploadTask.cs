@@ -21,7 +21,7 @@ namespace OfflineObjects.Tasks
             }
             catch (System.Exception ex)
             {
-                throw new OfflineObjects.Exceptions.KSOfflineObjectsException(2906, "OfflineObjectsError", "Invalid value for parameters while setting up tasks", ex);
+                throw new OfflineObjects.Exceptions.KSOfflineObjectsException(OfflineObjects.Constants.KSSyncErrorCodes.InternalInvalidValueOfParameters, "OfflineObjectsError", "Invalid value for parameters while setting up tasks", ex);
             }
         }
         #endregion

@@ -42,7 +42,7 @@ namespace OfflineObjects.Tasks
             }
             catch (System.Exception ex)
             {
-                throw new OfflineObjects.Exceptions.KSOfflineObjectsException(2906, "OfflineObjectsError", "Error setting up syncing task", ex);
+                throw new OfflineObjects.Exceptions.KSOfflineObjectsException(OfflineObjects.Constants.KSSyncErrorCodes.InternalInvalidValueOfParameters, "OfflineObjectsError", "Error setting up syncing task", ex);
             }
         }
 
@@ -100,7 +100,7 @@ namespace OfflineObjects.Tasks
             }
             catch (TaskFramework.Exceptions.TaskException ex)
             {
-                throw new OfflineObjects.Exceptions.KSOfflineObjectsException(2906, "OfflineObjectsError", "Invalid value for parameters while setting up tasks", ex);
+                throw new OfflineObjects.Exceptions.KSOfflineObjectsException(OfflineObjects.Constants.KSSyncErrorCodes.InternalInvalidValueOfParameters, "OfflineObjectsError", "Invalid value for parameters while setting up tasks", ex);
             }
         }
 
@@ -131,7 +131,7 @@ namespace OfflineObjects.Tasks
             }
             catch (TaskFramework.Exceptions.TaskException ex)
             {
-                throw new OfflineObjects.Exceptions.KSOfflineObjectsException(2906, "OfflineObjectsError", "Invalid value for parameters while setting up tasks", ex);
+                throw new OfflineObjects.Exceptions.KSOfflineObjectsException(OfflineObjects.Constants.KSSyncErrorCodes.InternalInvalidValueOfParameters, "OfflineObjectsError", "Invalid value for parameters while setting up tasks", ex);
             }
         }
         #region overridden methods
