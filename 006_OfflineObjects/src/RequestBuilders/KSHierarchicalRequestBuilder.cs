@@ -58,7 +58,7 @@ namespace OfflineObjects.RequestBuilders
             catch (Exception ex)
             {
                 KSSyncLogger.Instance.LogDebug("Exception in while trying to retrive attributes from uploadRequestMetadata: " + ex.ToString());
-                throw new KSOfflineObjectsException(2470, "OfflineObjectsError", $"An error occurred while parsing json: {ex.Message}", ex);
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericJSONParsingError, "OfflineObjectsError", $"An error occurred while parsing json: {ex.Message}", ex);
             }
 
             return uploadRequestJson;
@@ -95,7 +95,7 @@ namespace OfflineObjects.RequestBuilders
             }
             else
             {
-                throw new KSOfflineObjectsException(2334, "OfflineObjectsError", "Namespace metadata not found for the given offline object");
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SetupNamespaceMetadataNotFound, "OfflineObjectsError", "Namespace metadata not found for the given offline object");
             }
 
             return false;
@@ -134,7 +134,7 @@ namespace OfflineObjects.RequestBuilders
             }
             else
             {
-                throw new KSOfflineObjectsException(2334, "OfflineObjectsError", "Namespace metadata not found for the given offline object");
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SetupNamespaceMetadataNotFound, "OfflineObjectsError", "Namespace metadata not found for the given offline object");
             }
 
             KSStatsUtils.SetNumberOfRecordsForGivenStats(this.uploadStats, (uint)(hierarchicalUploadPayloadBuilder.NumberOfRecordsToUpload + flatPayloadBuilder.NumberOfRecordsToUpload));
@@ -194,7 +194,7 @@ namespace OfflineObjects.RequestBuilders
                 }
                 catch (Exception ex)
                 {
-                    throw new KSOfflineObjectsException(2470, "OfflineObjectsError", $"An error occurred while parsing json: {ex.Message}", ex);
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericJSONParsingError, "OfflineObjectsError", $"An error occurred while parsing json: {ex.Message}", ex);
                 }
             }
         }
@@ -227,7 +227,7 @@ namespace OfflineObjects.RequestBuilders
                     }
                     catch (Exception ex)
                     {
-                        throw new KSOfflineObjectsException(2470, "OfflineObjectsError", $"An error occurred while parsing json: {ex.Message}", ex);
+                        throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericJSONParsingError, "OfflineObjectsError", $"An error occurred while parsing json: {ex.Message}", ex);
                     }
 
                     isObjectHierarchyUsed.Add(objectMetadata.Name, true);
@@ -272,7 +272,7 @@ namespace OfflineObjects.RequestBuilders
             }
             catch (Exception ex)
             {
-                throw new KSOfflineObjectsException(2470, "OfflineObjectsError", $"An error occurred while parsing json: {ex.Message}", ex);
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericJSONParsingError, "OfflineObjectsError", $"An error occurred while parsing json: {ex.Message}", ex);
             }
         }
 
@@ -290,14 +290,14 @@ namespace OfflineObjects.RequestBuilders
             KSSyncLogger.Instance.LogDebug($"Records skipped in run {passCount}: {pendingRecords.Count}");
             if ((pendingRecords != null) && (pendingRecords.Count > 0))
             {
-                if (passCount <= 10)
+                if (passCount <= KSConstants.MaxPassCountForHierarchicalUploads)
                 {
                     KSSyncLogger.Instance.LogDebug("Starting pass : " + passCount);
                     this.uploadBatchParams.HierarchyContext.PassCount = passCount + 1;
                 }
                 else
                 {
-                    throw new KSOfflineObjectsException(2469, "OfflineObjectsError", $"{"Unable to build hierarchical upload payload for the given set of records even after maximum iterations"}: {10} passes");
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncHierarchicalUploadBuilderMaxPassCountReached, "OfflineObjectsError", $"{"Unable to build hierarchical upload payload for the given set of records even after maximum iterations"}: {KSConstants.MaxPassCountForHierarchicalUploads} passes");
                 }
             }
         }
