@@ -25,10 +25,10 @@ namespace OfflineObjects.Utils
         {
             // Produces 90','91','93','70 with no outer quotes; the caller adds the surrounding
             // "('" and "')" to form an SQL IN list.
-            return 90 +
-                                "','" + 91 +
-                                "','" + 93 +
-                                "','" + 70;
+            return (int)KSSDKObjectRecordAction.deferredupdate +
+                                "','" + (int)KSSDKObjectRecordAction.deferredcreate +
+                                "','" + (int)KSSDKObjectRecordAction.deferreddelete +
+                                "','" + (int)KSSDKObjectRecordAction.deferedAndDontTrackIntermediateUpdates;
         }
 
 
@@ -77,9 +77,9 @@ namespace OfflineObjects.Utils
                     int baseORMAction;
                     // Code 70 is mapped to 80 directly; every other code is converted to its base
                     // ORM action.
-                    if (action == 70)
+                    if (action == (int)KSSDKObjectRecordAction.deferedAndDontTrackIntermediateUpdates)
                     {
-                        baseORMAction = 80;
+                        baseORMAction = (int)KSSDKObjectRecordAction.dontTrackIntermediateUpdates;
                     }
                     else
                     {
@@ -194,10 +194,10 @@ namespace OfflineObjects.Utils
         // deffered Record action codes
         private static List<int> deferredActionCodes = new List<int>()
         {
-            91,
-            90,
-            93,
-            70
+            (int)KSSDKObjectRecordAction.deferredcreate,
+            (int)KSSDKObjectRecordAction.deferredupdate,
+            (int)KSSDKObjectRecordAction.deferreddelete,
+            (int)KSSDKObjectRecordAction.deferedAndDontTrackIntermediateUpdates
         };
     }
 }
