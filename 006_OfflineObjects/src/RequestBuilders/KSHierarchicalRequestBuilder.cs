@@ -252,7 +252,7 @@ namespace OfflineObjects.RequestBuilders
                 int remainingSlots = uploadBatchParams.NumberOfFreeSlotsInCurrentBatch;
 
                 JArray flatRecordsForCurrentBatch = new JArray();
-                int lastRSNOfRecordAddedToCurrentBatch = -1;
+                int lastRSNOfRecordAddedToCurrentBatch = KSConstants.DefaultRSNOfPreviousBatch;
                 for (int recordIndex = 0; recordIndex < flatJsonRecords.Count && recordIndex < remainingSlots; recordIndex++)
                 {
                     JObject sdkObjectRecord = flatJsonRecords[recordIndex] as JObject;

@@ -1,3 +1,4 @@
+using OfflineObjects.Constants;
 using OfflineObjects.Interfaces.Objects;
 using OfflineObjects.Utils;
 
@@ -17,9 +18,9 @@ namespace OfflineObjects.RequestResponseMetadata
         /// <summary>
         /// -1 means no batch has been sent yet, since any real row id added to a batch replaces it.
         /// </summary>
-        public int LastRSNOfPreviousBatch { get; set; } = -1;
+        public int LastRSNOfPreviousBatch { get; set; } = KSConstants.DefaultRSNOfPreviousBatch;
 
-        public int UploadBatchNumber { get; set; } = 1;
+        public int UploadBatchNumber { get; set; } = KSConstants.DefaultBatchNumber;
 
         public int LastRSNOfUploadPayload { get; set; }
 

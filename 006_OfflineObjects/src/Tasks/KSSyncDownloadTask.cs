@@ -16,7 +16,7 @@ namespace OfflineObjects.Tasks
             {
                 InputContext.Add("SyncObject", syncObject);
                 // Batch numbering starts at 1.
-                InputContext.Add("downloadBatchNumber", 1);
+                InputContext.Add("downloadBatchNumber", OfflineObjects.Constants.KSConstants.DefaultBatchNumber);
                 SetupSubtasks();
             }
             catch (System.Exception ex)
