@@ -230,7 +230,7 @@ namespace OfflineObjects.Utils
                 {
                     // The error message refers to creating an Offline Object Service, even though
                     // this is a delete on the delta context table.
-                    throw new KSOfflineObjectsException(2401,
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.MetadataSdkObjectServiceSyncNameNilOrEmpty,
                                                     KSSyncErrorDomains.OfflineObjects,
                                                     "Cannot create Offline Object Service with name as null or empty string");
                 }

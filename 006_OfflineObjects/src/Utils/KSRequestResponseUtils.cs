@@ -58,7 +58,7 @@ namespace OfflineObjects.Utils
             }
             catch (Exception e)
             {
-                throw new KSOfflineObjectsException(2470,
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericJSONParsingError,
                                                          "OfflineObjectsError",
                                                          string.Format("{0}: {1}", "An error occurred while parsing json", e.ToString()),
                                                          e);
@@ -574,7 +574,7 @@ namespace OfflineObjects.Utils
             catch (Exception e)
             {
                 KSSyncLogger.Instance.LogError("Error while parsing download response for objects and metadata with exception: " + e.Message);
-                throw new KSOfflineObjectsException(2460,
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericError,
                                                          "OfflineObjectsError",
                                                          string.Format("{0}: {1}", "An error has occurred in the sync layer", e.ToString()),
                                                          e);
@@ -627,7 +627,7 @@ namespace OfflineObjects.Utils
             }
             catch (Exception e)
             {
-                throw new KSOfflineObjectsException(2470,
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericJSONParsingError,
                                                     "OfflineObjectsError",
                                                     string.Format("{0}: {1}", "An error occurred while parsing json", e.ToString()),
                                                     e);

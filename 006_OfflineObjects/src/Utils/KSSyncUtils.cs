@@ -57,7 +57,7 @@ namespace OfflineObjects.Utils
                 {
                     Exception ex = errors[0];
                     // Unknown exception types get code 2912 with the generic domain.
-                    syncException = new KSOfflineObjectsException(2912, "OfflineObjectsError", ex.Message, ex);
+                    syncException = new KSOfflineObjectsException(KSSyncErrorCodes.InternalGenericError, "OfflineObjectsError", ex.Message, ex);
                 }
             }
             return syncException;
