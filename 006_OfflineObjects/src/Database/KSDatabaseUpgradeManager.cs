@@ -50,7 +50,7 @@ namespace OfflineObjects.Database
             catch (KSOfflineObjectsException offlineObjectsException)
             {
                 KSSyncLogger.Instance.LogError("exception occured while upgarding the db " + offlineObjectsException.Message);
-                throw new KSOfflineObjectsException(2009, KSSyncErrorDomains.OfflineObjects,
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.DBSchemaUpgradeFailed, KSSyncErrorDomains.OfflineObjects,
                         String.Format("{0}: {1}", KSSyncErrorMessages.DBSchemaUpgradeFailed, offlineObjectsException.Message), offlineObjectsException);
             }
             finally
@@ -93,7 +93,7 @@ namespace OfflineObjects.Database
                     catch (Exception ex)
                     {
                         KSSyncLogger.Instance.LogError("database schema upgrade failed");
-                        throw new KSOfflineObjectsException(2010, KSSyncErrorDomains.OfflineObjects,
+                        throw new KSOfflineObjectsException(KSSyncErrorCodes.DBInvalidSchemaVersion, KSSyncErrorDomains.OfflineObjects,
                                                            String.Format("{0}: {1}", KSSyncErrorMessages.DBInvalidSchemaVersion, ex.Message), ex);
 
                     }

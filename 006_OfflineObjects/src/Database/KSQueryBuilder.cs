@@ -64,7 +64,7 @@ namespace OfflineObjects.Database
             else
             {
                 KSSyncLogger.Instance.LogError("QueryType or object name cannot be null or empty");
-                throw new DatabaseException(2300, KSSyncErrorDomains.OfflineObjects,
+                throw new DatabaseException(KSSyncErrorCodes.CRUDGenericError, KSSyncErrorDomains.OfflineObjects,
                     String.Format("{0}: {1}", KSSyncErrorMessages.CRUDGenericError, "QueryType or object name cannot be null or empty"));
             }
         }
@@ -151,13 +151,13 @@ namespace OfflineObjects.Database
                     if (string.IsNullOrWhiteSpace(hashMap.Key))
                     {
                         KSSyncLogger.Instance.LogError("Primary key can not be null");
-                        throw new DatabaseException(2305, KSSyncErrorDomains.OfflineObjects, "Primary key values cannot be null or empty");
+                        throw new DatabaseException(KSSyncErrorCodes.CRUDNullOrEmptyPrimaryKeyValue, KSSyncErrorDomains.OfflineObjects, "Primary key values cannot be null or empty");
                     }
 
                     if (hashMap.Value == null || string.IsNullOrWhiteSpace(hashMap.Value.ToString()))
                     {
                         KSSyncLogger.Instance.LogError("value of Primary key " + hashMap.Value + " cannot be null or empty");
-                        throw new DatabaseException(2305, KSSyncErrorDomains.OfflineObjects,
+                        throw new DatabaseException(KSSyncErrorCodes.CRUDNullOrEmptyPrimaryKeyValue, KSSyncErrorDomains.OfflineObjects,
                        String.Format("{0}: {1}", KSSyncErrorMessages.CRUDNullOrEmptyPrimaryKeyValue, hashMap));
                     }
 
@@ -194,7 +194,7 @@ namespace OfflineObjects.Database
                     if (string.IsNullOrWhiteSpace(columnName))
                     {
                         KSSyncLogger.Instance.LogError("Column names cannot be null or empty in orderByMap");
-                        throw new DatabaseException(2306, KSSyncErrorDomains.OfflineObjects,
+                        throw new DatabaseException(KSSyncErrorCodes.CRUDNullOrEmptyColumnNameInOrderByMap, KSSyncErrorDomains.OfflineObjects,
                                KSSyncErrorMessages.CRUDNullOrEmptyColumnNameInOrderByMap);
                     } 
                     else

@@ -43,7 +43,7 @@ namespace OfflineObjects.Database
                     if (!Directory.Exists(databaseDirectoryPath))
                     {
                         KSSyncLogger.Instance.LogError("Given deviceDbPath : " + databaseDirectoryPath + " doesn't exist");
-                        throw new KSOfflineObjectsException(2013, "OfflineObjectsError", string.Format("{0}: {1}", "An error occurred in the database layer", "Device database path " + databaseDirectoryPath + " doesn't exist"));
+                        throw new KSOfflineObjectsException(DatabaseErrorCodes.DeviceDatabasePathDoesNotExist, "OfflineObjectsError", string.Format("{0}: {1}", "An error occurred in the database layer", "Device database path " + databaseDirectoryPath + " doesn't exist"));
                     }
                     // The file sync.db is created inside the given directory, which must already
                     // exist; the default path creates its folders.
@@ -70,7 +70,7 @@ namespace OfflineObjects.Database
                 {
                     // All access goes through this property, so any call made before
                     // InitializeDatabase fails with error 2000 and no null reference.
-                    throw new KSOfflineObjectsException(2000, "OfflineObjectsError", string.Format("{0}: {1}", "An error occurred in the database layer", "Database is not initialized"));
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.DBGenericError, "OfflineObjectsError", string.Format("{0}: {1}", "An error occurred in the database layer", "Database is not initialized"));
                 }
                 return databaseAPI;
             }
@@ -385,7 +385,7 @@ namespace OfflineObjects.Database
             catch (DatabaseException dbEx)
             {
                 KSSyncLogger.Instance.LogError("Error while DROPPING Table: " + dbEx.Message);
-                throw new KSOfflineObjectsException(2430, dbEx.Domain, dbEx.Message, dbEx);
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.DropDbFailed, dbEx.Domain, dbEx.Message, dbEx);
             }
             return dbCleanedSuccessfully;
         }
@@ -461,7 +461,7 @@ namespace OfflineObjects.Database
                 {
                     string errorMessage = " Rollback cannot be performed on the object " + sdkObject.Name + " as the primary key value does not exist";
                     KSSyncLogger.Instance.LogError(errorMessage);
-                    throw new KSOfflineObjectsException(2471, "OfflineObjectsError", "An error occurred while trying to perform rollback" + errorMessage);
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericRollbackError, "OfflineObjectsError", "An error occurred while trying to perform rollback" + errorMessage);
                 }
 
                 foreach (var record in recordsToRollback)
@@ -485,7 +485,7 @@ namespace OfflineObjects.Database
             {
                 KSSyncLogger.Instance.LogError("Building prepared statements for rollback on object : " + sdkObject.Name + " failed with error: " + exception.Message);
                 //wrap regular exceptions under the rollback failed error code
-                throw new KSOfflineObjectsException(2471, "OfflineObjectsError", string.Format("{0}: {1}", "An error occurred while trying to perform rollback", "Error while buildPreparedStatementsForRollbackForObject"), exception);
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericRollbackError, "OfflineObjectsError", string.Format("{0}: {1}", "An error occurred while trying to perform rollback", "Error while buildPreparedStatementsForRollbackForObject"), exception);
             }
 
 
@@ -661,7 +661,7 @@ namespace OfflineObjects.Database
                     }
                     break;
                 default:
-                    throw new KSOfflineObjectsException(2471, "OfflineObjectsError", string.Format("{0}: {1}", "An error occurred while trying to perform rollback", "Invalid action type received"));
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericRollbackError, "OfflineObjectsError", string.Format("{0}: {1}", "An error occurred while trying to perform rollback", "Invalid action type received"));
             }
 
             return preparedStatement;
@@ -688,7 +688,7 @@ namespace OfflineObjects.Database
             }
             catch (Exception e)
             {
-                throw new KSOfflineObjectsException(2460, "OfflineObjectsError", string.Format("{0}: {1}", "An error has occurred in the sync layer", "persistChangesOfObjectsAndDeltaContext has failed with message " + e.Message), e);
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericError, "OfflineObjectsError", string.Format("{0}: {1}", "An error has occurred in the sync layer", "persistChangesOfObjectsAndDeltaContext has failed with message " + e.Message), e);
             }
             KSSyncLogger.Instance.LogTrace("Persist Changes Done : " + PerformanceUtils.GetElapsedTimeSince(perfStartTime) + " ms");
         }
@@ -1366,7 +1366,7 @@ namespace OfflineObjects.Database
             if (recordsInMainTable.Count > 1)
             {
                 KSSyncLogger.Instance.LogWarning("Multiple records found for the given primary keys");
-                throw new KSOfflineObjectsException(2000, "OfflineObjectsError", "An error occurred in the database layer: Multiple records found with the provided primary keys: " + primaryKeyValueDictionary);
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.DBGenericError, "OfflineObjectsError", "An error occurred in the database layer: Multiple records found with the provided primary keys: " + primaryKeyValueDictionary);
             }
             else if (recordsInMainTable.Count != 0)
             {
