@@ -89,7 +89,7 @@ namespace OfflineObjects.RequestBuilders
                                 }
                                 catch (Exception e)
                                 {
-                                    throw new KSOfflineObjectsException(2470, "OfflineObjectsError", string.Format("{0}: {1}", "An error occurred while parsing json", e.Message), e);
+                                    throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericJSONParsingError, "OfflineObjectsError", string.Format("{0}: {1}", "An error occurred while parsing json", e.Message), e);
                                 }
 
                             }
@@ -146,7 +146,7 @@ namespace OfflineObjects.RequestBuilders
                     }
                     catch (Exception e)
                     {
-                        throw new KSOfflineObjectsException(2470, "OfflineObjectsError", string.Format("{0}: {1}", "An error occurred while parsing json", e.Message), e);
+                        throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericJSONParsingError, "OfflineObjectsError", string.Format("{0}: {1}", "An error occurred while parsing json", e.Message), e);
                     }
                 }
 
@@ -166,7 +166,7 @@ namespace OfflineObjects.RequestBuilders
                     }
                     catch (Exception e)
                     {
-                        throw new KSOfflineObjectsException(2470, "OfflineObjectsError", string.Format("{0}: {1}", "An error occurred while parsing json", e.Message), e);
+                        throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericJSONParsingError, "OfflineObjectsError", string.Format("{0}: {1}", "An error occurred while parsing json", e.Message), e);
                     }
                 }
                 else
@@ -343,7 +343,7 @@ namespace OfflineObjects.RequestBuilders
                             }
                             catch (Exception e)
                             {
-                                throw new KSOfflineObjectsException(2470, "OfflineObjectsError", string.Format("{0}: {1}", "An error occurred while parsing json", e.Message), e);
+                                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericJSONParsingError, "OfflineObjectsError", string.Format("{0}: {1}", "An error occurred while parsing json", e.Message), e);
                             }
 
                             // Merge newly created childRecords with existing ones.
@@ -353,7 +353,7 @@ namespace OfflineObjects.RequestBuilders
                             }
                             catch (Exception e)
                             {
-                                throw new KSOfflineObjectsException(2470, "OfflineObjectsError", string.Format("{0}: {1}", "An error occurred while parsing json", e.Message), e);
+                                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericJSONParsingError, "OfflineObjectsError", string.Format("{0}: {1}", "An error occurred while parsing json", e.Message), e);
                             }
 
                         }
@@ -606,7 +606,7 @@ namespace OfflineObjects.RequestBuilders
             // would throw on the index below, so callers check for a non-empty list first.
             if (reverseParentRecordList.Count > 1)
             {
-                throw new KSOfflineObjectsException(2468, "OfflineObjectsError", string.Format("{0}: {1}", "More than one parent was found for a given child record", reverseParentRecordList.Count));
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncMoreThanOneParentFoundForAChildRecord, "OfflineObjectsError", string.Format("{0}: {1}", "More than one parent was found for a given child record", reverseParentRecordList.Count));
             }
             KSSDKObjectRecord reverseParentRecord = reverseParentRecordList[0];
 

@@ -163,7 +163,7 @@ namespace OfflineObjects.RequestResponseParsers
 				}
 				catch (JsonException jsonException)
 				{
-					throw new KSOfflineObjectsException(2337, "OfflineObjectsError", $"Error parsing object metadata: {$"Failed to get related child objects list for object: {sdkObject.Name}"}", jsonException);
+					throw new KSOfflineObjectsException(KSSyncErrorCodes.SetupUnableToParseMetadataJSONObjectMetadata, "OfflineObjectsError", $"Error parsing object metadata: {$"Failed to get related child objects list for object: {sdkObject.Name}"}", jsonException);
 				}
 			}
 			return childObjectsArray;

@@ -62,7 +62,7 @@ namespace OfflineObjects.ResponseParsers
                 }
                 catch (Exception ex)
                 {
-                    throw new KSOfflineObjectsException(2470, "OfflineObjectsError", $"An error occurred while parsing json: {ex.ToString()}", ex);
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericJSONParsingError, "OfflineObjectsError", $"An error occurred while parsing json: {ex.ToString()}", ex);
                 }
                 // Called outside the try so that errors raised while parsing records keep their
                 // own codes instead of being wrapped as 2470.
@@ -116,7 +116,7 @@ namespace OfflineObjects.ResponseParsers
                         }
                         catch (Exception ex)
                         {
-                            throw new KSOfflineObjectsException(2473, "OfflineObjectsError", $"Sync upload failed with an error: rowId key missing for a record of object - {sdkObject.Name} in upload response {ex.ToString()}", ex);                        }
+                            throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncUploadError, "OfflineObjectsError", $"Sync upload failed with an error: rowId key missing for a record of object - {sdkObject.Name} in upload response {ex.ToString()}", ex);                        }
 
                         KSRequestResponseUtils.SetIntermediateErrors(jObjIntermediateErrors, sdkObject, sdkObjectRecord);
                         List<string> intermediateErrors = sdkObjectRecord.IntermediateErrors;
@@ -159,7 +159,7 @@ namespace OfflineObjects.ResponseParsers
                 }
                 catch (Exception ex)
                 {
-                    throw new KSOfflineObjectsException(2470, "OfflineObjectsError", $"An error occurred while parsing json: {ex.ToString()}", ex);
+                    throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericJSONParsingError, "OfflineObjectsError", $"An error occurred while parsing json: {ex.ToString()}", ex);
 				}
 			}
 		}
