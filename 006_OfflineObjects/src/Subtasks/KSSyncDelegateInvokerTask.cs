@@ -132,7 +132,7 @@ namespace OfflineObjects.Subtasks
             Exception validationError = null;
             if (command == KSDelegateTaskCommand.None)
             {
-                validationError = new KSOfflineObjectsException(2906, "OfflineObjectsError", string.Empty, new TaskException(Name, ID, 2906, "OfflineObjectsError"));
+                validationError = new KSOfflineObjectsException(KSSyncErrorCodes.InternalInvalidValueOfParameters, "OfflineObjectsError", string.Empty, new TaskException(Name, ID, KSSyncErrorCodes.InternalInvalidValueOfParameters, "OfflineObjectsError"));
             }
             return validationError;
         }
@@ -142,7 +142,7 @@ namespace OfflineObjects.Subtasks
             Exception validationError = null;
             if (dataObjects == null)
             {
-                validationError = new KSOfflineObjectsException(2906, "OfflineObjectsError", string.Empty, new TaskException(Name, ID, 2906, "OfflineObjectsError"));
+                validationError = new KSOfflineObjectsException(KSSyncErrorCodes.InternalInvalidValueOfParameters, "OfflineObjectsError", string.Empty, new TaskException(Name, ID, KSSyncErrorCodes.InternalInvalidValueOfParameters, "OfflineObjectsError"));
             }
             return validationError;
         }
@@ -152,7 +152,7 @@ namespace OfflineObjects.Subtasks
             Exception validationError = null;
             if (syncObject == null)
             {
-                validationError = new KSOfflineObjectsException(2906, "OfflineObjectsError", string.Empty, new TaskException(Name, ID, 2906, "OfflineObjectsError"));
+                validationError = new KSOfflineObjectsException(KSSyncErrorCodes.InternalInvalidValueOfParameters, "OfflineObjectsError", string.Empty, new TaskException(Name, ID, KSSyncErrorCodes.InternalInvalidValueOfParameters, "OfflineObjectsError"));
             }
             return validationError;
         }
@@ -164,7 +164,7 @@ namespace OfflineObjects.Subtasks
             // command is set.
             if (downloadMetadata == null && uploadMetadata == null)
             {
-                validationError = new KSOfflineObjectsException(2906, "OfflineObjectsError", string.Empty, new TaskException(Name, ID, 2906, "OfflineObjectsError"));
+                validationError = new KSOfflineObjectsException(KSSyncErrorCodes.InternalInvalidValueOfParameters, "OfflineObjectsError", string.Empty, new TaskException(Name, ID, KSSyncErrorCodes.InternalInvalidValueOfParameters, "OfflineObjectsError"));
             }
             return validationError;
         }

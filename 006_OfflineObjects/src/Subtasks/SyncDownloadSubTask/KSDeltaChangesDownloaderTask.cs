@@ -42,7 +42,7 @@ namespace OfflineObjects.Subtasks.SyncDownloadSubTask
             if (!(DictionaryUtility.GetValueForKey(InputContext, "SyncObject") is ISyncableObject))
             {
 
-                throw new KSOfflineObjectsException(2906,
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.InternalInvalidValueOfParameters,
                     "OfflineObjectsError",
                     string.Format("{0}: {1}", "Invalid value for parameters while setting up tasks", "Sync Task Domain"),
                     new InvalidTaskInputException(Name, ID, null));
@@ -104,7 +104,7 @@ namespace OfflineObjects.Subtasks.SyncDownloadSubTask
             catch (Exception e)
             {
                 KSSyncLogger.Instance.LogError(" Error while building download request :" + syncObject.FullyQualifiedName);
-                throw new KSOfflineObjectsException(2460, "OfflineObjectsError",
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericError, "OfflineObjectsError",
                                 string.Format("{0}: {1}", "An error has occurred in the sync layer", "Error while building download request :" + syncObject.FullyQualifiedName), e);
             }
             // Only reached when the request was sent without an exception; the reply is handled
@@ -140,7 +140,7 @@ namespace OfflineObjects.Subtasks.SyncDownloadSubTask
                 // a duration.
                 KSStatsUtils.SetNetworkDurationTime(downloadStats, downloadNetworkDurationInMilliSeconds);
                 // By using long polling, we have handled response waiting time.
-                if (null != networkException && networkException.ErrorCode == 2043)
+                if (null != networkException && networkException.ErrorCode == KSSyncErrorCodes.NWMessageIntegrityFailure)
                 {
                     RaiseError(networkException);
                     return;

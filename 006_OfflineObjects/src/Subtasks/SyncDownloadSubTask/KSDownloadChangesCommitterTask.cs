@@ -42,13 +42,13 @@ namespace OfflineObjects.Subtasks.SyncDownloadSubTask
             // and downloadResponseMetadata without null checks.
             if (syncObject == null)
             {
-                throw new KSOfflineObjectsException(2906, "OfflineObjectsError",
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.InternalInvalidValueOfParameters, "OfflineObjectsError",
                     "SyncObject is null." + "Caused By TaskName :"
                     + Name + " ID :" + ID);
             }
             if (downloadResponseMetadata == null)
             {
-                throw new KSOfflineObjectsException(2906, "OfflineObjectsError",
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.InternalInvalidValueOfParameters, "OfflineObjectsError",
                     "DownloadResponseMetadata is null." + "Caused By TaskName :" + Name + " ID :" + ID);
             }
 

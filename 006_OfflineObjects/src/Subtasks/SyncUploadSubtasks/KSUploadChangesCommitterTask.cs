@@ -52,7 +52,7 @@ namespace OfflineObjects.Subtasks.SyncUploadSubtasks
 
             if (syncObject == null)
             {
-                throw new KSOfflineObjectsException(2906, "OfflineObjectsError", "Invalid value for parameters while setting up tasks", new InvalidTaskInputException(Name, ID, null));
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.InternalInvalidValueOfParameters, "OfflineObjectsError", "Invalid value for parameters while setting up tasks", new InvalidTaskInputException(Name, ID, null));
             }
         }
 
