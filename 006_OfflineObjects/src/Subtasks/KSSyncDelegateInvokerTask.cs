@@ -124,7 +124,7 @@ namespace OfflineObjects.Subtasks
             if (metadataError != null) exceptions.Add(metadataError);
 
             if (exceptions.Count > 0)
-                throw new KSOfflineObjectsException(-1, string.Empty, string.Empty, exceptions[exceptions.Count - 1]);
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.StatusFailure, string.Empty, string.Empty, exceptions[exceptions.Count - 1]);
         }
 
         private Exception ValidateCommand()
