@@ -10,6 +10,7 @@ using OfflineObjects.Setup;
 using OfflineObjects.GenericObject;
 using OfflineObjects.UploadCache;
 using OfflineObjects.Interfaces.Handlers;
+using OfflineObjects.Constants;
 
 namespace OfflineObjects.SyncMFInterface
 {
@@ -107,7 +108,7 @@ namespace OfflineObjects.SyncMFInterface
                     // A false result from the drop is turned into error 2430 so the callback
                     // always receives an exception object.
                     syncCallback.OnFailure(new KSOfflineObjectsException(
-                            2430,
+                            KSSyncErrorCodes.DropDbFailed,
                             "OfflineObjectsError",
                             "An error occurred while dropping the database"));
                 }
@@ -188,7 +189,7 @@ namespace OfflineObjects.SyncMFInterface
                 if (rollbackCallback != null)
                 {
                     rollbackCallback.OnFailure(new KSOfflineObjectsException(
-                        2471,
+                        KSSyncErrorCodes.SyncGenericRollbackError,
                         "OfflineObjectsError",
                         string.Format("{0}: {1}", "An error occurred while trying to perform rollback", exception.Message),
                         exception));
@@ -234,7 +235,7 @@ namespace OfflineObjects.SyncMFInterface
                     // This exception is caught by the catch below and wrapped again, so callers
                     // see the message nested inside a second 2471 error.
                     throw new KSOfflineObjectsException(
-    2471,
+    KSSyncErrorCodes.SyncGenericRollbackError,
     "OfflineObjectsError",
     string.Format("{0}: {1}", "An error occurred while trying to perform rollback", rollBackFailedMsg));
                 }
@@ -251,7 +252,7 @@ namespace OfflineObjects.SyncMFInterface
             {
                 KSSyncLogger.Instance.LogError("Building prepared statements For rollback on application failed with error " + exception.Message);
                 throw new KSOfflineObjectsException(
-    2471,
+    KSSyncErrorCodes.SyncGenericRollbackError,
     "OfflineObjectsError",
     string.Format("{0}: {1}", "An error occurred while trying to perform rollback", "Building prepared statements for rollback on application failed with error " + exception.Message),
     exception);
@@ -320,7 +321,7 @@ namespace OfflineObjects.SyncMFInterface
                     "Application Sync",
                     "Application Sync failed with error " + exception.Message);
                 KSOfflineObjectsException offlineObjectsException = new KSOfflineObjectsException(
-                            2460,
+                            KSSyncErrorCodes.SyncGenericError,
                             "OfflineObjectsError",
                             string.Format("{0}: {1}", "An error occurred while trying to perform rollback", "Application sync failed : " + exception.Message));
                 // This helper also handles a null callback, using the given message in place of a

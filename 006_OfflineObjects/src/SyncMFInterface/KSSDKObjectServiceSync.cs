@@ -29,7 +29,7 @@ namespace OfflineObjects.SyncMFInterface
             if (string.IsNullOrWhiteSpace(name))
             {
                 KSSyncLogger.Instance.LogError("Cannot create Offline Object Service with name as null or empty string");
-                throw new KSOfflineObjectsException(2401, "OfflineObjectsError", "Cannot create Offline Object Service with name as null or empty string");
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.MetadataSdkObjectServiceSyncNameNilOrEmpty, "OfflineObjectsError", "Cannot create Offline Object Service with name as null or empty string");
             }
 
             try
@@ -128,7 +128,7 @@ namespace OfflineObjects.SyncMFInterface
                         KSSyncLogger.Instance.LogError(errMsg);
                         Dictionary<string, object> SyncResult = new Dictionary<string, object>();
                         KSOfflineObjectsException offlineObjectsException =
-                        new KSOfflineObjectsException(2460,
+                        new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericError,
                                      "OfflineObjectsError",
                                      String.Format("{0}: {1}", "An error has occurred in the sync layer", errMsg));
                         offlineObjectsException.UserInfo = KSCommonUtils.GetUserInfo(syncObjectService, offlineObjectsException);
@@ -230,7 +230,7 @@ namespace OfflineObjects.SyncMFInterface
                     }
                     else
                     {
-                        callback.OnFailure(new KSOfflineObjectsException(2471,
+                        callback.OnFailure(new KSOfflineObjectsException(KSSyncErrorCodes.SyncGenericRollbackError,
                                         "OfflineObjectsError",
                                         String.Format("{0}: {1}", "An error occurred while trying to perform rollback", e.Message),
                                         e));
@@ -277,7 +277,7 @@ namespace OfflineObjects.SyncMFInterface
                     {
                         // Non-library exceptions are wrapped as error 2480, keeping the original
                         // as the inner exception.
-                        callback.OnFailure(new KSOfflineObjectsException(2480,
+                        callback.OnFailure(new KSOfflineObjectsException(KSSyncErrorCodes.SyncObjectServiceClearDataError,
                                         "OfflineObjectsError",
                                         String.Format("{0}: {1}", "An error occurred while trying to clear offline data on object service", e.Message),
                                         e));

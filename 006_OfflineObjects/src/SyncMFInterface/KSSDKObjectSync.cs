@@ -33,7 +33,7 @@ namespace OfflineObjects.SyncMFInterface
             if (string.IsNullOrWhiteSpace(name))
             {
                 KSSyncLogger.Instance.LogError("Cannot create Offline Object with name as null or empty string");
-                throw new KSOfflineObjectsException(2400, KSSyncErrorDomains.OfflineObjects, "Cannot create Offline Object with name as null or empty string");
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.MetadataSdkObjectSyncNameNilOrEmpty, KSSyncErrorDomains.OfflineObjects, "Cannot create Offline Object with name as null or empty string");
             }
             try
             {
@@ -66,7 +66,7 @@ namespace OfflineObjects.SyncMFInterface
             if(string.IsNullOrWhiteSpace(name))
             {
                 KSSyncLogger.Instance.LogError("Cannot create Offline Object with name as null or empty string");
-                throw new KSOfflineObjectsException(2400, KSSyncErrorDomains.OfflineObjects, "Cannot create Offline Object with name as null or empty string");
+                throw new KSOfflineObjectsException(KSSyncErrorCodes.MetadataSdkObjectSyncNameNilOrEmpty, KSSyncErrorDomains.OfflineObjects, "Cannot create Offline Object with name as null or empty string");
             }
             try
             {
