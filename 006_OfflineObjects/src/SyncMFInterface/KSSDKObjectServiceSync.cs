@@ -112,7 +112,7 @@ namespace OfflineObjects.SyncMFInterface
                                 }
                             }
 
-                            DictionaryUtility.AddOrUpdateDictionary(SyncResult, "objectServiceName", (object)syncObjectService.Name);
+                            DictionaryUtility.AddOrUpdateDictionary(SyncResult, "objectServiceName", syncObjectService.Name);
                         }
                         // Runs for any status, including non-zero ones, so a non-zero status still
                         // goes to the success callback, but without stats handling or the
