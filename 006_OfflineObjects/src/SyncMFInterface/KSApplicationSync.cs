@@ -70,7 +70,7 @@ namespace OfflineObjects.SyncMFInterface
                 }
                 // Only a status that parses to 0 counts as success; a null response or any other
                 // status goes to the failure callback with the event's exception.
-                if (setUpResponse != null && int.Parse(setUpResponse["status"].ToString()) == 0)
+                if (setUpResponse != null && int.Parse(setUpResponse["status"].ToString()) == KSSyncErrorCodes.StatusSuccess)
                 {
                     KSSyncLogger.Instance.LogInfo("Application setup completed, invoking success callback");
                     syncCallback.OnSuccess(setUpResponse);

@@ -87,7 +87,7 @@ namespace OfflineObjects.SyncMFInterface
                         // Assumes every dictionary result carries a "status" entry parseable as an
                         // integer; a missing key or non-numeric value throws inside the completion
                         // handler instead of reaching the failure callback.
-                        if (Convert.ToInt32(SyncResult["status"].ToString()) == 0)
+                        if (Convert.ToInt32(SyncResult["status"].ToString()) == KSSyncErrorCodes.StatusSuccess)
                         {
                             KSSyncLogger.Instance.LogInfo("Completed ObjectService Sync Session, invoking success callback");
 

@@ -614,7 +614,7 @@ namespace OfflineObjects.SyncMFInterface
                         // The status entry is parsed from its text form, so an int or a numeric
                         // string both work. Only status 0 gets the stats handling; any other
                         // status still reaches OnSuccess with the result as it came back.
-                        if (int.Parse(resultDic["status"].ToString()) == 0)
+                        if (int.Parse(resultDic["status"].ToString()) == KSSyncErrorCodes.StatusSuccess)
                         {
                             KSSyncLogger.Instance.LogTrace("Completed object Sync Session, invoking success callback");
                             KSStats syncStats = resultDic["syncStats"] as KSStats;
