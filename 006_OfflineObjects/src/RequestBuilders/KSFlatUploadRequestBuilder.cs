@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
+using OfflineObjects.Constants;
 using OfflineObjects.GenericObject;
 using OfflineObjects.Interfaces.Objects;
 using OfflineObjects.Interfaces.PayloadBuilders;
@@ -33,7 +34,7 @@ namespace OfflineObjects.RequestBuilders
         private void PopulateObjectsAndRecordsToUploadFromSyncableObject(ISyncableObject syncableObject, KSUploadBatchParams batchParams)
         {
             // Records start empty, so the log line below always reports zero records.
-            recordsToUpload = new List<KSSDKObjectRecord>(32);
+            recordsToUpload = new List<KSSDKObjectRecord>(KSConstants.CollectionDefaultCapacity);
 
             objectsToUpload = syncableObject.ObjectsToUpload(uploadStats, batchParams);
             KSSyncLogger.Instance.LogInfo($"Creating payload to upload OBJECT {syncableObject.FullyQualifiedName} with RECORDS {recordsToUpload.Count}");

@@ -77,7 +77,7 @@ namespace OfflineObjects.RequestResponseMetadata
                 
         internal KSDownloadResponseMetadata()
         {
-            ObjectLevelDownloadResponseMetadata = new Dictionary<string, KSObjectDownloadResponseMetadata>(32);
+            ObjectLevelDownloadResponseMetadata = new Dictionary<string, KSObjectDownloadResponseMetadata>(KSConstants.CollectionDefaultCapacity);
         }
 
         public void SetDownloadResponseMetadata(KSObjectDownloadResponseMetadata objectDownloadResponseMetadata, string objectName)

@@ -27,8 +27,8 @@ namespace OfflineObjects.ResponseParsers
 			this.objects = objects;
 			// Keyed by object name, so records of the same object from several array entries or
 			// nesting levels end up in one KSSDKObject.
-			successObjectsMap = new Dictionary<string, KSSDKObject>(32);
-			syncErrors = new List<Dictionary<string, object>>(32);
+			successObjectsMap = new Dictionary<string, KSSDKObject>(KSConstants.CollectionDefaultCapacity);
+			syncErrors = new List<Dictionary<string, object>>(KSConstants.CollectionDefaultCapacity);
             ParseResponse();
         }
 

@@ -97,7 +97,7 @@ namespace OfflineObjects.Utils
             {
                 // Output shape: { DELTA_CONTEXT_DELTA_CONTEXT: { DELTA_CONTEXT_OBJS: { objectName:
                 // { DELTA_CONTEXT_DELTA: delta } } } }, with one entry per row.
-                Dictionary<string, Dictionary<string, string>> objectsJSON = new Dictionary<string, Dictionary<string, string>>(32);
+                Dictionary<string, Dictionary<string, string>> objectsJSON = new Dictionary<string, Dictionary<string, string>>(KSConstants.CollectionDefaultCapacity);
                 for (int i = 0; i < deltaContexts.Count; i++)
                 {
                     var aDictionary = new Dictionary<string, string>(2)
@@ -159,7 +159,7 @@ namespace OfflineObjects.Utils
         /// </summary>
         public static Dictionary<string, string> ParseDeltaContextIntoMap(KSSyncContext syncContext)
         {
-            Dictionary<string, string> syncContextMap = new Dictionary<string, string>(32);
+            Dictionary<string, string> syncContextMap = new Dictionary<string, string>(KSConstants.CollectionDefaultCapacity);
             foreach (KeyValuePair<string, KSDeltaContext> objectsPair in syncContext.Objects)
             {
                 string deltaContext = objectsPair.Value.Delta?.ToString();
@@ -181,7 +181,7 @@ namespace OfflineObjects.Utils
             List<Dictionary<string, object>> deltaContextList = null;
             if (syncContext != null)
             {
-                deltaContextList = new List<Dictionary<string, object>>(32);
+                deltaContextList = new List<Dictionary<string, object>>(KSConstants.CollectionDefaultCapacity);
                 Dictionary<string, KSDeltaContext> objects = syncContext.Objects;
                 if (DictionaryUtility.IsNonEmptyDictionary(objects))
                 {

@@ -121,7 +121,7 @@ namespace OfflineObjects.Utils
         {
             if (intermediateErrors != null)
             {
-                var intermediateErrorsList = new List<string>(32);
+                var intermediateErrorsList = new List<string>(KSConstants.CollectionDefaultCapacity);
                 foreach (var error in intermediateErrors)
                 {
                     string key = error.Key;

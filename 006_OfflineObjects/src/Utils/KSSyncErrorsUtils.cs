@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using OfflineObjects.Constants;
 using SDKCommons.CommonUtility;
 
 namespace OfflineObjects.Utils
@@ -11,7 +12,7 @@ namespace OfflineObjects.Utils
         /// </summary>
         private static List<Dictionary<string, object>> GetSyncErrorsForObject(string objectServiceName, string objectName, Dictionary<string, object> primaryKeyValueMap, int opstatus, List<string> errorMessages)
         {
-            Dictionary<string, object> dictionary = new Dictionary<string, object>(32);
+            Dictionary<string, object> dictionary = new Dictionary<string, object>(KSConstants.CollectionDefaultCapacity);
             if (objectServiceName != null)
             {
                 dictionary.Add("objectService", objectServiceName);
@@ -26,7 +27,7 @@ namespace OfflineObjects.Utils
                 dictionary.Add("primaryKeys", primaryKeyValueMap);
             }
             dictionary.Add("opstatus", opstatus);
-            List<Dictionary<string, object>> list = new List<Dictionary<string, object>>(32);
+            List<Dictionary<string, object>> list = new List<Dictionary<string, object>>(KSConstants.CollectionDefaultCapacity);
             if (errorMessages != null)
             {
                 for (int i = 0; i < errorMessages.Count; i++)
