@@ -25,10 +25,10 @@ namespace OfflineObjects.FFI
 				KSSDKObjectSync syncObject = new KSSDKObjectSync(sdkObjectName);
 				// A non-table argument becomes null through the "as" cast, so the converter
 				// decides what a missing or wrong-typed options value turns into.
-				Dictionary<string, object> syncOptions1 = FFIUtils.ConvertLuaTableToDictionary(syncOptions as LuaTable);
+				Dictionary<string, object> syncOptionsDictionary = FFIUtils.ConvertLuaTableToDictionary(syncOptions as LuaTable);
 				KSSyncCallback callback = FFIUtils.CreateCallback(successCallback, errorCallback);
-				KSSyncProgressCallback progressCallback1 = FFIUtils.CreateSyncProgressCallback(progressCallback);
-				syncObject.StartSync(syncOptions1, callback, progressCallback1);
+				KSSyncProgressCallback syncProgressCallback = FFIUtils.CreateSyncProgressCallback(progressCallback);
+				syncObject.StartSync(syncOptionsDictionary, callback, syncProgressCallback);
 			}
 			catch (Exception e)
 			{
@@ -55,10 +55,10 @@ namespace OfflineObjects.FFI
 			try
 			{
 				KSSDKObjectSync syncObject = new KSSDKObjectSync(sdkObjectName);
-				Dictionary<string, object> recordToBeCreated1 = FFIUtils.ConvertLuaTableToDictionary(recordToBeCreated as LuaTable);
-				Dictionary<string, object> createOptions1 = FFIUtils.ConvertLuaTableToDictionary(createOptions as LuaTable);
+				Dictionary<string, object> recordToBeCreatedDictionary = FFIUtils.ConvertLuaTableToDictionary(recordToBeCreated as LuaTable);
+				Dictionary<string, object> createOptionsDictionary = FFIUtils.ConvertLuaTableToDictionary(createOptions as LuaTable);
 				KSSyncCallback callback = FFIUtils.CreateCallback(successCallback, errorCallback);
-				syncObject.Create(recordToBeCreated1, createOptions1, callback);
+				syncObject.Create(recordToBeCreatedDictionary, createOptionsDictionary, callback);
 			}
 			catch (Exception e)
 			{
@@ -82,10 +82,10 @@ namespace OfflineObjects.FFI
 			try
 			{
 				KSSDKObjectSync syncObject = new KSSDKObjectSync(sdkObjectName);
-				Dictionary<string, object> recordToBeUpdated1 = FFIUtils.ConvertLuaTableToDictionary(recordToBeUpdated as LuaTable);
-				Dictionary<string, object> updateOptions1 = FFIUtils.ConvertLuaTableToDictionary(updateOptions as LuaTable);
+				Dictionary<string, object> recordToBeUpdatedDictionary = FFIUtils.ConvertLuaTableToDictionary(recordToBeUpdated as LuaTable);
+				Dictionary<string, object> updateOptionsDictionary = FFIUtils.ConvertLuaTableToDictionary(updateOptions as LuaTable);
 				KSSyncCallback callback = FFIUtils.CreateCallback(successCallback, errorCallback);
-				syncObject.UpdateByPK(recordToBeUpdated1, updateOptions1, callback);
+				syncObject.UpdateByPK(recordToBeUpdatedDictionary, updateOptionsDictionary, callback);
 			}
 			catch (Exception e)
 			{
@@ -109,10 +109,10 @@ namespace OfflineObjects.FFI
 			try
 			{
 				KSSDKObjectSync syncObject = new KSSDKObjectSync(sdkObjectName);
-				Dictionary<string, object> recordToBeUpdated1 = FFIUtils.ConvertLuaTableToDictionary(recordToBeUpdated as LuaTable);
-				Dictionary<string, object> updateOptions1 = FFIUtils.ConvertLuaTableToDictionary(updateOptions as LuaTable);
+				Dictionary<string, object> recordToBeUpdatedDictionary = FFIUtils.ConvertLuaTableToDictionary(recordToBeUpdated as LuaTable);
+				Dictionary<string, object> updateOptionsDictionary = FFIUtils.ConvertLuaTableToDictionary(updateOptions as LuaTable);
 				KSSyncCallback callback = FFIUtils.CreateCallback(successCallback, errorCallback);
-				syncObject.Update(recordToBeUpdated1, updateOptions1, callback);
+				syncObject.Update(recordToBeUpdatedDictionary, updateOptionsDictionary, callback);
 			}
 			catch (Exception e)
 			{
@@ -135,9 +135,9 @@ namespace OfflineObjects.FFI
 			try
 			{
 				KSSDKObjectSync syncObject = new KSSDKObjectSync(sdkObjectName);
-				Dictionary<string, object> readOptions1 = FFIUtils.ConvertLuaTableToDictionary(readOptions  as LuaTable);
+				Dictionary<string, object> readOptionsDictionary = FFIUtils.ConvertLuaTableToDictionary(readOptions  as LuaTable);
 				KSSyncCallback callback = FFIUtils.CreateCallback(successCallback, errorCallback);
-				syncObject.Get(readOptions1, callback);
+				syncObject.Get(readOptionsDictionary, callback);
 			}
 			catch (Exception e)
 			{
@@ -161,9 +161,9 @@ namespace OfflineObjects.FFI
 			try
 			{
 				KSSDKObjectSync syncObject = new KSSDKObjectSync(sdkObjectName);
-				Dictionary<string, object> deletionOptions1 = FFIUtils.ConvertLuaTableToDictionary(deletionOptions as LuaTable);
+				Dictionary<string, object> deletionOptionsDictionary = FFIUtils.ConvertLuaTableToDictionary(deletionOptions as LuaTable);
 				KSSyncCallback callback = FFIUtils.CreateCallback(successCallback, errorCallback);
-				syncObject.DeleteByPK(deletionOptions1, callback);
+				syncObject.DeleteByPK(deletionOptionsDictionary, callback);
 			}
 			catch (Exception e)
 			{
@@ -186,9 +186,9 @@ namespace OfflineObjects.FFI
 			try
 			{
 				KSSDKObjectSync syncObject = new KSSDKObjectSync(sdkObjectName);
-				Dictionary<string, object> primaryKeyValueMap1 = FFIUtils.ConvertLuaTableToDictionary(primaryKeyValueMap as LuaTable);
+				Dictionary<string, object> primaryKeyValueDictionary = FFIUtils.ConvertLuaTableToDictionary(primaryKeyValueMap as LuaTable);
 				KSSyncCallback callback = FFIUtils.CreateCallback(successCallback, errorCallback);
-				syncObject.Rollback(primaryKeyValueMap1, callback);
+				syncObject.Rollback(primaryKeyValueDictionary, callback);
 			}
 			catch (Exception e)
 			{
@@ -211,9 +211,9 @@ namespace OfflineObjects.FFI
 			try
 			{
 				KSSDKObjectSync syncObject = new KSSDKObjectSync(sdkObjectName);
-				Dictionary<string, object> markForUploadOptions1 = FFIUtils.ConvertLuaTableToDictionary(markForUploadOptions as LuaTable);
+				Dictionary<string, object> markForUploadOptionsDictionary = FFIUtils.ConvertLuaTableToDictionary(markForUploadOptions as LuaTable);
 				KSSyncCallback callback = FFIUtils.CreateCallback(successCallback, errorCallback);
-				syncObject.MarkForUpload(markForUploadOptions1, callback);
+				syncObject.MarkForUpload(markForUploadOptionsDictionary, callback);
 			}
 			catch (Exception e)
 			{
@@ -260,9 +260,9 @@ namespace OfflineObjects.FFI
 			try
 			{
 				KSSDKObjectSync syncObject = new KSSDKObjectSync(sdkObjectName);
-				Dictionary<string, object> syncOptions1 = FFIUtils.ConvertLuaTableToDictionary(syncOptions as LuaTable);
+				Dictionary<string, object> syncOptionsDictionary = FFIUtils.ConvertLuaTableToDictionary(syncOptions as LuaTable);
 				KSSyncCallback callback = FFIUtils.CreateCallback(successCallback, errorCallback);
-				syncObject.GetPendingRecordsForUpload(syncOptions1, callback);
+				syncObject.GetPendingRecordsForUpload(syncOptionsDictionary, callback);
 			}
 			catch (Exception e)
 			{
@@ -286,9 +286,9 @@ namespace OfflineObjects.FFI
 			try
 			{
 				KSSDKObjectSync syncObject = new KSSDKObjectSync(sdkObjectName);
-				Dictionary<string, object> deletionOptions1 = FFIUtils.ConvertLuaTableToDictionary(deletionOptions as LuaTable);
+				Dictionary<string, object> deletionOptionsDictionary = FFIUtils.ConvertLuaTableToDictionary(deletionOptions as LuaTable);
 				KSSyncCallback callback = FFIUtils.CreateCallback(successCallback, errorCallback);
-				syncObject.Delete(deletionOptions1, callback);
+				syncObject.Delete(deletionOptionsDictionary, callback);
 			}
 			catch (Exception e)
 			{
