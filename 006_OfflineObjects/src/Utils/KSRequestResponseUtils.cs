@@ -131,9 +131,9 @@ namespace OfflineObjects.Utils
                     List<string> primaryKeys = sdkObject.Metadata.PrimaryKey.KeyNames;
 
                     var builder = new StringBuilder("");
-                    foreach (String key1 in primaryKeys)
+                    foreach (String primaryKeyName in primaryKeys)
                     {
-                        builder.Append(key1).Append(": ").Append(sdkObjectRecord[key1]).Append(' ');
+                        builder.Append(primaryKeyName).Append(": ").Append(sdkObjectRecord[primaryKeyName]).Append(' ');
                     }
 
                     KSSyncLogger.Instance.LogError("Upload failed for record with primary key: [" + builder + "] + , of object: "
