@@ -32,10 +32,10 @@ namespace OfflineObjects.Exceptions
         {
             if (causes.Count > 0)
             {
-                Exception c1 = causes[0];
+                Exception firstCause = causes[0];
                 // A null first cause is skipped, not treated as an error.
-                if (c1 != null)
-                    SetStackStrace(c1.StackTrace);
+                if (firstCause != null)
+                    SetStackStrace(firstCause.StackTrace);
             }
         }
 
