@@ -100,14 +100,14 @@ namespace OfflineObjects.Utils
                 Dictionary<string, Dictionary<string, string>> objectsJSON = new Dictionary<string, Dictionary<string, string>>(KSConstants.CollectionDefaultCapacity);
                 for (int i = 0; i < deltaContexts.Count; i++)
                 {
-                    var aDictionary = new Dictionary<string, string>(2)
+                    var objectDelta = new Dictionary<string, string>(2)
                     {
                         { KSConstants.Delta, DictionaryUtility.GetValueForKey(deltaContexts[i], KSConstants.DeltaContext) as string }
                     };
                     string objectName = DictionaryUtility.GetValueForKey(deltaContexts[i], KSConstants.ObjectName) as string;
                     // Add throws on a duplicate object name, so each row must carry a distinct
                     // object name; a null name also throws.
-                    objectsJSON.Add(objectName, aDictionary);
+                    objectsJSON.Add(objectName, objectDelta);
                 }
                 var objects = new Dictionary<string, Dictionary<string, Dictionary<string, string>>>(2);
                 objects.Add(KSConstants.Objs, objectsJSON);
@@ -191,12 +191,12 @@ namespace OfflineObjects.Utils
                         // ParseDeltaContextIntoMap.
                         if (objectsPair.Value.Delta != null)
                         {
-                            var aMap = new Dictionary<string, object>(2)
+                            var objectDeltaContext = new Dictionary<string, object>(2)
                             {
                                 { KSConstants.ObjectName, objectsPair.Key },
                                 { KSConstants.DeltaContext, objectsPair.Value.Delta }
                             };
-                            deltaContextList.Add(aMap);
+                            deltaContextList.Add(objectDeltaContext);
                         }
                     }
                 }
