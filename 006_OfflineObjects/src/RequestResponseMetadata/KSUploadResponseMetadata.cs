@@ -31,21 +31,21 @@ namespace OfflineObjects.RequestResponseMetadata
             {
                 var metaDataJson = obj as JObject;
 
-                var temp = metaDataJson.GetValue("timestamp");
+                var fieldValue = metaDataJson.GetValue("timestamp");
                 // A missing field becomes an empty string or zero rather than failing the parse.
-                Timestamp = temp == null ? String.Empty : temp.Value<String>();
+                Timestamp = fieldValue == null ? String.Empty : fieldValue.Value<String>();
 
-                temp = metaDataJson.GetValue("processCount");
-                ProcessCount = (temp == null) ? 0 : temp.Value<int>();
+                fieldValue = metaDataJson.GetValue("processCount");
+                ProcessCount = (fieldValue == null) ? 0 : fieldValue.Value<int>();
 
-                temp = metaDataJson.GetValue("failureCount");
-                FailureCount = (temp == null) ? 0 : temp.Value<int>();
+                fieldValue = metaDataJson.GetValue("failureCount");
+                FailureCount = (fieldValue == null) ? 0 : fieldValue.Value<int>();
 
-                temp = metaDataJson.GetValue("successCount");
-                SuccessCount = (temp == null) ? 0 : temp.Value<int>();
+                fieldValue = metaDataJson.GetValue("successCount");
+                SuccessCount = (fieldValue == null) ? 0 : fieldValue.Value<int>();
 
-                temp = metaDataJson.GetValue("recordCount");
-                RecordCount = (temp == null) ? 0 : temp.Value<int>();
+                fieldValue = metaDataJson.GetValue("recordCount");
+                RecordCount = (fieldValue == null) ? 0 : fieldValue.Value<int>();
             }
            return;
         }
