@@ -376,8 +376,7 @@ namespace OfflineObjects.Utils
             List<KSSDKObjectRecord> uploadObjects,
             KSUploadRequestMetadata uploadRequestMetadata)
         {
-            JObject jsonPayload = ConvertSDKObjectsToUploadPayload(uploadObjects, uploadRequestMetadata);
-            return jsonPayload;
+            return ConvertSDKObjectsToUploadPayload(uploadObjects, uploadRequestMetadata);
         }
 
         /// <summary>
@@ -633,8 +632,7 @@ namespace OfflineObjects.Utils
                                                     e);
             }
 
-            Dictionary<string, object> responseDictionary = ResponseObjectsDictionaryFromUploadResponse(jsonObject);
-            return responseDictionary;
+            return ResponseObjectsDictionaryFromUploadResponse(jsonObject);
         }
 
         /// <summary>
