@@ -106,15 +106,13 @@ namespace OfflineObjects.Database
         internal static List<KSSDKObjectRecord> GetRecordsForQueryToUpload(string query)
         {
             var recordsDictToUpload = GetRecordsFromDBForQuery(query);
-            var sdkObjectRecordsToUpload = RecordsFromRecordsDictToUpload(recordsDictToUpload);
-            return sdkObjectRecordsToUpload;
+            return RecordsFromRecordsDictToUpload(recordsDictToUpload);
         }
 
         internal static List<KSSDKObjectRecord> GetRecordsForQueryToUpload(string query, KSSDKObject sdkObject)
         {
             var recordsDictToUpload = GetRecordsFromDBForQuery(query);
-            var sdkObjectRecordsToUpload = RecordsFromRecordsDictToUpload(recordsDictToUpload, sdkObject);
-            return sdkObjectRecordsToUpload;
+            return RecordsFromRecordsDictToUpload(recordsDictToUpload, sdkObject);
         }
 
         private static List<KSSDKObjectRecord> RecordsFromRecordsDictToUpload(List<Dictionary<string, object>> recordsFromDB)
@@ -223,8 +221,7 @@ namespace OfflineObjects.Database
         internal static List<Dictionary<string, object>> GetRecordsFromDBForQuery(string query)
         {
             KSSyncLogger.Instance.LogDebug("get entity records from database for the query: " + query);
-            var recordsFromDB = ExecuteSelectQuery(query);
-            return recordsFromDB;
+            return ExecuteSelectQuery(query);
         }
 
         internal static List<Dictionary<string, object>> ExecuteSelectQuery(string rawQuery)
@@ -250,8 +247,7 @@ namespace OfflineObjects.Database
         {
             try
             {
-                var results = DatabaseAPI.ExecuteSelectPreparedStatement(preparedStatement);
-                return results;
+                return DatabaseAPI.ExecuteSelectPreparedStatement(preparedStatement);
             }
             catch (DatabaseException e)
             {
