@@ -312,8 +312,7 @@ namespace OfflineObjects.RequestBuilders
 
             if (!byHierarchy)
             {
-                JArray payloadRecords = flatUploadPayloadBuilder.GetFlatPayloadToUploadForObject(sdkObject);
-                return payloadRecords;
+                return flatUploadPayloadBuilder.GetFlatPayloadToUploadForObject(sdkObject);
             }
 
             return hierarchicalUploadPayloadBuilder.PopulateGivenHierarchyWithRecords(sdkObject);
