@@ -35,7 +35,7 @@ namespace OfflineObjects.RequestResponseParsers
 
 					// Only opstatus 0 counts as success; any other value records the object's
 					// error message and skips its records.
-					if (opStatus == 0)
+					if (opStatus == KSNetworkConstants.OpstatusSuccess)
 					{
 						if (KSObjectsInOSDownloadResponse.Records != null && KSObjectsInOSDownloadResponse.Records.Count > 0)
 						{
