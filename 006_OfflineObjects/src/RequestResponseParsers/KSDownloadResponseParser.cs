@@ -28,18 +28,18 @@ namespace OfflineObjects.RequestResponseParsers
 			List<KSObjectsInOSDownloadResponse> objectsInOSDownloadResponse = objectServiceDownloadResponse.Objects;
 			if (objectsInOSDownloadResponse != null)
 			{
-				foreach (KSObjectsInOSDownloadResponse KSObjectsInOSDownloadResponse in objectsInOSDownloadResponse)
+				foreach (KSObjectsInOSDownloadResponse objectInOSDownloadResponse in objectsInOSDownloadResponse)
 				{
-					string objectName = KSObjectsInOSDownloadResponse.Name;
-					int opStatus = KSObjectsInOSDownloadResponse.OpStatus;
+					string objectName = objectInOSDownloadResponse.Name;
+					int opStatus = objectInOSDownloadResponse.OpStatus;
 
 					// Only opstatus 0 counts as success; any other value records the object's
 					// error message and skips its records.
 					if (opStatus == KSNetworkConstants.OpstatusSuccess)
 					{
-						if (KSObjectsInOSDownloadResponse.Records != null && KSObjectsInOSDownloadResponse.Records.Count > 0)
+						if (objectInOSDownloadResponse.Records != null && objectInOSDownloadResponse.Records.Count > 0)
 						{
-							ParseRecordDataInObject(KSObjectsInOSDownloadResponse.Records, objectName);
+							ParseRecordDataInObject(objectInOSDownloadResponse.Records, objectName);
 						}
 						else
 						{
@@ -48,8 +48,8 @@ namespace OfflineObjects.RequestResponseParsers
 					}
 					else
 					{
-						KSSyncLogger.Instance.LogWarning("Error downloading object: " + objectName + " during object service download, error: " + KSObjectsInOSDownloadResponse.ErrorMessage);
-						ErrorMessages.AddRange(KSSyncErrorsUtils.FormatSyncErrors(objectServiecName, new List<string>() { KSObjectsInOSDownloadResponse.ErrorMessage }, null, opStatus, objectName));
+						KSSyncLogger.Instance.LogWarning("Error downloading object: " + objectName + " during object service download, error: " + objectInOSDownloadResponse.ErrorMessage);
+						ErrorMessages.AddRange(KSSyncErrorsUtils.FormatSyncErrors(objectServiecName, new List<string>() { objectInOSDownloadResponse.ErrorMessage }, null, opStatus, objectName));
 					}
 				}
 			}
