@@ -61,7 +61,7 @@ namespace OfflineObjects.Subtasks.SyncUploadSubtasks
             {
                 // DateTime ticks are 100-nanosecond units, not nanoseconds. The value is passed to
                 // the PerformanceUtils elapsed-time helper as it is.
-                ulong startNanoSeconds = (ulong)DateTime.Now.Ticks;
+                ulong startTicks = (ulong)DateTime.Now.Ticks;
                 KSSyncLogger.Instance.LogTrace("Started");
                 uploadStats = new KSSyncBatch();
 
@@ -187,7 +187,7 @@ namespace OfflineObjects.Subtasks.SyncUploadSubtasks
                     KSStatsUtils.SetNumberOfRecordsForGivenStats(uploadStats, numOfObjectsToBeProcessed);
                     uploadRequestParams[KSConstants.RequestBody] = requestBodyJSON;
                 }
-                ulong creationTime = (PerformanceUtils.GetElapsedTime(startNanoSeconds));
+                ulong creationTime = (PerformanceUtils.GetElapsedTime(startTicks));
                 KSSyncLogger.Instance.LogTrace(creationTime + " ms");
 
                 KSStatsUtils.SetRequestCreationTime(uploadStats, creationTime);
