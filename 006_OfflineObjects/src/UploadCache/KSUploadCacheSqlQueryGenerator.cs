@@ -109,8 +109,8 @@ namespace OfflineObjects.UploadCache
         /// </summary>
         public static string GetQueryForUpdatingLastAttemptDetails(string requestCacheId)
         {
-            string timeInSeconds = KSCommonUtils.GetCurrentTimeStampAsString();
-            return "UPDATE [konysyncUPLOADCACHE] SET [last_attempted] = '" + timeInSeconds + "', [no_of_reattempts] = [no_of_reattempts] + 1 WHERE [request_id] = '" + requestCacheId?.Replace("'", "''") + "'";
+            string currentTimeStamp = KSCommonUtils.GetCurrentTimeStampAsString();
+            return "UPDATE [konysyncUPLOADCACHE] SET [last_attempted] = '" + currentTimeStamp + "', [no_of_reattempts] = [no_of_reattempts] + 1 WHERE [request_id] = '" + requestCacheId?.Replace("'", "''") + "'";
         }
 
         /// <summary>
