@@ -86,7 +86,7 @@ namespace IxsaRix.UserHelperClasses
             foreach (string key in logFilterConfigList)
             {
                 // A missing "logLevel" key is skipped.
-                object value = config.ContainsKey(key) ? config[key] : null;
+                object value = DictionaryUtils.GetKeyFromDictionary(config, key);
                 if (value != null && key == "logLevel")
                 {
                     int? logLevelIndex = value.GetInteger();
@@ -144,7 +144,7 @@ namespace IxsaRix.UserHelperClasses
             {
                 // A missing limit key is skipped. Values whose text does not
                 // parse as an int are ignored.
-                object value = config.ContainsKey(key) ? config[key] : null;
+                object value = DictionaryUtils.GetKeyFromDictionary(config, key);
                 if (value != null)
                 {
                     int? limit = value.GetInteger();
