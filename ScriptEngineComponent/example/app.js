@@ -1,5 +1,5 @@
 // Example app for the start:
-//   dotnet run --project Sdk.csproj -- 004_ScriptEngineComponent/example/app.js
+//   dotnet run --project Sdk.csproj -- ScriptEngineComponent/example/app.js
 // Then type script lines; each result is printed. End the input (Ctrl+D) to quit.
 // Logs go to the console and to files in <local app data>/IxsaRix; to send them to a log server
 // too, add { type: 4, properties: { URL: "http://127.0.0.1:<port>/logs" } } to the persistors and

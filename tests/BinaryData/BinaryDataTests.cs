@@ -26,7 +26,7 @@ namespace Sdk.Tests
             Directory.CreateDirectory(folder);
             db = Path.Combine(folder, "app.db");
             firstBlobId = 1000000 + new Random().Next(1, 1000000) * 10L;
-            Execute(File.ReadAllText(Path.Combine(StubServer.RepositoryRoot(), "001_BinaryDataManager", "konysyncBLOBSTOREMANAGER.sql")));
+            Execute(File.ReadAllText(Path.Combine(StubServer.RepositoryRoot(), "BinaryDataManager", "konysyncBLOBSTOREMANAGER.sql")));
             Execute("CREATE TABLE Book (id INTEGER PRIMARY KEY, title TEXT, blobref_cover TEXT)");
             Execute("INSERT INTO sqlite_sequence (name, seq) VALUES ('konysyncBLOBSTOREMANAGER', ?)", (firstBlobId - 1).ToString());
             Execute("INSERT INTO Book (id, title) VALUES (1, 'One'), (2, 'Two'), (3, 'Three')");

@@ -38,7 +38,7 @@ namespace SQLite
 		/// </summary>
 		AllImplicit = 3,        // 0b0011
 		AutoIncPK = 4,          // 0b0100
-		FullTextSearch3 = 0x100,// 0b0001_0000_0000
+		FullTextSearch3 = 0x100,// 0b1_0000_0000
 		FullTextSearch4 = 0x200 // 0b0010_0000_0000
 	}
 	/// <summary>
