@@ -159,6 +159,12 @@ namespace Sdk.Tests.Tasks
             Assert.Equal("failed failing", error.Message);
             Assert.Empty(ran);
             Assert.Equal(TaskState.NotStarted, dependent.State);
+
+            // An exception thrown by an execute block errors its task.
+            KSTask throwing = new KSTask(null, (t, output, error) => { throw new InvalidOperationException("thrown"); });
+            throwing.SubscribeForTaskUpdates(listener);
+            throwing.Start();
+            Assert.NotNull(listener.WaitFor(throwing, TaskState.Errored));
         }
 
         [Fact]
@@ -188,6 +194,9 @@ namespace Sdk.Tests.Tasks
             Assert.Throws<CyclicDependencyException>(() => container.AddDependencyBetween(c, a));
             Assert.Throws<CyclicDependencyException>(() => container.AddDependencyBetween(a, a));
             Assert.Throws<InvalidSubtaskException>(() => new KSTask("other").AddSubTask(a));
+            // Removing the first subtask keeps the dependency between those after it.
+            container.RemoveSubTask(a);
+            Assert.Throws<CyclicDependencyException>(() => container.AddDependencyBetween(c, b));
 
             KSTask big = new KSTask("big");
             for (int i = 0; i < 50; i++)

@@ -270,9 +270,27 @@ namespace TaskFramework.Core
 
         private void DeleteRelatedTaskDependencies(KSTask task)
         {
-            // Matrix rows are subtask positions, so removing a subtask shifts later subtasks'
-            // indices without shifting the matrix.
-            dependencyMatrix.RemoveAllDependenciesForTask(subTasks.IndexOf(task));
+            // Matrix rows are subtask positions, so once the task's dependencies are removed the
+            // later subtasks' rows and columns move up one, as their positions do on removal.
+            int index = subTasks.IndexOf(task);
+            dependencyMatrix.RemoveAllDependenciesForTask(index);
+            double[][] cells = dependencyMatrix.Array;
+            for (int later = index + 1; index >= 0 && later < subTasks.Count; later++)
+            {
+                for (int other = 0; other < subTasks.Count; other++)
+                {
+                    cells[later - 1][other] = cells[later][other];
+                    cells[later][other] = 0;
+                }
+            }
+            for (int later = index + 1; index >= 0 && later < subTasks.Count; later++)
+            {
+                for (int other = 0; other < subTasks.Count; other++)
+                {
+                    cells[other][later - 1] = cells[other][later];
+                    cells[other][later] = 0;
+                }
+            }
         }
 
         #region Event notification methods
@@ -748,15 +766,24 @@ namespace TaskFramework.Core
             {
                 TaskFrameworkLogger.Instance.LogDebug("Invoking execute() method for task : " + Name);
                 State = TaskState.Started;
-                if (ExecuteBlock == null)
+                try
                 {
-                    Execute();
+                    if (ExecuteBlock == null)
+                    {
+                        Execute();
+                    }
+                    else
+                    {
+                        // A supplied execute block replaces Execute and receives the live output
+                        // and error dictionaries to fill.
+                        ExecuteBlock(this, outputContext, errorContext);
+                    }
                 }
-                else
+                catch (Exception exception)
                 {
-                    // A supplied execute block replaces Execute and receives the live output and
-                    // error dictionaries to fill.
-                    ExecuteBlock(this, outputContext, errorContext);
+                    // An exception escaping execution errors the task instead of ending the
+                    // process.
+                    RaiseError(exception);
                 }
             });
         }
