@@ -127,6 +127,10 @@ namespace Sdk.Tests.Commons
             Assert.Equal(NetworkErrorCodes.InvalidMessageIntergrityProperties, e.ErrorCode);
             e = Assert.Throws<NetworkException>(() => MessageIntegrityManager.SetIntegrityCheck(IntegrityProperties("127.0.0.1", 5)));
             Assert.Equal(NetworkErrorCodes.InvalidMessageIntergrityProperties, e.ErrorCode);
+            bad = IntegrityProperties("127.0.0.1");
+            bad["algo"] = "SHA999";
+            e = Assert.Throws<NetworkException>(() => MessageIntegrityManager.SetIntegrityCheck(bad));
+            Assert.Equal(NetworkErrorCodes.InvalidMessageIntergrityProperties, e.ErrorCode);
         }
     }
 }

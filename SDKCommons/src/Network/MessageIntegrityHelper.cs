@@ -161,7 +161,7 @@ namespace SDKCommons.Network
         /// <param name="properties">Properties.</param>
         internal static bool IsAlgoValid(Dictionary<string, Object> properties)
         {
-            if (!DictionaryUtility.TryGetValue(properties, NetworkConstants.Algo, out string algo) || string.IsNullOrWhiteSpace(algo))
+            if (!DictionaryUtility.TryGetValue(properties, NetworkConstants.Algo, out string algo) || string.IsNullOrWhiteSpace(algo) || HashAlgorithm.Create(algo) == null)
             {
                 string errorMsg = NetworkErrorMessages.InvalidMessageIntergrityProperties +
                     "Algorithm sent is not a valid.";
