@@ -354,12 +354,16 @@ namespace Sdk.Tests
                     "var saved = BlobStoreUtil.SaveBase64File('" + name + "', 'AAECAwQ=');\n" +
                     "Debug.writeln('read-base64 ' + BlobStoreUtil.GetBase64FromFile(saved));\n" +
                     "Debug.writeln('decoded-name ' + BlobStoreUtil.DecodeBase64File(saved));\n" +
+                    "Debug.writeln('decoded-again ' + BlobStoreUtil.DecodeBase64File(saved));\n" +
                     "Debug.writeln('renamed ' + BlobStoreUtil.RenameFile(saved + '_binary', saved + '_renamed'));\n" +
                     "Debug.writeln('blob-deleted ' + BlobStoreUtil.DeleteBlobFile(saved));\n");
 
                 string saved = Path.Combine(BinaryConstants.PARENT_DIRECTORY_PATH, name);
                 Assert.Contains("read-base64 AAECAwQ=", output);
-                Assert.Contains("decoded-name " + name + "_binary", output);
+                Assert.Contains("decoded-name " + name + "_binary\n", output);
+                // A second decode gets a name of its own, and that name is returned.
+                Assert.Contains("decoded-again " + name + "_binary (2)", output);
+                Assert.Equal(new byte[] { 0, 1, 2, 3, 4 }, File.ReadAllBytes(saved + "_binary (2)"));
                 Assert.Contains("renamed true", output);
                 Assert.Equal(new byte[] { 0, 1, 2, 3, 4 }, File.ReadAllBytes(saved + "_renamed"));
                 Assert.Contains("blob-deleted true", output);

@@ -117,7 +117,7 @@ namespace BinaryDataManager.BinaryTask
                     clearFileContents();
                 }
             }
-            catch (AggregateException exception)
+            catch (System.Exception exception)
             {
                 BinaryDataException binaryDataException = new BinaryDataException(BinaryErrorConstants.CODE_DOWNLOAD_OPERATION_INTERRUPTED, BinaryErrorConstants.MSG_DOWNLOAD_OPERATION_INTERRUPTED + "due to" + exception.Message, exception, blobId);
                 RaiseError(binaryDataException);

@@ -150,11 +150,12 @@ namespace BinaryDataManager.BinaryUtil
             try
             {
                 // Output name is the source path plus "_binary"; GenerateUniqueName adds a suffix
-                // on collision, and that new name is not the one returned.
+                // on collision, and that new name is the one returned.
                 path = base64FilePath + "_binary"; 
                 String base64 = GetBase64FromFile(base64FilePath);
                 path = path.Substring(storagefolder.Path.Length).TrimStart('\\', '/');
                 StorageFile decodeFile = storagefolder.CreateFileAsync(path, CreationCollisionOption.GenerateUniqueName).AsTask().Result;
+                path = decodeFile.Path.Substring(storagefolder.Path.Length).TrimStart('\\', '/');
                 var bytes = Convert.FromBase64String(base64);
                 using (var stream = decodeFile.OpenStreamForWriteAsync().Result)
                 {

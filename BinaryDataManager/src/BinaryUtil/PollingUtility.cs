@@ -45,14 +45,12 @@ namespace BinaryDataManager.BinaryUtil
         {
             BinaryLogger.getSharedInstance.LogDebug("BINARY [lordevel.sync.PollingUtility.notifyToProcessJobs] \tGot notified and invoking polling thread after inserting id in blob table");
             // If the thread has been suspended restart the thread
-            if (PollingUtility.getInstance().getPollingMaster() == null)
+            if (!PollingUtility.getInstance().getPollingMaster().getThreadState())
             {
                 BinaryLogger.getSharedInstance.LogDebug("BINARY [lordevel.sync.PollingUtility.notifyToProcessJobs] Current thread got suspended and restarting the thread");
                 DownloadUtil.RestartThread();
                 return;
             }
-            // The master is created with the instance, so the restart branch above is reached only
-            // if it was cleared.
             PollingUtility.getInstance().notifyGetJobs();
         }
 

@@ -18,7 +18,7 @@ namespace BinaryDataManager.Manager
     /// Single shared manager for all binary downloads. A task moves from scheduledQueue (waiting
     /// for a slot) to inProgressQueue (running) to finishedQueue (done). It receives each
     /// subscribed task's state changes through TaskEventReceived. Calls and task events (on pool
-    /// threads) change the queues under _syncObj; the maps are not locked.
+    /// threads) change the queues under _syncObj and the maps as concurrent dictionaries.
     /// </summary>
     public class BinaryDataManager : ITaskListener
     {
@@ -51,18 +51,18 @@ namespace BinaryDataManager.Manager
         /// removed) when the matching task event arrives, so each callback fires at most once per
         /// request.
         /// </summary>
-        private Dictionary<string, BinaryDataHandler.onDownloadComplete> downloadCompleteHandlers;
+        private IDictionary<string, BinaryDataHandler.onDownloadComplete> downloadCompleteHandlers;
 
-        private Dictionary<string, BinaryDataHandler.onDownloadPaused> downloadPauseHandlers;
+        private IDictionary<string, BinaryDataHandler.onDownloadPaused> downloadPauseHandlers;
 
-        private Dictionary<string, BinaryDataHandler.onDownloadCancelled> downloadCancelHandlers;
+        private IDictionary<string, BinaryDataHandler.onDownloadCancelled> downloadCancelHandlers;
 
         /// <summary>
         /// One DownloadTask per blobId. runcreateTask reuses an existing entry rather than
         /// replacing a live task, and deleteBinaryObject drops the entry when its binary is
         /// deleted.
         /// </summary>
-        private Dictionary<string, DownloadTask> tasks;
+        private IDictionary<string, DownloadTask> tasks;
 
         /// <summary>
         /// Lazily creates the single instance under _syncObj, so concurrent first calls cannot
@@ -85,10 +85,10 @@ namespace BinaryDataManager.Manager
             scheduledQueue = new LinkedList<DownloadTask>();
             inProgressQueue = new LinkedList<DownloadTask>();
             finishedQueue = new LinkedList<DownloadTask>();
-            tasks = new Dictionary<string, DownloadTask>();
-            downloadCompleteHandlers = new Dictionary<string, BinaryDataHandler.onDownloadComplete>();
-            downloadPauseHandlers = new Dictionary<string, BinaryDataHandler.onDownloadPaused>();
-            downloadCancelHandlers = new Dictionary<string, BinaryDataHandler.onDownloadCancelled>();
+            tasks = new ConcurrentDictionary<string, DownloadTask>();
+            downloadCompleteHandlers = new ConcurrentDictionary<string, BinaryDataHandler.onDownloadComplete>();
+            downloadPauseHandlers = new ConcurrentDictionary<string, BinaryDataHandler.onDownloadPaused>();
+            downloadCancelHandlers = new ConcurrentDictionary<string, BinaryDataHandler.onDownloadCancelled>();
         }
 
         /// <summary>
@@ -210,7 +210,7 @@ namespace BinaryDataManager.Manager
 
                 // The task is registered only after its context is set, so startDownload never
                 // finds a task without SOURCE_DB in its context.
-                DictionaryUtil.AddOrUpdateDictionary(tasks, blobId, task);
+                tasks[blobId] = task;
                 invokeCreateTaskHandler(handler, blobId, true, null);
             }
             catch (BinaryDataException bde)
@@ -361,7 +361,7 @@ namespace BinaryDataManager.Manager
                 Dictionary<String, Object> inputContext = task.getInputContext();
                 string dbname = inputContext[BinaryConstants.SOURCE_DB].ToString();
                 setMetadataForDownload(dbname, blobId, inputContext);
-                DictionaryUtil.AddOrUpdateDictionary(downloadCompleteHandlers, blobId, downloadCompleteHandler);
+                downloadCompleteHandlers[blobId] = downloadCompleteHandler;
                 executeDownloadTask(blobId, task);
             }
             catch (BinaryDataException bde)
@@ -397,7 +397,7 @@ namespace BinaryDataManager.Manager
                 Dictionary<String, Object> inputContext = task.getInputContext();
                 string dbname = inputContext[BinaryConstants.SOURCE_DB].ToString();
                 setMetadataForDownload(dbname, blobId, inputContext);
-                DictionaryUtil.AddOrUpdateDictionary(downloadCompleteHandlers, blobId, downloadCompleteHandler);
+                downloadCompleteHandlers[blobId] = downloadCompleteHandler;
                 executeDownloadTask(blobId, task);
             }
             catch (BinaryDataException bde)
@@ -484,7 +484,7 @@ namespace BinaryDataManager.Manager
                 BinaryLogger.getSharedInstance.LogInfo("[BinaryDataManager pauseDownload] taskState is " + task.State + " blobId " + blobId, "D:\\jenkinsSDK\\workspace\\mBaaS-Windows-Native-Binary\\mbaas_sdk_windows\\BinaryDataManager\\BinaryDataManager\\Manager\\BinaryDataManager.cs", nameof(pauseDownload), 488);
                 if (task.State == TaskState.Started)
                 {
-                    DictionaryUtil.AddOrUpdateDictionary(downloadPauseHandlers, blobId, pauseDownloadHandler);
+                    downloadPauseHandlers[blobId] = pauseDownloadHandler;
                     task.Pause();
                     // Removing the task frees its parallel slot right away, before the PAUSED
                     // event is handled, and the next scheduled download takes it.
@@ -526,7 +526,7 @@ namespace BinaryDataManager.Manager
                 {
                     throw new BinaryDataException(BinaryErrorConstants.CODE_DOWNLOAD_TASK_NOT_CREATED, BinaryErrorConstants.MSG_DOWNLOAD_TASK_NOT_CREATED + " for id " + blobId, blobId);
                 }
-                DictionaryUtil.AddOrUpdateDictionary(downloadCancelHandlers, blobId, donwloadCancelHandler);
+                downloadCancelHandlers[blobId] = donwloadCancelHandler;
                 if (task.State == TaskState.NotStarted || task.State == TaskState.Paused)
                 {
                     // A NOT_STARTED or PAUSED task is taken out of the queue and unsubscribed; no
