@@ -172,10 +172,10 @@ namespace IxsaRix.LogPersisters
             {
                 if (this.failedLogsAvailable)
                 {
-                    this.PopulateFailedLogsIntoQueue();
-                    // The flag is cleared after the resends are started, so a failure callback
-                    // that runs during this drain can have its flag overwritten.
+                    // The flag is cleared before the resends are started, so a failure callback
+                    // that runs during this drain sets it again.
                     this.failedLogsAvailable = false;
+                    this.PopulateFailedLogsIntoQueue();
                 }
             }
             else

@@ -536,13 +536,16 @@ namespace OfflineObjects.Engine
         }
 
         /// <summary>
-        /// The marker is removed without taking syncEngineLock, unlike every other change to
+        /// The marker is removed under syncEngineLock, like every other change to
         /// runningSyncTasks.
         /// </summary>
         public void ApplicationSyncCompleted()
         {
             KSSyncLogger.Instance.LogDebug("runningTaskKeyForApplicationSync removed from runningSyncTasks");
-            this.runningSyncTasks.Remove(RunningTaskKeyForApplicationSync);
+            lock (this.syncEngineLock)
+            {
+                this.runningSyncTasks.Remove(RunningTaskKeyForApplicationSync);
+            }
         }
 
         /// <summary>

@@ -488,7 +488,7 @@ namespace OfflineObjects.RequestBuilders
                                             if (supportedObjectsArray.Count > 0)
                                             {
                                                 // Add the array for the current parent record with supported objects and its mapped objects.
-                                                relatedParentRecordJson.Add(currSupportedOperationObject.Name, supportedObjectsArray);
+                                                relatedParentRecordJson[currSupportedOperationObject.Name] = supportedObjectsArray;
                                             }
 
                                             // Add the child record object to the corresponding child's summary array.
